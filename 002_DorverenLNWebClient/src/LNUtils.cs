@@ -1,0 +1,63 @@
+using Dorveren.LN.WebClient.Dll;
+using System.Threading.Tasks;
+
+namespace Dorveren.LN.WebClient
+{
+    /// <summary>
+    /// Wraps calls to functions of the ottstpmobile server library through the shared DLLWebClient.
+    /// </summary>
+    public class LNUtils
+    {
+        private DLLWebClient m_dllClient;
+
+        public LNUtils(DLLWebClient dllClient)
+        {
+            m_dllClient = dllClient;
+        }
+
+        public async Task<string> createMobileId(string applicationName, string deviceName)
+        {
+            DLLCall dll = new DLLCall();
+            dll.DllName = "ottstpmobile";
+            dll.Function = "register.new.mobile.service";
+
+            StringParameter ret = new StringParameter();
+            dll.ReturnValue = ret;
+            
+            StringParameter p1 = new StringParameter();
+            p1.Value = applicationName;
+            StringParameter p2 = new StringParameter();
+            p2.Value = deviceName;
+
+            // Order matters: the server function takes the application name first, then the device
+            // name.
+            DLLType[] parms = { p1, p2 };
+            dll.Parameters = parms;
+
+            await m_dllClient.ExecuteDLLAsync(dll);
+            // The result is read from the same object assigned as ReturnValue, so this relies on
+            // ExecuteDLLAsync filling that instance in place after the await.
+            return ret.Value;
+        }
+
+        public async Task<int> retrieveLastLocn(string mobileId)
+        {
+            DLLCall dll = new DLLCall();
+            dll.DllName = "ottstpmobile";
+            dll.Function = "get.last.locn";
+
+            // The location comes back as an int; the id is passed as a string.
+            IntParameter ret = new IntParameter();
+            dll.ReturnValue = ret;
+
+            StringParameter p1 = new StringParameter();
+            p1.Value = mobileId;
+            
+            DLLType[] parms = { p1};
+            dll.Parameters = parms;
+
+            await m_dllClient.ExecuteDLLAsync(dll);
+            return ret.Value;
+        }
+    }
+}

@@ -1,0 +1,49 @@
+using Android.Runtime;
+using Android.Text;
+using Android.Widget;
+using Dorveren.MobileX.MobileService.Droid.Effects;
+using System.Linq;
+using Xamarin.Forms.Platform.Android;
+
+[assembly: Xamarin.Forms.ExportEffect(typeof(EntryCapitalizeKeyboard), "EntryCapitalizeKeyboardEffect")]
+namespace Dorveren.MobileX.MobileService.Droid.Effects
+{
+	/// <summary>
+	/// Preserve keeps the members from being stripped when the app is linked.
+	/// </summary>
+	[Preserve(AllMembers = true)]
+	public class EntryCapitalizeKeyboard : PlatformEffect
+	{
+		/// <summary>
+		/// The original input type and filters are saved so that OnDetached can restore them.
+		/// </summary>
+		private InputTypes _old;
+		private IInputFilter[] _oldFilters;
+
+		protected override void OnAttached()
+		{
+			var editText = Control as EditText;
+			if (editText == null) return;
+
+			_old = editText.InputType;
+			_oldFilters = editText.GetFilters().ToArray();
+			// Puts the keyboard in caps mode; the filter added below also uppercases pasted or
+			// typed lowercase text.
+			editText.SetRawInputType(InputTypes.ClassText | InputTypes.TextFlagCapCharacters);
+			var ifl = _oldFilters.ToList();
+			// The all-caps filter is added to the existing filters instead of replacing them, so
+			// limits such as max length still apply.
+			ifl.Add(new InputFilterAllCaps());
+			editText.SetFilters(ifl.ToArray());
+		}
+
+		protected override void OnDetached()
+		{
+			var editText = Control as EditText;
+			if (editText == null) return;
+
+			editText.SetRawInputType(_old);
+			editText.SetFilters(_oldFilters);
+		}
+	}
+}

@@ -1,0 +1,15 @@
+#pragma warning disable 1591
+
+namespace Dorveren.MobileX.MobileService.Droid {
+	public partial class Resource {
+		public partial class Style {
+			static Style() {
+				Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			private Style() {
+			}
+		}
+		
+	}
+}
+#pragma warning restore 1591

@@ -1,0 +1,13 @@
+using Dorveren.MobileX.MobileService.Core.Entities;
+
+
+namespace Dorveren.MobileX.MobileService.Core.Models
+{
+    public class InstallationGroupModel : InstallationGroup
+    {
+        public InstallationGroupModel() : base()
+        {
+
+        }
+    }
+}

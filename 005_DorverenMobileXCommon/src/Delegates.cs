@@ -1,0 +1,9 @@
+namespace Dorveren.MobileX.Common
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    class Delegates
+    {
+    }
+}

@@ -1,0 +1,14 @@
+namespace Dorveren.MobileX.Common.Entities
+{
+    /// <summary>
+    /// Deleted is the last member, after MarkForDelete.
+    /// </summary>
+    public enum UpSyncRequeueStatus
+    {
+        ErrorPending,
+        Deactivated,
+        Requeue,
+        MarkForDelete,
+        Deleted
+    }
+}

@@ -1,0 +1,10 @@
+namespace Dorveren.MobileX.Common.Interfaces
+{
+    /// <summary>
+    /// Declared separately from IDisposable.
+    /// </summary>
+    public interface IDispose
+    {
+        void Dispose();
+    }
+}
