@@ -67,7 +67,7 @@ namespace Dorveren.MobileX.Common.Droid
             }
             catch (Exception ex)
             {
-                Log.Error(nameof(GetProtectionKey) + " failed.", ex);
+                Log.Error(ex, nameof(GetProtectionKey) + " failed.");
             }
 
             if (string.IsNullOrEmpty(protectionKey))

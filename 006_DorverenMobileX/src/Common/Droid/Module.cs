@@ -2,9 +2,6 @@ using System;
 using Android.App;
 using Android.Content;
 using Dorveren.MobileX.Common.Interfaces;
-using Dorveren.MobileX.Common.Upload;
-using Dorveren.MobileX.Metadata;
-using Dorveren.MobileX.Metadata.Interfaces;
 using Dorveren.MobileX.Shared;
 
 namespace Dorveren.MobileX.Common.Droid

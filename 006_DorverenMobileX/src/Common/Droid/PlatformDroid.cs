@@ -130,7 +130,7 @@ namespace Dorveren.MobileX.Common.Droid
             if (Module.LocationProvider != null)
                 return Module.LocationProvider.GetGeoLocation();
             else
-                return new GeoLocationResult() { ErrorType = GeoLocationError.GeoLocationNotAvailable };
+                return new GeoLocationResult() { ErrorType = GeoLocationError.DisabledUnsupported };
         }
 
         public string GetPlatform()
@@ -309,7 +309,7 @@ namespace Dorveren.MobileX.Common.Droid
                     var activeNetworks = this._connectivityManager.GetAllNetworks();
 
                     // The device may have several connected networks. Any non-cellular transport
-                    // wins over cellular, so Wi-Fi plus mobile reports Internet.
+                    // wins over cellular, so Wi-Fi plus mobile reports WifiOrEthernet.
                     if (activeNetworks != null && activeNetworks.Length > 0)
                     {
 
@@ -343,11 +343,11 @@ namespace Dorveren.MobileX.Common.Droid
                         }
 
                         // If there are no connected networks, or none has capabilities, execution
-                        // falls through to Unknown.
+                        // falls through to NotConnected.
                         if (internet)
-                            return Common.Interfaces.NetworkType.Internet;
+                            return Common.Interfaces.NetworkType.WifiOrEthernet;
                         else if (mobile)
-                            return Common.Interfaces.NetworkType.MobileData;
+                            return Common.Interfaces.NetworkType.Mobile;
                     }
                 }
                 else
@@ -365,32 +365,32 @@ namespace Dorveren.MobileX.Common.Droid
                                 case ConnectivityType.MobileDun:
                                 case ConnectivityType.MobileHipri:
                                 case ConnectivityType.Wimax:
-                                    return Common.Interfaces.NetworkType.MobileData;
+                                    return Common.Interfaces.NetworkType.Mobile;
                                 case ConnectivityType.Wifi:
                                 case ConnectivityType.Bluetooth:
                                 case ConnectivityType.Ethernet:
                                 case ConnectivityType.Vpn:
-                                    return Common.Interfaces.NetworkType.Internet;
+                                    return Common.Interfaces.NetworkType.WifiOrEthernet;
                                 default:
                                     {
                                         // Unlisted types are classified by a case-insensitive
                                         // substring of the type name. Anything unmatched ends as
-                                        // Unknown.
+                                        // NotConnected.
                                         string typeName = this._connectivityManager.ActiveNetworkInfo.TypeName;
                                         if (string.IsNullOrWhiteSpace(typeName) == false)
                                         {
                                             var lowerTypeName = typeName.ToLowerInvariant();
 
                                             if (lowerTypeName.Contains("mobile"))
-                                                return Common.Interfaces.NetworkType.MobileData;
+                                                return Common.Interfaces.NetworkType.Mobile;
                                             if (lowerTypeName.Contains("wimax"))
-                                                return Common.Interfaces.NetworkType.MobileData;
+                                                return Common.Interfaces.NetworkType.Mobile;
                                             if (lowerTypeName.Contains("wifi"))
-                                                return Common.Interfaces.NetworkType.Internet;
+                                                return Common.Interfaces.NetworkType.WifiOrEthernet;
                                             if (lowerTypeName.Contains("ethernet"))
-                                                return Common.Interfaces.NetworkType.Internet;
+                                                return Common.Interfaces.NetworkType.WifiOrEthernet;
                                             if (lowerTypeName.Contains("bluetooth"))
-                                                return Common.Interfaces.NetworkType.Internet;
+                                                return Common.Interfaces.NetworkType.WifiOrEthernet;
                                         }
                                         break;
                                     }
@@ -399,10 +399,10 @@ namespace Dorveren.MobileX.Common.Droid
                     }
                 }
 
-                return Common.Interfaces.NetworkType.Unknown;
+                return Common.Interfaces.NetworkType.NotConnected;
             }
             catch (Exception) { }
-            return Common.Interfaces.NetworkType.Internet;
+            return Common.Interfaces.NetworkType.WifiOrEthernet;
         }
 
         public void StartWakeLock(string tag)

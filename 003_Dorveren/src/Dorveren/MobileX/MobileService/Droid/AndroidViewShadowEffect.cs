@@ -10,6 +10,7 @@ using Android.Content;
 using Android.OS;
 using View = Android.Views.View;
 
+[assembly: Xamarin.Forms.ExportEffect(typeof(Dorveren.MobileX.MobileService.Droid.AndroidViewShadowEffect), "ViewShadowEffect")]
 namespace Dorveren.MobileX.MobileService.Droid
 {
     /// <summary>

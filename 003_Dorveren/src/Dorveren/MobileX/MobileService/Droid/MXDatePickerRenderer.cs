@@ -12,6 +12,7 @@ using Dorveren.MobileX.MobileService.Theme;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(MXDatePicker), typeof(Dorveren.MobileX.MobileService.Droid.MXDatePickerRenderer))]
 namespace Dorveren.MobileX.MobileService.Droid
 {
     /// <summary>

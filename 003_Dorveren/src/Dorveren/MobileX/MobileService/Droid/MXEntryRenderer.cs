@@ -7,6 +7,8 @@ using Xamarin.Forms.Platform.Android;
 
 using MXEntry = Dorveren.MobileX.MobileService.Controls.MXEntry;
 
+[assembly: ExportRenderer(typeof(MXEntry), typeof(Dorveren.MobileX.MobileService.Droid.MXEntryRenderer))]
+
 namespace Dorveren.MobileX.MobileService.Droid
 {
     /// <summary>

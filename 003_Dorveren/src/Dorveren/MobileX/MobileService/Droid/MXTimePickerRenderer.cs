@@ -11,6 +11,8 @@ using Xamarin.Forms.Platform.Android;
 
 using MXTimePicker = Dorveren.MobileX.MobileService.Controls.MXTimePicker;
 
+[assembly: ExportRenderer(typeof(MXTimePicker), typeof(Dorveren.MobileX.MobileService.Droid.MXTimePickerRenderer))]
+
 namespace Dorveren.MobileX.MobileService.Droid
 {
     /// <summary>
@@ -158,7 +160,7 @@ namespace Dorveren.MobileX.MobileService.Droid
             }
         }
 
-        public void OnTimeSet(TimePicker view, int hourOfDay, int minute)
+        public void OnTimeSet(Android.Widget.TimePicker view, int hourOfDay, int minute)
         {
             // Reads the time tracked by the dialog rather than the callback arguments; both come
             // from the same picker.
@@ -182,7 +184,7 @@ namespace Dorveren.MobileX.MobileService.Droid
             /// <summary>
             /// The base method is not called; the dialog only records the value here.
             /// </summary>
-            public override void OnTimeChanged(TimePicker view, int hourOfDay, int minute)
+            public override void OnTimeChanged(Android.Widget.TimePicker view, int hourOfDay, int minute)
             {
                 _time = new TimeSpan(hourOfDay, minute, 0);
             }

@@ -14,6 +14,8 @@ using Xamarin.Forms.Platform.Android;
 
 using WebView = Android.Webkit.WebView;
 
+[assembly: ExportRenderer(typeof(MXWebView), typeof(MXWebViewRenderer))]
+
 namespace Dorveren.MobileX.MobileService.Droid
 {
     /// <summary>

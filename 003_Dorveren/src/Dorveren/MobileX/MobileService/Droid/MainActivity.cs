@@ -44,6 +44,7 @@ namespace Dorveren.MobileX.MobileService.Droid
             AndroidEnvironment.UnhandledExceptionRaiser += AndroidEnvironment_UnhandledExceptionRaiser;
 
             Xamarin.Essentials.Platform.Init(this, bundle);
+            Plugin.CurrentActivity.CrossCurrentActivity.Current.Init(this, bundle);
 
             Module.Init(this, Android.App.Application.Context);
             Rg.Plugins.Popup.Popup.Init(this);
@@ -167,7 +168,7 @@ namespace Dorveren.MobileX.MobileService.Droid
                 System.Threading.Thread.Sleep(5000);
             }
 
-            Location loc = null;
+            Android.Locations.Location loc = null;
             if (_locationListening)
             {
                 loc = _locationManager.GetLastKnownLocation(_locationProvider);
@@ -179,28 +180,28 @@ namespace Dorveren.MobileX.MobileService.Droid
                 }
                 else
                 {
-                    // A disabled provider is reported as PermissionDenied. A provider that is
-                    // enabled but has no fix yet is reported as Timeout.
+                    // A disabled provider is reported as DisabledUnsupported. A provider that is
+                    // enabled but has no fix yet is reported as NotEstablished.
                     if (!_locationManager.IsProviderEnabled(_locationProvider))
                     {
-                        result.ErrorType = GeoLocationError.PermissionDenied;
+                        result.ErrorType = GeoLocationError.DisabledUnsupported;
                     }
                     else
                     {
-                        result.ErrorType = GeoLocationError.Timeout;
+                        result.ErrorType = GeoLocationError.NotEstablished;
                     }
                 }
             }
             else
             {
                 // Covers both "no usable provider" and "listener not started within the wait".
-                result.ErrorType = GeoLocationError.PermissionDenied;
+                result.ErrorType = GeoLocationError.DisabledUnsupported;
             }
 
             return result;
         }
 
-        public void OnLocationChanged(Location location)
+        public void OnLocationChanged(Android.Locations.Location location)
         {
         }
 

@@ -5,6 +5,7 @@ using Dorveren.MobileX.MobileService.Forms;
 using Dorveren.MobileX.MobileService.Forms.MXNotificationService;
 using System;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dorveren.MobileX.MobileService.Droid.NotificationService))]
 namespace Dorveren.MobileX.MobileService.Droid
 {
     /// <summary>

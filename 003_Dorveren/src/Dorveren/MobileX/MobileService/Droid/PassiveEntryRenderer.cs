@@ -7,6 +7,7 @@ using Dorveren.MobileX.MobileService.Droid;
 using System;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(PassiveEntry), typeof(PassiveEntryRenderer))]
 namespace Dorveren.MobileX.MobileService.Droid
 {
     /// <summary>

@@ -5,6 +5,7 @@ using System;
 using GameControlButton = Android.Widget.Button;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportEffect(typeof(Dorveren.MobileX.MobileService.Droid.effects.AndroidTransparentButtonEffect), "TransparentButtonEffect")]
 namespace Dorveren.MobileX.MobileService.Droid.effects
 {
     internal class AndroidTransparentButtonEffect : PlatformEffect

@@ -5,6 +5,7 @@ using Dorveren.MobileX.MobileService.Droid.Effects;
 using System.Linq;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ResolutionGroupName("Dorveren")]
 [assembly: Xamarin.Forms.ExportEffect(typeof(EntryCapitalizeKeyboard), "EntryCapitalizeKeyboardEffect")]
 namespace Dorveren.MobileX.MobileService.Droid.Effects
 {

@@ -5,6 +5,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Color = Xamarin.Forms.Color;
 
+[assembly: ExportEffect(typeof(Dorveren.MobileX.MobileService.Droid.effects.EntryErrorEffect), "EntryErrorEffect")]
 namespace Dorveren.MobileX.MobileService.Droid.effects
 {
     internal class EntryErrorEffect : AbstractErrorEffect<EditText>

@@ -2,6 +2,7 @@ using Android.Views;
 using Android.Widget;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportEffect(typeof(Dorveren.MobileX.MobileService.Droid.effects.SearchBarEffect), "SearchBarEffect")]
 namespace Dorveren.MobileX.MobileService.Droid.effects
 {
     /// <summary>
