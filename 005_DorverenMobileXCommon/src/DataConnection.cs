@@ -1,4 +1,3 @@
-using LN.Lib.Extensions;
 using Newtonsoft.Json;
 using Serilog;
 using SQLite;
@@ -10,10 +9,8 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
-using LN.Lib.Serialization.JsonNET;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
-using LN.Lib.Methods;
 using Dorveren.MobileX.Common.Sync;
 using System.Linq.Expressions;
 
@@ -143,7 +140,7 @@ namespace Dorveren.MobileX.Common
          return _sqlLiteConnection.InsertOrReplace(obj);
       }
 
-      public WriteResult Write<T, H>(T changedData, string objectIdentificationText, string entityPathIdentificationText, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = true, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false, bool mustWriteLock = true,
+      public WriteResult Write<T, H>(T changedData, string objectIdentificationText, string entityPathIdentificationText = null, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = true, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false, bool mustWriteLock = true,
          Func<IDataConnection, T, XmlParseJobTemplate, XDocument> customXmlDocumentProcessor = null, string processsingFlags = null, bool clearLocalChangeTime = false)
            where T : SubmittableEntity, new()
            where H : UpdatableEntity, IHistory, new()
@@ -337,11 +334,11 @@ namespace Dorveren.MobileX.Common
 
                   // Here Insert only applies to a new record in a root table. Child-table inserts
                   // are sent as updates of the root object.
-                  SyncType entitySyncType = (parseJobTemplate.IsRootTable && changedData.EntityState == EntityState.New) ? SyncType.Insert : SyncType.Update;
+                  SyncType entitySyncType = (parseJobTemplate.IsRootTable && changedData.EntityState == EntityState.New) ? SyncType.Create : SyncType.Update;
 
                   // This value follows the PropertyBag state only, so any new record counts as
                   // Insert here.
-                  SyncType syncType = (changedData.PropertyBag.PropertyBagState == EntityState.New ? SyncType.Insert : SyncType.Update);
+                  SyncType syncType = (changedData.PropertyBag.PropertyBagState == EntityState.New ? SyncType.Create : SyncType.Update);
 
                   // By position, the PropertyBag-based value fills the EntitySyncType parameter
                   // and the root-table value fills the trailing syncType parameter.
@@ -453,7 +450,7 @@ namespace Dorveren.MobileX.Common
       /// <param name="autoUpdateLocalChangeTime"></param>
       /// <param name="mustWriteLock"></param>
       /// <returns></returns>
-      public WriteResult Insert<T, H>(T changedData, string objectIdentificationText, string entityPathIdentificationText,
+      public WriteResult Insert<T, H>(T changedData, string objectIdentificationText, string entityPathIdentificationText = null,
           WriteAction writeAction = WriteAction.Default,
           bool updateUpSyncQueue = false, bool isAutoLogicalKeyUsed = true, bool autoUpdateLocalChangeTime = true, bool mustWriteLock = true)
          where T : SubmittableEntity, new()
@@ -516,7 +513,7 @@ namespace Dorveren.MobileX.Common
       ///
       /// @param whether the changed objet needs to be added to the upSyncQueue for back-office processing@
       /// @param whether a changed object is the root object in its class, by which code can decide to create a delete xml doc against the root pk instead of the less robust entity pk@
-      public DeleteResult Delete<T, H>(string entityType, string entityPk, string objectName, string primaryKeyValue, string objectIdentificationText, string entityPathIdentificationText, string entityIdentificationText,
+      public DeleteResult Delete<T, H>(string entityType, string entityPk, string objectName, string primaryKeyValue, string objectIdentificationText = null, string entityPathIdentificationText = null, string entityIdentificationText = null,
           bool createUpSyncQueue = false, bool isRootEntity = false)
           where T : TransactionalEntity, new()
           where H : UpdatableEntity, IHistory, new()
@@ -807,9 +804,19 @@ namespace Dorveren.MobileX.Common
       private int _commitTresholdCounter;
 
 
-      public void Commit(bool mustReopenTransaction = false)
+      /// <summary>
+      /// With throwException false a failing commit is logged instead of thrown.
+      /// </summary>
+      public void Commit(bool mustReopenTransaction = false, bool throwException = true)
       {
-         _sqlLiteConnection.Commit();
+         try
+         {
+            _sqlLiteConnection.Commit();
+         }
+         catch (Exception e) when (!throwException)
+         {
+            Logger.Error(e);
+         }
          // A threshold of 0 turns batch commits off until TryBeginTransaction(int) is called
          // again.
          _commitTreshold = 0;
@@ -1022,7 +1029,7 @@ namespace Dorveren.MobileX.Common
       }
 
       // Gets an Entity data column names of a "table".
-      public List<string> GetColumnNames<T>(bool isHistoryTable, bool isTempTable) where T : Entity
+      public List<string> GetColumnNames<T>(bool isHistoryTable, bool isTempTable = false) where T : Entity
       {
          string tableName = GetTableName<T>(isHistoryTable, isTempTable);
 

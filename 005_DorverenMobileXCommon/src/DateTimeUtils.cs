@@ -62,14 +62,14 @@ namespace Dorveren.MobileX.Common
             return new DateTime(TimeZoneInfo.ConvertTime(new DateTime(value.Ticks, DateTimeKind.Unspecified), _DisplayTimeZoneInfo, TimeZoneInfo.Utc).Ticks, DateTimeKind.Unspecified);
         }
 
-        public static DateTime GetDisplayDateTime(DateTime value)
+        public static DateTime GetDisplayDateTime(this DateTime value)
         {
             // The input is read as UTC whatever its Kind.
             DateTime result = ConvertDateTimeToLocalTime(value);
             return result;
         }
 
-        public static string GetDisplayDateTime(DateTime value, DateTimeFormat dateTimeFormat)
+        public static string GetDisplayDateTime(this DateTime value, DateTimeFormat dateTimeFormat)
         {
             DateTime? result = ConvertDateTimeToLocalTime(value);
             return DateTimeUtils.FormatDateTime(result, dateTimeFormat);
@@ -107,7 +107,7 @@ namespace Dorveren.MobileX.Common
         /// Formats  DateTime into the required format for Dorveren 
         /// LN Srl data file date fields
         /// </summary>
-        public static string StringFormatToIsoUtc(DateTime? dateTime)
+        public static string StringFormatToIsoUtc(this DateTime? dateTime)
         {
             // Null gives an empty string rather than null.
             if (!dateTime.HasValue) return String.Empty;
@@ -132,7 +132,7 @@ namespace Dorveren.MobileX.Common
         /// Formats TimeSpan into the required format for Dorveren 
         /// LN Srl data file timespan fields
         /// </summary>
-        public static string StringFormatToIsoPeriod(TimeSpan? timeSpan)
+        public static string StringFormatToIsoPeriod(this TimeSpan? timeSpan)
         {
             string result = null;
             // The null test and HasValue check the same thing.
@@ -354,7 +354,7 @@ namespace Dorveren.MobileX.Common
             return referenceDate.AddDays(6 - daysFromWeekStart);
         }
 
-        public static string FormatDateTime(DateTime? dateTime, DateTimeFormat dateTimeFormat)
+        public static string FormatDateTime(this DateTime? dateTime, DateTimeFormat dateTimeFormat)
         {
             string displayString = "";
 

@@ -1,4 +1,3 @@
-using Dorveren.MobileX.DataProvider;
 
 namespace Dorveren.MobileX.Common
 {

@@ -6,7 +6,6 @@ using TinyIoC;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
 
-using EntityType = Dorveren.MobileX.Common.Entities.DocumentInfo;
 
 namespace Dorveren.MobileX.Common
 {

@@ -52,7 +52,7 @@ namespace Dorveren.MobileX.Common
         /// Writes T and records the change in history table H. Queueing for upload is off by
         /// default, and the write lock is on by default.
         /// </summary>
-        WriteResult Write<T, H>(T changedData, string objectIdentificationText, string entityPathIdentificationText, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false, bool mustWriteLock = true, Func<IDataConnection, T, XmlParseJobTemplate, XDocument> customXmlDocumentProcessor = null, string processsingFlags = null, bool clearLocalChangeTime = false) where T : SubmittableEntity, new() where H : UpdatableEntity, IHistory, new();
+        WriteResult Write<T, H>(T changedData, string objectIdentificationText, string entityPathIdentificationText = null, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false, bool mustWriteLock = true, Func<IDataConnection, T, XmlParseJobTemplate, XDocument> customXmlDocumentProcessor = null, string processsingFlags = null, bool clearLocalChangeTime = false) where T : SubmittableEntity, new() where H : UpdatableEntity, IHistory, new();
 
         /// <summary>
         /// Same write, plus the entity text, an optional parent queue id and an optional
@@ -82,7 +82,7 @@ namespace Dorveren.MobileX.Common
         /// <summary>
         /// The automatic logical key is used unless isAutoLogicalKeyUsed is set to false.
         /// </summary>
-        WriteResult Insert<T, H>(T changedData, string objectIdentificationText, string entityPathIdentificationText, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, bool isAutoLogicalKeyUsed = true, bool autoUpdateLocalChangeTime = true, bool mustWriteLock = true) where T : SubmittableEntity, new() where H : UpdatableEntity, IHistory, new();
+        WriteResult Insert<T, H>(T changedData, string objectIdentificationText, string entityPathIdentificationText = null, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, bool isAutoLogicalKeyUsed = true, bool autoUpdateLocalChangeTime = true, bool mustWriteLock = true) where T : SubmittableEntity, new() where H : UpdatableEntity, IHistory, new();
 
         /// <summary>
         /// Deletes by the local string key, not by the integer Id.
@@ -101,8 +101,8 @@ namespace Dorveren.MobileX.Common
         /// Creates no upload queue entry unless createUpSyncQueue is true.
         /// </summary>
         DeleteResult Delete<T, H>(string entityType, string entityPk, string objectName,
-            string primaryKeyValue, string objectIdentificationText,
-            string entityPathIdentificationText, string entityIdentificationText,
+            string primaryKeyValue, string objectIdentificationText = null,
+            string entityPathIdentificationText = null, string entityIdentificationText = null,
             bool createUpSyncQueue = false, bool isRootEntity = false)
             where T : TransactionalEntity, new()
             where H : UpdatableEntity, IHistory, new();
@@ -138,7 +138,7 @@ namespace Dorveren.MobileX.Common
         /// <summary>
         /// Pass true to start a new transaction straight after the commit.
         /// </summary>
-        void Commit(bool mustReopenTransaction = false);
+        void Commit(bool mustReopenTransaction = false, bool throwException = true);
 
         bool TryBeginTransaction();
 
@@ -193,7 +193,7 @@ namespace Dorveren.MobileX.Common
         
         bool IsOpen();
         
-        List<string> GetColumnNames<T>(bool isHistoryTable, bool isTempTable) where T : Entity;
+        List<string> GetColumnNames<T>(bool isHistoryTable, bool isTempTable = false) where T : Entity;
         
         string GetHistoryTablePostFix();
         

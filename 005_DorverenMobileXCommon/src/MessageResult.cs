@@ -330,7 +330,7 @@ namespace Dorveren.MobileX.Common
 		}
 
 		/// <summary>
-		/// A functional error is a TOSH_ERROR with a code other than -12 whose source is exactly
+		/// A functional error is an ERROR message with a code other than -12 whose source is exactly
 		/// "Application" or "Application Server".
 		/// </summary>
 		private static bool IsFunctionalErrorMessage(BaseMessage baseMessage)
@@ -338,7 +338,7 @@ namespace Dorveren.MobileX.Common
 			bool result = false;
 
 			// In some instances, as sub-messages appear (and they come of Message Type error)
-			if (baseMessage.MessageType == MessageType.TOSH_ERROR && baseMessage.MessageCode != "-12")
+			if (baseMessage.MessageType == MessageType.ERROR && baseMessage.MessageCode != "-12")
 
 			{
 				// Check if there's a message with either of the source.

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Xml;
@@ -256,13 +257,67 @@ namespace Dorveren.MobileX.Common
             return _propertyBag.GetValue<T>(name);
         }
 
+        protected T GetValue<T>(Expression<Func<T>> property)
+        {
+            return _propertyBag.GetValue<T>(GetPropertyName(property));
+        }
+
         protected void SetValue<T>(string name, T value, params string[] derivedFields)
         {
-            SetValue(name, value);
+            StoreValue(name, value);
             foreach (var derivedFieldName in derivedFields)
             {
                 RaisePropertyChanged(derivedFieldName);
             }
+        }
+
+        /// <summary>
+        /// Stores the value under the calling property's name, or under name when given:
+        /// SetValue(value) or SetValue(value, "Key"). The name is typed object only so that a call
+        /// SetValue("Key", text) keeps binding to SetValue(string name, T value, ...) above: with a
+        /// string name here, that call would bind to this overload and swap name and value. So a
+        /// string value with an explicit name must be written name first.
+        /// </summary>
+        protected void SetValue<T>(T value, [CallerMemberName] object name = null)
+        {
+            StoreValue((string)name, value);
+        }
+
+        protected void SetValue<T>(Expression<Func<T>> property, T value)
+        {
+            StoreValue(GetPropertyName(property), value);
+        }
+
+        /// <summary>
+        /// Like SetValue(value), but stores and notifies only when the value is not stored yet or
+        /// differs from the stored one.
+        /// </summary>
+        protected void SetNewValue<T>(T value, [CallerMemberName] string name = "")
+        {
+            if (!_propertyBag.Contains(name) || !EqualityComparer<T>.Default.Equals(_propertyBag.GetValue<T>(name), value))
+            {
+                StoreValue(name, value);
+            }
+        }
+
+        protected void SetNewValue<T>(T value, Expression<Func<T>> property)
+        {
+            SetNewValue(value, GetPropertyName(property));
+        }
+
+        private void StoreValue<T>(string name, T value)
+        {
+            _propertyBag.SetValue(name, value);
+            RaisePropertyChanged(name);
+        }
+
+        /// <summary>
+        /// The name of the property the expression reads, e.g. () => LocalChangeTime gives
+        /// "LocalChangeTime".
+        /// </summary>
+        protected string GetPropertyName<T>(Expression<Func<T>> property)
+        {
+            return ((MemberExpression)property.Body).Member.Name;
         }
 
 
@@ -291,9 +346,23 @@ namespace Dorveren.MobileX.Common
             _propertyBag.SetValue<T, XmlObject>(name, value);
         }
 
+        /// <summary>
+        /// SetValue&lt;T, XmlObject&gt;(value) under the calling property's name; name is typed object
+        /// for the reason given at SetValue&lt;T&gt;(T value, object name).
+        /// </summary>
+        protected void SetValue<T, XmlObject>(T value, [CallerMemberName] object name = null)
+        {
+            _propertyBag.SetValue<T, XmlObject>((string)name, value);
+        }
+
         protected void SetValue<T, XmlObject, XmlParent>(string name, T value)
         {
             _propertyBag.SetValue<T, XmlObject, XmlParent>(name, value);
+        }
+
+        protected void SetValue<T, XmlObject, XmlParent>(T value, [CallerMemberName] object name = null)
+        {
+            _propertyBag.SetValue<T, XmlObject, XmlParent>((string)name, value);
         }
 
 
@@ -319,7 +388,7 @@ namespace Dorveren.MobileX.Common
         /// <summary>
         /// A stored string that does not parse falls back to default(TEnum).
         /// </summary>
-        protected TEnum GetEnum<TEnum>(string name) where TEnum : struct, IComparable, IFormattable
+        protected TEnum GetEnum<TEnum>([CallerMemberName] string name = "") where TEnum : struct, IComparable, IFormattable
         {
             var value = _propertyBag.GetValue<string>(name);
             return Utils.ParseLnEnum(value, default(TEnum));
@@ -333,6 +402,14 @@ namespace Dorveren.MobileX.Common
             var valueString = Utils.EnumToLnString(value);
             _propertyBag.SetValue(name, valueString);
             RaisePropertyChanged(name);
+        }
+
+        /// <summary>
+        /// SetEnum under the calling property's name.
+        /// </summary>
+        protected void SetEnum<TEnum>(TEnum value, [CallerMemberName] string name = "") where TEnum : struct, IComparable, IFormattable
+        {
+            SetEnum(name, value, false);
         }
 
         protected void SetEnum<TEnum>(string name, TEnum value, params string[] derivedFields) where TEnum : struct, IComparable, IFormattable

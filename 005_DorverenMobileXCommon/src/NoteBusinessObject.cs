@@ -1,6 +1,5 @@
 using Dorveren.MobileX.Common.Entities;
-using Dorveren.MobileX.Common.Exceptions;
-using Dorveren.MobileX.Common.Lib.CommonAppCore;
+using static Dorveren.MobileX.Common.Lib.CommonAppCore;
 using SQLite;
 
 namespace Dorveren.MobileX.Common

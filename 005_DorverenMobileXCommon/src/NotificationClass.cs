@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using SQLite;
@@ -37,6 +38,11 @@ namespace Dorveren.MobileX.Common
             {
                 RefreshCallBack(propertyName);
             }
+        }
+
+        protected void RaisePropertyChanged<T>(Expression<Func<T>> property)
+        {
+            RaisePropertyChanged(((MemberExpression)property.Body).Member.Name);
         }
     }
 }

@@ -1,9 +1,20 @@
+using System.Collections.Generic;
 using Dorveren.MobileX.Common.Entities;
 
 namespace Dorveren.MobileX.Common
 {
 	public partial class PreLoginLabels : IPreLoginLabels
 	{
+		/// <summary>
+		/// The labels shown before login, before the labels are read from LN. An app adds its own
+		/// by overriding this. The common core brings none: until LN's labels are read, a label
+		/// without a text shows its key.
+		/// </summary>
+		public virtual List<PreLoginLabel> GetLabels()
+		{
+			return new List<PreLoginLabel>();
+		}
+
 		/// <summary>
 		/// Runs the per-language correction once for each fixed culture name below; a language not
 		/// listed here is never corrected.

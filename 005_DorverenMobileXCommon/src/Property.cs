@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Linq;
 using Dorveren.MobileX.Common.Sync;
-using Dorveren.MobileX.Common.EnumUtilities;
 using Dorveren.MobileX.Common.ComplexTypes;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
@@ -225,7 +224,7 @@ namespace Dorveren.MobileX.Common
                     // clone.
                     property = new Property<T>(Name, PropertyValue, default(T));
                     break;
-                case CloneAction.RegularClone:
+                case CloneAction.Regular:
                 default:
                     property = new Property<T>(Name, PropertyValue);
                     break;

@@ -1,5 +1,4 @@
 using Dorveren.MobileX.Common.ComplexTypes;
-using Dorveren.MobileX.Common.Enums;
 using Dorveren.MobileX.Common.Interfaces;
 using SQLite;
 using System;
@@ -47,6 +46,9 @@ namespace Dorveren.MobileX.Common
                 SetValue(GetPropertyName(() => LocalChangeTime), value, new string[] { GetPropertyName(() => IsLocallyChanged) });
             }
         }
+        [Ignore]
+        public bool IsLocallyChanged => LocalChangeTime != null;
+
         public abstract string GetReadableIdentifier(IDataConnection connection);
     }
 }

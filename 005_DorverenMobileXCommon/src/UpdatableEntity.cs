@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Dorveren.MobileX.Common.Enums;
 using SQLite;
 using System.Diagnostics.CodeAnalysis;
 

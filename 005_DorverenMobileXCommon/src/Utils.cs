@@ -73,7 +73,7 @@ namespace Dorveren.MobileX.Common
         /// <param name="labelDictionary"></param>
         /// <param name="enumPrefix"></param>
         /// <returns></returns>
-        public static EnumDictionary<T> GetEnumDictionary<T>(LabelDictionary labelDictionary,  string enumPrefix = null)
+        public static EnumDictionary<T> GetEnumDictionary<T>(this LabelDictionary labelDictionary,  string enumPrefix = null)
             where T : struct, IConvertible
         {
             return new EnumDictionary<T>(labelDictionary, enumPrefix);
@@ -97,7 +97,7 @@ namespace Dorveren.MobileX.Common
         /// <param name="labelDictionary"></param>
         /// <param name="enumPrefix"></param>
         /// <returns></returns>
-        public static EnumDictionary<T> GetEnumDictionary<T, G>(LabelDictionary labelDictionary,  string enumPrefix = null)
+        public static EnumDictionary<T> GetEnumDictionary<T, G>(this LabelDictionary labelDictionary,  string enumPrefix = null)
             where T : struct, IConvertible
             where G : struct
         {
@@ -220,7 +220,7 @@ namespace Dorveren.MobileX.Common
         /// <typeparam name="T">Type of enum.</typeparam>
         /// <param name="enumValue">Enum value to convert.</param>
         /// <returns>LN string that corresponds to enum value.</returns>
-        public static string EnumToLnString <T>(T enumValue) where T : struct {
+        public static string EnumToLnString <T>(this T enumValue) where T : struct {
             return AddDotsAndMakeLowercaseWords(enumValue.ToString());
         }
 
@@ -238,7 +238,7 @@ namespace Dorveren.MobileX.Common
         /// </summary>
         /// <param name="lnValue">LN string to parse.</param>
         /// <returns>String that corresponds to LN string.</returns>
-        public static string LnEnumToPascalCaseString(string lnValue) {
+        public static string LnEnumToPascalCaseString(this string lnValue) {
             return RemoveDotsAndMakeUppercaseWords(lnValue);
         }
 
@@ -281,7 +281,7 @@ namespace Dorveren.MobileX.Common
         /// </summary>
         /// <param name="s"></param>
         /// <returns></returns>
-        public static string AddDotsAndMakeLowercaseWords(string s) {
+        public static string AddDotsAndMakeLowercaseWords(this string s) {
             if (s == null) return null;
             if (s == "") return "";
 
@@ -460,7 +460,7 @@ namespace Dorveren.MobileX.Common
 				.Replace("'", "&apos;");
         }
 
-        public static bool MatchesSearchText(string element, string searchText) {
+        public static bool MatchesSearchText(this string element, string searchText) {
             if (string.IsNullOrEmpty(element)) {
                 return false;
             }

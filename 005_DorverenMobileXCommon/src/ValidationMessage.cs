@@ -1,8 +1,6 @@
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Lib.CommonAppCore;
-using Dorveren.MobileX.Common.Lib.CommonAppCore.Mvp;
-using Dorveren.MobileX.Common.Lib.TransactionManager;
+using static Dorveren.MobileX.Common.Lib.CommonAppCore;
 
 namespace Dorveren.MobileX.Common
 {

@@ -1,5 +1,3 @@
-using Dorveren.MobileX.Common.Lib.CommonAppCore.Mvp;
-using Dorveren.MobileX.Common.Lib.TransactionManager;
 
 namespace Dorveren.MobileX.Common
 {
@@ -10,7 +8,7 @@ namespace Dorveren.MobileX.Common
     {
         public WriteResult()
         {
-            // A new result counts as successful until a state other than None, NotDirty or
+            // A new result counts as successful until a state other than Written, NotDirty or
             // DeletedByNoSignificantValue is set.
             WriteState = WriteState.NotDirty;
         }
@@ -31,7 +29,7 @@ namespace Dorveren.MobileX.Common
         public override bool IsSuccessful {
             get
             {
-                return ((WriteState == Common.WriteState.None) ||
+                return ((WriteState == Common.WriteState.Written) ||
                         (WriteState == Common.WriteState.NotDirty) ||
                         (WriteState == Common.WriteState.DeletedByNoSignificantValue));
             }

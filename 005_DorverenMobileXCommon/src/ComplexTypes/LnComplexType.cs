@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Linq;
 using Dorveren.MobileX.Common.Sync;
-using Dorveren.MobileX.Common.Sync.Field;
+using static Dorveren.MobileX.Common.Sync.Field;
 
 namespace Dorveren.MobileX.Common.ComplexTypes
 {

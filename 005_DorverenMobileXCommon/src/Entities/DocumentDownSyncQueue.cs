@@ -80,7 +80,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(40), Indexed("DocumentDownSyncQueue_ToProcessKey", 1, true)]
+        [MaxLength(40), Indexed(Name = "DocumentDownSyncQueue_ToProcessKey", Order = 1, Unique = true)]
         public string BusinessObjectType
         {
             get { return GetValue<string>(); }
@@ -88,7 +88,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(70), Indexed("DocumentDownSyncQueue_ToProcessKey", 2, true)]
+        [MaxLength(70), Indexed(Name = "DocumentDownSyncQueue_ToProcessKey", Order = 2, Unique = true)]
         public string BusinessObject
         {
             get { return GetValue<string>(); }
@@ -96,7 +96,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(70), Indexed("DocumentDownSyncQueue_ToProcessKey", 3, true)]
+        [MaxLength(70), Indexed(Name = "DocumentDownSyncQueue_ToProcessKey", Order = 3, Unique = true)]
         public string BusinessObjectLineReference
         {
             get { return GetValue<string>(); }
@@ -104,7 +104,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(70), Indexed("DocumentDownSyncQueue_ToProcessKey", 4, true)]
+        [MaxLength(70), Indexed(Name = "DocumentDownSyncQueue_ToProcessKey", Order = 4, Unique = true)]
         public string BusinessObjectDetailReference
         {
             get { return GetValue<string>(); }
@@ -123,7 +123,7 @@ namespace Dorveren.MobileX.Common.Entities
         /// <summary>
         /// The id of the created/updated file or of a file to delete, can mainly never be null
         /// </summary>
-        [Indexed("DocumentDownSyncQueue_ToProcessKey", 6, true)]
+        [Indexed(Name = "DocumentDownSyncQueue_ToProcessKey", Order = 6, Unique = true)]
         public string FileId
         {
             get { return GetValue<string>(); }
@@ -200,7 +200,7 @@ namespace Dorveren.MobileX.Common.Entities
         /// <summary>
         /// String representation of the file status
         /// </summary>
-        [Column("Status"), MaxLength(15), Indexed("DocumentDownSyncQueue_ToProcessKey", 5, true)]
+        [Column("Status"), MaxLength(15), Indexed(Name = "DocumentDownSyncQueue_ToProcessKey", Order = 5, Unique = true)]
         public string StatusString
         {
             // Status is the fifth column of the unique ToProcessKey index, so one file for one

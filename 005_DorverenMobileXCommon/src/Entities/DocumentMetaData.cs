@@ -39,7 +39,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(40), Indexed("DMD_LastModification", 1, true)]
+        [MaxLength(40), Indexed(Name = "DMD_LastModification", Order = 1, Unique = true)]
         public string BusinessObjectType
         {
             get { return GetValue<string>(); }
@@ -47,7 +47,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(70), Indexed("DMD_LastModification", 2, true)]
+        [MaxLength(70), Indexed(Name = "DMD_LastModification", Order = 2, Unique = true)]
         public string BusinessObject
         {
             get { return GetValue<string>(); }
@@ -55,7 +55,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(70), Indexed("DMD_LastModification", 3, true)]
+        [MaxLength(70), Indexed(Name = "DMD_LastModification", Order = 3, Unique = true)]
         public string BusinessObjectLineReference
         {
             get { return GetValue<string>(); }
@@ -63,7 +63,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(70), Indexed("DMD_LastModification", 4, true)]
+        [MaxLength(70), Indexed(Name = "DMD_LastModification", Order = 4, Unique = true)]
         public string BusinessObjectDetailReference
         {
             get { return GetValue<string>(); }
@@ -82,7 +82,7 @@ namespace Dorveren.MobileX.Common.Entities
         /// <summary>
         /// The id of the created/updated file
         /// </summary>
-        [Indexed("DMD_LastModification", 6, true)]
+        [Indexed(Name = "DMD_LastModification", Order = 6, Unique = true)]
         public string FileId
         {
             get { return GetValue<string>(); }
@@ -137,7 +137,7 @@ namespace Dorveren.MobileX.Common.Entities
         /// <summary>
         /// The LastModificationDate of the created/updated file from the DMS
         /// </summary>
-        [Indexed("DMD_LastModification", 5, true)]
+        [Indexed(Name = "DMD_LastModification", Order = 5, Unique = true)]
         public DateTime? LastModificationDate
         {
             // LastModificationDate is the fifth column of the unique DMD_LastModification index,

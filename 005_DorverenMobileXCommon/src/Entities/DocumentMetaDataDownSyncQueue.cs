@@ -72,7 +72,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(40), Indexed("DocumentMetaDataDownSyncQueue_ToProcessKey", 1, true)]
+        [MaxLength(40), Indexed(Name = "DocumentMetaDataDownSyncQueue_ToProcessKey", Order = 1, Unique = true)]
         public string BusinessObjectType
         {
             get { return GetValue<string>(); }
@@ -80,7 +80,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(70), Indexed("DocumentMetaDataDownSyncQueue_ToProcessKey", 2, true)]
+        [MaxLength(70), Indexed(Name = "DocumentMetaDataDownSyncQueue_ToProcessKey", Order = 2, Unique = true)]
         public string BusinessObject
         {
             get { return GetValue<string>(); }
@@ -88,7 +88,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(70), Indexed("DocumentMetaDataDownSyncQueue_ToProcessKey", 3, true)]
+        [MaxLength(70), Indexed(Name = "DocumentMetaDataDownSyncQueue_ToProcessKey", Order = 3, Unique = true)]
         public string BusinessObjectLineReference
         {
             get { return GetValue<string>(); }
@@ -96,7 +96,7 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <inheritdoc />
-        [MaxLength(70), Indexed("DocumentMetaDataDownSyncQueue_ToProcessKey", 4, true)]
+        [MaxLength(70), Indexed(Name = "DocumentMetaDataDownSyncQueue_ToProcessKey", Order = 4, Unique = true)]
         public string BusinessObjectDetailReference
         {
             get { return GetValue<string>(); }
@@ -129,7 +129,7 @@ namespace Dorveren.MobileX.Common.Entities
         /// <summary>
         /// String representation of the file status
         /// </summary>
-        [Column("Status"), MaxLength(15), Indexed("DocumentMetaDataDownSyncQueue_ToProcessKey", 5, true)]
+        [Column("Status"), MaxLength(15), Indexed(Name = "DocumentMetaDataDownSyncQueue_ToProcessKey", Order = 5, Unique = true)]
         public string StatusString
         {
             // Status is part of the unique ToProcessKey index, so one business record may hold one

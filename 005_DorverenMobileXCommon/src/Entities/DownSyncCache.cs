@@ -171,7 +171,7 @@ namespace Dorveren.MobileX.Common.Entities
 				var syncAction = Utils.EnumToLnString(Action.Change);
 				try
 				{
-					var result = DataCommand.GetPreparedInsertCommand(connection, sqlInsert, memberName: "StoreDownloadedRecordsDownSyncCache").ExecuteNonQuery(new object[] {
+					var result = DataCommand.GetPreparedInsertCommand(connection, sqlInsert, insertCommandName: "StoreDownloadedRecordsDownSyncCache").ExecuteNonQuery(new object[] {
 						objectName,
 						syncAction,
 						primaryKeyValue,

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Lib.Sync;
 using Serilog;
 using SQLite;
 

@@ -1,5 +1,4 @@
 using SQLite;
-using SQLite.CustomFunctions.DateTime;
 using System;
 using System.Collections.Generic;
 

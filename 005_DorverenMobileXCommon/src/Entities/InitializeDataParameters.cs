@@ -1,5 +1,4 @@
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Logging;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

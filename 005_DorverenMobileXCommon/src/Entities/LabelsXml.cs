@@ -1,5 +1,4 @@
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Logging;
 using Dorveren.MobileX.Common.LnConnection;
 using Dorveren.LN.WebClient.Bde;
 using System;

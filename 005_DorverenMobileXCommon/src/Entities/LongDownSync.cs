@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using SQLite;
-using SQLite.CustomFunctions.DateTime;
 
 namespace Dorveren.MobileX.Common.Entities
 {

@@ -1,6 +1,5 @@
 using System;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Logging;
 using Dorveren.MobileX.Common.Sync;
 using SQLite;
 

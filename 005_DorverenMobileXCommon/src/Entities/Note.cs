@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.LnConnection;
-using Dorveren.MobileX.Common.Logging;
 using Dorveren.MobileX.Common.Sync;
-using Dorveren.MobileX.Common.Sync.Field;
+using static Dorveren.MobileX.Common.Sync.Field;
 
 namespace Dorveren.MobileX.Common.Entities
 {
@@ -103,8 +102,8 @@ namespace Dorveren.MobileX.Common.Entities
             string noteBusinessObjectDetailReference;
             NoteBusinessObject.GetBusinessObjectValuesForReading(
                             noteBusinessObject: noteBusinessObject,
-                            businessObjectTypeString: out noteBusinessObjectTypeString,
-                            businessObjectPkString: out noteBusinessObjectPk,
+                            businessObjectType: out noteBusinessObjectTypeString,
+                            businessObject: out noteBusinessObjectPk,
                             businessObjectLineReference: out noteBusinessObjectLineReference,
                             businessObjectDetailReference: out noteBusinessObjectDetailReference);
 

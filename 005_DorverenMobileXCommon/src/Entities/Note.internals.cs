@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using Dorveren.MobileX.Common.Attributes;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Logging;
 using Dorveren.MobileX.Common.Sync;
 using SQLite;
 using Dorveren.MobileX.Common.Models;

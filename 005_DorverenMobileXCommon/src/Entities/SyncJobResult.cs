@@ -49,6 +49,17 @@ namespace Dorveren.MobileX.Common.Entities
     }
 
     /// <summary>
+    /// Records the entity as processed as a whole, without an object key.
+    /// </summary>
+    public void AddProcessedEntity(string entityName)
+    {
+      if (!ProcessedEntities.Exists(x => x.Name == entityName))
+      {
+        ProcessedEntities.Add(new ProcessedEntity() { Name = entityName });
+      }
+    }
+
+    /// <summary>
     /// Add a new object key to the ProcessedEntity object (or add a new ProcessedEntity object) to the SyncJobResult.
     /// </summary>
     public void AddProcessedEntity(string entityName, string objectKey)

@@ -1,6 +1,7 @@
 using System;
 using SQLite;
 using System.Linq;
+using Dorveren.MobileX.Common.Lib;
 
 namespace Dorveren.MobileX.Common.Entities
 {

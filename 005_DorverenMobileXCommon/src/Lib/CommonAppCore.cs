@@ -57,7 +57,7 @@ namespace Dorveren.MobileX.Common.Lib
             {
                 if (x.Content != null && x.Content.IsLongDownSync)
                 {
-                    Common.Features.FeatureActive.Instance.Refresh();
+                    FeatureActive.Instance.Refresh();
                 }
             });
 
@@ -71,7 +71,7 @@ namespace Dorveren.MobileX.Common.Lib
             });
         }
 
-        public void InitializeBeforeLogin(Common.Lib.InitializationObject initializationObject)
+        public void InitializeBeforeLogin(Common.InitializationObject initializationObject)
         {
             _isInDesignMode = false;
             _initializationObject = initializationObject;
@@ -103,7 +103,7 @@ namespace Dorveren.MobileX.Common.Lib
             DocumentTypeTemplates = _initializationObject.DocumentTypeTemplates;
             TableTemplateDictionary = InitializeTableDictionary(new Dictionary<string, Sync.XmlParseJobTemplate>(), _downSyncJobTemplatesProvider());
 
-            Sync.ParseController.Initialize(_initializationObject.ParseBlockChanged);
+            ParseController.Initialize(_initializationObject.ParseBlockChanged);
 
             _hasBeforeLoginInitialized = true;
         }
@@ -151,7 +151,7 @@ namespace Dorveren.MobileX.Common.Lib
 
             CheckCallTo_InitializeAfterLoginAsync();
             ExecuteDatabaseMaintenance();
-            Entities.Entity.InitializePrimaryKeySeparator(DataConnection);
+            Entity.InitializePrimaryKeySeparator(DataConnection);
             TableTemplateDictionary = InitializeTableDictionary(new Dictionary<string, Sync.XmlParseJobTemplate>(), _downSyncJobTemplatesProvider());
 
             BackendId.Initialize(DataConnection);
@@ -169,7 +169,7 @@ namespace Dorveren.MobileX.Common.Lib
 
             ResetAutoSync();
             DisconnectFromLn();
-            Features.FeatureActive.Instance.Refresh();
+            FeatureActive.Instance.Refresh();
             _jobQueue.EndJobQueueFlush();
             Sync.FileUploadService.InitTempFileUploadDirectory();
 
@@ -320,8 +320,8 @@ namespace Dorveren.MobileX.Common.Lib
                 CreateAppSpecificTables();
                 CreateAppDatabaseInfoTable();
                 MigrateTransactionData();
-                Features.FeatureActive.Instance.AddConfigurator(new Migration.CommonTablesMigrationConfigurator(), _transactionalDataConnection);
-                Features.FeatureActive.Instance.AddConfigurator(_initializationObject.AppSpecificTablesMigrationConfigurator, _transactionalDataConnection);
+                FeatureActive.Instance.AddConfigurator(new Migration.CommonTablesMigrationConfigurator(), _transactionalDataConnection);
+                FeatureActive.Instance.AddConfigurator(_initializationObject.AppSpecificTablesMigrationConfigurator, _transactionalDataConnection);
             }
             catch (AppCloseException exception)
             {
@@ -457,7 +457,7 @@ namespace Dorveren.MobileX.Common.Lib
             Entities.DatabaseMaintenance.MaintainPreferencesTables(_preferencesDataConnection);
             Entities.DatabaseMaintenance.MaintainDatabaseInfoTable(_preferencesDataConnection);
             MigratePreferenceData();
-            Features.FeatureActive.Instance.AddConfigurator(new Migration.PreferenceTablesMigrationConfigurator(), _preferencesDataConnection);
+            FeatureActive.Instance.AddConfigurator(new Migration.PreferenceTablesMigrationConfigurator(), _preferencesDataConnection);
         }
 
         public static void MigrateTransactionData(Dictionary<string, bool> backendFeatures = null)
@@ -483,7 +483,7 @@ namespace Dorveren.MobileX.Common.Lib
             messageReplyOptions.Options.Add(new MessageReplyOption(
                 LabelDictionary["NotNow"].LabelText,
                 OptionType.Ok,
-                isDefault: true));
+                isDefaultOption: true));
             EventBus.PublishAsync(new ShowMessage(this, MessageDictionary["DataUpdateAvailableMessage"], null, null, null, null, ShowMessage.Type.ToBeConfirmed, messageReplyOptions));
         }
 
@@ -500,7 +500,7 @@ namespace Dorveren.MobileX.Common.Lib
             messageReplyOptions.Options.Add(new MessageReplyOption(
                 LabelDictionary["NotNow"].LabelText,
                 OptionType.Ok,
-                isDefault: true));
+                isDefaultOption: true));
 
             if (FullDataDownload.IsFullDataDownloadNeededReason(DataConnection) == "RequiredByBackend")
             {
@@ -583,8 +583,8 @@ namespace Dorveren.MobileX.Common.Lib
 
         internal static void CreateAppSpecificTables(bool mustRecreateTables = false)
         {
-            Sync.EntityExecutionFactory.ExecuteCreateTableMethods(DataConnection, mustRecreateTables);
-            Sync.EntityExecutionFactory.ExecuteCreateTableAndHistoryTableMethods(DataConnection, mustRecreateTables);
+            EntityExecutionFactory.ExecuteCreateTableMethods(DataConnection, mustRecreateTables);
+            EntityExecutionFactory.ExecuteCreateTableAndHistoryTableMethods(DataConnection, mustRecreateTables);
             if (mustRecreateTables)
 				DataConnection.VacuumDatabase();
         }
@@ -673,16 +673,16 @@ namespace Dorveren.MobileX.Common.Lib
             bool isMatching = true;
             if (DataConnection != null)
             {
-                if (Entities.StoredVersion.GetDataBaseVersion(DataConnection, DatabaseType.AppSpecific) > _initializationObject.AppSpecificTablesMigrationConfigurator.GetLatestDatabaseVersion())
+                if (StoredVersion.GetDataBaseVersion(DataConnection, DatabaseType.AppSpecific) > _initializationObject.AppSpecificTablesMigrationConfigurator.GetLatestDatabaseVersion())
                     isMatching = false;
 
-                if (Entities.StoredVersion.GetDataBaseVersion(DataConnection, DatabaseType.Common) > new Migration.CommonTablesMigrationConfigurator().GetLatestDatabaseVersion())
+                if (StoredVersion.GetDataBaseVersion(DataConnection, DatabaseType.Common) > new Migration.CommonTablesMigrationConfigurator().GetLatestDatabaseVersion())
                     isMatching = false;
             }
 
             if (PreferencesDataConnection != null)
             {
-                if (Entities.StoredVersion.GetDataBaseVersion(PreferencesDataConnection, DatabaseType.Preferences) > new Migration.PreferenceTablesMigrationConfigurator().GetLatestDatabaseVersion())
+                if (StoredVersion.GetDataBaseVersion(PreferencesDataConnection, DatabaseType.Preferences) > new Migration.PreferenceTablesMigrationConfigurator().GetLatestDatabaseVersion())
                     isMatching = false;
             }
 
@@ -763,7 +763,7 @@ namespace Dorveren.MobileX.Common.Lib
 
         public static List<string> supportedImageDimensions = new List<string>() { "300x300", "80x80" };
 
-        public static Func<string, Entities.ReadableIdentifierType> AppEntityReadableIdentifierType { get; set; }
+        public static Func<string, ReadableIdentifierType> AppEntityReadableIdentifierType { get; set; }
         public static Func<string, string> AppEntityReadableIdentifierSeparator { get; set; }
 
         public static bool IsDownSyncBasedOnDownSyncQueueNeeded
@@ -780,7 +780,7 @@ namespace Dorveren.MobileX.Common.Lib
             EventBus.PublishAsync(new BackgroundSyncStarted(sender, content, isInitialLoad));
         }
 
-        public static void PublishFinishBackgroundSync(object sender, Sync.SyncServiceResult result)
+        public static void PublishFinishBackgroundSync(object sender, Sync.SyncServiceResult result = null)
         {
             EventBus.PublishAsync(new BackgroundSyncFinished(sender, result));
         }

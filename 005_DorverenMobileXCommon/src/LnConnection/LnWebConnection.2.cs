@@ -367,7 +367,7 @@ namespace Dorveren.MobileX.Common.LnConnection
                                 // Any result of 1 or more is treated as a functional refusal. The
                                 // connection is torn down and all clients are nulled, so the next
                                 // request has to connect again from scratch.
-                                if (initializeDataQueryResponse.InitializeDataParametersResult >= 1)
+                                if ((int)initializeDataQueryResponse.InitializeDataParametersResult >= 1)
                                 {
                                     result.ErrorLevel = LnWebConnectionErrorLevel.FunctionalError;
                                     result.Message = initializeDataQueryResponse.Message;

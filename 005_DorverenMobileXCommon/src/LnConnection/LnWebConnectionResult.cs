@@ -30,9 +30,9 @@ namespace Dorveren.MobileX.Common.LnConnection
             {
                 // Success needs all three: no message of any kind, no error level, and either no
                 // initialize data or initialize data that reports Success. A non-null Message
-                // alone makes the result a failure, even when ErrorLevel is NONE.
+                // alone makes the result a failure, even when ErrorLevel is None.
                 return (Message == null &&
-                   (ErrorLevel == LnWebConnectionErrorLevel.NONE) &&
+                   (ErrorLevel == LnWebConnectionErrorLevel.None) &&
                    (InitializeDataParameters == null ||
                    InitializeDataParameters.InitializeDataParametersResult == InitializeDataParameters.InitializeDataParametersResultType.Success));
             }

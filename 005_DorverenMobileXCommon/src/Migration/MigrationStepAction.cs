@@ -98,7 +98,7 @@ namespace Dorveren.MobileX.Common.Migration
             string information = null;
 
             // First get the column names for this table
-            List<string> columnNames = dataConnection.GetColumnNames<T>( isHistoryTable: isHistoryTable, uppercase: false );
+            List<string> columnNames = dataConnection.GetColumnNames<T>( isHistoryTable: isHistoryTable );
 
             // Next add each column that does not exist yet
             foreach( string column in columns )
@@ -151,7 +151,7 @@ namespace Dorveren.MobileX.Common.Migration
 
             // When the object belongs to a job, the returned template may be the root object's
             // template, so the log reports which table was actually queued.
-            if ( DownSyncQueue.AddDownSyncObject( dataConnection, tableName, out syncJobTemplate ) )
+            if ( DownSyncQueue.AddDownSyncObject( dataConnection, tableName, ref syncJobTemplate ) )
             {
                 if ( syncJobTemplate.TableName == tableName )
                 {

@@ -2,8 +2,6 @@ using Dorveren.MobileX.Common.Security;
 using System.Collections.Generic;
 using System.Linq;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.PlatformAbstractions;
-using PCLExt.FileStorage;
 using Entity = Dorveren.MobileX.Common.Entity;
 
 namespace Dorveren.MobileX.Common.Models
@@ -325,7 +323,7 @@ namespace Dorveren.MobileX.Common.Models
             foreach (var credential in credentials)
             {
                 WriteResult writeResult = credential.ClearPassword(dataConnection);
-                if (writeResult.WriteState != WriteState.Updated && writeResult.WriteState != WriteState.NothingToWrite)
+                if (writeResult.WriteState != WriteState.Written && writeResult.WriteState != WriteState.NothingToWrite)
                 {
                     aggregatedResult.DeleteState = DeleteState.NotDeleted;
                 }

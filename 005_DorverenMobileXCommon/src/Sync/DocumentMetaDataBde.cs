@@ -1,5 +1,4 @@
 using Dorveren.LN.WebClient.Bde;
-using Dorveren.LN.WebClient.Bde.Infrastructure;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.LnConnection;
 using Dorveren.MobileX.Common.Lib;

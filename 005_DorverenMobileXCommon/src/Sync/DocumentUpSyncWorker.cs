@@ -1,7 +1,6 @@
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.LnConnection;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.LN.WebClient.Bde.Infrastructure;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;

@@ -5,7 +5,6 @@ using System.Text;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.LN.WebClient.Bde;
-using Dorveren.LN.WebClient.Bde.Infrastructure;
 
 namespace Dorveren.MobileX.Common.Sync {
   public class DownSyncJob {
@@ -139,7 +138,7 @@ namespace Dorveren.MobileX.Common.Sync {
           if (Template.BdeModel != null) {
             _filterExpressionString = "Defined by BdeModel object";
           } else if (Template.FilterParametersCallback != null) {
-            var filterString = Template.FilterParametersCallback(this, fromPosition: 0, maxFilterLength: 6144); 
+            var filterString = Template.FilterParametersCallback(this, 0, 6144); 
             _filterExpressionString = filterString;
           }
         }
@@ -171,8 +170,8 @@ namespace Dorveren.MobileX.Common.Sync {
           // A single element filter adds 150 plus the element and value lengths; with the base 151
           // it stays well under the cap for normal values.
           expressionOverheadLength = 150 + Template.FilterElement.Length + Template.FilterValue.Length;
-          _filterExpression = BDEExpression.Create(ComparisonOperator.Equal, Template.FilterElement, Template.FilterValue);
-          filterExpressionString.AppendFormat("{0} {1} {2}", Template.FilterElement, ComparisonOperator.Equal, Template.FilterValue);
+          _filterExpression = BDEExpression.Create(ComparisonOperator.EQUAL, Template.FilterElement, Template.FilterValue);
+          filterExpressionString.AppendFormat("{0} {1} {2}", Template.FilterElement, ComparisonOperator.EQUAL, Template.FilterValue);
           Logger.Sync("Filter: {0}", filterExpressionString.ToString());
           processedKeys++;
         }
@@ -191,7 +190,7 @@ namespace Dorveren.MobileX.Common.Sync {
               if (filterValue.KeyCode != null) {
                 // Keys are named by position k among non-null key codes; an empty code becomes a
                 // null comparison value.
-                filterFieldExpressions.Add(BDEExpression.Create(ComparisonOperator.Equal, this.GetRootElementName() + "." + this.Template.GetKeyName(k), string.IsNullOrEmpty(filterValue.KeyCode) ? null : filterValue.KeyCode));
+                filterFieldExpressions.Add(BDEExpression.Create(ComparisonOperator.EQUAL, this.GetRootElementName() + "." + this.Template.GetKeyName(k), string.IsNullOrEmpty(filterValue.KeyCode) ? null : filterValue.KeyCode));
                 // Each key costs 7 plus its code length plus 12, so a code of length 10 adds 29.
                 expressionOverheadLength += "t1.cadr".Length + (filterValue.KeyCode == null ? 0 : filterValue.KeyCode.Length) + 12;
                 k++;
@@ -208,7 +207,7 @@ namespace Dorveren.MobileX.Common.Sync {
               break;
             }
             if (filterFieldExpressions.Count() > 1) {
-              expressions.Add(BDEExpression.Create(LogicalOperator.And, filterFieldExpressions.ToArray()));
+              expressions.Add(BDEExpression.Create(LogicalOperator.AND, filterFieldExpressions.ToArray()));
             } else {
               expressions.Add(filterFieldExpressions[0]);
             }
@@ -230,7 +229,7 @@ namespace Dorveren.MobileX.Common.Sync {
         }
 
         // With no records that fit, this is an OR with no operands.
-        _filterExpression = BDEExpression.Create(LogicalOperator.Or, expressions.ToArray());
+        _filterExpression = BDEExpression.Create(LogicalOperator.OR, expressions.ToArray());
 
         Logger.Sync("Filter on keyfields, " + filterExpressionString.ToString());
       }
@@ -284,22 +283,22 @@ namespace Dorveren.MobileX.Common.Sync {
     }
 
     ComparisonOperator TranslateComparisonOperator(ComparerOperator comparerOperator) {
-      // Like maps to StartsWith; unknown operators fall back to Equal.
-      if (comparerOperator == ComparerOperator.Like) return ComparisonOperator.StartsWith;
-      if (comparerOperator == ComparerOperator.NotEqual) return ComparisonOperator.NotEqual;
-      if (comparerOperator == ComparerOperator.Less) return ComparisonOperator.LessThan;
-      if (comparerOperator == ComparerOperator.LessOrEqual) return ComparisonOperator.LessThanOrEqual;
-      if (comparerOperator == ComparerOperator.Greater) return ComparisonOperator.GreaterThan;
-      if (comparerOperator == ComparerOperator.GreaterOrEqual) return ComparisonOperator.GreaterThanOrEqual;
-      return ComparisonOperator.Equal;
+      // Like maps to LIKE; unknown operators fall back to EQUAL.
+      if (comparerOperator == ComparerOperator.Like) return ComparisonOperator.LIKE;
+      if (comparerOperator == ComparerOperator.NotEqual) return ComparisonOperator.NOT_EQUAL;
+      if (comparerOperator == ComparerOperator.Less) return ComparisonOperator.LESS;
+      if (comparerOperator == ComparerOperator.LessOrEqual) return ComparisonOperator.LESS_OR_EQUAL;
+      if (comparerOperator == ComparerOperator.Greater) return ComparisonOperator.GREATER;
+      if (comparerOperator == ComparerOperator.GreaterOrEqual) return ComparisonOperator.GREATER_OR_EQUAL;
+      return ComparisonOperator.EQUAL;
     }
 
     /// <summary>
     /// Anything other than Or becomes And.
     /// </summary>
     LogicalOperator TranslateFieldOperator(FieldOperator fieldOperator) {
-      if (fieldOperator == FieldOperator.Or) return LogicalOperator.Or;
-      return LogicalOperator.And;
+      if (fieldOperator == FieldOperator.Or) return LogicalOperator.OR;
+      return LogicalOperator.AND;
     }
   }
 }

@@ -131,7 +131,7 @@ namespace Dorveren.MobileX.Common.Sync
 
             Logger.Sync("Down sync started.");
 
-            _ = CommonAppCore.EventBus.PublishAsync(new DownSyncInitializationStarted(this, null));
+            CommonAppCore.EventBus.PublishAsync(new DownSyncInitializationStarted(this, null));
 
             _downSyncJobTemplateList = downSyncJobTemplateList;
 
@@ -179,7 +179,7 @@ namespace Dorveren.MobileX.Common.Sync
 
                 Logger.Sync("Start DownSync with IsInitialLoad = {0}.", forceInitialLoad);
 
-                _ = CommonAppCore.EventBus.PublishAsync(new DownSyncStarted(this, _downSyncJobList, forceInitialLoad));
+                CommonAppCore.EventBus.PublishAsync(new DownSyncStarted(this, _downSyncJobList, forceInitialLoad));
             }
 
             int successfulDownSyncJobs = 0;
@@ -562,7 +562,7 @@ namespace Dorveren.MobileX.Common.Sync
         //
         private async Task<IDownSyncWorkerResponse> RequestServerDataAsync(DownSyncJob downSyncJob, bool isInitialLoad)
         {
-            _ = CommonAppCore.EventBus.PublishAsync(new DownSyncDataRequestStarted(this, downSyncJob.JobName, downSyncJob.GetObjectName()));
+            CommonAppCore.EventBus.PublishAsync(new DownSyncDataRequestStarted(this, downSyncJob.JobName, downSyncJob.GetObjectName()));
 
             Dictionary<string, string> unprocessedKeys = null;
 
@@ -803,7 +803,7 @@ namespace Dorveren.MobileX.Common.Sync
 
                 UpdateSyncJobStatusToSuccess();
                 int totalCount = _downSyncDataRequestProgress.Count;
-                _ = CommonAppCore.EventBus.PublishAsync(new DownSyncDataRequestFinished(this, totalCount, downSyncJob.GetObjectName()));
+                CommonAppCore.EventBus.PublishAsync(new DownSyncDataRequestFinished(this, totalCount, downSyncJob.GetObjectName()));
             }
 
             IDownSyncWorkerResponse downSyncWorkerResponse = new DownSyncWorkerResponse(response);
@@ -837,7 +837,7 @@ namespace Dorveren.MobileX.Common.Sync
                     UpdateSyncJobStatusToInProgress();
 
                     // Publish progress
-                    _= CommonAppCore.EventBus.PublishAsync(new DownSyncDataRequestProgress(this, _downSyncDataRequestProgress, downSyncJob.GetObjectName()));
+                    CommonAppCore.EventBus.PublishAsync(new DownSyncDataRequestProgress(this, _downSyncDataRequestProgress, downSyncJob.GetObjectName()));
                     return true;
                 });
             };
@@ -968,7 +968,7 @@ namespace Dorveren.MobileX.Common.Sync
                 ReportingInterval = 1f
             };
 
-            _ = CommonAppCore.EventBus.PublishAsync(new DownSyncDataRequestProgress(this, p, _currentDownSyncJob.GetObjectName()));
+            CommonAppCore.EventBus.PublishAsync(new DownSyncDataRequestProgress(this, p, _currentDownSyncJob.GetObjectName()));
         }
     }
 }

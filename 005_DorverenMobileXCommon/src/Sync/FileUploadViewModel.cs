@@ -1,6 +1,5 @@
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Logging;
 using System;
 using TinyIoC;
 
@@ -141,7 +140,7 @@ namespace Dorveren.MobileX.Common.Sync
             replyOptions.Options.Add(new MessageReplyOption(CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Cancel, null, null, false));
             CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.MessageDictionary["CancelFileUploadConfirmationQuestion"],
                                                                                  type: ShowMessage.Type.ToBeConfirmed,
-                                                                                 messageReplyOptions: replyOptions));
+                                                                                 replyOptions: replyOptions));
         }
         private void CancelUploadConfirmationOkHandler(object parameter)
         {
@@ -160,7 +159,7 @@ namespace Dorveren.MobileX.Common.Sync
                 replyOptions.Options.Add(new MessageReplyOption(CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Cancel, CloseCancelUploadConfirmationCancelHandler, callBack, false));
                 CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.MessageDictionary["CancelFileUploadConfirmationQuestion"],
                                                                                  type: ShowMessage.Type.ToBeConfirmed,
-                                                                                 messageReplyOptions: replyOptions));   
+                                                                                 replyOptions: replyOptions));   
             }
             else
             {

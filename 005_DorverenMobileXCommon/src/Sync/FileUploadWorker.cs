@@ -1,7 +1,6 @@
 using Dorveren.LN.WebClient;
 using Dorveren.LN.WebClient.Bde;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Logging;
 using System;
 using System.Threading;
 

@@ -82,7 +82,7 @@ namespace Dorveren.MobileX.Common.Sync
                     serviceResult.SyncStatus = SyncServiceStatus.InProgress;
 
                     syncStatus = SyncStatus.UpdateSyncStatus(connection, null, SyncStatus.Type.ImageSync, "", serviceResult.SyncStatus);
-                    syncImagesJobStatus = SyncJobStatus.WriteInitialSyncJobStatus(connection, syncStatus.Id.Value, SyncJobStatus.Type.ImageSync, totalRecords: imagesToProcess.Count);
+                    syncImagesJobStatus = SyncJobStatus.WriteInitialSyncJobStatus(connection, syncStatus.Id.Value, SyncJobStatus.Type.ImageSync, metaDataRecordCount: imagesToProcess.Count);
 
                     List<ImageSize> entityImageSizes = GetEntityImageSizes(syncJobTemplates);
 

@@ -58,8 +58,8 @@ namespace Dorveren.MobileX.Common.Sync
             var ls = (languages == null || languages.Count == 0) ? new List<Language>() { new Language() { LanguageCode = null } } : languages;
 
             serviceResult.SyncStatus = SyncServiceStatus.InProgress;
-            syncStatus = SyncStatus.UpdateSyncStatus(_dataConnection, null, SyncStatus.Type.DownSyncLabel, "", serviceResult.SyncStatus);
-            syncLabelDownSyncJobStatus = SyncJobStatus.WriteInitialSyncJobStatus(_dataConnection, syncStatus.Id.Value, SyncJobStatus.Type.LabelDownSync, totalRecords: ls.Count());
+            syncStatus = SyncStatus.UpdateSyncStatus(_dataConnection, null, SyncStatus.Type.LabelDownSync, "", serviceResult.SyncStatus);
+            syncLabelDownSyncJobStatus = SyncJobStatus.WriteInitialSyncJobStatus(_dataConnection, syncStatus.Id.Value, SyncJobStatus.Type.LabelDownSync, metaDataRecordCount: ls.Count());
 
             // Success is set before the loop and only replaced on the first failure, because both
             // failure branches break out.
@@ -137,7 +137,7 @@ namespace Dorveren.MobileX.Common.Sync
             syncLabelDownSyncJobStatus.Write(_dataConnection);
 
             //Write SyncStatus
-            SyncStatus.UpdateSyncStatus(_dataConnection, syncStatus, SyncStatus.Type.DownSyncLabel, "", serviceResult.SyncStatus);
+            SyncStatus.UpdateSyncStatus(_dataConnection, syncStatus, SyncStatus.Type.LabelDownSync, "", serviceResult.SyncStatus);
 
             // Runs on every path past the early return, including failures, so the local
             // dictionary is reloaded from what is stored.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Dorveren.MobileX.Common.Entities;
-using Dorveren.MobileX.Common.Helper;
 using Dorveren.MobileX.Common.Lib;
 
 namespace Dorveren.MobileX.Common.Sync

@@ -1640,7 +1640,7 @@ namespace Dorveren.MobileX.Common.Sync
 
 							if (syncObjects.Count > 0)
 							{
-								SyncJobResult dependentDownSyncJob = _downSyncWorker.DownSyncAsync( jobName, syncObjects, jobSeed, _downSyncJobTemplateList, _cancellationTokenSource, DownSyncAction.AllData, false, startedManually:startedManually, isSingleCallback:isSingleCallback ).Result;
+								SyncJobResult dependentDownSyncJob = _downSyncWorker.DownSyncAsync( jobName, syncObjects, jobSeed, _downSyncJobTemplateList, _cancellationTokenSource, DownSyncAction.AllData, false, startedManually:startedManually ).Result;
 
 								if (dependentDownSyncJob.Status == SyncServiceStatus.NoSyncData)
 								{
@@ -2355,7 +2355,7 @@ namespace Dorveren.MobileX.Common.Sync
 					{
 						MessageReplyOptions replyOptions = new MessageReplyOptions();
 						replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["Yes"].LabelText, OptionType.Cancel, StopServiceAndChangeSettings ) );
-						replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Ok, ContinueServiceAfterError, DefaultResult: true ) );
+						replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Ok, ContinueServiceAfterError, isDefaultOption: true ) );
 						uiMessage = new ShowMessage((object)this, CommonAppCore.LabelDictionary["SyncErrorWithStopOption", "SyncServiceStatus"].LabelText + Environment.NewLine + CommonAppCore.LabelDictionary["SyncErrorWithStopOptionExtra", "SyncServiceStatus"].LabelText, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText, replyOptions: replyOptions );
 					}
 
@@ -2525,7 +2525,7 @@ namespace Dorveren.MobileX.Common.Sync
 				{
 					MessageReplyOptions replyOptions = new MessageReplyOptions();
 					replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["Yes"].LabelText, OptionType.Cancel, StopServiceAndChangeSettings ) );
-					replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Ok, ContinueServiceAfterError, DefaultResult: true ) );
+					replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Ok, ContinueServiceAfterError, isDefaultOption: true ) );
 					uiMessage = new ShowMessage((object)this, CommonAppCore.LabelDictionary["SyncErrorWithStopOption", "SyncServiceStatus"].LabelText + Environment.NewLine + CommonAppCore.LabelDictionary["SyncErrorWithStopOptionExtra", "SyncServiceStatus"].LabelText, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText, replyOptions: replyOptions );
 				}
 				else
@@ -2620,7 +2620,7 @@ namespace Dorveren.MobileX.Common.Sync
 				{
 					MessageReplyOptions replyOptions = new MessageReplyOptions();
 					replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["Yes"].LabelText, OptionType.Cancel, StopServiceAndChangeSettings ) );
-					replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Ok, ContinueServiceAfterError, DefaultResult: true ) );
+					replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Ok, ContinueServiceAfterError, isDefaultOption: true ) );
 					uiMessage = new ShowMessage((object)this, CommonAppCore.LabelDictionary["SyncErrorWithStopOption", "SyncServiceStatus"].LabelText + Environment.NewLine + CommonAppCore.LabelDictionary["SyncErrorWithStopOptionExtra", "SyncServiceStatus"].LabelText, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText, replyOptions: replyOptions );
 				}
 				else
@@ -2734,7 +2734,7 @@ namespace Dorveren.MobileX.Common.Sync
 				connectionActivity += ".initialload";
 			}
 			// Blocks until connected.
-			return CommonAppCore.LnWebConnection.ConnectToLnAsync( connectionActivity: connectionActivity ).Result;
+			return CommonAppCore.LnWebConnection.ConnectToLnAsync( activity: connectionActivity ).Result;
 		}
 
 		private async Task OpenConnectionForSyncServiceAsync( SyncAction syncAction, bool startedManually, bool forceInitialLoad, SyncServiceResult result )
@@ -2746,7 +2746,7 @@ namespace Dorveren.MobileX.Common.Sync
 				connectionActivity += ".initialload";
 			}
 
-			result.LnWebConnectionResult = await CommonAppCore.LnWebConnection.ConnectToLnAsync( connectionActivity: connectionActivity );
+			result.LnWebConnectionResult = await CommonAppCore.LnWebConnection.ConnectToLnAsync( activity: connectionActivity );
 
 			CheckLnWebConnectionResult( startedManually, result );
 

@@ -24,6 +24,12 @@ namespace Dorveren.MobileX.Common.Sync
         LogicalError,
         LogicalConnectionError,
         DeviceNotRegistrated,
-        SystemError
+        SystemError,
+        DownSynchronizing,
+        UpSynchronizing,
+        Error,
+        Inactive,
+        Error_Ign_Now,
+        Error_Ign_Later
     }
 }

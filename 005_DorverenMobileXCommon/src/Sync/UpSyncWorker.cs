@@ -3,7 +3,6 @@ using Dorveren.MobileX.Common.Lib;
 using System.Collections.Generic;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.LnConnection;
-using Dorveren.MobileX.Common.Helpers;
 using Dorveren.LN.WebClient.Bde;
 using System.Linq;
 using System.IO;

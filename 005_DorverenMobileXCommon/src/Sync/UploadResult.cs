@@ -27,12 +27,12 @@ namespace Dorveren.MobileX.Common.Sync
         }
 
         /// <summary>
-        /// Statuses ordered up to UploadSuccessful count as success, so the enum order of
+        /// Statuses ordered up to Success count as success, so the enum order of
         /// FileUploadStatus matters.
         /// </summary>
         public bool IsSuccessful
         {
-            get { return !this.Error && String.IsNullOrEmpty(this.ErrorMessage) && this.FileUploadStatus <= FileUploadStatus.UploadSuccessful; }
+            get { return !this.Error && String.IsNullOrEmpty(this.ErrorMessage) && this.FileUploadStatus <= FileUploadStatus.Success; }
             // EMPTY SETTER - so that Json parsers don't fail when attempting to parse the result of this method
             set { }
         }

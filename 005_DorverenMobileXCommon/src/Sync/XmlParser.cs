@@ -7,7 +7,6 @@ using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Entities;
 using BaseClassInstances = Dorveren.MobileX.Common.BaseClassInstances;
 using Dorveren.MobileX.Common;
-using Dictionaries = Dorveren.MobileX.Common.Dictionaries;
 
 namespace Dorveren.MobileX.Common.Sync
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Models;
-using Dorveren.MobileX.Common.ViewModels.Base;
 
 namespace Dorveren.MobileX.Common.ViewModels
 {

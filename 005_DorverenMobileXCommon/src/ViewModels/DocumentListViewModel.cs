@@ -1,11 +1,8 @@
 namespace Dorveren.MobileX.Common.ViewModels
 {
-    using Common.Views;
     using Entities;
     using Interfaces;
     using Lib;
-    using Localization.Labels;
-    using Localization.Messages;
     using Models;
     using Sync;
     using System;
@@ -440,9 +437,9 @@ namespace Dorveren.MobileX.Common.ViewModels
                 documentUpSyncQueue.Filename = FileSystem.Current.GetFileName(fileName);
                 documentUpSyncQueue.FileUUId = fileUUId;
                 documentUpSyncQueue.LocalUniqueUploadFilename = localUniqueUploadFilename;
-                // Local instances have no server record yet, so their entries are marked completed
-                // instead of queued for upload.
-                documentUpSyncQueue.Status = _businessObjectIdentity.IsLocalInstance ? DocumentUpSyncQueue.DocumentStatus.SetCompleted : DocumentUpSyncQueue.DocumentStatus.ToProcess;
+                // Local instances have no server record yet, so their entries wait instead of being
+                // queued for upload until the record has its remote key.
+                documentUpSyncQueue.Status = _businessObjectIdentity.IsLocalInstance ? DocumentUpSyncQueue.DocumentStatus.Wait : DocumentUpSyncQueue.DocumentStatus.ToProcess;
                 int? documentUpSyncQueueId = documentUpSyncQueue.Write(CommonAppCore.DataConnection);
 
                 // Metadata and state are written only when the queue row really got an id, because
@@ -496,7 +493,7 @@ namespace Dorveren.MobileX.Common.ViewModels
         #region Delete methods
         public void DeleteList(List<DocumentListItemModel> deletionList, Action<DeleteResult> callBack = null)
         {
-            CommonAppCore.JobQueue.AddJob("DeleteDocumentList", (jobResult) =>
+            CommonAppCore.JobQueue.AddJob<DeleteResult>("DeleteDocumentList", (jobResult) =>
             {
                 JobResult<DeleteResult> result = BeginDeleteList(jobResult, deletionList);
 
