@@ -44,9 +44,13 @@ namespace Dorveren.MobileX.Common {
         }
 
 
-        public void Bind(string name, object val)
+        /// <summary>
+        /// Returns this command, so binds can be chained.
+        /// </summary>
+        public DataCommand Bind(string name, object val)
         {
             _sqlLiteCommand.Bind(name, val);
+            return this;
         }
 
         public int ExecuteNonQuery() {

@@ -246,6 +246,9 @@ namespace Dorveren.MobileX.Common
             Hours = 0,
             Minutes = 1,
             Seconds = 2,
+            Nearest15Minutes = 3,
+            TwoDecimals = 4,
+            Up = 5,
         }
 
         /// <summary>
@@ -287,6 +290,23 @@ namespace Dorveren.MobileX.Common
                                                     , roundedValue.Seconds
                                                         + (roundedValue.Milliseconds >= 500 ? 1 : 0)
                                                     );
+                        break;
+
+                    case TimeSpanRoundingType.Nearest15Minutes:
+
+                        roundedValue = TimeSpan.FromMinutes(Math.Round(roundedValue.TotalMinutes / 15, MidpointRounding.AwayFromZero) * 15);
+                        break;
+
+                    case TimeSpanRoundingType.TwoDecimals:
+
+                        // Hours to two decimals, e.g. 1h 20m 30s (1.3417h) gives 1.34h, 1h 20m 24s.
+                        roundedValue = TimeSpan.FromHours(Math.Round(roundedValue.TotalHours, 2, MidpointRounding.AwayFromZero));
+                        break;
+
+                    case TimeSpanRoundingType.Up:
+
+                        // Any part of a minute counts as a whole minute, e.g. 10m 1s gives 11m.
+                        roundedValue = TimeSpan.FromMinutes(Math.Ceiling(roundedValue.TotalMinutes));
                         break;
                 }
             }

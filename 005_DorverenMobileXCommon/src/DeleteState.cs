@@ -8,6 +8,8 @@ namespace Dorveren.MobileX.Common
     {
         Deleted,
         NotDeleted,
-        NothingToDelete
+        NothingToDelete,
+        Normal,
+        ToDelete
     }
 }

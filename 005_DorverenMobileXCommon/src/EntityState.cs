@@ -7,6 +7,7 @@ namespace Dorveren.MobileX.Common
     {
         Undetermined,
         New,
-        Read
+        Read,
+        Deleted
     }
 }

@@ -9,6 +9,7 @@ namespace Dorveren.MobileX.Common
         Unknown,
         New,
         Update,
-        Delete
+        Delete,
+        NoLongerRead
     }
 }

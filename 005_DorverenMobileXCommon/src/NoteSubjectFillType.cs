@@ -7,6 +7,10 @@ namespace Dorveren.MobileX.Common
     {
         Subject,
         Text,
-        PrefixAndText
+        PrefixAndText,
+        None,
+        Virtual,
+        Accessory,
+        Diagnosis
     }
 }

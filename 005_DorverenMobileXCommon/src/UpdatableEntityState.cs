@@ -7,6 +7,7 @@ namespace Dorveren.MobileX.Common
     {
         Synced,
         New,
-        Edited
+        Edited,
+        Deleted
     }
 }

@@ -6,6 +6,27 @@ namespace Dorveren.MobileX.Common
     public enum UpdateAction
     {
         ChangeValue,
-        Confirm
+        Confirm,
+        None,
+        New,
+        Change,
+        ChangeRequest,
+        Complete,
+        Confirmation,
+        CreatePlaceHolders,
+        Delete,
+        Deleted,
+        ForcedChange,
+        FullOnLine,
+        FullOnLineWithDeleteAndMove,
+        GeneratePlaceholder,
+        Increment,
+        Insert,
+        NotSpecified,
+        Pick,
+        Unchanged,
+        Update,
+        UpdateOnlyDirty,
+        UpdatedRecord
     }
 }

@@ -7,6 +7,9 @@ namespace Dorveren.MobileX.Common
     {
         Default,
         Insert,
-        Update
+        Update,
+        Delete,
+        Login,
+        Submit
     }
 }

@@ -19,7 +19,8 @@ namespace Dorveren.MobileX.Common.Entities
         {
             Success,
             ChangedServiceEngineer,
-            FunctionalLnError
+            FunctionalLnError,
+            OnlyInternalSessionAllowed
         }
 
         /// <summary>
@@ -32,7 +33,9 @@ namespace Dorveren.MobileX.Common.Entities
             Cancel,
             FullDataDownloadRequired,
             FunctionalLnError,
-            InitializationPostProcessError
+            InitializationPostProcessError,
+            IncompatibleWithBackend,
+            IncompatibleWithBackendDownSyncQueue
         }
 
         #region Properties

@@ -7,6 +7,8 @@ namespace Dorveren.MobileX.Common.Entities
     {
         Created,
         Used,
-        Completed
+        Completed,
+        Error,
+        KeepLocal
     }
 }

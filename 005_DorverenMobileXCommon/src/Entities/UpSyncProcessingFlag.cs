@@ -5,6 +5,7 @@ namespace Dorveren.MobileX.Common.Entities
     /// </summary>
     public enum UpSyncProcessingFlag
     {
-        PredecessorDependent
+        PredecessorDependent,
+        None
     }
 }

@@ -9,6 +9,8 @@ namespace Dorveren.MobileX.Common.Entities
         Deactivated,
         Requeue,
         MarkForDelete,
-        Deleted
+        Deleted,
+        Done,
+        None
     }
 }

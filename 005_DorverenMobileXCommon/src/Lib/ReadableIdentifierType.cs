@@ -9,6 +9,8 @@ namespace Dorveren.MobileX.Common.Lib
         DescriptionDefaultToCode,
         DescriptionAndCode,
         Code,
-        CodeAndDescription
+        CodeAndDescription,
+        OraclePartNumber,
+        OracleSerialNumber
     }
 }

@@ -7,6 +7,7 @@ namespace Dorveren.MobileX.Common.Lib
     {
         Never, 
         Warn, 
-        Block
+        Block,
+        Default
     }
 }

@@ -7,6 +7,7 @@ namespace Dorveren.MobileX.Common.Sync
     {
         MasterData,
         TransactionalData,
-        HistoryData
+        HistoryData,
+        LogicalData
     }
 }

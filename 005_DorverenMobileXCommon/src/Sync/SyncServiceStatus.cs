@@ -2,7 +2,8 @@ namespace Dorveren.MobileX.Common.Sync
 {
     /// <summary>
     /// Undetermined is the default value. The CancelledByNewSync members each mark a sync part
-    /// stopped by a new sync.
+    /// stopped by a new sync. The order counts: statuses from ConnectionError on are errors, and
+    /// the down and up synchronizing statuses are in progress, before Success.
     /// </summary>
     public enum SyncServiceStatus
     {
@@ -13,7 +14,11 @@ namespace Dorveren.MobileX.Common.Sync
         PartiallyCleanDatabase,
         DatabaseCleaned,
         InProgress,
+        DownSynchronizing,
+        UpSynchronizing,
         Success,
+        FailedToDownloadMetaData,
+        FinalizeStarted,
         CancelledByUser,
         ImageSyncCancelledByNewSync,
         DocumentMetaDataSyncCancelledByNewSync,
@@ -25,11 +30,10 @@ namespace Dorveren.MobileX.Common.Sync
         LogicalConnectionError,
         DeviceNotRegistrated,
         SystemError,
-        DownSynchronizing,
-        UpSynchronizing,
         Error,
         Inactive,
         Error_Ign_Now,
-        Error_Ign_Later
+        Error_Ign_Later,
+        Rejected
     }
 }
