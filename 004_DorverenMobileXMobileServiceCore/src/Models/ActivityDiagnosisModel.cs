@@ -1,10 +1,8 @@
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Sync;
-using Dorveren.MobileX.Common.Sync.ParseJob;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.App;
-using Dorveren.MobileX.MobileService.Core.Tmpl;
 using System.Collections.Generic;
 
 namespace Dorveren.MobileX.MobileService.Core.Models

@@ -4,7 +4,6 @@ using Utils = Dorveren.MobileX.Common.Utils;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.App;
-using Dorveren.MobileX.MobileService.Core.Tmpl;
 using Dorveren.MobileX.Common.Sync;
 using DateTimeUtils = Dorveren.MobileX.Common.DateTimeUtils;
 

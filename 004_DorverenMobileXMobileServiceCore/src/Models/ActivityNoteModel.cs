@@ -4,7 +4,6 @@ using SQLite;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Entities;
-using Dorveren.MobileX.Common.Exceptions;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.Entities;
 

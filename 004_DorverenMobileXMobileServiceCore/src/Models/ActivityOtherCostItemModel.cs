@@ -6,7 +6,7 @@ using Dorveren.MobileX.Common.ComplexTypes;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Entities.OtherCost;
+using static Dorveren.MobileX.MobileService.Core.Entities.OtherCost;
 
 namespace Dorveren.MobileX.MobileService.Core.Models
 {

@@ -7,8 +7,6 @@ using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Interfaces;
 using System;
-using static Dorveren.MobileX.Common.Entities.TransactionalQueueConstants;
-using static Dorveren.MobileX.Common.Entities.UpSyncQueueConstants;
 using static Dorveren.MobileX.MobileService.Core.Labels;
 
 namespace Dorveren.MobileX.MobileService.Core.Models

@@ -10,9 +10,7 @@ using Dorveren.MobileX.Common.Sync;
 using Dorveren.MobileX.MobileService;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Constants;
 using static Dorveren.MobileX.Common.Entity;
-using static Dorveren.MobileX.Common.Utils.Links;
 using static Dorveren.MobileX.Common.Utils;
 
 namespace Dorveren.MobileX.MobileService.Core.Models

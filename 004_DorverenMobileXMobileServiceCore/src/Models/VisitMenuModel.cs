@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
-using Dorveren.MobileX.Common.Entities.Extensions;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Session;
 using Dorveren.MobileX.MobileService.Core.Entities;
 
 namespace Dorveren.MobileX.MobileService.Core.Models

@@ -9,8 +9,6 @@ using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Controls;
-using Dorveren.MobileX.Common.Controls.LightningListView;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 

@@ -4,7 +4,7 @@ using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Localization;
-using Dorveren.MobileX.Common.Utils;
+using static Dorveren.MobileX.Common.Utils;
 using Dorveren.MobileX.Common.ViewModels;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;

@@ -2,7 +2,7 @@ using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Localization;
-using Dorveren.MobileX.Common.Utils;
+using static Dorveren.MobileX.Common.Utils;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;

@@ -5,7 +5,6 @@ using System.Linq;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Localization;
-using Dorveren.MobileX.MobileService.Core.Activities.IndustrialMaintenance;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.ComplexTypes;
-using Dorveren.MobileX.Common.Entity;
+using static Dorveren.MobileX.Common.Entity;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;

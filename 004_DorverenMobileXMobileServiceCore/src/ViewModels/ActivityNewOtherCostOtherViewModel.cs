@@ -1,14 +1,11 @@
 using System;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Lib.Auditing;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Lists;
 using Dorveren.MobileX.MobileService.Core.Models;
 using TinyMessenger;
-using Dorveren.MobileX.MobileService.Core.Utils;
 using Dorveren.MobileX.Common.ComplexTypes;
 
 namespace Dorveren.MobileX.MobileService.Core.ViewModels

@@ -5,7 +5,6 @@ using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
-using Dorveren.MobileX.MobileService.Core.Utils;
 using System;
 using static Dorveren.MobileX.MobileService.Core.Entities.OtherCost;
 

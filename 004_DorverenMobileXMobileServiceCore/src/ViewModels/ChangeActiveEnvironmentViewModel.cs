@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Modeling;
 using Dorveren.MobileX.Common.Models;
 using Dorveren.MobileX.MobileService.Core.App;
 

@@ -4,7 +4,6 @@ using System.Linq;
 
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.DatabaseAbstraction;
 
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;

@@ -4,7 +4,6 @@ using System.Linq;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Sync;
-using Dorveren.MobileX.Common.MonoTouchCore;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Interfaces;

@@ -5,11 +5,9 @@ using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Interfaces;
 using Dorveren.MobileX.MobileService.Core.Models;
-using Dorveren.MobileX.MobileService.Core.Services;
 using System;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Localization;
-using Dorveren.MobileX.Common.Customizable;
 
 
 namespace Dorveren.MobileX.MobileService.Core.ViewModels

@@ -2,15 +2,12 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Customizable;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Sync;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Services;
 using TinyMessenger;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Localization;
-using Dorveren.MobileX.Common.Services;
 
 namespace Dorveren.MobileX.MobileService.Core.ViewModels
 {

@@ -3,14 +3,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
     using Entities;
     using Dorveren.MobileX.Common;
     using Dorveren.MobileX.Common.Attributes;
-    using Dorveren.MobileX.Common.Data;
-    using Dorveren.MobileX.Common.Exceptions;
-    using Dorveren.MobileX.Common.Helpers;
-    using Dorveren.MobileX.Common.Inventory;
     using Dorveren.MobileX.Common.Lib;
     using Dorveren.MobileX.Common.Logging;
-    using Dorveren.MobileX.Common.System;
-    using Dorveren.MobileX.Common.Validations;
     using Dorveren.MobileX.MobileService.Core.App;
     using Dorveren.MobileX.MobileService.Core.Models;
     using System;

@@ -10,9 +10,7 @@ using Dorveren.MobileX.MobileService.Core;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.App;
-using Dorveren.MobileX.MobileService.Core.Exceptions;
 using Dorveren.MobileX.MobileService.Core.Interfaces;
-using Dorveren.MobileX.MobileService.Core.Messages;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Sync;
 

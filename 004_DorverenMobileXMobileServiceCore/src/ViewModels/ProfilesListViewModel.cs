@@ -7,7 +7,6 @@ using TinyMessenger;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.Common.Models;
 using Dorveren.MobileX.MobileService.Core.App;
-using Dorveren.MobileX.MobileService.Core.Utility;
 
 namespace Dorveren.MobileX.MobileService.Core.ViewModels
 {

@@ -3,10 +3,8 @@ using Dorveren.MobileX.Common.Lib;
 using System.Linq;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
-using Dorveren.MobileX.Common.Options;
 using Dorveren.MobileX.Common.Sync;
 using Dorveren.MobileX.MobileService.Core.App;
-using Dorveren.MobileX.MobileService.Core.Auth;
 
 namespace Dorveren.MobileX.MobileService.Core.ViewModels
 {

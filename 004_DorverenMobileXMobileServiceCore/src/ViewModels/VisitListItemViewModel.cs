@@ -3,14 +3,10 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Resources.Localization;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
-using Dorveren.MobileX.MobileService.Core.Services.Users;
-using Dorveren.MobileX.MobileService.Core.Stores;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
-using Dorveren.MobileX.MobileService.Core.Services;
 using System.Linq;
 using System.Text;
 

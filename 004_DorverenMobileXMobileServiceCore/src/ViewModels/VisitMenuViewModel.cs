@@ -1,6 +1,5 @@
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
-using Dorveren.MobileX.Common.JobManager;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;

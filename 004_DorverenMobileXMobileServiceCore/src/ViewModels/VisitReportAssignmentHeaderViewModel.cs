@@ -1,8 +1,6 @@
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Services;
 using Dorveren.MobileX.MobileService.Core.Models;
-using Dorveren.MobileX.MobileService.Utilities.TreeView;
 
 namespace Dorveren.MobileX.MobileService.Core.ViewModels
 {

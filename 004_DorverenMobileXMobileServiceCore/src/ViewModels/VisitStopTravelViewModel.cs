@@ -1,11 +1,9 @@
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Lib.MessageService;
 using Dorveren.MobileX.Common.Logging;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Models;
-using Dorveren.MobileX.MobileService.Core.Models.hrsacc;
 using System;
 
 

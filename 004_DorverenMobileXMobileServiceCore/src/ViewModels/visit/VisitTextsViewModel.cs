@@ -2,7 +2,6 @@ using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Models;
-using Dorveren.MobileX.MobileService.Core.Presenters;
 using System;
 using System.Collections.Generic;
 using TinyMessenger;
