@@ -15,7 +15,7 @@ using SQLite;
 
 namespace Dorveren.MobileX.MobileService.Core.Models
 {
-    public class AssignmentModel : ActivityModel, IAssignment
+    public class AssignmentModel : ActivityModel, IAssignment, Assignment.IPrimaryKeys
     {
         [Obsolete]
         public int AssignmentId
@@ -603,7 +603,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 // original start time.
                 if (assignment.ActualStartTime == null)
                 {
-                    if (AppCore.ProfileEnvironmentSettings.DefaultAssignmentActualTimes == DefaultAssignmentActualTimes.Now)
+                    if (AppCore.ProfileEnvironmentSettings.DefaultAssignmentActualTimes == DefaultAssignmentActualTimesOption.Current)
                     {
                         assignment.ActualStartTime = changedTime;
                     }
@@ -624,7 +624,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 CommonAppCore.EntityExecutionFactory.ProcessSubmitMethods(null, assignment);
                 if (assignment.ActualFinishTime == null)
                 {
-                    if (AppCore.ProfileEnvironmentSettings.DefaultAssignmentActualTimes == DefaultAssignmentActualTimes.Now)
+                    if (AppCore.ProfileEnvironmentSettings.DefaultAssignmentActualTimes == DefaultAssignmentActualTimesOption.Current)
                     {
                         // In "Now" mode the finish is the current time, unless the start lies at
                         // or after now. In that case the finish is the start plus the planned

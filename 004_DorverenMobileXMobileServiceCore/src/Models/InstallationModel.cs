@@ -174,13 +174,13 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.InstallationGroup)))
+            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.InstallationGroupCode)))
             {
                 if (string.IsNullOrEmpty(validatableModel.InstallationGroupCode))
                 {
-                    validatableModel.AddError(nameof(validatableModel.InstallationGroup),
+                    validatableModel.AddError(nameof(validatableModel.InstallationGroupCode),
                              MSG_REQUIRED,
-                             CommonAppCore.LabelDictionary[nameof(DataDefinition.InstallationGroup)].LabelText);
+                             CommonAppCore.LabelDictionary["InstallationGroup"].LabelText);
                 }
             }
 
@@ -192,7 +192,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 {
                     validatableModel.AddError(nameof(validatableModel.Item),
                              MSG_REQUIRED,
-                             CommonAppCore.LabelDictionary[nameof(DataDefinition.Item)].LabelText);
+                             CommonAppCore.LabelDictionary["Item"].LabelText);
                 }
             }
 
@@ -224,7 +224,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                                         validatableModel.Pk);
                     if (InstallationGroupModel != null)
                     {
-                        validatableModel.AddError(nameof(validatableModel.SerializedItem),
+                        validatableModel.AddError(nameof(validatableModel.SerialNumber),
                         "SerializedItemAlreadyDefinedUnderInstallationGroup", validatableModel.Item?.Trim(),
                         validatableModel.SerialNumber, ComposeReadableIdentifier(nameof(InstallationGroup), InstallationGroupModel.Code, InstallationGroupModel.Description));
                     }

@@ -147,12 +147,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       // signature at all passes both checks.
       if (validatableModel.Status == LNVisitStatus.Finalized)
       {
-        if (AppCore.CompanyPreferences.GetVisitReportSigningByCustomer(validatableModel.ServiceDepartment) == AllowedBoolean.No &&
+        if (AppCore.CompanyPreferences.GetVisitReportSigningByCustomer(validatableModel.ServiceDepartment) == VisitReportSigning.Never &&
           validatableModel.VisitReportSignedBy != ReportSignedBy.Customer && validatableModel.VisitReportSignedBy != ReportSignedBy.None)
         {
           validatableModel.AddError("CustomerSignature", "Customer must sign the visit report.");
         }
-        if (AppCore.CompanyPreferences.GetVisitReportSigningByEngineer(validatableModel.ServiceDepartment) == AllowedBoolean.No &&
+        if (AppCore.CompanyPreferences.GetVisitReportSigningByEngineer(validatableModel.ServiceDepartment) == VisitReportSigning.Never &&
           validatableModel.VisitReportSignedBy != ReportSignedBy.ServEngineer && validatableModel.VisitReportSignedBy != ReportSignedBy.None)
         {
           validatableModel.AddError("EngineerSignature", "Service engineer must sign the visit report.");

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.MobileService.Core.Entities;

@@ -50,7 +50,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 "WHERE ACT.ServiceOrderCode = ? AND ACT.ActivityLineNumber = ?";
 
             // Column aliases must equal the property names so the query result fills them.
-            header = Lib.CommonAppCore.DataConnection.Query<VisitReportAssignmentHeaderModel>(sqlStatement, assignment.ServiceOrderCode, assignment.ActivityLineNumber);
+            header = Common.Lib.CommonAppCore.DataConnection.Query<VisitReportAssignmentHeaderModel>(sqlStatement, assignment.ServiceOrderCode, assignment.ActivityLineNumber);
 
             return header.Count > 0 ? header[0] : null;
         }

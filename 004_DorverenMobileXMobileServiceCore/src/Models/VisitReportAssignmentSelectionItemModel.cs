@@ -484,7 +484,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             // Aliases must equal property names for SQLite-net to fill the rows, and the argument
             // order matches ?1, ?2 and ?3.
-            return Lib.CommonAppCore.DataConnection.Query<VisitReportAssignmentSelectionItemModel>(sqlStatement, visitModel.Id, AppCore.CompanyPreferences.ServiceEngineerId, visitModel.ServiceOrderCode);
+            return Common.Lib.CommonAppCore.DataConnection.Query<VisitReportAssignmentSelectionItemModel>(sqlStatement, visitModel.Id, AppCore.CompanyPreferences.ServiceEngineerId, visitModel.ServiceOrderCode);
         }
 
     }

@@ -40,7 +40,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 "      AND ASS.ActivityLineNumber = ACT.ActivityLineNumber " +
                 "WHERE ACT.ServiceOrderCode = ? AND ACT.ActivityLineNumber = ?";
 
-            header = Lib.CommonAppCore.DataConnection.Query<VisitReportAssignmentSelectionModel>(sqlStatement, assignment.ServiceOrderCode, assignment.ActivityLineNumber);
+            header = Common.Lib.CommonAppCore.DataConnection.Query<VisitReportAssignmentSelectionModel>(sqlStatement, assignment.ServiceOrderCode, assignment.ActivityLineNumber);
 
             return header.Count > 0 ? header[0] : null;
         }

@@ -120,7 +120,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 "AND ASS.AssignmentStatus = 'completed' " +
                 "ORDER BY ACT.ActivityLineNumber, ASS.AssignmentLineNumber";
 
-            return Lib.CommonAppCore.DataConnection.Query<VisitReportListItemModel>(sqlStatement,
+            return Common.Lib.CommonAppCore.DataConnection.Query<VisitReportListItemModel>(sqlStatement,
                 visitModel.ServiceEngineerId, 
                 visitModel.ServiceOrderCode);
         }
@@ -144,7 +144,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
                 "ORDER BY ACT.ActivityLineNumber, ASS.AssignmentLineNumber";
 
-            return Lib.CommonAppCore.DataConnection.Query<VisitReportListItemModel>(sqlStatement,
+            return Common.Lib.CommonAppCore.DataConnection.Query<VisitReportListItemModel>(sqlStatement,
                 visitModel.Id, 
                 visitModel.ServiceEngineerId, 
                 visitModel.ServiceOrderCode);

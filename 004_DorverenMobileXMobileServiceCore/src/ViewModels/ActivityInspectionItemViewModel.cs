@@ -129,7 +129,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 bool anwser = ModelInstance.IsChecked;
                 // A line that was not created locally and has reached Completed counts as checked,
                 // even when its own flag is false.
-                if (!anwser && !Model.IsLocallyCreated(ModelInstance.SortLineNumber) && ModelInstance.InspectionStatus >= ActivityInspectionStatus.Completed)
+                if (!anwser && !Model.IsLocallyCreated(ModelInstance.SortLineNumber) && ModelInstance.InspectionStatus >= Inspection.Status.Measured)
                 {
                     anwser = true;
                 }
@@ -187,7 +187,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 // unchanged since it was queued (both change times equal). It is also locked when
                 // it was not created locally and has reached Completed.
                 if (ModelInstance.UpSyncQueueId != null && ModelInstance.LocalChangeTime == ModelInstance.UpSyncQueueLocalChangeTime ||
-                        !Model.IsLocallyCreated(ModelInstance.SortLineNumber) && ModelInstance.InspectionStatus >= ActivityInspectionStatus.Completed)
+                        !Model.IsLocallyCreated(ModelInstance.SortLineNumber) && ModelInstance.InspectionStatus >= Inspection.Status.Measured)
                 {
                     answer = true;
                 }

@@ -389,7 +389,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // adds zero. EarliestStartTime must have a value.
             ModelInstance.LatestFinishTime = ModelInstance.EarliestStartTime.Value.Add(ModelInstance.ActivityDuration.GetValueOrDefault());
             RaisePropertyChanged(nameof(ModelInstance.LatestFinishTime));
-            RaisePropertyChanged(nameof(ModelInstance.LatestFinishDate));
+            RaisePropertyChanged(nameof(ModelInstance.LatestFinishDisplayTime));
         }
 
         private string[] GetTablesForNewCall()
@@ -474,12 +474,12 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         /// </summary>
         private void RefreshDerivedProperties()
         {
-            RaisePropertyChanged(nameof(ModelInstance.ReportedDate));
+            RaisePropertyChanged(nameof(ModelInstance.ReportedDisplayTime));
             RaisePropertyChanged(nameof(ModelInstance.ReportedTime));
             RaisePropertyChanged(nameof(ModelInstance.ActivityDuration));
-            RaisePropertyChanged(nameof(ModelInstance.EarliestStartDate));
+            RaisePropertyChanged(nameof(ModelInstance.EarliestStartDisplayTime));
             RaisePropertyChanged(nameof(ModelInstance.EarliestStartTime));
-            RaisePropertyChanged(nameof(ModelInstance.LatestFinishDate));
+            RaisePropertyChanged(nameof(ModelInstance.LatestFinishDisplayTime));
             RaisePropertyChanged(nameof(ModelInstance.LatestFinishTime));
             RaisePropertyChanged(nameof(SerializedItemPk));
             RaisePropertyChanged(nameof(IsReportedTimeEditable));

@@ -95,7 +95,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             CommonAppCore.JobQueue.AddJob("RefreshWarehouseList",
                 delegate (JobResult s) { return BeginRefreshWarehouseList(s); },
-                new[] { nameof(Entities.Warehouse), nameof(Entities.ServiceCar), nameof(Entities.Employee) });
+                new[] { nameof(Entities.Warehouse), nameof(Entities.ServiceCar), nameof(Common.Entities.Employee) });
         }
 
         private JobResult BeginRefreshWarehouseList(JobResult jobResult)

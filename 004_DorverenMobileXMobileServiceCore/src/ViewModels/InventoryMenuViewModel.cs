@@ -62,7 +62,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             CommonAppCore.JobQueue.AddJob("RefreshInventoryMenu",
                 delegate (JobResult s) { return BeginRefresh(s); },
-                new[] { nameof(Entities.Employee), nameof(Entities.Department), nameof(Entities.ServiceCar) });
+                new[] { nameof(Common.Entities.Employee), nameof(Entities.Department), nameof(Entities.ServiceCar) });
         }
 
         /// <summary>

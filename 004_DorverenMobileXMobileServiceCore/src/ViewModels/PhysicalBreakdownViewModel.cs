@@ -70,7 +70,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             // Prefix that object keys of this item start with. For item "A" and serial "7" it is
             // "A", the separator, then "7". Any key beginning with that text counts as a match.
-            string serviceOrderActivityKey =  _itemCode + PKS.KEY_SEPARATOR + _serialNumber;
+            string serviceOrderActivityKey =  _itemCode + Entity.PKS + _serialNumber;
 
             SyncJobResult.ProcessedEntity processedEntity = syncServiceResult.DownSyncEntities.FirstOrDefault(x => x.Name == PhysicalBreakdown.EntityName);
             if (processedEntity != null)

@@ -36,7 +36,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             if (_isStartTravelAllowed)
             {
                 _acceptedAssignment = VisitAssignmentItemViewModel.GetVisitActivityListItemViewModels(visit, false)
-                                          .Where(x => x.Assignment.AssignmentStatus >= AssignmentStatus.Accepted)
+                                          .Where(x => x.Assignment.AssignmentStatus >= Assignment.Status.Accepted)
                                           .FirstOrDefault();
             }
         }
