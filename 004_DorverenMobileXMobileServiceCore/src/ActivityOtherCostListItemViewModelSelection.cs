@@ -1,11 +1,9 @@
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Controls;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.ViewModels;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.UserExtensions;
 
 namespace Dorveren.MobileX.MobileService.Core
 {

@@ -1,5 +1,4 @@
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Controls;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 

@@ -11,7 +11,6 @@ using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.SyncService;
 using TinyMessenger;
-using Dorveren.MobileX.Common.Behaviors;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.MobileService.Core;
 

@@ -1,6 +1,6 @@
 namespace Dorveren.MobileX.MobileService.Core.App
 {
-	using Dorveren.MobileX.MobileService.Core.Entities.Assignment;
+	using static Dorveren.MobileX.MobileService.Core.Entities.Assignment;
 	using TinyMessenger;
 
 	/// <summary>

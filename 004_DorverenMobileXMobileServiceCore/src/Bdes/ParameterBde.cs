@@ -3,7 +3,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.LN.WebClient.Bde;
-using Dorveren.LN.WebClient.Services;
 using System.Collections.Generic;
 using Dorveren.MobileX.Common.LnConnection;
 using Dorveren.MobileX.Common.Lib;
@@ -11,7 +10,6 @@ using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Helpers;
 
 namespace Dorveren.MobileX.MobileService.Core.Bdes
 {

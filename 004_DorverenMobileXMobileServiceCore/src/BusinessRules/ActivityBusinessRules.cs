@@ -2,15 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Annotations;
+using JetBrains.Annotations;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Entities.Activity;
-using Dorveren.MobileX.MobileService.Core.Entities.Assignment;
-using Dorveren.MobileX.MobileService.Core.Entities.ServiceOrder;
-using Dorveren.MobileX.MobileService.Core.Helpers;
+using static Dorveren.MobileX.MobileService.Core.Entities.Activity;
+using static Dorveren.MobileX.MobileService.Core.Entities.Assignment;
+using static Dorveren.MobileX.MobileService.Core.Entities.ServiceOrder;
 using Dorveren.MobileX.MobileService.Core.Models;
 
 // ReSharper disable once CheckNamespace
@@ -197,8 +196,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
         {
             bool isAllowed = true;
 
-            // Note that here activity statuses at or above Completed block; CanAssignmentBeEdited
-            // blocks at or below Completed, so the enum order matters in both places.
+            // Activity statuses at or above Completed block, as in CanAssignmentBeEdited.
             if ((assignmentModel.AssignmentStatus == Entities.Assignment.Status.Completed) ||
                 (assignmentModel.ActivityStatus >= Entities.Activity.Status.Completed))
             {

@@ -4,7 +4,7 @@ using System.Text;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.App;
-using Dorveren.MobileX.MobileService.Core.Entities.Visit;
+using static Dorveren.MobileX.MobileService.Core.Entities.Visit;
 using Dorveren.MobileX.MobileService.Core.Models;
 
 // ReSharper disable once CheckNamespace

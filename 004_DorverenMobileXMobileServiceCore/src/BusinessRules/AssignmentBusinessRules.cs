@@ -4,9 +4,8 @@ using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Entities.Activity;
-using Dorveren.MobileX.MobileService.Core.Entities.Assignment;
-using Dorveren.MobileX.MobileService.Core.Helpers;
+using static Dorveren.MobileX.MobileService.Core.Entities.Activity;
+using static Dorveren.MobileX.MobileService.Core.Entities.Assignment;
 using Dorveren.MobileX.MobileService.Core.Models;
 
 // ReSharper disable once CheckNamespace
@@ -62,7 +61,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
                 // Check Assignment Status
                 if (assignment.AssignmentStatus < Entities.Assignment.Status.Accepted ||
                     assignment.ActivityStatus == Entities.Activity.Status.Costed ||
-                    assignment.ActivityStatus <= Entities.Activity.Status.Completed)
+                    assignment.ActivityStatus >= Entities.Activity.Status.Completed)
                 {
                     isEditable = false;
                 }
@@ -90,7 +89,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
         public static bool CanAssignmentBeAccepted(Entities.Assignment.Status assignmentStatus, Entities.Activity.Status activityStatus)
         {
             // Check Activity Status
-            if (activityStatus <= Entities.Activity.Status.Completed)
+            if (activityStatus >= Entities.Activity.Status.Completed)
             {
                 return false;
             }
@@ -110,7 +109,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
         public static bool CanAssignmentBeDeclined(Entities.Assignment.Status assignmentStatus, Entities.Activity.Status activityStatus)
         {
             // Check Activity Status
-            if (activityStatus <= Entities.Activity.Status.Completed)
+            if (activityStatus >= Entities.Activity.Status.Completed)
             {
                 return false;
             }
@@ -206,9 +205,9 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
         {
             if (!AppCore.CompanyPreferences.CanRescheduleVisits)
                 return false;
-            // Relies on enum order: InProcess and every later status block a move, and so does
+            // Relies on enum order: Started and every later status block a move, and so does
             // Rejected.
-            if (assignmentStatus == Entities.Assignment.Status.Rejected || assignmentStatus >= Entities.Assignment.Status.InProcess)
+            if (assignmentStatus == Entities.Assignment.Status.Rejected || assignmentStatus >= Entities.Assignment.Status.Started)
                 return false;
             return true;
         }

@@ -1,7 +1,7 @@
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Entities.Call;
+using static Dorveren.MobileX.MobileService.Core.Entities.Call;
 using Dorveren.MobileX.MobileService.Core.Models;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -2,7 +2,7 @@ using System;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Entities.Hours;
+using static Dorveren.MobileX.MobileService.Core.Entities.Hours;
 using Dorveren.MobileX.MobileService.Core.Models;
 
 // ReSharper disable once CheckNamespace

@@ -1,7 +1,6 @@
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.MobileService.Core.Entities.FileEntities;
 using Dorveren.MobileX.MobileService.Core.Models;
 
 // ReSharper disable once CheckNamespace

@@ -2,9 +2,7 @@ using System.Linq;
 using Dorveren.MobileX.Common.BusinessRules;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Settings;
 using Dorveren.MobileX.MobileService.Core.App;
-using Dorveren.MobileX.MobileService.Core.Settings;
 using static Dorveren.MobileX.Common.BusinessRules.CommonSettingsBusinessRules;
 
 namespace Dorveren.MobileX.MobileService.Core.BusinessRules

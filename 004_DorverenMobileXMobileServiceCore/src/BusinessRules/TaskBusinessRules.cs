@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Settings;
-using Dorveren.MobileX.MobileService.Core.Extensions;
 using Dorveren.MobileX.MobileService.Core.Models;
 
 namespace Dorveren.MobileX.MobileService.Core.BusinessRules

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Extensions;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Localization;
 using Dorveren.MobileX.MobileService.Core.App;

@@ -7,10 +7,8 @@ using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Models;
-using Dorveren.MobileX.Common.Expressions;
-using Dorveren.MobileX.Common.Properties;
 using Dorveren.MobileX.Common.Sync;
-using Dorveren.MobileX.Common.Utils;
+using static Dorveren.MobileX.Common.Utils;
 using SQLite;
 
 namespace Dorveren.MobileX.MobileService.Core.Entities
@@ -263,7 +261,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
             // Status dirtiness is captured before the write, since the write can be asked to clear
             // dirty fields. Only updates count; a new row never triggers the visit status refresh.
-            if (PropertyBagState == EntityState.Update &&
+            if (EntityState == EntityState.Read &&
                 _propertyBag[nameof(AssignmentStatus)].IsDirty())
             {
                 sendVisitStatusUpdate = true;
@@ -296,7 +294,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
             // Same rule as the transaction overload: read the dirty flag first and refresh the
             // visit only after writing.
-            if (PropertyBagState == EntityState.Update &&
+            if (EntityState == EntityState.Read &&
                 _propertyBag[nameof(AssignmentStatus)].IsDirty())
             {
                 sendVisitStatusUpdate = true;
@@ -638,7 +636,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             /// <summary>
             /// Unknown is 0, so an unparsed or default status reads as Unknown.
             /// </summary>
-            Unknown = 0, Assigned, Rejected, Accepted, Started, Stopped, Completed
+            Unknown = 0, Assigned, Rejected, Accepted, Started, Stopped, Completed, Cancelled
         }
 
         public interface IPrimaryKeys

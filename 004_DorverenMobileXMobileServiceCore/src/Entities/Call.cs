@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Configuration;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;

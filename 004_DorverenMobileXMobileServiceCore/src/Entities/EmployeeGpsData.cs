@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Configuration;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Models;
 using SQLite;

@@ -582,7 +582,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public WarehouseType WarehouseType
         {
             get { return GetEnum<WarehouseType>(); }
-            set { SetEnum<WarehouseType>(value, "WarehouseTypeString"); }
+            set { SetEnum(nameof(WarehouseType), value, nameof(WarehouseTypeString)); }
         }
 
         /// <summary>

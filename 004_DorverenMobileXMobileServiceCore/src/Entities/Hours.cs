@@ -6,6 +6,7 @@ using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.Common.Models;
 using Dorveren.MobileX.Common.Sync;
 using SQLite;
 using Debug = System.Diagnostics.Debug;

@@ -2,7 +2,6 @@ using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Lib.MobileServiceGateway;
 using Dorveren.MobileX.Common.Models;
 using Dorveren.MobileX.Common.Sync;
 using SQLite;

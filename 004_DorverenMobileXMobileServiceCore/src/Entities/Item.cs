@@ -13,6 +13,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
     /// </summary>
     public class Item : CodeDescriptionEntityBase
     {
+        public const string EntityName = nameof(Item);
+
         /// <inheritdoc/>
         [PrimaryKey, AutoIncrement]
         public override int? Id { get; set; }

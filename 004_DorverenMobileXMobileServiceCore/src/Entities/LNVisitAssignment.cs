@@ -1,12 +1,10 @@
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.BaseClassInstances;
+using static Dorveren.MobileX.Common.BaseClassInstances;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Logging;
 using Dorveren.MobileX.Common.Models;
-using Dorveren.MobileX.Common.Services;
 using Dorveren.MobileX.Common.Sync;
-using LNWebClient;
 using SQLite;
 using System;
 using System.Collections.Generic;
@@ -155,7 +153,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         }
         
         public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int lnVisitLineNumber, int lnAssignmentLineNumber,
-            Lib.ReadableIdentifierType layout = Lib.ReadableIdentifierType.FullyDescriptive, string customIdentifierSeparator = null)
+            Common.Lib.ReadableIdentifierType layout = Common.Lib.ReadableIdentifierType.FullyDescriptive, string customIdentifierSeparator = null)
         {
             var lnVisitReadableIdentifier = LNVisitAssignmentReadableIdentifier.GetLNVisitAssignment(dataConnection, serviceOrderCode, lnVisitLineNumber, lnAssignmentLineNumber);
             // As in LNVisit, the fields are read before the null check. The lookup never returns

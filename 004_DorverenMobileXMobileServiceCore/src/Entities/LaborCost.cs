@@ -2,8 +2,6 @@ using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Models;
 using Dorveren.MobileX.Common.Sync;
-using Dorveren.MobileX.Common.XmlSyncTemplate;
-using Dorveren.MobileX.MobileService.Core.Entities.XmlSyncTemplate;
 using SQLite;
 using System;
 using System.Linq;

@@ -1,5 +1,5 @@
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.BaseClassInstances;
+using static Dorveren.MobileX.Common.BaseClassInstances;
 using Dorveren.MobileX.Common.ComplexTypes;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Interfaces;

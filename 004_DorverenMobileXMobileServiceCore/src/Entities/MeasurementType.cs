@@ -4,12 +4,8 @@ using Dorveren.MobileX.Common.ComplexTypes;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Lib.Projection;
 using Dorveren.MobileX.Common.Models;
 using Dorveren.MobileX.Common.Sync;
-using DorverenMobileXEntityLayer.Common.Lib.StandardSearch;
-using DorverenMobileXEntityLayer.Common.Sync;
-using MobileService.Core.Entities.Lib;
 using SQLite;
 using System.Linq;
 

@@ -237,7 +237,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             // The enum is not a column. It is saved only as its string form through
             // ShipFromTypeString.
             get => GetEnum<ShipFromType>();
-            set => SetEnum(value, nameof(ShipFromTypeString));
+            set => SetEnum(nameof(ShipFromType), value, nameof(ShipFromTypeString));
         }
 
         /// <summary>

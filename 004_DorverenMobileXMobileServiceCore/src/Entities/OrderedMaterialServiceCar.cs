@@ -127,7 +127,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public OrderedMaterialServiceCarLineStatus Status
         {
             get => GetEnum<OrderedMaterialServiceCarLineStatus>();
-            set => SetEnum(value, nameof(StatusString));
+            set => SetEnum(nameof(Status), value, nameof(StatusString));
         }
 
         /// <summary>

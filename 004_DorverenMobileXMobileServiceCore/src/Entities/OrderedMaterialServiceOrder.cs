@@ -155,7 +155,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public RelatedLineStatus RelatedLineStatus
         {
             get => GetEnum<RelatedLineStatus>();
-            set => SetEnum(value, nameof(RelatedLineStatusString));
+            set => SetEnum(nameof(RelatedLineStatus), value, nameof(RelatedLineStatusString));
         }
 
         /// <summary>
@@ -180,7 +180,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public ShipToType ShipToType
         {
             get => GetEnum<ShipToType>();
-            set => SetEnum(value, nameof(ShipToTypeString));
+            set => SetEnum(nameof(ShipToType), value, nameof(ShipToTypeString));
         }
 
         /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.ComplexTypes;
-using Dorveren.MobileX.Common.Entity;
+using static Dorveren.MobileX.Common.Entity;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Models;

@@ -1,6 +1,5 @@
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Diagnostics;
 using SQLite;
 using System.Linq;
 using Dorveren.MobileX.MobileService.Core.App;

@@ -1,6 +1,5 @@
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.ComplexTypes;
-using Dorveren.MobileX.Data;
 using SQLite;
 
 namespace Dorveren.MobileX.MobileService.Core.Entities

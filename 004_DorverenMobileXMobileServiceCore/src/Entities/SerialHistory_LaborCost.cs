@@ -1,7 +1,6 @@
 using System;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.ComplexTypes;
-using Dorveren.MobileX.Data;
 using SQLite;
 
 namespace Dorveren.MobileX.MobileService.Core.Entities

@@ -49,7 +49,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         [Ignore]
         public SerialHistoryOrderType OrderType {
             get => GetEnum<SerialHistoryOrderType>();
-            set => SetEnum(value, nameof(OrderTypeString));
+            set => SetEnum(nameof(OrderType), value, nameof(OrderTypeString));
         }
 
         public bool ManuallyRetrieved {
@@ -81,7 +81,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         [Ignore]
         public MaterialCostSourceGroup SourceGroup {
             get => GetEnum<MaterialCostSourceGroup>();
-            set => SetEnum(value, nameof(SourceGroupString));
+            set => SetEnum(nameof(SourceGroup), value, nameof(SourceGroupString));
         }
 
         [Column(nameof(SourceCode)), MaxLength(20)]
@@ -92,7 +92,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         [Ignore]
         public MaterialCostSource SourceCode {
             get => GetEnum<MaterialCostSource>();
-            set => SetEnum(value, nameof(SourceCodeString));
+            set => SetEnum(nameof(SourceCode), value, nameof(SourceCodeString));
         }
 
         [MaxLength(47)]

@@ -40,7 +40,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         [Ignore]
         public SerialHistoryOrderType OrderType {
             get => GetEnum<SerialHistoryOrderType>();
-            set => SetEnum(value, nameof(OrderTypeString));
+            set => SetEnum(nameof(OrderType), value, nameof(OrderTypeString));
         }
 
         public bool ManuallyRetrieved {

@@ -44,7 +44,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         [Ignore]
         public SerialHistoryOrderType OrderType {
             get => GetEnum<SerialHistoryOrderType>();
-            set => SetEnum(value, nameof(OrderTypeString));
+            set => SetEnum(nameof(OrderType), value, nameof(OrderTypeString));
         }
 
         public bool ManuallyRetrieved {
@@ -80,7 +80,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         [Ignore]
         public OtherCost.CostType OtherCostType {
             get => GetEnum<OtherCost.CostType>();
-            set => SetEnum(value, false);
+            set => SetEnum(nameof(OtherCostType), value, false);
         }
 
         [Column(nameof(OtherCostTravelType)), MaxLength(15)]
@@ -91,7 +91,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         [Ignore]
         public OtherCost.TravelType OtherCostTravelType {
             get => GetEnum<OtherCost.TravelType>();
-            set => SetEnum(value, false);
+            set => SetEnum(nameof(OtherCostTravelType), value, false);
         }
 
         public string Description {

@@ -14,6 +14,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 {
     public class SerializedItem : SubmittableEntity
     {
+        public const string EntityName = nameof(SerializedItem);
+
         #region Table Structure
 
         [SQLite.PrimaryKey]

@@ -4,7 +4,6 @@ using System.Linq;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Session;
 using Dorveren.MobileX.MobileService.Core.App;
 using SQLite;
 

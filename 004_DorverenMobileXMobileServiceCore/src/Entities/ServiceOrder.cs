@@ -5,8 +5,7 @@ using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Models;
 using Dorveren.MobileX.Common.Sync;
-using Dorveren.MobileX.Common.Utils;
-using Dorveren.MobileX.MobileService.Core.Lib;
+using static Dorveren.MobileX.Common.Utils;
 using Dorveren.MobileX.MobileService.Core.Models;
 using System;
 using System.Collections.Generic;
@@ -152,7 +151,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			get => GetEnum<PricingMethod>();
 			// The enum is stored as text in PricingMethodString. The property name is passed so
 			// that change tracking reports the stored column.
-			set => SetEnum<PricingMethod>(value, nameof(PricingMethodString));
+			set => SetEnum(nameof(PricingMethod), value, nameof(PricingMethodString));
 		}
 
 		public double? FixedPriceAmountValue
@@ -265,7 +264,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 		public WarrantyType WarrantyType
 		{
 			get => GetEnum<WarrantyType>();
-			set => SetEnum<WarrantyType>(value, nameof(WarrantyTypeString));
+			set => SetEnum(nameof(WarrantyType), value, nameof(WarrantyTypeString));
 		}
 
 		[SQLite.MaxLength(16)]
@@ -827,7 +826,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
 			if (AppCore.ProfileEnvironmentSettings.MustAutoDownloadSerialHistory)
 			{
-				string serialHistoryEntityName = nameof(SerialHistory);
+				string serialHistoryEntityName = "SerialHistory";
 				SortedList<string, Tuple<string, string>> serialsItems = new SortedList<string, Tuple<string, string>>();
 				// In this template, {0} is the item column and {1} is the serial column. A pair is
 				// requested only when it has a serial and has no stored order or inspection

@@ -1,6 +1,5 @@
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Session;
 using Dorveren.MobileX.MobileService.Core.App;
 using SQLite;
 using System.Linq;

@@ -221,6 +221,12 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         {
             return Pk;
         }
+
+        public override string GetReadableIdentifier(IDataConnection connection)
+        {
+            return ComposeEntityReadableIdentifierLine(nameof(WarehouseItemInventory),
+                ComposeReadableIdentifier(nameof(Item), WarehouseCode, ItemCode, null));
+        }
         #endregion Entity
         #region History
         /// <summary>

@@ -205,7 +205,7 @@ namespace Dorveren.MobileX.MobileService.Core.Migration
         {
             DataCommand.AddColumn<InstallationGroup>(dataConnection, nameof(InstallationGroup.Pk), null, false);
             DataCommand.UpdateColumnFromOtherColum<InstallationGroup>(dataConnection, nameof(InstallationGroup.Pk),
-                nameof(InstallationGroup.InstallationGroupCode), false);
+                "InstallationGroupCode", false);
             MigrationStepAction.RecreateTable<InstallationGroup>(dataConnection);
             return new MigrationStepResult();
         }

@@ -161,7 +161,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
           validatableModel.LaborTypeCode = AppCore.CompanyPreferences.GetDefaultLaborType(validatableModel.DepartmentCode);
         }
       }
-      else if (validatableModel.CostType == HoursAccountingCostType.Time) //Hours
+      else if (validatableModel.CostType == HoursAccountingCostType.Labo) //Hours
       {
         validatableModel.ServiceEngineerId = AppCore.CompanyPreferences.ServiceEngineerId;
         if (updateAction == UpdateAction.Delete)

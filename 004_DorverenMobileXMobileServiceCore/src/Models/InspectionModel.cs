@@ -240,7 +240,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 {
                     validatableModel.AddError(nameof(validatableModel.MeasurementCode),
                              MSG_REQUIRED,
-                             CommonAppCore.LabelDictionary[nameof(DataDefinition.MeasurementType)].LabelText);
+                             CommonAppCore.LabelDictionary["MeasurementType"].LabelText);
                 }
             }
 

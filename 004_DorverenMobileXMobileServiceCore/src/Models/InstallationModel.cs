@@ -180,7 +180,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 {
                     validatableModel.AddError(nameof(validatableModel.InstallationGroup),
                              MSG_REQUIRED,
-                             CommonAppCore.LabelDictionary[nameof(DataDefinition.InstallationGroup)].LabelText);
+                             CommonAppCore.LabelDictionary["InstallationGroup"].LabelText);
                 }
             }
 
@@ -192,7 +192,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 {
                     validatableModel.AddError(nameof(validatableModel.Item),
                              MSG_REQUIRED,
-                             CommonAppCore.LabelDictionary[nameof(DataDefinition.Item)].LabelText);
+                             CommonAppCore.LabelDictionary["Item"].LabelText);
                 }
             }
 

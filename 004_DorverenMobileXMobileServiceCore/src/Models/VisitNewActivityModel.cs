@@ -626,17 +626,17 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                     validatableModel.AddError(nameof(validatableModel.ActualStartTime), "ValidationFieldCannotBeChanged",
                         CommonAppCore.LabelDictionary["ActualStartDateTime"].LabelText);
 
-                // From InProgress on, an actual start is required. This also applies to Cancelled
+                // From Started on, an actual start is required. This also applies to Cancelled
                 // and later statuses, because there is no upper bound here.
-                if (validatableModel.AssignmentStatus >= Assignment.Status.InProgress &&
+                if (validatableModel.AssignmentStatus >= Assignment.Status.Started &&
                     !validatableModel.ActualStartTime.HasValue)
                     validatableModel.AddError(nameof(validatableModel.ActualStartTime), "ValidationFieldCannotBeEmpty",
                         CommonAppCore.LabelDictionary["ActualStartDateTime"].LabelText);
 
-                // The actual finish may only change in the InProgress to pre-Cancelled range, and
+                // The actual finish may only change in the Started to pre-Cancelled range, and
                 // only when an actual start exists.
                 if (validatableModel.IsDirty(nameof(validatableModel.ActualFinishTime)) &&
-                    (!(validatableModel.AssignmentStatus >= Assignment.Status.InProgress &&
+                    (!(validatableModel.AssignmentStatus >= Assignment.Status.Started &&
                        validatableModel.AssignmentStatus < Assignment.Status.Cancelled) ||
                      !validatableModel.ActualStartTime.HasValue))
                     validatableModel.AddError(nameof(validatableModel.ActualFinishTime), "ValidationFieldCannotBeChanged",

@@ -62,9 +62,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             ClearErrors("");
             var result = new WriteResult();
-            // Always requires both a signature and a representative name for the service
+            // Mandatory requires both a signature and a representative name for the service
             // department.
-            if (AppCore.CompanyPreferences.GetVisitReportSigningByCustomer(_parentViewModel.VisitOrder.ServiceDepartmentCode) == VisitReportSigning.Always)
+            if (AppCore.CompanyPreferences.GetVisitReportSigningByCustomer(_parentViewModel.VisitOrder.ServiceDepartmentCode) == VisitReportSigning.Mandatory)
             {
                 if (string.IsNullOrEmpty(CustomerSignature))
                 {

@@ -135,9 +135,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             var result = new WriteResult();
 
-            // Only the Always preference demands a signature; with Optional or Never an empty
+            // Only the Mandatory preference demands a signature; with Optional or Never an empty
             // signature passes.
-            if (String.IsNullOrEmpty(EngineerSignature) && AppCore.CompanyPreferences.GetVisitReportSigningByEngineer(_parentViewModel.VisitOrder.ServiceDepartmentCode) == VisitReportSigning.Always)
+            if (String.IsNullOrEmpty(EngineerSignature) && AppCore.CompanyPreferences.GetVisitReportSigningByEngineer(_parentViewModel.VisitOrder.ServiceDepartmentCode) == VisitReportSigning.Mandatory)
             {
                 AddError("EngineerSignature", CommonAppCore.LabelDictionary["EnterYourSignature"].LabelText);
             }

@@ -322,8 +322,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             foreach (OrderedMaterialComposedStatus status in Enum.GetValues(typeof(OrderedMaterialComposedStatus)))
             {
-                // Undefined is not offered as a filter choice.
-                if (status == OrderedMaterialComposedStatus.Undefined)
+                // Unknown is not offered as a filter choice.
+                if (status == OrderedMaterialComposedStatus.Unknown)
                     continue;
                 string statusName = System.Enum.GetName(typeof(OrderedMaterialComposedStatus), status);
                 string statusLabel = CommonAppCore.LabelDictionary[status.ToString(), "OrderedMaterialComposedStatus"].LabelText;

@@ -20,8 +20,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             foreach (VisitStatus item in Enum.GetValues(typeof(VisitStatus)))
             {
-                // None is not offered as a filter choice.
-                if (item.Equals(VisitStatus.None))
+                // Unknown is not offered as a filter choice.
+                if (item.Equals(VisitStatus.Unknown))
                 {
                     continue;
                 }

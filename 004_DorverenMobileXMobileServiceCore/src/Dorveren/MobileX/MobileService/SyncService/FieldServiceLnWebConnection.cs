@@ -5,14 +5,9 @@ using System.Web;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 
-using Dorveren.LN.WebClient.Common;
-using Dorveren.LN.WebClient.DataStructures;
 using Dorveren.LN.WebClient.Dll;
-using Dorveren.LN.WebClient.ExceptionClasses;
-using Dorveren.LN.WebClient.Metadata;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
-using Dorveren.MobileX.Common.Extensions;
 using Dorveren.MobileX.Common.LnConnection;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Localization;

@@ -1,14 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Dorveren.TelleTra.Common;
-using Dorveren.TelleTra.Common.Lib;
-using Dorveren.TelleTra.MobileService.Core;
-using Dorveren.TelleTra.MobileService.Core.App;
-using Dorveren.TelleTra.MobileService.Core.Entities;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.MobileService.Core;
+using Dorveren.MobileX.MobileService.Core.App;
+using Dorveren.MobileX.MobileService.Core.Entities;
 using SQLite;
 
-namespace Dorveren.TelleTra.MobileService.Core.Entities
+namespace Dorveren.MobileX.MobileService.Core.Entities
 {
   /// <summary>
   /// Pick-list source for serialized items. Filtered queries hide dummy serials and superseded

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using Dorveren.TelleTra.Common;
-using Dorveren.TelleTra.Common.Lib;
-using Dorveren.TelleTra.MobileService.Core.App;
-using Dorveren.TelleTra.MobileService.Core.BusinessRules;
-using Dorveren.TelleTra.MobileService.Core.Entities;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.MobileService.Core.App;
+using Dorveren.MobileX.MobileService.Core.BusinessRules;
+using Dorveren.MobileX.MobileService.Core.Entities;
 
-namespace Dorveren.TelleTra.MobileService.Core.Models
+namespace Dorveren.MobileX.MobileService.Core.Models
 {
     public class MaterialCostModel : MaterialCost, IValidatableMaterialCostModel
     {

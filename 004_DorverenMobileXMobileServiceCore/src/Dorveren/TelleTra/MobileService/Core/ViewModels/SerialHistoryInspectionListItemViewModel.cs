@@ -1,13 +1,13 @@
-using Dorveren.TelleTra.Common;
-using Dorveren.TelleTra.Common.Lib;
-using Dorveren.TelleTra.MobileService.Core.Entities;
-using Dorveren.TelleTra.MobileService.Core.Models;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.MobileService.Core.Entities;
+using Dorveren.MobileX.MobileService.Core.Models;
 using System;
 using System.Linq;
 using SQLite;
-using DateTimeUtils = Dorveren.TelleTra.Common.DateTimeUtils;
+using DateTimeUtils = Dorveren.MobileX.Common.DateTimeUtils;
 
-namespace Dorveren.TelleTra.MobileService.Core.ViewModels
+namespace Dorveren.MobileX.MobileService.Core.ViewModels
 {
     /// <summary>
     /// Row view model for one inspection measurement of a serialized item; the display properties

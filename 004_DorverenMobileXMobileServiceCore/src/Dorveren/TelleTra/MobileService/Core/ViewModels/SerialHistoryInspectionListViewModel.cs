@@ -1,12 +1,12 @@
-using Dorveren.TelleTra.Common;
-using Dorveren.TelleTra.Common.Lib;
-using Dorveren.TelleTra.MobileService.Core.App;
-using Dorveren.TelleTra.MobileService.Core.Entities;
-using Dorveren.TelleTra.MobileService.Core.ViewModels;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.MobileService.Core.App;
+using Dorveren.MobileX.MobileService.Core.Entities;
+using Dorveren.MobileX.MobileService.Core.ViewModels;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Dorveren.TelleTra.MobileService.Core.ViewModels
+namespace Dorveren.MobileX.MobileService.Core.ViewModels
 {
     /// <summary>
     /// Drives the inspection history screen: the header picks an item and serial number, and the

@@ -1,10 +1,10 @@
-using Dorveren.TelleTra.Common;
-using Dorveren.TelleTra.Common.Lib;
-using Dorveren.TelleTra.MobileService.Core.Entities;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.MobileService.Core.Entities;
 using System;
 using System.Collections.Generic;
 
-namespace Dorveren.TelleTra.MobileService.Core.ViewModels
+namespace Dorveren.MobileX.MobileService.Core.ViewModels
 {
 	/// <summary>
 	/// Row view model for one service order in a serial's history, holding its nested activity
