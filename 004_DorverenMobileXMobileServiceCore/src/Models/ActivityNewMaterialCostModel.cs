@@ -263,7 +263,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
       // The original entity from Edit or Read is passed so the update can work from changed
       // fields; Update without either leaves it null.
-      return MaterialCostModel.Update(CommonAppCore.DataConnection, this, originalEntity: _originalEntityInstance);
+      return MaterialCostModel.Update(CommonAppCore.DataConnection, this, originalEntityInstance: _originalEntityInstance);
     }
 
     /// <summary>

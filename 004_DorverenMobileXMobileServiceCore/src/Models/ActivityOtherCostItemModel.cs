@@ -17,7 +17,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         /// </summary>        
         public string ActualQuantityUnitCodeWithFrequency {
             get { return (OtherCostBusinessRules.IsFrequencyApplicable(this) ? CommonAppCore.MessageDictionary["QuantityTimesFrequency", ((LnComplexUnit)ActualQuantity)?.Unit, ActualFrequency.ToString()] : ActualQuantityUnitCode); }
-            set { if (value != null || ActualQuantity != null) { LnQuantity quantityWFrequency = ActualQuantity; string qtyUnitcode = OtherCostBusinessRules.IsFrequencyApplicable(this) ? value + " x " + ActualFrequency.ToString() : value; ActualQuantity = new LnQuantity(quantityWFrequency, systemValue: null, uiValue: qtyUnitcode); } }
+            set { if (value != null || ActualQuantity != null) { LnQuantity quantityWFrequency = ActualQuantity; string qtyUnitcode = OtherCostBusinessRules.IsFrequencyApplicable(this) ? value + " x " + ActualFrequency.ToString() : value; ActualQuantity = new LnQuantity(quantityWFrequency, value: null, unit: qtyUnitcode); } }
         }
         public double? RoundingFactor { get { return GetValue<double?>(); } set { SetValue(value); } }        
         public string ItemDescription { get { return GetValue<string>(); } set { SetValue(value); } }

@@ -132,7 +132,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
           result.ExtraInfo.FinishTime = finishTime.Value;
         }
 
-        lnVisitAssignment.Save(connection, default(WriteAction), false, updateEndingTimeChangedTime: true);
+        lnVisitAssignment.Save(connection, default(WriteAction), false, autoUpdateLocalChangeTime: true);
       }
 
       return result;

@@ -207,7 +207,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
 
                 originalEntity.UpdateOnlyDirty(validatableModel);
-                commitResult = originalEntity.Save(connection, forceWrite: false, updateOriginalValues: true);
+                commitResult = originalEntity.Save(connection);
                 if (commitResult.IsSuccessful)
                 {
                     validatableModel.UpdateOriginalValues();

@@ -249,7 +249,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
           PhysicalBreakdown physicalBreakdown = PhysicalBreakdownBusinessRules.ExistsSerializedItemPhysicalBreakdown(connection, validatableModel.Item, validatableModel.SerialNumber, validatableModel.Pk);
           if (physicalBreakdown != null) 
           {
-            Item parentItem = Item.GetItemByCode(physicalBreakdown.ParentItem);
+            Item parentItem = Entities.Item.GetItemByCode(physicalBreakdown.ParentItem);
             validatableModel.AddError("SerializedItem", "SerializedItemAlreadyDefinedUnderPhysicalBreakdown", validatableModel.Item?.Trim(), validatableModel.SerialNumber,
             Dorveren.MobileX.Common.Model.ComposeReadableIdentifier(nameof(Dorveren.MobileX.MobileService.Core.Entities.Item), parentItem.Code, parentItem.Description) + " " + physicalBreakdown.SerialNumber);
           }

@@ -527,7 +527,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                     // Only dirty values are copied, so fields edited elsewhere in the stored
                     // assignment are not overwritten.
                     assignment.UpdateOnlyDirty(validatableModel);
-                    result = assignment.Save(connection, handleSrOwner: true);
+                    result = assignment.Save(connection);
                 }
             }
 
@@ -561,7 +561,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                     newActivity.UpdateOnlyDirty(validatableModel);
                     // Description is set explicitly for the same naming reason as in Insert.
                     newActivity.Description = validatableModel.ActivityDescription;
-                    result = newActivity.Save(connection, validateModel: true);
+                    result = newActivity.Save(connection);
                 }
             }
 

@@ -1595,7 +1595,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             // An unrecognised value type parses to Unknown, which is shown through the numeric
             // branch.
-            var valueType = inspection.MeasurementValueType.ParseLnEnum<MeasuredValueType>(MeasuredValueType.Unknown);
+            var valueType = Utils.ParseLnEnum<MeasuredValueType>(inspection.MeasurementValueType, MeasuredValueType.Unknown);
 
             // set the respectively measured value
             record.Add("MeasuredValue", valueType == MeasuredValueType.Alphanumeric
@@ -2511,7 +2511,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             public DateTime? AssignmentPlannedTravelStartTime
             {
                 get { return GetValue<DateTime?>("AssignmentPlannedTravelStartTime"); }
-                set { SetValue("AssignmentPlannedTravelStartTime", value, ignoreChangedFields: "AssignmentPlannedTravelStartDisplayTime"); }
+                set { SetValue("AssignmentPlannedTravelStartTime", value, "AssignmentPlannedTravelStartDisplayTime"); }
             }
             public DateTime? AssignmentPlannedTravelStartDisplayTime
             {

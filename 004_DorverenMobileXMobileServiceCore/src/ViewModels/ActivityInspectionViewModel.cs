@@ -182,7 +182,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public void Delete(ActivityInspectionItemModel activityInspectionItemModel, Action<DeleteResult> callBack)
         {
             // The callback is optional and receives the DeleteResult produced by BeginDelete.
-            CommonAppCore.JobQueue.AddJob("DeleteInspection", s => BeginDelete(s, activityInspectionItemModel), r => callBack?.Invoke(r.Value), "Inspection");
+            CommonAppCore.JobQueue.AddJob<DeleteResult>("DeleteInspection", s => BeginDelete(s, activityInspectionItemModel), r => callBack?.Invoke(r.Value), "Inspection");
         }
 
         private JobResult<DeleteResult> BeginDelete(JobResult<DeleteResult> jobResult, ActivityInspectionItemModel activityInspectionItemModel)
@@ -202,7 +202,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public void Undo(ActivityInspectionItemModel activityInspectionItemModel, Action<DeleteResult> callBack)
         {
-            CommonAppCore.JobQueue.AddJob("UndoInspection", s => BeginUndo(s, activityInspectionItemModel), r => callBack?.Invoke(r.Value), "Inspection");
+            CommonAppCore.JobQueue.AddJob<DeleteResult>("UndoInspection", s => BeginUndo(s, activityInspectionItemModel), r => callBack?.Invoke(r.Value), "Inspection");
         }
 
         /// <summary>

@@ -194,7 +194,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 // A line that came from the server, has no local change, and is handled by the
                 // current engineer counts as checked. This holds only until the user edits the
                 // delivered quantity.
-                if (!ModelInstance.MaterialCostLineNumber.IsLocallyCreated() &&
+                if (!Model.IsLocallyCreated(ModelInstance.MaterialCostLineNumber) &&
                     ModelInstance.LocalChangeTime == null && !_toBeDeliveredQuantityChangedAlready &&
                     ModelInstance.HandledByCode == AppCore.CompanyPreferences.ServiceEngineerId)
                     return true;
@@ -239,7 +239,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 // For server lines, an unsynced local edit keeps the line editable. An unchanged
                 // line that was already ordered (a nonzero delivered quantity) and assigned to a
                 // handler is locked. Locally created lines are never locked by this second rule.
-                if (!ModelInstance.MaterialCostLineNumber.IsLocallyCreated())
+                if (!Model.IsLocallyCreated(ModelInstance.MaterialCostLineNumber))
                     if ((ModelInstance.LocalChangeTime != null || _toBeDeliveredQuantityChangedAlready) &&
                         (!ModelInstance.UpSyncQueueId.HasValue ||
                          ModelInstance.LocalChangeTime != ModelInstance.UpSyncQueueLocalChangeTime))
@@ -695,7 +695,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // with an empty WriteResult.
             if (ModelInstance.IsDirty())
             {
-                CommonAppCore.JobQueue.AddJob("UpdateMaterialCostUsedQuantity", s => BeginUpdateQuantity(s),
+                CommonAppCore.JobQueue.AddJob<WriteResult>("UpdateMaterialCostUsedQuantity", s => BeginUpdateQuantity(s),
                     r =>
                     {
                         callBack?.Invoke(r.Value, this);
@@ -826,7 +826,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             if (ModelInstance.UsedQuantityValue != null)
             {
-                CommonAppCore.JobQueue.AddJob("ConfirmMaterialCostChange", s => BeginConfirmPick(s),
+                CommonAppCore.JobQueue.AddJob<WriteResult>("ConfirmMaterialCostChange", s => BeginConfirmPick(s),
                     r =>
                     {
                         // The serial number, lot and inventory alerts only run after a successful
@@ -863,7 +863,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             if (ModelInstance.ToBeDeliveredQuantityValue != null)
             {
-                CommonAppCore.JobQueue.AddJob("ConfirmMaterialCostChange", s => BeginConfirmOrder(s),
+                CommonAppCore.JobQueue.AddJob<WriteResult>("ConfirmMaterialCostChange", s => BeginConfirmOrder(s),
                 r =>
                 {
                     callBack?.Invoke(r.Value, this);

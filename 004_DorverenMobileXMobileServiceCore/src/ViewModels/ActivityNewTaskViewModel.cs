@@ -172,7 +172,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 {
                     // The configured step is in whole minutes, e.g. 10 gives 00:10:00. Zero,
                     // negative or unset values fall back to the 15 minute default below.
-                    return new TimeSpan(0, AppCore.ProfileEnvironmentSettings.DurationChangeStepSize.Value, 0);
+                    return new TimeSpan(0, (int)AppCore.ProfileEnvironmentSettings.DurationChangeStepSize.Value, 0);
                 }
 
                 return new TimeSpan(0, 15, 0);
@@ -234,7 +234,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     RaisePropertyChanged("IsTaskTextVisible");
                     RaisePropertyChanged("TaskText");
                 },
-                relods: new[] { nameof(Core.Entities.ServiceTask) });
+                new[] { nameof(Core.Entities.ServiceTask) });
         }
 
         public JobResult BeginGetServiceTaskText(JobResult jobResult)
@@ -261,7 +261,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     Refresh();
                     editCompleted?.Invoke();
                 },
-                relods: new[] { nameof(Core.Entities.HoursAccounting) });
+                new[] { nameof(Core.Entities.HoursAccounting) });
         }
 
         public JobResult<ActivityNewTaskModel> BeginNew(JobResult<ActivityNewTaskModel> jobResult)
@@ -294,7 +294,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     Refresh();
                     editCompleted?.Invoke();
                 },
-                relods: new[] { nameof(Core.Entities.HoursAccounting) });
+                new[] { nameof(Core.Entities.HoursAccounting) });
         }
 
         public JobResult<ActivityNewTaskModel> BeginEdit(JobResult<ActivityNewTaskModel> jobResult, ActivityTaskItemModel listItemModel)
@@ -356,7 +356,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     // still ignored.
                     _saving = false;
                 },
-                relods: new[] { nameof(Core.Entities.HoursAccounting) });
+                new[] { nameof(Core.Entities.HoursAccounting) });
                 return;
             }
 
@@ -392,7 +392,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                         {
                             callBack?.Invoke(r.Value);
                         },
-                        relods: new[] { nameof(Core.Entities.HoursAccounting) });
+                        new[] { nameof(Core.Entities.HoursAccounting) });
                     return;
                 }
 

@@ -31,9 +31,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // The reload is queued rather than run inline, and BeginRefresh does the work on the
             // "OtherCost" channel.
             CommonAppCore.JobQueue.AddJob(
-                jobTitle: "RefreshOtherCostItem",
-                beginAction: s => this.BeginRefresh(s),
-                statusChannels: new[] { "OtherCost" });
+                name: "RefreshOtherCostItem",
+                action: s => this.BeginRefresh(s),
+                concurrencyKeys: new[] { "OtherCost" });
         }
 
         public JobResult BeginRefresh(JobResult jobResult)
@@ -481,9 +481,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             if (this.ModelInstance.IsDirty())
             {
                 CommonAppCore.JobQueue.AddJob<WriteResult>(
-                    jobTitle: "UpdateOtherCostValue",
-                    beginAction: s => this.BeginUpdate(s),
-                    endAction: (r) =>
+                    name: "UpdateOtherCostValue",
+                    action: s => this.BeginUpdate(s),
+                    callBack: (r) =>
                     {
                         if (callBack != null)
                         {
@@ -491,7 +491,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                             callBack(r.Value, this);
                         }
                     },
-                    statusChannels: new[] { "OtherCost" });
+                    concurrencyKeys: new[] { "OtherCost" });
             }
             else
             {
@@ -527,16 +527,16 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public void Confirm(Action<WriteResult, ActivityOtherCostItemViewModel> callBack = null)
         {
             CommonAppCore.JobQueue.AddJob<WriteResult>(
-                jobTitle: "ConfirmOtherCost",
-                beginAction: s => this.BeginConfirm(s),
-                endAction: (r) =>
+                name: "ConfirmOtherCost",
+                action: s => this.BeginConfirm(s),
+                callBack: (r) =>
                 {
                     if (callBack != null)
                     {
                         callBack(r.Value, this);
                     }
                 },
-                statusChannels: new[] { "OtherCost" });
+                concurrencyKeys: new[] { "OtherCost" });
         }
 
         private JobResult<WriteResult> BeginConfirm(JobResult<WriteResult> jobResult)

@@ -236,7 +236,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // WriteResult, so callers always get exactly one callback.
             if (ModelInstance.IsDirty())
             {
-                AppCore.JobQueue.AddJob("UpdateServiceInventoryOrder",
+                AppCore.JobQueue.AddJob<WriteResult>("UpdateServiceInventoryOrder",
                     (s) => BeginUpdate(s), (r) =>
                     {
                         if (callBack != null)

@@ -32,7 +32,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             CommonAppCore.JobQueue.AddJob("PhysicalBreakdownSearchRefresh", s => BeginRefresh(s), r =>
             {
                 RefreshDerivedProperties();
-            }, jobs: new string[] { "PhysicalBreakdown", "Item", "SerializedItem" });
+            }, new string[] { "PhysicalBreakdown", "Item", "SerializedItem" });
         }
 
         public JobResult BeginRefresh(JobResult jobResult)

@@ -40,7 +40,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 		{
             // The flags passed with the job name the data it touches; the same "Profile" flag is
             // used by DeleteProfile below.
-            CommonAppCore.JobQueue.AddJob("GetProfiles", s => BeginGetProfiles(s), FinishedGetProfiles, new[] { "Profile", JobQueue.GENERAL_FLAG }) ;
+            CommonAppCore.JobQueue.AddJob<List<ProfileListItemViewModel>>("GetProfiles", s => BeginGetProfiles(s), FinishedGetProfiles, new[] { "Profile", JobQueue.GENERAL_FLAG }) ;
 		}
 
         #region Private Methods
@@ -111,7 +111,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             // The job carries the profile, environment and credential flags because deleting a
             // profile also removes its environment data.
-            CommonAppCore.JobQueue.AddJob("DeleteProfile", 
+            CommonAppCore.JobQueue.AddJob<DeleteResult>("DeleteProfile", 
                                           s => BeginDeleteProfile(s, profileCode),
                                           r =>
                                           {

@@ -523,7 +523,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             // The callback runs first, then change notifications are raised from the top record
             // down so that siblings whose blocked state depends on this record update too.
-            CommonAppCore.JobQueue.AddJob("SetNextResyncButtonState",
+            CommonAppCore.JobQueue.AddJob<WriteResult>("SetNextResyncButtonState",
                 s => BeginSetResyncState(s, requeueStatus),
                 r =>
                 {

@@ -141,7 +141,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             // Built from the new model before it is assigned to ModelInstance.
             ProjectDisplayText = Model.ComposeReadableIdentifier(
-                nameof(Entities.Project),
+                "Project",
                 newModel.ServiceOrderInfo.ProjectCode,
                 newModel.ServiceOrderInfo.ProjectDescription);
 

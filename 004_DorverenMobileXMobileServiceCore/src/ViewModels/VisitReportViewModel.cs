@@ -412,7 +412,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public void Insert(Action<WriteResult> callBack = null, bool fromSelection = false)
         {
-            CommonAppCore.JobQueue.AddJob(
+            CommonAppCore.JobQueue.AddJob<WriteResult>(
                 "InsertReport",
                 s => BeginInsert(s, fromSelection),
                 r =>
@@ -445,7 +445,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public void Update(Action<WriteResult> callBack = null, bool fromSelection = false)
         {
-            CommonAppCore.JobQueue.AddJob(
+            CommonAppCore.JobQueue.AddJob<WriteResult>(
                 "UpdateReport",
                 s => BeginUpdate(s, fromSelection),
                 r =>

@@ -76,7 +76,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         private void StartTravel()
         {
-            CommonAppCore.JobQueue.AddJob(
+            CommonAppCore.JobQueue.AddJob<WriteResult>(
                 "StartTravel",
                 s => BeginStartTravel(s),
                 r => { _callBack?.Invoke(r.Value); },

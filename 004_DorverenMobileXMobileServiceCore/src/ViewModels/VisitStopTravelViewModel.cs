@@ -200,7 +200,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             {
                 if (FeatureActive.Instance.IsActive(FeatureName.ConfigurablePlusMinusStepSize))
                 {
-                    if (AppCore.ProfileEnvironmentSettings.DurationChangeStepSize != null && AppCore.ProfileEnvironmentSettings.DurationChangeStepSize > ProfileSettingsEnvironment.DurationChangeStepSizes.None)
+                    if (AppCore.ProfileEnvironmentSettings.DurationChangeStepSize != null && AppCore.ProfileEnvironmentSettings.DurationChangeStepSize > 0)
                     {
                         // The configured step value is taken as a number of minutes.
                         return new TimeSpan(0, (int)AppCore.ProfileEnvironmentSettings.DurationChangeStepSize.Value, 0);
