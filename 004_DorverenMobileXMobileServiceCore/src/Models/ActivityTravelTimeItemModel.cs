@@ -50,7 +50,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             get { return GetValue<DateTime?>(); }
             // Setting the UTC value also raises a change for the display-time property, so
             // bindings on the local display value refresh.
-            set { SetValue<DateTime?>(value, DataPropertyName.AssignmentPlannedTravelStartDisplayTime); }
+            set { SetValue<DateTime?>(nameof(AssignmentPlannedTravelStartTime), value, DataPropertyName.AssignmentPlannedTravelStartDisplayTime); }
         }
         public DateTime? AssignmentPlannedTravelStartDisplayTime
         {

@@ -395,12 +395,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 if (saveResults.Count == 1)
                 {
                     CommonAppCore.EventBus.PublishAsync(new ShowMessage(nameof(AssignmentModel), errorMessages.ToString(),
-                        CommonAppCore.MessageDictionary["AssignmentStatusUpdateNotProcessed"], messageType: ShowMessage.Type.Error));
+                        CommonAppCore.MessageDictionary["AssignmentStatusUpdateNotProcessed"], type: ShowMessage.Type.Error));
                 }
                 else
                 {
                     CommonAppCore.EventBus.PublishAsync(new ShowMessage(nameof(AssignmentModel), CommonAppCore.MessageDictionary["AssignmentStatusUpdateNotCompletelyProcessedExt", saveResults.Where(x => !x.InError).Count(), saveResults.Count],
-                        CommonAppCore.MessageDictionary["AssignmentStatusUpdateNotCompletelyProcessed"], errorMessages.ToString(), messageType: ShowMessage.Type.Error));
+                        CommonAppCore.MessageDictionary["AssignmentStatusUpdateNotCompletelyProcessed"], errorMessages.ToString(), type: ShowMessage.Type.Error));
                 }
             }
             if (assignmentStatus == Assignment.Status.Started)

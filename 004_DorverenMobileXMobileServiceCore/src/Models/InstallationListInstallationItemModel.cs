@@ -92,10 +92,10 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             string commandString =
                 $"SELECT  INS.InstallationGroupCode, INS.Line, INS.Item, INS.SerialNumber, INS.NumberOfItems, INS.Status, INS.StatusTime, INS.LocalChangeTime, INS.UpSyncQueueId, ITM.Description, ITM.ImageStandardUUId AS ItemImageStandardUUId, SIM.Description AS SerializedItemDescription, SIM.Status as SerialStatusString, SIM.ImageStandardUUId AS ItemSerialImageStandardUUId, SIM.LocationInformation, CASE WHEN LIR.Id IS NULL THEN 0 ELSE 1 END AS HasLock, " +
                 $"CASE INS.STATUS " +
-                $"    WHEN '{EnumToLnString(InstallationStatus.Installed)}' THEN 1 " +
-                $"    WHEN '{EnumToLnString(InstallationStatus.ToBeInstalled)}' THEN 2 " +
-                $"    WHEN '{EnumToLnString(InstallationStatus.ToBeRemoved)}' THEN 3 " +
-                $"    WHEN '{EnumToLnString(InstallationStatus.Removed)}' THEN 4 " +
+                $"    WHEN '{Common.Utils.EnumToLnString(InstallationStatus.Installed)}' THEN 1 " +
+                $"    WHEN '{Common.Utils.EnumToLnString(InstallationStatus.ToBeInstalled)}' THEN 2 " +
+                $"    WHEN '{Common.Utils.EnumToLnString(InstallationStatus.ToBeRemoved)}' THEN 3 " +
+                $"    WHEN '{Common.Utils.EnumToLnString(InstallationStatus.Removed)}' THEN 4 " +
                 $"    ELSE 0 " +
                 $"END AS StatusOrder " +
                 $"FROM Installation AS INS " +

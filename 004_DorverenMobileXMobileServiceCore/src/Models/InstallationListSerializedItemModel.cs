@@ -137,7 +137,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 $"AND INS.Status <> ?2) " +
                 @"ORDER BY SIM.ItemCode, SIM.SerialNumber";
 
-            return CommonAppCore.DataConnection.Query<InstallationListSerializedItemModel>(commandString, ownerCode, EnumToLnString(InstallationStatus.Removed));
+            return CommonAppCore.DataConnection.Query<InstallationListSerializedItemModel>(commandString, ownerCode, Common.Utils.EnumToLnString(InstallationStatus.Removed));
         }
     }
 }

@@ -232,7 +232,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         @"AND Status <> ?2";
 
       foreach (LNVisit lnVisitRecord in connection.Query<LNVisit>(lnRecordQuery,
-        serviceOrderCode, EnumToLnString(LNVisitStatus.Finalized)))
+        serviceOrderCode, Utils.EnumToLnString(LNVisitStatus.Finalized)))
       {
         lnRecordQuery = "DELETE FROM LNVisit WHERE VisitLineNumber = @visitLineNumber";
         var dataCommand = new DataCommand(connection, lnRecordQuery)
@@ -286,7 +286,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
         item.Save(connection, writeAction, true, false, true,
                         LNVisitCustomXmlProcessor,
-                        EnumToLnString(UpSyncProcessingFlag.None));
+                        Utils.EnumToLnString(UpSyncProcessingFlag.None));
 
       } 
       
@@ -318,7 +318,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         lnVisitQuerySql += " LIMIT 1 ";
       }
 
-      return connection.Query<LNVisit>(lnVisitQuerySql, EnumToLnString(LNVisitStatus.Finalized));
+      return connection.Query<LNVisit>(lnVisitQuerySql, Utils.EnumToLnString(LNVisitStatus.Finalized));
 
     }
 

@@ -186,13 +186,13 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         public DateTime? AssignmentPlannedStartTime
         {
             get { return GetValue<DateTime?>(); }
-            set { SetValue(value, nameof(AssignmentPlannedStartDisplayTime)); }
+            set { SetValue(nameof(AssignmentPlannedStartTime), value, nameof(AssignmentPlannedStartDisplayTime)); }
         }
 
         public DateTime? AssignmentPlannedFinishTime
         {
             get { return GetValue<DateTime?>(); }
-            set { SetValue(value, nameof(AssignmentPlannedFinishDisplayTime)); }
+            set { SetValue(nameof(AssignmentPlannedFinishTime), value, nameof(AssignmentPlannedFinishDisplayTime)); }
         }
 
         public DateTime? AssignmentPlannedStartDisplayTime
@@ -210,13 +210,13 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         public DateTime? AssignmentActualStartTime
         {
             get { return GetValue<DateTime?>(); }
-            set { SetValue(value, nameof(AssignmentActualStartDisplayTime)); }
+            set { SetValue(nameof(AssignmentActualStartTime), value, nameof(AssignmentActualStartDisplayTime)); }
         }
 
         public DateTime? AssignmentActualFinishTime
         {
             get { return GetValue<DateTime?>(); }
-            set { SetValue(value, nameof(AssignmentActualFinishDisplayTime)); }
+            set { SetValue(nameof(AssignmentActualFinishTime), value, nameof(AssignmentActualFinishDisplayTime)); }
         }
 
         public DateTime? AssignmentActualStartDisplayTime
@@ -309,8 +309,11 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         {
             get { return GetValue<DateTime?>(); }
             // Changing this time also names IsLocallyChanged as a dependent property.
-            set { SetValue(value, nameof(IsLocallyChanged)); }
+            set { SetValue(nameof(LocalChangeTime), value, nameof(IsLocallyChanged)); }
         }
+
+        [Ignore]
+        public bool IsLocallyChanged => LocalChangeTime != null;
 
         public string EmployeeName
         {

@@ -716,7 +716,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             if (!result.IsSuccessful)
             {
                 if (result.WriteState == WriteState.ConflictHighLogical)
-                    CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText, messageType: ShowMessage.Type.Error));
+                    CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText, type: ShowMessage.Type.Error));
             }
             else
             {
@@ -853,7 +853,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             var result = MaterialCostModel.Update(CommonAppCore.DataConnection, ModelInstance, null, UpdateAction.Pick);
             if (result.WriteState == WriteState.ConflictHighLogical)
                 CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText,
-                    messageType: ShowMessage.Type.Error));
+                    type: ShowMessage.Type.Error));
 
             jobResult.Value = result;
             return jobResult;
@@ -883,7 +883,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 IsChecked = !IsChecked;
                 if (result.WriteState == WriteState.ConflictHighLogical)
                     CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText,
-                        messageType: ShowMessage.Type.Error));
+                        type: ShowMessage.Type.Error));
             }
             else
                 RefreshDerivedBindings();

@@ -1178,7 +1178,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public EnumListItem<MaterialCostSourceGroup> MaterialCostQuantitySourceGroup
         {
             get { return GetValue<EnumListItem<MaterialCostSourceGroup>>(); }
-            set { SetValue(value, nameof(MaterialCostQuantitySourceGroupText)); }
+            set { SetValue(nameof(MaterialCostQuantitySourceGroup), value, nameof(MaterialCostQuantitySourceGroupText)); }
         }
         public string MaterialCostQuantitySourceGroupText
         {
@@ -1207,7 +1207,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public EnumListItem<MaterialCostSourceGroup> MaterialCostTotalQuantitySourceGroup
         {
             get { return GetValue<EnumListItem<MaterialCostSourceGroup>>(); }
-            set { SetValue(value, nameof(MaterialCostTotalQuantitySourceGroupText)); }
+            set { SetValue(nameof(MaterialCostTotalQuantitySourceGroup), value, nameof(MaterialCostTotalQuantitySourceGroupText)); }
         }
         public string MaterialCostTotalQuantitySourceGroupText
         {

@@ -551,7 +551,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 CommonAppCore.EventBus.Publish(new ShowMessage(this,
                    CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText,
                    CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText,
-                   Common.Lib.ShowMessage.Type.Error));
+                   type: Common.Lib.ShowMessage.Type.Error));
                 return jobResult;
             }
 
@@ -631,7 +631,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     CommonAppCore.EventBus.Publish(new ShowMessage(this,
                    CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText,
                    CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText,
-                   Common.Lib.ShowMessage.Type.Error));
+                   type: Common.Lib.ShowMessage.Type.Error));
                 }
             }
 

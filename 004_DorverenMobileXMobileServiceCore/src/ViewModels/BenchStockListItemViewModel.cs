@@ -57,7 +57,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public Double TotalOrderedQuantityValue
         {
             get { return GetValue<Double>(); }
-            set { SetValue(value, nameof(FormattedTotalOrderedQuantityValue)); }
+            set { SetValue(nameof(TotalOrderedQuantityValue), value, nameof(FormattedTotalOrderedQuantityValue)); }
         }
 
         public String FormattedTotalOrderedQuantityValue

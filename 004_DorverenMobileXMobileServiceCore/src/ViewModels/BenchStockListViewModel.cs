@@ -185,7 +185,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public System.Collections.ObjectModel.ObservableCollection<BenchStockListItemViewModel> FilteredBenchStockItems
         {
             get { return GetValue<System.Collections.ObjectModel.ObservableCollection<BenchStockListItemViewModel>>(); }
-            set { SetValue(value, nameof(OrderItemsIsApplicable)); }
+            set { SetValue(nameof(FilteredBenchStockItems), value, nameof(OrderItemsIsApplicable)); }
         }
 
         public List<CodeDescriptionEntity> Warehouses

@@ -184,7 +184,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             set
             {
                 // Also notifies PeriodDisplayText, which is derived from both period dates.
-                SetValue(value, "PeriodDisplayText");
+                SetValue(nameof(PeriodLocalStartDate), value, "PeriodDisplayText");
             }
         }
 
@@ -197,7 +197,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             set
             {
-                SetValue(value, "PeriodDisplayText");
+                SetValue(nameof(PeriodLocalEndDate), value, "PeriodDisplayText");
             }
         }
 
@@ -253,7 +253,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             }
             set
             {
-                SetValue(value, "TotalHoursPerWeekDisplayText");
+                SetValue(nameof(TotalHoursPerWeek), value, "TotalHoursPerWeekDisplayText");
             }
         }
 
@@ -274,7 +274,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             }
             set
             {
-                SetValue(value, "TotalNormalHoursPerWeekDisplayText");
+                SetValue(nameof(TotalNormalHoursPerWeek), value, "TotalNormalHoursPerWeekDisplayText");
             }
         }
 
@@ -295,7 +295,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             }
             set
             {
-                SetValue(value, "TotalOvertimeHoursPerWeekDisplayText");
+                SetValue(nameof(TotalOvertimeHoursPerWeek), value, "TotalOvertimeHoursPerWeekDisplayText");
             }
         }
 

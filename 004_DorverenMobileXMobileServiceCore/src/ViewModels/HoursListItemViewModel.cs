@@ -91,7 +91,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             get { return GetValue<HoursListItemModel>(); }
             // Setting the model also notifies StartDisplayDayName.
-            set { SetValue<HoursListItemModel>(value, "StartDisplayDayName"); }
+            set { SetValue<HoursListItemModel>(nameof(ModelInstance), value, "StartDisplayDayName"); }
         }
 
         [BindablePropertyView]
@@ -106,7 +106,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             get { return GetValue<TimeSpan>(); }
             // Changing the total also notifies the display text that is built from it.
-            set { SetValue<TimeSpan>(value, "TotalHoursPerDayDisplayText"); }
+            set { SetValue<TimeSpan>(nameof(TotalHoursPerDay), value, "TotalHoursPerDayDisplayText"); }
         }
 
         [BindablePropertyView("Total hour per day")]

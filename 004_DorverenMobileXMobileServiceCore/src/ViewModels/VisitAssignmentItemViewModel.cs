@@ -311,7 +311,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         messageReplyOption.PostProcessParameter = functionParameter;
         messageReplyOptions.Options.Add(messageReplyOption);
         messageReplyOptions.Options.Add(new MessageReplyOption(CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Secondary, null, null, false));
-        CommonAppCore.EventBus.Publish(new ShowMessage("EntityExecutionFactory", CommonAppCore.LabelDictionary["UncompletedEntitiesArePresentText"].LabelText, CommonAppCore.LabelDictionary["UncompletedEntitiesArePresentTitle"].LabelText, type: ShowMessage.Type.Question, options: messageReplyOptions));
+        CommonAppCore.EventBus.Publish(new ShowMessage("EntityExecutionFactory", CommonAppCore.LabelDictionary["UncompletedEntitiesArePresentText"].LabelText, CommonAppCore.LabelDictionary["UncompletedEntitiesArePresentTitle"].LabelText, type: ShowMessage.Type.Question, replyOptions: messageReplyOptions));
       }
       else
         saveRefreshAndSync.Invoke(functionParameter);

@@ -1132,7 +1132,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 // The enum value is turned into a label key and looked up in the
                 // "ServiceOrderStatus" label group, so the displayed status is the localised label
                 // text.
-                return CommonAppCore.LabelDictionary[EnumToLnString(ModelInstance.ServiceOrderInfo.ServiceOrderStatus), "ServiceOrderStatus"].LabelText;
+                return CommonAppCore.LabelDictionary[Utils.EnumToLnString(ModelInstance.ServiceOrderInfo.ServiceOrderStatus), "ServiceOrderStatus"].LabelText;
             }
             set { }
         }
