@@ -62,14 +62,14 @@ namespace Dorveren.MobileX.Common
             return new DateTime(TimeZoneInfo.ConvertTime(new DateTime(value.Ticks, DateTimeKind.Unspecified), _DisplayTimeZoneInfo, TimeZoneInfo.Utc).Ticks, DateTimeKind.Unspecified);
         }
 
-        public static DateTime GetDisplayDateTime(DateTime value)
+        public static DateTime GetDisplayDateTime(this DateTime value)
         {
             // The input is read as UTC whatever its Kind.
             DateTime result = ConvertDateTimeToLocalTime(value);
             return result;
         }
 
-        public static string GetDisplayDateTime(DateTime value, DateTimeFormat dateTimeFormat)
+        public static string GetDisplayDateTime(this DateTime value, DateTimeFormat dateTimeFormat)
         {
             DateTime? result = ConvertDateTimeToLocalTime(value);
             return DateTimeUtils.FormatDateTime(result, dateTimeFormat);
@@ -107,7 +107,7 @@ namespace Dorveren.MobileX.Common
         /// Formats  DateTime into the required format for Dorveren 
         /// LN Srl data file date fields
         /// </summary>
-        public static string StringFormatToIsoUtc(DateTime? dateTime)
+        public static string StringFormatToIsoUtc(this DateTime? dateTime)
         {
             // Null gives an empty string rather than null.
             if (!dateTime.HasValue) return String.Empty;
@@ -132,7 +132,7 @@ namespace Dorveren.MobileX.Common
         /// Formats TimeSpan into the required format for Dorveren 
         /// LN Srl data file timespan fields
         /// </summary>
-        public static string StringFormatToIsoPeriod(TimeSpan? timeSpan)
+        public static string StringFormatToIsoPeriod(this TimeSpan? timeSpan)
         {
             string result = null;
             // The null test and HasValue check the same thing.
@@ -246,6 +246,9 @@ namespace Dorveren.MobileX.Common
             Hours = 0,
             Minutes = 1,
             Seconds = 2,
+            Nearest15Minutes = 3,
+            TwoDecimals = 4,
+            Up = 5,
         }
 
         /// <summary>
@@ -287,6 +290,23 @@ namespace Dorveren.MobileX.Common
                                                     , roundedValue.Seconds
                                                         + (roundedValue.Milliseconds >= 500 ? 1 : 0)
                                                     );
+                        break;
+
+                    case TimeSpanRoundingType.Nearest15Minutes:
+
+                        roundedValue = TimeSpan.FromMinutes(Math.Round(roundedValue.TotalMinutes / 15, MidpointRounding.AwayFromZero) * 15);
+                        break;
+
+                    case TimeSpanRoundingType.TwoDecimals:
+
+                        // Hours to two decimals, e.g. 1h 20m 30s (1.3417h) gives 1.34h, 1h 20m 24s.
+                        roundedValue = TimeSpan.FromHours(Math.Round(roundedValue.TotalHours, 2, MidpointRounding.AwayFromZero));
+                        break;
+
+                    case TimeSpanRoundingType.Up:
+
+                        // Any part of a minute counts as a whole minute, e.g. 10m 1s gives 11m.
+                        roundedValue = TimeSpan.FromMinutes(Math.Ceiling(roundedValue.TotalMinutes));
                         break;
                 }
             }
@@ -354,7 +374,7 @@ namespace Dorveren.MobileX.Common
             return referenceDate.AddDays(6 - daysFromWeekStart);
         }
 
-        public static string FormatDateTime(DateTime? dateTime, DateTimeFormat dateTimeFormat)
+        public static string FormatDateTime(this DateTime? dateTime, DateTimeFormat dateTimeFormat)
         {
             string displayString = "";
 

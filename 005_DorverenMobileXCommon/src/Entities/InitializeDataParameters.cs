@@ -1,5 +1,4 @@
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Logging;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -20,7 +19,8 @@ namespace Dorveren.MobileX.Common.Entities
         {
             Success,
             ChangedServiceEngineer,
-            FunctionalLnError
+            FunctionalLnError,
+            OnlyInternalSessionAllowed
         }
 
         /// <summary>
@@ -33,7 +33,9 @@ namespace Dorveren.MobileX.Common.Entities
             Cancel,
             FullDataDownloadRequired,
             FunctionalLnError,
-            InitializationPostProcessError
+            InitializationPostProcessError,
+            IncompatibleWithBackend,
+            IncompatibleWithBackendDownSyncQueue
         }
 
         #region Properties
