@@ -338,9 +338,9 @@ namespace Dorveren.MobileX.MobileService.Core
             {
                 // Uploads held back while a record still had local keys become eligible once the
                 // keys are remote. Rows in any other status are left untouched.
-                if (documentUpSyncQueue.Status == DocumentUpSyncQueue.DocumentStatus.PostponedUpSync)
+                if (documentUpSyncQueue.Status == DocumentUpSyncQueue.DocumentStatus.Wait)
                 {
-                    documentUpSyncQueue.Status = DocumentUpSyncQueue.DocumentStatus.ReadyForUpSync;
+                    documentUpSyncQueue.Status = DocumentUpSyncQueue.DocumentStatus.ToProcess;
                     documentUpSyncQueue.Write(dataConnection);
                 }
             }

@@ -383,7 +383,7 @@ namespace Dorveren.MobileX.MobileService.Core
                 {
                     // Any range option other than DateRange or All leaves the script null and the
                     // query then returns an empty list.
-                    if (documentsDownloadRange == DocumentsDownloadRangeOption.DateRange)
+                    if (documentsDownloadRange == DocumentsDownloadRangeOption.ForOrdersStartingWithinDaysFromNow)
                     {
                         // The period runs from UTC today through documentsDaysForward days later;
                         // with 7 the end is today plus 7, and the SQL filter adds one more day to
@@ -392,7 +392,7 @@ namespace Dorveren.MobileX.MobileService.Core
                         DateTime lastDayOfPeriod = fistDayOfPeriod.AddDays(documentsDaysForward);
                         script = GetDocumentMetaDateInVisitRangeScript(fistDayOfPeriod, lastDayOfPeriod);
                     }
-                    else if (documentsDownloadRange == DocumentsDownloadRangeOption.All)
+                    else if (documentsDownloadRange == DocumentsDownloadRangeOption.ForAllOrders)
                     {
                         script = GetDocumentMetaDateInVisitRangeScript();
                     }
@@ -415,13 +415,13 @@ namespace Dorveren.MobileX.MobileService.Core
             {
                 if (InitializeDocumentsScript(connection))
                 {
-                    if (documentsDownloadRange == DocumentsDownloadRangeOption.DateRange)
+                    if (documentsDownloadRange == DocumentsDownloadRangeOption.ForOrdersStartingWithinDaysFromNow)
                     {
                         DateTime fistDayOfPeriod = DateTimeUtils.GetUtcToday();
                         DateTime lastDayOfPeriod = fistDayOfPeriod.AddDays(documentsDaysForward);
                         script = InsertInDocumentMetaDateQueueScript(fistDayOfPeriod, lastDayOfPeriod);
                     }
-                    else if (documentsDownloadRange == DocumentsDownloadRangeOption.All)
+                    else if (documentsDownloadRange == DocumentsDownloadRangeOption.ForAllOrders)
                     {
                         script = InsertInDocumentMetaDateQueueScript();
                     }
@@ -551,7 +551,7 @@ namespace Dorveren.MobileX.MobileService.Core
                 "LEFT JOIN DocumentState AS DST ON DST.BusinessObjectType = DMD.BusinessObjectType AND DST.BusinessObject = DMD.BusinessObject AND DST.BusinessObjectLineReference = DMD.BusinessObjectLineReference AND DST.BusinessObjectDetailReference = DMD.BusinessObjectDetailReference AND DST.FileId = DMD.FileId " +
                 "WHERE (DST.Id IS NULL OR DST.LastModificationDate < DMD.LastModificationDate) AND DMD.FileSize IS NOT NULL " +
                 "AND NOT EXISTS (SELECT DSQ.Id FROM  DocumentDownSyncQueue AS DSQ WHERE " +
-                                  "DSQ.BusinessObjectType = DMD.BusinessObjectType AND DSQ.BusinessObject = DMD.BusinessObject AND DSQ.BusinessObjectLineReference = DMD.BusinessObjectLineReference AND DSQ.BusinessObjectDetailReference = DMD.BusinessObjectDetailReference AND DSQ.FileId = DMD.FileId AND DSQ.Status = '" + Utils.EnumToLnString(DocumentStatus.Done) + "')"
+                                  "DSQ.BusinessObjectType = DMD.BusinessObjectType AND DSQ.BusinessObject = DMD.BusinessObject AND DSQ.BusinessObjectLineReference = DMD.BusinessObjectLineReference AND DSQ.BusinessObjectDetailReference = DMD.BusinessObjectDetailReference AND DSQ.FileId = DMD.FileId AND DSQ.Status = '" + Utils.EnumToLnString(DocumentStatus.Processed) + "')"
             };
             return result;
         }

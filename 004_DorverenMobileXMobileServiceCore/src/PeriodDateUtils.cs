@@ -20,7 +20,7 @@ namespace Dorveren.MobileX.MobileService.Core
                 Dorveren.MobileX.Common.NoteBusinessObject noteBusinessObject = new Common.NoteBusinessObject
                 {
                     ObjectType = objectType,
-                    BusinessObjectType = Common.Entities.NoteBusinessObjectType.FS_ACTIVITY,
+                    BusinessObjectType = Common.Entities.NoteBusinessObjectType.ServiceOrderActivity,
                     BusinessObject = assignment.ServiceOrderCode,
                     BusinessObjectIdentificationText = Entities.ServiceOrder.GetReadableIdentifier(CommonAppCore.DataConnection, assignment.ServiceOrderCode, default(ReadableIdentifierType), null),
                     BusinessObjectLineReference = assignment.ActivityLineNumber.ToString(),
@@ -46,7 +46,7 @@ namespace Dorveren.MobileX.MobileService.Core
                 Dorveren.MobileX.Common.NoteBusinessObject noteBusinessObject = new Common.NoteBusinessObject
                 {
                     ObjectType = objectType,
-                    BusinessObjectType = Common.Entities.NoteBusinessObjectType.FS_ACTIVITY,
+                    BusinessObjectType = Common.Entities.NoteBusinessObjectType.ServiceOrderActivity,
                     BusinessObject = assignment.ServiceOrderCode,
                     BusinessObjectIdentificationText = Entities.ServiceOrder.GetReadableIdentifier(CommonAppCore.DataConnection, assignment.ServiceOrderCode, default(ReadableIdentifierType), null),
                     BusinessObjectLineReference = assignment.ActivityLineNumber.ToString(),

@@ -148,7 +148,7 @@ namespace Dorveren.MobileX.MobileService.Core.App
       GetDocumentDownSyncQueueItemsInRangeCallback = () => FieldServiceDocuments.GetLocalDocumentMetaDataInVisitRange(DataConnection, ProfileEnvironmentSettings.DocumentsDownloadRangeOption, ProfileEnvironmentSettings.DocumentsDaysForward ?? 1);
       // An unconfigured range is treated as a single day for the refresh, while the read callback
       // above passes the setting through unchanged.
-      RefreshDocumentMetaDataDownSyncQueueItemsInRangeCallback = () => FieldServiceDocuments.RefreshDocumentMetaDataDownSyncQueueInVisitRange(DataConnection, ProfileEnvironmentSettings.DocumentsDownloadRangeOption == DocumentsDownloadRangeOption.NotConfigured ? DocumentsDownloadRangeOption.Day : ProfileEnvironmentSettings.DocumentsDownloadRangeOption, ProfileEnvironmentSettings.DocumentsDaysForward ?? 1);
+      RefreshDocumentMetaDataDownSyncQueueItemsInRangeCallback = () => FieldServiceDocuments.RefreshDocumentMetaDataDownSyncQueueInVisitRange(DataConnection, ProfileEnvironmentSettings.DocumentsDownloadRangeOption == DocumentsDownloadRangeOption.Undefined ? DocumentsDownloadRangeOption.ForOrdersStartingWithinDaysFromNow : ProfileEnvironmentSettings.DocumentsDownloadRangeOption, ProfileEnvironmentSettings.DocumentsDaysForward ?? 1);
       RefreshDocumentMetaDataDownSyncQueueFromSyncSessionCallback = x => FieldServiceDocuments.RefreshDocumentMetaDataDownSyncQueueFromSyncSession(DataConnection, x);
 
       GpsLoggingService.Init();
@@ -417,7 +417,7 @@ namespace Dorveren.MobileX.MobileService.Core.App
 
     public static List<CodeDescriptionEntity> GetCodeDescriptions<T>(string filterCode = null) where T : CodeDescriptionEntityBase, new()
     {
-      return CodeDescriptionEntity.GetCodeDescriptions<T>(DataConnection, ReadableIdentifierType.LogicalId, filterCode);
+      return CodeDescriptionEntity.GetCodeDescriptions<T>(DataConnection, ReadableIdentifierType.Code, filterCode);
     }
 
     // Release cache for certain entities

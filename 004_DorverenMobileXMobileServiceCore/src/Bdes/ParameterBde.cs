@@ -312,7 +312,7 @@ namespace Dorveren.MobileX.MobileService.Core.Bdes
             else
             {
                 string fileName = appSettings.Name;
-                string version = appSettings.Version;
+                string version = appSettings.Version.ToString();
 
                 // On the first import every mapped value is copied, including unlocked ones, as
                 // initial defaults. Later imports overwrite only locked settings, so the user's

@@ -720,7 +720,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
         {
             bool result;
             // If record doesn't exists anymore, or has an invalid state, ignore calculation, as result won't be used in all cases
-            if (materialCostModel.State != UpdatableEntityState.Created)
+            if (materialCostModel.State != UpdatableEntityState.New)
             {
                 result = false;
             }

@@ -686,7 +686,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
             if (serviceOrder == null) return false;
 
             // service order has been altered or deleted
-            if (serviceOrder.State != UpdatableEntityState.Unaltered)
+            if (serviceOrder.State != UpdatableEntityState.Synced)
             {
                 return false;
             }

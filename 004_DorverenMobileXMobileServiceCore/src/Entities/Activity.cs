@@ -53,7 +53,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				// an unsaved activity still has a Pk.
 				return GetValue<string>() ?? GetActivityPk(ServiceOrderCode, ActivityLineNumber);
 			}
-			set { SetValue<string, ServiceOrder>(value); }
+			set { SetValue<string, ServiceOrder>(nameof(Pk), value); }
 		}
 
 		/// <summary>
@@ -725,7 +725,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			// The parent order's readable label is looked up before the insert, so history and
 			// notifications can show it.
 			String propValue = ServiceOrder.GetReadableIdentifier(connection, ServiceOrderCode);
-			return connection.Insert<Activity, Activity.History>(this, propValue, isAutoLogicalKeyUsed: isAutoLogicalKeyUsed, addNewLock: mustWriteLock);
+			return connection.Insert<Activity, Activity.History>(this, propValue, isAutoLogicalKeyUsed: isAutoLogicalKeyUsed, mustWriteLock: mustWriteLock);
 		}
 
 		/// <summary>
@@ -778,7 +778,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 		/// <param name="layout"></param>
 		/// <param name="customIdentifierSeparator"></param>
 		/// <returns></returns>
-		public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int activityLineNumber, string subEntity = null, ReadableIdentifierType layout = ReadableIdentifierType.Single, String customIdentifierSeparator = null)
+		public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int activityLineNumber, string subEntity = null, ReadableIdentifierType layout = ReadableIdentifierType.Code, String customIdentifierSeparator = null)
         {
 			var returnValue = string.Empty;
 
@@ -865,7 +865,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			}
 
 			return connection.Write<Activity, Activity.History>(this, propValue, childEntityRef, subChildEntityRef, writeAction, updateUpSyncQueue, parentUpSyncQueueId, 
-				autoUpdateLocalChangeTime: autoUpdateLocalChangeTime, clearDirtyFields: clearDirtyFields, addNewLock: mustWriteLock, customXmlDocumentProcessor: customXmlDocumentProcessor);
+				autoUpdateLocalChangeTime: autoUpdateLocalChangeTime, clearDirtyFields: clearDirtyFields, mustWriteLock: mustWriteLock, customXmlDocumentProcessor: customXmlDocumentProcessor);
 		}
 
 		/// <summary>
@@ -893,17 +893,17 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				// create. Anything already queued goes as an update, even if its state is still
 				// New.
 				var writeAction = (!(activity.State == UpdatableEntityState.New) || activity.UpSyncQueueId != null)
-					? (WriteAction.UpdateRecord) : (WriteAction.CreateRecord);
+					? (WriteAction.Update) : (WriteAction.Insert);
 				
 				// if this is a detected change on the backend that has been somehow automated then pass the XML rule so it's used for generating the real change request.
 				// Use NewActivityCustomXmlProcessor ONLY for the top record new Activity that it is submitted with New state
-				if (writeAction == WriteAction.CreateRecord)
+				if (writeAction == WriteAction.Insert)
                 {
 					// The create path gets the custom XML processor so the activity's assignments
 					// travel in the same request. autoUpdateLocalChangeTime is false so that
 					// submitting does not stamp a new local change, which would make the row
 					// selectable for submission again.
-					activity.Save(connection, writeAction: WriteAction.CreateRecord, updateUpSyncQueue: true, autoUpdateLocalChangeTime: false, clearDirtyFields: true, customXmlDocumentProcessor: NewActivityCustomXmlProcessor);
+					activity.Save(connection, writeAction: WriteAction.Insert, updateUpSyncQueue: true, autoUpdateLocalChangeTime: false, clearDirtyFields: true, customXmlDocumentProcessor: NewActivityCustomXmlProcessor);
 				}
 				else
 				{
@@ -1218,7 +1218,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
 				// The two status parameters are passed as the backend string form of the enum,
 				// matching the text stored in TransportStatus.
-				return connection.Query<ActivityDeleteModel>(sql, activityPk, Utils.EnumToLnString(UpSyncTransportStatus.Submitted), Utils.EnumToLnString(UpSyncTransportStatus.OutgoingReceived)).ToList();
+				return connection.Query<ActivityDeleteModel>(sql, activityPk, Utils.EnumToLnString(UpSyncTransportStatus.Sent), Utils.EnumToLnString(UpSyncTransportStatus.Queued)).ToList();
 			}
 			#endregion
 		}

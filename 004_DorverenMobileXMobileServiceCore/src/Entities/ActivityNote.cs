@@ -49,7 +49,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// Logical Key begin
         /////
         #region snippet_Indices
-        [Indexed("ActivityNote_LogicalKey", Order = 1, Unique = true), MaxLength(9)]
+        [Indexed("ActivityNote_LogicalKey", 1, Unique = true), MaxLength(9)]
         public string ServiceOrderCode
         {
             get => GetValue<string>(nameof(ServiceOrderCode));
@@ -61,21 +61,21 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// together form the unique ActivityNote_LogicalKey index, so a second note with the same
         /// four values cannot be stored.
         /// </summary>
-        [Indexed("ActivityNote_LogicalKey", Order = 2, Unique = true)]
+        [Indexed("ActivityNote_LogicalKey", 2, Unique = true)]
         public int ActivityLineNumber
         {
             get => GetValue<int>(nameof(ActivityLineNumber));
             set => SetValue(nameof(ActivityLineNumber), value);
         }
 
-        [Indexed("ActivityNote_LogicalKey", Order = 3, Unique = true), MaxLength(70)]
+        [Indexed("ActivityNote_LogicalKey", 3, Unique = true), MaxLength(70)]
         public string BusinessObjectDetailReference
         {
             get => GetValue<string>(nameof(BusinessObjectDetailReference));
             set => SetValue(nameof(BusinessObjectDetailReference), value);
         }
 
-        [Indexed("ActivityNote_LogicalKey", Order = 4, Unique = true)]
+        [Indexed("ActivityNote_LogicalKey", 4, Unique = true)]
         public int NoteLineNumber
         {
             get => GetValue<int>(nameof(NoteLineNumber));
@@ -199,13 +199,13 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             string subject = null;
             switch (subjectFillType)
             {
-                case NoteSubjectFillType.UsePropertySubject:
+                case NoteSubjectFillType.Subject:
                     subject = Utils.TrimToLength(Subject, MAX_SUBJECT_LENGTH);
                     break;
-                case NoteSubjectFillType.UseFirstPartOfText:
+                case NoteSubjectFillType.Text:
                     subject = Utils.TrimToLength(text, MAX_SUBJECT_LENGTH);
                     break;
-                case NoteSubjectFillType.UseFirstPartOfTextWithPrefix:
+                case NoteSubjectFillType.PrefixAndText:
                     subject = Utils.TrimToLength(prefix + ": " + text, MAX_SUBJECT_LENGTH);
                     break;
             }
@@ -224,7 +224,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 // A note still in state New that was never queued is inserted. Anything already
                 // persisted or already linked to a queue entry is saved instead.
                 bool isUpdate = note.State != Common.UpdatableEntityState.New || note.UpSyncQueueId != null ? true : false;
-                WriteAction writeAction = isUpdate ? WriteAction.SaveOnly : WriteAction.InsertOnly;
+                WriteAction writeAction = isUpdate ? WriteAction.Default : WriteAction.Insert;
                 string readableIdentifier = Activity.GetReadableIdentifier(connection, note.ServiceOrderCode, note.ActivityLineNumber);
                 // LocalChangeTime is deliberately not refreshed here. The queue entry is updated
                 // and dirty fields are cleared, so the note stops matching SubmitQuery until it
@@ -268,7 +268,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             return connection.Query<ActivityNote>(readQuery);
         }
 
-        internal WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Auto,
+        internal WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default,
             bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false,
             string entityPathIdentificationText = null)
         {

@@ -32,32 +32,32 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             // When no Pk is stored, it is composed from the logical key. Example: order code,
             // activity 10 and assignment 2 give code, PKS, 10, PKS, 2.
             get { return GetValue<string>() ?? GetAssignmentPk(ServiceOrderCode, ActivityLineNumber, AssignmentLineNumber); }
-            set { SetValue<string, ServiceOrder>(value); }
+            set { SetValue<string, ServiceOrder>(nameof(Pk), value); }
         }
 
         /// <summary>
         /// Unique index over order code, activity line and assignment line, so each triple exists
         /// once.
         /// </summary>
-        [MaxLength(9), Indexed("Assignment_LogicalKey", 1, true)]
+        [MaxLength(9), Indexed("Assignment_LogicalKey", 1, Unique = true)]
         public string ServiceOrderCode
         {
             get { return GetValue<string>(); }
-            set { SetValue<string, ServiceOrder>(value); }
+            set { SetValue<string, ServiceOrder>(nameof(ServiceOrderCode), value); }
         }
 
-        [Indexed("Assignment_LogicalKey", 2, true)]
+        [Indexed("Assignment_LogicalKey", 2, Unique = true)]
         public int ActivityLineNumber
         {
             get { return GetValue<int>(); }
-            set { SetValue<int, Activity, ServiceOrder>(value); }
+            set { SetValue<int, Activity, ServiceOrder>(nameof(ActivityLineNumber), value); }
         }
 
-        [Indexed("Assignment_LogicalKey", 3, true)]
+        [Indexed("Assignment_LogicalKey", 3, Unique = true)]
         public int AssignmentLineNumber
         {
             get { return GetValue<int>(); }
-            set { SetValue<int, Assignment, Activity>(value); }
+            set { SetValue<int, Assignment, Activity>(nameof(AssignmentLineNumber), value); }
         }
 
         #endregion
@@ -415,7 +415,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                     $"WHERE ASS.Pk = ?1 GROUP BY ASS.Pk";
 
                 return connection.Query<AssignmentDeleteModel>(query, assignmentPk,
-                    UpSyncTransportStatus.Completed.EnumToLnString(), UpSyncTransportStatus.Processing.EnumToLnString()).ToList();
+                    UpSyncTransportStatus.Success.EnumToLnString(), UpSyncTransportStatus.Sent.EnumToLnString()).ToList();
             }
         }
 
@@ -461,7 +461,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             return (currentMaxKey + increment);
         }
 
-        public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int activityLineNumber, int assignmentLineNumber, DateTime? assignmentPlannedStartTime, ReadableIdentifierType layout = ReadableIdentifierType.Default, string customIdentifierSeparator = null)
+        public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int activityLineNumber, int assignmentLineNumber, DateTime? assignmentPlannedStartTime, ReadableIdentifierType layout = ReadableIdentifierType.Undefined, string customIdentifierSeparator = null)
         {
             string readableIdentifier = string.Empty;
 
@@ -473,7 +473,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 // composer.
                 if (assignment.AssignmentPlannedStartTime.HasValue)
                 {
-                    assignmentPlannedStartTimeStr = DateTimeUtils.GetDisplayDateTime(assignment.AssignmentPlannedStartTime.Value, DateTimeUtils.DateTimeFormat.ShortDateTimeFormat);
+                    assignmentPlannedStartTimeStr = DateTimeUtils.GetDisplayDateTime(assignment.AssignmentPlannedStartTime.Value, DateTimeUtils.DateTimeFormat.ShortDateTime);
                 }
 
                 readableIdentifier = Model.ComposeReadableIdentifier(nameof(Assignment), assignment.ActivityDescription, assignmentPlannedStartTimeStr, layout, customIdentifierSeparator);
@@ -584,7 +584,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 // A new history row defaults to an Insert action stamped with the current UTC
                 // time.
                 TimeStamp = DateTimeUtils.GetUtcNow();
-                Action = HistoryAction.Insert;
+                Action = HistoryAction.New;
             }
 
             /// <summary>

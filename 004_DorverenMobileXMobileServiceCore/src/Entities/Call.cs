@@ -124,7 +124,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
       return connection.Insert<Call, History>(this, readableIdentifier);
     }
 
-    public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Auto, bool updateUpSyncQueue = false,
+    public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false,
       bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false
     )
     {
@@ -184,8 +184,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         return connection.Query<CallDeleteModel>(sql, param:new object[]
         {
           callPk,
-          UpSyncTransportStatus.InProgress.EnumToLnString(),
-          UpSyncTransportStatus.FailedWhileSending.EnumToLnString()
+          UpSyncTransportStatus.Sent.EnumToLnString(),
+          UpSyncTransportStatus.Error.EnumToLnString()
         }).ToList();
       }
     }
@@ -213,7 +213,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
       {
         // do any pre-save actions required
         WriteAction writeAction =
-            (submittable.State == UpdatableEntityState.New && submittable.UpSyncQueueId == null) ? WriteAction.New : WriteAction.Update;
+            (submittable.State == UpdatableEntityState.New && submittable.UpSyncQueueId == null) ? WriteAction.Insert : WriteAction.Update;
         // Codes longer than MAX_CALL_CODE_LENGTH (9) are marked with origin "internal" before
         // upload.
         if (submittable.CallCode.Length > MAX_CALL_CODE_LENGTH)
@@ -281,7 +281,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
       // Get the current local call identifier
       string activityPk = objectPk;
       string sqlGetActivityKey = "SELECT * FROM AutoLogicalKeyTranslation WHERE EntityType = ?1 AND RemoteObjectPk = ?2 AND State <> ?3";
-      AutoLogicalKeyTranslation activityKeyTranslation = connection.Query<AutoLogicalKeyTranslation>(sqlGetActivityKey, param: new object[]
+      AutoLogicalKeyTranslation activityKeyTranslation = connection.Query<AutoLogicalKeyTranslation>(sqlGetActivityKey, args: new object[]
       {
         typeof(Call).Name,
         objectPk, LocalRemoteKeyState.Completed.EnumToLnString()
@@ -297,7 +297,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
       cmd.Bind("@pk", activityPk);
       cmd.ExecuteNonQuery();
       // Returns the record count that RecordCount reports for Call_History after the delete.
-      return RecordCount.GetRecordCount(connection, historyTableName: $"{nameof(Call)}_History");
+      return RecordCount.GetRecordCount(connection, historyTable: $"{nameof(Call)}_History");
     }
 
     class CallReadableIdentifier : Model
@@ -318,11 +318,11 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
     /// <inheritdoc/>
     public override string GetReadableIdentifier(IDataConnection connection)
     {
-      return this.GetReadableIdentifier(connection, ReadableIdentifierType.IdAndDescriptionSingleLine);
+      return this.GetReadableIdentifier(connection, ReadableIdentifierType.CodeAndDescription);
     }
 
     public string GetReadableIdentifier(IDataConnection dataConnection,
-      ReadableIdentifierType layout = ReadableIdentifierType.IdAndDescriptionSingleLine, string customIdentifierSeparator = null)
+      ReadableIdentifierType layout = ReadableIdentifierType.CodeAndDescription, string customIdentifierSeparator = null)
     {
       CallReadableIdentifier identifier = CallReadableIdentifier.GetCall(dataConnection, this);
       string readableIdentifier =

@@ -65,7 +65,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             /// <param name="filterSql">The filter to apply.</param>
             /// <param name="getFilterSql">The delegate method for retriving the filter.</param>
             /// <param name="readableIdentifierType">The readable identifier type for the sorting order.</param>
-            public ConfigurationItemPagedList(IDataConnection dataConnection, string filterSql = null, Func<string, string> getFilterSql = null, ReadableIdentifierType readableIdentifierType = ReadableIdentifierType.None)
+            public ConfigurationItemPagedList(IDataConnection dataConnection, string filterSql = null, Func<string, string> getFilterSql = null, ReadableIdentifierType readableIdentifierType = ReadableIdentifierType.Undefined)
             {
                 SetDataDelegates(GetCodeDescriptionListItems, GetCodeDescriptionItemPosition);
                 _dataConnection = dataConnection;
@@ -287,14 +287,14 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
                 switch (readableIdentifierType)
                 {
-                    case ReadableIdentifierType.CodeDescription:
+                    case ReadableIdentifierType.CodeAndDescription:
                         // In the code-description orders, the description is compared first and
                         // the code breaks ties. This must match the column order that
                         // DetermineOrderBySql produces, or the counted position will not match the
                         // row's index in the list.
                         whereSql = string.Format(" {1} < ?2 OR ({1} = ?2 AND {0} < ?1)", TblAlias(tblAlias, codeField), TblAlias(tblAlias, descriptionField));
                         break;
-                    case ReadableIdentifierType.DescriptionCode:
+                    case ReadableIdentifierType.DescriptionAndCode:
                         whereSql = string.Format(" {1} < ?2 OR ({1} = ?2 AND {0} < ?1)", TblAlias(tblAlias, codeField), TblAlias(tblAlias, descriptionField));
                         break;
                     case ReadableIdentifierType.Code:
@@ -303,7 +303,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                         // counted.
                         whereSql = string.Format(" {0} < ?1 OR ({0} = ?1 AND {1} < ?2)", TblAlias(tblAlias, codeField), TblAlias(tblAlias, descriptionField));
                         break;
-                    case ReadableIdentifierType.Description:
+                    case ReadableIdentifierType.DescriptionDefaultToCode:
                         whereSql = string.Format(" {0} < ?1 OR ({0} = ?1 AND {1} < ?2)", TblAlias(tblAlias, codeField), TblAlias(tblAlias, descriptionField));
                         break;
                     default:
@@ -327,18 +327,18 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
                 switch (readableIdentifierType)
                 {
-                    case ReadableIdentifierType.CodeDescription:
+                    case ReadableIdentifierType.CodeAndDescription:
                         // The columns are the UNION result aliases Code and Description, not table
                         // columns. ORDER BY after a UNION can only name result columns.
                         whereSql = string.Format(" ORDER BY {1}, {0}", codeField, descriptionField);
                         break;
-                    case ReadableIdentifierType.DescriptionCode:
+                    case ReadableIdentifierType.DescriptionAndCode:
                         whereSql = string.Format(" ORDER BY {1}, {0}", codeField, descriptionField);
                         break;
                     case ReadableIdentifierType.Code:
                         whereSql = string.Format(" ORDER BY {0}, {1}", codeField, descriptionField);
                         break;
-                    case ReadableIdentifierType.Description:
+                    case ReadableIdentifierType.DescriptionDefaultToCode:
                         whereSql = string.Format(" ORDER BY {0}, {1}", codeField, descriptionField);
                         break;
                     default:

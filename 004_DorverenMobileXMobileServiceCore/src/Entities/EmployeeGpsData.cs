@@ -128,7 +128,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// <summary>
         /// Gets EmployeeGpsData readable identifier
         /// </summary>
-        public static string GetReadableIdentifier(IDataConnection dataConnection, string pk, ReadableIdentifierType layout=ReadableIdentifierType.IdAndDescriptionSingleLine, string customIdentifierSeparator=null)
+        public static string GetReadableIdentifier(IDataConnection dataConnection, string pk, ReadableIdentifierType layout=ReadableIdentifierType.CodeAndDescription, string customIdentifierSeparator=null)
         {
             // Stays empty when no row with this Pk exists, so callers get "" rather than null.
             string entityIdentifier = "";
@@ -137,7 +137,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             {
                 // The label pairs the employee with the registration time formatted with seconds;
                 // coordinates are not part of it.
-                entityIdentifier = Model.ComposeReadableIdentifier(typeof(EmployeeGpsData).Name, employeeGpsData.Employee, DateTimeUtils.FormatDateTime(employeeGpsData.RegistrationDate, DateTimeUtils.DateTimeFormat.fullWithSeconds),layout, customIdentifierSeparator);
+                entityIdentifier = Model.ComposeReadableIdentifier(typeof(EmployeeGpsData).Name, employeeGpsData.Employee, DateTimeUtils.FormatDateTime(employeeGpsData.RegistrationDate, DateTimeUtils.DateTimeFormat.LongDateTime),layout, customIdentifierSeparator);
             }
             return entityIdentifier;
         }

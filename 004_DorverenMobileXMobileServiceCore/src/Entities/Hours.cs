@@ -289,7 +289,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public WriteResult Insert(IDataConnection connection)
         {
             // The state is set before the write so the insert is recorded as a new local row.
-            State = UpdatableEntityState.Insert;
+            State = UpdatableEntityState.New;
 
             // This should only be happening on the Hours List for adding new Hours.
             var parentReadableIdentifier = ServiceOrder.GetReadableIdentifier(connection, this.ServiceOrderCode);
@@ -320,7 +320,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             Logger.JobQueue("START WRITE HOURS UPDATE");
             // The label is built from the row as it is stored before the write.
             var readableIdentifier = this.GetReadableIdentifier(connection);
-            var result = connection.Write<Hours, History>(this, readableIdentifier, writeAction: writeAction, enableEditableWriteProcessing: true, updateUpSyncQueue: updateUpSyncQueue, autoUpdateLocalChangeTime: autoUpdateLocalChangeTime, clearDirtyFields: clearDirtyFields);
+            var result = connection.Write<Hours, History>(this, readableIdentifier, writeAction: writeAction, updateUpSyncQueue: updateUpSyncQueue, autoUpdateLocalChangeTime: autoUpdateLocalChangeTime, clearDirtyFields: clearDirtyFields);
             Logger.JobQueue("READY WRITE HOURS UPDATE");
             return result;
         }
@@ -345,7 +345,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 // The final argument is true if the row exists remotely, meaning it is not a
                 // pending insert or it has already been sent. It is false only for local-only
                 // inserts.
-                result = connection.Delete<Hours, History>(nameof(Hours), hours.Pk, nameof(Hours), hours.Employee, orderParentReadableIdentifier, activityParentReadableIdentifier, entityReadableIdentifier, hours.State != UpdatableEntityState.Insert || hours.HasBeenSynced);
+                result = connection.Delete<Hours, History>(nameof(Hours), hours.Pk, nameof(Hours), hours.Employee, orderParentReadableIdentifier, activityParentReadableIdentifier, entityReadableIdentifier, hours.State != UpdatableEntityState.New || hours.HasBeenSynced);
             }
 
             // This returns null when no row exists for the key.
@@ -484,7 +484,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             {
                 // A row only counts as a new insert if it is in the Insert state and has never
                 // been queued. Once it has a queue entry, resubmitting it is an update.
-                var writeAction = record.State == UpdatableEntityState.Insert && record.UpSyncQueueId == null ? WriteAction.Insert : WriteAction.Update;
+                var writeAction = record.State == UpdatableEntityState.New && record.UpSyncQueueId == null ? WriteAction.Insert : WriteAction.Update;
                 // LocalChangeTime is left unchanged so the queue entry can record the same time.
                 // If it were refreshed, SubmitQuery would find the row newer than its queue entry
                 // again and resubmit it.
@@ -634,11 +634,11 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// <param name="dataConnection">Active database connection.</param>
         /// <param name="pk">The top-most object's Pk.</param>
         /// <param name="layout">The layout that indicates how the customIdentifierSeparator is used to link parent and child entities.
-        /// <para>If <see langword="null"/>, defaults to <see cref="ReadableIdentifierType.Default"/>.</para></param>
+        /// <para>If <see langword="null"/>, defaults to <see cref="ReadableIdentifierType.Undefined"/>.</para></param>
         /// <param name="customIdentifierSeparator">The string used to link parent and child entities.
         /// <para>If both <paramref name="layout"/> and <see langword="customIdentifierSeparator"/> are <see langword="null"/>, uses the default separator.</para></param>
         /// <returns>A string used to identify the entity.</returns>
-        public static string GetReadableIdentifier(IDataConnection dataConnection, string pk, ReadableIdentifierType layout = ReadableIdentifierType.Default, string customIdentifierSeparator = null)
+        public static string GetReadableIdentifier(IDataConnection dataConnection, string pk, ReadableIdentifierType layout = ReadableIdentifierType.Undefined, string customIdentifierSeparator = null)
         {
             // If no row matches the Pk, an empty string is returned.
             var readableIdentifier = "";
@@ -651,7 +651,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
                 // The date always comes first. Each part that has a code adds its own trailing " -
                 // " separator.
-                readableIdentifier += DateTimeUtils.FormatDateTime(hours.StartTime, DateTimeUtils.DateTimeFormat.DateDisplay);
+                readableIdentifier += DateTimeUtils.FormatDateTime(hours.StartTime, DateTimeUtils.DateTimeFormat.ShortDate);
                 readableIdentifier += dash;
 
                 // A part is only added when its code is not null. A code whose lookup finds no

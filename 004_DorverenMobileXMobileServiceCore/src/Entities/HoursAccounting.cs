@@ -39,13 +39,13 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             // Changing any of these fields changes the derived key, so set them all before the
             // entity is written or read by Pk.
             get { return GetValue<string>() ?? string.Format("{0}{6}{1}{6}{2}{6}{3}{6}{4}{6}{5}", ServiceOrderCode, ActivityLineNumber, ServiceEngineerId, Year, Period, HoursAccountingLineNumber, PKS); }
-            set { SetValue<string, ServiceOrder>(value); }
+            set { SetValue<string, ServiceOrder>(nameof(Pk), value); }
         }
 
         /// <summary>
         /// Foreign key to the ServiceOrder entity.
         /// </summary>
-        [MaxLength(9), Indexed("HoursAccounting_LogicalKey", Order = 1, Unique = true)]
+        [MaxLength(9), Indexed("HoursAccounting_LogicalKey", 1, Unique = true)]
         public string ServiceOrderCode
         {
             get { return GetValue<string>(); }
@@ -55,7 +55,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// <summary>
         /// Foreign key to the Activity entity. Logical key field.
         /// </summary>
-        [Indexed("HoursAccounting_LogicalKey", Order = 2, Unique = true)]
+        [Indexed("HoursAccounting_LogicalKey", 2, Unique = true)]
         public int ActivityLineNumber
         {
             get { return GetValue<int>(); }
@@ -65,7 +65,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// <summary>
         /// Foreign key to the Calendar entity. Logical key field.
         /// </summary>
-        [Indexed("HoursAccounting_LogicalKey", Order = 3, Unique = true)]
+        [Indexed("HoursAccounting_LogicalKey", 3, Unique = true)]
         public int? Year
         {
             get { return GetValue<int?>(); }
@@ -75,7 +75,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// <summary>
         /// Foreign key to the Calendar entity. Logical key field.
         /// </summary>
-        [Indexed("HoursAccounting_LogicalKey", Order = 4, Unique = true)]
+        [Indexed("HoursAccounting_LogicalKey", 4, Unique = true)]
         public int? Period
         {
             get { return GetValue<int?>(); }
@@ -85,7 +85,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// <summary>
         /// Foreign key to the Task entity. Logical key field.
         /// </summary>
-        [MaxLength(9), Indexed("HoursAccounting_LogicalKey", Order = 5, Unique = true)]
+        [MaxLength(9), Indexed("HoursAccounting_LogicalKey", 5, Unique = true)]
         public string ServiceEngineerId
         {
             get { return GetValue<string>(); }
@@ -95,7 +95,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// <summary>
         /// Tracking number of a single entry; the logical key field.
         /// </summary>
-        [Indexed("HoursAccounting_LogicalKey", Order = 6, Unique = true)]
+        [Indexed("HoursAccounting_LogicalKey", 6, Unique = true)]
         public int HoursAccountingLineNumber
         {
             get { return GetValue<int>(); }
@@ -433,7 +433,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 // A record counts as a new insert only while it is still in the Inserted state and
                 // has never been queued for upload. Once it has an UpSyncQueueId, it is sent as an
                 // update even if its local state is still Inserted.
-                if (tsh.State == UpdatableEntityState.Inserted && !tsh.UpSyncQueueId.HasValue)
+                if (tsh.State == UpdatableEntityState.New && !tsh.UpSyncQueueId.HasValue)
                 {
                     writeAction = WriteAction.Insert;
                 }
@@ -496,7 +496,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         {
             // The state is set before writing so the stored row is marked as a local insert, which
             // Submit and Delete both rely on.
-            State = UpdatableEntityState.Inserted;
+            State = UpdatableEntityState.New;
 
             var readableIdentifier = ServiceOrder.GetReadableIdentifier(connection, ServiceOrderCode);
             var activityReadableIdentifier = Activity.GetReadableIdentifier(connection, ServiceOrderCode, ActivityLineNumber);
@@ -538,7 +538,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 // The final flag is true when the record already exists on the server side, either
                 // because it did not start as a local insert or because a queue entry was sent or
                 // queued. A purely local, never-sent insert passes false.
-                rv = connection.Delete<HoursAccounting, History>(nameof(HoursAccounting), hoursAccount.Pk, nameof(ServiceOrder), hoursAccount.ServiceOrderCode, readableIdentifier, activityReadableIdentifier, logicalKey, hoursAccount.State != UpdatableEntityState.Inserted || hoursAccount.HasBeenSynced);
+                rv = connection.Delete<HoursAccounting, History>(nameof(HoursAccounting), hoursAccount.Pk, nameof(ServiceOrder), hoursAccount.ServiceOrderCode, readableIdentifier, activityReadableIdentifier, logicalKey, hoursAccount.State != UpdatableEntityState.New || hoursAccount.HasBeenSynced);
             }
             return rv;
         }
@@ -613,7 +613,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                     // A travel record without a start time gets an empty label.
                     if (hoursAccounting.StartTime.HasValue)
                     {
-                        string travelText = hoursAccounting.StartTime.Value.GetDisplayDateTime(DateTimeUtils.DateTimeFormat.YearDateHoursMinutesSeconds);
+                        string travelText = hoursAccounting.StartTime.Value.GetDisplayDateTime(DateTimeUtils.DateTimeFormat.LongDateTime);
                         readableIdentifier = Model.ComposeEntityReadableIdentifierLine("Travel", travelText);
                     }
                 }
@@ -683,7 +683,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             public History()
             {
                 TimeStamp = DateTimeUtils.GetUtcNow();
-                Action = HistoryAction.Deleted;
+                Action = HistoryAction.Delete;
             }
 
             /// <summary>

@@ -55,7 +55,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             }
             set
             {
-                SetValue<string, Entities.ServiceOrder>(value);
+                SetValue<string, Entities.ServiceOrder>(nameof(Pk), value);
             }
         }
 
@@ -355,8 +355,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 var parameters = new List<dynamic>
                 {
                     inspectionPk,
-                    UpSyncTransportStatus.Processing.EnumToLnString(),
-                    UpSyncTransportStatus.Synced.EnumToLnString()
+                    UpSyncTransportStatus.Sent.EnumToLnString(),
+                    UpSyncTransportStatus.Success.EnumToLnString()
                 };
 
                 var list = connection.Query<InspectionDeleteModel>(query, parameters.ToArray()).ToList();
@@ -527,7 +527,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// By default the local change time is stamped with the current UTC time before writing;
         /// pass false to keep a time already set, for example when applying server data.
         /// </summary>
-        internal WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Merge, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
+        internal WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Update, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
         {
             if (autoUpdateLocalChangeTime)
             {

@@ -104,12 +104,12 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         {
             // A freshly inserted record counts as new and up to date, which later lets Delete
             // remove it physically if it was never synced.
-            State = UpdatableEntityState.NewAndUptodate;
+            State = UpdatableEntityState.New;
             string readableIdentifier = GetReadableIdentifier(connection);
             return connection.Insert<Installation, History>(this, readableIdentifier);
         }
 
-        public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.None, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
+        public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
         {
             // Submit passes false here so queuing an upload does not move LocalChangeTime past the
             // queue entry it is compared with.
@@ -138,7 +138,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 string readableIdentifier = entity.GetReadableIdentifier(connection);
                 // The row is only removed physically while it is still new and no queue entry
                 // reached FAILED or RECEIVED; otherwise the delete is recorded as a change.
-                deleteResult = connection.Delete<Installation, History>("Installation", entity.Pk, "InstallationGroup", entity.InstallationGroupCode, readableIdentifier, doPhysically: entity.State == UpdatableEntityState.NewAndUptodate && !entity.HasBeenSynced);
+                deleteResult = connection.Delete<Installation, History>("Installation", entity.Pk, "InstallationGroup", entity.InstallationGroupCode, readableIdentifier, doPhysically: entity.State == UpdatableEntityState.New && !entity.HasBeenSynced);
             }
             return deleteResult;
         }
@@ -156,7 +156,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 // A record already known to the server, or already holding a queue entry, is
                 // written as an update so the existing queue entry is reused instead of
                 // duplicated.
-                var writeAction = record.State != UpdatableEntityState.NewAndUptodate || record.UpSyncQueueId.HasValue ? WriteAction.Update : WriteAction.Write;
+                var writeAction = record.State != UpdatableEntityState.New || record.UpSyncQueueId.HasValue ? WriteAction.Update : WriteAction.Default;
                 record.Save(connection, writeAction, true, false, true);
             }
             // The event is only published when at least one record was queued.
@@ -214,7 +214,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 LEFT JOIN UpSyncQueue AS USQ ON INS.Pk = USQ.EntityPk
                 WHERE INS.Pk = ?1
                 GROUP BY INS.Pk";
-                return connection.Query<InstallationDeleteModel>(query, new object[] { installationPk, UpSyncTransportStatus.FAILED.EnumToLnString(), UpSyncTransportStatus.RECEIVED.EnumToLnString() }).ToList();
+                return connection.Query<InstallationDeleteModel>(query, new object[] { installationPk, UpSyncTransportStatus.Error.EnumToLnString(), UpSyncTransportStatus.Queued.EnumToLnString() }).ToList();
             }
         }
 
@@ -299,7 +299,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             public History()
             {
                 TimeStamp = DateTimeUtils.GetUtcNow();
-                Action = HistoryAction.Modified;
+                Action = HistoryAction.Update;
             }
 
             /// <summary>

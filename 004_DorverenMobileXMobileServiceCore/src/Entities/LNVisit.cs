@@ -144,7 +144,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         {
             // A new visit starts out Dirty so that the submit logic treats it as a record that has
             // not been uploaded yet.
-            State = UpdatableEntityState.Dirty;
+            State = UpdatableEntityState.Edited;
 
             var readableIdentifier = ServiceOrder.GetReadableIdentifier(connection, ServiceOrderCode);
             return connection.Insert<LNVisit, History>(this, readableIdentifier);

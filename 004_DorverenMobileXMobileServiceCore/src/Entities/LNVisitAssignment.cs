@@ -92,8 +92,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             {
                 // A record counts as new only if it is Dirty and has never been queued. New
                 // records are created on the server, and all others are sent as modifications.
-                WriteAction writeAction = (e.State == UpdatableEntityState.Dirty && e.UpSyncQueueId == null ? WriteAction.CreateOrModify : WriteAction.Modify);
-                if (writeAction == WriteAction.CreateOrModify)
+                WriteAction writeAction = (e.State == UpdatableEntityState.Edited && e.UpSyncQueueId == null ? WriteAction.Default : WriteAction.Update);
+                if (writeAction == WriteAction.Default)
                 {
                     // A new assignment is queued as a child of its visit's queue entry. That entry
                     // is found by service order and visit line number.
@@ -139,7 +139,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 SQL_SELECT += " LIMIT 1 ";
             }
             // The entity argument is never used, so every qualifying record is submitted.
-            return connection.Query<LNVisitAssignment>(SQL_SELECT, EnumToLnString(LNVisitStatus.Finalized));
+            return connection.Query<LNVisitAssignment>(SQL_SELECT, Utils.EnumToLnString(LNVisitStatus.Finalized));
         }
 
         #endregion

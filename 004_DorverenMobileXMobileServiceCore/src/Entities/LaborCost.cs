@@ -28,7 +28,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             }
             set
             {
-                SetValue<string, Entities.ServiceOrder>(value);
+                SetValue<string, Entities.ServiceOrder>(nameof(Pk), value);
             }
         }
 

@@ -733,7 +733,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				// The flag is true unless the line is locally added and none of its queue entries
 				// has reached ValidationError or Synchronized. Undo passes false in the same
 				// place. The result is null when no line has the given Pk.
-				result = connection.Delete<MaterialCost, History>("MaterialCost", serviceOrderDeleteModel.Pk, "ServiceOrder", serviceOrderDeleteModel.ServiceOrderCode, name, readableIdentifierActivity, ident, (serviceOrderDeleteModel.State != UpdatableEntityState.Added || serviceOrderDeleteModel.HasBeenSynced), false);
+				result = connection.Delete<MaterialCost, History>("MaterialCost", serviceOrderDeleteModel.Pk, "ServiceOrder", serviceOrderDeleteModel.ServiceOrderCode, name, readableIdentifierActivity, ident, (serviceOrderDeleteModel.State != UpdatableEntityState.New || serviceOrderDeleteModel.HasBeenSynced), false);
 			}
 			return result;
 		}
@@ -764,7 +764,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			{
 				// The callback always returns true, so every allowed candidate is tried even after
 				// a failed save.
-				if (item.Save(connection, writeAction, true).WriteState == WriteState.Success)
+				if (item.Save(connection, writeAction, true).WriteState == WriteState.Written)
 				{
 					// Set ToChangeQuantityValue to 0 to avoid sending the value to the server again
 					item.ToChangeQuantityValue = 0.0;
@@ -808,7 +808,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			{
 				// Insert is chosen only for a locally added line that has never been queued. Any
 				// line with a queue entry is sent as an update.
-				WriteAction actionType = ((item.State == UpdatableEntityState.Added && item.UpSyncQueueId == null) ? WriteAction.Insert : WriteAction.Update);
+				WriteAction actionType = ((item.State == UpdatableEntityState.New && item.UpSyncQueueId == null) ? WriteAction.Insert : WriteAction.Update);
 				// A line with no queue entry yet restarts its running total at zero, so its first
 				// upload carries only this change.
 				if (item.UpSyncQueueId == null)
@@ -824,7 +824,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
 				bool allow = true;
 				// Skip added records that are not on order and have no quantity to change
-				if (item.Source != MaterialCostSource.OnOrder && item.State == UpdatableEntityState.Added
+				if (item.Source != MaterialCostSource.OnOrder && item.State == UpdatableEntityState.New
 					&& (item.ToChangeQuantityValue == null || item.ToChangeQuantityValue == 0.0))
 				{
 					// Held-back lines are not saved, so they keep matching the submit query and
@@ -1114,7 +1114,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				// line has ValidationError or Synchronized status, and false when the line has no
 				// queue entry.
 				var materialCostQuery = "SELECT DISTINCT MCT.* , MAX(USQ.TransportStatus IS NOT NULL AND (USQ.TransportStatus = ?2 OR USQ.TransportStatus = ?3)) AS HasBeenSynced FROM MaterialCost AS MCT LEFT JOIN UpSyncQueue AS USQ ON MCT.Pk = USQ.EntityPk WHERE MCT.Pk = ?1 GROUP BY MCT.Pk";
-				return connection.Query<MaterialCostDeleteModel>(materialCostQuery, materialCostPk, Utils.EnumToLnString(UpSyncTransportStatus.ValidationError), Utils.EnumToLnString(UpSyncTransportStatus.Synchronized)).ToList();
+				return connection.Query<MaterialCostDeleteModel>(materialCostQuery, materialCostPk, Utils.EnumToLnString(UpSyncTransportStatus.Error), Utils.EnumToLnString(UpSyncTransportStatus.Success)).ToList();
 			}
 		}
 

@@ -35,7 +35,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 WarehouseCode, ItemCode, OrderOriginString, OrderNumber, OrderLineNumber, OrderLineSequenceNumber);
             // The setter passes ServiceOrder as the second type argument, so changing it affects
             // how this key is stored.
-            set => SetValue<string, ServiceOrder>(value);
+            set => SetValue<string, ServiceOrder>(nameof(Pk), value);
         }
 
         /// <summary>

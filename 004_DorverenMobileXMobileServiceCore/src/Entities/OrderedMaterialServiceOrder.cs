@@ -32,7 +32,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 ServiceOrderCode, ActivityLineNumber, MaterialCostLineNumber, MaterialCostLineSequenceNumber);
             // The setter passes ServiceOrder as the second type argument, so changing it affects
             // how this key is stored.
-            set => SetValue<string, ServiceOrder>(value);
+            set => SetValue<string, ServiceOrder>(nameof(Pk), value);
         }
 
         /// <summary>

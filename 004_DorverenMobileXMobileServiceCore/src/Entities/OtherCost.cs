@@ -258,7 +258,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 nameof(OtherCost), item.Pk, nameof(ServiceOrder), item.ServiceOrderCode,
                 parentReadableIdentifier: soReadableIdentifier, readableIdentifier: readableIdentifier,
                 activityReadableIdentifier: activityReadableIdentifier,
-                hasBeenSynced: item.State != UpdatableEntityState.Created || item.HasBeenSynced);
+                hasBeenSynced: item.State != UpdatableEntityState.New || item.HasBeenSynced);
 
             return retVal;
         }
@@ -330,7 +330,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             var items = SubmitQuery(connection, entity);
             foreach (var item in items)
             {
-                var writeAction = item.State == UpdatableEntityState.Created && item.UpSyncQueueId == null
+                var writeAction = item.State == UpdatableEntityState.New && item.UpSyncQueueId == null
                     ? WriteAction.Insert
                     : WriteAction.Update;
 
@@ -376,17 +376,17 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
         public WriteResult Insert(IDataConnection connection)
         {
-            State = UpdatableEntityState.Created;
+            State = UpdatableEntityState.New;
             string readableIdentifier = ServiceOrder.GetReadableIdentifier(connection, ServiceOrderCode);
             string activityReadableIdentifier =
                 Activity.GetReadableIdentifier(connection, ServiceOrderCode, ActivityLineNumber);
 
             WriteResult retVal = connection.Insert<OtherCost, History>(this, readableIdentifier,
-                activityReadableIdentifier, WriteAction.None);
+                activityReadableIdentifier, WriteAction.Default);
             return retVal;
         }
 
-        internal WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.None, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
+        internal WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
         {
             if (autoUpdateLocalChangeTime)
             {
@@ -423,7 +423,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
         public static string GetReadableIdentifier(IDataConnection dataConnection,
             string serviceOrderCode, int activityLineNumber, int otherCostLineNumber,
-            ReadableIdentifierType layout = ReadableIdentifierType.Full, string customIdentifierSeparator = null)
+            ReadableIdentifierType layout = ReadableIdentifierType.CodeAndDescription, string customIdentifierSeparator = null)
         {
             string result = "";
 
@@ -468,8 +468,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                                      "WHERE OCT.Pk = ?1 " +
                                      "GROUP BY OCT.Pk";
                 return connection.Query<OtherCostDeleteModel>(query, otherCostPk,
-                        Utils.EnumToLnString(UpSyncTransportStatus.Failed),
-                        Utils.EnumToLnString(UpSyncTransportStatus.Transported))
+                        Utils.EnumToLnString(UpSyncTransportStatus.Error),
+                        Utils.EnumToLnString(UpSyncTransportStatus.Success))
                     .ToList();
             }
         }
@@ -517,7 +517,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             public History()
             {
                 TimeStamp = DateTimeUtils.GetUtcNow();
-                Action = HistoryAction.Deleted;
+                Action = HistoryAction.Delete;
             }
 
             #region Properties

@@ -185,7 +185,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                         // Builds a new LnQuantity from the current one with only the amount
                         // replaced, then signals the change by hand because Quantity is replaced
                         // rather than edited.
-                        Quantity = new LnQuantity(Quantity, quantity: value, displayFormat:null, unit:null);
+                        Quantity = new LnQuantity(Quantity, value: value, displayFormat:null, unit:null);
                         this.RaisePropertyChanged("QuantityValue");                  
                 }
             }
@@ -209,7 +209,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 if (value != null || Quantity != null)
                 {
                     // Same pattern as QuantityValue, with only the unit replaced.
-                    Quantity = new LnQuantity(Quantity, unit: value, displayFormat: null, quantity:null);
+                    Quantity = new LnQuantity(Quantity, unit: value, displayFormat: null, value: null);
                     this.RaisePropertyChanged("QuantityUnitCode");
                 }
             }
@@ -233,7 +233,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 if (value != null || Quantity != null)
                 {
                     // Same pattern as QuantityValue, with only the display format replaced.
-                    Quantity = new LnQuantity(Quantity, displayFormat: value, unit: null, quantity:null);
+                    Quantity = new LnQuantity(Quantity, displayFormat: value, unit: null, value: null);
                     this.RaisePropertyChanged("QuantityDisplayFormat");
                 }
             }
@@ -337,7 +337,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             return connection.Insert<PhysicalBreakdown, PhysicalBreakdown.History>(this, readableIdentifier);
         }
 
-        public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Local, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
+        public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
         {
             // Submit passes false so that a queued save keeps the user's change time. Otherwise
             // SubmitQuery would keep seeing the row as changed.
@@ -399,7 +399,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 else
                 {
                     // Entity should be Inserted
-                    action = WriteAction.New;
+                    action = WriteAction.Insert;
                 }
                 // updateUpSyncQueue queues the upload, and clearDirtyFields resets change tracking
                 // after the save.
@@ -471,7 +471,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                     + " LEFT JOIN UpSyncQueue AS USQ ON PBR.Pk = USQ.EntityPk"
                     + " WHERE PBR.Pk = ?1"
                     + " GROUP BY PBR.Pk";
-                return connection.Query<PhysicalBreakdownDeleteModel>(query, physicalBreakdownPk, Utils.EnumToLnString(UpSyncTransportStatus.Successful), Utils.EnumToLnString(UpSyncTransportStatus.ExportedByUser)).ToList();
+                return connection.Query<PhysicalBreakdownDeleteModel>(query, physicalBreakdownPk, Utils.EnumToLnString(UpSyncTransportStatus.Success), Utils.EnumToLnString(UpSyncTransportStatus.Ignore)).ToList();
 
             }
         }
@@ -537,7 +537,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
         public override String GetReadableIdentifier(IDataConnection connection)
         {
-            return GetReadableIdentifier(connection, ReadableIdentifierType.Basic, null);
+            return GetReadableIdentifier(connection, ReadableIdentifierType.Code, null);
         }
 
         /// <summary>
@@ -545,7 +545,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// </summary>
         /// <param name="dataConnection">the dataconnection</param>
         /// <param name="layout">in the basic readable identifier basic commonlabel is shown in opposit to Descriptive with the translated label</param>
-        public String GetReadableIdentifier(IDataConnection dataConnection, ReadableIdentifierType layout = ReadableIdentifierType.Basic, String customIdentifierSeparator = null)
+        public String GetReadableIdentifier(IDataConnection dataConnection, ReadableIdentifierType layout = ReadableIdentifierType.Code, String customIdentifierSeparator = null)
         {
             PhysicalBreakdownReadableIdentifier physicalBreakdownReadableIdentifierDetail =
                 PhysicalBreakdownReadableIdentifier.GetPhysicalBreakdown(dataConnection,
@@ -592,7 +592,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             {
                 // Each history row defaults to the current UTC time and an Insert action.
                 TimeStamp = DateTimeUtils.GetUtcNow();
-                Action = HistoryAction.Insert;
+                Action = HistoryAction.New;
             }
 
             [PrimaryKey, AutoIncrement]

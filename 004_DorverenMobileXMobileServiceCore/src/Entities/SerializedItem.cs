@@ -214,10 +214,10 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             (
                 this,
                 readableIdentifier, null,
-                WriteAction.Create, true, false, !LocalChangeTime.HasValue, true);
+                WriteAction.Insert, true, false, !LocalChangeTime.HasValue, true);
         }
 
-        public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Edit,
+        public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Update,
             bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
         {
 
@@ -304,8 +304,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
                 return
                     connection.Query<SerializedItemDeleteModel>(sqlCommand, serializedItemPk,
-                        UpSyncTransportStatus.WaitToPost.EnumToLnString(),
-                        UpSyncTransportStatus.StageRead.EnumToLnString()).ToList();
+                        UpSyncTransportStatus.Waiting.EnumToLnString(),
+                        UpSyncTransportStatus.Queued.EnumToLnString()).ToList();
             }
         }
 
@@ -356,11 +356,11 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
         public override string GetReadableIdentifier(IDataConnection connection)
         {
-            return GetReadableIdentifier(connection, ReadableIdentifierType.Id, null);
+            return GetReadableIdentifier(connection, ReadableIdentifierType.Code, null);
 
         }
 
-        public string GetReadableIdentifier(IDataConnection dataConnection, ReadableIdentifierType layout = ReadableIdentifierType.Id, string customIdentifierSeparator = null)
+        public string GetReadableIdentifier(IDataConnection dataConnection, ReadableIdentifierType layout = ReadableIdentifierType.Code, string customIdentifierSeparator = null)
         {
             SerializedItemReadableIdentifier serializedItemReadableIdentifier =
                     SerializedItemReadableIdentifier.GetSerializedItem(dataConnection, this);
@@ -464,7 +464,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             public History()
             {
                 TimeStamp = DateTimeUtils.GetUtcNow();
-                Action = HistoryAction.Auto;
+                Action = HistoryAction.Unknown;
             }
 
             /// <summary>

@@ -22,7 +22,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities {
 		/// When no key has been stored, it is built from WarehouseCode, the Entity.PKS separator
 		/// and ItemCode, so both codes must be set before the row is inserted or looked up.
 		/// </summary>
-		[PrimaryKey, MaxLength(255)] public override string Pk { get => GetValue<string>() ?? $"{WarehouseCode}{Entity.PKS}{ItemCode}"; set => SetValue<string, ServiceInventoryOrder>(value); }
+		[PrimaryKey, MaxLength(255)] public override string Pk { get => GetValue<string>() ?? $"{WarehouseCode}{Entity.PKS}{ItemCode}"; set => SetValue<string, ServiceInventoryOrder>(nameof(Pk), value); }
 
 		[MaxLength(6)] public string WarehouseCode { get => GetValue<string>(); set => SetValue(value); }
 		[MaxLength(47)] public string ItemCode { get => GetValue<string>(); set => SetValue(value); }
@@ -56,12 +56,12 @@ namespace Dorveren.MobileX.MobileService.Core.Entities {
 		}
 
 		public WriteResult Insert(IDataConnection connection) {
-			State = UpdatableEntityState.NEW;
-			var readableIdentifier = ServiceOrder.GetReadableIdentifier(connection, WarehouseCode, ReadableIdentifierType.ReadableId);
+			State = UpdatableEntityState.New;
+			var readableIdentifier = ServiceOrder.GetReadableIdentifier(connection, WarehouseCode, ReadableIdentifierType.Code);
 			return connection.Insert<ServiceInventoryOrder, ServiceInventoryOrder.History>(this, readableIdentifier);
 		}
 
-		public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Save, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false, bool clearLocalChangeTime = false, int? transactionId = null) {
+		public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false, bool clearLocalChangeTime = false, int? transactionId = null) {
 			if (autoUpdateLocalChangeTime) {
 				LocalChangeTime = DateTime.UtcNow;
 			}
@@ -91,7 +91,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities {
 					const string parameter = "";
 					// The last argument is true only for rows that are not NEW, since the synced
 					// case was handled above.
-					deleteResult = connection.Delete<ServiceInventoryOrder, ServiceInventoryOrder.History>("ServiceInventoryOrder", deleteModel.Pk, "ServiceInventoryOrder", deleteModel.Pk, readableIdentifier, parameter, readableIdentifier, deleteModel.State != UpdatableEntityState.NEW || deleteModel.HasBeenSynced);
+					deleteResult = connection.Delete<ServiceInventoryOrder, ServiceInventoryOrder.History>("ServiceInventoryOrder", deleteModel.Pk, "ServiceInventoryOrder", deleteModel.Pk, readableIdentifier, parameter, readableIdentifier, deleteModel.State != UpdatableEntityState.New || deleteModel.HasBeenSynced);
 				}
 			}
 
@@ -114,7 +114,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities {
 				// cumulative total; the second save clears dirty fields so the reset itself is not
 				// picked up as a new change.
 				serviceInventoryOrder.OrderedQuantityValue = 0;
-				serviceInventoryOrder.Save(connection,WriteAction.Save, false, false, true);
+				serviceInventoryOrder.Save(connection,WriteAction.Default, false, false, true);
 			}
 			// The submitted event is published only when at least one row was queued.
 			if (submitList.Count > 0) {
@@ -203,7 +203,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities {
 		
 		public override string GetReadableIdentifier(IDataConnection connection) 
 		{
-			return ServiceInventoryOrderReadableIdentifier.GetReadableIdentifier(connection, Pk, ReadableIdentifierType.ReadableId);
+			return ServiceInventoryOrderReadableIdentifier.GetReadableIdentifier(connection, Pk, ReadableIdentifierType.Code);
 		}
 
 		/// <summary>
@@ -265,7 +265,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities {
 							WHERE SIO.Pk = ?1
 							GROUP BY SIO.Pk";
 
-				return connection.Query<ServiceInventoryOrderDeleteModel>(sql, serviceInventoryOrderPk, UpSyncTransportStatus.None.EnumToLnString(), UpSyncTransportStatus.Sent.EnumToLnString()).ToList();
+				return connection.Query<ServiceInventoryOrderDeleteModel>(sql, serviceInventoryOrderPk, UpSyncTransportStatus.Waiting.EnumToLnString(), UpSyncTransportStatus.Sent.EnumToLnString()).ToList();
 			}
 		}
 		private class ServiceInventoryOrderReadableIdentifier : Model {
@@ -278,7 +278,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities {
 			/// Builds the warehouse and item parts, each followed by the divider, and returns an
 			/// empty string when the row does not exist.
 			/// </summary>
-			public static string GetReadableIdentifier(IDataConnection dataConnection, string pk, ReadableIdentifierType layout = ReadableIdentifierType.ReadableId, string customIdentifierSeparator = null) {
+			public static string GetReadableIdentifier(IDataConnection dataConnection, string pk, ReadableIdentifierType layout = ReadableIdentifierType.Code, string customIdentifierSeparator = null) {
 				string readableIdentifier = "";
 				var entity = GetServiceInventoryOrder(dataConnection, pk);
 				if (entity != null) {

@@ -47,14 +47,14 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
 		[SQLite.PrimaryKey]
 		[SQLite.MaxLength(255)]
-		public override string Pk { get => GetValue<string>() ?? this.ServiceOrderCode; set => SetValue<string, ServiceOrder>(value); }
+		public override string Pk { get => GetValue<string>() ?? this.ServiceOrderCode; set => SetValue<string, ServiceOrder>(nameof(Pk), value); }
 
 		[SQLite.MaxLength(MAX_SERVICE_ORDER_CODE_LENGTH)]
 		[SQLite.Indexed(Name = "ServiceOrder_LogicalKey", Order = 1, Unique = true)]
 		public string ServiceOrderCode
 		{
 			get => GetValue<string>();
-			set => SetValue<string, ServiceOrder>(value);
+			set => SetValue<string, ServiceOrder>(nameof(ServiceOrderCode), value);
 		}
 
 		[SQLite.Column("ServiceOrderStatus")]
@@ -165,7 +165,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				{
 					// The setter builds a new amount that takes the other parts from the old one.
 					// Only the value changes, and the new object raises the change event.
-					FixedPriceAmount = new LnAmount(FixedPriceAmount, amount: value);
+					FixedPriceAmount = new LnAmount(FixedPriceAmount, value: value);
 					RaisePropertyChanged();
 				}
 			}
@@ -206,7 +206,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			{
 				if (value != null || TaxAmount != null)
 				{
-					TaxAmount = new LnAmount(TaxAmount, amount: value);
+					TaxAmount = new LnAmount(TaxAmount, value: value);
 					RaisePropertyChanged();
 				}
 			}
@@ -314,7 +314,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 		{
 			// The order is marked as created before it is written, so it is later queued as a
 			// create rather than an update.
-			base.State = UpdatableEntityState.Created;
+			base.State = UpdatableEntityState.New;
 
 			string readableIdentifier = GetReadableIdentifier(connection, this.ServiceOrderCode);
 			GetReadableIdentifier(connection, this.ServiceOrderCode);
@@ -330,7 +330,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 		/// <param name="autoUpdateLocalChangeTime"> whether to update the modification time stamp </param>
 		/// <param name="clearDirtyFields"> whether to clear the _changeDictionary for all properties of the entity </param>
 		public WriteResult Save(IDataConnection connection,
-			WriteAction writeAction = WriteAction.Undefined,
+			WriteAction writeAction = WriteAction.Default,
 			bool updateUpSyncQueue = false,
 			bool autoUpdateLocalChangeTime = true,
 			bool clearDirtyFields = false,
@@ -369,11 +369,11 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			{
 				// An order counts as a new create only while it is in the Created state and has no
 				// queue entry. Every other order is re-queued as an update.
-				WriteAction writeAction = serviceOrder.State == UpdatableEntityState.Created && !serviceOrder.UpSyncQueueId.HasValue ? WriteAction.Create : WriteAction.Update;
+				WriteAction writeAction = serviceOrder.State == UpdatableEntityState.New && !serviceOrder.UpSyncQueueId.HasValue ? WriteAction.Insert : WriteAction.Update;
 
 				// New orders are not queued from here. HandleNewServiceOrderSubmit queues them
 				// together with their first activity and assignment.
-				if (writeAction == WriteAction.Create)
+				if (writeAction == WriteAction.Insert)
 				{
 					continue;
 				}
@@ -415,7 +415,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				// queue rows gets 0 through the LEFT JOIN.
 				string sql = @"SELECT DISTINCT SOR.* , MAX(USQ.TransportStatus IS NOT NULL AND (USQ.TransportStatus = ?2 OR USQ.TransportStatus = ?3)) AS HasBeenSynced FROM ServiceOrder AS SOR LEFT JOIN UpSyncQueue AS USQ ON USQ.EntityPk = SOR.Pk WHERE SOR.Pk = ?1 GROUP BY SOR.Pk";
 
-				return connection.Query<ServiceOrderDeleteModel>(sql, serviceOrderPk, EnumToLnString(UpSyncTransportStatus.Error), EnumToLnString(UpSyncTransportStatus.ErrorsOnSend)).ToList();
+				return connection.Query<ServiceOrderDeleteModel>(sql, serviceOrderPk, Utils.EnumToLnString(UpSyncTransportStatus.Error), Utils.EnumToLnString(UpSyncTransportStatus.Error)).ToList();
 			}
 		}
 
@@ -461,7 +461,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 		/// <param name="customIdentifierSeparator"> A custom string between the parts of the identifier </param>
 		/// <returns> A human-readable string </returns>
 		public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode,
-			ReadableIdentifierType layout = ReadableIdentifierType.Default, string customIdentifierSeparator = null)
+			ReadableIdentifierType layout = ReadableIdentifierType.Undefined, string customIdentifierSeparator = null)
 		{
 			ServiceOrderReadableIdentifier serviceOrder = ServiceOrderReadableIdentifier.GetServiceOrder(dataConnection, serviceOrderCode);
 
@@ -516,7 +516,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
 			// Only orders created on the device take part in the combined create upload. Orders
 			// that came from the server return here.
-			if (serviceOrder.State != UpdatableEntityState.Created)
+			if (serviceOrder.State != UpdatableEntityState.New)
 			{
 				return;
 			}
@@ -536,11 +536,11 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
 				// Looks up the Created-state queue entry for this order by code, so the result
 				// does not rely on the stored queue id alone.
-				soUpSyncQueue = connection.Query<UpSyncQueue>(soUpSyncQueueSql, serviceOrderCode, typeof(ServiceOrder).Name, EnumToLnString(UpdatableEntityState.Created)).FirstOrDefault();
+				soUpSyncQueue = connection.Query<UpSyncQueue>(soUpSyncQueueSql, serviceOrderCode, typeof(ServiceOrder).Name, Utils.EnumToLnString(UpdatableEntityState.New)).FirstOrDefault();
 
 				if (soUpSyncQueue != null)
 				{
-					soUpSyncQueueErrored = soUpSyncQueue.TransportStatus == UpSyncTransportStatus.Error || soUpSyncQueue.TransportStatus == UpSyncTransportStatus.ErrorsOnSend;
+					soUpSyncQueueErrored = soUpSyncQueue.TransportStatus == UpSyncTransportStatus.Error || soUpSyncQueue.TransportStatus == UpSyncTransportStatus.Error;
 				}
 			}
 
@@ -601,7 +601,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
 				// Create with upload, no change-time update and cleared dirty fields. The
 				// processor embeds the activity XML in the order's payload.
-				serviceOrder.Save(connection, WriteAction.Create, true, false, true, NewServiceOrderCustomXmlProcessor);
+				serviceOrder.Save(connection, WriteAction.Insert, true, false, true, NewServiceOrderCustomXmlProcessor);
 
 				// The activity and assignment entries are re-parented under the order's new queue
 				// entry so that they upload as its children.
@@ -647,9 +647,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 						"WHERE ACT.ServiceOrderCode = ?1 AND ACT.State = ?2 AND ACT.ActivityLineNumber <> -1 AND USQ.Entity = ?3 AND USQ.UpdatableEntityState = ?4 " +
 						"AND (USQ.TransportStatus <> ?5 AND USQ.TransportStatus <> ?6) ORDER BY ACT.ActivityLineNumber LIMIT 1";
 
-			return connection.Query<UpSyncQueue>(sql, serviceOrderCode, EnumToLnString(UpdatableEntityState.Created),
-				nameof(Activity), EnumToLnString(UpdatableEntityState.Created), EnumToLnString(UpSyncTransportStatus.Error),
-				EnumToLnString(UpSyncTransportStatus.ErrorsOnSend)).FirstOrDefault();
+			return connection.Query<UpSyncQueue>(sql, serviceOrderCode, Utils.EnumToLnString(UpdatableEntityState.New),
+				nameof(Activity), Utils.EnumToLnString(UpdatableEntityState.New), Utils.EnumToLnString(UpSyncTransportStatus.Error),
+				Utils.EnumToLnString(UpSyncTransportStatus.Error)).FirstOrDefault();
 		}
 
 		private static UpSyncQueue GetFirstNewAssignmentUpSyncQueue(IDataConnection connection, string serviceOrderCode, int activityLineNumber)
@@ -660,9 +660,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 						"WHERE ASS.ServiceOrderCode = ?1 AND ASS.ActivityLineNumber = ?2 AND ASS.State = ?3 AND ASS.AssignmentLineNumber <> -1 AND USQ.Entity = ?4 AND USQ.UpdatableEntityState = ?5 " +
 						"AND USQ.TransportStatus IS NOT NULL AND (USQ.TransportStatus <> ?6 AND USQ.TransportStatus <> ?7) ORDER BY ASS.AssignmentLineNumber LIMIT 1";
 
-			return connection.Query<UpSyncQueue>(sql, serviceOrderCode, activityLineNumber, EnumToLnString(UpdatableEntityState.Created),
-				nameof(Assignment), EnumToLnString(UpdatableEntityState.Created), EnumToLnString(UpSyncTransportStatus.Error),
-				EnumToLnString(UpSyncTransportStatus.ErrorsOnSend)).FirstOrDefault();
+			return connection.Query<UpSyncQueue>(sql, serviceOrderCode, activityLineNumber, Utils.EnumToLnString(UpdatableEntityState.New),
+				nameof(Assignment), Utils.EnumToLnString(UpdatableEntityState.New), Utils.EnumToLnString(UpSyncTransportStatus.Error),
+				Utils.EnumToLnString(UpSyncTransportStatus.Error)).FirstOrDefault();
 		}
 
 		private class ServiceOrderReadableIdentifier : Model
@@ -960,7 +960,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			// KeepLocal. In that case the history is removed under the local code that was written
 			// when the order was created.
 			const string translationQuery = @"SELECT * FROM AutoLogicalKeyTranslation WHERE EntityType = ?1 AND RemoteObjectPk = ?2 AND State <> ?3";
-			var translation = connection.Query<AutoLogicalKeyTranslation>(translationQuery, nameof(ServiceOrder), objectPk, EnumToLnString(LocalRemoteKeyState.KeepLocal)).FirstOrDefault();
+			var translation = connection.Query<AutoLogicalKeyTranslation>(translationQuery, nameof(ServiceOrder), objectPk, Utils.EnumToLnString(LocalRemoteKeyState.KeepLocal)).FirstOrDefault();
 			if (translation != null)
 			{
 				serviceOrderCode = translation.ObjectPk;

@@ -419,7 +419,7 @@ namespace Dorveren.MobileX.MobileService.Core.Migration
         {
             // Always FieldService, whatever was assigned before, which keeps every step in the
             // list tied to the field-service database.
-            get { return DatabaseType.FieldService; }
+            get { return DatabaseType.AppSpecific; }
             // Assignments are discarded, so setting this property has no effect on the getter or
             // on the steps built above.
             set { }

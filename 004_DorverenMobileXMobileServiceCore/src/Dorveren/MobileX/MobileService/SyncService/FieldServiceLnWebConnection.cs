@@ -98,7 +98,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
 						AppCore.CompanyPreferences.BackendServiceEngineerId != initializationResult.ServiceEngineerId)
 					{
 						initializationResult.InitializeDataParametersResult = InitializeDataParameters.InitializeDataParametersResultType.IncompatibleWithBackendDownSyncQueue;
-						initializationResult.FieldServiceDataParametersResult = InitializeDataParameters.FieldServiceDataParametersResultType.ServiceEngineerChanged;
+						initializationResult.FieldServiceDataParametersResult = InitializeDataParameters.FieldServiceDataParametersResultType.ChangedServiceEngineer;
 						initializationResult.Message = CommonAppCore.MessageDictionary["ServiceEngineerHasChanged", initializationResult.ServiceEngineerId, AppCore.CompanyPreferences.BackendServiceEngineerId] + Environment.NewLine + CommonAppCore.LabelDictionary["SyncOnlyInitialLoadIsPossible", "SyncServiceStatus"].LabelText;
 					}
 

@@ -165,7 +165,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                     // The job is rejected when the request fails, and also when it succeeds
                     // without a DataArea. The failure message is passed on with the status.
                     if (bdeResponse.IsSuccess && bdeResponse.QueryResponse.DataArea != null)
-                        s.Status = SyncServiceStatus.OK;
+                        s.Status = SyncServiceStatus.Success;
                     else
                     {
                         s.Status = SyncServiceStatus.Rejected;
@@ -214,7 +214,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(ServiceOrder).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "ServiceOrderId:ServiceOrderCode:(AutoLogicalKey)"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "ServiceOrderId:ServiceOrderCode:(AutoLogicalKey)"),
                 DocumentTypeTemplates = new List<DocumentTypeTemplate>
                 {
                     DocumentTypeTemplate.CreateTemplate(_documentTypeTemplates, DocumentBusinessObjectType.ServiceOrder.EnumToLnString(), new TableFields("ServiceOrderId:ServiceOrderCode")),
@@ -273,7 +273,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                         // Visit rows take their parent order key from the enclosing ServiceOrder
                         // level. The visit report file is downloaded in post-processing.
                         TableName = typeof(LNVisit).Name,
-                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "VisitLineNumber:(AutoLogicalKey)"),
+                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "VisitLineNumber:(AutoLogicalKey)"),
                         TableFields =  new TableFields(
                             "Pk:(PrimaryKey)",
                             "ServiceOrderId:ServiceOrderCode:(ParentKey)",
@@ -294,7 +294,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                 // Visit assignments are keyed by the order code and the visit line
                                 // number inherited from their parents, plus their own line number.
                                 TableName = typeof(LNVisitAssignment).Name,
-                                PrimaryKeys = new TableFields(Field.KeyType.Logical, "AssignmentLineNumber"),
+                                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "AssignmentLineNumber"),
                                 TableFields =  new TableFields(
                                     "Pk:(PrimaryKey)",
                                     "ServiceOrderId:ServiceOrderCode:(ParentKey)",
@@ -307,7 +307,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                     new XmlParseJobTemplate
                     {
                         TableName = typeof(Activity).Name,
-                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "ActivityLineNumber:(AutoLogicalKey)"),
+                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "ActivityLineNumber:(AutoLogicalKey)"),
                         DocumentTypeTemplates = new List<DocumentTypeTemplate>
                         {
                             DocumentTypeTemplate.CreateTemplate(_documentTypeTemplates, DocumentBusinessObjectType.ServiceOrderActivity.EnumToLnString(), new TableFields("ServiceOrderId:ServiceOrderCode", "ActivityLineNumber")),
@@ -372,7 +372,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                 // BeforeUpdateCallback lets Assignment adjust an existing row
                                 // before the parser updates it.
                                 TableName = typeof(Assignment).Name,
-                                PrimaryKeys = new TableFields(Field.KeyType.Logical, "AssignmentLineNumber:(AutoLogicalKey)"),
+                                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "AssignmentLineNumber:(AutoLogicalKey)"),
                                 TableFields = new TableFields(
                                     "Pk:(PrimaryKey)",
                                     "ServiceOrderId:ServiceOrderCode:(ParentKey)",
@@ -404,7 +404,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                             new XmlParseJobTemplate
                             {
                                 TableName = typeof(HoursAccounting).Name,
-                                PrimaryKeys = new TableFields(Field.KeyType.Logical, "ServiceEngineer:ServiceEngineerId", "Year", "Period", "HoursAccountingLineNumber:(AutoLogicalKey)"),
+                                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "ServiceEngineer:ServiceEngineerId", "Year", "Period", "HoursAccountingLineNumber:(AutoLogicalKey)"),
                                 TableFields = new TableFields(
                                     "Pk:(PrimaryKey)",
                                     "ServiceOrderId:ServiceOrderCode:(ParentKey)",
@@ -438,7 +438,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                             new XmlParseJobTemplate
                             {
                                 TableName = typeof(LaborCost).Name,
-                                PrimaryKeys = new TableFields(Field.KeyType.Logical, "LaborLineNumber:(AutoLogicalKey)"),
+                                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "LaborLineNumber:(AutoLogicalKey)"),
                                 TableFields = new TableFields(
                                     "Pk:(PrimaryKey)",
                                     "ServiceOrderId:ServiceOrderCode:(ParentKey)",
@@ -464,7 +464,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                             new XmlParseJobTemplate
                             {
                                 TableName = typeof(Inspection).Name,
-                                PrimaryKeys = new TableFields(Field.KeyType.Logical, "InspectionGuid:(AutoLogicalKey)"),
+                                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "InspectionGuid:(AutoLogicalKey)"),
                                 ImageSizes = new List<SizeInt> { new SizeInt(80, 80) },
                                 DocumentTypeTemplates = new List<DocumentTypeTemplate>
                                 {
@@ -495,7 +495,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                             new XmlParseJobTemplate
                             {
                                 TableName = typeof(OtherCost).Name,
-                                PrimaryKeys = new TableFields(Field.KeyType.Logical, "OtherLineNumber:OtherCostLineNumber:(AutoLogicalKey)"),
+                                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "OtherLineNumber:OtherCostLineNumber:(AutoLogicalKey)"),
                                 TableFields = new TableFields(
                                     "Pk:(PrimaryKey)",
                                     "ServiceOrderId:ServiceOrderCode:(ParentKey)",
@@ -535,7 +535,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                             new XmlParseJobTemplate
                             {
                                 TableName = typeof(MaterialCost).Name,
-                                PrimaryKeys = new TableFields(Field.KeyType.Logical, "MaterialLineNumber:MaterialCostLineNumber:(AutoLogicalKey)"),
+                                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "MaterialLineNumber:MaterialCostLineNumber:(AutoLogicalKey)"),
                                 TableFields = new TableFields(
                                     "Pk:(PrimaryKey)",
                                     "ServiceOrderId:ServiceOrderCode:(ParentKey)",
@@ -594,7 +594,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                         // activity and material line.
                                         TableName = typeof(OrderedMaterialServiceOrder).Name,
                                         XmlElementName = "RelatedMaterialOrderLine",
-                                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "MaterialLineSequenceNumber"),
+                                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "MaterialLineSequenceNumber"),
                                         TableFields = new TableFields(
                                             "Pk:(PrimaryKey)",
                                             "ServiceOrderId:ServiceOrderCode:(ParentKey)",
@@ -631,7 +631,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                             {
                                 TableName = typeof(ActivityNote).Name,
                                 XmlElementName = "Note",
-                                PrimaryKeys = new TableFields(Field.KeyType.Logical, "BusinessObjectDetailReference", "NoteLineNumber:(AutoLogicalKey)"),
+                                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "BusinessObjectDetailReference", "NoteLineNumber:(AutoLogicalKey)"),
                                 TableFields = new TableFields(
                                     "Pk:(PrimaryKey)",
                                     "ServiceOrderId:ServiceOrderCode:(ParentKey)",
@@ -751,7 +751,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             serialHistoryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(serialHistoryJobTemplate.BdeName)
             {
                 TableName = typeof(SerialHistory_SerializedItem).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "Item:ItemCode", "SerialNumber:SerialNumberCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "Item:ItemCode", "SerialNumber:SerialNumberCode"),
                 DiscardThisLevel = true,
                 TableFields = new TableFields(
                 "Pk:(PrimaryKey)",
@@ -764,7 +764,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                         TableName = typeof(SerialHistory_Inspection).Name,
                         XmlElementName = "Inspection",
                         CanHandleIdenticalRecords = true,
-                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "InspectionGuid"),
+                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "InspectionGuid"),
                         TableFields = new TableFields(
                             "Pk:(PrimaryKey)",
                             "InspectionGuid",
@@ -791,7 +791,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                         TableName = typeof(SerialHistory_Order).Name,
                         XmlElementName = "Order",
                         CanHandleIdenticalRecords = true,
-                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "OrderCode", "OrderType"),
+                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "OrderCode", "OrderType"),
                         TableFields = new TableFields(
                             "Pk:(PrimaryKey)",
                             "OrderType",
@@ -812,7 +812,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                 TableName = typeof(SerialHistory_Activity).Name,
                                 XmlElementName = "Activity",
                                 CanHandleIdenticalRecords = true,
-                                PrimaryKeys = new TableFields(Field.KeyType.Logical, "ActivityLineNumber"),
+                                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "ActivityLineNumber"),
                                 TableFields = new TableFields(
                                     "Pk:(PrimaryKey)",
                                     "OrderCode:(ParentKey)",
@@ -834,7 +834,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                         TableName = typeof(SerialHistory_Assignment).Name,
                                         XmlElementName = "Assignment",
                                         CanHandleIdenticalRecords = true,
-                                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "AssignmentLineNumber"),
+                                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "AssignmentLineNumber"),
                                         TableFields = new TableFields(
                                             "Pk:(PrimaryKey)",
                                             "OrderCode:(ParentKey)",
@@ -849,7 +849,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                         TableName = typeof(SerialHistory_LaborCost).Name,
                                         XmlElementName = "LaborCost",
                                         CanHandleIdenticalRecords = true,
-                                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "LaborLineNumber"),
+                                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "LaborLineNumber"),
                                         TableFields = new TableFields(
                                             "Pk:(PrimaryKey)",
                                             "OrderCode:(ParentKey)",
@@ -864,7 +864,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                         TableName = typeof(SerialHistory_MaterialCost).Name,
                                         XmlElementName = "MaterialCost",
                                         CanHandleIdenticalRecords = true,
-                                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "MaterialLineNumber:MaterialCostLineNumber"),
+                                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "MaterialLineNumber:MaterialCostLineNumber"),
                                         TableFields = new TableFields(
                                             "Pk:(PrimaryKey)",
                                             "OrderCode:(ParentKey)",
@@ -883,7 +883,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                         TableName = typeof(SerialHistory_OtherCost).Name,
                                         XmlElementName = "OtherCost",
                                         CanHandleIdenticalRecords = true,
-                                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "OtherLineNumber:OtherCostLineNumber:(AutoLogicalKey)"),
+                                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "OtherLineNumber:OtherCostLineNumber:(AutoLogicalKey)"),
                                         TableFields = new TableFields(
                                             "Pk:(PrimaryKey)",
                                             "OrderCode:(ParentKey)",
@@ -906,7 +906,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                         TableName = typeof(SerialHistory_Note).Name,
                                         XmlElementName = "Note",
                                         CanHandleIdenticalRecords = true,
-                                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "BusinessObjectDetailReference", "NoteLineNumber:(AutoLogicalKey)"),
+                                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "BusinessObjectDetailReference", "NoteLineNumber:(AutoLogicalKey)"),
                                         TableFields = new TableFields(
                                             "Pk:(PrimaryKey)",
                                             "OrderCode:(ParentKey)",
@@ -956,7 +956,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                     // The two conditions are combined with AND, so rows must satisfy both bounds.
                     var filter = new FilterExpression()
                     {
-                        Operator = FieldOperator.AND
+                        Operator = FieldOperator.And
                     };
 
                     // The range is half-open: [start, end + 1 day). A whole end day is included
@@ -968,14 +968,14 @@ namespace Dorveren.MobileX.MobileService.SyncService
                     filter.FieldExpressions.Add(new FilterFieldExpression()
                     {
                         Key = "RegistrationDate",
-                        Operator = ComparerOperator.GreaterThanEquals,
+                        Operator = ComparerOperator.GreaterOrEqual,
                         Value = DateTimeUtils.FormatDateForSqlite(viewingPeriodStartDate)
                     });
 
                     filter.FieldExpressions.Add(new FilterFieldExpression()
                     {
                         Key = "RegistrationDate",
-                        Operator = ComparerOperator.LessThan,
+                        Operator = ComparerOperator.Less,
                         Value = DateTimeUtils.FormatDateForSqlite(viewingPeriodEndDate.AddDays(1))
                     });
                     return filter;
@@ -1074,7 +1074,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                 TableName = typeof(Hours).Name,
                 BeforeParseCallback = (cache, mustHandleDeletedRecords, currentDate) => { Hours.PreParseDelete(CommonAppCore.DataConnection, cache, mustHandleDeletedRecords, currentDate); },
                 MustHandleDeletedRecords = false,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "Employee", "Year", "Period", "TransactionType", "HoursLineNumber:(AutoLogicalKey)"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "Employee", "Year", "Period", "TransactionType", "HoursLineNumber:(AutoLogicalKey)"),
                 TableFields = new TableFields(
                     "Pk:(PrimaryKey)",
                     "Employee",
@@ -1123,7 +1123,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(ServiceInventoryOrder).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "WarehouseCode", "ItemCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "WarehouseCode", "ItemCode"),
                 TableFields = new TableFields(
                 "Pk:(PrimaryKey)",
                 "WarehouseCode",
@@ -1140,7 +1140,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                     {
                         XmlElementName = "MaterialOrderLine",
                         TableName = typeof(OrderedMaterialServiceCar).Name,
-                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "OrderOrigin", "OrderNumber", "OrderLineNumber", "OrderLineSequenceNumber"),
+                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "OrderOrigin", "OrderNumber", "OrderLineNumber", "OrderLineSequenceNumber"),
                         TableFields = new TableFields(
                             "Pk:(PrimaryKey)",
                             "WarehouseCode:(ParentKey)",
@@ -1215,19 +1215,19 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                 // converted with AddDotsAndMakeLowercaseWords to match the
                                 // server's format.
                                 Key = "callTaker",
-                                Operator = ComparerOperator.Equals,
+                                Operator = ComparerOperator.Equal,
                                 Value = AppCore.ProfileEnvironmentSettings.BackendUserId
                             },
                             new FilterFieldExpression
                             {
                                 Key = "callStatus",
-                                Operator = ComparerOperator.NotEquals,
+                                Operator = ComparerOperator.NotEqual,
                                 Value = Call.Status.Solved.ToString().AddDotsAndMakeLowercaseWords()
                             },
                             new FilterFieldExpression
                             {
                                 Key = "callStatus",
-                                Operator = ComparerOperator.NotEquals,
+                                Operator = ComparerOperator.NotEqual,
                                 Value = Call.Status.Accept.ToString().AddDotsAndMakeLowercaseWords()
                             }
                         }
@@ -1239,7 +1239,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Call).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "callID:CallCode:(AutoLogicalKey)"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "callID:CallCode:(AutoLogicalKey)"),
                 TableFields = new TableFields(
                     "Pk:(PrimaryKey)",
                     "callID:CallCode",
@@ -1294,7 +1294,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(BusinessPartner).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "businessPartnerCode:BusinessPartnerCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "businessPartnerCode:BusinessPartnerCode"),
                 AfterParseCallback = () => CommonAppCore.EventBus.Publish(new DeferredRefreshAgenda(this)),
                 ImageSizes = new List<SizeInt> { new SizeInt(300, 300) },
                 TableFields = new TableFields(
@@ -1337,7 +1337,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             {
                 TableName = typeof(ServiceType).Name,
                 AfterParseCallback = () => CommonAppCore.EventBus.Publish(new DeferredRefreshAgenda(this)),
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "serviceTypeCode:ServiceTypeCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "serviceTypeCode:ServiceTypeCode"),
                 TableFields = new TableFields(
                     "serviceTypeCode:ServiceTypeCode",
                     "description:Description",
@@ -1361,7 +1361,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Item).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "ItemCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "ItemCode"),
                 ImageSizes = new List<SizeInt> { new SizeInt(300, 300), new SizeInt(80, 80) },
                 TableFields = new TableFields(
                     "ItemCode",
@@ -1416,7 +1416,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(ItemByOfficeOrSite).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "ItemCode", "Office", "Site"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "ItemCode", "Office", "Site"),
                 TableFields = new TableFields(
                     "ItemCode",
                     "Office",
@@ -1450,7 +1450,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(ItemBySite).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "ItemCode", "Site"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "ItemCode", "Site"),
                 TableFields = new TableFields(
                     "ItemCode",
                     "Site"
@@ -1470,7 +1470,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(ItemByBusinessPartner).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "ItemByBusinessPartnerId:ItemByBusinessPartnerGuid"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "ItemByBusinessPartnerId:ItemByBusinessPartnerGuid"),
                 TableFields = new TableFields(
                     "ItemGroup",
                     "Item:ItemCode",
@@ -1493,7 +1493,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                         // and are keyed by office and site under their parent GUID.
                         TableName = typeof(ItemByBusinessPartnerByOfficeOrSite).Name,
                         XmlElementName = "ItemsByOfficeOrSite",
-                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "Office", "Site"),
+                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "Office", "Site"),
                         TableFields = new TableFields(
                             "ItemByBusinessPartnerId:ItemByBusinessPartnerGuid:(ParentKey)",
                             "Active:IsActive:<YesNo>",
@@ -1517,7 +1517,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(ToolItem).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "toolType:ItemCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "toolType:ItemCode"),
                 TableFields = new TableFields(
                     "toolType:ItemCode",
                     "toolDescription:Description"
@@ -1527,7 +1527,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                     new XmlParseJobTemplate
                     {
                         TableName = typeof(ToolsByToolType).Name,
-                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "toolSerialNumber:SerialNumber"),
+                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "toolSerialNumber:SerialNumber"),
                         TableFields = new TableFields(
                             "toolType:ItemCode:(ParentKey)",
                             "toolSerialNumber:SerialNumber",
@@ -1617,7 +1617,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             {
                 ParseCommitTreshold = 10000,
                 TableName = typeof(SerializedItem).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "ItemCode", "SerialNumber"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "ItemCode", "SerialNumber"),
                 ImageSizes = new List<SizeInt> { new SizeInt(300, 300), new SizeInt(80, 80) },
                 TableFields = new TableFields(
                     "Pk:(PrimaryKey)",
@@ -1672,7 +1672,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Lot).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "item:ItemCode", "lotCode:LotCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "item:ItemCode", "lotCode:LotCode"),
                 TableFields = new TableFields(
                     "item:ItemCode",
                     "lotCode:LotCode")
@@ -1699,7 +1699,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(WarehouseItem).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "WarehouseCode", "ItemCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "WarehouseCode", "ItemCode"),
                 TableFields = new TableFields(
                     "WarehouseCode",
                     "ItemCode"),
@@ -1722,7 +1722,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(InstallationGroup).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "InstallationGroup:InstallationGroupCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "InstallationGroup:InstallationGroupCode"),
                 ImageSizes = new List<SizeInt> { new SizeInt(80, 80) },
                 TableFields = new TableFields(
                     "Pk:(PrimaryKey)",
@@ -1750,7 +1750,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                         // inherited as the parent key.
                         TableName = typeof(Installation).Name,
                         XmlElementName = "Installation",
-                        PrimaryKeys = new TableFields(Field.KeyType.Logical, "Line:Line:(AutoLogicalKey)"),
+                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "Line:Line:(AutoLogicalKey)"),
                         TableFields = new TableFields(
                             "Pk:(PrimaryKey)",
                             "InstallationGroup:InstallationGroupCode:(ParentKey)",
@@ -1779,11 +1779,11 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(PhysicalBreakdown).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "ParentItem:ParentItem", "ParentSerialNumber:ParentSerialNumber", "Position:Position:(AutoLogicalKey)"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "ParentItem:ParentItem", "ParentSerialNumber:ParentSerialNumber", "Position:Position:(AutoLogicalKey)"),
                 ImageSizes = new List<SizeInt> { new SizeInt(80, 80) },
                 TableFields = new TableFields(new List<Field>
                 {
-                    new Field("Pk", "Pk", keyType: Field.KeyType.PrimaryKey),
+                    new Field("Pk", "Pk", keyFieldType: Field.KeyType.PrimaryKey),
                     new Field("ParentItem", "ParentItem"),
                     new Field("ParentSerialNumber", "ParentSerialNumber"),
                     new Field("Position", "Position"),
@@ -1791,12 +1791,12 @@ namespace Dorveren.MobileX.MobileService.SyncService
                     new Field("SerialNumber", "SerialNumber"),
                     new Field("ReferenceDesignator", "ReferenceDesignator"),
                     new Field("Description", "Description"),
-                    new Field("Quantity", "QuantityValue", Field.XmlValueType.Decimal),
-                    new Field("Quantity", "QuantityUnitCode", Field.XmlValueType.String),
-                    new Field("Quantity", "QuantityDisplayFormat", Field.XmlValueType.Int),
+                    new Field("Quantity", "QuantityValue", Field.XmlValueType.Value),
+                    new Field("Quantity", "QuantityUnitCode", Field.XmlValueType.UOM),
+                    new Field("Quantity", "QuantityDisplayFormat", Field.XmlValueType.DisplayFormat),
                     new Field("Lot", "Lot"),
                     new Field("Status", "Status"),
-                    new Field("StatusTime", "StatusTime", specialValueType: Field.SpecialValueType.DateTimeUTCIfNotNull),
+                    new Field("StatusTime", "StatusTime", specialFieldType: Field.SpecialValueType.DateTime),
                 })
             };
             return queryJobTemplate;
@@ -1836,7 +1836,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             {
                 TableName = typeof(Address).Name,
                 AfterParseCallback = () => CommonAppCore.EventBus.Publish(new DeferredRefreshAgenda(this)),
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "addressCode:AddressCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "addressCode:AddressCode"),
                 TableFields = new TableFields(
                     "addressCode:AddressCode",
                     "name:Name",
@@ -1889,7 +1889,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Employee).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "employeeCode:EmployeeCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "employeeCode:EmployeeCode"),
                 ImageSizes = new List<SizeInt> { new SizeInt(80, 80) },
                 TableFields = new TableFields(
                         "employeeCode:EmployeeCode",
@@ -1925,7 +1925,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Problem).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "problemCode:ProblemCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "problemCode:ProblemCode"),
                 TableFields = new TableFields(
                     "problemCode:ProblemCode",
                     "description:Description",
@@ -1946,7 +1946,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Solution).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "solutionCode:SolutionCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "solutionCode:SolutionCode"),
                 TableFields = new TableFields(
                     "solutionCode:SolutionCode",
                     "description:Description",
@@ -1969,7 +1969,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(MeasurementType).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "measurementCode:MeasurementCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "measurementCode:MeasurementCode"),
                 ImageSizes = new List<SizeInt> { new SizeInt(80, 80) },
                 TableFields = new TableFields(
                     "measurementCode:MeasurementCode",
@@ -1993,7 +1993,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(ServiceTask).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "serviceTaskCode:ServiceTaskCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "serviceTaskCode:ServiceTaskCode"),
                 TableFields = new TableFields(
                     "serviceTaskCode:ServiceTaskCode",
                     "description:Description",
@@ -2016,7 +2016,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(GeneralTask).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "generalTaskCode:GeneralTaskCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "generalTaskCode:GeneralTaskCode"),
                 TableFields = new TableFields(
                     "generalTaskCode:GeneralTaskCode",
                     "description:Description",
@@ -2040,7 +2040,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(ItemSignal).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "itemSignalCode:Code"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "itemSignalCode:Code"),
                 TableFields = new TableFields(
                     "itemSignalCode:Code",
                     "description:Description",
@@ -2062,7 +2062,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(MeasurementValue).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "measurementType:MeasurementCode", "measurementValueLine:Value"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "measurementType:MeasurementCode", "measurementValueLine:Value"),
                 TableFields = new TableFields(
                     "measurementType:MeasurementCode",
                     "measurementValueLine:Value",
@@ -2085,7 +2085,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(MeasurementPosition).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "position:PositionCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "position:PositionCode"),
                 TableFields = new TableFields(
                     "position:PositionCode",
                     "description:Description")
@@ -2104,7 +2104,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(MeasurementUnit).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "measurementUnitCode:UnitCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "measurementUnitCode:UnitCode"),
                 TableFields = new TableFields(
                     "measurementUnitCode:UnitCode",
                     "description:Description"
@@ -2125,7 +2125,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(LaborType).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "wageTypeCode:LaborTypeCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "wageTypeCode:LaborTypeCode"),
                 TableFields = new TableFields(
                     "wageTypeCode:LaborTypeCode",
                     "description:Description",
@@ -2147,7 +2147,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Priority).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "priorityCode:PriorityValue"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "priorityCode:PriorityValue"),
                 TableFields = new TableFields(
                     "priorityCode:PriorityValue",
                     "description:Description"
@@ -2168,7 +2168,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Warehouse).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "warehouse:WarehouseCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "warehouse:WarehouseCode"),
                 TableFields = new TableFields(
                     "warehouse:WarehouseCode",
                     "warehouseDescription:Description",
@@ -2198,7 +2198,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Department).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "departmentCode:DepartmentCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "departmentCode:DepartmentCode"),
                 TableFields = new TableFields(
                     "departmentCode:DepartmentCode",
                     "description:Description",
@@ -2221,7 +2221,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Unit).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "UOMCode:UnitCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "UOMCode:UnitCode"),
                 TableFields = new TableFields(
                     "UOMCode:UnitCode",
                     "description:Description",
@@ -2244,7 +2244,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Reason).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "reasonCode:ReasonCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "reasonCode:ReasonCode"),
                 TableFields = new TableFields(
                     "reasonCode:ReasonCode",
                     "description:Description",
@@ -2268,7 +2268,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(ServiceCar).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "serviceCarCode:ServiceCarCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "serviceCarCode:ServiceCarCode"),
                 TableFields = new TableFields(
                     "serviceCarCode:ServiceCarCode",
                     "description:Description",
@@ -2297,7 +2297,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(ServiceArea).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "serviceAreaCode:ServiceAreaCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "serviceAreaCode:ServiceAreaCode"),
                 TableFields = new TableFields(
                     "serviceAreaCode:ServiceAreaCode",
                     "description:Description",
@@ -2337,7 +2337,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(DocumentTemplate).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "VisitReportTemplate:TemplateType:<LiteralString|VisitReport>", "VisitReportTemplate:TemplateName", "EffectiveDate:StartDate:<DateTime>"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "VisitReportTemplate:TemplateType:<LiteralString|VisitReport>", "VisitReportTemplate:TemplateName", "EffectiveDate:StartDate:<DateTime>"),
                 TableFields = new TableFields("VisitReportTemplate:TemplateType:<LiteralString|VisitReport>",
                     "VisitReportTemplate:TemplateName",
                     "Description:TemplateDescription", "EffectiveDate:StartDate:<DateTime>",
@@ -2402,7 +2402,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(CoverageType).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "coverageType:CoverageTypeCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "coverageType:CoverageTypeCode"),
                 TableFields = new TableFields(
                     "coverageType:CoverageTypeCode",
                     "description:Description"
@@ -2422,7 +2422,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(ReferenceActivity).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "serviceActivityTemplateCode:ReferenceActivityCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "serviceActivityTemplateCode:ReferenceActivityCode"),
                 TableFields = new TableFields(
                     "serviceActivityTemplateCode:ReferenceActivityCode",
                     "description:Description",
@@ -2450,7 +2450,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(WarehouseItemInventory).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "WarehouseCode", "ItemCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "WarehouseCode", "ItemCode"),
                 TableFields = new TableFields(
                     "Pk:(PrimaryKey)",
                     "WarehouseCode",
@@ -2481,7 +2481,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                 queryJobTemplateMultiPhoneNumber.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplateMultiPhoneNumber.BdeName)
                 {
                     TableName = typeof(Contact).Name,
-                    PrimaryKeys = new TableFields(Field.KeyType.Logical, "ContactCode:ContactCode"),
+                    PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "ContactCode:ContactCode"),
                     TableFields = new TableFields(
                         "ContactCode:ContactCode",
                         "FullName:FullName",
@@ -2505,7 +2505,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Contact).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "contactCode:ContactCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "contactCode:ContactCode"),
                 TableFields = new TableFields(
                     "contactCode:ContactCode",
                     "fullName:FullName",
@@ -2528,7 +2528,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(Contract).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "serviceContractCode:ContractCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "serviceContractCode:ContractCode"),
                 TableFields = new TableFields(
                     "serviceContractCode:ContractCode",
                     "description:Description"
@@ -2549,7 +2549,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(GenericWarranty).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "genericWarranty:WarrantyCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "genericWarranty:WarrantyCode"),
                 TableFields = new TableFields(
                     "genericWarranty:WarrantyCode",
                     "description:Description"
@@ -2570,7 +2570,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(SerializedItemWarranty).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "warrantyTemplate:WarrantyCode"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "warrantyTemplate:WarrantyCode"),
                 TableFields = new TableFields(
                     "warrantyTemplate:WarrantyCode",
                     "description:Description"
@@ -2586,13 +2586,13 @@ namespace Dorveren.MobileX.MobileService.SyncService
             {
                 KeyNames = new TableFields("employee:Employee", "registrationDate:RegistrationDate:<DateTime>"),
                 AutoSelectionAttributes = false,
-                SyncDirection = Direction.ToBackend
+                SyncDirection = Direction.Up
             };
 
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
                 TableName = typeof(EmployeeGpsData).Name,
-                PrimaryKeys = new TableFields(Field.KeyType.Logical, "employee:Employee", "registrationDate:RegistrationDate:<DateTime>"),
+                PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "employee:Employee", "registrationDate:RegistrationDate:<DateTime>"),
                 TableFields = new TableFields(
                     "Pk:(PrimaryKey)",
                     "employee:Employee",
@@ -2615,7 +2615,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
             queryJobTemplate.XmlParseJobTemplate = new XmlParseJobTemplate(queryJobTemplate.BdeName)
             {
              TableName = typeof(Carrier).Name,
-             PrimaryKeys = new TableFields(Field.KeyType.Logical, "carrierCode:CarrierCode"),
+             PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "carrierCode:CarrierCode"),
              TableFields = new TableFields(
                     "carrierCode:CarrierCode",
                     "carrierDescription:Description"

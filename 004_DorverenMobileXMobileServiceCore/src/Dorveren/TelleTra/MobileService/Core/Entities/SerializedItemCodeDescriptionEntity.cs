@@ -32,10 +32,10 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
           " SRI.Id, SRI.SerialNumber AS Code2, SRI.Description, SRI.ItemCode As Code3, ITM.Description AS Description2, SRI.IsServiceItem AS Filter1" + //note that field codes and aliases must be identical to CodeDescriptionEntity column names, which SerializedItemCodeDescriptionEntity derives from
           " FROM SerializedItem AS SRI" +
           " LEFT JOIN Item AS ITM ON ITM.ItemCode = SRI.ItemCode" +
-          QueryOrderByPart(ReadableIdentifierType.CodeItemAndDescriptionItem, "SRI.SerialNumber", "SRI.ItemCode");
+          QueryOrderByPart(ReadableIdentifierType.CodeAndDescription, "SRI.SerialNumber", "SRI.ItemCode");
 
         List<CodeDescriptionEntity> result = connection.Query<CodeDescriptionEntity>(sql);
-        var composer = new ReadableIndentifierComposer(typeof(Item).Name, ReadableIdentifierType.CodeItemAndDescriptionItem);
+        var composer = new ReadableIndentifierComposer(typeof(Item).Name, ReadableIdentifierType.CodeAndDescription);
         foreach (var cde in result)
         {
           // Code is overwritten with display text built from serial and item code, so the raw
@@ -91,7 +91,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 " FROM SerializedItem AS SRI" +
                 " LEFT JOIN Item AS ITM ON ITM.ItemCode = SRI.ItemCode" +
                 " WHERE SRI.InstallationGroupCode = ? AND SRI.ItemCode = ? AND (NOT SRI.DummySerialNumber OR SRI.DummySerialNumber IS NULL) AND (SRI.Status <> 'superseded' OR SRI.Status IS NULL)" +
-                QueryOrderByPart(ReadableIdentifierType.CodeItemAndDescriptionItem, "SRI.SerialNumber", "SRI.Description");
+                QueryOrderByPart(ReadableIdentifierType.CodeAndDescription, "SRI.SerialNumber", "SRI.Description");
 
               result = connection.Query<CodeDescriptionEntity>(sql, filterValue, filterItemCode);
               //Hide the top of each group as it is the Desciption of the item rules table
@@ -115,10 +115,10 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 " FROM SerializedItem AS SRI" +
                 " LEFT JOIN Item AS ITM ON ITM.ItemCode = SRI.ItemCode" +
                 " WHERE SRI.InstallationGroupCode = ? AND (NOT SRI.DummySerialNumber OR SRI.DummySerialNumber IS NULL) AND (SRI.Status <> 'superseded' OR SRI.Status IS NULL)" +
-                QueryOrderByPart(ReadableIdentifierType.CodeItemAndDescriptionItem, "SRI.SerialNumber", "ITM.Description");
+                QueryOrderByPart(ReadableIdentifierType.CodeAndDescription, "SRI.SerialNumber", "ITM.Description");
 
               result = connection.Query<CodeDescriptionEntity>(sql, filterValue);
-              var composer = new ReadableIndentifierComposer(typeof(Item).Name, ReadableIdentifierType.CodeItemAndDescriptionItem);
+              var composer = new ReadableIndentifierComposer(typeof(Item).Name, ReadableIdentifierType.CodeAndDescription);
               foreach (var cde in result)
               {
                 cde.Code = composer.Compose(cde.Code2, cde.Code3);
@@ -138,7 +138,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 " FROM SerializedItem AS SRI" +
                 " LEFT JOIN Item AS ITM ON ITM.ItemCode = SRI.ItemCode" +
                 " WHERE SRI.ItemCode = ? AND (NOT SRI.DummySerialNumber OR SRI.DummySerialNumber IS NULL) AND (SRI.Status <> 'superseded' OR SRI.Status IS NULL)" +
-                QueryOrderByPart(ReadableIdentifierType.CodeItemAndDescriptionItem, "SRI.SerialNumber", "SRI.Description");
+                QueryOrderByPart(ReadableIdentifierType.CodeAndDescription, "SRI.SerialNumber", "SRI.Description");
 
               result = connection.Query<CodeDescriptionEntity>(sql, filterValue);
               //Hide the top of each group as it is the Desciption of the item rules table
@@ -161,10 +161,10 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
     /// Serial number and item code together form the unique logical key; one serial may exist under
     /// several items.
     /// </summary>
-    [SQLite.MaxLength(47), SQLite.Indexed("SerializedItem_LogicalKey", Unique = true, Order = 2)]
+    [SQLite.MaxLength(47), SQLite.Indexed("SerializedItem_LogicalKey", 2, Unique = true)]
     public string ItemCode { get; set; }
 
-    [SQLite.MaxLength(30), SQLite.Indexed("SerializedItem_LogicalKey", Unique = true, Order = 1), SQLite.Column("SerialNumber")]
+    [SQLite.MaxLength(30), SQLite.Indexed("SerializedItem_LogicalKey", 1, Unique = true), SQLite.Column("SerialNumber")]
     public override string Code { get; set; }
 
     [SQLite.MaxLength(100)]
@@ -274,7 +274,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         _getFilterSql = getFilterSql;
         // Order is fixed to Pk so page offsets and item positions computed in
         // GetCodeDescriptionItemPosition agree.
-        _readableIndentifierComposer = new ReadableIndentifierComposer("SerializedItem", ReadableIdentifierType.CodeItemAndDescriptionItem);
+        _readableIndentifierComposer = new ReadableIndentifierComposer("SerializedItem", ReadableIdentifierType.CodeAndDescription);
         _oderBySql = GetOrderBySql();
       }
 
@@ -411,22 +411,22 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
       if (AppCore.ProfileEnvironmentSettings.HasItemSpecificReadableIdentifier == true)
       {
         var itemSpecifiedId = AppCore.ProfileEnvironmentSettings.ItemSpecificReadableIdentifier;
-        if ((itemSpecifiedId == ReadableIdentifierType.CodeItemAndDescriptionItem) ||
-            (itemSpecifiedId == ReadableIdentifierType.DescriptionItemAndCodeItem) ||
+        if ((itemSpecifiedId == ReadableIdentifierType.CodeAndDescription) ||
+            (itemSpecifiedId == ReadableIdentifierType.DescriptionAndCode) ||
             (itemSpecifiedId == ReadableIdentifierType.DescriptionAndCode))
         {
-          var composer = new ReadableIndentifierComposer(typeof(SerializedItem).Name, ReadableIdentifierType.CodeItemAndDescriptionItem);
+          var composer = new ReadableIndentifierComposer(typeof(SerializedItem).Name, ReadableIdentifierType.CodeAndDescription);
           serializedItems.ForEach(x => x.DisplayText = x.Description == x.Description2 ? x.Code : composer.Compose(x.Code, x.Description));
         }
       }
       else
       {
         var setting = AppCore.ProfileEnvironmentSettings.ReadableIdentifier;
-        if ((setting == ReadableIdentifierType.CodeItemAndDescriptionItem) ||
-            (setting == ReadableIdentifierType.DescriptionItemAndCodeItem) ||
+        if ((setting == ReadableIdentifierType.CodeAndDescription) ||
+            (setting == ReadableIdentifierType.DescriptionAndCode) ||
             (setting == ReadableIdentifierType.DescriptionAndCode))
         {
-          var composer = new ReadableIndentifierComposer(typeof(SerializedItem).Name, ReadableIdentifierType.CodeItemAndDescriptionItem);
+          var composer = new ReadableIndentifierComposer(typeof(SerializedItem).Name, ReadableIdentifierType.CodeAndDescription);
           serializedItems.ForEach(x => x.DisplayText = x.Description == x.Description2 ? x.Code : composer.Compose(x.Code, x.Description));
         }
       }

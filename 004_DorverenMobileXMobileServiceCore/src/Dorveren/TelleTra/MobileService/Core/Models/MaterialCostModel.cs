@@ -129,7 +129,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
                 result = Validate(connection, validatableModel);
 
-                if (result.WriteState != WriteState.ValidationFailed)
+                if (result.WriteState != WriteState.NotValid)
                 {
                     result = New<MaterialCost>(validatableModel).Insert(connection);
 
@@ -141,7 +141,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             }
             else
             {
-                result.WriteState = WriteState.EntityDoesNotExist;
+                result.WriteState = WriteState.NoUpdatableRecordFound;
             }
 
             return result;
@@ -159,7 +159,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // Snapshot of every property taken before AddCustomChanges mutates the model, so a
             // failed validation can restore the caller's exact state.
             MaterialCostModel originalStateModel = new MaterialCostModel();
-            originalStateModel.PropertyBag.Fill(validatableModel, CloneAction.CloneAll);
+            originalStateModel.PropertyBag.Fill(validatableModel, CloneAction.Regular);
 
             // Must run before Validate: it zeroes UsedQuantity, moves quantity into
             // ToChangeQuantity and refreshes ActualSite, and the validation rules check the
@@ -168,7 +168,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             WriteResult result = Validate(connection, validatableModel);
 
-            if (result.WriteState != WriteState.ValidationFailed)
+            if (result.WriteState != WriteState.NotValid)
             {
                 // Re-read the stored row so that only the dirty properties are written over it. If
                 // the row is gone, it is reported as changed elsewhere instead of being
@@ -194,7 +194,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 // Validation failed, so the AddCustomChanges edits are rolled back. Without this
                 // the caller would keep a model whose used quantity was moved or whose site was
                 // recomputed even though nothing was saved.
-                validatableModel.PropertyBag.Fill(originalStateModel, CloneAction.CloneAll);
+                validatableModel.PropertyBag.Fill(originalStateModel, CloneAction.Regular);
             }
 
             return result;
@@ -236,14 +236,14 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             // ActualSite depends only on the warehouse, so it is recomputed only when the
             // warehouse changes or the line is new.
-            if (warehouseCodeProperty.IsDirty() || warehouseCodeProperty.IsForcedDirty || validatableModel.EntityState == EntityState.Added)
+            if (warehouseCodeProperty.IsDirty() || warehouseCodeProperty.IsForcedDirty || validatableModel.EntityState == EntityState.New)
             {
                 // sets the ActualSite field in MaterialCostModel
                 SetSite(validatableModel);
             }
 
             // Set/Remove IsChecked flag
-            if (validatableModel.IsDirty("ActualQuantityValue") || validatableModel.EntityState == EntityState.Added)
+            if (validatableModel.IsDirty("ActualQuantityValue") || validatableModel.EntityState == EntityState.New)
             {
                 // IsChecked follows ActualQuantityValue: above 0 sets it, while 0, a negative
                 // value or null clears it.
@@ -361,7 +361,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (validatableModel.IsDirty("DeliverOrderedMaterialTo") || validatableModel.EntityState == EntityState.Added)
+            if (validatableModel.IsDirty("DeliverOrderedMaterialTo") || validatableModel.EntityState == EntityState.New)
             {
                 if (validatableModel.Source == MaterialCostSource.OnOrder && String.IsNullOrEmpty(validatableModel.DeliverOrderedMaterialToString))
                 {
@@ -369,7 +369,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (validatableModel.IsDirty("DeliverOrderedMaterialTo") || validatableModel.IsDirty("WarehouseCode") || validatableModel.EntityState == EntityState.Added)
+            if (validatableModel.IsDirty("DeliverOrderedMaterialTo") || validatableModel.IsDirty("WarehouseCode") || validatableModel.EntityState == EntityState.New)
             {
                 if (validatableModel.Source == MaterialCostSource.OnOrder && validatableModel.DeliverOrderedMaterialTo == DeliverTo.ServiceCar)
                 {
@@ -410,7 +410,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             if (validatableModel.Source == MaterialCostSource.OnOrder || validatableModel.SourceGroup == MaterialCostSourceGroup.Used)
             {
-                if (validatableModel.IsDirty("ItemCode") || validatableModel.IsDirty("SerialNumberCode") || validatableModel.EntityState == EntityState.Added)
+                if (validatableModel.IsDirty("ItemCode") || validatableModel.IsDirty("SerialNumberCode") || validatableModel.EntityState == EntityState.New)
                 {
                     // Only service items that are serialized and have a serial number are checked.
                     // Their status must be active or working condition before they can be used or
@@ -463,14 +463,14 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             //We can't compare with null, so if ParentItem/ParentSerialNumber is empty bail them
             if (action != ChangeAction.None)
             {
-                if (validatableModel.IsDirty("ParentItem") || validatableModel.EntityState == EntityState.Added)
+                if (validatableModel.IsDirty("ParentItem") || validatableModel.EntityState == EntityState.New)
                 {
                     if (String.IsNullOrEmpty(validatableModel.ParentItem))
                     {
                         validatableModel.AddError("ParentItem", "ValidationFieldCannotBeEmpty", CommonAppCore.LabelDictionary["ParentItem"].LabelText);
                     }
                 }
-                if (validatableModel.IsDirty("ParentSerialNumber") || validatableModel.EntityState == EntityState.Added)
+                if (validatableModel.IsDirty("ParentSerialNumber") || validatableModel.EntityState == EntityState.New)
                 {
                     if (String.IsNullOrEmpty(validatableModel.ParentSerialNumber))
                     {
@@ -483,14 +483,14 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // but a serialized install must use 0.
             if (action == ChangeAction.Replace || action == ChangeAction.Remove)
             {
-                if ((validatableModel.IsDirty("Position") || validatableModel.EntityState == EntityState.Added) && validatableModel.Position == 0)
+                if ((validatableModel.IsDirty("Position") || validatableModel.EntityState == EntityState.New) && validatableModel.Position == 0)
                 {
                     validatableModel.AddError("Position", "ValidationFieldCannotBeEmpty");
                 }
             }
             else if (action == ChangeAction.Install)
             {
-                if (validatableModel.IsDirty("Position") || validatableModel.EntityState == EntityState.Added)
+                if (validatableModel.IsDirty("Position") || validatableModel.EntityState == EntityState.New)
                 {
                     if (validatableModel.Position != 0 && validatableModel.IsSerialized)
                     {
@@ -502,7 +502,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // Specific file validation
             if (action == ChangeAction.Replace)
             {
-                if (validatableModel.IsDirty("ReplacementFor") || validatableModel.EntityState == EntityState.Added)
+                if (validatableModel.IsDirty("ReplacementFor") || validatableModel.EntityState == EntityState.New)
                 {
                     // ReplacementFor is a line number on the same service order. The line it
                     // points to must be a Remove and must not already be replaced by another line.
@@ -521,7 +521,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             if (action == ChangeAction.Install || action == ChangeAction.Replace)
             {
-                if (validatableModel.EntityState == EntityState.Added
+                if (validatableModel.EntityState == EntityState.New
                     || validatableModel.IsDirty("ItemCode") || validatableModel.IsDirty("SerialNumberCode") || validatableModel.IsDirty("ParentItem") || validatableModel.IsDirty("ParentSerialNumber") || validatableModel.IsDirty("Position"))
                 {
                     List<MaterialCostSource> installSources = MaterialCostBusinessRules.ConvertMaterialCostSourceGroup(MaterialCostSourceGroup.Used);
@@ -538,7 +538,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             }
             else if (action == ChangeAction.Remove)
             {
-                if (validatableModel.EntityState == EntityState.Added
+                if (validatableModel.EntityState == EntityState.New
                     || validatableModel.IsDirty("ItemCode") || validatableModel.IsDirty("SerialNumberCode") || validatableModel.IsDirty("ParentItem") || validatableModel.IsDirty("ParentSerialNumber") || validatableModel.IsDirty("Position"))
                 {
                     List<MaterialCostSource> removeSources = new List<MaterialCostSource>();
@@ -559,7 +559,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             {
                 if (validatableModel.IsDirty("ItemCode") || validatableModel.IsDirty("SerialNumberCode")
                                                          || validatableModel.IsDirty("ParentItem") || validatableModel.IsDirty("ParentSerialNumber") || validatableModel.IsDirty("Position")
-                                                         || validatableModel.EntityState == EntityState.Added)
+                                                         || validatableModel.EntityState == EntityState.New)
                 {
                     PhysicalBreakdown existingPhysicalBreakdown = connection.Read<PhysicalBreakdown>(PhysicalBreakdown.GetPhysicalBreakdownPk(validatableModel.ParentItem, validatableModel.ParentSerialNumber, validatableModel.Position));
 
@@ -576,7 +576,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             {
                 if (validatableModel.IsDirty("ItemCode") || validatableModel.IsDirty("SerialNumberCode")
                                                          || validatableModel.IsDirty("ParentItem") || validatableModel.IsDirty("ParentSerialNumber") || validatableModel.IsDirty("Position")
-                                                         || validatableModel.EntityState == EntityState.Added)
+                                                         || validatableModel.EntityState == EntityState.New)
                 {
                     PhysicalBreakdown existingPhysicalBreakdown = connection.Read<PhysicalBreakdown>(PhysicalBreakdown.GetPhysicalBreakdownPk(validatableModel.ParentItem, validatableModel.ParentSerialNumber, validatableModel.Position));
 
@@ -592,7 +592,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 if (validatableModel.IsDirty("UsedQuantity") || validatableModel.IsDirty("ToChangeQuantity")
                     || validatableModel.IsDirty("ItemCode") || validatableModel.IsDirty("SerialNumberCode")
                     || validatableModel.IsDirty("ParentItem") || validatableModel.IsDirty("ParentSerialNumber") || validatableModel.IsDirty("Position")
-                    || validatableModel.EntityState == EntityState.Added)
+                    || validatableModel.EntityState == EntityState.New)
                 {
                     PhysicalBreakdown existingPhysicalBreakdown = connection.Read<PhysicalBreakdown>(PhysicalBreakdown.GetPhysicalBreakdownPk(validatableModel.ParentItem, validatableModel.ParentSerialNumber, validatableModel.Position));
 
@@ -612,7 +612,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             if (action == ChangeAction.Replace || action == ChangeAction.Install)
             {
                 // Cannot install/replace a serialized item into a serialized parent whose current owner is different from the Sold To BP of the actual servce order
-                if (validatableModel.IsDirty("ParentItem") || validatableModel.IsDirty("ParentSerialNumber") || validatableModel.IsDirty("Position") || validatableModel.EntityState == EntityState.Added)
+                if (validatableModel.IsDirty("ParentItem") || validatableModel.IsDirty("ParentSerialNumber") || validatableModel.IsDirty("Position") || validatableModel.EntityState == EntityState.New)
                 {
                     SerializedItem serializedParent = SerializedItem.GetSerializedItem(connection, validatableModel.ParentItem, validatableModel.ParentSerialNumber);
 
@@ -632,7 +632,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             else if (action == ChangeAction.Remove)
             {
                 // Cannot remove a serialized item from a serialized parent belonging to an internal owner or whose current owner is different from the Sold To BP of the service order
-                if (validatableModel.IsDirty("ParentItem") || validatableModel.IsDirty("ParentSerialNumber") || validatableModel.IsDirty("Position") || validatableModel.EntityState == EntityState.Added)
+                if (validatableModel.IsDirty("ParentItem") || validatableModel.IsDirty("ParentSerialNumber") || validatableModel.IsDirty("Position") || validatableModel.EntityState == EntityState.New)
                 {
                     SerializedItem serializedParent = SerializedItem.GetSerializedItem(connection, validatableModel.ParentItem, validatableModel.ParentSerialNumber);
 
@@ -660,7 +660,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             if (action == ChangeAction.Install || action == ChangeAction.Replace)
             {
-                if (validatableModel.EntityState == EntityState.Added
+                if (validatableModel.EntityState == EntityState.New
                     || validatableModel.IsDirty("ItemCode") || validatableModel.IsDirty("SerialNumberCode") || validatableModel.IsDirty("ParentItem") || validatableModel.IsDirty("ParentSerialNumber") || validatableModel.IsDirty("Position"))
                 {
                     if (validatableModel.IsSerialized)
@@ -714,7 +714,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             {
                 if (validatableModel.IsDirty("ItemCode") || validatableModel.IsDirty("SerialNumberCode") || validatableModel.IsDirty("LotCode")
                     || validatableModel.IsDirty("ParentItem") || validatableModel.IsDirty("ParentSerialNumber") || validatableModel.IsDirty("Position")
-                    || validatableModel.EntityState == EntityState.Added)
+                    || validatableModel.EntityState == EntityState.New)
                 {
                     // Anonymous (non-serialized) installs at position 0 may appear only once per
                     // item and lot under the same parent on this order.
@@ -729,7 +729,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             {
                 // New rental lines are refused, and existing rental lines may not be edited at
                 // all.
-                if (validatableModel.EntityState == EntityState.Added)
+                if (validatableModel.EntityState == EntityState.New)
                 {
                     validatableModel.AddError("Source", "ValidationValueXForFieldYNotAllowed", CommonAppCore.LabelDictionary[Utils.EnumToLnString(MaterialCostSource.FromRental), "MaterialCostSource"].LabelText, CommonAppCore.LabelDictionary["MaterialCostSourceSource"].LabelText);
                 }
@@ -748,7 +748,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // when the ItemSignals feature is active and the item changed.
             if (FeatureActive.Instance.IsActive("ItemSignals"))
             {
-                if (validatableModel.IsDirty("ItemCode") || validatableModel.EntityState == EntityState.Added)
+                if (validatableModel.IsDirty("ItemCode") || validatableModel.EntityState == EntityState.New)
                 {
                     if (!String.IsNullOrEmpty(validatableModel.ItemSignalCode))
                     {
@@ -764,7 +764,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             // Only the error list decides the result, so errors added before this point (including
             // by AddCustomChanges callers) also block the save.
-            result.WriteState = validatableModel.HasErrors ? WriteState.ValidationFailed : result.WriteState;
+            result.WriteState = validatableModel.HasErrors ? WriteState.NotValid : result.WriteState;
             return result;
         }
 

@@ -89,7 +89,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             get
             {
-                return DateTimeUtils.FormatDateTime(ModelInstance.MeasuredTime, DateTimeUtils.DateTimeFormat.DateTimeUserEntry);
+                return DateTimeUtils.FormatDateTime(ModelInstance.MeasuredTime, DateTimeUtils.DateTimeFormat.ShortDateTime);
             }
             set { }
         }

@@ -129,7 +129,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 		public string OrderPlannedStartTimeDisplayValue
 		{
 			// A null planned start time is passed through to the formatter as is.
-			get { return DateTimeUtils.FormatDateTime(OrderPlannedStartTime, DateTimeUtils.DateTimeFormat.LocalizedDateTime); }
+			get { return DateTimeUtils.FormatDateTime(OrderPlannedStartTime, DateTimeUtils.DateTimeFormat.LongDateTime); }
 			set { }
 		}
 
