@@ -268,7 +268,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             }
 
             connection.Write<Assignment, History>(this, transactionId, objectReadableIdentifier,
-                entityReadableIdentifier: entityReadableIdentifier);
+                entityPathIdentificationText: null, entityIdentificationText: entityReadableIdentifier);
 
             if (sendVisitStatusUpdate)
             {
@@ -301,7 +301,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             }
 
             WriteResult returnValue = connection.Write<Assignment, History>(this, objectReadableIdentifier,
-                entityReadableIdentifier: entityReadableIdentifier, writeAction: writeAction,
+                entityPathIdentificationText: null, entityIdentificationText: entityReadableIdentifier, writeAction: writeAction,
                 updateUpSyncQueue: updateUpSyncQueue, parentUpSyncQueueId: parentUpSyncQueueId, 
                 transactionId: transactionId, autoUpdateLocalChangeTime: autoUpdateLocalChangeTime,
                 clearDirtyFields: clearDirtyFields, mustWriteLock: mustWriteLock);

@@ -537,9 +537,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             var parentIdentifier = Entities.ServiceOrder.GetReadableIdentifier(connection, this.ServiceOrderCode);
             var grandParentIdentifier = Entities.Activity.GetReadableIdentifier(connection, this.ServiceOrderCode, this.ActivityLineNumber);
             return connection.Write<Inspection, History>(this, writeAction: writeAction,
-                parentIdentifier: parentIdentifier, grandParentIdentifier: grandParentIdentifier,
-                updateUpSyncQueue: updateUpSyncQueue, autoUpdateLocalChangeTime: autoUpdateLocalChangeTime, clearDirtyFields: clearDirtyFields,
-                useServerResponseMerge: true);
+                objectIdentificationText: parentIdentifier, entityPathIdentificationText: grandParentIdentifier,
+                updateUpSyncQueue: updateUpSyncQueue, autoUpdateLocalChangeTime: autoUpdateLocalChangeTime, clearDirtyFields: clearDirtyFields);
         }
 
         public override string GetReadableIdentifier(IDataConnection connection)

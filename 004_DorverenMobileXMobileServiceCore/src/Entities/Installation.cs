@@ -138,7 +138,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 string readableIdentifier = entity.GetReadableIdentifier(connection);
                 // The row is only removed physically while it is still new and no queue entry
                 // reached FAILED or RECEIVED; otherwise the delete is recorded as a change.
-                deleteResult = connection.Delete<Installation, History>("Installation", entity.Pk, "InstallationGroup", entity.InstallationGroupCode, readableIdentifier, doPhysically: entity.State == UpdatableEntityState.New && !entity.HasBeenSynced);
+                deleteResult = connection.Delete<Installation, History>("Installation", entity.Pk, "InstallationGroup", entity.InstallationGroupCode, readableIdentifier, null, null, !(entity.State == UpdatableEntityState.New && !entity.HasBeenSynced));
             }
             return deleteResult;
         }

@@ -256,9 +256,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
             retVal = connection.Delete<OtherCost, History>(
                 nameof(OtherCost), item.Pk, nameof(ServiceOrder), item.ServiceOrderCode,
-                parentReadableIdentifier: soReadableIdentifier, readableIdentifier: readableIdentifier,
-                activityReadableIdentifier: activityReadableIdentifier,
-                hasBeenSynced: item.State != UpdatableEntityState.New || item.HasBeenSynced);
+                objectIdentificationText: soReadableIdentifier, entityIdentificationText: readableIdentifier,
+                entityPathIdentificationText: activityReadableIdentifier,
+                createUpSyncQueue: item.State != UpdatableEntityState.New || item.HasBeenSynced);
 
             return retVal;
         }

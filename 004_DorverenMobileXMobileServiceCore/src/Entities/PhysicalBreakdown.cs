@@ -373,9 +373,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             {
                 String readableIdentifier = entity.GetReadableIdentifier(connection);
 
-                // The sync event is skipped when the row was not created locally or has already
-                // been synced.
-                writeResult = connection.Delete<PhysicalBreakdown, PhysicalBreakdown.History>("PhysicalBreakdown", entity.Pk, "PhysicalBreakdown", entity.Pk, readableIdentifier, skipSyncEvent: entity.State != UpdatableEntityState.New || entity.HasBeenSynced, overrideSyncTimestamp: false);
+                // A delete is queued for upload when the row was not created locally or has
+                // already been synced.
+                writeResult = connection.Delete<PhysicalBreakdown, PhysicalBreakdown.History>("PhysicalBreakdown", entity.Pk, "PhysicalBreakdown", entity.Pk, readableIdentifier, null, null, entity.State != UpdatableEntityState.New || entity.HasBeenSynced);
             
             }
 

@@ -237,7 +237,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 this, readableIdentifier,
 
                 //Optional parameters
-                upSyncXmlTemplateName: null, writeAction,
+                entityPathIdentificationText: null, writeAction,
                 updateUpSyncQueue, autoUpdateLocalChangeTime, clearDirtyFields
             );
 

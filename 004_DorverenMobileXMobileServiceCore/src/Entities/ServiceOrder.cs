@@ -343,7 +343,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			return connection.Write<ServiceOrder, ServiceOrder.History>(
 				this,
 				readableIdentifier,
-				customReportIdentifier: customReportIdentifier,
+				entityPathIdentificationText: customReportIdentifier,
 				writeAction: writeAction,
 				updateUpSyncQueue: updateUpSyncQueue,
 				autoUpdateLocalChangeTime: autoUpdateLocalChangeTime,
