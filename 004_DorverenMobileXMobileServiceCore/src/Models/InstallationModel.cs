@@ -174,11 +174,11 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.InstallationGroup)))
+            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.InstallationGroupCode)))
             {
                 if (string.IsNullOrEmpty(validatableModel.InstallationGroupCode))
                 {
-                    validatableModel.AddError(nameof(validatableModel.InstallationGroup),
+                    validatableModel.AddError(nameof(validatableModel.InstallationGroupCode),
                              MSG_REQUIRED,
                              CommonAppCore.LabelDictionary["InstallationGroup"].LabelText);
                 }
@@ -224,7 +224,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                                         validatableModel.Pk);
                     if (InstallationGroupModel != null)
                     {
-                        validatableModel.AddError(nameof(validatableModel.SerializedItem),
+                        validatableModel.AddError(nameof(validatableModel.SerialNumber),
                         "SerializedItemAlreadyDefinedUnderInstallationGroup", validatableModel.Item?.Trim(),
                         validatableModel.SerialNumber, ComposeReadableIdentifier(nameof(InstallationGroup), InstallationGroupModel.Code, InstallationGroupModel.Description));
                     }
