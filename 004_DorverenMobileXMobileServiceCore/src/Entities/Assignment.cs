@@ -75,7 +75,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             // Shares the property-bag slot named AssignmentStatus with the enum property. A change
             // through either one marks the same slot dirty, which Save checks.
             get { return GetValue<string>(nameof(AssignmentStatus)); }
-            set { SetValue(value, nameof(AssignmentStatus)); }
+            set { SetValue(nameof(AssignmentStatus), value); }
         }
 
         [Ignore]
@@ -608,7 +608,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             public string ActionString
             {
                 get { return GetValue<string>(nameof(Action)); }
-                set { SetValue(value, nameof(Action)); }
+                set { SetValue(nameof(Action), value); }
             }
 
             [Ignore]

@@ -181,7 +181,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                           ON CLL.Pk = USQ.EntityPk
                         WHERE CLL.Pk = ?1
                         GROUP BY CLL.Pk";
-        return connection.Query<CallDeleteModel>(sql, param:new object[]
+        return connection.Query<CallDeleteModel>(sql, args: new object[]
         {
           callPk,
           UpSyncTransportStatus.Sent.EnumToLnString(),

@@ -81,7 +81,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, int? parentUpSyncQueueId = null, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
         {
             var readableIdentifier = ServiceOrder.GetReadableIdentifier(connection, ServiceOrderCode);
-            return connection.Write<LNVisitAssignment, History>(this, readableIdentifier, writeAction: writeAction, updateUpSyncQueue: updateUpSyncQueue, parentUpSyncQueueId: parentUpSyncQueueId, autoUpdateLocalChangeTime: autoUpdateLocalChangeTime,
+            return connection.Write<LNVisitAssignment, History>(this, readableIdentifier, null, null, writeAction: writeAction, updateUpSyncQueue: updateUpSyncQueue, parentUpSyncQueueId: parentUpSyncQueueId, autoUpdateLocalChangeTime: autoUpdateLocalChangeTime,
                 clearDirtyFields: clearDirtyFields);
         }
 
