@@ -194,7 +194,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         }
 
         public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int lnVisitLineNumber,
-            Common.Lib.ReadableIdentifierType layout = Common.Lib.ReadableIdentifierType.FullyDescriptive, string customIdentifierSeparator = null)
+            Common.Lib.ReadableIdentifierType layout = Common.Lib.ReadableIdentifierType.CodeAndDescription, string customIdentifierSeparator = null)
         {
             var lnVisitReadableIdentifier = LNVisitReadableIdentifier.GetLNVisit(dataConnection, serviceOrderCode, lnVisitLineNumber);
             // This line reads fields of the lookup result before the null check below. The lookup

@@ -153,7 +153,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         }
         
         public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int lnVisitLineNumber, int lnAssignmentLineNumber,
-            Common.Lib.ReadableIdentifierType layout = Common.Lib.ReadableIdentifierType.FullyDescriptive, string customIdentifierSeparator = null)
+            Common.Lib.ReadableIdentifierType layout = Common.Lib.ReadableIdentifierType.CodeAndDescription, string customIdentifierSeparator = null)
         {
             var lnVisitReadableIdentifier = LNVisitAssignmentReadableIdentifier.GetLNVisitAssignment(dataConnection, serviceOrderCode, lnVisitLineNumber, lnAssignmentLineNumber);
             // As in LNVisit, the fields are read before the null check. The lookup never returns

@@ -198,7 +198,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
         {
             var queryJobTemplate = new DownSyncJobTemplate("MobileFieldServiceOrder", "AssignedServiceOrder:ServiceOrder")
             {
-                JobDataType = JobDataType.Document,
+                JobDataType = JobDataType.TransactionalData,
                 KeepObjectInCache = true,
                 KeyNames = new TableFields("", "ServiceOrderId:ServiceOrderCode"),
                 FilterParametersCallback = (x, startPosition, maxStringSize) =>
@@ -942,7 +942,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
         {
             var queryJobTemplate = new DownSyncJobTemplate("MFS_Hours", "Hours")
             {
-                JobDataType = JobDataType.Document,
+                JobDataType = JobDataType.TransactionalData,
                 KeepObjectInCache = true,
                 KeyNames = new TableFields("Employee", "RegistrationDate"),
                 IteratorFetchSize = 250,
@@ -1107,7 +1107,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
         {
             var queryJobTemplate = new DownSyncJobTemplate("MFS_WarehouseItemInventory", "WarehouseItemInventory:ServiceInventoryOrder")
             {
-                JobDataType = JobDataType.Document,
+                JobDataType = JobDataType.TransactionalData,
                 KeepObjectInCache = true,
                 KeyNames = new TableFields("WarehouseCode", "ItemCode"),
                 AutoSelectionAttributes = false,
@@ -1179,7 +1179,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
         {
             var queryJobTemplate = new DownSyncJobTemplate("ServiceCall_v2", "AssignedServiceCall:Call")
             {
-                JobDataType = JobDataType.Document,
+                JobDataType = JobDataType.TransactionalData,
                 KeepObjectInCache = true,
                 KeyNames = new TableFields("", "callID:CallCode"),
                 AutoSelectionAttributes = false,
@@ -1550,7 +1550,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
         {
             var queryJobTemplate = new DownSyncJobTemplate("MFS_SerializedItem", "SerializedItem")
             {
-                JobDataType = JobDataType.Document,
+                JobDataType = JobDataType.TransactionalData,
                 KeyNames = new TableFields("ItemCode", "SerialNumber"),
                 FilterParametersCallback = (x, startPosition, maxStringSize) =>
                 {
@@ -1712,7 +1712,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
         {
             var queryJobTemplate = new DownSyncJobTemplate("MFS_InstallationGroup", nameof(InstallationGroup))
             {
-                JobDataType = JobDataType.Document,
+                JobDataType = JobDataType.TransactionalData,
                 KeyNames = new TableFields("InstallationGroup:InstallationGroupCode"),
                 GenerateDependentObjectsCallback = InstallationGroup.GenerateDependentObjects,
                 AutoSelectionAttributes = false,
@@ -1770,7 +1770,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
         {
             var queryJobTemplate = new DownSyncJobTemplate("MFS_PhysicalBreakdown", "PhysicalBreakdown")
             {
-                JobDataType = JobDataType.Document,
+                JobDataType = JobDataType.TransactionalData,
                 KeyNames = new TableFields("ParentItem:ParentItem", "ParentSerialNumber:ParentSerialNumber", "Position:Position"),
                 AutoSelectionAttributes = false,
                 IsFunctionalitySupportedByBackend = BackendFeature.BackendFeatureExists(CommonAppCore.DataConnection, "PhysicalBreakdown"),
@@ -2440,7 +2440,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
         {
             var queryJobTemplate = new DownSyncJobTemplate("MFS_ItemInventoryByWarehouse", "ItemInventoryByWarehouse:WarehouseItemInventory")
             {
-                JobDataType = JobDataType.Document,
+                JobDataType = JobDataType.TransactionalData,
                 KeepObjectInCache = true,
                 KeyNames = new TableFields("WarehouseCode", "ItemCode"),
                 AutoSelectionAttributes = false,
