@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Extensions;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Localization;
 using Dorveren.MobileX.MobileService.Core.App;
@@ -687,7 +686,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
             if (serviceOrder == null) return false;
 
             // service order has been altered or deleted
-            if (serviceOrder.State != UpdatableEntityState.Unaltered)
+            if (serviceOrder.State != UpdatableEntityState.Synced)
             {
                 return false;
             }

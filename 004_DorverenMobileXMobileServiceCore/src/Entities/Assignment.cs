@@ -7,10 +7,8 @@ using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Models;
-using Dorveren.MobileX.Common.Expressions;
-using Dorveren.MobileX.Common.Properties;
 using Dorveren.MobileX.Common.Sync;
-using Dorveren.MobileX.Common.Utils;
+using static Dorveren.MobileX.Common.Utils;
 using SQLite;
 
 namespace Dorveren.MobileX.MobileService.Core.Entities
@@ -34,32 +32,32 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             // When no Pk is stored, it is composed from the logical key. Example: order code,
             // activity 10 and assignment 2 give code, PKS, 10, PKS, 2.
             get { return GetValue<string>() ?? GetAssignmentPk(ServiceOrderCode, ActivityLineNumber, AssignmentLineNumber); }
-            set { SetValue<string, ServiceOrder>(value); }
+            set { SetValue<string, ServiceOrder>(nameof(Pk), value); }
         }
 
         /// <summary>
         /// Unique index over order code, activity line and assignment line, so each triple exists
         /// once.
         /// </summary>
-        [MaxLength(9), Indexed("Assignment_LogicalKey", 1, true)]
+        [MaxLength(9), Indexed("Assignment_LogicalKey", 1, Unique = true)]
         public string ServiceOrderCode
         {
             get { return GetValue<string>(); }
-            set { SetValue<string, ServiceOrder>(value); }
+            set { SetValue<string, ServiceOrder>(nameof(ServiceOrderCode), value); }
         }
 
-        [Indexed("Assignment_LogicalKey", 2, true)]
+        [Indexed("Assignment_LogicalKey", 2, Unique = true)]
         public int ActivityLineNumber
         {
             get { return GetValue<int>(); }
-            set { SetValue<int, Activity, ServiceOrder>(value); }
+            set { SetValue<int, Activity, ServiceOrder>(nameof(ActivityLineNumber), value); }
         }
 
-        [Indexed("Assignment_LogicalKey", 3, true)]
+        [Indexed("Assignment_LogicalKey", 3, Unique = true)]
         public int AssignmentLineNumber
         {
             get { return GetValue<int>(); }
-            set { SetValue<int, Assignment, Activity>(value); }
+            set { SetValue<int, Assignment, Activity>(nameof(AssignmentLineNumber), value); }
         }
 
         #endregion
@@ -77,7 +75,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             // Shares the property-bag slot named AssignmentStatus with the enum property. A change
             // through either one marks the same slot dirty, which Save checks.
             get { return GetValue<string>(nameof(AssignmentStatus)); }
-            set { SetValue(value, nameof(AssignmentStatus)); }
+            set { SetValue(nameof(AssignmentStatus), value); }
         }
 
         [Ignore]
@@ -263,14 +261,14 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
             // Status dirtiness is captured before the write, since the write can be asked to clear
             // dirty fields. Only updates count; a new row never triggers the visit status refresh.
-            if (PropertyBagState == EntityState.Update &&
+            if (EntityState == EntityState.Read &&
                 _propertyBag[nameof(AssignmentStatus)].IsDirty())
             {
                 sendVisitStatusUpdate = true;
             }
 
             connection.Write<Assignment, History>(this, transactionId, objectReadableIdentifier,
-                entityReadableIdentifier: entityReadableIdentifier);
+                entityPathIdentificationText: null, entityIdentificationText: entityReadableIdentifier);
 
             if (sendVisitStatusUpdate)
             {
@@ -296,14 +294,14 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
             // Same rule as the transaction overload: read the dirty flag first and refresh the
             // visit only after writing.
-            if (PropertyBagState == EntityState.Update &&
+            if (EntityState == EntityState.Read &&
                 _propertyBag[nameof(AssignmentStatus)].IsDirty())
             {
                 sendVisitStatusUpdate = true;
             }
 
             WriteResult returnValue = connection.Write<Assignment, History>(this, objectReadableIdentifier,
-                entityReadableIdentifier: entityReadableIdentifier, writeAction: writeAction,
+                entityPathIdentificationText: null, entityIdentificationText: entityReadableIdentifier, writeAction: writeAction,
                 updateUpSyncQueue: updateUpSyncQueue, parentUpSyncQueueId: parentUpSyncQueueId, 
                 transactionId: transactionId, autoUpdateLocalChangeTime: autoUpdateLocalChangeTime,
                 clearDirtyFields: clearDirtyFields, mustWriteLock: mustWriteLock);
@@ -417,7 +415,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                     $"WHERE ASS.Pk = ?1 GROUP BY ASS.Pk";
 
                 return connection.Query<AssignmentDeleteModel>(query, assignmentPk,
-                    UpSyncTransportStatus.Completed.EnumToLnString(), UpSyncTransportStatus.Processing.EnumToLnString()).ToList();
+                    UpSyncTransportStatus.Success.EnumToLnString(), UpSyncTransportStatus.Sent.EnumToLnString()).ToList();
             }
         }
 
@@ -463,7 +461,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             return (currentMaxKey + increment);
         }
 
-        public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int activityLineNumber, int assignmentLineNumber, DateTime? assignmentPlannedStartTime, ReadableIdentifierType layout = ReadableIdentifierType.Default, string customIdentifierSeparator = null)
+        public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int activityLineNumber, int assignmentLineNumber, DateTime? assignmentPlannedStartTime, ReadableIdentifierType layout = ReadableIdentifierType.Undefined, string customIdentifierSeparator = null)
         {
             string readableIdentifier = string.Empty;
 
@@ -475,7 +473,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 // composer.
                 if (assignment.AssignmentPlannedStartTime.HasValue)
                 {
-                    assignmentPlannedStartTimeStr = DateTimeUtils.GetDisplayDateTime(assignment.AssignmentPlannedStartTime.Value, DateTimeUtils.DateTimeFormat.ShortDateTimeFormat);
+                    assignmentPlannedStartTimeStr = DateTimeUtils.GetDisplayDateTime(assignment.AssignmentPlannedStartTime.Value, DateTimeUtils.DateTimeFormat.ShortDateTime);
                 }
 
                 readableIdentifier = Model.ComposeReadableIdentifier(nameof(Assignment), assignment.ActivityDescription, assignmentPlannedStartTimeStr, layout, customIdentifierSeparator);
@@ -586,7 +584,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 // A new history row defaults to an Insert action stamped with the current UTC
                 // time.
                 TimeStamp = DateTimeUtils.GetUtcNow();
-                Action = HistoryAction.Insert;
+                Action = HistoryAction.New;
             }
 
             /// <summary>
@@ -610,7 +608,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             public string ActionString
             {
                 get { return GetValue<string>(nameof(Action)); }
-                set { SetValue(value, nameof(Action)); }
+                set { SetValue(nameof(Action), value); }
             }
 
             [Ignore]
@@ -638,7 +636,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             /// <summary>
             /// Unknown is 0, so an unparsed or default status reads as Unknown.
             /// </summary>
-            Unknown = 0, Assigned, Rejected, Accepted, Started, Stopped, Completed
+            Unknown = 0, Assigned, Rejected, Accepted, Started, Stopped, Completed, Cancelled
         }
 
         public interface IPrimaryKeys

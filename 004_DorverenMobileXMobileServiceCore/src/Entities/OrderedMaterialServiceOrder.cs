@@ -32,7 +32,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 ServiceOrderCode, ActivityLineNumber, MaterialCostLineNumber, MaterialCostLineSequenceNumber);
             // The setter passes ServiceOrder as the second type argument, so changing it affects
             // how this key is stored.
-            set => SetValue<string, ServiceOrder>(value);
+            set => SetValue<string, ServiceOrder>(nameof(Pk), value);
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public RelatedLineStatus RelatedLineStatus
         {
             get => GetEnum<RelatedLineStatus>();
-            set => SetEnum(value, nameof(RelatedLineStatusString));
+            set => SetEnum(nameof(RelatedLineStatus), value, nameof(RelatedLineStatusString));
         }
 
         /// <summary>
@@ -180,7 +180,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public ShipToType ShipToType
         {
             get => GetEnum<ShipToType>();
-            set => SetEnum(value, nameof(ShipToTypeString));
+            set => SetEnum(nameof(ShipToType), value, nameof(ShipToTypeString));
         }
 
         /// <summary>

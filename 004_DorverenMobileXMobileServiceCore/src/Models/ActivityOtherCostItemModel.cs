@@ -6,7 +6,7 @@ using Dorveren.MobileX.Common.ComplexTypes;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Entities.OtherCost;
+using static Dorveren.MobileX.MobileService.Core.Entities.OtherCost;
 
 namespace Dorveren.MobileX.MobileService.Core.Models
 {
@@ -17,7 +17,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         /// </summary>        
         public string ActualQuantityUnitCodeWithFrequency {
             get { return (OtherCostBusinessRules.IsFrequencyApplicable(this) ? CommonAppCore.MessageDictionary["QuantityTimesFrequency", ((LnComplexUnit)ActualQuantity)?.Unit, ActualFrequency.ToString()] : ActualQuantityUnitCode); }
-            set { if (value != null || ActualQuantity != null) { LnQuantity quantityWFrequency = ActualQuantity; string qtyUnitcode = OtherCostBusinessRules.IsFrequencyApplicable(this) ? value + " x " + ActualFrequency.ToString() : value; ActualQuantity = new LnQuantity(quantityWFrequency, systemValue: null, uiValue: qtyUnitcode); } }
+            set { if (value != null || ActualQuantity != null) { LnQuantity quantityWFrequency = ActualQuantity; string qtyUnitcode = OtherCostBusinessRules.IsFrequencyApplicable(this) ? value + " x " + ActualFrequency.ToString() : value; ActualQuantity = new LnQuantity(quantityWFrequency, value: null, unit: qtyUnitcode); } }
         }
         public double? RoundingFactor { get { return GetValue<double?>(); } set { SetValue(value); } }        
         public string ItemDescription { get { return GetValue<string>(); } set { SetValue(value); } }

@@ -10,9 +10,7 @@ using Dorveren.MobileX.Common.Sync;
 using Dorveren.MobileX.MobileService;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Constants;
 using static Dorveren.MobileX.Common.Entity;
-using static Dorveren.MobileX.Common.Utils.Links;
 using static Dorveren.MobileX.Common.Utils;
 
 namespace Dorveren.MobileX.MobileService.Core.Models
@@ -134,7 +132,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
           result.ExtraInfo.FinishTime = finishTime.Value;
         }
 
-        lnVisitAssignment.Save(connection, default(WriteAction), false, updateEndingTimeChangedTime: true);
+        lnVisitAssignment.Save(connection, default(WriteAction), false, autoUpdateLocalChangeTime: true);
       }
 
       return result;
@@ -149,12 +147,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       // signature at all passes both checks.
       if (validatableModel.Status == LNVisitStatus.Finalized)
       {
-        if (AppCore.CompanyPreferences.GetVisitReportSigningByCustomer(validatableModel.ServiceDepartment) == AllowedBoolean.No &&
+        if (AppCore.CompanyPreferences.GetVisitReportSigningByCustomer(validatableModel.ServiceDepartment) == VisitReportSigning.Never &&
           validatableModel.VisitReportSignedBy != ReportSignedBy.Customer && validatableModel.VisitReportSignedBy != ReportSignedBy.None)
         {
           validatableModel.AddError("CustomerSignature", "Customer must sign the visit report.");
         }
-        if (AppCore.CompanyPreferences.GetVisitReportSigningByEngineer(validatableModel.ServiceDepartment) == AllowedBoolean.No &&
+        if (AppCore.CompanyPreferences.GetVisitReportSigningByEngineer(validatableModel.ServiceDepartment) == VisitReportSigning.Never &&
           validatableModel.VisitReportSignedBy != ReportSignedBy.ServEngineer && validatableModel.VisitReportSignedBy != ReportSignedBy.None)
         {
           validatableModel.AddError("EngineerSignature", "Service engineer must sign the visit report.");
@@ -234,7 +232,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         @"AND Status <> ?2";
 
       foreach (LNVisit lnVisitRecord in connection.Query<LNVisit>(lnRecordQuery,
-        serviceOrderCode, EnumToLnString(LNVisitStatus.Finalized)))
+        serviceOrderCode, Utils.EnumToLnString(LNVisitStatus.Finalized)))
       {
         lnRecordQuery = "DELETE FROM LNVisit WHERE VisitLineNumber = @visitLineNumber";
         var dataCommand = new DataCommand(connection, lnRecordQuery)
@@ -288,7 +286,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
         item.Save(connection, writeAction, true, false, true,
                         LNVisitCustomXmlProcessor,
-                        EnumToLnString(UpSyncProcessingFlag.None));
+                        Utils.EnumToLnString(UpSyncProcessingFlag.None));
 
       } 
       
@@ -320,7 +318,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         lnVisitQuerySql += " LIMIT 1 ";
       }
 
-      return connection.Query<LNVisit>(lnVisitQuerySql, EnumToLnString(LNVisitStatus.Finalized));
+      return connection.Query<LNVisit>(lnVisitQuerySql, Utils.EnumToLnString(LNVisitStatus.Finalized));
 
     }
 

@@ -4,7 +4,7 @@ using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Localization;
-using Dorveren.MobileX.Common.Utils;
+using static Dorveren.MobileX.Common.Utils;
 using Dorveren.MobileX.Common.ViewModels;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
@@ -177,12 +177,20 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public void SubmitInspections()
         {
+            CommonAppCore.JobQueue.AddJob("SubmitActivityInspection", s => BeginSubmitInspections(s), "Inspection");
+        }
+
+        public JobResult BeginSubmitInspections(JobResult jobResult)
+        {
+            InspectionModel.Submit(CommonAppCore.DataConnection, _assignmentViewModel.Assignment);
+            Refresh();
+            return jobResult;
         }
 
         public void Delete(ActivityInspectionItemModel activityInspectionItemModel, Action<DeleteResult> callBack)
         {
             // The callback is optional and receives the DeleteResult produced by BeginDelete.
-            CommonAppCore.JobQueue.AddJob("DeleteInspection", s => BeginDelete(s, activityInspectionItemModel), r => callBack?.Invoke(r.Value), "Inspection");
+            CommonAppCore.JobQueue.AddJob<DeleteResult>("DeleteInspection", s => BeginDelete(s, activityInspectionItemModel), r => callBack?.Invoke(r.Value), "Inspection");
         }
 
         private JobResult<DeleteResult> BeginDelete(JobResult<DeleteResult> jobResult, ActivityInspectionItemModel activityInspectionItemModel)
@@ -202,7 +210,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public void Undo(ActivityInspectionItemModel activityInspectionItemModel, Action<DeleteResult> callBack)
         {
-            CommonAppCore.JobQueue.AddJob("UndoInspection", s => BeginUndo(s, activityInspectionItemModel), r => callBack?.Invoke(r.Value), "Inspection");
+            CommonAppCore.JobQueue.AddJob<DeleteResult>("UndoInspection", s => BeginUndo(s, activityInspectionItemModel), r => callBack?.Invoke(r.Value), "Inspection");
         }
 
         /// <summary>

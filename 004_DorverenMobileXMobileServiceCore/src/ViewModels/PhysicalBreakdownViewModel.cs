@@ -10,9 +10,7 @@ using Dorveren.MobileX.MobileService.Core;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.App;
-using Dorveren.MobileX.MobileService.Core.Exceptions;
 using Dorveren.MobileX.MobileService.Core.Interfaces;
-using Dorveren.MobileX.MobileService.Core.Messages;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Sync;
 
@@ -72,7 +70,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             // Prefix that object keys of this item start with. For item "A" and serial "7" it is
             // "A", the separator, then "7". Any key beginning with that text counts as a match.
-            string serviceOrderActivityKey =  _itemCode + PKS.KEY_SEPARATOR + _serialNumber;
+            string serviceOrderActivityKey =  _itemCode + Entity.PKS + _serialNumber;
 
             SyncJobResult.ProcessedEntity processedEntity = syncServiceResult.DownSyncEntities.FirstOrDefault(x => x.Name == PhysicalBreakdown.EntityName);
             if (processedEntity != null)
