@@ -192,12 +192,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             WriteResult result = Validate(connection, validatableModel);
 
-            if (result.WriteState != Common.WriteState.ValidationError)
+            if (result.WriteState != Common.WriteState.NotValid)
             {
                 Activity entityInstance = connection.Read<Activity>(validatableModel.Pk);
                 if (entityInstance == null)
                 {
-                    result.WriteState = WriteState.ControlNotFound;
+                    result.WriteState = WriteState.NoUpdatableRecordFound;
                 }
                 else
                 {
@@ -224,12 +224,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         private static void AddCustomChanges(ActivityDiagnosisModel validatableModel)
         {
             if (!string.IsNullOrEmpty(validatableModel.ProblemText))
-                if (validatableModel.EntityState == EntityState.Added
+                if (validatableModel.EntityState == EntityState.New
                     || validatableModel.IsDirty("ProblemText"))
                     validatableModel.ProblemText = XmlCleaning.RemoveInvalidXmlChars(validatableModel.ProblemText);
 
             if (!string.IsNullOrEmpty(validatableModel.SolutionText))
-                if (validatableModel.EntityState == EntityState.Added
+                if (validatableModel.EntityState == EntityState.New
                     || validatableModel.IsDirty("SolutionText"))
                     validatableModel.SolutionText = XmlCleaning.RemoveInvalidXmlChars(validatableModel.SolutionText);
         }

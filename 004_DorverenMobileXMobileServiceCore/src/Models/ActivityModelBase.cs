@@ -52,7 +52,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 return new WriteResult();
 
             WriteResult result = Validate(connection, validatableModel);
-            if (result.WriteState != WriteState.ValidationFailed && !onlyValidate)
+            if (result.WriteState != WriteState.NotValid && !onlyValidate)
             {
                 // The stored row is read again, and only the dirty values are copied onto it.
                 // Columns the model did not change keep their stored values.
@@ -85,7 +85,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         {
             WriteResult result = new WriteResult();
             validatableModel.ClearErrors();
-            result.WriteState = validatableModel.HasErrors ? WriteState.ValidationFailed : result.WriteState;
+            result.WriteState = validatableModel.HasErrors ? WriteState.NotValid : result.WriteState;
             return result;
         }
 

@@ -168,15 +168,15 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       // model still goes to the warehouse rule and the callback.
       if (model != null)
       {
-        // Fields set while Unchanged do not count as user edits; switching to New afterwards marks
+        // Fields set while Read do not count as user edits; switching to New afterwards marks
         // the record for insert with these defaults in place.
-        model.EntityState = EntityState.Unchanged;
+        model.EntityState = EntityState.Read;
         model.ServiceOrderCode = assignment.ServiceOrderCode;
         model.ActivityLineNumber = assignment.ActivityLineNumber;
         // New lines get a locally unique integer number until the server assigns its own.
         model.MaterialCostLineNumber = AutoLogicalKeyTranslation.GetNewLocalIntegerKey(DataConnection);
         model.EntityState = EntityState.New;
-        model.State = UpdatableEntityState.Normal;
+        model.State = UpdatableEntityState.Synced;
       }
 
       MaterialCostBusinessRules.RefreshHasAuthorizedWarehouse(model);

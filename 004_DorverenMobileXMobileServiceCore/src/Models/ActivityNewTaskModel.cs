@@ -57,7 +57,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       {
         // Duration is rounded to whole minutes on load, so finer precision stored earlier is not
         // shown.
-        model.Duration = DateTimeUtils.RoundTimeSpan(model.Duration, DateTimeUtils.TimeSpanRoundingType.Min);
+        model.Duration = DateTimeUtils.RoundTimeSpan(model.Duration, DateTimeUtils.TimeSpanRoundingType.Minutes);
       }
 
       return model;

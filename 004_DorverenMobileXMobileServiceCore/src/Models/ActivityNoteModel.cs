@@ -160,7 +160,7 @@ WHERE NTE.ServiceOrderCode = ?1 AND NTE.ActivityLineNumber = ?2 " + (isDiagnosis
 
                 // The subject is regenerated only while the record is still DbNew. Once it has
                 // another state, edits change the text but keep the earlier subject.
-                if (old.State == UpdatableEntityState.DbNew)
+                if (old.State == UpdatableEntityState.New)
                 {
                     //Update subject
                     old.Subject = old.GetSubject(old.BusinessObjectDetailReference == DIAGNOSIS ? NoteSubjectFillType.Diagnosis : NoteSubjectFillType.Accessory, text, CommonAppCore.LabelDictionary["DiagnosisNote"].LabelText);

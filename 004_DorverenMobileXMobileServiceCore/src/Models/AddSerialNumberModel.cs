@@ -8,7 +8,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 		public void Initialize(string itemCode, string description, string businessPartnerCode, string locationAddress)
 		{
 			// Marked for insert as an active service item owned by the given business partner.
-			this.EntityState = EntityState.Insert;
+			this.EntityState = EntityState.New;
 			ItemCode = itemCode;
 			Description = description;
 			Status = SerializedItemStatus.Actv;

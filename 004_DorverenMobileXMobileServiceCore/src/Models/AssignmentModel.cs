@@ -559,7 +559,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // Open inspections only block completion when the profile setting is Stop. Any other
             // setting lets completion go ahead.
             if (assignmentStatus == Assignment.Status.Completed 
-                && AppCore.ProfileEnvironmentSettings.InspectionCompletionCheck == WarningSetting.Stop
+                && AppCore.ProfileEnvironmentSettings.InspectionCompletionCheck == WarningSetting.Block
                 && ActivityBusinessRules.UncompletedInspectionsExists(CommonAppCore.DataConnection, assignment.ServiceOrderCode, assignment.ActivityLineNumber))
             {
                 result.ErrorMessage = CommonAppCore.MessageDictionary["InspectionCompletionRequired", assignment.ServiceOrderCode, activity.Description];

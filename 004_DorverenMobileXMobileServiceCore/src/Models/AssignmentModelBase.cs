@@ -142,7 +142,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             }
 
             result = Validate(connection, validatableModel);
-            if (result.WriteState != WriteState.Invalid && !onlyValidate)
+            if (result.WriteState != WriteState.NotValid && !onlyValidate)
             {
                 // Reading the stored row and copying only dirty fields leaves columns the model
                 // did not touch as they are in the database.
@@ -162,7 +162,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 {
                     // The row was removed after the model was loaded, and this is reported
                     // separately from a validation failure.
-                    result.WriteState = WriteState.NotFound;
+                    result.WriteState = WriteState.NoUpdatableRecordFound;
                 }
             }
 
@@ -235,7 +235,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             }
             #endregion
 
-            result.WriteState = validatableModel.HasErrors ? WriteState.Invalid : result.WriteState;
+            result.WriteState = validatableModel.HasErrors ? WriteState.NotValid : result.WriteState;
 
             return result;
 

@@ -76,7 +76,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 $"{(itemCode == null ? "" : "AND WIM.ItemCode = ?2")} " +
                 @"AND ITM.DeliveryType = '{1}' " +
                 @"AND (ITM.ItemType = 'manufacture' OR ITM.ItemType = 'purchase' OR ITM.ItemType = 'product')",
-                Utils.EnumToLnString(UpdatableEntityState.FullyUpdated),
+                Utils.EnumToLnString(UpdatableEntityState.Synced),
                 Utils.EnumToLnString(DeliveryType.FromServInv));
 
             if (itemCode == null)

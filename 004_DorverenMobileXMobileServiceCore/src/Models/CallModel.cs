@@ -105,7 +105,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             validatableModel.CallCode = AutoLogicalKeyTranslation.GetNewLocalGuidKey(CommonAppCore.DataConnection);
 
             result = Validate(connection, validatableModel);
-            if (result.WriteState != WriteState.Invalid)
+            if (result.WriteState != WriteState.NotValid)
             {
                 // Inserts a new Call entity built from the model, not the model itself.
                 result = UpdatableEntity.New<Call>(validatableModel).Insert(connection);
@@ -139,7 +139,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             AddCustomChanges(validatableModel, updateAction);
 
             result = Validate(connection, validatableModel);
-            if (result.WriteState != WriteState.Invalid)
+            if (result.WriteState != WriteState.NotValid)
             {
                 // Copies only dirty fields onto the stored row, so concurrent changes to other
                 // columns are kept.
@@ -156,7 +156,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
                 else
                 {
-                    result.WriteState = WriteState.NotFound;
+                    result.WriteState = WriteState.NoUpdatableRecordFound;
                 }
             }
 
@@ -186,14 +186,14 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         private static void AddCustomChanges(IValidatableCallModel validatableModel, UpdateAction updateAction)
         {
             // Inserting
-            if (validatableModel.EntityState == EntityState.Insert)
+            if (validatableModel.EntityState == EntityState.New)
             {
                 validatableModel.CallStatus = Entities.Call.Status.Regist;
             }
 
             if (!String.IsNullOrEmpty(validatableModel.Description))
             {
-                if (validatableModel.EntityState == EntityState.Insert || validatableModel.IsDirty(Call_.Description))
+                if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(Call_.Description))
 				{
                     validatableModel.Description = XmlCleaning.RemoveInvalidXmlChars(validatableModel.Description);
 				}
@@ -201,7 +201,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             if (!String.IsNullOrEmpty(validatableModel.Comment))
             {
-                if (validatableModel.EntityState == EntityState.Insert || validatableModel.IsDirty(Call_.Comment))
+                if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(Call_.Comment))
 				{
                     validatableModel.Comment = XmlCleaning.RemoveInvalidXmlChars(validatableModel.Comment);
 				}
@@ -218,7 +218,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             #region Field Validation
             // Whitespace-only text is rejected as empty. Because cleanup runs first, a description
             // made only of invalid XML characters also ends up here.
-            if (validatableModel.EntityState == EntityState.Insert || validatableModel.IsDirty(Call_.Description))
+            if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(Call_.Description))
             {
                 if (String.IsNullOrWhiteSpace(validatableModel.Description))
                 {
@@ -229,7 +229,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // The required activity must be valid at the app's current time. It fails if it
             // becomes effective later or has already expired. A missing bound is treated as open.
             // Both checks add the same message.
-            if (validatableModel.EntityState == EntityState.Insert || validatableModel.IsDirty("RequiredActivity"))
+            if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty("RequiredActivity"))
             {
                 if (validatableModel.ReferenceActivityEffectiveTime != null && validatableModel.ReferenceActivityEffectiveTime > DateTimeUtils.GetAppNow())
                 {
@@ -243,7 +243,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             // ReportedTime is required only when inserting. Clearing it later on an update is not
             // checked.
-            if (validatableModel.EntityState == EntityState.Insert)
+            if (validatableModel.EntityState == EntityState.New)
             {
                 if (validatableModel.ReportedTime == null)
                 {
@@ -253,7 +253,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             // The earliest and latest times must both be set or both be empty. When both are set,
             // equal values pass and a finish before the start fails on the finish field.
-            if (validatableModel.EntityState == EntityState.Insert || validatableModel.IsDirty(Call_.EarliestStartTime) || validatableModel.IsDirty(Call_.LatestFinishTime))
+            if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(Call_.EarliestStartTime) || validatableModel.IsDirty(Call_.LatestFinishTime))
             {
                 if (validatableModel.EarliestStartTime != null)
                 {
@@ -280,7 +280,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             #endregion
 
-            result.WriteState = validatableModel.HasErrors ? WriteState.Invalid : result.WriteState;
+            result.WriteState = validatableModel.HasErrors ? WriteState.NotValid : result.WriteState;
 
             return result;
         }

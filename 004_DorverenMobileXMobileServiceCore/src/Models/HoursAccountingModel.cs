@@ -84,7 +84,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         }
 
         writeResult = Validate(connection, validatableModel);
-        if (writeResult.WriteState != WriteState.Error)
+        if (writeResult.WriteState != WriteState.NotWritten)
         {
           writeResult = UpdatableEntity.New<HoursAccounting>(validatableModel)
             .Insert(connection);
@@ -99,7 +99,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       }
       else
       {
-        writeResult.WriteState = WriteState.NotFound;
+        writeResult.WriteState = WriteState.NoUpdatableRecordFound;
       }
       return writeResult;
     }
@@ -113,14 +113,14 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       AddCustomChanges(validatableModel, updateAction);
 
       WriteResult writeResult = Validate(connection, validatableModel);
-      if (writeResult.WriteState != WriteState.Error)
+      if (writeResult.WriteState != WriteState.NotWritten)
       {
         // The stored row is re-read so only the fields changed on the model are copied onto it; a
         // missing row gives Missing instead of an insert.
         HoursAccounting hoursAccounting = connection.Read<HoursAccounting>(validatableModel.Pk);
         if (hoursAccounting == null)
         {
-          writeResult.WriteState = WriteState.Missing;
+          writeResult.WriteState = WriteState.NoUpdatableRecordFound;
         }
         else
         {
@@ -211,7 +211,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
               validatableModel.AddError("Duration", "TravelTimeDurationCannotBeZero");
             }
           }
-          else if (validatableModel.EntityState == EntityState.Modified && validatableModel.IsChecked)
+          else if (validatableModel.EntityState == EntityState.Read && validatableModel.IsChecked)
           {
             var duration = validatableModel.Duration; //Hack to get it lazy loaded
             if (validatableModel.Duration == TimeSpan.Zero)
@@ -254,8 +254,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         }
       }
 
-      // Any error added above makes the result Error, which stops the caller from writing.
-      writeResult.WriteState = validatableModel.HasErrors ? WriteState.Error : writeResult.WriteState;
+      // Any error added above makes the result NotWritten, which stops the caller from writing.
+      writeResult.WriteState = validatableModel.HasErrors ? WriteState.NotWritten : writeResult.WriteState;
       return writeResult;
     }
   }

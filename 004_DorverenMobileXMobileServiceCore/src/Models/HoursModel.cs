@@ -29,7 +29,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       validatableModel.OriginalStartTime = validatableModel.StartTime;
 
       WriteResult writeResult = Validate(connection, validatableModel);
-      if (writeResult.WriteState != WriteState.Error)
+      if (writeResult.WriteState != WriteState.NotWritten)
       {
         writeResult = UpdatableEntity.New<Hours>(validatableModel)
           .Insert(connection);
@@ -53,13 +53,13 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       AddCustomChanges(validatableModel, updateAction);
 
       WriteResult writeResult = Validate(connection, validatableModel);
-      if (writeResult.WriteState != WriteState.Error)
+      if (writeResult.WriteState != WriteState.NotWritten)
       {
         // A row that has gone from the store gives Missing instead of being inserted again.
         Hours hours = connection.Read<Hours>(validatableModel.Pk);
         if (hours == null)
         {
-          writeResult.WriteState = WriteState.Missing;
+          writeResult.WriteState = WriteState.NoUpdatableRecordFound;
         }
         else
         {
@@ -141,7 +141,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         }
       }
 
-      writeResult.WriteState = validatableModel.HasErrors ? WriteState.Error : writeResult.WriteState;
+      writeResult.WriteState = validatableModel.HasErrors ? WriteState.NotWritten : writeResult.WriteState;
       return writeResult;
     }
   }

@@ -119,7 +119,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
                 finalResult = Validate(connection, validatableModel);
 
-                if (finalResult.WriteState != WriteState.ValidationFailed)
+                if (finalResult.WriteState != WriteState.NotValid)
                 {
                     // Only the Inspection columns are inserted, so the joined lookup fields are
                     // not written.
@@ -135,7 +135,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             }
             else
             {
-                finalResult.WriteState = WriteState.ActivityIsNotExists;
+                finalResult.WriteState = WriteState.NoParentRecordFound;
             }
 
             return finalResult;
@@ -162,7 +162,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             AddCustomChanges(validatableModel);
             WriteResult finalResult = Validate(connection, validatableModel);
 
-            if (finalResult.WriteState != WriteState.ValidationFailed)
+            if (finalResult.WriteState != WriteState.NotValid)
             {
                 // Re-reads the stored row so that only dirty properties are copied onto the
                 // current database state.
@@ -258,7 +258,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             // Keeps the default state when there are no errors, otherwise reports
             // ValidationFailed.
-            finalResult.WriteState = validatableModel.HasErrors ? WriteState.ValidationFailed : finalResult.WriteState;
+            finalResult.WriteState = validatableModel.HasErrors ? WriteState.NotValid : finalResult.WriteState;
 
             return finalResult;
         }

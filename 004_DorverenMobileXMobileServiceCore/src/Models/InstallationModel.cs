@@ -64,7 +64,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             AddCustomChanges(validatableModel, updateAction);
             WriteResult finalResult = Validate(connection, validatableModel);
 
-            if (finalResult.WriteState != WriteState.ValidationFailed)
+            if (finalResult.WriteState != WriteState.NotValid)
             {
                 finalResult = UpdatableEntity.New<Installation>(validatableModel).Insert(connection);
 
@@ -99,7 +99,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             AddCustomChanges(validatableModel, updateAction);
             WriteResult finalResult = Validate(connection, validatableModel);
 
-            if (finalResult.WriteState != WriteState.ValidationFailed)
+            if (finalResult.WriteState != WriteState.NotValid)
             {
                 Installation originalModelRead =
                     connection.Read<Installation>(validatableModel.Pk);
@@ -256,7 +256,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            finalResult.WriteState = validatableModel.HasErrors ? WriteState.ValidationFailed : finalResult.WriteState;
+            finalResult.WriteState = validatableModel.HasErrors ? WriteState.NotValid : finalResult.WriteState;
 
             return finalResult;
         }
@@ -288,14 +288,14 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                     DeleteResult deleteResult = Delete(CommonAppCore.DataConnection, installationModel);
                     if (!deleteResult.IsSuccessful)
                     {
-                        writeResult.WriteState = WriteState.ValidationFailed;
+                        writeResult.WriteState = WriteState.NotValid;
                         writeResult.ValidationResult = deleteResult.ValidationResult;
                     }
                     return writeResult;
                 }
             }
             // Reset original status to make sure that the deleted status gets uploaded
-            installationModel.Property(nameof(installationModel.Status)).Reset(ResetAction.OriginalValue);
+            installationModel.Property(nameof(installationModel.Status)).Reset(ResetAction.ToOriginalValues);
 
             // Don't use IsLocallyCreated(), the status may never have been transferred to server
             // In that case the status via local change time has to be submitted

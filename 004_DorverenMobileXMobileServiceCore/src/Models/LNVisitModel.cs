@@ -23,7 +23,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
     {
       var result = Validate(connection, validatableModel);
 
-      if (result.WriteState != WriteState.WriteError)
+      if (result.WriteState != WriteState.NotWritten)
       {
         // A fresh local key is assigned before the assignments are written, so each assignment
         // carries the new visit line number.
@@ -63,7 +63,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
       result = Validate(connection, validatableModel);
 
-      if (result.WriteState != WriteState.WriteError)
+      if (result.WriteState != WriteState.NotWritten)
       {
         var writeResult = UpdateLNVisitAssignments(connection, validatableModel, assignmentSelection);
 
@@ -79,7 +79,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
           {
             // The visit row no longer exists, for example after DeleteTempData, so nothing is
             // saved.
-            result.WriteState = WriteState.NothingWritten;
+            result.WriteState = WriteState.NothingToWrite;
             return result;
           }
           entity.UpdateOnlyDirty(validatableModel);
@@ -160,7 +160,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       }
 
 
-      writeResult.WriteState = validatableModel.HasErrors ? WriteState.WriteError : writeResult.WriteState;
+      writeResult.WriteState = validatableModel.HasErrors ? WriteState.NotWritten : writeResult.WriteState;
       return writeResult;
     }
 
@@ -276,9 +276,9 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
       foreach (var item in changedLNVisits)
       { 
-        // An entity already tied to a queue entry, or not in the Inserted state, is queued as an
+        // An entity already tied to a queue entry, or not in the New state, is queued as an
         // update. Only a new, never-queued entity is queued as an insert.
-        var writeAction = item.State != UpdatableEntityState.Inserted || item.UpSyncQueueId != null ? WriteAction.Update : WriteAction.Insert;
+        var writeAction = item.State != UpdatableEntityState.New || item.UpSyncQueueId != null ? WriteAction.Update : WriteAction.Insert;
 
         // This colon-separated string tells the upload step where to find the report file and
         // which field holds its name.
@@ -352,9 +352,9 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       {
         foreach (LNVisitAssignment lnVisitAssignment in lnVisitAssignmentList)
         {
-          // Each assignment is marked as inserted so that DirtyXmlAddNode writes all of its fields
+          // Each assignment is marked as new so that DirtyXmlAddNode writes all of its fields
           // under the visit node.
-          lnVisitAssignment.EntityState = EntityState.Inserted;
+          lnVisitAssignment.EntityState = EntityState.New;
 
           xDoc = lnVisitAssignment.DirtyXmlAddNode(xDoc, nameof(LNVisit), vaXmlTemplate);
 

@@ -122,7 +122,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
                 commitResult = Validate(connection, validatableModel);
 
-                if (commitResult.WriteState != WriteState.ValidationFailure)
+                if (commitResult.WriteState != WriteState.NotValid)
                 {
                     commitResult = UpdatableEntity.New<OtherCost>(validatableModel).Insert(connection);
                     if (commitResult.IsSuccessful)
@@ -193,7 +193,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             var commitResult = Validate(connection, validatableModel);
 
-            if (commitResult.WriteState != WriteState.ValidationFailure)
+            if (commitResult.WriteState != WriteState.NotValid)
             {
                 // Changes go onto a fresh copy read from the database, so only dirty fields
                 // overwrite stored values.
@@ -247,7 +247,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             {
                 // Empty description is checked only on insert or when the description was edited,
                 // so existing lines with empty text can still be saved.
-                if (validatableModel.EntityState == EntityState.Insert || validatableModel.IsDirty("Description"))
+                if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty("Description"))
                 {
                     if (string.IsNullOrWhiteSpace(validatableModel.Description))
                     {
@@ -269,7 +269,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 {
                     // A refusing item signal blocks only a new line or a changed item, not a
                     // resave of an unchanged one.
-                    if ((validatableModel.IsDirty("ItemCode")) || validatableModel.EntityState == EntityState.Insert)
+                    if ((validatableModel.IsDirty("ItemCode")) || validatableModel.EntityState == EntityState.New)
                     {
                         if (!string.IsNullOrEmpty(validatableModel.ItemSignalCode))
                         {
@@ -286,7 +286,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             if (validatableModel.OtherCostType == CostType.Travel)
             {
                 // Travel lines need a travel type when inserted or when the type was changed.
-                if (validatableModel.EntityState == EntityState.Insert || validatableModel.IsDirty("OtherCostTravelType"))
+                if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty("OtherCostTravelType"))
                 {
                     if (string.IsNullOrWhiteSpace(validatableModel.OtherCostTravelTypeString))
                     {
@@ -295,7 +295,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            commitResult.WriteState = validatableModel.HasErrors ? WriteState.ValidationFailure : commitResult.WriteState;
+            commitResult.WriteState = validatableModel.HasErrors ? WriteState.NotValid : commitResult.WriteState;
             return commitResult;
         }
         #endregion

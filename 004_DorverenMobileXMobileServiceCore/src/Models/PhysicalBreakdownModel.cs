@@ -69,7 +69,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
       AddCustomChanges(validatableModel, updateAction);
       WriteResult result = Validate(connection, validatableModel);
-      if (result.WriteState != WriteState.ValidationError)
+      if (result.WriteState != WriteState.NotValid)
       {
         // Position is replaced with a new local key before the insert, so any Position the caller
         // set is not kept.
@@ -98,12 +98,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
       AddCustomChanges(validatableModel, updateAction);
       WriteResult result = Validate(connection, validatableModel);
-      if (result.WriteState != WriteState.ValidationError)
+      if (result.WriteState != WriteState.NotValid)
       {
         PhysicalBreakdown physicalBreakdown = connection.Read<PhysicalBreakdown>(validatableModel.Pk);
         if (physicalBreakdown == null)
         {
-          result.WriteState = WriteState.NotFound;
+          result.WriteState = WriteState.NoUpdatableRecordFound;
           return result;
         }
 
@@ -354,7 +354,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         }
       }
 
-      if (validatableModel.EntityState == EntityState.Dirty)
+      if (validatableModel.EntityState == EntityState.Read)
       {
         // Reads the status as it was before this edit, with ToBeInstalled as the default. Rows
         // that were Installed or ToBeRemoved cannot be edited at all, whatever field changed.
@@ -370,7 +370,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       #endregion
       // ###############################################################################################
       #region Return WriteResult
-      result.WriteState = validatableModel.HasErrors ? WriteState.ValidationError : result.WriteState;
+      result.WriteState = validatableModel.HasErrors ? WriteState.NotValid : result.WriteState;
       return result;
       #endregion
     }

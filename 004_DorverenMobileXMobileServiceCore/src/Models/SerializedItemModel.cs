@@ -29,7 +29,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
       AddCustomChanges(validatableModel, updateAction);
       WriteResult result = Validate(connection, validatableModel);
-      if (result.WriteState != WriteState.ValidationError)
+      if (result.WriteState != WriteState.NotValid)
       {
         result = UpdatableEntity.New<SerializedItem>(validatableModel).Insert(connection);
         if (result.IsSuccessful)
@@ -54,12 +54,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
       AddCustomChanges(validatableModel, updateAction);
       WriteResult result = Validate(connection, validatableModel);
-      if (result.WriteState != WriteState.ValidationError)
+      if (result.WriteState != WriteState.NotValid)
       {
         SerializedItem serializedItem = connection.Read<SerializedItem>(validatableModel.Pk);
         if (serializedItem == null)
         {
-          result.WriteState = WriteState.NotFound;
+          result.WriteState = WriteState.NoUpdatableRecordFound;
           return result;
         }
 
@@ -171,7 +171,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       #endregion
       // ###############################################################################################
       #region Return WriteResult
-      result.WriteState = validatableModel.HasErrors ? WriteState.ValidationError : result.WriteState;
+      result.WriteState = validatableModel.HasErrors ? WriteState.NotValid : result.WriteState;
       return result;
       #endregion
     }

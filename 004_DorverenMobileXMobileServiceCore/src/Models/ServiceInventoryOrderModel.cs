@@ -42,7 +42,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             AddCustomChanges(validatableModel, updateAction);
 
             var result = Validate(connection, validatableModel);
-            if (result.WriteState != Common.WriteState.Fail)
+            if (result.WriteState != Common.WriteState.NotWritten)
             {
                 // A new entity is built from the model, so only the copied values are inserted;
                 // the model itself is not written.
@@ -75,7 +75,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             AddCustomChanges(validatableModel, updateAction);
 
             var result = Validate(connection, validatableModel);
-            if (result.WriteState != Common.WriteState.Fail)
+            if (result.WriteState != Common.WriteState.NotWritten)
             {
                 ServiceInventoryOrder database = connection.Read<ServiceInventoryOrder>(validatableModel.Pk);
                 // If the row is gone from the database, the result is reported as Deleted and
@@ -128,7 +128,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             }
 
             // Any error on the model, not only the quantity error, makes the write fail.
-            result.WriteState = validatableModel.HasErrors ? Common.WriteState.Fail : result.WriteState;
+            result.WriteState = validatableModel.HasErrors ? Common.WriteState.NotWritten : result.WriteState;
                         
             return result;
         }

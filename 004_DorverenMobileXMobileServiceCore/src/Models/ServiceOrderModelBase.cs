@@ -50,7 +50,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 			AddCustomChanges(validatableModel, UpdateAction.CreatePlaceHolders);
 
 			WriteResult writeResult = Validate(connection, validatableModel);
-			if (writeResult.WriteState != WriteState.ValidationError)
+			if (writeResult.WriteState != WriteState.NotValid)
 			{
 				ServiceOrder entity = UpdatableEntity.New<ServiceOrder>(validatableModel);
 				writeResult = entity.Insert(connection);
@@ -81,7 +81,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 			AddCustomChanges(validatableModel, UpdateAction.None);
 
 			WriteResult writeResult = Validate(connection, validatableModel);
-			if (writeResult.WriteState != WriteState.ValidationError)
+			if (writeResult.WriteState != WriteState.NotValid)
 			{
 				ServiceOrder entity = connection.Read<ServiceOrder>(validatableModel.Pk);
 
@@ -95,7 +95,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         {
           entity.UpdateOnlyDirty(validatableModel);
 
-          if (entity.State == UpdatableEntityState.Created)
+          if (entity.State == UpdatableEntityState.New)
           {
             writeResult = entity.Save(connection); // Completely overwrite changes if still created but not synced
           }
@@ -103,7 +103,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
           {
             // Once the order has been synced, the fixed arguments here decide how the save is
             // carried out. Only the fields made dirty by UpdateOnlyDirty change.
-            writeResult = entity.Save(connection, WriteAction.Save, false, true, false, null);
+            writeResult = entity.Save(connection, WriteAction.Default, false, true, false, null);
           }
 
           if (writeResult.IsSuccessful)
@@ -128,7 +128,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
 			// Each check runs only when its field changed or the order is new locally. Untouched
 			// stored values are never checked again.
-			if (validatableModel.IsDirty("ServiceTypeCode") || validatableModel.EntityState == EntityState.NewLocal)
+			if (validatableModel.IsDirty("ServiceTypeCode") || validatableModel.EntityState == EntityState.New)
 			{
 				if (String.IsNullOrWhiteSpace(validatableModel.ServiceTypeCode))
 				{
@@ -136,7 +136,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 				}
 			}
 
-			if (validatableModel.IsDirty("SalesCurrencyCode") || validatableModel.EntityState == EntityState.NewLocal)
+			if (validatableModel.IsDirty("SalesCurrencyCode") || validatableModel.EntityState == EntityState.New)
 			{
 				if (String.IsNullOrWhiteSpace(validatableModel.SalesCurrencyCode))
 				{
@@ -144,7 +144,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 				}
 			}
 
-			if (validatableModel.IsDirty("SalesCurrencyDisplayFormat") || validatableModel.EntityState == EntityState.NewLocal)
+			if (validatableModel.IsDirty("SalesCurrencyDisplayFormat") || validatableModel.EntityState == EntityState.New)
 			{
 				if (String.IsNullOrWhiteSpace(validatableModel.SalesCurrencyDisplayFormat))
 				{
@@ -152,7 +152,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 				}
 			}
 
-			if (validatableModel.IsDirty("PlannedStartTime") || validatableModel.EntityState == EntityState.NewLocal)
+			if (validatableModel.IsDirty("PlannedStartTime") || validatableModel.EntityState == EntityState.New)
 			{
 				// DateTime.MinValue counts as empty, the same as null.
 				if (!validatableModel.PlannedStartTime.HasValue ||
@@ -162,7 +162,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 				}
 			}
 
-			if (validatableModel.IsDirty("PlannedFinishTime") || validatableModel.EntityState == EntityState.NewLocal)
+			if (validatableModel.IsDirty("PlannedFinishTime") || validatableModel.EntityState == EntityState.New)
 			{
 				if (!validatableModel.PlannedFinishTime.HasValue ||
 					validatableModel.PlannedFinishTime == DateTime.MinValue)
@@ -173,7 +173,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
 			// Equal start and finish times pass. Only a start later than the finish is rejected,
 			// for example 10:00 to 09:00.
-			if (validatableModel.IsDirty("PlannedStartTime") || validatableModel.IsDirty("PlannedFinishTime") || validatableModel.EntityState == EntityState.NewLocal)
+			if (validatableModel.IsDirty("PlannedStartTime") || validatableModel.IsDirty("PlannedFinishTime") || validatableModel.EntityState == EntityState.New)
 			{
 				if (validatableModel.PlannedStartTime.HasValue && validatableModel.PlannedFinishTime.HasValue)
 				{
@@ -188,7 +188,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 			// An order reference or carrier needs a sold-to partner. AddCustomChanges has already
 			// cleared CustomerOrder in that case, so its check can only fail when it is called
 			// from elsewhere.
-			if (validatableModel.IsDirty("SoldToBusinessPartner") || validatableModel.IsDirty("CustomerOrder") || validatableModel.EntityState == EntityState.NewLocal)
+			if (validatableModel.IsDirty("SoldToBusinessPartner") || validatableModel.IsDirty("CustomerOrder") || validatableModel.EntityState == EntityState.New)
 			{
 				if (String.IsNullOrWhiteSpace(validatableModel.SoldToBusinessPartner) && !String.IsNullOrWhiteSpace(validatableModel.CustomerOrder))
 				{
@@ -196,7 +196,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 				}
 			}
 
-			if (validatableModel.IsDirty("SoldToBusinessPartner") || validatableModel.IsDirty("Carrier") || validatableModel.EntityState == EntityState.NewLocal)
+			if (validatableModel.IsDirty("SoldToBusinessPartner") || validatableModel.IsDirty("Carrier") || validatableModel.EntityState == EntityState.New)
 			{
 				if (String.IsNullOrWhiteSpace(validatableModel.SoldToBusinessPartner) && !String.IsNullOrWhiteSpace(validatableModel.Carrier))
 				{
@@ -206,7 +206,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
 			// The state changes only on failure. Otherwise it keeps the default of a new
 			// WriteResult.
-			writeResult.WriteState = validatableModel.HasErrors ? WriteState.ValidationError : writeResult.WriteState;
+			writeResult.WriteState = validatableModel.HasErrors ? WriteState.NotValid : writeResult.WriteState;
 
 			return writeResult;
 		}

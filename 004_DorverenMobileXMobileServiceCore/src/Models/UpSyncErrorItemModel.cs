@@ -44,10 +44,10 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             return CommonAppCore.DataConnection.Query<UpSyncErrorItemModel>(ErrorRelatedEntries,
                 new object[] {
-                    Common.Utils.EnumToLnString(CommandStatus.Succeeded),
-                    Common.Utils.EnumToLnString(UpSyncTransportStatus.Succeeded),
+                    Common.Utils.EnumToLnString(CommandStatus.Complete),
+                    Common.Utils.EnumToLnString(UpSyncTransportStatus.Success),
                     Common.Utils.EnumToLnString(UpSyncRequeueStatus.Done),
-                    Common.Utils.EnumToLnString(UpSyncRequeueStatus.Initiated) });
+                    Common.Utils.EnumToLnString(UpSyncRequeueStatus.Requeue) });
         }
     }
 }

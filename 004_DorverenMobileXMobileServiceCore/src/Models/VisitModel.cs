@@ -386,10 +386,10 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
 			// The visit cannot exist in state 0 since it has to be acknowledged to create a service order.
 			// The visit can exist in state 1 and if so we must allow it to be deleted locally.
-			if (serviceOrder.State != UpdatableEntityState.Create)
+			if (serviceOrder.State != UpdatableEntityState.New)
 			{
 				// the service order has already been synced to the server, we cannot delete.
-				result.DeleteState = DeleteState.NotDeletedOnPhone;
+				result.DeleteState = DeleteState.NotDeleted;
 				result.ValidationResult = new ValidationResult 
 				{
 					Message = CommonAppCore.MessageDictionary["VisitNotDeletedReason"]
@@ -404,7 +404,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 			// ahead.
 			if (serviceOrderListItem?.HasBeenSynced ?? false)
 			{
-				result.DeleteState = DeleteState.NotDeletedOnPhone;
+				result.DeleteState = DeleteState.NotDeleted;
 				result.ValidationResult = new ValidationResult
 				{
 					Message = CommonAppCore.MessageDictionary["VisitNotDeletedReason"]
@@ -453,7 +453,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 			{
 				ServiceOrder.Delete(connection, serviceOrder);
 			}
-			result.DeleteState = DeleteState.DeletedLocally;
+			result.DeleteState = DeleteState.Deleted;
 			return result;
 		}
 

@@ -419,7 +419,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 validatableModel.AssignmentLineNumber = AutoLogicalKeyTranslation.GetNewLocalIntegerKey(connection);
 
                 result = Validate(connection, validatableModel);
-                if (result.WriteState != WriteState.FailedValidation)
+                if (result.WriteState != WriteState.NotValid)
                 {
                     // The activity is inserted first. The assignment is inserted only if that
                     // succeeded, so a failed activity insert never leaves an orphan assignment. If
@@ -452,7 +452,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             else
             {
                 // When the service order is missing, nothing is validated or written.
-                result.WriteState = WriteState.NoEntityFound;
+                result.WriteState = WriteState.NoUpdatableRecordFound;
             }
 
             return result;
@@ -480,12 +480,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             AddCustomChanges(validatableModel, updateAction);
             var result = Validate(connection, validatableModel);
-            if (result.WriteState == WriteState.FailedValidation) return result;
+            if (result.WriteState == WriteState.NotValid) return result;
             // The assignment is written before the activity. Only EntityNotFound stops the
             // sequence, so other assignment failures still go on to the activity update, whose
             // result then replaces this one.
             result = UpdateAssignment(connection, validatableModel, result);
-            if (!result.IsSuccessful && result.WriteState == WriteState.EntityNotFound)
+            if (!result.IsSuccessful && result.WriteState == WriteState.NoUpdatableRecordFound)
                 return result;
 
             result = UpdateActivity(connection, validatableModel, result);
@@ -520,7 +520,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 var assignment = connection.Read<Assignment>(validatableModel.AssignmentPk);
                 if (assignment == null)
                 {
-                    result.WriteState = WriteState.EntityNotFound;
+                    result.WriteState = WriteState.NoUpdatableRecordFound;
                 }
                 else
                 {
@@ -554,7 +554,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 var newActivity = connection.Read<Activity>(validatableModel.ActivityPk);
                 if (newActivity == null)
                 {
-                    result.WriteState = WriteState.EntityNotFound;
+                    result.WriteState = WriteState.NoUpdatableRecordFound;
                 }
                 else
                 {
@@ -673,7 +673,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // When validation passes, the state of a fresh WriteResult is kept, and the callers
             // then continue with the write.
             result.WriteState = validatableModel.HasErrors
-                ? WriteState.FailedValidation
+                ? WriteState.NotValid
                 : result.WriteState;
 
             return result;

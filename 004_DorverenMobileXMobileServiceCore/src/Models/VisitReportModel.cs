@@ -2070,7 +2070,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         private string TimespanToText(TimeSpan duration)
         {
             // Only round to seconds since there should be no milliseconds
-            duration = DateTimeUtils.RoundTimeSpan(duration, DateTimeUtils.TimeSpanRoundingType.RoundSeconds);
+            duration = DateTimeUtils.RoundTimeSpan(duration, DateTimeUtils.TimeSpanRoundingType.Seconds);
 
             // Rounding to whole seconds happens first, so the minutes below are not shifted by
             // leftover ticks.

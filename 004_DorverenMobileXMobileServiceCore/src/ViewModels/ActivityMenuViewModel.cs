@@ -394,7 +394,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 DateTime? value = ModelInstance?.AssignmentPlannedStartDisplayTime;
                 if (value != null)
                 {
-                    result = Common.DateTimeUtils.FormatDateTime(value, Common.DateTimeUtils.DateTimeFormat.DefaultTimeOnly);
+                    result = Common.DateTimeUtils.FormatDateTime(value, Common.DateTimeUtils.DateTimeFormat.Time);
                 }
                 return result;
             }
@@ -414,7 +414,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 DateTime? value = ModelInstance?.AssignmentPlannedFinishDisplayTime;
                 if (value != null)
                 {
-                    result = Common.DateTimeUtils.FormatDateTime(value, Common.DateTimeUtils.DateTimeFormat.DefaultTimeOnly);
+                    result = Common.DateTimeUtils.FormatDateTime(value, Common.DateTimeUtils.DateTimeFormat.Time);
                 }
                 return result;
             }
@@ -484,7 +484,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 // Rounds to the nearest minute first so that seconds cannot push the minutes field
                 // out of step. TotalHours is truncated and may exceed 24. For example, 26 h 5 min
                 // 40 s gives "26:06" and 45 min gives "0:45".
-                TimeSpan _timeSpan = Common.DateTimeUtils.RoundTimeSpan(ModelInstance.AssignmentDuration, Common.DateTimeUtils.TimeSpanRoundingType.RoundToNearestMinute);
+                TimeSpan _timeSpan = Common.DateTimeUtils.RoundTimeSpan(ModelInstance.AssignmentDuration, Common.DateTimeUtils.TimeSpanRoundingType.Minutes);
 
                 string timeSpanStr = string.Format("{0:###0}:{1:00}", (int)_timeSpan.TotalHours, _timeSpan.Minutes);
 
@@ -987,12 +987,12 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 string text = "";
                 if (activity.EarliestStartDisplayTime != null && activity.LatestFinishDisplayTime == null)
                 {
-                    text = CommonAppCore.MessageDictionary["ToBeStartedAfter", Common.DateTimeUtils.FormatDateTime(ModelInstance.EarliestStartDisplayTime, Common.DateTimeUtils.DateTimeFormat.DefaultDateWithTime)];
+                    text = CommonAppCore.MessageDictionary["ToBeStartedAfter", Common.DateTimeUtils.FormatDateTime(ModelInstance.EarliestStartDisplayTime, Common.DateTimeUtils.DateTimeFormat.ShortDateTime)];
                 }
 
                 if (activity.EarliestStartDisplayTime == null && activity.LatestFinishDisplayTime != null)
                 {
-                    text = CommonAppCore.MessageDictionary["ToBeFinishedBefore", Common.DateTimeUtils.FormatDateTime(ModelInstance.LatestFinishDisplayTime, Common.DateTimeUtils.DateTimeFormat.DefaultDateWithTime)];
+                    text = CommonAppCore.MessageDictionary["ToBeFinishedBefore", Common.DateTimeUtils.FormatDateTime(ModelInstance.LatestFinishDisplayTime, Common.DateTimeUtils.DateTimeFormat.ShortDateTime)];
                 }
 
                 if (activity.EarliestStartDisplayTime != null && activity.LatestFinishDisplayTime != null)
@@ -1001,11 +1001,11 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     // 17:00 on one date. Different days: both ends show date and time.
                     if (DateTime.Compare(ModelInstance.EarliestStartDisplayTime.Value.Date, ModelInstance.LatestFinishDisplayTime.Value.Date) == 0)
                     {
-                        text = CommonAppCore.MessageDictionary["ToBeExecutedBetween", Common.DateTimeUtils.FormatDateTime(activity.EarliestStartDisplayTime, Common.DateTimeUtils.DateTimeFormat.DefaultDateWithTime), Common.DateTimeUtils.FormatDateTime(activity.LatestFinishDisplayTime, Common.DateTimeUtils.DateTimeFormat.DefaultTimeOnly)];
+                        text = CommonAppCore.MessageDictionary["ToBeExecutedBetween", Common.DateTimeUtils.FormatDateTime(activity.EarliestStartDisplayTime, Common.DateTimeUtils.DateTimeFormat.ShortDateTime), Common.DateTimeUtils.FormatDateTime(activity.LatestFinishDisplayTime, Common.DateTimeUtils.DateTimeFormat.Time)];
                     }
                     else
                     {
-                        text = CommonAppCore.MessageDictionary["ToBeExecutedBetween", Common.DateTimeUtils.FormatDateTime(activity.EarliestStartDisplayTime, Common.DateTimeUtils.DateTimeFormat.DefaultDateWithTime), Common.DateTimeUtils.FormatDateTime(activity.LatestFinishDisplayTime, Common.DateTimeUtils.DateTimeFormat.DefaultDateWithTime)];
+                        text = CommonAppCore.MessageDictionary["ToBeExecutedBetween", Common.DateTimeUtils.FormatDateTime(activity.EarliestStartDisplayTime, Common.DateTimeUtils.DateTimeFormat.ShortDateTime), Common.DateTimeUtils.FormatDateTime(activity.LatestFinishDisplayTime, Common.DateTimeUtils.DateTimeFormat.ShortDateTime)];
                     }
                 }
                 EarliestStartLatestFinishTimeText = text;

@@ -600,7 +600,7 @@ public class ActivityNewInspectionViewModel : DetailViewModel
         WriteResult writeResult = ModelInstance.Insert();
         // Only a database error on insert shows the inconsistency message; other failures are left
         // to the caller through the returned result.
-        if (!writeResult.IsSuccessful && writeResult.WriteState == WriteState.DatabaseError)
+        if (!writeResult.IsSuccessful && writeResult.WriteState == WriteState.NotWritten)
         {
             CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText));
         }

@@ -2074,7 +2074,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 }
             }
 
-            if (validatableModel.EntityState == EntityState.ReadOnly)
+            if (validatableModel.EntityState == EntityState.Read)
                 MaterialCostBusinessRules.AlertIfNoInventory(validatableModel);
         }
 
@@ -2086,7 +2086,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             // The result is marked a validation error if the model still has errors after
             // ClearErrors("").
-            writeResult.WriteState = validatableModel.HasErrors ? WriteState.DataValidationError : writeResult.WriteState;
+            writeResult.WriteState = validatableModel.HasErrors ? WriteState.NotValid : writeResult.WriteState;
 
             return writeResult;
         }

@@ -382,7 +382,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             // Only a record that is already persistent is updated; anything else goes through
             // Insert, which carries the double-save guard.
-            if (ModelInstance.PropertyBag.PropertyBagState == EntityState.Persistent)
+            if (ModelInstance.PropertyBag.PropertyBagState == EntityState.Read)
             {
                 if (ModelInstance.IsDirty())
                 {

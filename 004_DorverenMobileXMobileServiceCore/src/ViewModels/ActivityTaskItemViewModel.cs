@@ -381,7 +381,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             get
             {
-                return DateTimeUtils.FormatDateTime(StartTime, DateTimeUtils.DateTimeFormat.Short);
+                return DateTimeUtils.FormatDateTime(StartTime, DateTimeUtils.DateTimeFormat.ShortDate);
             }
             set
             {
@@ -626,7 +626,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             else
             {
                 this.IsTaskChecked = !this.IsTaskChecked;
-                if (writeResult.WriteState == WriteState.UpdatedSummaryNotFound)
+                if (writeResult.WriteState == WriteState.NoUpdatableRecordFound)
                 {
                     CommonAppCore.EventBus.Publish(new ShowMessage(this,
                    CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText,

@@ -285,7 +285,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     }
                     else
                     {
-                        updateResult = new WriteResult(WriteState.AlreadyUpToDate);
+                        updateResult = new WriteResult(WriteState.NotDirty);
                     }
                 }
                 else

@@ -83,7 +83,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             }
             // Any error marks the result as nothing committed, which keeps Save from copying
             // values to the parent.
-            result.WriteState = HasErrors ? WriteState.NothingCommitted : result.WriteState;
+            result.WriteState = HasErrors ? WriteState.NothingToWrite : result.WriteState;
             return result;
         }
     }

@@ -144,7 +144,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             // Errors turn the result into nothing committed; otherwise the default write state is
             // kept.
-            result.WriteState = HasErrors ? WriteState.NothingCommitted : result.WriteState;
+            result.WriteState = HasErrors ? WriteState.NothingToWrite : result.WriteState;
 
             return result;
         }

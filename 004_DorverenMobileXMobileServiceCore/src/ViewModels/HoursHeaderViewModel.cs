@@ -61,10 +61,10 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             _downSyncFinishedSubscription =
                 new TinyMessenger.WeakSubscription<DownSyncFinished>(m =>
                 {
-                    // Reacts only to sync statuses strictly between Invalid and
+                    // Reacts only to sync statuses strictly between Undetermined and
                     // FailedToDownloadMetaData, and only when Hours was among the downloaded
                     // entities.
-                    if (m.Content > SyncServiceStatus.Invalid && m.Content < SyncServiceStatus.FailedToDownloadMetaData)
+                    if (m.Content > SyncServiceStatus.Undetermined && m.Content < SyncServiceStatus.FailedToDownloadMetaData)
                     {
                         if (m.SyncServiceResult.DownSyncEntities.Exists(x => x.Name == "Hours"))
                         {

@@ -198,7 +198,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             {
                 if (IsServiceHours)
                 {
-                    return DateTimeUtils.FormatDateTime(ModelInstance.StartTime, DateTimeUtils.DateTimeFormat.NumShort);
+                    return DateTimeUtils.FormatDateTime(ModelInstance.StartTime, DateTimeUtils.DateTimeFormat.ShortDate);
                 }
                 else
                     return "";

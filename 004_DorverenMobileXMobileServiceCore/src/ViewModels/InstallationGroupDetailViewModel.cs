@@ -67,7 +67,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         /// </summary>
         public String OwnerDisplayValue
         {
-            get => (ModelInstance == null) ? null : Model.ComposeReadableIdentifier("InstallationGroup", ModelInstance.Owner, ModelInstance.OwnerName, ReadableIdentifierType.Default);
+            get => (ModelInstance == null) ? null : Model.ComposeReadableIdentifier("InstallationGroup", ModelInstance.Owner, ModelInstance.OwnerName, ReadableIdentifierType.Undefined);
             // The empty setter is deliberate: it lets two-way bindings assign without error while
             // the value stays derived from the model.
             set { }
@@ -75,25 +75,25 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public String InUseByBusinessPartnerDisplayValue
         {
-            get => (ModelInstance == null) ? null : Model.ComposeReadableIdentifier("InstallationGroup", ModelInstance.InUseByBusinessPartner, ModelInstance.InUseByBusinessPartnerName, ReadableIdentifierType.Default);
+            get => (ModelInstance == null) ? null : Model.ComposeReadableIdentifier("InstallationGroup", ModelInstance.InUseByBusinessPartner, ModelInstance.InUseByBusinessPartnerName, ReadableIdentifierType.Undefined);
             set { }
         }
 
         public String InstallationGroupDisplayValue
         {
-            get => (ModelInstance == null) ? null : Model.ComposeReadableIdentifier("InstallationGroup", ModelInstance.Code, ModelInstance.Description, ReadableIdentifierType.Default);
+            get => (ModelInstance == null) ? null : Model.ComposeReadableIdentifier("InstallationGroup", ModelInstance.Code, ModelInstance.Description, ReadableIdentifierType.Undefined);
             set { }
         }
 
         public String DepartmentDisplayValue
         {
-            get => (ModelInstance == null) ? null : Model.ComposeReadableIdentifier("Department", ModelInstance.Department, ModelInstance.DepartmentDescription, ReadableIdentifierType.Default);
+            get => (ModelInstance == null) ? null : Model.ComposeReadableIdentifier("Department", ModelInstance.Department, ModelInstance.DepartmentDescription, ReadableIdentifierType.Undefined);
             set { }
         }
 
         public String ServiceAreaDisplayValue
         {
-            get => (ModelInstance == null) ? null : Model.ComposeReadableIdentifier("ServiceArea", ModelInstance.ServiceArea, ModelInstance.ServiceAreaDescription, ReadableIdentifierType.Default);
+            get => (ModelInstance == null) ? null : Model.ComposeReadableIdentifier("ServiceArea", ModelInstance.ServiceArea, ModelInstance.ServiceAreaDescription, ReadableIdentifierType.Undefined);
             set { }
         }
         

@@ -35,7 +35,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             _downSyncFinishedSubscription = new TinyMessenger.WeakSubscription<DownSyncFinished>(x =>
             {
                 // if the down sync has completed, refresh the list
-                if (x.Content > SyncServiceStatus.NotAttempted && x.Content <= SyncServiceStatus.Canceled)
+                if (x.Content > SyncServiceStatus.NoSyncData && x.Content <= SyncServiceStatus.CancelledByUser)
                 {
                     // Both comparisons rely on the order of the SyncServiceStatus values: anything
                     // after NotAttempted up to and including Canceled counts as a finished sync.

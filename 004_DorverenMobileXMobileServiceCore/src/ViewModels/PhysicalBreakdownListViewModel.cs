@@ -27,9 +27,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels {
 
         public PhysicalBreakdownListViewModel() {
             _downSyncFinishedSubscription = new WeakSubscription<DownSyncFinished>(m => {
-                // Only sync statuses strictly between None and FinalizeStarted are considered;
+                // Only sync statuses strictly between Undetermined and FinalizeStarted are considered;
                 // anything outside that range is ignored.
-                if (m.Content > SyncServiceStatus.None && m.Content < SyncServiceStatus.FinalizeStarted) {
+                if (m.Content > SyncServiceStatus.Undetermined && m.Content < SyncServiceStatus.FinalizeStarted) {
                     // ServiceOrder changes matter only when an activity was given, so without one
                     // only PhysicalBreakdown syncs trigger a check.
                     if (m.SyncServiceResult.DownSyncEntities.Exists(x => x.Name == "PhysicalBreakdown") || (_serviceOrderActivity != null && m.SyncServiceResult.DownSyncEntities.Exists(x => x.Name == "ServiceOrder"))) {

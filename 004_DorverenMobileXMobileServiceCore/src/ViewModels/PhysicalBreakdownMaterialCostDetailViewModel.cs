@@ -260,7 +260,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels {
                 }
             }
 
-            writeResult.WriteState = validatableModel.HasErrors ? WriteState.FailureRevert : writeResult.WriteState;
+            writeResult.WriteState = validatableModel.HasErrors ? WriteState.NotWritten : writeResult.WriteState;
             return writeResult;
         }
 

@@ -26,8 +26,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             _downSyncFinishedSubscription = new WeakSubscription<DownSyncFinished>(m =>
             {
-                // Only sync statuses after Idle up to Finished count; other statuses are ignored.
-                if (m.Content > SyncServiceStatus.Idle && m.Content <= SyncServiceStatus.Finished)
+                // Only sync statuses after Undetermined up to Success count; other statuses are ignored.
+                if (m.Content > SyncServiceStatus.Undetermined && m.Content <= SyncServiceStatus.Success)
                 {
                     if (m.SyncServiceResult.DownSyncEntities.Exists(x => x.Name == "PhysicalBreakdown"))
                     {

@@ -28,11 +28,11 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public PhysicalBreakdownViewModel()
         {
             // The subscription is weak and is disposed in Dispose. Only sync statuses strictly
-            // between None and Cancelled, where the physical-breakdown entity was part of the
+            // between Undetermined and CancelledByUser, where the physical-breakdown entity was part of the
             // down-sync, lead to a reload check.
             _downSyncFinishedSubscription = new TinyMessenger.WeakSubscription<DownSyncFinished>((m) =>
             {
-                if (m.Content > SyncServiceStatus.None && m.Content < SyncServiceStatus.Cancelled)
+                if (m.Content > SyncServiceStatus.Undetermined && m.Content < SyncServiceStatus.CancelledByUser)
                 {
                     if (m.SyncServiceResult.DownSyncEntities.Exists(x => x.Name == PhysicalBreakdown.EntityName))
                         ConsiderRefreshOnSync(m.SyncServiceResult);

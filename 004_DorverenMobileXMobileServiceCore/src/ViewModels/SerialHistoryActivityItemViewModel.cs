@@ -67,7 +67,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             // The display values read ModelInstance directly, so it must be set before they are
             // read.
-            get { return ModelInstance.ActivityPlannedStartTime.FormatDateTime(DateTimeUtils.DateTimeFormat.DateAndTimeWithoutSeconds); }
+            get { return ModelInstance.ActivityPlannedStartTime.FormatDateTime(DateTimeUtils.DateTimeFormat.ShortDateTime); }
             set { }
 
         }

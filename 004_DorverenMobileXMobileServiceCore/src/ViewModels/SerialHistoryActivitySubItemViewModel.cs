@@ -276,7 +276,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         /// </summary>
         public string MeasurementTimeDisplayValue
         {
-            get { return DateTimeUtils.FormatDateTime(ModelInstance.MeasuredTime, DateTimeUtils.DateTimeFormat.LongTimePrecise); }
+            get { return DateTimeUtils.FormatDateTime(ModelInstance.MeasuredTime, DateTimeUtils.DateTimeFormat.Time); }
             set { }
         }
 

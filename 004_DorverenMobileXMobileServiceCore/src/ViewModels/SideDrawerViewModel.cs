@@ -104,7 +104,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         private JobResult<DateTime?> BeginGetLatestUpSyncDate(JobResult<DateTime?> jobResult)
         {
-            jobResult.Value = SyncStatus.GetLatestSuccessFullSyncDate(CommonAppCore.DataConnection, SyncStatus.Type.Up);
+            jobResult.Value = SyncStatus.GetLatestSuccessFullSyncDate(CommonAppCore.DataConnection, SyncStatus.Type.UpSync);
 
             return jobResult;
         }
@@ -116,7 +116,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         private JobResult<DateTime?> BeginGetLatestDownSyncDate(JobResult<DateTime?> jobResult)
         {
-            jobResult.Value = SyncStatus.GetLatestSuccessFullSyncDate(CommonAppCore.DataConnection, SyncStatus.Type.Down);
+            jobResult.Value = SyncStatus.GetLatestSuccessFullSyncDate(CommonAppCore.DataConnection, SyncStatus.Type.DownSync);
 
             return jobResult;
         }

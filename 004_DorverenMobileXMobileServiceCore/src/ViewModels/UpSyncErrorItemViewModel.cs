@@ -275,7 +275,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 if (UpSyncRecord == null)
                     return false;
 
-                if (UpSyncRecord.RequeueStatus != UpSyncRequeueStatus.Deactivate && 
+                if (UpSyncRecord.RequeueStatus != UpSyncRequeueStatus.Deactivated && 
                     IsBlockingActionEnabled)
                     return true;
                 return false;
@@ -337,7 +337,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     return false;
                 // Blocked means not yet sent while an earlier error on the same object is still
                 // unresolved.
-                return UpSyncRecord.TransportStatus == UpSyncTransportStatus.NotStarted &&
+                return UpSyncRecord.TransportStatus == UpSyncTransportStatus.Waiting &&
                     DetermineIsErrorPending();
             }
         }
@@ -356,7 +356,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 // predecessor only when it carries the Predecessor flag and has a TransportId of
                 // -1.
                 if (UpSyncRecord.ProcessFlags != null)
-                    if (UpSyncRecord.ProcessFlags.Split(new [] { ';' }).Any(x => x == Utils.EnumToLnString(UpSyncProcessingFlag.Predecessor)))
+                    if (UpSyncRecord.ProcessFlags.Split(new [] { ';' }).Any(x => x == Utils.EnumToLnString(UpSyncProcessingFlag.PredecessorDependent)))
                         return UpSyncRecord.TransportId == -1;
                 return false;
             }
@@ -410,7 +410,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                             case UpSyncRequeueStatus.None:
                                 retVal = CommonAppCore.LabelDictionary["ErrorPending"].LabelText;
                                 break;
-                            case UpSyncRequeueStatus.Deactivate:
+                            case UpSyncRequeueStatus.Deactivated:
                                 retVal = CommonAppCore.LabelDictionary["Deactivated"].LabelText;
                                 break;
                             case UpSyncRequeueStatus.Requeue:
@@ -419,7 +419,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                             case UpSyncRequeueStatus.MarkForDelete:
                                 retVal = CommonAppCore.LabelDictionary["MarkedForDelete"].LabelText;
                                 break;
-                            case UpSyncRequeueStatus.DeleteComplete:
+                            case UpSyncRequeueStatus.Deleted:
                                 retVal = CommonAppCore.LabelDictionary["Deleted"].LabelText;
                                 break;
                         }
@@ -446,7 +446,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             {
                 if (UpSyncRecord == null)
                     return false;
-                return UpSyncRecord.RequeueStatus == UpSyncRequeueStatus.Deactivate;
+                return UpSyncRecord.RequeueStatus == UpSyncRequeueStatus.Deactivated;
             }
         }
 
@@ -592,7 +592,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             // The resync is started for this record's object and primary key, not for the single
             // queue entry.
-            AppCore.SyncService.StartManualSyncAsync(SyncAction.Resync, upsyncErrorModel.ObjectName,upsyncErrorModel.PrimaryKeyValue);
+            AppCore.SyncService.StartManualSyncAsync(SyncAction.UpAndDownSync, upsyncErrorModel.ObjectName,upsyncErrorModel.PrimaryKeyValue);
 
         }
 
@@ -694,9 +694,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // drop the top level entries that hold nothing worth showing
             var recordsToRemove = topRecords
                 .Where(top => top.UpSyncRelatedRecords.FirstOrDefault(x =>
-                    x.UpSyncRecord.TransportStatus != UpSyncTransportStatus.NotStarted ||
+                    x.UpSyncRecord.TransportStatus != UpSyncTransportStatus.Waiting ||
                     (!string.IsNullOrEmpty(x.UpSyncRecord.RequeueStatusString) &&
-                     x.UpSyncRecord.RequeueStatus != UpSyncRequeueStatus.DeleteComplete)) == null)
+                     x.UpSyncRecord.RequeueStatus != UpSyncRequeueStatus.Deleted)) == null)
                 .ToList();
             foreach (var record in recordsToRemove)
             {

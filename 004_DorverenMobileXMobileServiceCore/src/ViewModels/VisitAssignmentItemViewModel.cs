@@ -306,11 +306,11 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
       if (CommonAppCore.EntityExecutionFactory.CheckHasUncompletedEntityRecords(CommonAppCore.DataConnection, assignment))
       {
         var messageReplyOptions = new MessageReplyOptions();
-        var messageReplyOption = new MessageReplyOption(CommonAppCore.LabelDictionary["Yes"].LabelText, OptionType.Primary, null, null, true);
+        var messageReplyOption = new MessageReplyOption(CommonAppCore.LabelDictionary["Yes"].LabelText, OptionType.Ok, null, null, true);
         messageReplyOption.PostProcess = saveRefreshAndSync;
         messageReplyOption.PostProcessParameter = functionParameter;
         messageReplyOptions.Options.Add(messageReplyOption);
-        messageReplyOptions.Options.Add(new MessageReplyOption(CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Secondary, null, null, false));
+        messageReplyOptions.Options.Add(new MessageReplyOption(CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Cancel, null, null, false));
         CommonAppCore.EventBus.Publish(new ShowMessage("EntityExecutionFactory", CommonAppCore.LabelDictionary["UncompletedEntitiesArePresentText"].LabelText, CommonAppCore.LabelDictionary["UncompletedEntitiesArePresentTitle"].LabelText, type: ShowMessage.Type.Question, replyOptions: messageReplyOptions));
       }
       else

@@ -127,7 +127,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 string dateString = "";
 
                 DateTime localDate = Visit.ListItemLocalDate;
-                dateString = DateTimeUtils.FormatDateTime(localDate, DateTimeUtils.DateTimeFormat.LongDayMonth);
+                dateString = DateTimeUtils.FormatDateTime(localDate, DateTimeUtils.DateTimeFormat.DayNameLongDate);
 
 
                 return dateString;

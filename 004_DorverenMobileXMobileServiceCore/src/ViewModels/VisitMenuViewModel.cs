@@ -408,7 +408,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                 if (displayTime.HasValue)
                 {
-                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.LongDatePreferredDateNoTime);
+                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.LongDate);
                 }
 
                 return output;
@@ -430,7 +430,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                 if (displayTime.HasValue)
                 {
-                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortDatePreferredDateNoTime);
+                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortDate);
                 }
 
                 return output;
@@ -452,7 +452,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                 if (displayTime.HasValue)
                 {
-                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortDatePreferredDateNoTime);
+                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortDate);
                 }
 
                 return output;
@@ -473,7 +473,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                 if (displayTime.HasValue)
                 {
-                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortTimeNoDate);
+                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.Time);
                 }
 
                 return output;
@@ -494,7 +494,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                 if (displayTime.HasValue)
                 {
-                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortTimeNoDate);
+                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.Time);
                 }
 
                 return output;
@@ -639,7 +639,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     formattedString = CommonAppCore.MessageDictionary
                         ["ToBeStartedAfter",
                             DateTimeUtils.FormatDateTime(
-                                visit.VisitEarliestStartDisplayTime, DateTimeUtils.DateTimeFormat.ShortDatePreferredDateAbbrieviatedTime)];
+                                visit.VisitEarliestStartDisplayTime, DateTimeUtils.DateTimeFormat.ShortDateTime)];
 
                 }
 
@@ -648,7 +648,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     formattedString = CommonAppCore.MessageDictionary
                         ["ToBeFinishedBefore",
                             DateTimeUtils.FormatDateTime(
-                                visit.VisitLatestFinishDisplayTime, DateTimeUtils.DateTimeFormat.ShortDatePreferredDateAbbrieviatedTime)];
+                                visit.VisitLatestFinishDisplayTime, DateTimeUtils.DateTimeFormat.ShortDateTime)];
                 }
 
                 if (visit.VisitEarliestStartDisplayTime != null && visit.VisitLatestFinishDisplayTime != null)
@@ -662,19 +662,19 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                             ["ToBeExecutedBetween",
                                 DateTimeUtils.FormatDateTime(
                                     visit.VisitEarliestStartDisplayTime,
-                                    DateTimeUtils.DateTimeFormat.ShortDatePreferredDateAbbrieviatedTime),
+                                    DateTimeUtils.DateTimeFormat.ShortDateTime),
                                 DateTimeUtils.FormatDateTime(
                                     visit.VisitLatestFinishDisplayTime,
-                                    DateTimeUtils.DateTimeFormat.ShortTimeNoDate)];
+                                    DateTimeUtils.DateTimeFormat.Time)];
                     }
                     else
                     {
                         formattedString = CommonAppCore.MessageDictionary
                             ["ToBeExecutedBetween",
                                 DateTimeUtils.FormatDateTime(visit.VisitEarliestStartDisplayTime,
-                                    DateTimeUtils.DateTimeFormat.ShortDatePreferredDateAbbrieviatedTime),
+                                    DateTimeUtils.DateTimeFormat.ShortDateTime),
                                 DateTimeUtils.FormatDateTime(visit.VisitLatestFinishDisplayTime,
-                                    DateTimeUtils.DateTimeFormat.ShortDatePreferredDateAbbrieviatedTime)];
+                                    DateTimeUtils.DateTimeFormat.ShortDateTime)];
                     }
                 }
 

@@ -157,7 +157,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public bool IsExistingVisit
         {
-            get { return ActualVisit != null && ActualVisit.EntityState == EntityState.Existed; }
+            get { return ActualVisit != null && ActualVisit.EntityState == EntityState.Read; }
             set { } // Avoid masterview protection
         }
 
@@ -336,7 +336,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 AddError("CustomerSignature", CommonAppCore.LabelDictionary["VisitReporNotSignedByCustomer"].LabelText);
             }
 
-            writeResult.WriteState = HasErrors ? WriteState.Error : writeResult.WriteState;
+            writeResult.WriteState = HasErrors ? WriteState.NotWritten : writeResult.WriteState;
 
             return writeResult;
         }
@@ -379,7 +379,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             {
                 // If the move fails, nothing is saved and the visit's status is left as it was.
                 r.Value = new WriteResult();
-                r.Value.WriteState = WriteState.Error;
+                r.Value.WriteState = WriteState.NotWritten;
                 var rr = new StringBuilder("Could not move PDF file from:")
                                 .AppendLine()
                                 .Append("'").Append(filePath).Append("'")

@@ -89,7 +89,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             WriteResult result = ModelInstance.StartTravel();
             // The message appears only when the state is Failed. Other unsuccessful states are
             // passed back through the callback without a message.
-            if (!result.IsSuccessful && result.WriteState == WriteState.Failed)
+            if (!result.IsSuccessful && result.WriteState == WriteState.NotWritten)
             {
                 CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText));
             }

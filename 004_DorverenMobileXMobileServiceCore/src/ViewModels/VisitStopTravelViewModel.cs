@@ -58,7 +58,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             if (ModelInstance.Duration >= TimeSpan.Zero && ModelInstance.Duration < TimeSpan.FromMinutes(1))
             {
                 var result = ModelInstance.DeleteTravelTime();
-                if (result.DeleteState == DeleteState.Failed)
+                if (result.DeleteState == DeleteState.NotDeleted)
                 {
                     // A failed delete is reported as a warning, and the stop still goes ahead.
                     CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["TravelTimeCannotBeDeleted"].LabelText, CommonAppCore.LabelDictionary["TravelTimesNotDeleted"].LabelText,
