@@ -59,6 +59,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public void Insert(System.Action<WriteResult> callBack = null)
         {
             WriteResult insertResult = ProfileModel.Insert(CommonAppCore.PreferencesDataConnection, ModelInstance);
+            // The profiles list reloads on ProfileAdded.
+            if (insertResult.IsSuccessful) CommonAppCore.EventBus.Publish(new ProfileAdded(this, null));
             callBack?.Invoke(insertResult);
         }
     }
