@@ -1,0 +1,88 @@
+using System.Linq;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.MobileService.Core.ViewModels;
+using Xamarin.Forms;
+using static Dorveren.MobileX.MobileService.Views.ViewParts;
+
+namespace Dorveren.MobileX.MobileService.Views
+{
+    /// <summary>
+    /// An environment's connection settings (ProfileEnvironmentDetailViewModel), new
+    /// (ProfileEnvironmentAddViewModel) or existing (ProfileEnvironmentEditViewModel): the
+    /// environment, a managed server where there is a choice, LN's address, environment and
+    /// company, and the LN user.
+    /// </summary>
+    public class EnvironmentPage : ContentPage
+    {
+        private readonly ProfileEnvironmentDetailViewModel _viewModel;
+
+        public EnvironmentPage(ProfileEnvironmentDetailViewModel viewModel)
+        {
+            _viewModel = viewModel;
+            Title = Text("ConnectionSettings");
+            BindingContext = viewModel;
+
+            var managedServers = new Picker { Title = Text("ManagedServer"), ItemDisplayBinding = new Binding(nameof(CodeDescriptionEntity.DisplayText)) }
+                .VisibleWhen(nameof(ProfileEnvironmentDetailViewModel.IsManagedServerVisible));
+            managedServers.SetBinding(Picker.ItemsSourceProperty, nameof(ProfileEnvironmentDetailViewModel.ManagedServers));
+            managedServers.SelectedIndexChanged += (sender, e) =>
+            {
+                viewModel.ModelInstance.ManagedServer = (managedServers.SelectedItem as CodeDescriptionEntity)?.Code;
+                viewModel.ManagedServerChanged();
+            };
+
+            Content = new ScrollView
+            {
+                Content = new StackLayout
+                {
+                    Children =
+                    {
+                        Entry(viewModel.EnvironmentLabel, "ModelInstance.EnvironmentCode").EnabledWhen(nameof(ProfileEnvironmentDetailViewModel.IsEnvironmentCodeEditable)),
+                        managedServers,
+                        new StackLayout
+                        {
+                            Children =
+                            {
+                                Entry(Text("WebUIServerURL"), "ModelInstance.BaseUrl"),
+                                Entry(Text("Environment"), "ModelInstance.Environment"),
+                                Entry(Text("Company"), "ModelInstance.Company"),
+                                Entry(Text("BshellCommand"), "ModelInstance.BshellCommand").VisibleWhen(nameof(ProfileEnvironmentDetailViewModel.IsBshellCommandVisible))
+                            }
+                        }.VisibleWhen(nameof(ProfileEnvironmentDetailViewModel.AreCustomConnectionSettingsAllowed)),
+                        Entry(Text("Username"), nameof(ProfileEnvironmentDetailViewModel.UsernameString)),
+                        Entry(Text("Password"), nameof(ProfileEnvironmentDetailViewModel.EnteredPassword), true),
+                        Button("Save", Save).EnabledWhen(nameof(ProfileEnvironmentDetailViewModel.IsSaveAllowed))
+                    }
+                }
+            };
+        }
+
+        private void Save()
+        {
+            if (_viewModel is ProfileEnvironmentAddViewModel add)
+            {
+                add.SaveNewProfileEnvironment((environmentResult, settingsResult) => Saved(environmentResult.IsSuccessful ? null : add.ProfileEnvironmentModel, settingsResult));
+            }
+            else
+            {
+                ((ProfileEnvironmentEditViewModel)_viewModel).UpdateProfileEnvironment(!string.IsNullOrEmpty(_viewModel.EnteredPassword), (credentialsResult, settingsResult) => Saved(null, settingsResult));
+            }
+        }
+
+        private void Saved(INotifyValidationErrorInfo refusedEnvironment, WriteResult settingsResult)
+        {
+            if (refusedEnvironment != null)
+            {
+                ShowErrors(this, refusedEnvironment);
+            }
+            else if (!settingsResult.IsSuccessful)
+            {
+                ShowErrors(this, _viewModel.ModelInstance);
+            }
+            else
+            {
+                Navigation.PopAsync();
+            }
+        }
+    }
+}
