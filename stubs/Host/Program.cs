@@ -1,6 +1,9 @@
 // Stand-in for the Android device: does what MainActivity and Module.Init do there (the platform
 // registrations, Forms set up, new App()) and shows the app as text (TextScreen) on this machine.
 using System;
+using System.IO;
+using System.Net;
+using Dorveren.MobileX.MobileService;
 using Xamarin.Forms;
 
 namespace Dorveren.MobileX.Host
@@ -11,20 +14,29 @@ namespace Dorveren.MobileX.Host
 
         private static int Main(string[] args)
         {
-            var data = Array.IndexOf(args, "--data") is int at && at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
-            if (data == null)
+            var at = Array.IndexOf(args, "--data");
+            if (at < 0 || at + 1 >= args.Length)
             {
                 Console.Error.WriteLine(Usage);
                 return 2;
             }
 
+            Module.Init(args[at + 1]);
+            // The app's temp path is its own, as on the device.
+            var temp = Directory.CreateDirectory(Path.Combine(Module.Folder, "temp")).FullName;
+            Environment.SetEnvironmentVariable("TMPDIR", temp);
             TextScreen.Run(CreateApp, Console.In, Console.Out, Console.IsInputRedirected);
             return 0;
         }
 
-        /// <summary>MainActivity's LoadApplication(new App()).</summary>
+        /// <summary>MainActivity's part around LoadApplication(new App()), on the main thread after Forms is set up.</summary>
         private static Application CreateApp()
         {
+#pragma warning disable SYSLIB0014
+            ServicePointManager.ServerCertificateValidationCallback = CertificateValidation.CertificateValidationCallBack;
+#pragma warning restore SYSLIB0014
+            // Once App exists (issue 6): forward unhandled exceptions to App.OnUnhandledException,
+            // set App.DisplayScreenWidth/Height/ScaleFactor from Device.Info, and return new App().
             throw new InvalidOperationException("Dorveren.MobileX.MobileService.App is not written yet");
         }
     }

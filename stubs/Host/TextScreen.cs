@@ -1,5 +1,6 @@
-// Stand-in for the renderer: shows the app's current page as numbered text lines and takes typed
-// commands (tap N, type N text, select N [K], back, wait text, quit) on the host's main thread.
+// Stand-in for the renderer: shows the app's current page, its dialogs and snack notifications as
+// numbered text lines and takes typed commands (tap N, type N text, select N [K], back, wait text,
+// quit) on the host's main thread.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -9,6 +10,9 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using Dorveren.MobileX.MobileService.Controls;
+using Dorveren.MobileX.MobileService.Forms;
+using Dorveren.MobileX.MobileService.Forms.MXNotificationService;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
@@ -18,6 +22,7 @@ namespace Dorveren.MobileX.Host
     {
         private const string Help = "commands: tap N, type N text, select N [K], back, wait text, quit";
         private static readonly TimeSpan WaitLimit = TimeSpan.FromSeconds(60);
+        private const int SnackIndefinite = -2;
 
         private sealed class Item
         {
@@ -32,6 +37,7 @@ namespace Dorveren.MobileX.Host
         private readonly MainLoop _loop = new MainLoop();
         private readonly BlockingCollection<Action> _commands = new BlockingCollection<Action>();
         private readonly List<object> _dialogs = new List<object>();
+        private readonly List<SnackToastNotification> _snacks = new List<SnackToastNotification>();
         private readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> _itemViews = new ConditionalWeakTable<ItemsView, Dictionary<object, View>>();
         private List<Item> _items = new List<Item>();
         private List<Page> _shown = new List<Page>();
@@ -64,13 +70,11 @@ namespace Dorveren.MobileX.Host
             HeadlessForms.Init(_loop, () => _quit = true, Note);
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, alert) => _dialogs.Add(alert));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, sheet) => _dialogs.Add(sheet));
+            DependencyService.RegisterSingleton<INotification>(new Notifications(this));
             try
             {
-                Run(() =>
-                {
-                    _app = createApp();
-                    _app.SendStart();
-                });
+                _app = createApp();
+                Run(_app.SendStart);
                 new Thread(() => ReadCommands(input)) { IsBackground = true }.Start();
                 var sources = new[] { _loop.Actions, _commands };
                 while (!_quit)
@@ -252,6 +256,12 @@ namespace Dorveren.MobileX.Host
                 Add(text, "{menu}", null, () => menu.IsPresented = true);
             }
 
+            foreach (var snack in _snacks)
+            {
+                Add(text, "~ " + snack.Message + (snack.ActionText == null ? "" : " (" + snack.ActionText + ")"), null,
+                    snack.Action == null ? (Action)null : () => { _snacks.Remove(snack); snack.Action(null); });
+            }
+
             return text.ToString();
         }
 
@@ -335,6 +345,12 @@ namespace Dorveren.MobileX.Host
                     return;
                 case DatePicker date:
                     Add(text, "date " + date.Date.ToString(date.Format), date).Type = value => date.Date = DateTime.Parse(value);
+                    return;
+                case MXDatePicker date:
+                    Add(text, "date " + date.Date?.ToString(date.Format), date).Type = value => date.AssignValue(value == "" ? (DateTime?)null : DateTime.Parse(value));
+                    return;
+                case MXTimePicker time:
+                    Add(text, "time " + time.Time?.ToString(time.Format), time).Type = value => time.AssignValue(value == "" ? (TimeSpan?)null : TimeSpan.Parse(value));
                     return;
                 case TimePicker time:
                     Add(text, "time " + DateTime.Today.Add(time.Time).ToString(time.Format), time).Type = value => time.Time = TimeSpan.Parse(value);
@@ -570,6 +586,7 @@ namespace Dorveren.MobileX.Host
                 _out.WriteLine("> " + line);
             }
 
+            _snacks.RemoveAll(snack => snack.Duration != SnackIndefinite);
             var words = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0)
             {
@@ -644,6 +661,23 @@ namespace Dorveren.MobileX.Host
                     Note("first page: back would close the app; quit ends it");
                 }
             }
+        }
+
+        /// <summary>The platform's notification service: snack messages shown at the foot of the screen.</summary>
+        private sealed class Notifications : INotification
+        {
+            private readonly TextScreen _screen;
+
+            public Notifications(TextScreen screen)
+            {
+                _screen = screen;
+            }
+
+            public void Notify(SnackToastNotification notification)
+                => _screen._loop.BeginInvoke(() => _screen._snacks.Add(notification));
+
+            public void HideNotification(SnackToastNotification notification)
+                => _screen._loop.BeginInvoke(() => _screen._snacks.Remove(notification));
         }
     }
 }
