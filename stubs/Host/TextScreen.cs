@@ -81,7 +81,7 @@ namespace Dorveren.MobileX.Host
                 {
                     if (_loop.Actions.Count == 0)
                     {
-                        Idle();
+                        Run(Idle);
                     }
 
                     Action next;
