@@ -37,7 +37,7 @@ namespace Dorveren.MobileX.Host
 #pragma warning restore SYSLIB0014
             // Once App exists (issue 6): forward unhandled exceptions to App.OnUnhandledException,
             // set App.DisplayScreenWidth/Height/ScaleFactor from Device.Info, and return new App().
-            throw new InvalidOperationException("Dorveren.MobileX.MobileService.App is not written yet");
+            return new App();
         }
     }
 }
