@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using Dorveren.MobileX.Host;
+using Dorveren.MobileX.MobileService;
+using Xunit;
+
+namespace DorverenMobileX.Tests
+{
+    /// <summary>
+    /// The first job chain through App as the host starts it, typed on the host's text screen:
+    /// profile, environment, login, download, agenda (the core allows one App per process).
+    /// </summary>
+    [Collection("ProtectionKey")]
+    public class LoginJobTests : IClassFixture<LnServerFixture>
+    {
+        private readonly LnServerFixture _server;
+
+        public LoginJobTests(LnServerFixture server)
+        {
+            _server = server;
+        }
+
+        [Fact]
+        public void RightPasscodeReachesTheAgendaWhileAWrongOneAndAnEmptyEnvironmentAreRefused()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "LoginJobTests-" + Guid.NewGuid().ToString("N"));
+            Module.Init(folder);
+            var commands = string.Join("\n",
+                "tap 3", "wait {Add}", "tap 1", "wait NewProfileName",
+                "type 1 Engineer", "tap 3", "type 4 1234", "type 5 1234", "tap 6", "wait WebUIServerURL",
+                "tap 7", "wait ValidationFieldCannotBeEmpty", "tap 1",
+                "type 1 standin", "type 2 " + _server.BaseUrl, "type 3 standin", "type 4 100", "type 5 engineer", "type 6 service1", "tap 7",
+                "wait > Engineer", "back", "wait (Login)",
+                "type 2 9999", "tap 3", "wait IncorrectProfilePassword", "tap 1",
+                "type 2 1234", "tap 3", "wait (Download)", "tap 5", "wait SO0000003", "quit", "");
+            var output = new StringWriter();
+
+            TextScreen.Run(() => new App(), new StringReader(commands), output);
+
+            var screens = output.ToString().Replace("\r", "");
+            Assert.DoesNotContain("not shown", screens);
+            Assert.Contains("\nValidationFieldCannotBeEmpty\n", screens);
+            Assert.Contains("\nIncorrectProfilePassword\n", screens);
+            var agenda = screens.Substring(screens.LastIndexOf("== Agenda ==", StringComparison.Ordinal));
+            Assert.Contains("| SO0000001 |", agenda);
+            Assert.Contains("| SO0000002 |", agenda);
+            Assert.Contains("| SO0000003 |", agenda);
+        }
+    }
+}
