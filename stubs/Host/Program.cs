@@ -1,7 +1,43 @@
-// Stand-in for the Android device (filled in by the start issue).
-internal static class Program
+// Stand-in for the Android device: does what MainActivity and Module.Init do there (the platform
+// registrations, Forms set up, new App()) and shows the app as text (TextScreen) on this machine.
+using System;
+using System.IO;
+using System.Net;
+using Dorveren.MobileX.MobileService;
+using Xamarin.Forms;
+
+namespace Dorveren.MobileX.Host
 {
-    private static void Main(string[] args)
+    internal static class Program
     {
+        private const string Usage = "usage: Host --data <folder>";
+
+        private static int Main(string[] args)
+        {
+            var at = Array.IndexOf(args, "--data");
+            if (at < 0 || at + 1 >= args.Length)
+            {
+                Console.Error.WriteLine(Usage);
+                return 2;
+            }
+
+            Module.Init(args[at + 1]);
+            // The app's temp path is its own, as on the device.
+            var temp = Directory.CreateDirectory(Path.Combine(Module.Folder, "temp")).FullName;
+            Environment.SetEnvironmentVariable("TMPDIR", temp);
+            TextScreen.Run(CreateApp, Console.In, Console.Out, Console.IsInputRedirected);
+            return 0;
+        }
+
+        /// <summary>MainActivity's part around LoadApplication(new App()), on the main thread after Forms is set up.</summary>
+        private static Application CreateApp()
+        {
+#pragma warning disable SYSLIB0014
+            ServicePointManager.ServerCertificateValidationCallback = CertificateValidation.CertificateValidationCallBack;
+#pragma warning restore SYSLIB0014
+            // Once App exists (issue 6): forward unhandled exceptions to App.OnUnhandledException,
+            // set App.DisplayScreenWidth/Height/ScaleFactor from Device.Info, and return new App().
+            throw new InvalidOperationException("Dorveren.MobileX.MobileService.App is not written yet");
+        }
     }
 }
