@@ -127,7 +127,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             get
             {
                 bool anwser = ModelInstance.IsChecked;
-                // A line that was not created locally and has reached Completed counts as checked,
+                // A line that was not created locally and has been measured (Measured or NotMeasured) counts as checked,
                 // even when its own flag is false.
                 if (!anwser && !Model.IsLocallyCreated(ModelInstance.SortLineNumber) && ModelInstance.InspectionStatus >= Inspection.Status.Measured)
                 {
@@ -185,7 +185,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 bool answer = false;
                 // && binds tighter than ||. The line is locked when it is queued for upload and
                 // unchanged since it was queued (both change times equal). It is also locked when
-                // it was not created locally and has reached Completed.
+                // it was not created locally and has been measured (Measured or NotMeasured).
                 if (ModelInstance.UpSyncQueueId != null && ModelInstance.LocalChangeTime == ModelInstance.UpSyncQueueLocalChangeTime ||
                         !Model.IsLocallyCreated(ModelInstance.SortLineNumber) && ModelInstance.InspectionStatus >= Inspection.Status.Measured)
                 {
