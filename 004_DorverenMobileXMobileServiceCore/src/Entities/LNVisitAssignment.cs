@@ -1,12 +1,10 @@
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.BaseClassInstances;
+using static Dorveren.MobileX.Common.BaseClassInstances;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Logging;
 using Dorveren.MobileX.Common.Models;
-using Dorveren.MobileX.Common.Services;
 using Dorveren.MobileX.Common.Sync;
-using LNWebClient;
 using SQLite;
 using System;
 using System.Collections.Generic;
@@ -83,7 +81,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, int? parentUpSyncQueueId = null, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
         {
             var readableIdentifier = ServiceOrder.GetReadableIdentifier(connection, ServiceOrderCode);
-            return connection.Write<LNVisitAssignment, History>(this, readableIdentifier, writeAction: writeAction, updateUpSyncQueue: updateUpSyncQueue, parentUpSyncQueueId: parentUpSyncQueueId, autoUpdateLocalChangeTime: autoUpdateLocalChangeTime,
+            return connection.Write<LNVisitAssignment, History>(this, readableIdentifier, null, null, writeAction: writeAction, updateUpSyncQueue: updateUpSyncQueue, parentUpSyncQueueId: parentUpSyncQueueId, autoUpdateLocalChangeTime: autoUpdateLocalChangeTime,
                 clearDirtyFields: clearDirtyFields);
         }
 
@@ -94,8 +92,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             {
                 // A record counts as new only if it is Dirty and has never been queued. New
                 // records are created on the server, and all others are sent as modifications.
-                WriteAction writeAction = (e.State == UpdatableEntityState.Dirty && e.UpSyncQueueId == null ? WriteAction.CreateOrModify : WriteAction.Modify);
-                if (writeAction == WriteAction.CreateOrModify)
+                WriteAction writeAction = (e.State == UpdatableEntityState.Edited && e.UpSyncQueueId == null ? WriteAction.Default : WriteAction.Update);
+                if (writeAction == WriteAction.Default)
                 {
                     // A new assignment is queued as a child of its visit's queue entry. That entry
                     // is found by service order and visit line number.
@@ -141,7 +139,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 SQL_SELECT += " LIMIT 1 ";
             }
             // The entity argument is never used, so every qualifying record is submitted.
-            return connection.Query<LNVisitAssignment>(SQL_SELECT, EnumToLnString(LNVisitStatus.Finalized));
+            return connection.Query<LNVisitAssignment>(SQL_SELECT, Utils.EnumToLnString(LNVisitStatus.Finalized));
         }
 
         #endregion
@@ -155,7 +153,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         }
         
         public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int lnVisitLineNumber, int lnAssignmentLineNumber,
-            Lib.ReadableIdentifierType layout = Lib.ReadableIdentifierType.FullyDescriptive, string customIdentifierSeparator = null)
+            Common.Lib.ReadableIdentifierType layout = Common.Lib.ReadableIdentifierType.CodeAndDescription, string customIdentifierSeparator = null)
         {
             var lnVisitReadableIdentifier = LNVisitAssignmentReadableIdentifier.GetLNVisitAssignment(dataConnection, serviceOrderCode, lnVisitLineNumber, lnAssignmentLineNumber);
             // As in LNVisit, the fields are read before the null check. The lookup never returns

@@ -7,12 +7,8 @@ using Dorveren.MobileX.Common.ComplexTypes;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Lib.Projection;
 using Dorveren.MobileX.Common.Models;
 using Dorveren.MobileX.Common.Sync;
-using DorverenMobileXEntityLayer.Common.Lib.StandardSearch;
-using DorverenMobileXEntityLayer.Common.Sync;
-using MobileService.Core.Entities.Lib;
 using SQLite;
 
 namespace Dorveren.MobileX.MobileService.Core.Entities
@@ -24,6 +20,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
     /// </summary>
     public class PhysicalBreakdown : SubmittableEntity
     {
+        public const string EntityName = nameof(PhysicalBreakdown);
+
         #region Data Properties
 
         /// <summary>
@@ -187,7 +185,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                         // Builds a new LnQuantity from the current one with only the amount
                         // replaced, then signals the change by hand because Quantity is replaced
                         // rather than edited.
-                        Quantity = new LnQuantity(Quantity, quantity: value, displayFormat:null, unit:null);
+                        Quantity = new LnQuantity(Quantity, value: value, displayFormat:null, unit:null);
                         this.RaisePropertyChanged("QuantityValue");                  
                 }
             }
@@ -211,7 +209,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 if (value != null || Quantity != null)
                 {
                     // Same pattern as QuantityValue, with only the unit replaced.
-                    Quantity = new LnQuantity(Quantity, unit: value, displayFormat: null, quantity:null);
+                    Quantity = new LnQuantity(Quantity, unit: value, displayFormat: null, value: null);
                     this.RaisePropertyChanged("QuantityUnitCode");
                 }
             }
@@ -235,7 +233,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 if (value != null || Quantity != null)
                 {
                     // Same pattern as QuantityValue, with only the display format replaced.
-                    Quantity = new LnQuantity(Quantity, displayFormat: value, unit: null, quantity:null);
+                    Quantity = new LnQuantity(Quantity, displayFormat: value, unit: null, value: null);
                     this.RaisePropertyChanged("QuantityDisplayFormat");
                 }
             }
@@ -339,7 +337,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             return connection.Insert<PhysicalBreakdown, PhysicalBreakdown.History>(this, readableIdentifier);
         }
 
-        public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Local, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
+        public WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
         {
             // Submit passes false so that a queued save keeps the user's change time. Otherwise
             // SubmitQuery would keep seeing the row as changed.
@@ -375,9 +373,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             {
                 String readableIdentifier = entity.GetReadableIdentifier(connection);
 
-                // The sync event is skipped when the row was not created locally or has already
-                // been synced.
-                writeResult = connection.Delete<PhysicalBreakdown, PhysicalBreakdown.History>("PhysicalBreakdown", entity.Pk, "PhysicalBreakdown", entity.Pk, readableIdentifier, skipSyncEvent: entity.State != UpdatableEntityState.New || entity.HasBeenSynced, overrideSyncTimestamp: false);
+                // A delete is queued for upload when the row was not created locally or has
+                // already been synced.
+                writeResult = connection.Delete<PhysicalBreakdown, PhysicalBreakdown.History>("PhysicalBreakdown", entity.Pk, "PhysicalBreakdown", entity.Pk, readableIdentifier, null, null, entity.State != UpdatableEntityState.New || entity.HasBeenSynced);
             
             }
 
@@ -401,7 +399,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 else
                 {
                     // Entity should be Inserted
-                    action = WriteAction.New;
+                    action = WriteAction.Insert;
                 }
                 // updateUpSyncQueue queues the upload, and clearDirtyFields resets change tracking
                 // after the save.
@@ -473,7 +471,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                     + " LEFT JOIN UpSyncQueue AS USQ ON PBR.Pk = USQ.EntityPk"
                     + " WHERE PBR.Pk = ?1"
                     + " GROUP BY PBR.Pk";
-                return connection.Query<PhysicalBreakdownDeleteModel>(query, physicalBreakdownPk, Utils.EnumToLnString(UpSyncTransportStatus.Successful), Utils.EnumToLnString(UpSyncTransportStatus.ExportedByUser)).ToList();
+                return connection.Query<PhysicalBreakdownDeleteModel>(query, physicalBreakdownPk, Utils.EnumToLnString(UpSyncTransportStatus.Success), Utils.EnumToLnString(UpSyncTransportStatus.Ignore)).ToList();
 
             }
         }
@@ -539,7 +537,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
         public override String GetReadableIdentifier(IDataConnection connection)
         {
-            return GetReadableIdentifier(connection, ReadableIdentifierType.Basic, null);
+            return GetReadableIdentifier(connection, ReadableIdentifierType.Code, null);
         }
 
         /// <summary>
@@ -547,7 +545,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// </summary>
         /// <param name="dataConnection">the dataconnection</param>
         /// <param name="layout">in the basic readable identifier basic commonlabel is shown in opposit to Descriptive with the translated label</param>
-        public String GetReadableIdentifier(IDataConnection dataConnection, ReadableIdentifierType layout = ReadableIdentifierType.Basic, String customIdentifierSeparator = null)
+        public String GetReadableIdentifier(IDataConnection dataConnection, ReadableIdentifierType layout = ReadableIdentifierType.Code, String customIdentifierSeparator = null)
         {
             PhysicalBreakdownReadableIdentifier physicalBreakdownReadableIdentifierDetail =
                 PhysicalBreakdownReadableIdentifier.GetPhysicalBreakdown(dataConnection,
@@ -594,7 +592,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             {
                 // Each history row defaults to the current UTC time and an Insert action.
                 TimeStamp = DateTimeUtils.GetUtcNow();
-                Action = HistoryAction.Insert;
+                Action = HistoryAction.New;
             }
 
             [PrimaryKey, AutoIncrement]

@@ -64,7 +64,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             AddCustomChanges(validatableModel, updateAction);
             WriteResult finalResult = Validate(connection, validatableModel);
 
-            if (finalResult.WriteState != WriteState.ValidationFailed)
+            if (finalResult.WriteState != WriteState.NotValid)
             {
                 finalResult = UpdatableEntity.New<Installation>(validatableModel).Insert(connection);
 
@@ -99,7 +99,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             AddCustomChanges(validatableModel, updateAction);
             WriteResult finalResult = Validate(connection, validatableModel);
 
-            if (finalResult.WriteState != WriteState.ValidationFailed)
+            if (finalResult.WriteState != WriteState.NotValid)
             {
                 Installation originalModelRead =
                     connection.Read<Installation>(validatableModel.Pk);
@@ -174,13 +174,13 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.InstallationGroup)))
+            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.InstallationGroupCode)))
             {
                 if (string.IsNullOrEmpty(validatableModel.InstallationGroupCode))
                 {
-                    validatableModel.AddError(nameof(validatableModel.InstallationGroup),
+                    validatableModel.AddError(nameof(validatableModel.InstallationGroupCode),
                              MSG_REQUIRED,
-                             CommonAppCore.LabelDictionary[nameof(DataDefinition.InstallationGroup)].LabelText);
+                             CommonAppCore.LabelDictionary["InstallationGroup"].LabelText);
                 }
             }
 
@@ -192,7 +192,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 {
                     validatableModel.AddError(nameof(validatableModel.Item),
                              MSG_REQUIRED,
-                             CommonAppCore.LabelDictionary[nameof(DataDefinition.Item)].LabelText);
+                             CommonAppCore.LabelDictionary["Item"].LabelText);
                 }
             }
 
@@ -224,7 +224,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                                         validatableModel.Pk);
                     if (InstallationGroupModel != null)
                     {
-                        validatableModel.AddError(nameof(validatableModel.SerializedItem),
+                        validatableModel.AddError(nameof(validatableModel.SerialNumber),
                         "SerializedItemAlreadyDefinedUnderInstallationGroup", validatableModel.Item?.Trim(),
                         validatableModel.SerialNumber, ComposeReadableIdentifier(nameof(InstallationGroup), InstallationGroupModel.Code, InstallationGroupModel.Description));
                     }
@@ -256,7 +256,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            finalResult.WriteState = validatableModel.HasErrors ? WriteState.ValidationFailed : finalResult.WriteState;
+            finalResult.WriteState = validatableModel.HasErrors ? WriteState.NotValid : finalResult.WriteState;
 
             return finalResult;
         }
@@ -288,14 +288,14 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                     DeleteResult deleteResult = Delete(CommonAppCore.DataConnection, installationModel);
                     if (!deleteResult.IsSuccessful)
                     {
-                        writeResult.WriteState = WriteState.ValidationFailed;
+                        writeResult.WriteState = WriteState.NotValid;
                         writeResult.ValidationResult = deleteResult.ValidationResult;
                     }
                     return writeResult;
                 }
             }
             // Reset original status to make sure that the deleted status gets uploaded
-            installationModel.Property(nameof(installationModel.Status)).Reset(ResetAction.OriginalValue);
+            installationModel.Property(nameof(installationModel.Status)).Reset(ResetAction.ToOriginalValues);
 
             // Don't use IsLocallyCreated(), the status may never have been transferred to server
             // In that case the status via local change time has to be submitted

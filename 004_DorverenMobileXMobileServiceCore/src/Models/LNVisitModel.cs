@@ -10,9 +10,7 @@ using Dorveren.MobileX.Common.Sync;
 using Dorveren.MobileX.MobileService;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Constants;
 using static Dorveren.MobileX.Common.Entity;
-using static Dorveren.MobileX.Common.Utils.Links;
 using static Dorveren.MobileX.Common.Utils;
 
 namespace Dorveren.MobileX.MobileService.Core.Models
@@ -25,7 +23,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
     {
       var result = Validate(connection, validatableModel);
 
-      if (result.WriteState != WriteState.WriteError)
+      if (result.WriteState != WriteState.NotWritten)
       {
         // A fresh local key is assigned before the assignments are written, so each assignment
         // carries the new visit line number.
@@ -65,7 +63,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
       result = Validate(connection, validatableModel);
 
-      if (result.WriteState != WriteState.WriteError)
+      if (result.WriteState != WriteState.NotWritten)
       {
         var writeResult = UpdateLNVisitAssignments(connection, validatableModel, assignmentSelection);
 
@@ -81,7 +79,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
           {
             // The visit row no longer exists, for example after DeleteTempData, so nothing is
             // saved.
-            result.WriteState = WriteState.NothingWritten;
+            result.WriteState = WriteState.NothingToWrite;
             return result;
           }
           entity.UpdateOnlyDirty(validatableModel);
@@ -134,7 +132,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
           result.ExtraInfo.FinishTime = finishTime.Value;
         }
 
-        lnVisitAssignment.Save(connection, default(WriteAction), false, updateEndingTimeChangedTime: true);
+        lnVisitAssignment.Save(connection, default(WriteAction), false, autoUpdateLocalChangeTime: true);
       }
 
       return result;
@@ -149,12 +147,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       // signature at all passes both checks.
       if (validatableModel.Status == LNVisitStatus.Finalized)
       {
-        if (AppCore.CompanyPreferences.GetVisitReportSigningByCustomer(validatableModel.ServiceDepartment) == AllowedBoolean.No &&
+        if (AppCore.CompanyPreferences.GetVisitReportSigningByCustomer(validatableModel.ServiceDepartment) == VisitReportSigning.Never &&
           validatableModel.VisitReportSignedBy != ReportSignedBy.Customer && validatableModel.VisitReportSignedBy != ReportSignedBy.None)
         {
           validatableModel.AddError("CustomerSignature", "Customer must sign the visit report.");
         }
-        if (AppCore.CompanyPreferences.GetVisitReportSigningByEngineer(validatableModel.ServiceDepartment) == AllowedBoolean.No &&
+        if (AppCore.CompanyPreferences.GetVisitReportSigningByEngineer(validatableModel.ServiceDepartment) == VisitReportSigning.Never &&
           validatableModel.VisitReportSignedBy != ReportSignedBy.ServEngineer && validatableModel.VisitReportSignedBy != ReportSignedBy.None)
         {
           validatableModel.AddError("EngineerSignature", "Service engineer must sign the visit report.");
@@ -162,7 +160,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       }
 
 
-      writeResult.WriteState = validatableModel.HasErrors ? WriteState.WriteError : writeResult.WriteState;
+      writeResult.WriteState = validatableModel.HasErrors ? WriteState.NotWritten : writeResult.WriteState;
       return writeResult;
     }
 
@@ -234,7 +232,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         @"AND Status <> ?2";
 
       foreach (LNVisit lnVisitRecord in connection.Query<LNVisit>(lnRecordQuery,
-        serviceOrderCode, EnumToLnString(LNVisitStatus.Finalized)))
+        serviceOrderCode, Utils.EnumToLnString(LNVisitStatus.Finalized)))
       {
         lnRecordQuery = "DELETE FROM LNVisit WHERE VisitLineNumber = @visitLineNumber";
         var dataCommand = new DataCommand(connection, lnRecordQuery)
@@ -278,9 +276,9 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
       foreach (var item in changedLNVisits)
       { 
-        // An entity already tied to a queue entry, or not in the Inserted state, is queued as an
+        // An entity already tied to a queue entry, or not in the New state, is queued as an
         // update. Only a new, never-queued entity is queued as an insert.
-        var writeAction = item.State != UpdatableEntityState.Inserted || item.UpSyncQueueId != null ? WriteAction.Update : WriteAction.Insert;
+        var writeAction = item.State != UpdatableEntityState.New || item.UpSyncQueueId != null ? WriteAction.Update : WriteAction.Insert;
 
         // This colon-separated string tells the upload step where to find the report file and
         // which field holds its name.
@@ -288,7 +286,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
         item.Save(connection, writeAction, true, false, true,
                         LNVisitCustomXmlProcessor,
-                        EnumToLnString(UpSyncProcessingFlag.None));
+                        Utils.EnumToLnString(UpSyncProcessingFlag.None));
 
       } 
       
@@ -320,7 +318,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         lnVisitQuerySql += " LIMIT 1 ";
       }
 
-      return connection.Query<LNVisit>(lnVisitQuerySql, EnumToLnString(LNVisitStatus.Finalized));
+      return connection.Query<LNVisit>(lnVisitQuerySql, Utils.EnumToLnString(LNVisitStatus.Finalized));
 
     }
 
@@ -354,9 +352,9 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       {
         foreach (LNVisitAssignment lnVisitAssignment in lnVisitAssignmentList)
         {
-          // Each assignment is marked as inserted so that DirtyXmlAddNode writes all of its fields
+          // Each assignment is marked as new so that DirtyXmlAddNode writes all of its fields
           // under the visit node.
-          lnVisitAssignment.EntityState = EntityState.Inserted;
+          lnVisitAssignment.EntityState = EntityState.New;
 
           xDoc = lnVisitAssignment.DirtyXmlAddNode(xDoc, nameof(LNVisit), vaXmlTemplate);
 

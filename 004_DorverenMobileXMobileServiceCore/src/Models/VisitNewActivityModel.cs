@@ -419,7 +419,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 validatableModel.AssignmentLineNumber = AutoLogicalKeyTranslation.GetNewLocalIntegerKey(connection);
 
                 result = Validate(connection, validatableModel);
-                if (result.WriteState != WriteState.FailedValidation)
+                if (result.WriteState != WriteState.NotValid)
                 {
                     // The activity is inserted first. The assignment is inserted only if that
                     // succeeded, so a failed activity insert never leaves an orphan assignment. If
@@ -452,7 +452,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             else
             {
                 // When the service order is missing, nothing is validated or written.
-                result.WriteState = WriteState.NoEntityFound;
+                result.WriteState = WriteState.NoUpdatableRecordFound;
             }
 
             return result;
@@ -480,12 +480,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             AddCustomChanges(validatableModel, updateAction);
             var result = Validate(connection, validatableModel);
-            if (result.WriteState == WriteState.FailedValidation) return result;
+            if (result.WriteState == WriteState.NotValid) return result;
             // The assignment is written before the activity. Only EntityNotFound stops the
             // sequence, so other assignment failures still go on to the activity update, whose
             // result then replaces this one.
             result = UpdateAssignment(connection, validatableModel, result);
-            if (!result.IsSuccessful && result.WriteState == WriteState.EntityNotFound)
+            if (!result.IsSuccessful && result.WriteState == WriteState.NoUpdatableRecordFound)
                 return result;
 
             result = UpdateActivity(connection, validatableModel, result);
@@ -520,14 +520,14 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 var assignment = connection.Read<Assignment>(validatableModel.AssignmentPk);
                 if (assignment == null)
                 {
-                    result.WriteState = WriteState.EntityNotFound;
+                    result.WriteState = WriteState.NoUpdatableRecordFound;
                 }
                 else
                 {
                     // Only dirty values are copied, so fields edited elsewhere in the stored
                     // assignment are not overwritten.
                     assignment.UpdateOnlyDirty(validatableModel);
-                    result = assignment.Save(connection, handleSrOwner: true);
+                    result = assignment.Save(connection);
                 }
             }
 
@@ -554,14 +554,14 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 var newActivity = connection.Read<Activity>(validatableModel.ActivityPk);
                 if (newActivity == null)
                 {
-                    result.WriteState = WriteState.EntityNotFound;
+                    result.WriteState = WriteState.NoUpdatableRecordFound;
                 }
                 else
                 {
                     newActivity.UpdateOnlyDirty(validatableModel);
                     // Description is set explicitly for the same naming reason as in Insert.
                     newActivity.Description = validatableModel.ActivityDescription;
-                    result = newActivity.Save(connection, validateModel: true);
+                    result = newActivity.Save(connection);
                 }
             }
 
@@ -626,17 +626,17 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                     validatableModel.AddError(nameof(validatableModel.ActualStartTime), "ValidationFieldCannotBeChanged",
                         CommonAppCore.LabelDictionary["ActualStartDateTime"].LabelText);
 
-                // From InProgress on, an actual start is required. This also applies to Cancelled
+                // From Started on, an actual start is required. This also applies to Cancelled
                 // and later statuses, because there is no upper bound here.
-                if (validatableModel.AssignmentStatus >= Assignment.Status.InProgress &&
+                if (validatableModel.AssignmentStatus >= Assignment.Status.Started &&
                     !validatableModel.ActualStartTime.HasValue)
                     validatableModel.AddError(nameof(validatableModel.ActualStartTime), "ValidationFieldCannotBeEmpty",
                         CommonAppCore.LabelDictionary["ActualStartDateTime"].LabelText);
 
-                // The actual finish may only change in the InProgress to pre-Cancelled range, and
+                // The actual finish may only change in the Started to pre-Cancelled range, and
                 // only when an actual start exists.
                 if (validatableModel.IsDirty(nameof(validatableModel.ActualFinishTime)) &&
-                    (!(validatableModel.AssignmentStatus >= Assignment.Status.InProgress &&
+                    (!(validatableModel.AssignmentStatus >= Assignment.Status.Started &&
                        validatableModel.AssignmentStatus < Assignment.Status.Cancelled) ||
                      !validatableModel.ActualStartTime.HasValue))
                     validatableModel.AddError(nameof(validatableModel.ActualFinishTime), "ValidationFieldCannotBeChanged",
@@ -673,7 +673,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // When validation passes, the state of a fresh WriteResult is kept, and the callers
             // then continue with the write.
             result.WriteState = validatableModel.HasErrors
-                ? WriteState.FailedValidation
+                ? WriteState.NotValid
                 : result.WriteState;
 
             return result;

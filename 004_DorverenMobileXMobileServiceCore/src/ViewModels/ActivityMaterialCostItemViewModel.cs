@@ -5,7 +5,6 @@ using System.Linq;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Localization;
-using Dorveren.MobileX.MobileService.Core.Activities.IndustrialMaintenance;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
@@ -195,7 +194,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 // A line that came from the server, has no local change, and is handled by the
                 // current engineer counts as checked. This holds only until the user edits the
                 // delivered quantity.
-                if (!ModelInstance.MaterialCostLineNumber.IsLocallyCreated() &&
+                if (!Model.IsLocallyCreated(ModelInstance.MaterialCostLineNumber) &&
                     ModelInstance.LocalChangeTime == null && !_toBeDeliveredQuantityChangedAlready &&
                     ModelInstance.HandledByCode == AppCore.CompanyPreferences.ServiceEngineerId)
                     return true;
@@ -240,7 +239,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 // For server lines, an unsynced local edit keeps the line editable. An unchanged
                 // line that was already ordered (a nonzero delivered quantity) and assigned to a
                 // handler is locked. Locally created lines are never locked by this second rule.
-                if (!ModelInstance.MaterialCostLineNumber.IsLocallyCreated())
+                if (!Model.IsLocallyCreated(ModelInstance.MaterialCostLineNumber))
                     if ((ModelInstance.LocalChangeTime != null || _toBeDeliveredQuantityChangedAlready) &&
                         (!ModelInstance.UpSyncQueueId.HasValue ||
                          ModelInstance.LocalChangeTime != ModelInstance.UpSyncQueueLocalChangeTime))
@@ -696,7 +695,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // with an empty WriteResult.
             if (ModelInstance.IsDirty())
             {
-                CommonAppCore.JobQueue.AddJob("UpdateMaterialCostUsedQuantity", s => BeginUpdateQuantity(s),
+                CommonAppCore.JobQueue.AddJob<WriteResult>("UpdateMaterialCostUsedQuantity", s => BeginUpdateQuantity(s),
                     r =>
                     {
                         callBack?.Invoke(r.Value, this);
@@ -717,7 +716,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             if (!result.IsSuccessful)
             {
                 if (result.WriteState == WriteState.ConflictHighLogical)
-                    CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText, messageType: ShowMessage.Type.Error));
+                    CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText, type: ShowMessage.Type.Error));
             }
             else
             {
@@ -827,7 +826,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             if (ModelInstance.UsedQuantityValue != null)
             {
-                CommonAppCore.JobQueue.AddJob("ConfirmMaterialCostChange", s => BeginConfirmPick(s),
+                CommonAppCore.JobQueue.AddJob<WriteResult>("ConfirmMaterialCostChange", s => BeginConfirmPick(s),
                     r =>
                     {
                         // The serial number, lot and inventory alerts only run after a successful
@@ -854,7 +853,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             var result = MaterialCostModel.Update(CommonAppCore.DataConnection, ModelInstance, null, UpdateAction.Pick);
             if (result.WriteState == WriteState.ConflictHighLogical)
                 CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText,
-                    messageType: ShowMessage.Type.Error));
+                    type: ShowMessage.Type.Error));
 
             jobResult.Value = result;
             return jobResult;
@@ -864,7 +863,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             if (ModelInstance.ToBeDeliveredQuantityValue != null)
             {
-                CommonAppCore.JobQueue.AddJob("ConfirmMaterialCostChange", s => BeginConfirmOrder(s),
+                CommonAppCore.JobQueue.AddJob<WriteResult>("ConfirmMaterialCostChange", s => BeginConfirmOrder(s),
                 r =>
                 {
                     callBack?.Invoke(r.Value, this);
@@ -884,7 +883,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 IsChecked = !IsChecked;
                 if (result.WriteState == WriteState.ConflictHighLogical)
                     CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText,
-                        messageType: ShowMessage.Type.Error));
+                        type: ShowMessage.Type.Error));
             }
             else
                 RefreshDerivedBindings();

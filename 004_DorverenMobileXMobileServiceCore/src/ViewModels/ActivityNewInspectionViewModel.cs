@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.ComplexTypes;
-using Dorveren.MobileX.Common.Entity;
+using static Dorveren.MobileX.Common.Entity;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
@@ -600,7 +600,7 @@ public class ActivityNewInspectionViewModel : DetailViewModel
         WriteResult writeResult = ModelInstance.Insert();
         // Only a database error on insert shows the inconsistency message; other failures are left
         // to the caller through the returned result.
-        if (!writeResult.IsSuccessful && writeResult.WriteState == WriteState.DatabaseError)
+        if (!writeResult.IsSuccessful && writeResult.WriteState == WriteState.NotWritten)
         {
             CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText));
         }

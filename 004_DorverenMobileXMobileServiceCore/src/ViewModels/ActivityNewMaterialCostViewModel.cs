@@ -1178,7 +1178,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public EnumListItem<MaterialCostSourceGroup> MaterialCostQuantitySourceGroup
         {
             get { return GetValue<EnumListItem<MaterialCostSourceGroup>>(); }
-            set { SetValue(value, nameof(MaterialCostQuantitySourceGroupText)); }
+            set { SetValue(nameof(MaterialCostQuantitySourceGroup), value, nameof(MaterialCostQuantitySourceGroupText)); }
         }
         public string MaterialCostQuantitySourceGroupText
         {
@@ -1207,7 +1207,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public EnumListItem<MaterialCostSourceGroup> MaterialCostTotalQuantitySourceGroup
         {
             get { return GetValue<EnumListItem<MaterialCostSourceGroup>>(); }
-            set { SetValue(value, nameof(MaterialCostTotalQuantitySourceGroupText)); }
+            set { SetValue(nameof(MaterialCostTotalQuantitySourceGroup), value, nameof(MaterialCostTotalQuantitySourceGroupText)); }
         }
         public string MaterialCostTotalQuantitySourceGroupText
         {
@@ -2074,7 +2074,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 }
             }
 
-            if (validatableModel.EntityState == EntityState.ReadOnly)
+            if (validatableModel.EntityState == EntityState.Read)
                 MaterialCostBusinessRules.AlertIfNoInventory(validatableModel);
         }
 
@@ -2086,7 +2086,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             // The result is marked a validation error if the model still has errors after
             // ClearErrors("").
-            writeResult.WriteState = validatableModel.HasErrors ? WriteState.DataValidationError : writeResult.WriteState;
+            writeResult.WriteState = validatableModel.HasErrors ? WriteState.NotValid : writeResult.WriteState;
 
             return writeResult;
         }

@@ -57,7 +57,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public Double TotalOrderedQuantityValue
         {
             get { return GetValue<Double>(); }
-            set { SetValue(value, nameof(FormattedTotalOrderedQuantityValue)); }
+            set { SetValue(nameof(TotalOrderedQuantityValue), value, nameof(FormattedTotalOrderedQuantityValue)); }
         }
 
         public String FormattedTotalOrderedQuantityValue
@@ -236,7 +236,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // WriteResult, so callers always get exactly one callback.
             if (ModelInstance.IsDirty())
             {
-                AppCore.JobQueue.AddJob("UpdateServiceInventoryOrder",
+                AppCore.JobQueue.AddJob<WriteResult>("UpdateServiceInventoryOrder",
                     (s) => BeginUpdate(s), (r) =>
                     {
                         if (callBack != null)
@@ -285,7 +285,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     }
                     else
                     {
-                        updateResult = new WriteResult(WriteState.AlreadyUpToDate);
+                        updateResult = new WriteResult(WriteState.NotDirty);
                     }
                 }
                 else

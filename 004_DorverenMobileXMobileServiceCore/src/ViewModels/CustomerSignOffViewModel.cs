@@ -62,9 +62,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             ClearErrors("");
             var result = new WriteResult();
-            // Always requires both a signature and a representative name for the service
+            // Mandatory requires both a signature and a representative name for the service
             // department.
-            if (AppCore.CompanyPreferences.GetVisitReportSigningByCustomer(_parentViewModel.VisitOrder.ServiceDepartmentCode) == VisitReportSigning.Always)
+            if (AppCore.CompanyPreferences.GetVisitReportSigningByCustomer(_parentViewModel.VisitOrder.ServiceDepartmentCode) == VisitReportSigning.Mandatory)
             {
                 if (string.IsNullOrEmpty(CustomerSignature))
                 {
@@ -83,7 +83,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             }
             // Any error marks the result as nothing committed, which keeps Save from copying
             // values to the parent.
-            result.WriteState = HasErrors ? WriteState.NothingCommitted : result.WriteState;
+            result.WriteState = HasErrors ? WriteState.NothingToWrite : result.WriteState;
             return result;
         }
     }

@@ -135,16 +135,16 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             var result = new WriteResult();
 
-            // Only the Always preference demands a signature; with Optional or Never an empty
+            // Only the Mandatory preference demands a signature; with Optional or Never an empty
             // signature passes.
-            if (String.IsNullOrEmpty(EngineerSignature) && AppCore.CompanyPreferences.GetVisitReportSigningByEngineer(_parentViewModel.VisitOrder.ServiceDepartmentCode) == VisitReportSigning.Always)
+            if (String.IsNullOrEmpty(EngineerSignature) && AppCore.CompanyPreferences.GetVisitReportSigningByEngineer(_parentViewModel.VisitOrder.ServiceDepartmentCode) == VisitReportSigning.Mandatory)
             {
                 AddError("EngineerSignature", CommonAppCore.LabelDictionary["EnterYourSignature"].LabelText);
             }
 
             // Errors turn the result into nothing committed; otherwise the default write state is
             // kept.
-            result.WriteState = HasErrors ? WriteState.NothingCommitted : result.WriteState;
+            result.WriteState = HasErrors ? WriteState.NothingToWrite : result.WriteState;
 
             return result;
         }

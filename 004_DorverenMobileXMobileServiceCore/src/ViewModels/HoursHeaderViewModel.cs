@@ -4,7 +4,6 @@ using System.Linq;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Sync;
-using Dorveren.MobileX.Common.MonoTouchCore;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Interfaces;
@@ -62,10 +61,10 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             _downSyncFinishedSubscription =
                 new TinyMessenger.WeakSubscription<DownSyncFinished>(m =>
                 {
-                    // Reacts only to sync statuses strictly between Invalid and
+                    // Reacts only to sync statuses strictly between Undetermined and
                     // FailedToDownloadMetaData, and only when Hours was among the downloaded
                     // entities.
-                    if (m.Content > SyncServiceStatus.Invalid && m.Content < SyncServiceStatus.FailedToDownloadMetaData)
+                    if (m.Content > SyncServiceStatus.Undetermined && m.Content < SyncServiceStatus.FailedToDownloadMetaData)
                     {
                         if (m.SyncServiceResult.DownSyncEntities.Exists(x => x.Name == "Hours"))
                         {
@@ -185,7 +184,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             set
             {
                 // Also notifies PeriodDisplayText, which is derived from both period dates.
-                SetValue(value, "PeriodDisplayText");
+                SetValue(nameof(PeriodLocalStartDate), value, "PeriodDisplayText");
             }
         }
 
@@ -198,7 +197,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             set
             {
-                SetValue(value, "PeriodDisplayText");
+                SetValue(nameof(PeriodLocalEndDate), value, "PeriodDisplayText");
             }
         }
 
@@ -254,7 +253,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             }
             set
             {
-                SetValue(value, "TotalHoursPerWeekDisplayText");
+                SetValue(nameof(TotalHoursPerWeek), value, "TotalHoursPerWeekDisplayText");
             }
         }
 
@@ -275,7 +274,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             }
             set
             {
-                SetValue(value, "TotalNormalHoursPerWeekDisplayText");
+                SetValue(nameof(TotalNormalHoursPerWeek), value, "TotalNormalHoursPerWeekDisplayText");
             }
         }
 
@@ -296,7 +295,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             }
             set
             {
-                SetValue(value, "TotalOvertimeHoursPerWeekDisplayText");
+                SetValue(nameof(TotalOvertimeHoursPerWeek), value, "TotalOvertimeHoursPerWeekDisplayText");
             }
         }
 

@@ -1,6 +1,5 @@
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
-using Dorveren.MobileX.Common.JobManager;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;
@@ -142,7 +141,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             // Built from the new model before it is assigned to ModelInstance.
             ProjectDisplayText = Model.ComposeReadableIdentifier(
-                nameof(Entities.Project),
+                "Project",
                 newModel.ServiceOrderInfo.ProjectCode,
                 newModel.ServiceOrderInfo.ProjectDescription);
 
@@ -409,7 +408,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                 if (displayTime.HasValue)
                 {
-                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.LongDatePreferredDateNoTime);
+                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.LongDate);
                 }
 
                 return output;
@@ -431,7 +430,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                 if (displayTime.HasValue)
                 {
-                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortDatePreferredDateNoTime);
+                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortDate);
                 }
 
                 return output;
@@ -453,7 +452,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                 if (displayTime.HasValue)
                 {
-                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortDatePreferredDateNoTime);
+                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortDate);
                 }
 
                 return output;
@@ -474,7 +473,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                 if (displayTime.HasValue)
                 {
-                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortTimeNoDate);
+                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.Time);
                 }
 
                 return output;
@@ -495,7 +494,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                 if (displayTime.HasValue)
                 {
-                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.ShortTimeNoDate);
+                    output = DateTimeUtils.FormatDateTime(displayTime, DateTimeUtils.DateTimeFormat.Time);
                 }
 
                 return output;
@@ -640,7 +639,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     formattedString = CommonAppCore.MessageDictionary
                         ["ToBeStartedAfter",
                             DateTimeUtils.FormatDateTime(
-                                visit.VisitEarliestStartDisplayTime, DateTimeUtils.DateTimeFormat.ShortDatePreferredDateAbbrieviatedTime)];
+                                visit.VisitEarliestStartDisplayTime, DateTimeUtils.DateTimeFormat.ShortDateTime)];
 
                 }
 
@@ -649,7 +648,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     formattedString = CommonAppCore.MessageDictionary
                         ["ToBeFinishedBefore",
                             DateTimeUtils.FormatDateTime(
-                                visit.VisitLatestFinishDisplayTime, DateTimeUtils.DateTimeFormat.ShortDatePreferredDateAbbrieviatedTime)];
+                                visit.VisitLatestFinishDisplayTime, DateTimeUtils.DateTimeFormat.ShortDateTime)];
                 }
 
                 if (visit.VisitEarliestStartDisplayTime != null && visit.VisitLatestFinishDisplayTime != null)
@@ -663,19 +662,19 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                             ["ToBeExecutedBetween",
                                 DateTimeUtils.FormatDateTime(
                                     visit.VisitEarliestStartDisplayTime,
-                                    DateTimeUtils.DateTimeFormat.ShortDatePreferredDateAbbrieviatedTime),
+                                    DateTimeUtils.DateTimeFormat.ShortDateTime),
                                 DateTimeUtils.FormatDateTime(
                                     visit.VisitLatestFinishDisplayTime,
-                                    DateTimeUtils.DateTimeFormat.ShortTimeNoDate)];
+                                    DateTimeUtils.DateTimeFormat.Time)];
                     }
                     else
                     {
                         formattedString = CommonAppCore.MessageDictionary
                             ["ToBeExecutedBetween",
                                 DateTimeUtils.FormatDateTime(visit.VisitEarliestStartDisplayTime,
-                                    DateTimeUtils.DateTimeFormat.ShortDatePreferredDateAbbrieviatedTime),
+                                    DateTimeUtils.DateTimeFormat.ShortDateTime),
                                 DateTimeUtils.FormatDateTime(visit.VisitLatestFinishDisplayTime,
-                                    DateTimeUtils.DateTimeFormat.ShortDatePreferredDateAbbrieviatedTime)];
+                                    DateTimeUtils.DateTimeFormat.ShortDateTime)];
                     }
                 }
 
@@ -1133,7 +1132,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 // The enum value is turned into a label key and looked up in the
                 // "ServiceOrderStatus" label group, so the displayed status is the localised label
                 // text.
-                return CommonAppCore.LabelDictionary[EnumToLnString(ModelInstance.ServiceOrderInfo.ServiceOrderStatus), "ServiceOrderStatus"].LabelText;
+                return CommonAppCore.LabelDictionary[Utils.EnumToLnString(ModelInstance.ServiceOrderInfo.ServiceOrderStatus), "ServiceOrderStatus"].LabelText;
             }
             set { }
         }

@@ -36,7 +36,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             if (_isStartTravelAllowed)
             {
                 _acceptedAssignment = VisitAssignmentItemViewModel.GetVisitActivityListItemViewModels(visit, false)
-                                          .Where(x => x.Assignment.AssignmentStatus >= AssignmentStatus.Accepted)
+                                          .Where(x => x.Assignment.AssignmentStatus >= Assignment.Status.Accepted)
                                           .FirstOrDefault();
             }
         }
@@ -76,7 +76,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         private void StartTravel()
         {
-            CommonAppCore.JobQueue.AddJob(
+            CommonAppCore.JobQueue.AddJob<WriteResult>(
                 "StartTravel",
                 s => BeginStartTravel(s),
                 r => { _callBack?.Invoke(r.Value); },
@@ -89,7 +89,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             WriteResult result = ModelInstance.StartTravel();
             // The message appears only when the state is Failed. Other unsuccessful states are
             // passed back through the callback without a message.
-            if (!result.IsSuccessful && result.WriteState == WriteState.Failed)
+            if (!result.IsSuccessful && result.WriteState == WriteState.NotWritten)
             {
                 CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText));
             }

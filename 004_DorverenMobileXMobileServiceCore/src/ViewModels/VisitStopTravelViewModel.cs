@@ -1,11 +1,9 @@
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Lib.MessageService;
 using Dorveren.MobileX.Common.Logging;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Models;
-using Dorveren.MobileX.MobileService.Core.Models.hrsacc;
 using System;
 
 
@@ -60,7 +58,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             if (ModelInstance.Duration >= TimeSpan.Zero && ModelInstance.Duration < TimeSpan.FromMinutes(1))
             {
                 var result = ModelInstance.DeleteTravelTime();
-                if (result.DeleteState == DeleteState.Failed)
+                if (result.DeleteState == DeleteState.NotDeleted)
                 {
                     // A failed delete is reported as a warning, and the stop still goes ahead.
                     CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["TravelTimeCannotBeDeleted"].LabelText, CommonAppCore.LabelDictionary["TravelTimesNotDeleted"].LabelText,
@@ -202,7 +200,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             {
                 if (FeatureActive.Instance.IsActive(FeatureName.ConfigurablePlusMinusStepSize))
                 {
-                    if (AppCore.ProfileEnvironmentSettings.DurationChangeStepSize != null && AppCore.ProfileEnvironmentSettings.DurationChangeStepSize > ProfileSettingsEnvironment.DurationChangeStepSizes.None)
+                    if (AppCore.ProfileEnvironmentSettings.DurationChangeStepSize != null && AppCore.ProfileEnvironmentSettings.DurationChangeStepSize > 0)
                     {
                         // The configured step value is taken as a number of minutes.
                         return new TimeSpan(0, (int)AppCore.ProfileEnvironmentSettings.DurationChangeStepSize.Value, 0);

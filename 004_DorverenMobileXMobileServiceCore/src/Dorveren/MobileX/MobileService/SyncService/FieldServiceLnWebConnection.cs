@@ -5,14 +5,9 @@ using System.Web;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 
-using Dorveren.LN.WebClient.Common;
-using Dorveren.LN.WebClient.DataStructures;
 using Dorveren.LN.WebClient.Dll;
-using Dorveren.LN.WebClient.ExceptionClasses;
-using Dorveren.LN.WebClient.Metadata;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
-using Dorveren.MobileX.Common.Extensions;
 using Dorveren.MobileX.Common.LnConnection;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Localization;
@@ -103,7 +98,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
 						AppCore.CompanyPreferences.BackendServiceEngineerId != initializationResult.ServiceEngineerId)
 					{
 						initializationResult.InitializeDataParametersResult = InitializeDataParameters.InitializeDataParametersResultType.IncompatibleWithBackendDownSyncQueue;
-						initializationResult.FieldServiceDataParametersResult = InitializeDataParameters.FieldServiceDataParametersResultType.ServiceEngineerChanged;
+						initializationResult.FieldServiceDataParametersResult = InitializeDataParameters.FieldServiceDataParametersResultType.ChangedServiceEngineer;
 						initializationResult.Message = CommonAppCore.MessageDictionary["ServiceEngineerHasChanged", initializationResult.ServiceEngineerId, AppCore.CompanyPreferences.BackendServiceEngineerId] + Environment.NewLine + CommonAppCore.LabelDictionary["SyncOnlyInitialLoadIsPossible", "SyncServiceStatus"].LabelText;
 					}
 

@@ -1,10 +1,10 @@
-using Dorveren.TelleTra.Common;
-using Dorveren.TelleTra.Common.Lib;
-using Dorveren.TelleTra.MobileService.Core.Entities;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.MobileService.Core.Entities;
 using System;
 using System.Collections.Generic;
 
-namespace Dorveren.TelleTra.MobileService.Core.ViewModels
+namespace Dorveren.MobileX.MobileService.Core.ViewModels
 {
 	/// <summary>
 	/// Row view model for one service order in a serial's history, holding its nested activity
@@ -129,7 +129,7 @@ namespace Dorveren.TelleTra.MobileService.Core.ViewModels
 		public string OrderPlannedStartTimeDisplayValue
 		{
 			// A null planned start time is passed through to the formatter as is.
-			get { return DateTimeUtils.FormatDateTime(OrderPlannedStartTime, DateTimeUtils.DateTimeFormat.LocalizedDateTime); }
+			get { return DateTimeUtils.FormatDateTime(OrderPlannedStartTime, DateTimeUtils.DateTimeFormat.LongDateTime); }
 			set { }
 		}
 
