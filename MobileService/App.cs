@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.Sync;
 using Dorveren.MobileX.MobileService.Core;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;
