@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Threading.Tasks;
 using Dorveren.MobileX.MobileService;
 using Xamarin.Forms;
 
@@ -35,9 +36,17 @@ namespace Dorveren.MobileX.Host
 #pragma warning disable SYSLIB0014
             ServicePointManager.ServerCertificateValidationCallback = CertificateValidation.CertificateValidationCallBack;
 #pragma warning restore SYSLIB0014
-            // Once App exists (issue 6): forward unhandled exceptions to App.OnUnhandledException,
-            // set App.DisplayScreenWidth/Height/ScaleFactor from Device.Info, and return new App().
+            AppDomain.CurrentDomain.UnhandledException += (sender, e) => PassUnhandledException(e.ExceptionObject as Exception);
+            TaskScheduler.UnobservedTaskException += (sender, e) => PassUnhandledException(e.Exception);
+            App.DisplayScreenWidth = Device.Info.ScaledScreenSize.Width;
+            App.DisplayScreenHeight = Device.Info.ScaledScreenSize.Height;
+            App.DisplayScaleFactor = Device.Info.ScalingFactor;
             return new App();
+        }
+
+        private static void PassUnhandledException(Exception e)
+        {
+            Device.BeginInvokeOnMainThread(() => (Application.Current as App)?.OnUnhandledException(e));
         }
     }
 }

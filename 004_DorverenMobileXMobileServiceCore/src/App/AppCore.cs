@@ -79,6 +79,8 @@ namespace Dorveren.MobileX.MobileService.Core.App
       });
 
       _autoLogicalKeyTranslatedToken = EventBus.Subscribe<AutoLogicalKeyTranslationExecuted>(x => UpdateWithNewKey(x));
+      _startManualSyncAsyncCommandToken = EventBus.Subscribe<StartManualSyncAsyncCommand>(StartManualSyncAsync);
+      _startSpecificManualSyncAsyncCommandToken = EventBus.Subscribe<StartSpecificManualSyncAsyncCommand>(StartSpecificManualSyncAsync);
     }
 
     /// <summary>
