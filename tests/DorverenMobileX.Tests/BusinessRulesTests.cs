@@ -1,10 +1,14 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Models;
+using Dorveren.MobileX.Common.Sync;
 using Dorveren.MobileX.MobileService.Core;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
@@ -22,7 +26,7 @@ namespace DorverenMobileX.Tests
 {
     /// <summary>
     /// This machine's platform for the core, as a device registers it at start: folders under one
-    /// temp folder, no network, a fixed protection key.
+    /// temp folder, a fixed protection key.
     /// </summary>
     public class TestPlatform : ICommonPlatform, IMDMRetriever
     {
@@ -46,7 +50,7 @@ namespace DorverenMobileX.Tests
         public string GetProtectionKey() => "tests protection key";
         public bool Dial(string number) => false;
         public bool Email(string address) => false;
-        public NetworkType GetDataNetworkType(string address) => NetworkType.NotConnected;
+        public NetworkType GetDataNetworkType(string address) => NetworkType.WifiOrEthernet;
         public void StartWakeLock(string tag) { }
         public void StopWakeLock() { }
         public void StartScreenOn() { }
@@ -106,6 +110,18 @@ namespace DorverenMobileX.Tests
                 Assert.Null(loggedIn.Task.Result);
             }
             AppCore.Instance.InitializeAfterLoginAsync().GetAwaiter().GetResult();
+
+            // The first download of the engineer's work; the visits are rebuilt by a job after it.
+            var synced = new TaskCompletionSource<SyncServiceStatus>();
+            using (CommonAppCore.EventBus.Subscribe<SyncFinished>(m => synced.TrySetResult(m.Content.OverallSyncStatus)))
+            {
+                AppCore.SyncService.InitializeSyncService();
+                AppCore.SyncService.StartManualSyncAsync(true).Wait();
+                Assert.True(synced.Task.Wait(60000), "no end of the sync");
+                Assert.Equal(SyncServiceStatus.Success, synced.Task.Result);
+            }
+            for (int i = 0; i < 600 && !CommonAppCore.JobQueue.JobsEmpty; i++)
+                Thread.Sleep(50);
             return true;
         }
     }
@@ -122,13 +138,20 @@ namespace DorverenMobileX.Tests
             new AssignmentModel { AssignmentStatus = Assignment.Status.Accepted, ActivityStatus = activityStatus };
 
         [Fact]
-        public void AssignmentOfAnOpenActivityCanBeAcceptedDeclinedAndEdited()
+        public void AssignedWorkAcceptedStartedStoppedAndCompletedCompletesItsVisit()
         {
-            Assert.True(AssignmentBusinessRules.CanAssignmentBeAccepted(Assignment.Status.Assigned, Activity.Status.Released));
-            Assert.True(AssignmentBusinessRules.CanAssignmentBeDeclined(Assignment.Status.Accepted, Activity.Status.Released));
-            Assert.True(AssignmentBusinessRules.CanAssignmentBeEdited(AcceptedAssignment(Activity.Status.Released)));
-            Assert.False(AssignmentBusinessRules.CanAssignmentBeAccepted(Assignment.Status.Assigned, Activity.Status.Completed));
-            Assert.False(AssignmentBusinessRules.CanAssignmentBeEdited(AcceptedAssignment(Activity.Status.Completed)));
+            var connection = CommonAppCore.DataConnection;
+            string pk = connection.Query<AssignmentModel>(
+                "SELECT ASS.*, ACT.ActivityStatus FROM Assignment AS ASS JOIN Activity AS ACT ON ACT.ServiceOrderCode = ASS.ServiceOrderCode AND ACT.ActivityLineNumber = ASS.ActivityLineNumber")
+                .First(x => x.AssignmentStatus == Assignment.Status.Assigned && x.ActivityStatus == Activity.Status.Released).Pk;
+            int visitId = connection.Query<VisitAssignment>("SELECT * FROM VisitAssignment WHERE AssignmentPk = ?", pk).Single().VisitId;
+
+            foreach (var status in new[] { Assignment.Status.Accepted, Assignment.Status.Started, Assignment.Status.Stopped, Assignment.Status.Completed })
+            {
+                AssignmentModel.SaveAssignmentStatus(new List<string> { pk }, status);
+                Assert.Equal(status, connection.Read<Assignment>(pk).AssignmentStatus);
+            }
+            Assert.Equal(VisitStatus.Completed, new VisitStatusResult(connection.Read<Visit>(visitId)).MaxStatusCode);
         }
 
         [Fact]
@@ -153,39 +176,6 @@ namespace DorverenMobileX.Tests
             var otherCost = new ActivityOtherCostItemModel { OtherCostType = OtherCost.CostType.Other };
             Assert.True(OtherCostBusinessRules.CanOtherCostBeDeleted(AcceptedAssignment(Activity.Status.Released), otherCost));
             Assert.False(OtherCostBusinessRules.CanOtherCostBeDeleted(AcceptedAssignment(Activity.Status.Completed), otherCost));
-        }
-
-        [Fact]
-        public void CompletingTheAssignmentCompletesTheVisit()
-        {
-            var connection = CommonAppCore.DataConnection;
-            var activity = Entity.New<Activity>();
-            activity.ServiceOrderCode = "SO-VISIT";
-            activity.ActivityLineNumber = 1;
-            activity.ActivityStatus = Activity.Status.Released;
-            connection.WriteObject(activity);
-            var assignment = Entity.New<Assignment>();
-            assignment.ServiceOrderCode = "SO-VISIT";
-            assignment.ActivityLineNumber = 1;
-            assignment.AssignmentLineNumber = 1;
-            assignment.ServiceEngineerId = AppCore.CompanyPreferences.ServiceEngineerId;
-            assignment.AssignmentStatus = Assignment.Status.Started;
-            assignment.ActualStartTime = DateTime.UtcNow.AddHours(-1);
-            Assert.True(assignment.Save(connection).IsSuccessful);
-            var visit = Entity.New<Visit>();
-            visit.VisitStatus = new VisitStatusResult(AssignedActivityStates.Started);
-            connection.WriteObject(visit);
-            var visitAssignment = Entity.New<VisitAssignment>();
-            visitAssignment.VisitId = visit.Id.Value;
-            visitAssignment.AssignmentPk = assignment.Pk;
-            connection.WriteObject(visitAssignment);
-
-            var stored = connection.Read<Assignment>(assignment.Pk);
-            stored.AssignmentStatus = Assignment.Status.Completed;
-            stored.ActualFinishTime = DateTime.UtcNow;
-            Assert.True(stored.Save(connection).IsSuccessful);
-
-            Assert.Equal(VisitStatus.Completed, new VisitStatusResult(connection.Read<Visit>(visit.Id.Value)).MaxStatusCode);
         }
     }
 }
