@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Interfaces;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Models;
 using Dorveren.MobileX.Common.Sync;
@@ -17,51 +16,10 @@ using Dorveren.MobileX.MobileService.Core.Migration;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Dorveren.MobileX.MobileService.SyncService;
-using Dorveren.MobileX.Shared;
-using Serilog;
-using TinyIoC;
 using Xunit;
 
 namespace DorverenMobileX.Tests
 {
-    /// <summary>
-    /// This machine's platform for the core, as a device registers it at start: folders under one
-    /// temp folder, a fixed protection key.
-    /// </summary>
-    public class TestPlatform : ICommonPlatform, IMDMRetriever
-    {
-        public static readonly string Root = Path.Combine(Path.GetTempPath(), "MobileServiceTests-" + Guid.NewGuid().ToString("N"));
-
-        public string GetDataStoragePath() => Directory.CreateDirectory(Path.Combine(Root, "data")).FullName;
-        public string GetRoamingDataPath() => Directory.CreateDirectory(Path.Combine(Root, "roaming")).FullName;
-        public string GetTempStoragePath() => Directory.CreateDirectory(Path.Combine(Root, "temp")).FullName;
-        public string GetMachineName() => "tests";
-        public string GetMachineId() => "tests";
-        public bool IsServerAvailable(string serverName) => false;
-        public void addWriters(LoggerConfiguration config) { }
-        public string GetLogfilePath() => Path.Combine(Root, "log.txt");
-        public void StartAssociatedApplication(string filename) { }
-        public GeoLocationResult GetGeoLocation() => new GeoLocationResult { Success = false };
-        public string GetPlatform() => "Linux";
-        public string GetPlatformVersionNumber() => "1";
-        public string GetBuild() => "1";
-        public string GetVersionName() => "1.0";
-        public void ShareFileThroughOtherApplication(string filename, string title = null) { }
-        public string GetProtectionKey() => "tests protection key";
-        public bool Dial(string number) => false;
-        public bool Email(string address) => false;
-        public NetworkType GetDataNetworkType(string address) => NetworkType.WifiOrEthernet;
-        public void StartWakeLock(string tag) { }
-        public void StopWakeLock() { }
-        public void StartScreenOn() { }
-        public void StopScreenOn() { }
-        public void RemoveAllCookies() { }
-        public IMDMRetriever MDMRetriever => this;
-        public void ConvertHtmlToPdf(string htmlString, string pdfFilePath, Action<bool> callBack) => callBack(false);
-        public MDMSettings GetSettings() => new MDMSettings();
-        public void SetUpdatedSettingsAction(Action<MDMSettings> settingsUpdated) { }
-    }
-
     /// <summary>
     /// Starts the core once as the app does before and after login, on a real SQLite file.
     /// </summary>
@@ -75,8 +33,7 @@ namespace DorverenMobileX.Tests
 
         private static bool Start()
         {
-            TinyIoCContainer.Current.Register<ICommonPlatform, TestPlatform>();
-            TinyIoCContainer.Current.Register<IPlatformFileSystem, PlatformFileSystem>();
+            Dorveren.MobileX.Host.Module.Init(Path.Combine(Path.GetTempPath(), "MobileServiceTests-" + Guid.NewGuid().ToString("N")));
             MainThreadHelper.Initialize(a => a());
             var syncService = (FieldServiceSyncService)AppCore.SyncService;
             AppCore.Instance.InitializeBeforeLogin(new InitializationObject

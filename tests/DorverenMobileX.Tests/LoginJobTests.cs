@@ -1,16 +1,15 @@
 using System;
+using System.Diagnostics;
 using System.IO;
-using Dorveren.MobileX.Host;
-using Dorveren.MobileX.MobileService;
 using Xunit;
 
 namespace DorverenMobileX.Tests
 {
     /// <summary>
-    /// The first job chain through App as the host starts it, typed on the host's text screen:
-    /// profile, environment, login, download, agenda (the core allows one App per process).
+    /// The first job chain through App as the host program starts it (its own process: the core
+    /// allows one start per process), typed on the host's text screen: profile, environment,
+    /// login, download, agenda.
     /// </summary>
-    [Collection("ProtectionKey")]
     public class LoginJobTests : IClassFixture<LnServerFixture>
     {
         private readonly LnServerFixture _server;
@@ -24,7 +23,6 @@ namespace DorverenMobileX.Tests
         public void RightPasscodeReachesTheAgendaWhileAWrongOneAndAnEmptyEnvironmentAreRefused()
         {
             var folder = Path.Combine(Path.GetTempPath(), "LoginJobTests-" + Guid.NewGuid().ToString("N"));
-            Module.Init(folder);
             var commands = string.Join("\n",
                 "tap 3", "wait {Add}", "tap 1", "wait NewProfileName",
                 "type 1 Engineer", "tap 3", "type 4 1234", "type 5 1234", "tap 6", "wait WebUIServerURL",
@@ -33,11 +31,25 @@ namespace DorverenMobileX.Tests
                 "wait > Engineer", "back", "wait (Login)",
                 "type 2 9999", "tap 3", "wait IncorrectProfilePassword", "tap 1",
                 "type 2 1234", "tap 3", "wait (Download)", "tap 5", "wait SO0000003", "quit", "");
-            var output = new StringWriter();
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
+            start.ArgumentList.Add("--data");
+            start.ArgumentList.Add(folder);
 
-            TextScreen.Run(() => new App(), new StringReader(commands), output);
+            string screens;
+            using (var host = Process.Start(start))
+            {
+                host.StandardInput.Write(commands);
+                host.StandardInput.Close();
+                screens = host.StandardOutput.ReadToEnd().Replace("\r", "");
+                Assert.True(host.WaitForExit(120000), "the host did not end");
+            }
 
-            var screens = output.ToString().Replace("\r", "");
             Assert.DoesNotContain("not shown", screens);
             Assert.Contains("\nValidationFieldCannotBeEmpty\n", screens);
             Assert.Contains("\nIncorrectProfilePassword\n", screens);
