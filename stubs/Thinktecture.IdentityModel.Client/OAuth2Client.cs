@@ -57,6 +57,8 @@ namespace Thinktecture.IdentityModel.Client
                     Address = _address.AbsoluteUri,
                     ClientId = _clientId,
                     ClientSecret = _clientSecret,
+                    // Thinktecture's OAuth2Client authenticates the client with HTTP Basic
+                    ClientCredentialStyle = IdentityModelClient.ClientCredentialStyle.AuthorizationHeader,
                 });
                 return new TokenResponse(await request(client).ConfigureAwait(false));
             }
