@@ -239,7 +239,7 @@ namespace Dorveren.MobileX.Common
         }
 
         /// <summary>
-        /// As enumeration for the rounding type. Currently can only round hours, minutes and seconds.
+        /// As enumeration for the rounding type.
         /// </summary>
         public enum TimeSpanRoundingType
         {

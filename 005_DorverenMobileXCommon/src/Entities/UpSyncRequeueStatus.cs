@@ -1,7 +1,7 @@
 namespace Dorveren.MobileX.Common.Entities
 {
     /// <summary>
-    /// Deleted is the last member, after MarkForDelete.
+    /// Deleted comes after MarkForDelete.
     /// </summary>
     public enum UpSyncRequeueStatus
     {
