@@ -1640,7 +1640,7 @@ namespace Dorveren.MobileX.Common.Sync
 
 							if (syncObjects.Count > 0)
 							{
-								SyncJobResult dependentDownSyncJob = _downSyncWorker.DownSyncAsync( jobName, syncObjects, jobSeed, _downSyncJobTemplateList, _cancellationTokenSource, DownSyncAction.AllData, false, startedManually:startedManually ).Result;
+								SyncJobResult dependentDownSyncJob = _downSyncWorker.DownSyncAsync( jobName, syncObjects, jobSeed, _downSyncJobTemplateList, _cancellationTokenSource, DownSyncAction.AllData, false, startedManually:startedManually, updateDownSyncObjectQueue:isSingleCallback ).Result;
 
 								if (dependentDownSyncJob.Status == SyncServiceStatus.NoSyncData)
 								{
