@@ -157,9 +157,11 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             }
 
             // Snapshot of every property taken before AddCustomChanges mutates the model, so a
-            // failed validation can restore the caller's exact state.
+            // failed validation can restore the caller's exact state: Regular copies every value,
+            // OnlyDirty then adds the original values of the dirty ones.
             MaterialCostModel originalStateModel = new MaterialCostModel();
             originalStateModel.PropertyBag.Fill(validatableModel, CloneAction.Regular);
+            originalStateModel.PropertyBag.Update(validatableModel, CloneAction.OnlyDirty);
 
             // Must run before Validate: it zeroes UsedQuantity, moves quantity into
             // ToChangeQuantity and refreshes ActualSite, and the validation rules check the
@@ -195,6 +197,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 // the caller would keep a model whose used quantity was moved or whose site was
                 // recomputed even though nothing was saved.
                 validatableModel.PropertyBag.Fill(originalStateModel, CloneAction.Regular);
+                validatableModel.PropertyBag.Update(originalStateModel, CloneAction.OnlyDirty);
             }
 
             return result;
