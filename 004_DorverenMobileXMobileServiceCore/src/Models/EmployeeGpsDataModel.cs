@@ -42,10 +42,13 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         }
 
         /// <summary>
-        /// Queues every logged position that has not been queued yet for the up-sync.
+        /// Queues every logged position that has not been queued yet for the up-sync, only when
+        /// the UpSyncGPSInformation (send GPS information) setting is on.
         /// </summary>
         public static void UpSyncGPSInformation(IDataConnection connection)
         {
+            if (AppCore.ProfileEnvironmentSettings.UpSyncGPSInformation != true)
+                return;
             var loggedPositions = connection.Query<EmployeeGpsData>("SELECT EGD.* FROM EmployeeGpsData AS EGD WHERE EGD.UpSyncQueueId IS NULL");
             foreach (var gpsData in loggedPositions)
             {
