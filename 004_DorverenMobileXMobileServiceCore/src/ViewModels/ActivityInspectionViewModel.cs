@@ -177,14 +177,6 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public void SubmitInspections()
         {
-            CommonAppCore.JobQueue.AddJob("SubmitActivityInspection", s => BeginSubmitInspections(s), "Inspection");
-        }
-
-        public JobResult BeginSubmitInspections(JobResult jobResult)
-        {
-            InspectionModel.Submit(CommonAppCore.DataConnection, _assignmentViewModel.Assignment);
-            Refresh();
-            return jobResult;
         }
 
         public void Delete(ActivityInspectionItemModel activityInspectionItemModel, Action<DeleteResult> callBack)
