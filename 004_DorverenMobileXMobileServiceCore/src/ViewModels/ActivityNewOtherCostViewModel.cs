@@ -16,7 +16,6 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
     /// </summary>
     public abstract class ActivityNewOtherCostViewModel : DetailViewModel
     {
-        private AssignmentModel _assignment;
         private bool _saving;
 
         protected ActivityNewOtherCostViewModel()
@@ -26,7 +25,6 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public virtual void Initialize(AssignmentModel assignment)
         {
-            _assignment = assignment;
         }
 
         public ActivityNewOtherCostModel ModelInstance
