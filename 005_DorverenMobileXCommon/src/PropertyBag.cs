@@ -488,9 +488,11 @@ namespace Dorveren.MobileX.Common
                         if (primaryKey.SyncAction < Sync.Field.SyncType.ReadOnly)
                         {
                             // On parent levels the value comes from the child's parent-key column,
-                            // because the bag holds the child's fields and not the parent's. A
-                            // missing property throws KeyNotFoundException.
-                            var keyElement = this._propertyBag[alternativePrimaryKeyName ?? primaryKey.SqlName].ToXml(xmlDocument, primaryKey.XmlName, false,
+                            // because the bag holds the child's fields and not the parent's. A key
+                            // the bag has no property for (a null column read from the database)
+                            // is left out like a null value.
+                            this._propertyBag.TryGetValue(alternativePrimaryKeyName ?? primaryKey.SqlName, out var keyProperty);
+                            var keyElement = keyProperty?.ToXml(xmlDocument, primaryKey.XmlName, false,
                                     Sync.Field.SpecialValueType.None, false, primaryKey.KeyFieldType == Sync.Field.KeyType.AutoLogicalKey);
 
                             if (keyElement != null)

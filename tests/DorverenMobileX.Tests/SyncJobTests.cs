@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Dorveren.LN.WebClient;
+using Dorveren.LN.WebClient.Bde;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Entities;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.Common.Sync;
+using Dorveren.MobileX.MobileService.Core.App;
+using Dorveren.MobileX.MobileService.Core.Entities;
+using Dorveren.MobileX.MobileService.Core.Models;
+using Dorveren.MobileX.MobileService.Core.ViewModels;
+using Xunit;
+
+namespace DorverenMobileX.Tests
+{
+    /// <summary>Local work uploaded to the LN stand-in by the app's own sync and seen again in its next download.</summary>
+    [Collection("ProtectionKey")]
+    public class SyncJobTests
+    {
+        public SyncJobTests()
+        {
+            Core.Started();
+        }
+
+        private static SyncServiceResult Sync(Func<Task> start)
+        {
+            var synced = new TaskCompletionSource<SyncServiceResult>();
+            using (CommonAppCore.EventBus.Subscribe<SyncFinished>(m => synced.TrySetResult(m.Content)))
+            {
+                start().Wait();
+                Assert.True(synced.Task.Wait(30000), "no end of the sync");
+            }
+            Idle();
+            return synced.Task.Result;
+        }
+
+        private static void Idle()
+        {
+            for (int i = 0; i < 600 && !CommonAppCore.JobQueue.JobsEmpty; i++)
+                Thread.Sleep(20);
+        }
+
+        // The order as LN now holds it, read with 002's client as the down sync reads it.
+        private static XElement LnOrder(string order)
+        {
+            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
+            client.ConnectAsync().Wait();
+            XElement found = null;
+            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>("MobileFieldServiceOrder")
+            {
+                Filter = BDEExpression.Create(LogicalOperator.OR, BDEExpression.Create(ComparisonOperator.EQUAL, "MobileFieldServiceOrder.ServiceOrderId", order))
+            }, reader => found = XElement.Load(reader).Element("MobileFieldServiceOrder")).Wait();
+            client.DisconnectAsync().Wait();
+            return found;
+        }
+
+        private static string AssignmentPk(string order, int activity)
+        {
+            return CommonAppCore.DataConnection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ? AND ActivityLineNumber = ?", order, activity).Single().Pk;
+        }
+
+        [Fact]
+        public void AcceptedAssignmentIsUploadedAndStaysAcceptedAfterTheNextDownload()
+        {
+            var connection = CommonAppCore.DataConnection;
+            string pk = AssignmentPk("SO0000003", 20);
+            AssignmentModel.SaveAssignmentStatus(new List<string> { pk }, Assignment.Status.Accepted);
+
+            var up = Sync(AppCore.SyncService.StartManualUpSyncAsync);
+            Assert.Equal(SyncServiceStatus.Success, up.OverallSyncStatus);
+            var queued = connection.Query<UpSyncQueue>("SELECT * FROM UpSyncQueue WHERE EntityPk = ?", pk);
+            Assert.NotEmpty(queued);
+            Assert.All(queued, q => Assert.Equal(UpSyncTransportStatus.Success, q.TransportStatus));
+            var assigned = LnOrder("SO0000003").Elements("Activity").Single(a => (int)a.Element("ActivityLineNumber") == 20).Element("Assignment");
+            Assert.Equal("accepted", (string)assigned.Element("Status"));
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            Assert.Equal(Assignment.Status.Accepted, connection.Read<Assignment>(pk).AssignmentStatus);
+        }
+    
+        // Runs a view model step that reports its end through a callback, as its page waits for it.
+        private static T Done<T>(Action<Action<T>> step)
+        {
+            var done = new TaskCompletionSource<T>();
+            step(r => done.TrySetResult(r));
+            Assert.True(done.Task.Wait(10000), "the step did not end");
+            return done.Task.Result;
+        }
+
+        private static AssignmentModel OpenAssignment(string order, int activity)
+        {
+            var assignment = CommonAppCore.DataConnection.Read<Assignment>(AssignmentPk(order, activity));
+            return AssignmentModel.GetAssignmentModel(CommonAppCore.DataConnection,
+                new AssignmentModel { ServiceOrderCode = order, ActivityLineNumber = activity, AssignmentLineNumber = assignment.AssignmentLineNumber });
+        }
+
+        [Fact]
+        public void ConfirmedHoursLineGetsItsLineNumberFromLn()
+        {
+            var assignment = OpenAssignment("SO0000002", 10);
+            var task = new ActivityNewTaskViewModel();
+            task.Initialize(assignment);
+            Done<object>(done => task.New(assignment, () => done(null)));
+            task.ModelInstance.ServiceTaskCode = "REPAIR";
+            task.TaskDuration = TimeSpan.FromMinutes(90);
+            Assert.True(Done<WriteResult>(task.Insert).IsSuccessful);
+
+            var tasks = new ActivityTaskViewModel();
+            tasks.Initialize(assignment);
+            Idle();
+            var row = tasks.ActivityTaskItems.Single(i => i.ModelInstance.HoursAccountingPk == task.ModelInstance.Pk);
+            Assert.True(Done<WriteResult>(done => row.Confirm((r, _) => done(r))).IsSuccessful);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var line = CommonAppCore.DataConnection.Query<HoursAccounting>("SELECT * FROM HoursAccounting WHERE ServiceOrderCode = ? AND ServiceTaskCode = 'REPAIR'", "SO0000002").Single();
+            Assert.InRange(line.HoursAccountingLineNumber, 1, CommonAppCore.LOCAL_KEY_OFFSET - 1);
+        }
+    }
+}
