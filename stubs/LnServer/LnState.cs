@@ -468,6 +468,18 @@ namespace LnServer
                         record.Add(copy);
                     }
                 }
+                var toChange = record.Element("ToChangeQuantity");
+                if (toChange != null)
+                {
+                    // A material line's ToChangeQuantity is what was used since its last upload:
+                    // it is booked onto the actual quantity.
+                    toChange.Remove();
+                    var actual = record.Element("ActualQuantity");
+                    actual?.Remove();
+                    var used = decimal.Parse((string)actual?.Element("Value") ?? "0", CultureInfo.InvariantCulture)
+                        + decimal.Parse((string)toChange.Element("Value") ?? "0", CultureInfo.InvariantCulture);
+                    record.Add(new XElement("ActualQuantity", new XElement("Value", used), toChange.Element("UOM")));
+                }
             }
             if (action == "create")
             {

@@ -120,5 +120,29 @@ namespace DorverenMobileX.Tests
             var line = CommonAppCore.DataConnection.Query<HoursAccounting>("SELECT * FROM HoursAccounting WHERE ServiceOrderCode = ? AND ServiceTaskCode = 'REPAIR'", "SO0000002").Single();
             Assert.InRange(line.HoursAccountingLineNumber, 1, CommonAppCore.LOCAL_KEY_OFFSET - 1);
         }
+    
+        [Fact]
+        public void MaterialUsedFromTheCarGetsItsLineNumberFromLn()
+        {
+            var assignment = OpenAssignment("SO0000002", 10);
+            var header = new ActivityNewMaterialCostHeaderViewModel();
+            header.Initialize(assignment, false);
+            header.New();
+            var material = new ActivityNewMaterialCostViewModel();
+            material.Initialize(assignment);
+            Done<object>(done => material.New(header.SelectedMaterialCostSourceGroup, () => done(null)));
+            material.ModelInstance.Source = MaterialCostSource.FromCar;
+            material.SourceChanged();
+            material.ModelInstance.ItemCode = "FILTER-20";
+            material.ItemChanged();
+            material.ModelInstance.ToChangeQuantityValue = 2;
+            var written = Done<WriteResult>(material.Insert);
+            Assert.True(written.IsSuccessful, string.Join(";", material.ModelInstance.ErrorMessages.Select(e => e.Key + "=" + string.Join(",", e.Value.Select(m => m.ToString())))));
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var line = CommonAppCore.DataConnection.Query<MaterialCost>("SELECT * FROM MaterialCost WHERE ServiceOrderCode = ? AND ItemCode = 'FILTER-20'", "SO0000002").Single();
+            Assert.InRange(line.MaterialCostLineNumber, 1, CommonAppCore.LOCAL_KEY_OFFSET - 1);
+            Assert.Equal(2, line.ActualQuantityValue);
+        }
     }
 }
