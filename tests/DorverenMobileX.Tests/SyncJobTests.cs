@@ -64,6 +64,40 @@ namespace DorverenMobileX.Tests
             return CommonAppCore.DataConnection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ? AND ActivityLineNumber = ?", order, activity).Single().Pk;
         }
 
+        // Runs a view model step that reports its end through a callback, as its page waits for it.
+        private static T Done<T>(Action<Action<T>> step)
+        {
+            var done = new TaskCompletionSource<T>();
+            step(r => done.TrySetResult(r));
+            Assert.True(done.Task.Wait(10000), "the step did not end");
+            return done.Task.Result;
+        }
+
+        private static AssignmentModel OpenAssignment(string order, int activity)
+        {
+            var assignment = CommonAppCore.DataConnection.Read<Assignment>(AssignmentPk(order, activity));
+            return AssignmentModel.GetAssignmentModel(CommonAppCore.DataConnection,
+                new AssignmentModel { ServiceOrderCode = order, ActivityLineNumber = activity, AssignmentLineNumber = assignment.AssignmentLineNumber });
+        }
+
+        // A labour line entered on the activity's new-task page and confirmed in its task list.
+        private static void AddConfirmedHours(AssignmentModel assignment, string serviceTask, string laborType = null)
+        {
+            var task = new ActivityNewTaskViewModel();
+            task.Initialize(assignment);
+            Done<object>(done => task.New(assignment, () => done(null)));
+            task.ModelInstance.ServiceTaskCode = serviceTask;
+            task.ModelInstance.LaborTypeCode = laborType ?? task.ModelInstance.LaborTypeCode;
+            task.TaskDuration = TimeSpan.FromMinutes(90);
+            Assert.True(Done<WriteResult>(task.Insert).IsSuccessful);
+
+            var tasks = new ActivityTaskViewModel();
+            tasks.Initialize(assignment);
+            Idle();
+            var row = tasks.ActivityTaskItems.Single(i => i.ModelInstance.HoursAccountingPk == task.ModelInstance.Pk);
+            Assert.True(Done<WriteResult>(done => row.Confirm((r, _) => done(r))).IsSuccessful);
+        }
+
         [Fact]
         public void AcceptedAssignmentIsUploadedAndStaysAcceptedAfterTheNextDownload()
         {
@@ -82,45 +116,33 @@ namespace DorverenMobileX.Tests
             Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
             Assert.Equal(Assignment.Status.Accepted, connection.Read<Assignment>(pk).AssignmentStatus);
         }
-    
-        // Runs a view model step that reports its end through a callback, as its page waits for it.
-        private static T Done<T>(Action<Action<T>> step)
-        {
-            var done = new TaskCompletionSource<T>();
-            step(r => done.TrySetResult(r));
-            Assert.True(done.Task.Wait(10000), "the step did not end");
-            return done.Task.Result;
-        }
-
-        private static AssignmentModel OpenAssignment(string order, int activity)
-        {
-            var assignment = CommonAppCore.DataConnection.Read<Assignment>(AssignmentPk(order, activity));
-            return AssignmentModel.GetAssignmentModel(CommonAppCore.DataConnection,
-                new AssignmentModel { ServiceOrderCode = order, ActivityLineNumber = activity, AssignmentLineNumber = assignment.AssignmentLineNumber });
-        }
 
         [Fact]
         public void ConfirmedHoursLineGetsItsLineNumberFromLn()
         {
-            var assignment = OpenAssignment("SO0000002", 10);
-            var task = new ActivityNewTaskViewModel();
-            task.Initialize(assignment);
-            Done<object>(done => task.New(assignment, () => done(null)));
-            task.ModelInstance.ServiceTaskCode = "REPAIR";
-            task.TaskDuration = TimeSpan.FromMinutes(90);
-            Assert.True(Done<WriteResult>(task.Insert).IsSuccessful);
-
-            var tasks = new ActivityTaskViewModel();
-            tasks.Initialize(assignment);
-            Idle();
-            var row = tasks.ActivityTaskItems.Single(i => i.ModelInstance.HoursAccountingPk == task.ModelInstance.Pk);
-            Assert.True(Done<WriteResult>(done => row.Confirm((r, _) => done(r))).IsSuccessful);
+            AddConfirmedHours(OpenAssignment("SO0000002", 10), "REPAIR");
 
             Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
             var line = CommonAppCore.DataConnection.Query<HoursAccounting>("SELECT * FROM HoursAccounting WHERE ServiceOrderCode = ? AND ServiceTaskCode = 'REPAIR'", "SO0000002").Single();
             Assert.InRange(line.HoursAccountingLineNumber, 1, CommonAppCore.LOCAL_KEY_OFFSET - 1);
         }
-    
+
+        [Fact]
+        public void LineRefusedByLnIsListedWithItsMessageAndCanBeDiscarded()
+        {
+            AddConfirmedHours(OpenAssignment("SO0000002", 10), "INSPECT", "ZZ");
+
+            Assert.Equal(SyncServiceStatus.LogicalError, Sync(AppCore.SyncService.StartManualUpSyncAsync).OverallSyncStatus);
+            var errors = new UpSyncErrorViewModel(null);
+            Done<object>(done => errors.Initialize(() => done(null)));
+            var refused = errors.UpSyncErrorRecords.SelectMany(r => r.UpSyncRelatedRecords).Single(r => r.IsErrorEntry);
+            Assert.Equal("Labor type ZZ does not exist", refused.UpSyncRecord.ErrorText);
+
+            Assert.True(Done<WriteResult>(done => refused.SetResyncState(UpSyncRequeueStatus.MarkForDelete, (r, _) => done(r))).IsSuccessful);
+            Assert.Equal(SyncServiceStatus.Success, Sync(AppCore.SyncService.StartManualUpSyncAsync).OverallSyncStatus);
+            Assert.Empty(CommonAppCore.DataConnection.Query<HoursAccounting>("SELECT * FROM HoursAccounting WHERE ServiceOrderCode = ? AND ServiceTaskCode = 'INSPECT'", "SO0000002"));
+        }
+
         [Fact]
         public void MaterialUsedFromTheCarGetsItsLineNumberFromLn()
         {
@@ -137,12 +159,36 @@ namespace DorverenMobileX.Tests
             material.ItemChanged();
             material.ModelInstance.ToChangeQuantityValue = 2;
             var written = Done<WriteResult>(material.Insert);
-            Assert.True(written.IsSuccessful, string.Join(";", material.ModelInstance.ErrorMessages.Select(e => e.Key + "=" + string.Join(",", e.Value.Select(m => m.ToString())))));
+            Assert.True(written.IsSuccessful, written.WriteState.ToString());
 
             Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
             var line = CommonAppCore.DataConnection.Query<MaterialCost>("SELECT * FROM MaterialCost WHERE ServiceOrderCode = ? AND ItemCode = 'FILTER-20'", "SO0000002").Single();
             Assert.InRange(line.MaterialCostLineNumber, 1, CommonAppCore.LOCAL_KEY_OFFSET - 1);
             Assert.Equal(2, line.ActualQuantityValue);
+        }
+
+        [Fact]
+        public void ConfirmedOtherCostGetsItsLineNumberFromLn()
+        {
+            var assignment = OpenAssignment("SO0000002", 10);
+            var other = new ActivityNewOtherCostOtherViewModel();
+            other.Initialize(assignment);
+            Idle();
+            other.ModelInstance.Description = "Parking fee";
+            other.ModelInstance.ActualQuantityValue = 1;
+            other.UnitCode = "pcs";
+            other.ModelInstance.UnitCostPriceValue = 7.5;
+            var written = Done<WriteResult>(other.Insert);
+            Assert.True(written.IsSuccessful, written.WriteState.ToString());
+
+            var costs = new ActivityOtherCostViewModel();
+            Done<object>(done => costs.Initialize(assignment, () => done(null)));
+            var row = costs.ActivityOtherCostItems.Single(i => i.ModelInstance.Description == "Parking fee");
+            Assert.True(Done<WriteResult>(done => row.Confirm((r, _) => done(r))).IsSuccessful);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var line = CommonAppCore.DataConnection.Query<OtherCost>("SELECT * FROM OtherCost WHERE ServiceOrderCode = ? AND Description = 'Parking fee'", "SO0000002").Single();
+            Assert.InRange(line.OtherCostLineNumber, 1, CommonAppCore.LOCAL_KEY_OFFSET - 1);
         }
     }
 }

@@ -37,7 +37,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 "CASE WHEN USQ.ParentId IS NULL THEN 0 ELSE 1 END AS IsChild " +
                 "FROM UpSyncQueue AS USQ " +
                 "LEFT JOIN SyncTransaction STR ON USQ.TransactionId = STR.Id " +
-                "WHERE Status <> ?1 AND TransportStatus <> ?2 " +
+                "WHERE (Status <> ?1 OR TransportStatus <> ?2) " +
                 "AND ((COALESCE(USQ.RequeueStatus,'') <> ?3) " +
                 "AND NOT (COALESCE(USQ.RequeueStatus, '') = ?4 AND COALESCE(USQ.TransportId, 0) = -1)) " +
                 "ORDER BY USQ.ObjectName, USQ.PrimaryKeyValue, IsChild, USQ.LocalChangeTime";
