@@ -33,7 +33,15 @@ namespace Dorveren.MobileX.MobileService
         {
             MainThreadHelper.Initialize(Device.BeginInvokeOnMainThread);
             SubscribeToCoreMessages();
+            InitializeCoreBeforeLogin();
+            ShowLogin();
+        }
 
+        /// <summary>
+        /// The core's start before login, with the Mobile Service parts.
+        /// </summary>
+        public static void InitializeCoreBeforeLogin()
+        {
             var syncService = (FieldServiceSyncService)AppCore.SyncService;
             AppCore.Instance.InitializeBeforeLogin(new InitializationObject
             {
@@ -47,8 +55,6 @@ namespace Dorveren.MobileX.MobileService
                 AppSpecificTablesMigrationConfigurator = new FieldServiceTablesMigrationConfigurator(),
                 ParseBlockChanged = syncService.OnParseBlockChanged
             });
-
-            ShowLogin();
         }
 
         /// <summary>

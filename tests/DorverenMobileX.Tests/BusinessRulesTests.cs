@@ -12,10 +12,8 @@ using Dorveren.MobileX.MobileService.Core;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
-using Dorveren.MobileX.MobileService.Core.Migration;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
-using Dorveren.MobileX.MobileService.SyncService;
 using Xunit;
 
 namespace DorverenMobileX.Tests
@@ -35,19 +33,7 @@ namespace DorverenMobileX.Tests
         {
             Dorveren.MobileX.Host.Module.Init(Path.Combine(Path.GetTempPath(), "MobileServiceTests-" + Guid.NewGuid().ToString("N")));
             MainThreadHelper.Initialize(a => a());
-            var syncService = (FieldServiceSyncService)AppCore.SyncService;
-            AppCore.Instance.InitializeBeforeLogin(new InitializationObject
-            {
-                ApplicationName = Globals.ApplicationName,
-                AppDatabaseMaintenance = new AppDatabaseMaintenance(),
-                PreLoginLabels = new FieldServicePreLoginLabels(),
-                LnWebConnection = new FieldServiceLnWebConnection(),
-                SyncService = syncService,
-                DownSyncJobTemplatesProvider = syncService.DownSyncJobTemplateProvider,
-                DocumentTypeTemplates = syncService.DocumentTemplateProvider(),
-                AppSpecificTablesMigrationConfigurator = new FieldServiceTablesMigrationConfigurator(),
-                ParseBlockChanged = syncService.OnParseBlockChanged,
-            });
+            Dorveren.MobileX.MobileService.App.InitializeCoreBeforeLogin();
             // The profile and environment the engineer sets up first, pointing at the LN stand-in.
             ProfileModel.Insert(CommonAppCore.PreferencesDataConnection, new ProfileModel { ProfileCode = "TEST" });
             var environment = new ProfileEnvironmentAddViewModel("TEST") { EnvironmentCode = "ENV", Username = "engineer", EnteredPassword = "service1" };
