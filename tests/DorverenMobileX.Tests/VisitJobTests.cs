@@ -3,8 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
+using Dorveren.LN.WebClient;
+using Dorveren.LN.WebClient.Bde;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.Common.Sync;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
@@ -37,6 +41,32 @@ namespace DorverenMobileX.Tests
             return done.Task.Result;
         }
 
+        private static SyncServiceStatus UpSync()
+        {
+            var synced = new TaskCompletionSource<SyncServiceStatus>();
+            using (CommonAppCore.EventBus.Subscribe<SyncFinished>(m => synced.TrySetResult(m.Content.OverallSyncStatus)))
+            {
+                AppCore.SyncService.StartManualUpSyncAsync().Wait();
+                Assert.True(synced.Task.Wait(30000), "no end of the sync");
+            }
+            Idle();
+            return synced.Task.Result;
+        }
+
+        // The order as LN now holds it.
+        private static XElement LnOrder(string order)
+        {
+            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
+            client.ConnectAsync().Wait();
+            XElement found = null;
+            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>("MobileFieldServiceOrder")
+            {
+                Filter = BDEExpression.Create(LogicalOperator.OR, BDEExpression.Create(ComparisonOperator.EQUAL, "MobileFieldServiceOrder.ServiceOrderId", order))
+            }, reader => found = XElement.Load(reader).Element("MobileFieldServiceOrder")).Wait();
+            client.DisconnectAsync().Wait();
+            return found;
+        }
+
         // The visit as the agenda hands it on when the engineer taps it.
         private static VisitModel SelectVisit(string order)
         {
@@ -62,6 +92,32 @@ namespace DorverenMobileX.Tests
             Idle();
             Assert.Equal("Cooling unit stops at night.", texts.ServiceOrderTextsViewModel.ModelInstance.OrderText);
             Assert.Equal("Check the compressor first.", texts.ActivityTextsViewModels.Single().ModelInstance.ActivityText);
+        }
+        [Fact]
+        public void TravelStartedAndStoppedOnAnAcceptedVisitIsBookedOnItsAssignment()
+        {
+            var visit = SelectVisit("SO0000004");
+            Assert.True(Done<WriteResult>(new VisitStartTravelViewModel(visit).StartTravel).IsSuccessful);
+            Assert.NotNull(CommonAppCore.DataConnection.Read<Assignment>(visit.AssignmentPk).ActualTravelStartTime);
+
+            var stop = new VisitStopTravelViewModel();
+            stop.Initialize(visit);
+            stop.TravelStartTime = DateTime.UtcNow.AddMinutes(-40);
+            stop.Distance = 12;
+            Assert.True(Done<WriteResult>(stop.StopTravel).IsSuccessful);
+
+            var line = CommonAppCore.DataConnection.Query<HoursAccounting>("SELECT * FROM HoursAccounting WHERE ServiceOrderCode = ?", "SO0000004").Single(h => h.CostType == HoursAccountingCostType.Trav);
+            Assert.False(line.IsTravelStart);
+            Assert.InRange(line.Duration.TotalMinutes, 39, 41);
+            var assignment = CommonAppCore.DataConnection.Read<Assignment>(visit.AssignmentPk);
+            Assert.Equal(line.StartTime.Value.Add(line.Duration), assignment.ActualTravelFinishTime);
+            Assert.Equal(12, CommonAppCore.DataConnection.Query<OtherCost>("SELECT * FROM OtherCost WHERE ServiceOrderCode = ?", "SO0000004").Single().ActualQuantityValue);
+
+            Assert.Equal(SyncServiceStatus.Success, UpSync());
+            var activity = LnOrder("SO0000004").Element("Activity");
+            Assert.NotNull(activity.Element("Assignment").Element("ActualTravelFinishTime"));
+            Assert.Equal("TRAVEL", (string)activity.Element("HoursAccounting").Element("ServiceTask"));
+            Assert.Equal("12", (string)activity.Element("OtherCost").Element("ActualQuantity").Element("Value"));
         }
     }
 }

@@ -803,7 +803,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
         /// <summary>
         /// Startable if:
         /// - travel is not started
-        /// - has a status of Started or higher
+        /// - has a status of Accepted or higher
         /// - has an activity
         ///  - and StartStopTravel feature is active 
         ///  - and WorkscheduleLineCreationRule/TravelOption = 1
@@ -815,7 +815,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
         {
             if (visit != null &&
                 !visit.IsTravelStarted &&
-                visit.MaxStatusCode >= Entities.VisitStatus.Started &&
+                visit.MaxStatusCode >= Entities.VisitStatus.Accepted &&
                 visit.ActivityLineNumber != -1 &&
                 FeatureActive.Instance.IsActive("StartStopTravel") &&
                 AppCore.CompanyPreferences.IsCreatingTravelLinesAllowed(visit.ServiceDepartmentCode) &&

@@ -178,6 +178,9 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             if (!travelTimeDeleted)
             {
                 TravelTimeModel.IsTravelStart = false;
+                // A loaded line's flag counts as changed only from its default, so false is written
+                // only when forced.
+                TravelTimeModel.PropertyBag.SetDirty(new System.Collections.Generic.List<string> { nameof(TravelTimeModel.IsTravelStart) });
                 TravelTimeModel.IsChecked = true;
                 result = TravelTimeModel.Update();
 
@@ -260,21 +263,24 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         
         private static ActivityNewOtherCostModel GetDistanceModel(string serviceOrderCode, int activityLineNumber, string office)
         {
-            var model = Dorveren.MobileX.Common.UpdatableEntity.New<ActivityNewOtherCostModel>();
-            model.OtherCostType = OtherCost.CostType.Travel;
-            model.OtherCostTravelType = OtherCost.TravelType.Mileage;
-            // A new local line number is drawn every time a distance model is built, even if no
-            // distance is ever inserted.
-            model.OtherCostLineNumber = AutoLogicalKeyTranslation.GetNewLocalIntegerKey(CommonAppCore.DataConnection);
-            model.ServiceOrderCode = serviceOrderCode;
-            model.ActivityLineNumber = activityLineNumber;
-            model.Office = office;
-            // The distance unit and the handling engineer come from company preferences for the
-            // visit's department.
-            model.ActualQuantityUnitCode = AppCore.CompanyPreferences.GetTravelDistanceUnit(office);
-            model.ActualFrequency = 1;
-            model.HandledByCode = AppCore.CompanyPreferences.ServiceEngineerId;
-            return model;
+            // The values are set before the model is marked new, so they count as changes and the
+            // insert writes them.
+            return Model.New<ActivityNewOtherCostModel>(model =>
+            {
+                model.OtherCostType = OtherCost.CostType.Travel;
+                model.OtherCostTravelType = OtherCost.TravelType.Mileage;
+                // A new local line number is drawn every time a distance model is built, even if no
+                // distance is ever inserted.
+                model.OtherCostLineNumber = AutoLogicalKeyTranslation.GetNewLocalIntegerKey(CommonAppCore.DataConnection);
+                model.ServiceOrderCode = serviceOrderCode;
+                model.ActivityLineNumber = activityLineNumber;
+                model.Office = office;
+                // The distance unit and the handling engineer come from company preferences for the
+                // visit's department.
+                model.ActualQuantityUnitCode = AppCore.CompanyPreferences.GetTravelDistanceUnit(office);
+                model.ActualFrequency = 1;
+                model.HandledByCode = AppCore.CompanyPreferences.ServiceEngineerId;
+            });
         }
 
         private static AssignmentModelBase GetAssignmentActualTravelTimeModel(IDataConnection connection, VisitModel visit)
