@@ -707,8 +707,9 @@ namespace Dorveren.MobileX.Common
                         else
                         {
                             // Parent keys are skipped because the enclosing node already
-                            // identifies the parent.
-                            if (tableField.KeyFieldType == Field.KeyType.ParentKey)
+                            // identifies the parent; the local primary key is never sent, as in
+                            // DirtyXml.
+                            if (tableField.KeyFieldType == Field.KeyType.ParentKey || tableField.KeyFieldType == Field.KeyType.PrimaryKey)
                             {
                                 continue;
                             }

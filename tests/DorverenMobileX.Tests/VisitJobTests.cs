@@ -119,5 +119,36 @@ namespace DorverenMobileX.Tests
             Assert.Equal("TRAVEL", (string)activity.Element("HoursAccounting").Element("ServiceTask"));
             Assert.Equal("12", (string)activity.Element("OtherCost").Element("ActualQuantity").Element("Value"));
         }
+        [Fact]
+        public void NewOrderWithANewActivityIsMovedAndCreatedInLn()
+        {
+            var connection = CommonAppCore.DataConnection;
+            var order = new VisitDetailModel();
+            order.Initialize(DateTime.UtcNow.Date.AddDays(3).AddHours(8));
+            order.ServiceTypeCode = "REP";
+            order.SoldToBusinessPartner = "BP0001";
+            order.SalesCurrencyCode = "EUR";
+            Assert.True(order.InsertOrder().IsSuccessful);
+            AppCore.RebuildVirtualTables();
+            Idle();
+            var visit = SelectVisit(order.ServiceOrderCode);
+
+            var activity = Model.New<VisitNewActivityModel>(m => m.Initialize(visit));
+            activity.ActivityDescription = "Install new pump";
+            Assert.True(VisitNewActivityModel.Insert(connection, activity).IsSuccessful);
+            AppCore.RebuildVirtualTables();
+            Idle();
+            var planned = connection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ?", order.ServiceOrderCode).Single();
+            Assert.Equal(activity.ActivityLineNumber, planned.ActivityLineNumber);
+
+            Assert.True(VisitDetailModel.MoveVisit(order.ServiceOrderCode, planned.ActivityLineNumber, planned.AssignmentLineNumber, planned.ServiceEngineerId, TimeSpan.FromHours(2), "move").IsSuccessful);
+            Assert.Equal(planned.AssignmentPlannedStartTime.Value.AddHours(2), connection.Read<Assignment>(planned.Pk).AssignmentPlannedStartTime);
+
+            Assert.Equal(SyncServiceStatus.Success, UpSync());
+            var created = connection.Query<Activity>("SELECT * FROM Activity WHERE Description = 'Install new pump'").Single();
+            var lnActivity = LnOrder(created.ServiceOrderCode).Elements("Activity").Single();
+            Assert.Equal("Install new pump", (string)lnActivity.Element("Description"));
+            Assert.Equal(planned.AssignmentPlannedStartTime.Value.AddHours(2), ((DateTime)lnActivity.Element("Assignment").Element("PlannedStartTime")).ToUniversalTime());
+        }
     }
 }

@@ -293,8 +293,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             bool sendVisitStatusUpdate = false;
 
             // Same rule as the transaction overload: read the dirty flag first and refresh the
-            // visit only after writing.
-            if (EntityState == EntityState.Read &&
+            // visit only after writing. A row submitted as created has no visit yet.
+            if (EntityState == EntityState.Read && writeAction != WriteAction.Insert &&
                 _propertyBag[nameof(AssignmentStatus)].IsDirty())
             {
                 sendVisitStatusUpdate = true;

@@ -62,8 +62,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         {
             // The new visit is marked New and Released and takes its service type, department and
             // currency from the company preferences, so InsertOrder can save it without further
-            // setup.
-            EntityState = EntityState.New;
+            // setup. It is marked New last, so the values set here count as changes to insert.
             ServiceOrderStatus = ServiceOrder.Status.Released;
             ServiceTypeCode = AppCore.CompanyPreferences.GetServiceTypeManualOrder(AppCore.CompanyPreferences.ServiceDepartment);
             // Initializing PlannedStartDate to current time.
@@ -85,6 +84,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             ServiceDepartment = AppCore.CompanyPreferences.ServiceDepartment;
             LocalCurrencyCode = AppCore.CompanyPreferences.LocalCurrency;
             SalesCurrencyDisplayFormat = AppCore.CompanyPreferences.LocalCurrencyDisplayFormat;
+            EntityState = EntityState.New;
         }
 
         internal static VisitDetailModel Read(IDataConnection connection, string serviceOrderCode, int activityLineNumber, int assignmentLineNumber)

@@ -269,7 +269,9 @@ namespace Dorveren.MobileX.Common.Entities
                 State = LocalRemoteKeyState.Used;
                 RecordDate = DateTimeUtils.GetUtcNow();
 
-                connection.Write(this);
+                // Written as it stands: the values of a key made new never count as changed (a
+                // code key's type and state would be left unwritten).
+                connection.WriteObject(this);
             }
 
             // Saves the code key as the last used one so that the next GetNewLocalCodeKey
