@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using Dorveren.LN.WebClient;
 using Dorveren.LN.WebClient.Bde;
 using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Sync;
 using Dorveren.MobileX.MobileService.Core.App;
@@ -67,6 +68,27 @@ namespace DorverenMobileX.Tests
             return found;
         }
 
+        // A new order with one new activity, as the engineer enters them.
+        private static string NewLocalVisit(string activityDescription)
+        {
+            var order = new VisitDetailModel();
+            order.Initialize(DateTime.UtcNow.Date.AddDays(3).AddHours(8));
+            order.ServiceTypeCode = "REP";
+            order.SoldToBusinessPartner = "BP0001";
+            order.SalesCurrencyCode = "EUR";
+            Assert.True(order.InsertOrder().IsSuccessful);
+            AppCore.RebuildVirtualTables();
+            Idle();
+
+            var visit = SelectVisit(order.ServiceOrderCode);
+            var activity = Model.New<VisitNewActivityModel>(m => m.Initialize(visit));
+            activity.ActivityDescription = activityDescription;
+            Assert.True(VisitNewActivityModel.Insert(CommonAppCore.DataConnection, activity).IsSuccessful);
+            AppCore.RebuildVirtualTables();
+            Idle();
+            return order.ServiceOrderCode;
+        }
+
         // The visit as the agenda hands it on when the engineer taps it.
         private static VisitModel SelectVisit(string order)
         {
@@ -119,29 +141,16 @@ namespace DorverenMobileX.Tests
             Assert.Equal("TRAVEL", (string)activity.Element("HoursAccounting").Element("ServiceTask"));
             Assert.Equal("12", (string)activity.Element("OtherCost").Element("ActualQuantity").Element("Value"));
         }
+
         [Fact]
         public void NewOrderWithANewActivityIsMovedAndCreatedInLn()
         {
             var connection = CommonAppCore.DataConnection;
-            var order = new VisitDetailModel();
-            order.Initialize(DateTime.UtcNow.Date.AddDays(3).AddHours(8));
-            order.ServiceTypeCode = "REP";
-            order.SoldToBusinessPartner = "BP0001";
-            order.SalesCurrencyCode = "EUR";
-            Assert.True(order.InsertOrder().IsSuccessful);
-            AppCore.RebuildVirtualTables();
-            Idle();
-            var visit = SelectVisit(order.ServiceOrderCode);
+            string order = NewLocalVisit("Install new pump");
+            var planned = connection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ?", order).Single();
+            Assert.Equal(connection.Query<Activity>("SELECT * FROM Activity WHERE ServiceOrderCode = ?", order).Single().ActivityLineNumber, planned.ActivityLineNumber);
 
-            var activity = Model.New<VisitNewActivityModel>(m => m.Initialize(visit));
-            activity.ActivityDescription = "Install new pump";
-            Assert.True(VisitNewActivityModel.Insert(connection, activity).IsSuccessful);
-            AppCore.RebuildVirtualTables();
-            Idle();
-            var planned = connection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ?", order.ServiceOrderCode).Single();
-            Assert.Equal(activity.ActivityLineNumber, planned.ActivityLineNumber);
-
-            Assert.True(VisitDetailModel.MoveVisit(order.ServiceOrderCode, planned.ActivityLineNumber, planned.AssignmentLineNumber, planned.ServiceEngineerId, TimeSpan.FromHours(2), "move").IsSuccessful);
+            Assert.True(VisitDetailModel.MoveVisit(order, planned.ActivityLineNumber, planned.AssignmentLineNumber, planned.ServiceEngineerId, TimeSpan.FromHours(2), "move").IsSuccessful);
             Assert.Equal(planned.AssignmentPlannedStartTime.Value.AddHours(2), connection.Read<Assignment>(planned.Pk).AssignmentPlannedStartTime);
 
             Assert.Equal(SyncServiceStatus.Success, UpSync());
@@ -149,6 +158,22 @@ namespace DorverenMobileX.Tests
             var lnActivity = LnOrder(created.ServiceOrderCode).Elements("Activity").Single();
             Assert.Equal("Install new pump", (string)lnActivity.Element("Description"));
             Assert.Equal(planned.AssignmentPlannedStartTime.Value.AddHours(2), ((DateTime)lnActivity.Element("Assignment").Element("PlannedStartTime")).ToUniversalTime());
+        }
+    
+        [Fact]
+        public void LocallyCreatedVisitIsDeletedFromTheAgendaWhileASyncedOneCannotBe()
+        {
+            string order = NewLocalVisit("Visit made by mistake");
+            var agenda = new VisitListViewModel(null, true);
+            Idle();
+            var local = agenda.Visits.Single(v => v.Visit.ServiceOrderCode == order);
+            Assert.True(local.CanBeDeleted);
+            Assert.False(agenda.Visits.First(v => v.Visit.ServiceOrderCode == "SO0000002").CanBeDeleted);
+
+            Assert.True(Done<DeleteResult>(done => agenda.Delete(local.Visit.Id, done)).IsSuccessful);
+            Assert.Null(CommonAppCore.DataConnection.Read<ServiceOrder>(order));
+            Assert.Empty(CommonAppCore.DataConnection.Query<Activity>("SELECT * FROM Activity WHERE ServiceOrderCode = ?", order));
+            Assert.Empty(CommonAppCore.DataConnection.Query<UpSyncQueue>("SELECT * FROM UpSyncQueue WHERE PrimaryKeyValue = ?", order));
         }
     }
 }

@@ -685,8 +685,8 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
             // not found
             if (serviceOrder == null) return false;
 
-            // service order has been altered or deleted
-            if (serviceOrder.State != UpdatableEntityState.Synced)
+            // only a service order created on the device and not yet synced can be deleted
+            if (serviceOrder.State != UpdatableEntityState.New)
             {
                 return false;
             }

@@ -1217,8 +1217,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 					"FROM Activity AS ACT LEFT JOIN UpSyncQueue AS USQ ON USQ.EntityPk = ACT.Pk WHERE ACT.Pk = ?1 GROUP BY ACT.Pk";
 
 				// The two status parameters are passed as the backend string form of the enum,
-				// matching the text stored in TransportStatus.
-				return connection.Query<ActivityDeleteModel>(sql, activityPk, Utils.EnumToLnString(UpSyncTransportStatus.Sent), Utils.EnumToLnString(UpSyncTransportStatus.Queued)).ToList();
+				// matching the text stored in TransportStatus. An entry still queued has not been
+				// sent, as for assignments.
+				return connection.Query<ActivityDeleteModel>(sql, activityPk, Utils.EnumToLnString(UpSyncTransportStatus.Sent), Utils.EnumToLnString(UpSyncTransportStatus.Success)).ToList();
 			}
 			#endregion
 		}
