@@ -89,6 +89,15 @@ namespace DorverenMobileX.Tests
             return order.ServiceOrderCode;
         }
 
+        // The assignment as the visit's activity list hands it to its activity page.
+        private static AssignmentModel OpenAssignment(string order)
+        {
+            VisitActivityListViewModel activities = null;
+            Done<object>(done => (activities = new VisitActivityListViewModel(() => done(null))).Initialize(SelectVisit(order)));
+            Idle();
+            return activities.VisitAssignments.First().Assignment;
+        }
+
         // The visit as the agenda hands it on when the engineer taps it.
         private static VisitModel SelectVisit(string order)
         {
@@ -174,6 +183,26 @@ namespace DorverenMobileX.Tests
             Assert.Null(CommonAppCore.DataConnection.Read<ServiceOrder>(order));
             Assert.Empty(CommonAppCore.DataConnection.Query<Activity>("SELECT * FROM Activity WHERE ServiceOrderCode = ?", order));
             Assert.Empty(CommonAppCore.DataConnection.Query<UpSyncQueue>("SELECT * FROM UpSyncQueue WHERE PrimaryKeyValue = ?", order));
+        }
+    
+        [Fact]
+        public void ActivityPageShowsTheActivityItsEngineerAndIsOpenForWork()
+        {
+            var assignment = OpenAssignment("SO0000004");
+            var page = new ActivityPageViewModel();
+            page.Initialize(assignment);
+            var menu = new ActivityMenuViewModel();
+            menu.Initialize(assignment);
+            var header = new ActivityHeaderViewModel();
+            header.Initialize(assignment);
+            Idle();
+
+            Assert.False(page.HasDocuments);
+            Assert.Equal("Repair cooling", menu.ModelInstance.ActivityDescription);
+            Assert.Equal("Sam Engineer", menu.VisitEngineerNames);
+            Assert.Contains("Repair", menu.ServiceTypeDisplayText);
+            Assert.Equal("Check the compressor first.", header.ActivityMaterialCostModel.ActivityText);
+            Assert.True(header.IsChangingAllowed);
         }
     }
 }

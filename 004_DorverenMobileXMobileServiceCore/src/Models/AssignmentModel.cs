@@ -15,7 +15,10 @@ using SQLite;
 
 namespace Dorveren.MobileX.MobileService.Core.Models
 {
-    public class AssignmentModel : ActivityModel, IAssignment, Assignment.IPrimaryKeys
+    /// <summary>
+    /// As an IPrimaryKey an assignment gives its own Pk (the assignment's), not its activity's.
+    /// </summary>
+    public class AssignmentModel : ActivityModel, IAssignment, Assignment.IPrimaryKeys, IPrimaryKey
     {
         [Obsolete]
         public int AssignmentId
