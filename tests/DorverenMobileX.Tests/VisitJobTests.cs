@@ -204,5 +204,29 @@ namespace DorverenMobileX.Tests
             Assert.Equal("Check the compressor first.", header.ActivityMaterialCostModel.ActivityText);
             Assert.True(header.IsChangingAllowed);
         }
+    
+        [Fact]
+        public void DiagnosisPickedFromTheCodeListsIsSavedSubmittedAndReachesLn()
+        {
+            var diagnosis = new ActivityDiagnosisViewModel();
+            diagnosis.Initialize(OpenAssignment("SO0000004"));
+            Idle();
+            Assert.Contains(diagnosis.ActualProblems, p => p.Code == "LEAK");
+            diagnosis.ModelInstance.ActualProblemCode = "LEAK";
+            diagnosis.OnActualProblemSelected();
+            diagnosis.ModelInstance.ActualSolutionCode = "RESEAL";
+            diagnosis.OnActualSolutionSelected();
+            diagnosis.ModelInstance.SolutionText = "Compressor seals replaced.";
+            Assert.Contains("Seals replaced", diagnosis.SelectedActualSolutionDisplayText);
+            Assert.True(Done<WriteResult>(diagnosis.Update).IsSuccessful);
+            diagnosis.SubmitDiagnosis();
+            Idle();
+
+            Assert.Equal(SyncServiceStatus.Success, UpSync());
+            var activity = LnOrder("SO0000004").Element("Activity");
+            Assert.Equal("LEAK", (string)activity.Element("ActualProblemCode"));
+            Assert.Equal("RESEAL", (string)activity.Element("ActualSolutionCode"));
+            Assert.Equal("Compressor seals replaced.", (string)activity.Element("SolutionText"));
+        }
     }
 }

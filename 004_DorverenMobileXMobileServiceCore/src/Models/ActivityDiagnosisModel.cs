@@ -43,9 +43,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             set { SetValue("ServiceOrderCode", value); }
         }
 
-        public string ActivityLineNumber
+        /// <summary>
+        /// An integer, as on the activity the diagnosis is copied onto.
+        /// </summary>
+        public int ActivityLineNumber
         {
-            get { return GetValue<string>("ActivityLineNumber"); }
+            get { return GetValue<int>("ActivityLineNumber"); }
             set { SetValue("ActivityLineNumber", value); }
         }
 
