@@ -8,7 +8,7 @@ namespace DorverenMobileX.Tests
     /// <summary>
     /// The first job chain through App as the host program starts it (its own process: the core
     /// allows one start per process), typed on the host's text screen: profile, environment,
-    /// login, download, agenda.
+    /// login, download, agenda, sign out from the side drawer and log in again.
     /// </summary>
     public class LoginJobTests : IClassFixture<LnServerFixture>
     {
@@ -20,7 +20,7 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
-        public void RightPasscodeReachesTheAgendaWhileAWrongOneAndAnEmptyEnvironmentAreRefused()
+        public void RightPasscodeReachesTheAgendaBeforeAndAfterSignOutWhileAWrongOneAndAnEmptyEnvironmentAreRefused()
         {
             var folder = Path.Combine(Path.GetTempPath(), "LoginJobTests-" + Guid.NewGuid().ToString("N"));
             var commands = string.Join("\n",
@@ -30,7 +30,8 @@ namespace DorverenMobileX.Tests
                 "type 1 standin", "type 2 " + _server.BaseUrl, "type 3 standin", "type 4 100", "type 5 engineer", "type 6 service1", "tap 7",
                 "wait > Engineer", "back", "wait (Login)",
                 "type 2 9999", "tap 3", "wait IncorrectProfilePassword", "tap 1",
-                "type 2 1234", "tap 3", "wait (Download)", "tap 5", "wait SO0000003", "quit", "");
+                "type 2 1234", "tap 3", "wait (Download)", "tap 5", "wait SO0000003",
+                "tap 4", "wait (SignOut)", "tap 7", "wait (Login)", "type 2 1234", "tap 3", "wait SO0000003", "quit", "");
             var start = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardInput = true,

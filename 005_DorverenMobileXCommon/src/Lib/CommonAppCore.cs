@@ -90,7 +90,7 @@ namespace Dorveren.MobileX.Common.Lib
             SubscribeToJobQueueFlushedEvent();
             FileSystem.Current.CheckAndCreatePreferencesDataPaths();
             CreatePreferencesDatabase();
-            _appSettings = new AppSettings(PreferencesDataConnection);
+            _appSettings = new AppSettings(PreferencesDataConnection, true);
             _mDMProcessor = new MDMProcessor(this, platform.MDMRetriever);
 
             InitializeProfile();

@@ -43,6 +43,12 @@ namespace Dorveren.MobileX.Common.LnConnection
         /// </summary>
         public const int SYSTEM_ERROR = -99;
 
+        protected LnWebConnection()
+        {
+            // The DisconnectFromLn this connection announces ends its LN session.
+            CommonAppCore.EventBus.Subscribe<DisconnectFromLn>(async m => await DisconnectAsync(), m => m.Sender == this);
+        }
+
         public abstract I InitializeDataParametersProvider(string activity = null);
 
         public void Initialize(LnWebConnectionSettings lnWebConnectionSettings)
@@ -774,8 +780,8 @@ namespace Dorveren.MobileX.Common.LnConnection
         /// </summary>
         public void DisconnectFromLn(bool nullifyCLients = false)
         {
-            // Without nullifying, the clients are kept and only the event is published. The caller
-            // must then still disconnect or replace them.
+            // Without nullifying, the clients are kept; the event's handler (see the constructor)
+            // disconnects them.
             if (nullifyCLients)
             {
                 _bdeWebClient = null;
