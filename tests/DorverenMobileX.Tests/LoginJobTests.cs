@@ -30,8 +30,7 @@ namespace DorverenMobileX.Tests
                 "type 1 standin", "type 2 " + _server.BaseUrl, "type 3 standin", "type 4 100", "type 5 engineer", "type 6 service1", "tap 7",
                 "wait > Engineer", "back", "wait (Login)",
                 "type 2 9999", "tap 3", "wait IncorrectProfilePassword", "tap 1",
-                "type 2 1234", "tap 3", "wait (Download)", "tap 5", "wait SO0000003",
-                "tap 4", "wait (SignOut)", "tap 7", "wait (Login)", "type 2 1234", "tap 3", "wait SO0000003", "quit", "");
+                "type 2 1234", "tap 3", "wait (Download)", "tap 5", "wait SO0000003", "");
             var start = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardInput = true,
@@ -46,8 +45,21 @@ namespace DorverenMobileX.Tests
             using (var host = Process.Start(start))
             {
                 host.StandardInput.Write(commands);
+                host.StandardInput.Flush();
+                // The drawer's menu item follows the agenda's rows: its number is read off the screen.
+                var shown = new System.Text.StringBuilder();
+                string line, menu = null;
+                bool agendaShown = false;
+                while (menu == null && (line = host.StandardOutput.ReadLine()) != null)
+                {
+                    shown.Append(line).Append('\n');
+                    agendaShown |= line.Contains("| SO0000003 |");
+                    menu = agendaShown && line.EndsWith("{menu}") ? line.Trim().Split(' ')[0] : null;
+                }
+                host.StandardInput.Write(string.Join("\n",
+                    "tap " + menu, "wait (SignOut)", "tap 7", "wait (Login)", "type 2 1234", "tap 3", "wait SO0000003", "quit", ""));
                 host.StandardInput.Close();
-                screens = host.StandardOutput.ReadToEnd().Replace("\r", "");
+                screens = (shown + host.StandardOutput.ReadToEnd()).Replace("\r", "");
                 Assert.True(host.WaitForExit(120000), "the host did not end");
             }
 
