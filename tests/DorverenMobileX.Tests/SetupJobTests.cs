@@ -161,6 +161,7 @@ namespace DorverenMobileX.Tests
         public void ChangedSettingIsKeptForTheEnvironmentAndANegativeOneRefused()
         {
             var settings = AppCore.ProfileEnvironmentSettings;
+            var before = settings.VisitsDaysBeforeNow;
             string refusal = null;
             using (CommonAppCore.EventBus.Subscribe<ShowMessage>(m => refusal = m.Message))
                 settings.VisitsDaysBeforeNow = -2;
@@ -173,7 +174,7 @@ namespace DorverenMobileX.Tests
             }
             finally
             {
-                settings.VisitsDaysBeforeNow = null;
+                settings.VisitsDaysBeforeNow = before;
                 settings.Write();
             }
         }
@@ -208,7 +209,7 @@ namespace DorverenMobileX.Tests
         public void AutomaticSyncDownloadsWhenItsIntervalHasPassed()
         {
             var settings = CommonAppCore.CommonProfileEnvironmentSettings;
-            var before = settings.LastDownSyncTime;
+            var (before, autoSync, interval) = (settings.LastDownSyncTime, settings.AutoSync, settings.DownSyncInterval);
             settings.AutoSync = AutoSyncType.AutoSync;
             settings.DownSyncInterval = 1;
             try
@@ -225,8 +226,8 @@ namespace DorverenMobileX.Tests
             }
             finally
             {
-                settings.AutoSync = AutoSyncType.ManualSync;
-                settings.DownSyncInterval = null;
+                settings.AutoSync = autoSync;
+                settings.DownSyncInterval = interval;
                 AppCore.SyncService.StopSyncService();
             }
         }
