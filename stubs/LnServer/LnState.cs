@@ -193,7 +193,7 @@ namespace LnServer
                 case "Create":
                 case "Change":
                 case "Delete":
-                    return Upload(bde, method, control, data);
+                    return Upload(user, bde, method, control, data);
                 default:
                     throw new BdeError("Method " + method + " of " + bde + " is not available");
             }
@@ -380,7 +380,7 @@ namespace LnServer
 
         // ---------------------------------------------------------------- Up sync
 
-        private XElement Upload(string bde, string method, XElement control, XElement data)
+        private XElement Upload(string user, string bde, string method, XElement control, XElement data)
         {
             var mobileId = (string)control?.Element("mobileId");
             int locn = (int?)control?.Element("mobileLocn") ?? -1;
@@ -404,6 +404,11 @@ namespace LnServer
                 }
                 echo.Add(Apply(records, root, method.ToLowerInvariant(), created, out var record));
                 changed.Add((record, record.Parent == null ? "delete" : "change"));
+            }
+            // LN registers a new call with the user who takes it as its call taker.
+            foreach (var (record, _) in changed.Where(c => bde == "ServiceCall_v2" && c.Record.Element("callTaker") == null))
+            {
+                record.Add(new XElement("callTaker", user), new XElement("callStatus", "regist"));
             }
             _bdes[bde] = records;
             foreach (var (record, action) in changed)

@@ -107,13 +107,13 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public JobResult BeginNew(JobResult jobResult)
         {
-            var jobResultValue = UpdatableEntity.New<CallDetailModel>();
+            // The defaults are set before the model turns New, so they make it dirty and Insert
+            // writes it (values set on a New model are not dirty).
+            var jobResultValue = Dorveren.MobileX.Common.Model.New<CallDetailModel>(CallBusinessRules.SetDefaultsForNewCall);
 
             // The picker lists are filled before the model is assigned, so bound pickers already
             // have their options when the model appears.
             PopulateLists();
-
-            CallBusinessRules.SetDefaultsForNewCall(jobResultValue);
 
             // The model is assigned only after the defaults are applied, so bindings first see a
             // fully defaulted call.

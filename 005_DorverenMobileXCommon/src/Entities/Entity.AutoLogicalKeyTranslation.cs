@@ -263,13 +263,14 @@ namespace Dorveren.MobileX.Common.Entities
             AutoLogicalKeyTranslation existentKey = connection.Query<AutoLogicalKeyTranslation>(checkUsedKeysSql, LocalKey).FirstOrDefault();
 
             // Writes only when the key is not yet stored or its stored state is below Used, so a
-            // key already at Used or later keeps its original RecordDate.
+            // key already at Used or later keeps its original RecordDate. Written whole: a key
+            // issued as New holds no dirty values, which Write would skip.
             if (existentKey == null || existentKey.State < LocalRemoteKeyState.Used)
             {
                 State = LocalRemoteKeyState.Used;
                 RecordDate = DateTimeUtils.GetUtcNow();
 
-                connection.Write(this);
+                connection.WriteObject(this);
             }
 
             // Saves the code key as the last used one so that the next GetNewLocalCodeKey

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Entities;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.Common.Sync;
+using Dorveren.MobileX.MobileService.Core.App;
+using Dorveren.MobileX.MobileService.Core.Entities;
+using Dorveren.MobileX.MobileService.Core.Models;
+using Dorveren.MobileX.MobileService.Core.ViewModels;
+using Xunit;
+
+namespace DorverenMobileX.Tests
+{
+    /// <summary>The modules reached from the side drawer, driven through their view models against the LN stand-in.</summary>
+    [Collection("ProtectionKey")]
+    public class ModuleJobTests
+    {
+        public ModuleJobTests()
+        {
+            Core.Started();
+        }
+
+        private static SyncServiceResult Sync(Func<Task> start)
+        {
+            var synced = new TaskCompletionSource<SyncServiceResult>();
+            using (CommonAppCore.EventBus.Subscribe<SyncFinished>(m => synced.TrySetResult(m.Content)))
+            {
+                start().Wait();
+                Assert.True(synced.Task.Wait(30000), "no end of the sync");
+            }
+            Idle();
+            return synced.Task.Result;
+        }
+
+        private static void Idle()
+        {
+            for (int i = 0; i < 600 && !CommonAppCore.JobQueue.JobsEmpty; i++)
+                Thread.Sleep(20);
+        }
+
+        private static T Done<T>(Action<Action<T>> step)
+        {
+            var done = new TaskCompletionSource<T>();
+            step(r => done.TrySetResult(r));
+            Assert.True(done.Task.Wait(10000), "the step did not end");
+            return done.Task.Result;
+        }
+
+        [Fact]
+        public void GeneralHoursEnteredInTheWeekGetTheirLineNumberFromLn()
+        {
+            var week = new HoursHeaderViewModel();
+            week.Initialize();
+            var list = new HoursListViewModel().Initialize(week);
+            var detail = new HoursDetailViewModel().Initialize(week);
+            Idle();
+            detail.GeneralTaskCode = "ADMIN";
+            detail.ModelInstance.LaborTypeCode = "NORMAL";
+            detail.ModelInstance.StartTime = week.PeriodLocalStartDate.Value.ToUniversalTime();
+            detail.ModelInstance.Duration = TimeSpan.FromHours(2);
+            var written = Done<WriteResult>(detail.Insert);
+            Assert.Equal(WriteState.Written, written.WriteState);
+            list.Refresh();
+            Idle();
+            Assert.Equal(TimeSpan.FromHours(2), week.TotalHoursPerWeek);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var line = CommonAppCore.DataConnection.Query<Hours>("SELECT * FROM Hours WHERE GeneralTaskCode = 'ADMIN'").Single();
+            Assert.InRange(line.HoursLineNumber, 1, CommonAppCore.LOCAL_KEY_OFFSET - 1);
+        }
+
+        [Fact]
+        public void CallTakenOnTheDeviceGetsItsCallNumberFromLnAndStaysListed()
+        {
+            var detail = new CallDetailViewModel();
+            detail.New();
+            Idle();
+            detail.ModelInstance.Description = "Cooling unit makes noise";
+            detail.ModelInstance.SoldToBusinessPartnerCode = "BP0002";
+            var written = Done<WriteResult>(detail.Insert);
+            Assert.Equal(WriteState.Written, written.WriteState);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var calls = new CallListViewModel();
+            calls.Initialize();
+            Idle();
+            var call = calls.Calls.Single(c => c.ModelInstance.Description == "Cooling unit makes noise").ModelInstance;
+            Assert.True(call.CallCode.Length <= 9, call.CallCode);
+        }
+    }
+}
