@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
+using Dorveren.LN.WebClient;
+using Dorveren.LN.WebClient.Bde;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
@@ -50,6 +53,17 @@ namespace DorverenMobileX.Tests
             return done.Task.Result;
         }
 
+        // The records LN now holds under a BDE, read with 002's client as the down sync reads them.
+        private static List<XElement> Ln(string bde)
+        {
+            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
+            client.ConnectAsync().Wait();
+            var found = new List<XElement>();
+            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>(bde), reader => found.AddRange(XElement.Load(reader).Elements(bde))).Wait();
+            client.DisconnectAsync().Wait();
+            return found;
+        }
+
         [Fact]
         public void GeneralHoursEnteredInTheWeekGetTheirLineNumberFromLn()
         {
@@ -90,6 +104,35 @@ namespace DorverenMobileX.Tests
             Idle();
             var call = calls.Calls.Single(c => c.ModelInstance.Description == "Cooling unit makes noise").ModelInstance;
             Assert.True(call.CallCode.Length <= 9, call.CallCode);
+        }
+
+        [Fact]
+        public void InstallationMarkedRemovedIsRemovedInLn()
+        {
+            var installations = new InstallationListViewModel();
+            installations.Initialize("BP0002");
+            Idle();
+            var filter = installations.Installations.Single(i => i.Installation.Item == "FILTER-20");
+            var written = Done<WriteResult>(done => filter.RemoveInstallation((r, _) => done(r)));
+            Assert.Equal(WriteState.Written, written.WriteState);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var line = Ln("MFS_InstallationGroup").Single(g => (string)g.Element("InstallationGroup") == "IG0001").Elements("Installation").Single(i => (string)i.Element("Item") == "FILTER-20");
+            Assert.Equal("removed", (string)line.Element("Status"));
+        }
+
+        [Fact]
+        public void ComponentDeletedFromThePhysicalBreakdownIsGoneInLn()
+        {
+            var breakdown = new PhysicalBreakdownListViewModel();
+            breakdown.Initialize("COOLER-7", "SN7001", null);
+            Idle();
+            var seal = breakdown.ChildItems.Single(c => c.ModelInstance.Item == "SEAL-5").ModelInstance;
+            var deleted = Done<DeleteResult>(done => breakdown.Delete(seal, done));
+            Assert.True(deleted.IsSuccessful, deleted.DeleteState.ToString());
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            Assert.Equal(new[] { "FILTER-20" }, Ln("MFS_PhysicalBreakdown").Where(p => (string)p.Element("ParentSerialNumber") == "SN7001").Select(p => (string)p.Element("Item")));
         }
     }
 }

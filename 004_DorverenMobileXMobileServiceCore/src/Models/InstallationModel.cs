@@ -294,8 +294,9 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                     return writeResult;
                 }
             }
-            // Reset original status to make sure that the deleted status gets uploaded
-            installationModel.Property(nameof(installationModel.Status)).Reset(ResetAction.ToOriginalValues);
+            // Reset the status to its original value to make sure that the removed status set
+            // again below is dirty and gets uploaded
+            installationModel.Property(nameof(installationModel.Status)).Reset(ResetAction.ToPropertyValues);
 
             // Don't use IsLocallyCreated(), the status may never have been transferred to server
             // In that case the status via local change time has to be submitted
