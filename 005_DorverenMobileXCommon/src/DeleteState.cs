@@ -9,7 +9,6 @@ namespace Dorveren.MobileX.Common
         Deleted,
         NotDeleted,
         NothingToDelete,
-        Normal,
         ToDelete
     }
 }

@@ -448,6 +448,12 @@ namespace LnServer
             {
                 var values = keys.Select(k => KeyValue(request, name, k, created)).ToArray();
                 record = parent.Elements(name).FirstOrDefault(r => keys.Select((k, i) => (string)r.Element(k) == values[i]).All(b => b));
+                if (record == null && name == "MFS_WarehouseItemInventory" && Records("MFS_WarehouseItem").Elements()
+                    .Any(w => (string)w.Element("WarehouseCode") == values[0] && (string)w.Element("ItemCode") == values[1]))
+                {
+                    // LN keeps the inventory of every warehouse item.
+                    parent.Add(record = new XElement(name, keys.Select((k, i) => new XElement(k, values[i]))));
+                }
                 if (record == null)
                 {
                     throw new BdeError(name + " " + string.Join(" ", values) + " does not exist");
@@ -484,6 +490,22 @@ namespace LnServer
                     var used = decimal.Parse((string)actual?.Element("Value") ?? "0", CultureInfo.InvariantCulture)
                         + decimal.Parse((string)toChange.Element("Value") ?? "0", CultureInfo.InvariantCulture);
                     record.Add(new XElement("ActualQuantity", new XElement("Value", used), toChange.Element("UOM")));
+                }
+                var ordered = record.Element("OrderedQuantity");
+                if (ordered != null)
+                {
+                    // A bench-stock order puts its quantity on order for the warehouse: a transfer
+                    // order line from the department's warehouse.
+                    ordered.Remove();
+                    var onOrder = record.Element("OnOrderQuantity");
+                    onOrder?.Remove();
+                    var quantity = decimal.Parse((string)ordered.Element("Value") ?? "0", CultureInfo.InvariantCulture);
+                    var lines = parent.AncestorsAndSelf().Last().Descendants("MaterialOrderLine").Count();
+                    record.Add(new XElement("OnOrderQuantity", new XElement("Value", quantity + decimal.Parse((string)onOrder?.Element("Value") ?? "0", CultureInfo.InvariantCulture)), ordered.Element("UOM")),
+                        new XElement("MaterialOrderLine", new XElement("OrderOrigin", "transfer"), new XElement("OrderNumber", "TRF" + (lines + 1).ToString("D6")),
+                            new XElement("OrderLineNumber", 10), new XElement("OrderLineSequenceNumber", 1), new XElement("OrderedQuantity", ordered.Nodes()),
+                            new XElement("ShipFromType", "warehouse"), new XElement("ShipFromCode", (string)_data.Element("MFS_Initialize").Element("DepartmentWarehouse")),
+                            new XElement("Status", "whinh.lstb.planned")));
                 }
             }
             if (action == "create")

@@ -134,5 +134,70 @@ namespace DorverenMobileX.Tests
             Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
             Assert.Equal(new[] { "FILTER-20" }, Ln("MFS_PhysicalBreakdown").Where(p => (string)p.Element("ParentSerialNumber") == "SN7001").Select(p => (string)p.Element("Item")));
         }
+
+        [Fact]
+        public void SerialHistoryFetchedForASerialListsItsPastOrderWithItsCosts()
+        {
+            var container = new SerialHistoryContainerViewModel("COOLER-7", "SN7001");
+            Assert.True(container.IsRefreshButtonEnabled);
+            var key = "COOLER-7" + Dorveren.MobileX.Common.Entity.PKS + "SN7001";
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(SyncAction.DownSync, "SerialHistory", key)).OverallSyncStatus);
+
+            var history = new SerialHistoryListViewModel();
+            history.Initialize("COOLER-7", "SN7001");
+            Idle();
+            var order = Assert.Single(history.SerialHistoryList);
+            Assert.Equal("SO0000090", order.OrderCode);
+            var report = new SerialHistoryOrderReportViewModel(order);
+            Assert.Equal("Sam Engineer", Assert.Single(report.GetActivities())["ServiceEngineerName"]);
+            Assert.Equal("Repair work", Assert.Single(report.GetLaborCost(null, null, null))["ServiceTaskDisplayValue"]);
+            Assert.Equal("Milk filter 20", Assert.Single(report.GetMaterialCost(null, null, null))["MaterialItemDisplayValue"]);
+        }
+
+        [Fact]
+        public void StockOfAnItemIsListedPerWarehouse()
+        {
+            var inventory = new InventoryByItemListViewModel();
+            inventory.Initialize("");
+            Idle();
+            inventory.SelectedItemCode = "PUMP-100";
+            inventory.ItemSelected();
+            Idle();
+            var stock = Assert.Single(inventory.InventoryByItem);
+            Assert.Equal("WH01", stock.ModelInstance.WarehouseCode);
+            Assert.Equal(5, stock.ModelInstance.OnHandQuantityValue);
+        }
+
+        [Fact]
+        public void BenchStockOrderedForTheCarIsOnOrderInLn()
+        {
+            var benchStock = new BenchStockListViewModel();
+            benchStock.Initialize("");
+            Idle();
+            Assert.Equal("CAR01", benchStock.SelectedWarehouseCode);
+            var fuses = benchStock.BenchStockItems.Single(i => i.ModelInstance.WarehouseItemItemCode == "FUSE-10");
+            var written = Done<WriteResult>(done => fuses.QuantityChanged(3, (r, _) => done(r)));
+            Assert.Equal(WriteState.Written, written.WriteState);
+            benchStock.OrderItems();
+            Idle();
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var inventory = Ln("MFS_WarehouseItemInventory").Single(i => (string)i.Element("ItemCode") == "FUSE-10");
+            Assert.Equal("3", (string)inventory.Element("OnOrderQuantity").Element("Value"));
+            benchStock.Refresh();
+            Idle();
+            Assert.Equal(3, benchStock.BenchStockItems.Single(i => i.ModelInstance.WarehouseItemItemCode == "FUSE-10").TotalOrderedQuantityValue);
+        }
+
+        [Fact]
+        public void MaterialOrderedForTheCarIsTrackedInProcess()
+        {
+            var ordered = Assert.Single(OrderedMaterialServiceCarListItemViewModel.GetOrderedMaterials("CAR01", "SEAL-5"));
+            var info = new OrderedMaterialServiceCarInfoViewModel(ordered.ModelInstance);
+            Idle();
+            Assert.Equal(Dorveren.MobileX.MobileService.Core.BusinessRules.OrderedMaterialServiceCarComposedStatus.InProcess, ordered.ComposedStatus);
+            Assert.Equal("PUR000123", info.ModelInstance.OrderNumber);
+            Assert.Equal(4, info.ModelInstance.ShippedQuantityValue);
+        }
     }
 }

@@ -315,8 +315,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     }
 
                     // The update still runs when no delete was tried, or when the delete result
-                    // reports DeleteState.Normal; any other delete state skips it.
-                    if (deleteResult == null || deleteResult.DeleteState == DeleteState.Normal)
+                    // reports DeleteState.ToDelete (a line already queued for upload is kept and
+                    // updated); any other delete state skips it.
+                    if (deleteResult == null || deleteResult.DeleteState == DeleteState.ToDelete)
                     {
                         var releaseLock = false;
 

@@ -227,11 +227,11 @@ namespace Dorveren.MobileX.Common.Entities
 
         /// <summary>
         /// Works only on keys issued through this class during this process; an unknown key is
-        /// ignored. Null arguments leave the existing values.
+        /// ignored, also before any key was issued. Null arguments leave the existing values.
         /// </summary>
         public static void Use(IDataConnection connection, string localKey, string objectType = null, string objectPk = null, string entityType = null, string entityPk = null)
         {
-            var akt = _keys.FirstOrDefault(x => x.LocalKey == localKey);
+            var akt = _keys?.FirstOrDefault(x => x.LocalKey == localKey);
 
             if (akt != null)
             {
