@@ -85,6 +85,9 @@ namespace LnServer
         private readonly Dictionary<int, Queue<XElement>> _iterators = new Dictionary<int, Queue<XElement>>();
         private int _lastIterator;
 
+        /// <summary>The folder of the files uploaded to LN (file_upload) and downloaded from it.</summary>
+        public string Files { get; set; }
+
         public string Environment => (string)_data.Attribute("environment");
         public int Company => (int)_data.Attribute("company");
         public string Tenant => (string)_data.Attribute("tenant");
@@ -190,6 +193,11 @@ namespace LnServer
                         _data.Element("MFS_Parameters").Elements()));
                 case "Show" when bde == "WorkBenchLabels":
                     return Show(method, Labels(model));
+                case "FileUploadAllowed" when bde == "ExternalFileUpload":
+                    return Show(method, new XElement(bde, new XElement("IsFileUploadAllowed",
+                        _data.Elements("ExternalFileUpload").Elements("User").Any(u => u.Value == user) ? "yes" : "no")));
+                case "CompleteFileUpload" when bde == "ExternalFileUpload":
+                    return Show(method, CompleteFileUpload(user, model));
                 case "Create":
                 case "Change":
                 case "Delete":
@@ -223,6 +231,23 @@ namespace LnServer
                 settings.Elements().Where(e => e.Name != "Features"),
                 new XElement("AppProtocolVersion", (int?)request?.Element("AppProtocolVersion") ?? 1),
                 settings.Element("Features"));
+        }
+
+        /// <summary>An uploaded temporary file is kept under the name the client gives it.</summary>
+        private XElement CompleteFileUpload(string user, XElement request)
+        {
+            var temp = Path.Combine(Files, Path.GetFileName((string)request?.Element("Tempfile") ?? ""));
+            var name = Path.GetFileName((string)request?.Element("Filename") ?? "");
+            if (!_data.Elements("ExternalFileUpload").Elements("User").Any(u => u.Value == user))
+            {
+                throw new BdeError("User " + user + " may not upload files");
+            }
+            if (name == "" || !File.Exists(temp))
+            {
+                throw new BdeError("File " + (string)request?.Element("Tempfile") + " was not uploaded");
+            }
+            File.Move(temp, Path.Combine(Files, name), true);
+            return new XElement("ExternalFileUpload", new XElement("Filename", name), new XElement("Tempfile", Path.GetFileName(temp)));
         }
 
         private XElement ChangesLog(XElement request)

@@ -37,7 +37,7 @@ namespace LnServer
         public Server(string dataFile, string filesFolder)
         {
             _state = LnState.Load(dataFile);
-            _files = filesFolder;
+            _files = _state.Files = filesFolder;
             Directory.CreateDirectory(_files);
         }
 

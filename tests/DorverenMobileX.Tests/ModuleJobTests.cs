@@ -64,6 +64,17 @@ namespace DorverenMobileX.Tests
             return found;
         }
 
+        // A file LN holds, read with 002's client.
+        private static byte[] LnFile(string name)
+        {
+            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
+            client.ConnectAsync().Wait();
+            var file = new System.IO.MemoryStream();
+            client.DownloadFromServerAsync(name, file).Wait();
+            client.DisconnectAsync().Wait();
+            return file.ToArray();
+        }
+
         [Fact]
         public void GeneralHoursEnteredInTheWeekGetTheirLineNumberFromLn()
         {
@@ -198,6 +209,41 @@ namespace DorverenMobileX.Tests
             Assert.Equal(Dorveren.MobileX.MobileService.Core.BusinessRules.OrderedMaterialServiceCarComposedStatus.InProcess, ordered.ComposedStatus);
             Assert.Equal("PUR000123", info.ModelInstance.OrderNumber);
             Assert.Equal(4, info.ModelInstance.ShippedQuantityValue);
+        }
+
+        [Fact]
+        public void EmployeeInformationShowsTheEngineersDepartmentAndServiceCar()
+        {
+            var employee = new EmployeeInformationViewModel();
+            employee.Initialize();
+            Idle();
+            Assert.Equal("E0001", employee.ModelInstance.EmployeeCode);
+            Assert.Contains("Service department", employee.DepartmentDisplayCodeDescription);
+            Assert.Contains("Van of Sam", employee.ServiceCarDisplayCodeDescription);
+        }
+
+        [Fact]
+        public void AboutShowsThePlatformsVersionAndTheUsedProductsFormsFirst()
+        {
+            var about = new AboutViewModel();
+            Assert.Equal(TinyIoC.TinyIoCContainer.Current.Resolve<Dorveren.MobileX.Common.Interfaces.ICommonPlatform>().GetVersionName(), about.VersionName);
+            Assert.Equal("Xamarin.Forms", about.UsedProducts.First().Name);
+        }
+
+        [Fact]
+        public void FileUploadedToLnIsKeptUnderItsName()
+        {
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "device-log-" + Guid.NewGuid().ToString("N") + ".txt");
+            System.IO.File.WriteAllText(path, "engine log");
+            var finished = new TaskCompletionSource<UploadResult>();
+            using (CommonAppCore.EventBus.Subscribe<FileUploadFinished>(m => finished.TrySetResult(m.Content)))
+            using (var upload = new FileUploadViewModel(path, startImmediate: true))
+            {
+                Assert.True(finished.Task.Wait(30000), "no end of the upload");
+            }
+            Idle();
+            Assert.Equal(FileUploadStatus.Success, finished.Task.Result.FileUploadStatus);
+            Assert.Equal("engine log", System.Text.Encoding.UTF8.GetString(LnFile(System.IO.Path.GetFileName(path))));
         }
     }
 }
