@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Dorveren.LN.WebClient;
+using Dorveren.LN.WebClient.Bde;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Entities;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.Common.Sync;
+using Dorveren.MobileX.MobileService.Core.App;
+using Dorveren.MobileX.MobileService.Core.Entities;
+using Dorveren.MobileX.MobileService.Core.Models;
+using Dorveren.MobileX.MobileService.Core.ViewModels;
+using Dorveren.MobileX.MobileService.Core.ViewModels.visit;
+using Xunit;
+
+namespace DorverenMobileX.Tests
+{
+    /// <summary>The jobs on a visit and its activities, through the view models and models a page calls.</summary>
+    [Collection("ProtectionKey")]
+    public class VisitJobTests
+    {
+        public VisitJobTests()
+        {
+            Core.Started();
+        }
+
+        private static void Idle()
+        {
+            for (int i = 0; i < 600 && !CommonAppCore.JobQueue.JobsEmpty; i++)
+                Thread.Sleep(20);
+        }
+
+        private static T Done<T>(Action<Action<T>> step)
+        {
+            var done = new TaskCompletionSource<T>();
+            step(r => done.TrySetResult(r));
+            Assert.True(done.Task.Wait(10000), "the step did not end");
+            return done.Task.Result;
+        }
+
+        private static SyncServiceStatus UpSync()
+        {
+            var synced = new TaskCompletionSource<SyncServiceStatus>();
+            using (CommonAppCore.EventBus.Subscribe<SyncFinished>(m => synced.TrySetResult(m.Content.OverallSyncStatus)))
+            {
+                AppCore.SyncService.StartManualUpSyncAsync().Wait();
+                Assert.True(synced.Task.Wait(30000), "no end of the sync");
+            }
+            Idle();
+            return synced.Task.Result;
+        }
+
+        // The order as LN now holds it.
+        private static XElement LnOrder(string order)
+        {
+            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
+            client.ConnectAsync().Wait();
+            XElement found = null;
+            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>("MobileFieldServiceOrder")
+            {
+                Filter = BDEExpression.Create(LogicalOperator.OR, BDEExpression.Create(ComparisonOperator.EQUAL, "MobileFieldServiceOrder.ServiceOrderId", order))
+            }, reader => found = XElement.Load(reader).Element("MobileFieldServiceOrder")).Wait();
+            client.DisconnectAsync().Wait();
+            return found;
+        }
+
+        // A new order with one new activity, as the engineer enters them.
+        private static string NewLocalVisit(string activityDescription)
+        {
+            var order = new VisitDetailModel();
+            order.Initialize(DateTime.UtcNow.Date.AddDays(3).AddHours(8));
+            order.ServiceTypeCode = "REP";
+            order.SoldToBusinessPartner = "BP0001";
+            order.SalesCurrencyCode = "EUR";
+            Assert.True(order.InsertOrder().IsSuccessful);
+            AppCore.RebuildVirtualTables();
+            Idle();
+
+            var visit = SelectVisit(order.ServiceOrderCode);
+            var activity = Model.New<VisitNewActivityModel>(m => m.Initialize(visit));
+            activity.ActivityDescription = activityDescription;
+            Assert.True(VisitNewActivityModel.Insert(CommonAppCore.DataConnection, activity).IsSuccessful);
+            AppCore.RebuildVirtualTables();
+            Idle();
+            return order.ServiceOrderCode;
+        }
+
+        // The visit as the agenda hands it on when the engineer taps it.
+        private static VisitModel SelectVisit(string order)
+        {
+            var assignment = CommonAppCore.DataConnection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ?", order).First();
+            return AppCore.SelectedVisit = VisitModel.GetVisitByAssignment(assignment);
+        }
+
+        [Fact]
+        public void VisitShowsItsCustomerContactActivitiesAndTexts()
+        {
+            var visit = SelectVisit("SO0000004");
+            VisitMenuViewModel menu = null;
+            Done<object>(done => (menu = new VisitMenuViewModel(() => done(null))).Initialize(visit));
+            Assert.Equal("Baker Dairy", menu.ModelInstance.AddressName);
+            Assert.Equal("Ms. Jane Baker", menu.ModelInstance.SoldToContactTitleAndFullName);
+
+            VisitActivityListViewModel activities = null;
+            Done<object>(done => (activities = new VisitActivityListViewModel(() => done(null))).Initialize(visit));
+            Assert.Equal("Repair cooling", activities.VisitAssignments.Single().Assignment.ActivityDescription);
+
+            var texts = new VisitTextsViewModel();
+            texts.Initialize(visit.ServiceOrderCode, visit.ActivityLineNumber, visit.AssignmentLineNumber, true, false);
+            Idle();
+            Assert.Equal("Cooling unit stops at night.", texts.ServiceOrderTextsViewModel.ModelInstance.OrderText);
+            Assert.Equal("Check the compressor first.", texts.ActivityTextsViewModels.Single().ModelInstance.ActivityText);
+        }
+        [Fact]
+        public void TravelStartedAndStoppedOnAnAcceptedVisitIsBookedOnItsAssignment()
+        {
+            var visit = SelectVisit("SO0000004");
+            Assert.True(Done<WriteResult>(new VisitStartTravelViewModel(visit).StartTravel).IsSuccessful);
+            Assert.NotNull(CommonAppCore.DataConnection.Read<Assignment>(visit.AssignmentPk).ActualTravelStartTime);
+
+            var stop = new VisitStopTravelViewModel();
+            stop.Initialize(visit);
+            stop.TravelStartTime = DateTime.UtcNow.AddMinutes(-40);
+            stop.Distance = 12;
+            Assert.True(Done<WriteResult>(stop.StopTravel).IsSuccessful);
+
+            var line = CommonAppCore.DataConnection.Query<HoursAccounting>("SELECT * FROM HoursAccounting WHERE ServiceOrderCode = ?", "SO0000004").Single(h => h.CostType == HoursAccountingCostType.Trav);
+            Assert.False(line.IsTravelStart);
+            Assert.InRange(line.Duration.TotalMinutes, 39, 41);
+            var assignment = CommonAppCore.DataConnection.Read<Assignment>(visit.AssignmentPk);
+            Assert.Equal(line.StartTime.Value.Add(line.Duration), assignment.ActualTravelFinishTime);
+            Assert.Equal(12, CommonAppCore.DataConnection.Query<OtherCost>("SELECT * FROM OtherCost WHERE ServiceOrderCode = ?", "SO0000004").Single().ActualQuantityValue);
+
+            Assert.Equal(SyncServiceStatus.Success, UpSync());
+            var activity = LnOrder("SO0000004").Element("Activity");
+            Assert.NotNull(activity.Element("Assignment").Element("ActualTravelFinishTime"));
+            Assert.Equal("TRAVEL", (string)activity.Element("HoursAccounting").Element("ServiceTask"));
+            Assert.Equal("12", (string)activity.Element("OtherCost").Element("ActualQuantity").Element("Value"));
+        }
+
+        [Fact]
+        public void NewOrderWithANewActivityIsMovedAndCreatedInLn()
+        {
+            var connection = CommonAppCore.DataConnection;
+            string order = NewLocalVisit("Install new pump");
+            var planned = connection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ?", order).Single();
+            Assert.Equal(connection.Query<Activity>("SELECT * FROM Activity WHERE ServiceOrderCode = ?", order).Single().ActivityLineNumber, planned.ActivityLineNumber);
+
+            Assert.True(VisitDetailModel.MoveVisit(order, planned.ActivityLineNumber, planned.AssignmentLineNumber, planned.ServiceEngineerId, TimeSpan.FromHours(2), "move").IsSuccessful);
+            Assert.Equal(planned.AssignmentPlannedStartTime.Value.AddHours(2), connection.Read<Assignment>(planned.Pk).AssignmentPlannedStartTime);
+
+            Assert.Equal(SyncServiceStatus.Success, UpSync());
+            var created = connection.Query<Activity>("SELECT * FROM Activity WHERE Description = 'Install new pump'").Single();
+            var lnActivity = LnOrder(created.ServiceOrderCode).Elements("Activity").Single();
+            Assert.Equal("Install new pump", (string)lnActivity.Element("Description"));
+            Assert.Equal(planned.AssignmentPlannedStartTime.Value.AddHours(2), ((DateTime)lnActivity.Element("Assignment").Element("PlannedStartTime")).ToUniversalTime());
+        }
+    
+        [Fact]
+        public void LocallyCreatedVisitIsDeletedFromTheAgendaWhileASyncedOneCannotBe()
+        {
+            string order = NewLocalVisit("Visit made by mistake");
+            var agenda = new VisitListViewModel(null, true);
+            Idle();
+            var local = agenda.Visits.Single(v => v.Visit.ServiceOrderCode == order);
+            Assert.True(local.CanBeDeleted);
+            Assert.False(agenda.Visits.First(v => v.Visit.ServiceOrderCode == "SO0000002").CanBeDeleted);
+
+            Assert.True(Done<DeleteResult>(done => agenda.Delete(local.Visit.Id, done)).IsSuccessful);
+            Assert.Null(CommonAppCore.DataConnection.Read<ServiceOrder>(order));
+            Assert.Empty(CommonAppCore.DataConnection.Query<Activity>("SELECT * FROM Activity WHERE ServiceOrderCode = ?", order));
+            Assert.Empty(CommonAppCore.DataConnection.Query<UpSyncQueue>("SELECT * FROM UpSyncQueue WHERE PrimaryKeyValue = ?", order));
+        }
+    }
+}
