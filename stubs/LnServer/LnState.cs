@@ -85,6 +85,9 @@ namespace LnServer
         private readonly Dictionary<int, Queue<XElement>> _iterators = new Dictionary<int, Queue<XElement>>();
         private int _lastIterator;
 
+        /// <summary>The folder of the files uploaded to LN (file_upload) and downloaded from it.</summary>
+        public string Files { get; set; }
+
         public string Environment => (string)_data.Attribute("environment");
         public int Company => (int)_data.Attribute("company");
         public string Tenant => (string)_data.Attribute("tenant");
@@ -190,10 +193,15 @@ namespace LnServer
                         _data.Element("MFS_Parameters").Elements()));
                 case "Show" when bde == "WorkBenchLabels":
                     return Show(method, Labels(model));
+                case "FileUploadAllowed" when bde == "ExternalFileUpload":
+                    return Show(method, new XElement(bde, new XElement("IsFileUploadAllowed",
+                        _data.Elements("ExternalFileUpload").Elements("User").Any(u => u.Value == user) ? "yes" : "no")));
+                case "CompleteFileUpload" when bde == "ExternalFileUpload":
+                    return Show(method, CompleteFileUpload(user, model));
                 case "Create":
                 case "Change":
                 case "Delete":
-                    return Upload(bde, method, control, data);
+                    return Upload(user, bde, method, control, data);
                 default:
                     throw new BdeError("Method " + method + " of " + bde + " is not available");
             }
@@ -223,6 +231,23 @@ namespace LnServer
                 settings.Elements().Where(e => e.Name != "Features"),
                 new XElement("AppProtocolVersion", (int?)request?.Element("AppProtocolVersion") ?? 1),
                 settings.Element("Features"));
+        }
+
+        /// <summary>An uploaded temporary file is kept under the name the client gives it.</summary>
+        private XElement CompleteFileUpload(string user, XElement request)
+        {
+            var temp = Path.Combine(Files, Path.GetFileName((string)request?.Element("Tempfile") ?? ""));
+            var name = Path.GetFileName((string)request?.Element("Filename") ?? "");
+            if (!_data.Elements("ExternalFileUpload").Elements("User").Any(u => u.Value == user))
+            {
+                throw new BdeError("User " + user + " may not upload files");
+            }
+            if (name == "" || !File.Exists(temp))
+            {
+                throw new BdeError("File " + (string)request?.Element("Tempfile") + " was not uploaded");
+            }
+            File.Move(temp, Path.Combine(Files, name), true);
+            return new XElement("ExternalFileUpload", new XElement("Filename", name), new XElement("Tempfile", Path.GetFileName(temp)));
         }
 
         private XElement ChangesLog(XElement request)
@@ -380,7 +405,7 @@ namespace LnServer
 
         // ---------------------------------------------------------------- Up sync
 
-        private XElement Upload(string bde, string method, XElement control, XElement data)
+        private XElement Upload(string user, string bde, string method, XElement control, XElement data)
         {
             var mobileId = (string)control?.Element("mobileId");
             int locn = (int?)control?.Element("mobileLocn") ?? -1;
@@ -404,6 +429,11 @@ namespace LnServer
                 }
                 echo.Add(Apply(records, root, method.ToLowerInvariant(), created, out var record));
                 changed.Add((record, record.Parent == null ? "delete" : "change"));
+            }
+            // LN registers a new call with the user who takes it as its call taker.
+            foreach (var (record, _) in changed.Where(c => bde == "ServiceCall_v2" && c.Record.Element("callTaker") == null))
+            {
+                record.Add(new XElement("callTaker", user), new XElement("callStatus", "regist"));
             }
             _bdes[bde] = records;
             foreach (var (record, action) in changed)
@@ -443,6 +473,12 @@ namespace LnServer
             {
                 var values = keys.Select(k => KeyValue(request, name, k, created)).ToArray();
                 record = parent.Elements(name).FirstOrDefault(r => keys.Select((k, i) => (string)r.Element(k) == values[i]).All(b => b));
+                if (record == null && name == "MFS_WarehouseItemInventory" && Records("MFS_WarehouseItem").Elements()
+                    .Any(w => (string)w.Element("WarehouseCode") == values[0] && (string)w.Element("ItemCode") == values[1]))
+                {
+                    // LN keeps the inventory of every warehouse item.
+                    parent.Add(record = new XElement(name, keys.Select((k, i) => new XElement(k, values[i]))));
+                }
                 if (record == null)
                 {
                     throw new BdeError(name + " " + string.Join(" ", values) + " does not exist");
@@ -479,6 +515,22 @@ namespace LnServer
                     var used = decimal.Parse((string)actual?.Element("Value") ?? "0", CultureInfo.InvariantCulture)
                         + decimal.Parse((string)toChange.Element("Value") ?? "0", CultureInfo.InvariantCulture);
                     record.Add(new XElement("ActualQuantity", new XElement("Value", used), toChange.Element("UOM")));
+                }
+                var ordered = record.Element("OrderedQuantity");
+                if (ordered != null)
+                {
+                    // A bench-stock order puts its quantity on order for the warehouse: a transfer
+                    // order line from the department's warehouse.
+                    ordered.Remove();
+                    var onOrder = record.Element("OnOrderQuantity");
+                    onOrder?.Remove();
+                    var quantity = decimal.Parse((string)ordered.Element("Value") ?? "0", CultureInfo.InvariantCulture);
+                    var lines = parent.AncestorsAndSelf().Last().Descendants("MaterialOrderLine").Count();
+                    record.Add(new XElement("OnOrderQuantity", new XElement("Value", quantity + decimal.Parse((string)onOrder?.Element("Value") ?? "0", CultureInfo.InvariantCulture)), ordered.Element("UOM")),
+                        new XElement("MaterialOrderLine", new XElement("OrderOrigin", "transfer"), new XElement("OrderNumber", "TRF" + (lines + 1).ToString("D6")),
+                            new XElement("OrderLineNumber", 10), new XElement("OrderLineSequenceNumber", 1), new XElement("OrderedQuantity", ordered.Nodes()),
+                            new XElement("ShipFromType", "warehouse"), new XElement("ShipFromCode", (string)_data.Element("MFS_Initialize").Element("DepartmentWarehouse")),
+                            new XElement("Status", "whinh.lstb.planned")));
                 }
             }
             if (action == "create")

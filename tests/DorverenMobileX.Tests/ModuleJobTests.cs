@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Dorveren.LN.WebClient;
+using Dorveren.LN.WebClient.Bde;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Entities;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.Common.Sync;
+using Dorveren.MobileX.MobileService.Core.App;
+using Dorveren.MobileX.MobileService.Core.Entities;
+using Dorveren.MobileX.MobileService.Core.Models;
+using Dorveren.MobileX.MobileService.Core.ViewModels;
+using Xunit;
+
+namespace DorverenMobileX.Tests
+{
+    /// <summary>The modules reached from the side drawer, driven through their view models against the LN stand-in.</summary>
+    [Collection("ProtectionKey")]
+    public class ModuleJobTests
+    {
+        public ModuleJobTests()
+        {
+            Core.Started();
+        }
+
+        private static SyncServiceResult Sync(Func<Task> start)
+        {
+            var synced = new TaskCompletionSource<SyncServiceResult>();
+            using (CommonAppCore.EventBus.Subscribe<SyncFinished>(m => synced.TrySetResult(m.Content)))
+            {
+                start().Wait();
+                Assert.True(synced.Task.Wait(30000), "no end of the sync");
+            }
+            Idle();
+            return synced.Task.Result;
+        }
+
+        private static void Idle()
+        {
+            for (int i = 0; i < 600 && !CommonAppCore.JobQueue.JobsEmpty; i++)
+                Thread.Sleep(20);
+        }
+
+        private static T Done<T>(Action<Action<T>> step)
+        {
+            var done = new TaskCompletionSource<T>();
+            step(r => done.TrySetResult(r));
+            Assert.True(done.Task.Wait(10000), "the step did not end");
+            return done.Task.Result;
+        }
+
+        // The records LN now holds under a BDE, read with 002's client as the down sync reads them.
+        private static List<XElement> Ln(string bde)
+        {
+            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
+            client.ConnectAsync().Wait();
+            var found = new List<XElement>();
+            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>(bde), reader => found.AddRange(XElement.Load(reader).Elements(bde))).Wait();
+            client.DisconnectAsync().Wait();
+            return found;
+        }
+
+        // A file LN holds, read with 002's client.
+        private static byte[] LnFile(string name)
+        {
+            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
+            client.ConnectAsync().Wait();
+            var file = new System.IO.MemoryStream();
+            client.DownloadFromServerAsync(name, file).Wait();
+            client.DisconnectAsync().Wait();
+            return file.ToArray();
+        }
+
+        [Fact]
+        public void GeneralHoursEnteredInTheWeekGetTheirLineNumberFromLn()
+        {
+            var week = new HoursHeaderViewModel();
+            week.Initialize();
+            var list = new HoursListViewModel().Initialize(week);
+            var detail = new HoursDetailViewModel().Initialize(week);
+            Idle();
+            detail.GeneralTaskCode = "ADMIN";
+            detail.ModelInstance.LaborTypeCode = "NORMAL";
+            detail.ModelInstance.StartTime = week.PeriodLocalStartDate.Value.ToUniversalTime();
+            detail.ModelInstance.Duration = TimeSpan.FromHours(2);
+            var written = Done<WriteResult>(detail.Insert);
+            Assert.Equal(WriteState.Written, written.WriteState);
+            list.Refresh();
+            Idle();
+            Assert.Equal(TimeSpan.FromHours(2), week.TotalHoursPerWeek);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var line = CommonAppCore.DataConnection.Query<Hours>("SELECT * FROM Hours WHERE GeneralTaskCode = 'ADMIN'").Single();
+            Assert.InRange(line.HoursLineNumber, 1, CommonAppCore.LOCAL_KEY_OFFSET - 1);
+        }
+
+        [Fact]
+        public void CallTakenOnTheDeviceGetsItsCallNumberFromLnAndStaysListed()
+        {
+            var detail = new CallDetailViewModel();
+            detail.New();
+            Idle();
+            detail.ModelInstance.Description = "Cooling unit makes noise";
+            detail.ModelInstance.SoldToBusinessPartnerCode = "BP0002";
+            var written = Done<WriteResult>(detail.Insert);
+            Assert.Equal(WriteState.Written, written.WriteState);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var calls = new CallListViewModel();
+            calls.Initialize();
+            Idle();
+            var call = calls.Calls.Single(c => c.ModelInstance.Description == "Cooling unit makes noise").ModelInstance;
+            Assert.True(call.CallCode.Length <= 9, call.CallCode);
+        }
+
+        [Fact]
+        public void InstallationMarkedRemovedIsRemovedInLn()
+        {
+            var installations = new InstallationListViewModel();
+            installations.Initialize("BP0002");
+            Idle();
+            var filter = installations.Installations.Single(i => i.Installation.Item == "FILTER-20");
+            var written = Done<WriteResult>(done => filter.RemoveInstallation((r, _) => done(r)));
+            Assert.Equal(WriteState.Written, written.WriteState);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var line = Ln("MFS_InstallationGroup").Single(g => (string)g.Element("InstallationGroup") == "IG0001").Elements("Installation").Single(i => (string)i.Element("Item") == "FILTER-20");
+            Assert.Equal("removed", (string)line.Element("Status"));
+        }
+
+        [Fact]
+        public void ComponentDeletedFromThePhysicalBreakdownIsGoneInLn()
+        {
+            var breakdown = new PhysicalBreakdownListViewModel();
+            breakdown.Initialize("COOLER-7", "SN7001", null);
+            Idle();
+            var seal = breakdown.ChildItems.Single(c => c.ModelInstance.Item == "SEAL-5").ModelInstance;
+            var deleted = Done<DeleteResult>(done => breakdown.Delete(seal, done));
+            Assert.True(deleted.IsSuccessful, deleted.DeleteState.ToString());
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            Assert.Equal(new[] { "FILTER-20" }, Ln("MFS_PhysicalBreakdown").Where(p => (string)p.Element("ParentSerialNumber") == "SN7001").Select(p => (string)p.Element("Item")));
+        }
+
+        [Fact]
+        public void SerialHistoryFetchedForASerialListsItsPastOrderWithItsCosts()
+        {
+            var container = new SerialHistoryContainerViewModel("COOLER-7", "SN7001");
+            Assert.True(container.IsRefreshButtonEnabled);
+            var key = "COOLER-7" + Dorveren.MobileX.Common.Entity.PKS + "SN7001";
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(SyncAction.DownSync, "SerialHistory", key)).OverallSyncStatus);
+
+            var history = new SerialHistoryListViewModel();
+            history.Initialize("COOLER-7", "SN7001");
+            Idle();
+            var order = Assert.Single(history.SerialHistoryList);
+            Assert.Equal("SO0000090", order.OrderCode);
+            var report = new SerialHistoryOrderReportViewModel(order);
+            Assert.Equal("Sam Engineer", Assert.Single(report.GetActivities())["ServiceEngineerName"]);
+            Assert.Equal("Repair work", Assert.Single(report.GetLaborCost(null, null, null))["ServiceTaskDisplayValue"]);
+            Assert.Equal("Milk filter 20", Assert.Single(report.GetMaterialCost(null, null, null))["MaterialItemDisplayValue"]);
+        }
+
+        [Fact]
+        public void StockOfAnItemIsListedPerWarehouse()
+        {
+            var inventory = new InventoryByItemListViewModel();
+            inventory.Initialize("");
+            Idle();
+            inventory.SelectedItemCode = "PUMP-100";
+            inventory.ItemSelected();
+            Idle();
+            var stock = Assert.Single(inventory.InventoryByItem);
+            Assert.Equal("WH01", stock.ModelInstance.WarehouseCode);
+            Assert.Equal(5, stock.ModelInstance.OnHandQuantityValue);
+        }
+
+        [Fact]
+        public void BenchStockOrderedForTheCarIsOnOrderInLn()
+        {
+            var benchStock = new BenchStockListViewModel();
+            benchStock.Initialize("");
+            Idle();
+            Assert.Equal("CAR01", benchStock.SelectedWarehouseCode);
+            var fuses = benchStock.BenchStockItems.Single(i => i.ModelInstance.WarehouseItemItemCode == "FUSE-10");
+            var written = Done<WriteResult>(done => fuses.QuantityChanged(3, (r, _) => done(r)));
+            Assert.Equal(WriteState.Written, written.WriteState);
+            benchStock.OrderItems();
+            Idle();
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var inventory = Ln("MFS_WarehouseItemInventory").Single(i => (string)i.Element("ItemCode") == "FUSE-10");
+            Assert.Equal("3", (string)inventory.Element("OnOrderQuantity").Element("Value"));
+            benchStock.Refresh();
+            Idle();
+            Assert.Equal(3, benchStock.BenchStockItems.Single(i => i.ModelInstance.WarehouseItemItemCode == "FUSE-10").TotalOrderedQuantityValue);
+        }
+
+        [Fact]
+        public void MaterialOrderedForTheCarIsTrackedInProcess()
+        {
+            var ordered = Assert.Single(OrderedMaterialServiceCarListItemViewModel.GetOrderedMaterials("CAR01", "SEAL-5"));
+            var info = new OrderedMaterialServiceCarInfoViewModel(ordered.ModelInstance);
+            Idle();
+            Assert.Equal(Dorveren.MobileX.MobileService.Core.BusinessRules.OrderedMaterialServiceCarComposedStatus.InProcess, ordered.ComposedStatus);
+            Assert.Equal("PUR000123", info.ModelInstance.OrderNumber);
+            Assert.Equal(4, info.ModelInstance.ShippedQuantityValue);
+        }
+
+        [Fact]
+        public void EmployeeInformationShowsTheEngineersDepartmentAndServiceCar()
+        {
+            var employee = new EmployeeInformationViewModel();
+            employee.Initialize();
+            Idle();
+            Assert.Equal("E0001", employee.ModelInstance.EmployeeCode);
+            Assert.Contains("Service department", employee.DepartmentDisplayCodeDescription);
+            Assert.Contains("Van of Sam", employee.ServiceCarDisplayCodeDescription);
+        }
+
+        [Fact]
+        public void AboutShowsThePlatformsVersionAndTheUsedProductsFormsFirst()
+        {
+            var about = new AboutViewModel();
+            Assert.Equal(TinyIoC.TinyIoCContainer.Current.Resolve<Dorveren.MobileX.Common.Interfaces.ICommonPlatform>().GetVersionName(), about.VersionName);
+            Assert.Equal("Xamarin.Forms", about.UsedProducts.First().Name);
+        }
+
+        [Fact]
+        public void FileUploadedToLnIsKeptUnderItsName()
+        {
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "device-log-" + Guid.NewGuid().ToString("N") + ".txt");
+            System.IO.File.WriteAllText(path, "engine log");
+            var finished = new TaskCompletionSource<UploadResult>();
+            using (CommonAppCore.EventBus.Subscribe<FileUploadFinished>(m => finished.TrySetResult(m.Content)))
+            using (var upload = new FileUploadViewModel(path, startImmediate: true))
+            {
+                Assert.True(finished.Task.Wait(30000), "no end of the upload");
+            }
+            Idle();
+            Assert.Equal(FileUploadStatus.Success, finished.Task.Result.FileUploadStatus);
+            Assert.Equal("engine log", System.Text.Encoding.UTF8.GetString(LnFile(System.IO.Path.GetFileName(path))));
+        }
+    }
+}
