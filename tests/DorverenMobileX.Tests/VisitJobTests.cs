@@ -228,5 +228,41 @@ namespace DorverenMobileX.Tests
             Assert.Equal("RESEAL", (string)activity.Element("ActualSolutionCode"));
             Assert.Equal("Compressor seals replaced.", (string)activity.Element("SolutionText"));
         }
+    
+        [Fact]
+        public void InspectionMeasuredConfirmedAndSubmittedReachesLn()
+        {
+            var assignment = OpenAssignment("SO0000004");
+            var page = new ActivityPageViewModel();
+            page.Initialize(assignment);
+            var inspections = new ActivityInspectionViewModel();
+            inspections.Initialize(page);
+            var inspection = new ActivityNewInspectionViewModel();
+            inspection.Initialize(assignment);
+            Done<object>(done => inspection.New(assignment, () => done(null)));
+            Assert.True(inspections.IsNewInspectionAllowed);
+            inspection.ModelInstance.ItemCode = "COOLER-7";
+            inspection.ItemChanged();
+            inspection.ModelInstance.SerialNumber = "SN7001";
+            inspection.SerialNumberSelected();
+            inspection.ModelInstance.MeasurementCode = "PRESS";
+            inspection.MeasurementTypeSelected();
+            inspection.ModelInstance.MeasuredValueNumeric = 2.5;
+            Assert.True(inspection.IsNumeric);
+            Assert.True(Done<WriteResult>(inspection.Insert).IsSuccessful);
+
+            inspections.Refresh();
+            Idle();
+            var row = inspections.ActivityInspectionItems.Single(i => i.ModelInstance.MeasurementCode == "PRESS");
+            Assert.True(Done<WriteResult>(done => row.Confirm((r, _) => done(r))).IsSuccessful);
+            inspections.SubmitInspections();
+            Idle();
+            Assert.NotNull(CommonAppCore.DataConnection.Read<Inspection>(row.ModelInstance.Pk).UpSyncQueueId);
+
+            Assert.Equal(SyncServiceStatus.Success, UpSync());
+            var measured = LnOrder("SO0000004").Element("Activity").Elements("Inspection").Single(i => (string)i.Element("MeasurementCode") == "PRESS");
+            Assert.Equal("SN7001", (string)measured.Element("SerialNumber"));
+            Assert.Equal(2.5, (double)measured.Element("MeasuredValueNumeric"));
+        }
     }
 }

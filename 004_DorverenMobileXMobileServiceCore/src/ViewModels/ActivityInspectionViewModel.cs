@@ -177,6 +177,19 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public void SubmitInspections()
         {
+            CommonAppCore.JobQueue.AddJob("SubmitActivityInspection", s => BeginSubmitInspections(s), "Inspection");
+        }
+
+        /// <summary>
+        /// Queues the confirmed inspections for upload, then refreshes the list in a job of its
+        /// own, as the other cost lists do.
+        /// </summary>
+        public JobResult BeginSubmitInspections(JobResult jobResult)
+        {
+            InspectionModel.Submit(CommonAppCore.DataConnection, _assignmentViewModel.Assignment);
+            Refresh();
+
+            return jobResult;
         }
 
         public void Delete(ActivityInspectionItemModel activityInspectionItemModel, Action<DeleteResult> callBack)
