@@ -264,5 +264,29 @@ namespace DorverenMobileX.Tests
             Assert.Equal("SN7001", (string)measured.Element("SerialNumber"));
             Assert.Equal(2.5, (double)measured.Element("MeasuredValueNumeric"));
         }
+    
+        [Fact]
+        public void EstimatedTravelTimeGivenItsDurationBecomesATravelLineInLn()
+        {
+            var travel = new ActivityTravelTimeViewModel();
+            travel.Initialize(OpenAssignment("SO0000040"));
+            Idle();
+            var estimate = travel.TravelTimes.Single();
+            Assert.False(estimate.ModelInstance.IsHoursAccountingLine);
+            Assert.True(Done<WriteResult>(done => estimate.DurationChanged(TimeSpan.FromMinutes(35), (r, _) => done(r))).IsSuccessful);
+
+            travel.Refresh();
+            Idle();
+            var line = travel.TravelTimes.Single();
+            Assert.True(line.ModelInstance.IsHoursAccountingLine);
+            Assert.Equal(TimeSpan.FromMinutes(35), line.ModelInstance.Duration);
+            Assert.True(Done<WriteResult>(done => line.Confirm((r, _) => done(r))).IsSuccessful);
+
+            Assert.Equal(SyncServiceStatus.Success, UpSync());
+            var booked = LnOrder("SO0000040").Element("Activity").Element("HoursAccounting");
+            Assert.Equal("TRAVEL", (string)booked.Element("ServiceTask"));
+            Assert.Equal("1", (string)booked.Element("TravelLineNumber"));
+            Assert.Equal("PT0H35M0S", (string)booked.Element("Duration"));
+        }
     }
 }
