@@ -92,8 +92,9 @@ namespace DorverenMobileX.Tests
         // The assignment as the visit's activity list hands it to its activity page.
         private static AssignmentModel OpenAssignment(string order)
         {
+            var visit = SelectVisit(order);
             VisitActivityListViewModel activities = null;
-            Done<object>(done => (activities = new VisitActivityListViewModel(() => done(null))).Initialize(SelectVisit(order)));
+            Done<object>(done => (activities = new VisitActivityListViewModel(() => done(null))).Initialize(visit));
             Idle();
             return activities.VisitAssignments.First().Assignment;
         }
@@ -208,8 +209,9 @@ namespace DorverenMobileX.Tests
         [Fact]
         public void DiagnosisPickedFromTheCodeListsIsSavedSubmittedAndReachesLn()
         {
+            var assignment = OpenAssignment("SO0000004");
             var diagnosis = new ActivityDiagnosisViewModel();
-            diagnosis.Initialize(OpenAssignment("SO0000004"));
+            diagnosis.Initialize(assignment);
             Idle();
             Assert.Contains(diagnosis.ActualProblems, p => p.Code == "LEAK");
             diagnosis.ModelInstance.ActualProblemCode = "LEAK";
@@ -268,8 +270,9 @@ namespace DorverenMobileX.Tests
         [Fact]
         public void EstimatedTravelTimeGivenItsDurationBecomesATravelLineInLn()
         {
+            var assignment = OpenAssignment("SO0000040");
             var travel = new ActivityTravelTimeViewModel();
-            travel.Initialize(OpenAssignment("SO0000040"));
+            travel.Initialize(assignment);
             Idle();
             var estimate = travel.TravelTimes.Single();
             Assert.False(estimate.ModelInstance.IsHoursAccountingLine);
