@@ -291,5 +291,24 @@ namespace DorverenMobileX.Tests
             Assert.Equal("1", (string)booked.Element("TravelLineNumber"));
             Assert.Equal("PT0H35M0S", (string)booked.Element("Duration"));
         }
+    
+        [Fact]
+        public void NotesFromLnAreCountedOnTheActivityRowAndInItsDiagnosis()
+        {
+            var visit = SelectVisit("SO0000040");
+            VisitActivityListViewModel activities = null;
+            Done<object>(done => (activities = new VisitActivityListViewModel(() => done(null))).Initialize(visit));
+            Idle();
+            var row = activities.VisitAssignments.Single();
+            var diagnosis = new ActivityDiagnosisViewModel();
+            diagnosis.Initialize(row.Assignment);
+            Idle();
+
+            Assert.Equal(1, row.NumberOfNotes);
+            Assert.Equal(1, diagnosis.NumberOfNotes);
+            var note = ActivityNoteModel.GetNotes(CommonAppCore.DataConnection, "SO0000040", 10, true).Single();
+            Assert.Equal("Pump 2 was noisy at the last visit.", note.Text);
+            Assert.Equal("Pat Planner", note.CreatedByName);
+        }
     }
 }
