@@ -57,13 +57,19 @@ namespace DorverenMobileX.Tests
         // The order as LN now holds it.
         private static XElement LnOrder(string order)
         {
+            return LnRecord("MobileFieldServiceOrder", "ServiceOrderId", order);
+        }
+
+        // A record of a BDE as LN now holds it, read with 002's client as the down sync reads it.
+        private static XElement LnRecord(string bde, string field, string value)
+        {
             var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
             client.ConnectAsync().Wait();
             XElement found = null;
-            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>("MobileFieldServiceOrder")
+            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>(bde)
             {
-                Filter = BDEExpression.Create(LogicalOperator.OR, BDEExpression.Create(ComparisonOperator.EQUAL, "MobileFieldServiceOrder.ServiceOrderId", order))
-            }, reader => found = XElement.Load(reader).Element("MobileFieldServiceOrder")).Wait();
+                Filter = BDEExpression.Create(LogicalOperator.OR, BDEExpression.Create(ComparisonOperator.EQUAL, bde + "." + field, value))
+            }, reader => found = XElement.Load(reader).Element(bde)).Wait();
             client.DisconnectAsync().Wait();
             return found;
         }
@@ -309,6 +315,22 @@ namespace DorverenMobileX.Tests
             var note = ActivityNoteModel.GetNotes(CommonAppCore.DataConnection, "SO0000040", 10, true).Single();
             Assert.Equal("Pump 2 was noisy at the last visit.", note.Text);
             Assert.Equal("Pat Planner", note.CreatedByName);
+        }
+    
+        [Fact]
+        public void NewSerialNumberIsRegisteredForItsOwnerAndCreatedInLn()
+        {
+            var serial = new AddSerialNumberViewModel();
+            serial.New("COOLER-7", "SN7002", "BP0002", "ADR0002", DateTime.UtcNow, true, true);
+            Idle();
+            Assert.True(serial.IsChangingAllowed);
+            Assert.True(Done<WriteResult>(serial.Confirm).IsSuccessful);
+            Assert.Equal("BP0002", CommonAppCore.DataConnection.Query<SerializedItem>("SELECT * FROM SerializedItem WHERE SerialNumber = 'SN7002'").Single().OwnerCode);
+
+            Assert.Equal(SyncServiceStatus.Success, UpSync());
+            var created = LnRecord("MFS_SerializedItem", "SerialNumber", "SN7002");
+            Assert.Equal("COOLER-7", (string)created.Element("ItemCode"));
+            Assert.Equal("BP0002", (string)created.Element("OwnerCode"));
         }
     }
 }

@@ -7,8 +7,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 	{
 		public void Initialize(string itemCode, string description, string businessPartnerCode, string locationAddress)
 		{
-			// Marked for insert as an active service item owned by the given business partner.
-			this.EntityState = EntityState.New;
+			// Marked for insert as an active service item owned by the given business partner. It
+			// is marked New last, so the values set here count as changes to insert.
 			ItemCode = itemCode;
 			Description = description;
 			Status = SerializedItemStatus.Actv;
@@ -21,6 +21,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 			{
 				LocationAddressCode = locationAddress;
 			}
+			this.EntityState = EntityState.New;
 		}
 	}
 }

@@ -44,7 +44,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public JobResult BeginNew(JobResult jobResult, string itemCode, string serialNumber)
         {
             var readableItem = Item.GetItemByCode(itemCode);
-            var model = UpdatableEntity.New<AddSerialNumberModel>();
+            // Initialize marks the model new once its values are set.
+            var model = new AddSerialNumberModel();
             // When a part is not allowed, its value is passed as null, so a disallowed owner or
             // address never reaches the model.
             model.Initialize(itemCode, readableItem == null ? null : readableItem.Description, _allowBusinessPartner ? _businessPartner : null
