@@ -332,5 +332,24 @@ namespace DorverenMobileX.Tests
             Assert.Equal("COOLER-7", (string)created.Element("ItemCode"));
             Assert.Equal("BP0002", (string)created.Element("OwnerCode"));
         }
+    
+        [Fact]
+        public void ItemAndSerialNumberDetailsShowWhatLnDelivered()
+        {
+            var item = new ItemDetailDisplayViewModel();
+            item.Initialize("FILTER-20", "SO0000002");
+            item.Show();
+            var serial = new SerializedItemDetailDisplayViewModel();
+            serial.Initialize("COOLER-7", "SN7001", "SO0000004");
+            serial.Show();
+            Idle();
+
+            Assert.Contains("Milk filter 20", item.ItemText);
+            Assert.Contains("Pieces", item.InventoryUnit);
+            Assert.Equal("Service car of Sam", item.Warehouse);
+            Assert.Contains("Milk cooling unit 7", serial.ItemText);
+            Assert.Contains("Baker Dairy", serial.Owner);
+            Assert.Equal("SO0000004", serial.GetServiceOrder());
+        }
     }
 }
