@@ -504,6 +504,14 @@ namespace LnServer
                         record.Add(copy);
                     }
                 }
+                // A visit report uploaded before its visit (file_upload) is kept under the file
+                // name the visit gives it.
+                var tempfile = Path.Combine(Files, Path.GetFileName((string)record.Element("VisitReportTempfile") ?? ""));
+                var reportName = Path.GetFileName((string)record.Element("VisitReportFilename") ?? "");
+                if (reportName != "" && File.Exists(tempfile))
+                {
+                    File.Move(tempfile, Path.Combine(Files, reportName), true);
+                }
                 var toChange = record.Element("ToChangeQuantity");
                 if (toChange != null)
                 {

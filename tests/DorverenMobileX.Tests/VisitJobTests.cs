@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -58,6 +59,17 @@ namespace DorverenMobileX.Tests
         private static XElement LnOrder(string order)
         {
             return LnRecord("MobileFieldServiceOrder", "ServiceOrderId", order);
+        }
+
+        // A file as LN now holds it.
+        private static string LnFile(string name)
+        {
+            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
+            client.ConnectAsync().Wait();
+            var file = new MemoryStream();
+            client.DownloadFromServerAsync(name, file).Wait();
+            client.DisconnectAsync().Wait();
+            return System.Text.Encoding.UTF8.GetString(file.ToArray());
         }
 
         // A record of a BDE as LN now holds it, read with 002's client as the down sync reads it.
@@ -350,6 +362,52 @@ namespace DorverenMobileX.Tests
             Assert.Contains("Milk cooling unit 7", serial.ItemText);
             Assert.Contains("Baker Dairy", serial.Owner);
             Assert.Equal("SO0000004", serial.GetServiceOrder());
+        }
+    
+        [Fact]
+        public void SignedVisitReportIsFinalizedAsHtmlAndUploadedWithItsVisit()
+        {
+            string pk = CommonAppCore.DataConnection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ?", "SO0000041").Single().Pk;
+            foreach (var status in new[] { Assignment.Status.Started, Assignment.Status.Stopped, Assignment.Status.Completed })
+                AssignmentModel.SaveAssignmentStatus(new List<string> { pk }, status);
+            Idle();
+            var visit = SelectVisit("SO0000041");
+            var report = new VisitReportViewModel(visit);
+            Done<object>(done => report.Refresh(() => done(null)));
+
+            // The completed assignment is ticked on the selection page and the selection confirmed.
+            var selection = new VisitReportAssignmentSelectionViewModel();
+            var header = new VisitReportAssignmentHeaderViewModel();
+            header.Initialize(visit, report, selection);
+            selection.Initialize(visit, header);
+            Idle();
+            selection.TopItems.SelectMany(t => t.VisitReportAssignmentSelectionItems).Single(i => i.IsSelectable).IsActualVisitChecked = true;
+            Assert.True(header.IsSubmitEnabled);
+            Assert.True(Done<WriteResult>(done => report.Confirm(done)).IsSuccessful);
+            Done<object>(done => report.Refresh(() => done(null)));
+
+            // The report page renders the report's content into an HTML file.
+            var content = new VisitReportModel();
+            content.Initialize(report.Assignments, report.VisitReportLanguageCode);
+            var fields = content.GetDocumentData(visit, report);
+            report.UpdateReportStatus(new Dictionary<string, GetCostHandler> { ["Activities"] = (activity, documentFields, detail) => content.GetActivities(activity, documentFields) });
+            Assert.True(report.FinalizeIsAllowed);
+            report.HTMLReportPath = Path.Combine(FileSystem.Current.GetTempPath(), "VisitReport_SO0000041.html");
+            File.WriteAllText(report.HTMLReportPath, "<html><body>" + fields["ServiceOrder"] + " " + fields["SoldToBusinessPartnerName"] + "</body></html>");
+
+            report.CustomerName = "Jane Baker";
+            report.EngineerSignature = "engineer-signature";
+            report.CustomerSignature = "customer-signature";
+            Assert.True(Done<WriteResult>(report.Finalize).IsSuccessful);
+            Assert.True(report.IsFinalized);
+            Assert.Equal("VisitReport_SO0000041.html", report.ActualVisit.VisitReportLocation);
+            Assert.True(File.Exists(Path.Combine(FileSystem.Current.DocumentsPath, "VisitReports", "VisitReport_SO0000041.html")));
+
+            Assert.Equal(SyncServiceStatus.Success, UpSync());
+            var lnVisit = LnOrder("SO0000041").Element("LNVisit");
+            Assert.Equal("VisitReport_SO0000041.html", (string)lnVisit.Element("VisitReportFilename"));
+            Assert.Equal("1", (string)lnVisit.Element("LNVisitAssignment").Element("AssignmentLineNumber"));
+            Assert.Contains("SO0000041 Baker Dairy", LnFile("VisitReport_SO0000041.html"));
         }
     }
 }

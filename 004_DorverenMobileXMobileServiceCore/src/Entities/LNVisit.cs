@@ -142,9 +142,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
         public WriteResult Insert(IDataConnection connection)
         {
-            // A new visit starts out Dirty so that the submit logic treats it as a record that has
-            // not been uploaded yet.
-            State = UpdatableEntityState.Edited;
+            // A new visit starts out New so that the submit logic treats it as a record that has
+            // not been uploaded yet, and sends it as a create.
+            State = UpdatableEntityState.New;
 
             var readableIdentifier = ServiceOrder.GetReadableIdentifier(connection, ServiceOrderCode);
             return connection.Insert<LNVisit, History>(this, readableIdentifier);

@@ -92,7 +92,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             }
             else
             {
-                VisitOrder = VisitModel.GetVisitByAssignment(VisitOrder);
+                // The first refresh starts from the constructor's model, as nothing is loaded yet.
+                VisitOrder = VisitModel.GetVisitByAssignment(VisitOrder ?? _visitModel);
             }
 
             // If the visit cannot be found, the method returns early and every other property
