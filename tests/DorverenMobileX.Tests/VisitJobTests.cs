@@ -395,9 +395,18 @@ namespace DorverenMobileX.Tests
             report.HTMLReportPath = Path.Combine(FileSystem.Current.GetTempPath(), "VisitReport_SO0000041.html");
             File.WriteAllText(report.HTMLReportPath, "<html><body>" + fields["ServiceOrder"] + " " + fields["SoldToBusinessPartnerName"] + "</body></html>");
 
-            report.CustomerName = "Jane Baker";
-            report.EngineerSignature = "engineer-signature";
-            report.CustomerSignature = "customer-signature";
+            // Unsigned, the report is refused; the customer signs with a representative's name only.
+            Assert.False(Done<WriteResult>(report.Finalize).IsSuccessful);
+            var customer = new CustomerSignOffViewModel();
+            customer.Initialize(report);
+            customer.CustomerSignature = "customer-signature";
+            Assert.False(customer.Save().IsSuccessful);
+            customer.CustomerName = "Jane Baker";
+            Assert.True(customer.Save().IsSuccessful);
+            var engineer = new EngineerSignOffViewModel();
+            engineer.Initialize(report);
+            engineer.EngineerSignature = "engineer-signature";
+            Assert.True(engineer.Save().IsSuccessful);
             Assert.True(Done<WriteResult>(report.Finalize).IsSuccessful);
             Assert.True(report.IsFinalized);
             Assert.Equal("VisitReport_SO0000041.html", report.ActualVisit.VisitReportLocation);
