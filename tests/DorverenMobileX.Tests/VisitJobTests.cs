@@ -261,10 +261,9 @@ namespace DorverenMobileX.Tests
             inspection.Initialize(assignment);
             Done<object>(done => inspection.New(assignment, () => done(null)));
             Assert.True(inspections.IsNewInspectionAllowed);
-            inspection.ModelInstance.ItemCode = "COOLER-7";
-            inspection.ItemChanged();
-            inspection.ModelInstance.SerialNumber = "SN7001";
-            inspection.SerialNumberSelected();
+            // The item and its serial number are scanned (J30's barcode lookup).
+            Assert.True(Done<bool>(done => inspection.TrySetItemBarcode("COOLER-7", (code, found) => done(found))));
+            Assert.True(Done<bool>(done => inspection.TrySetSerializedItemBarcode("SN7001", (code, found) => done(found))));
             inspection.ModelInstance.MeasurementCode = "PRESS";
             inspection.MeasurementTypeSelected();
             inspection.ModelInstance.MeasuredValueNumeric = 2.5;
