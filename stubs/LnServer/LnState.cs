@@ -198,6 +198,19 @@ namespace LnServer
                         _data.Elements("ExternalFileUpload").Elements("User").Any(u => u.Value == user) ? "yes" : "no")));
                 case "CompleteFileUpload" when bde == "ExternalFileUpload":
                     return Show(method, CompleteFileUpload(user, model));
+                case "GetSettings" when bde == "MFS_Document":
+                    return Show(method, new XElement(bde, new XElement("LoginCode", user), _data.Element("DocumentSettings").Elements()));
+                case "GetMetaData" when bde == "MFS_Document":
+                    return Show(method, new XElement(bde, DocumentObject(model), new XElement("uniqueIdents",
+                        Documents(model).Select(d => d.Element("uniqueIdent")))));
+                case "UploadFile" when bde == "MFS_Document":
+                    return Show(method, UploadDocument(model));
+                case "DownloadFile" when bde == "MFS_Document":
+                    var document = Documents(model).FirstOrDefault(d => (string)d.Element("uniqueIdent").Element("fileID") == (string)model.Element("fileID"))
+                        ?? throw new BdeError("Document " + (string)model?.Element("Filename") + " does not exist");
+                    var copy = Guid.NewGuid().ToString("N") + ".tmp";
+                    File.Copy(Path.Combine(Files, (string)document.Element("File")), Path.Combine(Files, copy));
+                    return Show(method, new XElement(bde, DocumentObject(model), document.Element("uniqueIdent").Element("filename"), new XElement("Tempfile", copy)));
                 case "Create":
                 case "Change":
                 case "Delete":
@@ -231,6 +244,49 @@ namespace LnServer
                 settings.Elements().Where(e => e.Name != "Features"),
                 new XElement("AppProtocolVersion", (int?)request?.Element("AppProtocolVersion") ?? 1),
                 settings.Element("Features"));
+        }
+
+        private static readonly string[] DocumentKeys = { "BusinessObjectType", "BusinessObject", "BusinessObjectLine", "BusinessObjectDetail" };
+
+        /// <summary>The business object a document request names.</summary>
+        private static IEnumerable<XElement> DocumentObject(XElement request)
+        {
+            return DocumentKeys.Select(k => new XElement(k, (string)request?.Element(k) ?? ""));
+        }
+
+        /// <summary>The documents LN holds for the business object a request names.</summary>
+        private IEnumerable<XElement> Documents(XElement request)
+        {
+            return Records("MFS_Document").Elements().Where(d => DocumentKeys.All(k => (string)d.Element(k) == ((string)request?.Element(k) ?? "")));
+        }
+
+        /// <summary>
+        /// An uploaded temporary file becomes a document of the business object, if documents of
+        /// its type may be uploaded.
+        /// </summary>
+        private XElement UploadDocument(XElement request)
+        {
+            var type = (string)request?.Element("BusinessObjectType");
+            var temp = Path.Combine(Files, Path.GetFileName((string)request?.Element("Tempfile") ?? ""));
+            if (!_data.Element("DocumentSettings").Elements().Any(t => (string)t.Element("BusinessObjectType") == type && (string)t.Element("UploadEnabled") == "true"))
+            {
+                throw new BdeError("Documents of " + type + " cannot be uploaded");
+            }
+            if (!File.Exists(temp))
+            {
+                throw new BdeError("File " + (string)request.Element("Tempfile") + " was not uploaded");
+            }
+            var number = Records("MFS_Document").Elements().Count() + 1;
+            var stored = "document-" + number + Path.GetExtension((string)request.Element("Filename"));
+            File.Move(temp, Path.Combine(Files, stored), true);
+            // The document system gives its dates with their zone offset.
+            var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss'+00:00'", CultureInfo.InvariantCulture);
+            var ident = new XElement("uniqueIdent", new XElement("pid", "DOC" + number.ToString("D6")), new XElement("fileID", "FILE" + number.ToString("D6")),
+                new XElement("documentType", "general"), new XElement("filename", (string)request.Element("Filename")),
+                new XElement("filesize", new FileInfo(Path.Combine(Files, stored)).Length), new XElement("mimetype", "application/octet-stream"),
+                new XElement("creationdate", now), new XElement("modificationdate", now), new XElement("dms", "standin"));
+            Records("MFS_Document").Add(new XElement("Document", DocumentObject(request), ident, new XElement("File", stored)));
+            return new XElement("MFS_Document", DocumentObject(request), request.Element("Filename"), ident);
         }
 
         /// <summary>An uploaded temporary file is kept under the name the client gives it.</summary>

@@ -245,5 +245,38 @@ namespace DorverenMobileX.Tests
             Assert.Equal(FileUploadStatus.Success, finished.Task.Result.FileUploadStatus);
             Assert.Equal("engine log", System.Text.Encoding.UTF8.GetString(LnFile(System.IO.Path.GetFileName(path))));
         }
+
+        [Fact]
+        public void DocumentAttachedToAnActivityIsUploadedToLnsDocumentSystem()
+        {
+            var assignment = CommonAppCore.DataConnection.Query<AssignmentModel>("SELECT * FROM Assignment WHERE ServiceOrderCode = 'SO0000002' AND ActivityLineNumber = 10").Single();
+            var page = new ActivityPageViewModel();
+            page.Initialize(AssignmentModel.GetAssignmentModel(CommonAppCore.DataConnection, assignment));
+            var documents = page.DocumentViewModel;
+            Idle();
+            Assert.True(documents.IsUploadAllowed);
+            documents.SaveUpSyncStream(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes("pressure 2.1 bar")), "meter-reading.txt");
+
+            var uploaded = new TaskCompletionSource<int>();
+            using (CommonAppCore.EventBus.Subscribe<DocumentUpSyncFinished>(m => uploaded.TrySetResult(m.Content)))
+            {
+                Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+                Assert.True(uploaded.Task.Wait(30000), "no document upload");
+            }
+            Idle();
+            // The document list as LN's document system now describes the activity.
+            var described = new TaskCompletionSource<int>();
+            using (CommonAppCore.EventBus.Subscribe<DocumentMetaDataDownSyncFinished>(m => described.TrySetResult(m.Content)))
+            {
+                documents.DownSyncDocumentMetaData();
+                Assert.True(described.Task.Wait(30000), "no document metadata download");
+            }
+            Idle();
+            documents.Refresh();
+            Idle();
+            var document = documents.Documents.Single(d => d.Document.Filename == "meter-reading.txt");
+            Assert.StartsWith("FILE", document.Document.FileId);
+            Assert.True(document.IsDocumentLocallyAvailable());
+        }
     }
 }

@@ -348,11 +348,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
         /// <summary>
         /// Inner joins to VisitAssignment, Visit and Activity mean an assignment that is not linked
-        /// to a visit yields null. If several rows match, only the first is returned.
+        /// to a visit yields null. If several rows match, only the first is returned. The
+        /// assignment's key is selected last, as the activity's Pk column comes later than its own.
         /// </summary>
         public static AssignmentModel GetAssignmentModel(IDataConnection dataConnection, IAssignmentKey assignment)
         {
-            var assignmentModelSql = "SELECT * , VST.ActivityStates AS VisitActivityStates, ACT.ActivityStatus" + " FROM Assignment AS ASS" + " JOIN VisitAssignment as VTA ON ASS.Pk = VTA.AssignmentPk" + " JOIN Visit AS VST ON VTA.VisitId = VST.Id" + " JOIN Activity AS ACT ON ACT.ServiceOrderCode = ASS.ServiceOrderCode" + " AND ACT.ActivityLineNumber = ASS.ActivityLineNumber" + " WHERE ASS.ServiceOrderCode = ?1" + " AND ASS.ActivityLineNumber = ?2" + " AND ASS.AssignmentLineNumber = ?3";
+            var assignmentModelSql = "SELECT * , VST.ActivityStates AS VisitActivityStates, ACT.ActivityStatus, ASS.Pk AS AssignmentPk" + " FROM Assignment AS ASS" + " JOIN VisitAssignment as VTA ON ASS.Pk = VTA.AssignmentPk" + " JOIN Visit AS VST ON VTA.VisitId = VST.Id" + " JOIN Activity AS ACT ON ACT.ServiceOrderCode = ASS.ServiceOrderCode" + " AND ACT.ActivityLineNumber = ASS.ActivityLineNumber" + " WHERE ASS.ServiceOrderCode = ?1" + " AND ASS.ActivityLineNumber = ?2" + " AND ASS.AssignmentLineNumber = ?3";
             var assignmentModel = dataConnection.Query<AssignmentModel>(assignmentModelSql, assignment.ServiceOrderCode, assignment.ActivityLineNumber, assignment.AssignmentLineNumber).FirstOrDefault();
             return assignmentModel;
         }
