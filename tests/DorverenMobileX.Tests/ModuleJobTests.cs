@@ -277,6 +277,19 @@ namespace DorverenMobileX.Tests
             var document = documents.Documents.Single(d => d.Document.Filename == "meter-reading.txt");
             Assert.StartsWith("FILE", document.Document.FileId);
             Assert.True(document.IsDocumentLocallyAvailable());
+
+            // A copy lost on the device is downloaded again, as the document list asks for it.
+            var fileSystem = Dorveren.MobileX.Common.FileSystem.Current;
+            var local = fileSystem.GetDocumentFilePath(document.Document.BusinessObjectType, document.Document.UniqueFilename, document.Document.FileId);
+            System.IO.File.Delete(local);
+            var downloaded = new TaskCompletionSource<object>();
+            using (CommonAppCore.EventBus.Subscribe<DocumentDownSyncFinished>(m => downloaded.TrySetResult(null)))
+            {
+                CommonAppCore.EventBus.Publish(new DocumentsDownSync(this, CommonAppCore.DataConnection.Query<DocumentMetaData>("SELECT * FROM DocumentMetaData WHERE FileId = ?", document.Document.FileId)));
+                Assert.True(downloaded.Task.Wait(30000), "no document download");
+            }
+            Idle();
+            Assert.Equal("pressure 2.1 bar", System.IO.File.ReadAllText(local));
         }
     }
 }
