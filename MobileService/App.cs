@@ -78,11 +78,13 @@ namespace Dorveren.MobileX.MobileService
         protected override void OnSleep()
         {
             AppCore.SyncService.OnSleep();
+            AppCore.GpsLoggingService.OnSleep();
         }
 
         protected override void OnResume()
         {
             AppCore.SyncService.OnResume();
+            AppCore.GpsLoggingService.OnResume();
         }
 
         private void ShowLogin()
