@@ -572,6 +572,20 @@ namespace LnServer
                         + decimal.Parse((string)toChange.Element("Value") ?? "0", CultureInfo.InvariantCulture);
                     record.Add(new XElement("ActualQuantity", new XElement("Value", used), toChange.Element("UOM")));
                 }
+                var toBeDelivered = record.Element("ToBeDeliveredQuantity");
+                if (name == "MaterialCost" && (string)record.Element("Source") == "on.order" && toBeDelivered != null && record.Element("RelatedMaterialOrderLine") == null)
+                {
+                    // Material ordered on a service order is delivered by a warehouse order from
+                    // the department's warehouse, to the service car or to the customer.
+                    var toCar = (string)record.Element("DeliverOrderedMaterialTo") == "service.car";
+                    var lines = parent.AncestorsAndSelf().Last().Descendants("RelatedMaterialOrderLine").Count();
+                    record.Add(new XElement("RelatedMaterialOrderLine", new XElement("MaterialLineSequenceNumber", 1),
+                        new XElement("RelatedBusinessObjectType", "wh"), new XElement("RelatedBusinessObject", "WHO" + (lines + 1).ToString("D6")),
+                        new XElement("RelatedBusinessObjectLine", 10), new XElement("Status", "whinh.lstb.planned"), new XElement("OrderedQuantity", toBeDelivered.Nodes()),
+                        new XElement("ShipFromType", "warehouse"), new XElement("ShipFromCode", (string)_data.Element("MFS_Initialize").Element("DepartmentWarehouse")),
+                        new XElement("ShipToType", toCar ? "warehouse" : "partner"),
+                        new XElement("ShipToCode", toCar ? (string)record.Element("Warehouse") : (string)parent.Parent?.Element("ShipToBusinessPartner"))));
+                }
                 var ordered = record.Element("OrderedQuantity");
                 if (ordered != null)
                 {

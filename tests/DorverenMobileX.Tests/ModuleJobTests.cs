@@ -201,14 +201,35 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
-        public void MaterialOrderedForTheCarIsTrackedInProcess()
+        public void MaterialOrderedOnAServiceOrderIsTrackedUntilDelivered()
         {
-            var ordered = Assert.Single(OrderedMaterialServiceCarListItemViewModel.GetOrderedMaterials("CAR01", "SEAL-5"));
-            var info = new OrderedMaterialServiceCarInfoViewModel(ordered.ModelInstance);
+            var assignment = CommonAppCore.DataConnection.Query<AssignmentModel>("SELECT * FROM Assignment WHERE ServiceOrderCode = 'SO0000002' AND ActivityLineNumber = 10").Single();
+            assignment = AssignmentModel.GetAssignmentModel(CommonAppCore.DataConnection, assignment);
+            var material = new ActivityNewMaterialCostViewModel();
+            material.Initialize(assignment);
+            Done<object>(done => material.New(MaterialCostSourceGroup.Ordered, () => done(null)));
+            material.ModelInstance.ItemCode = "SEAL-5";
+            material.ItemChanged();
+            material.ModelInstance.ToBeDeliveredQuantityValue = 2;
+            Assert.Equal(WriteState.Written, Done<WriteResult>(material.Insert).WriteState);
+            var costs = new ActivityMaterialCostViewModel();
+            Done<object>(done => costs.Initialize(assignment, () => done(null)));
+            var line = costs.ActivityMaterialCostItems.Single(i => i.ModelInstance.ItemCode == "SEAL-5" && i.ModelInstance.Source == MaterialCostSource.OnOrder);
+            Assert.Equal(WriteState.Written, Done<WriteResult>(done => line.ConfirmOrder((r, _) => done(r))).WriteState);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var ordered = new OrderedMaterialListViewModel();
+            ordered.Initialize("SO0000002", "", "All");
             Idle();
-            Assert.Equal(Dorveren.MobileX.MobileService.Core.BusinessRules.OrderedMaterialServiceCarComposedStatus.InProcess, ordered.ComposedStatus);
-            Assert.Equal("PUR000123", info.ModelInstance.OrderNumber);
-            Assert.Equal(4, info.ModelInstance.ShippedQuantityValue);
+            var seals = ordered.OrderedMaterials.SelectMany(o => o.OrderedMaterials).Single(m => m.ModelInstance.ItemCode == "SEAL-5");
+            Assert.Equal(Dorveren.MobileX.MobileService.Core.BusinessRules.OrderedMaterialComposedStatus.Open, seals.ComposedStatus);
+            var info = new OrderedMaterialInfoViewModel(seals.ModelInstance);
+            Idle();
+            Assert.Equal("CAR01", info.ModelInstance.ShipToCode);
+
+            // What is ordered for the car itself is tracked per order line too.
+            var forCar = Assert.Single(OrderedMaterialServiceCarListItemViewModel.GetOrderedMaterials("CAR01", "SEAL-5"));
+            Assert.Equal(Dorveren.MobileX.MobileService.Core.BusinessRules.OrderedMaterialServiceCarComposedStatus.InProcess, forCar.ComposedStatus);
         }
 
         [Fact]
