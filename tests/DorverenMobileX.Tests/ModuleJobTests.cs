@@ -53,27 +53,31 @@ namespace DorverenMobileX.Tests
             return done.Task.Result;
         }
 
-        // The records LN now holds under a BDE, read with 002's client as the down sync reads them.
-        private static List<XElement> Ln(string bde)
+        // Reads from LN with 002's client, as the down sync does.
+        private static T FromLn<T>(Func<LNWebClient, T> read)
         {
             var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
             client.ConnectAsync().Wait();
-            var found = new List<XElement>();
-            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>(bde), reader => found.AddRange(XElement.Load(reader).Elements(bde))).Wait();
+            var found = read(client);
             client.DisconnectAsync().Wait();
             return found;
         }
 
-        // A file LN holds, read with 002's client.
-        private static byte[] LnFile(string name)
+        // The records LN now holds under a BDE.
+        private static List<XElement> Ln(string bde) => FromLn(client =>
         {
-            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
-            client.ConnectAsync().Wait();
+            var found = new List<XElement>();
+            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>(bde), reader => found.AddRange(XElement.Load(reader).Elements(bde))).Wait();
+            return found;
+        });
+
+        // A file LN holds.
+        private static byte[] LnFile(string name) => FromLn(client =>
+        {
             var file = new System.IO.MemoryStream();
             client.DownloadFromServerAsync(name, file).Wait();
-            client.DisconnectAsync().Wait();
             return file.ToArray();
-        }
+        });
 
         [Fact]
         public void GeneralHoursEnteredInTheWeekGetTheirLineNumberFromLn()
