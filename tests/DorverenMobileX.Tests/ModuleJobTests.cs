@@ -53,27 +53,31 @@ namespace DorverenMobileX.Tests
             return done.Task.Result;
         }
 
-        // The records LN now holds under a BDE, read with 002's client as the down sync reads them.
-        private static List<XElement> Ln(string bde)
+        // Reads from LN with 002's client, as the down sync does.
+        private static T FromLn<T>(Func<LNWebClient, T> read)
         {
             var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
             client.ConnectAsync().Wait();
-            var found = new List<XElement>();
-            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>(bde), reader => found.AddRange(XElement.Load(reader).Elements(bde))).Wait();
+            var found = read(client);
             client.DisconnectAsync().Wait();
             return found;
         }
 
-        // A file LN holds, read with 002's client.
-        private static byte[] LnFile(string name)
+        // The records LN now holds under a BDE.
+        private static List<XElement> Ln(string bde) => FromLn(client =>
         {
-            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
-            client.ConnectAsync().Wait();
+            var found = new List<XElement>();
+            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>(bde), reader => found.AddRange(XElement.Load(reader).Elements(bde))).Wait();
+            return found;
+        });
+
+        // A file LN holds.
+        private static byte[] LnFile(string name) => FromLn(client =>
+        {
             var file = new System.IO.MemoryStream();
             client.DownloadFromServerAsync(name, file).Wait();
-            client.DisconnectAsync().Wait();
             return file.ToArray();
-        }
+        });
 
         [Fact]
         public void GeneralHoursEnteredInTheWeekGetTheirLineNumberFromLn()
@@ -201,14 +205,35 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
-        public void MaterialOrderedForTheCarIsTrackedInProcess()
+        public void MaterialOrderedOnAServiceOrderIsTrackedUntilDelivered()
         {
-            var ordered = Assert.Single(OrderedMaterialServiceCarListItemViewModel.GetOrderedMaterials("CAR01", "SEAL-5"));
-            var info = new OrderedMaterialServiceCarInfoViewModel(ordered.ModelInstance);
+            var assignment = CommonAppCore.DataConnection.Query<AssignmentModel>("SELECT * FROM Assignment WHERE ServiceOrderCode = 'SO0000002' AND ActivityLineNumber = 10").Single();
+            assignment = AssignmentModel.GetAssignmentModel(CommonAppCore.DataConnection, assignment);
+            var material = new ActivityNewMaterialCostViewModel();
+            material.Initialize(assignment);
+            Done<object>(done => material.New(MaterialCostSourceGroup.Ordered, () => done(null)));
+            material.ModelInstance.ItemCode = "SEAL-5";
+            material.ItemChanged();
+            material.ModelInstance.ToBeDeliveredQuantityValue = 2;
+            Assert.Equal(WriteState.Written, Done<WriteResult>(material.Insert).WriteState);
+            var costs = new ActivityMaterialCostViewModel();
+            Done<object>(done => costs.Initialize(assignment, () => done(null)));
+            var line = costs.ActivityMaterialCostItems.Single(i => i.ModelInstance.ItemCode == "SEAL-5" && i.ModelInstance.Source == MaterialCostSource.OnOrder);
+            Assert.Equal(WriteState.Written, Done<WriteResult>(done => line.ConfirmOrder((r, _) => done(r))).WriteState);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var ordered = new OrderedMaterialListViewModel();
+            ordered.Initialize("SO0000002", "", "All");
             Idle();
-            Assert.Equal(Dorveren.MobileX.MobileService.Core.BusinessRules.OrderedMaterialServiceCarComposedStatus.InProcess, ordered.ComposedStatus);
-            Assert.Equal("PUR000123", info.ModelInstance.OrderNumber);
-            Assert.Equal(4, info.ModelInstance.ShippedQuantityValue);
+            var seals = ordered.OrderedMaterials.SelectMany(o => o.OrderedMaterials).Single(m => m.ModelInstance.ItemCode == "SEAL-5");
+            Assert.Equal(Dorveren.MobileX.MobileService.Core.BusinessRules.OrderedMaterialComposedStatus.Open, seals.ComposedStatus);
+            var info = new OrderedMaterialInfoViewModel(seals.ModelInstance);
+            Idle();
+            Assert.Equal("CAR01", info.ModelInstance.ShipToCode);
+
+            // What is ordered for the car itself is tracked per order line too.
+            var forCar = Assert.Single(OrderedMaterialServiceCarListItemViewModel.GetOrderedMaterials("CAR01", "SEAL-5"));
+            Assert.Equal(Dorveren.MobileX.MobileService.Core.BusinessRules.OrderedMaterialServiceCarComposedStatus.InProcess, forCar.ComposedStatus);
         }
 
         [Fact]
@@ -244,6 +269,52 @@ namespace DorverenMobileX.Tests
             Idle();
             Assert.Equal(FileUploadStatus.Success, finished.Task.Result.FileUploadStatus);
             Assert.Equal("engine log", System.Text.Encoding.UTF8.GetString(LnFile(System.IO.Path.GetFileName(path))));
+        }
+
+        [Fact]
+        public void DocumentAttachedToAnActivityIsUploadedToLnsDocumentSystem()
+        {
+            var assignment = CommonAppCore.DataConnection.Query<AssignmentModel>("SELECT * FROM Assignment WHERE ServiceOrderCode = 'SO0000002' AND ActivityLineNumber = 10").Single();
+            var page = new ActivityPageViewModel();
+            page.Initialize(AssignmentModel.GetAssignmentModel(CommonAppCore.DataConnection, assignment));
+            var documents = page.DocumentViewModel;
+            Idle();
+            Assert.True(documents.IsUploadAllowed);
+            documents.SaveUpSyncStream(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes("pressure 2.1 bar")), "meter-reading.txt");
+
+            var uploaded = new TaskCompletionSource<int>();
+            using (CommonAppCore.EventBus.Subscribe<DocumentUpSyncFinished>(m => uploaded.TrySetResult(m.Content)))
+            {
+                Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+                Assert.True(uploaded.Task.Wait(30000), "no document upload");
+            }
+            Idle();
+            // The document list as LN's document system now describes the activity.
+            var described = new TaskCompletionSource<int>();
+            using (CommonAppCore.EventBus.Subscribe<DocumentMetaDataDownSyncFinished>(m => described.TrySetResult(m.Content)))
+            {
+                documents.DownSyncDocumentMetaData();
+                Assert.True(described.Task.Wait(30000), "no document metadata download");
+            }
+            Idle();
+            documents.Refresh();
+            Idle();
+            var document = documents.Documents.Single(d => d.Document.Filename == "meter-reading.txt");
+            Assert.StartsWith("FILE", document.Document.FileId);
+            Assert.True(document.IsDocumentLocallyAvailable());
+
+            // A copy lost on the device is downloaded again, as the document list asks for it.
+            var fileSystem = Dorveren.MobileX.Common.FileSystem.Current;
+            var local = fileSystem.GetDocumentFilePath(document.Document.BusinessObjectType, document.Document.UniqueFilename, document.Document.FileId);
+            System.IO.File.Delete(local);
+            var downloaded = new TaskCompletionSource<object>();
+            using (CommonAppCore.EventBus.Subscribe<DocumentDownSyncFinished>(m => downloaded.TrySetResult(null)))
+            {
+                CommonAppCore.EventBus.Publish(new DocumentsDownSync(this, CommonAppCore.DataConnection.Query<DocumentMetaData>("SELECT * FROM DocumentMetaData WHERE FileId = ?", document.Document.FileId)));
+                Assert.True(downloaded.Task.Wait(30000), "no document download");
+            }
+            Idle();
+            Assert.Equal("pressure 2.1 bar", System.IO.File.ReadAllText(local));
         }
     }
 }
