@@ -15,6 +15,7 @@ using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xunit;
+using static DorverenMobileX.Tests.JobSteps;
 
 namespace DorverenMobileX.Tests
 {
@@ -26,58 +27,6 @@ namespace DorverenMobileX.Tests
         {
             Core.Started();
         }
-
-        private static SyncServiceResult Sync(Func<Task> start)
-        {
-            var synced = new TaskCompletionSource<SyncServiceResult>();
-            using (CommonAppCore.EventBus.Subscribe<SyncFinished>(m => synced.TrySetResult(m.Content)))
-            {
-                start().Wait();
-                Assert.True(synced.Task.Wait(30000), "no end of the sync");
-            }
-            Idle();
-            return synced.Task.Result;
-        }
-
-        private static void Idle()
-        {
-            for (int i = 0; i < 600 && !CommonAppCore.JobQueue.JobsEmpty; i++)
-                Thread.Sleep(20);
-        }
-
-        private static T Done<T>(Action<Action<T>> step)
-        {
-            var done = new TaskCompletionSource<T>();
-            step(r => done.TrySetResult(r));
-            Assert.True(done.Task.Wait(10000), "the step did not end");
-            return done.Task.Result;
-        }
-
-        // Reads from LN with 002's client, as the down sync does.
-        private static T FromLn<T>(Func<LNWebClient, T> read)
-        {
-            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
-            client.ConnectAsync().Wait();
-            var found = read(client);
-            client.DisconnectAsync().Wait();
-            return found;
-        }
-
-        // The records LN now holds under a BDE.
-        private static List<XElement> Ln(string bde) => FromLn(client =>
-        {
-            var found = new List<XElement>();
-            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>(bde), reader => found.AddRange(XElement.Load(reader).Elements(bde))).Wait();
-            return found;
-        });
-
-        // A file LN holds.
-        private static byte[] LnFile(string name) => FromLn(client =>
-        {
-            var file = new System.IO.MemoryStream();
-            client.DownloadFromServerAsync(name, file).Wait();
-            return file.ToArray();
-        });
 
         [Fact]
         public void GeneralHoursEnteredInTheWeekGetTheirLineNumberFromLn()

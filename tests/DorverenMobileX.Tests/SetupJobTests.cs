@@ -13,6 +13,7 @@ using Dorveren.MobileX.MobileService.Core.App;
 using ParameterBde = Dorveren.MobileX.MobileService.Core.Bdes.ParameterBde;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xunit;
+using static DorverenMobileX.Tests.JobSteps;
 
 namespace DorverenMobileX.Tests
 {
@@ -26,12 +27,6 @@ namespace DorverenMobileX.Tests
         }
 
         private static IDataConnection Preferences => CommonAppCore.PreferencesDataConnection;
-
-        private static void Idle()
-        {
-            for (int i = 0; i < 600 && !CommonAppCore.JobQueue.JobsEmpty; i++)
-                Thread.Sleep(20);
-        }
 
         private static void WaitFor<TMessage>(Action start) where TMessage : class, TinyMessenger.ITinyMessage
         {

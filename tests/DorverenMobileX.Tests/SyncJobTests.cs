@@ -15,6 +15,7 @@ using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xunit;
+using static DorverenMobileX.Tests.JobSteps;
 
 namespace DorverenMobileX.Tests
 {
@@ -27,50 +28,9 @@ namespace DorverenMobileX.Tests
             Core.Started();
         }
 
-        private static SyncServiceResult Sync(Func<Task> start)
-        {
-            var synced = new TaskCompletionSource<SyncServiceResult>();
-            using (CommonAppCore.EventBus.Subscribe<SyncFinished>(m => synced.TrySetResult(m.Content)))
-            {
-                start().Wait();
-                Assert.True(synced.Task.Wait(30000), "no end of the sync");
-            }
-            Idle();
-            return synced.Task.Result;
-        }
-
-        private static void Idle()
-        {
-            for (int i = 0; i < 600 && !CommonAppCore.JobQueue.JobsEmpty; i++)
-                Thread.Sleep(20);
-        }
-
-        // The order as LN now holds it, read with 002's client as the down sync reads it.
-        private static XElement LnOrder(string order)
-        {
-            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
-            client.ConnectAsync().Wait();
-            XElement found = null;
-            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>("MobileFieldServiceOrder")
-            {
-                Filter = BDEExpression.Create(LogicalOperator.OR, BDEExpression.Create(ComparisonOperator.EQUAL, "MobileFieldServiceOrder.ServiceOrderId", order))
-            }, reader => found = XElement.Load(reader).Element("MobileFieldServiceOrder")).Wait();
-            client.DisconnectAsync().Wait();
-            return found;
-        }
-
         private static string AssignmentPk(string order, int activity)
         {
             return CommonAppCore.DataConnection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ? AND ActivityLineNumber = ?", order, activity).Single().Pk;
-        }
-
-        // Runs a view model step that reports its end through a callback, as its page waits for it.
-        private static T Done<T>(Action<Action<T>> step)
-        {
-            var done = new TaskCompletionSource<T>();
-            step(r => done.TrySetResult(r));
-            Assert.True(done.Task.Wait(10000), "the step did not end");
-            return done.Task.Result;
         }
 
         private static AssignmentModel OpenAssignment(string order, int activity)

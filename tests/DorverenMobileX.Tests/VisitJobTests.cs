@@ -17,6 +17,7 @@ using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Dorveren.MobileX.MobileService.Core.ViewModels.visit;
 using Xunit;
+using static DorverenMobileX.Tests.JobSteps;
 
 namespace DorverenMobileX.Tests
 {
@@ -29,62 +30,7 @@ namespace DorverenMobileX.Tests
             Core.Started();
         }
 
-        private static void Idle()
-        {
-            for (int i = 0; i < 600 && !CommonAppCore.JobQueue.JobsEmpty; i++)
-                Thread.Sleep(20);
-        }
-
-        private static T Done<T>(Action<Action<T>> step)
-        {
-            var done = new TaskCompletionSource<T>();
-            step(r => done.TrySetResult(r));
-            Assert.True(done.Task.Wait(10000), "the step did not end");
-            return done.Task.Result;
-        }
-
-        private static SyncServiceStatus UpSync()
-        {
-            var synced = new TaskCompletionSource<SyncServiceStatus>();
-            using (CommonAppCore.EventBus.Subscribe<SyncFinished>(m => synced.TrySetResult(m.Content.OverallSyncStatus)))
-            {
-                AppCore.SyncService.StartManualUpSyncAsync().Wait();
-                Assert.True(synced.Task.Wait(30000), "no end of the sync");
-            }
-            Idle();
-            return synced.Task.Result;
-        }
-
-        // The order as LN now holds it.
-        private static XElement LnOrder(string order)
-        {
-            return LnRecord("MobileFieldServiceOrder", "ServiceOrderId", order);
-        }
-
-        // A file as LN now holds it.
-        private static string LnFile(string name)
-        {
-            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
-            client.ConnectAsync().Wait();
-            var file = new MemoryStream();
-            client.DownloadFromServerAsync(name, file).Wait();
-            client.DisconnectAsync().Wait();
-            return System.Text.Encoding.UTF8.GetString(file.ToArray());
-        }
-
-        // A record of a BDE as LN now holds it, read with 002's client as the down sync reads it.
-        private static XElement LnRecord(string bde, string field, string value)
-        {
-            var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };
-            client.ConnectAsync().Wait();
-            XElement found = null;
-            new BDEWebClient(client).ExecuteRawListAsync(new BDERequestData<object>(bde)
-            {
-                Filter = BDEExpression.Create(LogicalOperator.OR, BDEExpression.Create(ComparisonOperator.EQUAL, bde + "." + field, value))
-            }, reader => found = XElement.Load(reader).Element(bde)).Wait();
-            client.DisconnectAsync().Wait();
-            return found;
-        }
+        private static SyncServiceStatus UpSync() => Sync(AppCore.SyncService.StartManualUpSyncAsync).OverallSyncStatus;
 
         // A new order with one new activity, as the engineer enters them.
         private static string NewLocalVisit(string activityDescription)
@@ -415,7 +361,7 @@ namespace DorverenMobileX.Tests
             var lnVisit = LnOrder("SO0000041").Element("LNVisit");
             Assert.Equal("VisitReport_SO0000041.html", (string)lnVisit.Element("VisitReportFilename"));
             Assert.Equal("1", (string)lnVisit.Element("LNVisitAssignment").Element("AssignmentLineNumber"));
-            Assert.Contains("SO0000041 Baker Dairy", LnFile("VisitReport_SO0000041.html"));
+            Assert.Contains("SO0000041 Baker Dairy", System.Text.Encoding.UTF8.GetString(LnFile("VisitReport_SO0000041.html")));
         }
     }
 }
