@@ -190,6 +190,7 @@ namespace Dorveren.MobileX.MobileService.Core.App
     public override void SignOut()
     {
       GpsLoggingService.End();
+      SyncService.StopSyncService();
 
       _rebuildVirtualTablesToken?.Dispose();
       _downSyncFinishedToken?.Dispose();
