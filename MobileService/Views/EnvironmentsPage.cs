@@ -1,5 +1,8 @@
 using System.Linq;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
+using TinyMessenger;
 using Xamarin.Forms;
 using static Dorveren.MobileX.MobileService.Views.ViewParts;
 
@@ -7,7 +10,7 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// A profile's environments (ProfileEnvironmentsListViewModel); a row's menu opens its
-    /// connection settings or deletes it.
+    /// connection settings, restarts the app with it or deletes it.
     /// </summary>
     public class EnvironmentsPage : ContentPage
     {
@@ -33,17 +36,40 @@ namespace Dorveren.MobileX.MobileService.Views
         private async void ShowEnvironmentMenu(ProfileEnvironmentListItemViewModel item)
         {
             var environmentCode = item.ModelInstance.EnvironmentCode;
-            var menu = item.EnvironmentContextualMenuItems.Where(x => x.Value != EnvironmentContextualMenuItemValue.RestartWithThisEnvironment).ToList();
+            // A restart logs in again without the passcode (Login: the signed-in user has given
+            // it), so it is offered to a signed-in user only.
+            var menu = item.EnvironmentContextualMenuItems.Where(x => x.Value != EnvironmentContextualMenuItemValue.RestartWithThisEnvironment || AppCore.Instance.HasAfterLoginInitialized).ToList();
             var answer = await DisplayActionSheet(environmentCode, Text("Cancel"), null, menu.Select(x => x.DisplayValue).ToArray());
             switch (menu.FirstOrDefault(x => x.DisplayValue == answer)?.Value)
             {
                 case EnvironmentContextualMenuItemValue.ConnectionSettings:
                     await Navigation.PushAsync(new EnvironmentPage(new ProfileEnvironmentEditViewModel(_profileCode, environmentCode)));
                     break;
+                case EnvironmentContextualMenuItemValue.RestartWithThisEnvironment:
+                    RestartWith(environmentCode);
+                    break;
                 case EnvironmentContextualMenuItemValue.Delete:
                     _viewModel.DeleteEnvironment(_profileCode, environmentCode, result => _viewModel.Refresh());
                     break;
             }
+        }
+
+        /// <summary>
+        /// Makes the environment the profile's active one, signs out and, once the sign-out is
+        /// done, logs in again to it.
+        /// </summary>
+        private void RestartWith(string environmentCode)
+        {
+            var environments = new ChangeActiveEnvironmentViewModel();
+            environments.Initialize(_profileCode);
+            environments.ChangeActiveEnvironment(environments.Environments.Single(x => x.ModelInstance.EnvironmentCode == environmentCode));
+            TinyMessageSubscriptionToken signedOut = null;
+            signedOut = CommonAppCore.EventBus.Subscribe<JobQueueFlushedAndConnectionsClosed>(m =>
+            {
+                signedOut.Dispose();
+                OnMainThread(() => AppCore.Instance.LoginAsync(_profileCode, null, true));
+            }, m => CommonAppCore.IsSigningOut);
+            AppCore.Instance.SignOut();
         }
     }
 }

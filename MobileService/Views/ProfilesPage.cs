@@ -6,7 +6,8 @@ using static Dorveren.MobileX.MobileService.Views.ViewParts;
 namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
-    /// The profiles (ProfilesListViewModel); a profile's row opens its environments or deletes it.
+    /// The profiles (ProfilesListViewModel); a profile's row opens its environments, its
+    /// active environment or its passcode, or deletes it.
     /// </summary>
     public class ProfilesPage : ContentPage
     {
@@ -27,18 +28,34 @@ namespace Dorveren.MobileX.MobileService.Views
             ToolbarItems.Add(new ToolbarItem(Text("Add"), null, () => Navigation.PushAsync(new AddProfilePage())));
         }
 
+        /// <summary>Back from a profile's pages, the list shows its active environment as changed.</summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            _viewModel.Refresh();
+        }
+
         private async void ShowProfileMenu(ProfileListItemViewModel item)
         {
             var profileCode = item.ModelInstance.ProfileCode;
-            var delete = item.ProfileContextualMenuItems.First(x => x.Value == ProfileContextualMenuItemValue.Delete);
-            var answer = await DisplayActionSheet(profileCode, Text("Cancel"), delete.DisplayValue, Text("Environments"));
-            if (answer == Text("Environments"))
+            var menu = item.ProfileContextualMenuItems;
+            var delete = menu.First(x => x.Value == ProfileContextualMenuItemValue.Delete);
+            var answer = await DisplayActionSheet(profileCode, Text("Cancel"), delete.DisplayValue,
+                menu.Where(x => x != delete).Select(x => x.DisplayValue).Concat(new[] { Text("Environments") }).ToArray());
+            switch (menu.FirstOrDefault(x => x.DisplayValue == answer)?.Value)
             {
-                await Navigation.PushAsync(new EnvironmentsPage(profileCode));
-            }
-            else if (answer == delete.DisplayValue)
-            {
-                _viewModel.DeleteProfile(profileCode, result => _viewModel.Refresh());
+                case ProfileContextualMenuItemValue.ChangeActiveEnvironment:
+                    await Navigation.PushAsync(new ChangeActiveEnvironmentPage(profileCode));
+                    break;
+                case ProfileContextualMenuItemValue.ChangePassword:
+                    await Navigation.PushAsync(new ChangeProfilePasswordPage(profileCode));
+                    break;
+                case ProfileContextualMenuItemValue.Delete:
+                    _viewModel.DeleteProfile(profileCode, result => _viewModel.Refresh());
+                    break;
+                case null when answer == Text("Environments"):
+                    await Navigation.PushAsync(new EnvironmentsPage(profileCode));
+                    break;
             }
         }
     }
