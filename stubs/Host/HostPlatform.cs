@@ -1,7 +1,7 @@
 // Stand-in for the Android platform layer (006 Droid: Module, PlatformDroid, MDMRetrieverDroid) on
 // this machine: folders under the folder given on the command line, a protection key and a
-// machine id kept there, and plain answers where this machine has no phone, mail, GPS or PDF
-// printer.
+// machine id kept there, the device policy read from a file there, the position given on the
+// command line, and plain answers where this machine has no phone, mail or PDF printer.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -27,6 +27,9 @@ namespace Dorveren.MobileX.Host
         }
 
         public static string Folder { get; private set; }
+
+        /// <summary>The stand-in position (--location lat,lon); none when not given.</summary>
+        public static GeoLocationResult Location { get; set; }
     }
 
     internal class HostPlatform : ICommonPlatform
@@ -92,7 +95,8 @@ namespace Dorveren.MobileX.Host
         }
 
         public GeoLocationResult GetGeoLocation()
-            => new GeoLocationResult { Time = DateTime.UtcNow, ErrorType = GeoLocationError.DisabledUnsupported };
+            => Module.Location == null ? new GeoLocationResult { Time = DateTime.UtcNow, ErrorType = GeoLocationError.DisabledUnsupported }
+                : new GeoLocationResult { Time = DateTime.UtcNow, Success = true, Latitude = Module.Location.Latitude, Longitude = Module.Location.Longitude };
 
         public string GetPlatform() => Environment.OSVersion.Platform.ToString();
 
@@ -143,13 +147,58 @@ namespace Dorveren.MobileX.Host
         public void ConvertHtmlToPdf(string htmlString, string pdfFilePath, Action<bool> callBack) => callBack(false);
     }
 
-    /// <summary>This machine is not device-managed: settings read, none set.</summary>
+    /// <summary>
+    /// The device policy as MDMRetrieverDroid reads Android's app restrictions, here from the
+    /// file restrictions.txt in the data folder: one "key=value" a line, keys as
+    /// 003_Dorveren/Resources/xml/app_restrictions.xml names them ("Managed Server 1" to
+    /// "Managed Server 9": a server's connection JSON; "Allow Custom Server List", "Force
+    /// Passcode": true or false). No file: no restrictions. A changed file is reported on the
+    /// main thread, as Android's restrictions-changed broadcast is.
+    /// </summary>
     internal class HostMDMRetriever : IMDMRetriever
     {
-        public MDMSettings GetSettings() => new MDMSettings { Read = true };
+        private const string FileName = "restrictions.txt";
+        private const string ManagedServer = "Managed Server";
+        private readonly FileSystemWatcher _watcher = new FileSystemWatcher(Module.Folder, FileName);
+        private Action<MDMSettings> _settingsUpdated;
+
+        public HostMDMRetriever()
+        {
+            FileSystemEventHandler changed = (sender, e) => Xamarin.Forms.Device.BeginInvokeOnMainThread(() => _settingsUpdated?.Invoke(GetSettings()));
+            _watcher.Changed += changed;
+            _watcher.Created += changed;
+            _watcher.Deleted += changed;
+            _watcher.EnableRaisingEvents = true;
+        }
+
+        public MDMSettings GetSettings()
+        {
+            var settings = new MDMSettings { Read = true };
+            var path = Path.Combine(Module.Folder, FileName);
+            foreach (var line in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
+            {
+                var at = line.IndexOf('=');
+                var (key, value) = at < 0 ? (line.Trim(), "") : (line.Substring(0, at).Trim(), line.Substring(at + 1).Trim());
+                if (key.StartsWith(ManagedServer) && value != "")
+                {
+                    settings.ManagedServersList.Add(new Common.Entities.ManagedServer { Name = key, Server = value });
+                }
+                else if (key == "Allow Custom Server List")
+                {
+                    settings.AllowCustomServerList = bool.Parse(value);
+                }
+                else if (key == "Force Passcode")
+                {
+                    settings.ForcePasscode = bool.Parse(value);
+                }
+            }
+
+            return settings;
+        }
 
         public void SetUpdatedSettingsAction(Action<MDMSettings> settingsUpdated)
         {
+            _settingsUpdated = settingsUpdated;
         }
     }
 }

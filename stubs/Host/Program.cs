@@ -1,6 +1,7 @@
 // Stand-in for the Android device: does what MainActivity and Module.Init do there (the platform
 // registrations, Forms set up, new App()) and shows the app as text (TextScreen) on this machine.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
@@ -11,7 +12,7 @@ namespace Dorveren.MobileX.Host
 {
     internal static class Program
     {
-        private const string Usage = "usage: Host --data <folder>";
+        private const string Usage = "usage: Host --data <folder> [--location <latitude>,<longitude>]";
 
         private static int Main(string[] args)
         {
@@ -23,6 +24,13 @@ namespace Dorveren.MobileX.Host
             }
 
             Module.Init(args[at + 1]);
+            var location = Array.IndexOf(args, "--location");
+            if (location >= 0 && location + 1 < args.Length)
+            {
+                var degrees = args[location + 1].Split(',');
+                Module.Location = new Common.GeoLocationResult { Latitude = double.Parse(degrees[0], CultureInfo.InvariantCulture), Longitude = double.Parse(degrees[1], CultureInfo.InvariantCulture) };
+            }
+
             // The app's temp path is its own, as on the device.
             var temp = Directory.CreateDirectory(Path.Combine(Module.Folder, "temp")).FullName;
             Environment.SetEnvironmentVariable("TMPDIR", temp);
