@@ -1,3 +1,5 @@
+using System;
+using Dorveren.MobileX.MobileService.Core;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
 using static Dorveren.MobileX.MobileService.Views.ViewParts;
@@ -5,8 +7,8 @@ using static Dorveren.MobileX.MobileService.Views.ViewParts;
 namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
-    /// The agenda as a list (VisitListViewModel in list mode): the visits by day, each with its
-    /// time, customer, order, status and address.
+    /// The agenda as a list (VisitListViewModel in list mode) under its header: the visits by
+    /// day, each with its time, customer, order, status and address.
     /// </summary>
     public class AgendaPage : ContentPage
     {
@@ -38,7 +40,14 @@ namespace Dorveren.MobileX.MobileService.Views
             };
             list.SetBinding(ListView.ItemsSourceProperty, nameof(VisitListViewModel.VisitsByDate));
             list.ItemTapped += (sender, e) => _viewModel.SelectionChanged((VisitListItemViewModel)e.Item);
-            Content = list;
+            // The agenda's header (AgendaHeaderViewModel) names the day the agenda starts from.
+            var header = new Label { BindingContext = new AgendaHeaderViewModel { CurrentPeriodChangeInfo = new PeriodChangeInfo { PeriodType = "Day", CurrentDate = DateTime.Today } } };
+            header.SetBinding(Label.TextProperty, new MultiBinding
+            {
+                Bindings = { new Binding(nameof(AgendaHeaderViewModel.DayName)), new Binding(nameof(AgendaHeaderViewModel.DateText)) },
+                StringFormat = "{0}{1}"
+            });
+            Content = new StackLayout { Children = { header, list } };
         }
 
         protected override void OnAppearing()

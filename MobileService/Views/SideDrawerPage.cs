@@ -8,7 +8,7 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// The side drawer (SideDrawerViewModel): who is signed in, the last syncs, the agenda, the
-    /// sync view and sign out.
+    /// sync view, the settings and sign out.
     /// </summary>
     public class SideDrawerPage : ContentPage
     {
@@ -30,6 +30,11 @@ namespace Dorveren.MobileX.MobileService.Views
                     {
                         CloseMenu();
                         CommonAppCore.EventBus.Publish(new OpenSyncViewCommand(this));
+                    }),
+                    Button("Settings", () =>
+                    {
+                        CloseMenu();
+                        ((FlyoutPage)Parent).Detail.Navigation.PushAsync(new SettingsPage());
                     }),
                     Button("SignOut", () => AppCore.Instance.SignOut()).EnabledWhen(nameof(SideDrawerViewModel.IsSignOutEnabled))
                 }

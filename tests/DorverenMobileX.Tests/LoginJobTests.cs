@@ -57,7 +57,7 @@ namespace DorverenMobileX.Tests
                     menu = agendaShown && line.EndsWith("{menu}") ? line.Trim().Split(' ')[0] : null;
                 }
                 host.StandardInput.Write(string.Join("\n",
-                    "tap " + menu, "wait (SignOut)", "tap 7", "wait (Login)", "type 2 1234", "tap 3", "wait SO0000003", "quit", ""));
+                    "tap " + menu, "wait (SignOut)", "tap 8", "wait (Login)", "type 2 1234", "tap 3", "wait SO0000003", "quit", ""));
                 host.StandardInput.Close();
                 screens = (shown + host.StandardOutput.ReadToEnd()).Replace("\r", "");
                 Assert.True(host.WaitForExit(120000), "the host did not end");
