@@ -104,6 +104,9 @@ namespace Dorveren.MobileX.MobileService
             eventBus.Subscribe<OpenSyncViewCommand>(m => OnMainThread(OpenSyncView));
             eventBus.Subscribe<ShowMessage>(m => OnMainThread(() => Show(m)));
             eventBus.Subscribe<Alert>(m => OnMainThread(() => Notify(m)));
+            // A sync that LN refused in part: the alert's action shows the up-sync errors.
+            eventBus.Subscribe<ShowFunctionalSyncErrorDesktopAlert>(m => OnMainThread(() => Notify(new Alert(this, m.Content,
+                CommonAppCore.LabelDictionary["Show"].LabelText.ToUpper(), x => OnMainThread(() => MainPage.Navigation.PushModalAsync(new UpSyncErrorPage()))))));
             eventBus.Subscribe<CommenceSignout>(m => OnMainThread(() => AppCore.Instance.SignOut()));
             eventBus.Subscribe<JobQueueFlushedAndConnectionsClosed>(m => OnMainThread(ShowLogin), m => CommonAppCore.IsSigningOut);
             eventBus.Subscribe<CloseApplication>(m => OnMainThread(Quit));
