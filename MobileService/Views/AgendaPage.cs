@@ -6,7 +6,7 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// The agenda as a list (VisitListViewModel in list mode): the visits by day, each with its
-    /// time, customer, order, status and address.
+    /// time, customer, order, status and address; a visit's row opens it.
     /// </summary>
     public class AgendaPage : ContentPage
     {
@@ -37,7 +37,11 @@ namespace Dorveren.MobileX.MobileService.Views
                 })
             };
             list.SetBinding(ListView.ItemsSourceProperty, nameof(VisitListViewModel.VisitsByDate));
-            list.ItemTapped += (sender, e) => _viewModel.SelectionChanged((VisitListItemViewModel)e.Item);
+            list.ItemTapped += (sender, e) =>
+            {
+                _viewModel.SelectionChanged((VisitListItemViewModel)e.Item);
+                Navigation.PushAsync(new VisitPage((VisitListItemViewModel)e.Item));
+            };
             Content = list;
         }
 
