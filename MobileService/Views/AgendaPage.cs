@@ -6,7 +6,8 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// The agenda as a list (VisitListViewModel in list mode): the visits by day, each with its
-    /// time, customer, order, status and address; a visit's row opens it.
+    /// time, customer, order, status and address; a visit's row opens it. A new service order is
+    /// made here where it is allowed.
     /// </summary>
     public class AgendaPage : ContentPage
     {
@@ -40,9 +41,12 @@ namespace Dorveren.MobileX.MobileService.Views
             list.ItemTapped += (sender, e) =>
             {
                 _viewModel.SelectionChanged((VisitListItemViewModel)e.Item);
-                Navigation.PushAsync(new VisitPage((VisitListItemViewModel)e.Item));
+                Navigation.PushAsync(new VisitPage(_viewModel, (VisitListItemViewModel)e.Item));
             };
             Content = list;
+            var newOrder = new ToolbarItem(Text("NewServiceOrder"), null, () => Navigation.PushAsync(new NewOrderPage())) { BindingContext = _viewModel };
+            newOrder.SetBinding(MenuItem.IsEnabledProperty, nameof(VisitListViewModel.IsNewServiceOrderAllowed));
+            ToolbarItems.Add(newOrder);
         }
 
         protected override void OnAppearing()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Controls;
@@ -64,5 +65,14 @@ namespace Dorveren.MobileX.MobileService.Views
         }
 
         public static void OnMainThread(Action action) => Device.BeginInvokeOnMainThread(action);
+
+        /// <summary>A picker of codes with their descriptions, showing code; chosen gets the picked code.</summary>
+        public static Picker CodePicker(string titleKey, List<CodeDescriptionEntity> choices, string code, Action<string> chosen)
+        {
+            var picker = new Picker { Title = Text(titleKey), ItemsSource = choices, ItemDisplayBinding = new Binding(nameof(CodeDescriptionEntity.DisplayText)) };
+            picker.SelectedIndex = choices.FindIndex(c => c.Code == code);
+            picker.SelectedIndexChanged += (sender, e) => chosen(choices[picker.SelectedIndex].Code);
+            return picker;
+        }
     }
 }

@@ -1,27 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Dorveren.MobileX.MobileService.Core.App;
+using Dorveren.MobileX.MobileService.Core.BusinessRules;
+using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
+using TinyMessenger;
 using Xamarin.Forms;
 using static Dorveren.MobileX.MobileService.Views.ViewParts;
 
 namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
-    /// A visit opened from its agenda row (VisitMenuViewModel): order, customer, address, service
-    /// type, planned time and engineers; below it the visit's activities
-    /// (VisitActivityListViewModel), each row opening its activity page.
+    /// A visit opened from its agenda row (VisitMenuViewModel with VisitHeaderViewModel): order,
+    /// customer, address, service type, planned time, engineers and contacts, its texts; what the
+    /// agenda row offers for it (start or stop travel, move, delete a local visit); its activities
+    /// (VisitActivityListViewModel), each row opening its activity page, with accept, decline,
+    /// start, stop, complete and delete as the rules allow each row, and a new activity.
     /// </summary>
     public class VisitPage : ContentPage
     {
-        private readonly VisitActivityListViewModel _activities = new VisitActivityListViewModel();
+        private readonly StackLayout _rowActions;
+        private readonly VisitMenuViewModel _menu;
+        private readonly VisitActivityListViewModel _activities;
+        private readonly ListView _contacts = new ListView();
+        private readonly StackLayout _activityActions = new StackLayout();
+        private readonly Dictionary<Button, Func<bool>> _offered = new Dictionary<Button, Func<bool>>();
+        private readonly WeakSubscription<ReshowAgenda> _reshowAgendaSubscription;
 
-        public VisitPage(VisitListItemViewModel row)
+        public VisitPage(VisitListViewModel agenda, VisitListItemViewModel row)
         {
             var visit = AppCore.SelectedVisit = VisitModel.GetVisitByAssignment(row.Visit);
-            var menu = new VisitMenuViewModel();
-            menu.Initialize(visit);
+            _menu = new VisitMenuViewModel(() => OnMainThread(ShowVisit));
+            _menu.Initialize(visit);
+            var header = new VisitHeaderViewModel();
+            header.Initialize(visit);
+            _activities = new VisitActivityListViewModel(() => OnMainThread(OfferActivityActions));
             _activities.Initialize(visit);
-            Title = visit.ServiceOrderCode;
+            Title = Text("Visit");
+            // A visit gone after its tables were rebuilt (deleted here, or by a sync) leaves the agenda.
+            _reshowAgendaSubscription = new WeakSubscription<ReshowAgenda>(m => OnMainThread(() => Navigation.PopToRootAsync()));
+
+            _contacts.ItemTemplate = new DataTemplate(typeof(TextCell));
+            _contacts.ItemTemplate.SetBinding(TextCell.TextProperty, nameof(Contact.Description));
+            _contacts.ItemTemplate.SetBinding(TextCell.DetailProperty, nameof(Contact.Title));
+            _contacts.ItemTapped += (sender, e) => Navigation.PushAsync(new ContactPage(((Contact)e.Item).Code));
 
             var activityList = new ListView
             {
@@ -42,6 +67,33 @@ namespace Dorveren.MobileX.MobileService.Views
             activityList.SetBinding(ListView.ItemsSourceProperty, nameof(VisitActivityListViewModel.VisitAssignments));
             activityList.ItemTapped += (sender, e) => Navigation.PushAsync(new ActivityPage(((VisitAssignmentItemViewModel)e.Item).Assignment));
 
+            AddActivityAction("Accept", r => r.CanBeAccepted, r => SetStatus(r, Assignment.Status.Accepted));
+            AddActivityAction("Decline", r => r.CanBeDeclined, Decline);
+            AddActivityAction("Start", r => r.IsStartButtonEnabled, r => SetStatus(r, Assignment.Status.Started));
+            AddActivityAction("Stop", r => r.IsPauseButtonEnabled, r => SetStatus(r, Assignment.Status.Stopped));
+            AddActivityAction("Complete", r => r.IsCompleteButtonVisible && r.IsCompleteButtonEnabled,
+                r => r.CheckUncompletedRecords(p => SetStatus(r, Assignment.Status.Completed), null));
+            AddActivityAction("DeleteActivity", r => r.CanBeDeleted, r => _activities.DeleteList(new List<VisitActivityListItemModel> { r.Assignment }, refused => { }));
+
+            // The visit moves as the rule that marks a stored visit movable says of its assignments.
+            var move = Offered(Button("MoveVisit", () => Navigation.PushAsync(new MoveVisitPage(Visit))), () => VisitBusinessRules.DetermineMoveAllowed(
+                _activities.VisitAssignments.Select(r => (AssignmentModel)r.Assignment).ToList(), AppCore.CompanyPreferences.ServiceEngineerId));
+            var newActivity = Button("NewActivity", () => Navigation.PushAsync(new NewActivityPage(Visit)))
+                .VisibleWhen(nameof(VisitActivityListViewModel.IsNewActivityAllowed));
+            newActivity.BindingContext = _activities;
+            _rowActions = new StackLayout
+            {
+                Children =
+                {
+                    Button("StartTravel", () => new VisitStartTravelViewModel(Visit).StartTravel(r => OnMainThread(ShowVisit)))
+                        .VisibleWhen(nameof(VisitListItemViewModel.IsStartTravelVisible)),
+                    Button("StopTravel", () => Navigation.PushAsync(new StopTravelPage(Visit)))
+                        .VisibleWhen(nameof(VisitListItemViewModel.IsStopTravelVisible)),
+                    move,
+                    Button("Delete", () => agenda.Delete(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id, r => { }))
+                        .VisibleWhen(nameof(VisitListItemViewModel.CanBeDeleted))
+                }
+            };
             Content = new ScrollView
             {
                 Content = new StackLayout
@@ -50,21 +102,111 @@ namespace Dorveren.MobileX.MobileService.Views
                     {
                         new StackLayout
                         {
-                            BindingContext = menu,
+                            BindingContext = header,
+                            Children = { Value("ActivityMaterialCostModel.ServiceOrderCode"), Value("ActivityMaterialCostModel.ActivityDescription") }
+                        },
+                        new StackLayout
+                        {
+                            BindingContext = _menu,
                             Children =
                             {
                                 Value("ModelInstance.SoldToBusinessPartnerName"),
                                 Value("ModelInstance.AddressName"),
                                 Value(nameof(VisitMenuViewModel.ConditionalFormattedAddressLine01)),
+                                Value(nameof(VisitMenuViewModel.ConditionalFormattedTelephone)),
                                 Value(nameof(VisitMenuViewModel.ServiceTypeDisplayText)),
                                 Value(nameof(VisitMenuViewModel.AssignmentPlannedStartFormattedLongDisplayDate)),
+                                Value(nameof(VisitMenuViewModel.AssignmentPlannedStartFormattedDisplayTime)),
                                 Value(nameof(VisitMenuViewModel.VisitEngineerNames))
                             }
                         },
-                        activityList
+                        _contacts,
+                        Button("Texts", () => Navigation.PushAsync(new VisitTextsPage(Visit))),
+                        _rowActions,
+                        activityList,
+                        _activityActions,
+                        newActivity
                     }
                 }
             };
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            ShowVisit();
+        }
+
+        /// <summary>
+        /// The visit as its tables now hold it (rebuilt, they renumber the visits; the selected
+        /// visit follows): what its agenda row offers, and its contacts.
+        /// </summary>
+        private static VisitModel Visit => VisitModel.GetVisitByAssignment(AppCore.SelectedVisit);
+
+        private void ShowVisit()
+        {
+            var visit = Visit;
+            var model = _menu.ModelInstance;
+            if (visit == null || model == null)
+            {
+                return;
+            }
+
+            _rowActions.BindingContext = new VisitListItemViewModel(VisitListItemViewModel.GetVisitListItemModel(visit.Id, DateTime.Today));
+            _contacts.ItemsSource = new[] { model.SoldToContact, model.ShipToContact, model.SerializedItemContact, model.TechnicalContact, model.InUseByContact, model.OperatorContact }
+                .Where(c => c != null).ToList();
+        }
+
+        /// <summary>
+        /// An action on one activity: offered while a row allows it; its tap asks which activity.
+        /// </summary>
+        private void AddActivityAction(string key, Func<VisitAssignmentItemViewModel, bool> allows, Action<VisitAssignmentItemViewModel> act)
+        {
+            var button = Button(key, async () =>
+            {
+                var chosen = await Choose(key, _activities.VisitAssignments.Where(allows).ToList(), r => r.Assignment.ActivityDescription);
+                if (chosen != null)
+                {
+                    act(chosen);
+                }
+            });
+            _activityActions.Children.Add(Offered(button, () => _activities.VisitAssignments.Any(allows)));
+        }
+
+        private Button Offered(Button button, Func<bool> offered)
+        {
+            button.IsVisible = false;
+            _offered[button] = offered;
+            return button;
+        }
+
+        private void OfferActivityActions()
+        {
+            foreach (var action in _offered)
+            {
+                action.Key.IsVisible = _activities.VisitAssignments != null && action.Value();
+            }
+        }
+
+        private void SetStatus(VisitAssignmentItemViewModel row, Assignment.Status status, string rejectReasonCode = null)
+        {
+            _activities.SetAssignmentStatus(new List<VisitAssignmentItemViewModel> { row }, status, rejectReasonCode, null, AppCore.SyncService.StartManualUpSyncAsync);
+        }
+
+        private async void Decline(VisitAssignmentItemViewModel row)
+        {
+            var reason = await Choose("RejectReason", AppCore.GetCodeDescriptions<Reason>("rejection"), r => r.DisplayText);
+            if (reason != null)
+            {
+                SetStatus(row, Assignment.Status.Rejected, reason.Code);
+            }
+        }
+
+        /// <summary>The item whose text is picked from a sheet of them; none when cancelled.</summary>
+        private async Task<T> Choose<T>(string titleKey, List<T> items, Func<T, string> text) where T : class
+        {
+            var answer = await DisplayActionSheet(Text(titleKey), Text("Cancel"), null, items.Select(text).ToArray());
+            return items.FirstOrDefault(i => text(i) == answer);
         }
     }
 }
