@@ -18,7 +18,8 @@ namespace Dorveren.MobileX.MobileService.Views
     /// customer, address, service type, planned time, engineers and contacts, its texts; what the
     /// agenda row offers for it (start or stop travel, move, delete a local visit); its activities
     /// (VisitActivityListViewModel), each row opening its activity page, with accept, decline,
-    /// start, stop, complete and delete as the rules allow each row, and a new activity.
+    /// start, stop, complete and delete as the rules allow each row, and a new activity; the
+    /// visit report.
     /// </summary>
     public class VisitPage : ContentPage
     {
@@ -125,7 +126,8 @@ namespace Dorveren.MobileX.MobileService.Views
                         _rowActions,
                         activityList,
                         _activityActions,
-                        newActivity
+                        newActivity,
+                        Button("VisitReport", () => Navigation.PushAsync(new VisitReportPage(Visit)))
                     }
                 }
             };

@@ -365,6 +365,11 @@ namespace Dorveren.MobileX.Host
                 case ProgressBar progress:
                     Add(text, "progress " + progress.Progress.ToString("P0"), progress);
                     return;
+                case WebView web:
+                    // A web view shows its page's text, without the markup, on one line.
+                    var html = (web.Source as HtmlWebViewSource)?.Html ?? (web.Source as UrlWebViewSource)?.Url ?? "";
+                    Add(text, "web: " + System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(html, "<[^>]*>", " "), @"\s+", " ").Trim(), web);
+                    return;
                 case ListView list:
                     RenderList(text, list);
                     return;
