@@ -38,7 +38,7 @@ namespace Dorveren.MobileX.MobileService.Views
             _menu.Initialize(visit);
             var header = new VisitHeaderViewModel();
             header.Initialize(visit);
-            _activities = new VisitActivityListViewModel(() => OnMainThread(OfferActivityActions));
+            _activities = new VisitActivityListViewModel(() => OnMainThread(ShowVisit));
             _activities.Initialize(visit);
             Title = Text("Visit");
             // A visit gone after its tables were rebuilt (deleted here, or by a sync) leaves the agenda.
@@ -141,15 +141,19 @@ namespace Dorveren.MobileX.MobileService.Views
 
         /// <summary>
         /// The visit as its tables now hold it (rebuilt, they renumber the visits; the selected
-        /// visit follows): what its agenda row offers, and its contacts.
+        /// visit follows).
         /// </summary>
         private static VisitModel Visit => VisitModel.GetVisitByAssignment(AppCore.SelectedVisit);
 
+        /// <summary>
+        /// After the visit or its activities changed: what its agenda row offers now, its contacts
+        /// and the actions its activities allow.
+        /// </summary>
         private void ShowVisit()
         {
             var visit = Visit;
             var model = _menu.ModelInstance;
-            if (visit == null || model == null)
+            if (visit == null || model == null || _activities.VisitAssignments == null)
             {
                 return;
             }
@@ -157,6 +161,10 @@ namespace Dorveren.MobileX.MobileService.Views
             _rowActions.BindingContext = new VisitListItemViewModel(VisitListItemViewModel.GetVisitListItemModel(visit.Id, DateTime.Today));
             _contacts.ItemsSource = new[] { model.SoldToContact, model.ShipToContact, model.SerializedItemContact, model.TechnicalContact, model.InUseByContact, model.OperatorContact }
                 .Where(c => c != null).ToList();
+            foreach (var action in _offered)
+            {
+                action.Key.IsVisible = action.Value();
+            }
         }
 
         /// <summary>
@@ -180,14 +188,6 @@ namespace Dorveren.MobileX.MobileService.Views
             button.IsVisible = false;
             _offered[button] = offered;
             return button;
-        }
-
-        private void OfferActivityActions()
-        {
-            foreach (var action in _offered)
-            {
-                action.Key.IsVisible = _activities.VisitAssignments != null && action.Value();
-            }
         }
 
         private void SetStatus(VisitAssignmentItemViewModel row, Assignment.Status status, string rejectReasonCode = null)
