@@ -8,7 +8,8 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// The agenda as a list (VisitListViewModel in list mode) under its header: the visits by
-    /// day, each with its time, customer, order, status and address.
+    /// day, each with its time, customer, order, status and address; a visit's row opens it. A
+    /// new service order is made here where it is allowed.
     /// </summary>
     public class AgendaPage : ContentPage
     {
@@ -39,7 +40,11 @@ namespace Dorveren.MobileX.MobileService.Views
                 })
             };
             list.SetBinding(ListView.ItemsSourceProperty, nameof(VisitListViewModel.VisitsByDate));
-            list.ItemTapped += (sender, e) => _viewModel.SelectionChanged((VisitListItemViewModel)e.Item);
+            list.ItemTapped += (sender, e) =>
+            {
+                _viewModel.SelectionChanged((VisitListItemViewModel)e.Item);
+                Navigation.PushAsync(new VisitPage(_viewModel, (VisitListItemViewModel)e.Item));
+            };
             // The agenda's header (AgendaHeaderViewModel) names the day the agenda starts from.
             var header = new Label { BindingContext = new AgendaHeaderViewModel { CurrentPeriodChangeInfo = new PeriodChangeInfo { PeriodType = "Day", CurrentDate = DateTime.Today } } };
             header.SetBinding(Label.TextProperty, new MultiBinding
@@ -48,6 +53,9 @@ namespace Dorveren.MobileX.MobileService.Views
                 StringFormat = "{0}{1}"
             });
             Content = new StackLayout { Children = { header, list } };
+            var newOrder = new ToolbarItem(Text("NewServiceOrder"), null, () => Navigation.PushAsync(new NewOrderPage())) { BindingContext = _viewModel };
+            newOrder.SetBinding(MenuItem.IsEnabledProperty, nameof(VisitListViewModel.IsNewServiceOrderAllowed));
+            ToolbarItems.Add(newOrder);
         }
 
         protected override void OnAppearing()
