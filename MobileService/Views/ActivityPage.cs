@@ -1,3 +1,7 @@
+using System.Linq;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.Common.ViewModels;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
@@ -7,7 +11,9 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// An activity (ActivityPageViewModel), opened from a row of the visit's activity list with
-    /// that row's assignment.
+    /// that row's assignment: its header (ActivityHeaderViewModel), its details, contacts,
+    /// contract and warranty and engineers (ActivityMenuViewModel), its notes (read only), and
+    /// the entries to its work and its documents.
     /// </summary>
     public class ActivityPage : ContentPage
     {
@@ -15,9 +21,69 @@ namespace Dorveren.MobileX.MobileService.Views
         {
             var viewModel = new ActivityPageViewModel();
             viewModel.Initialize(assignment);
+            var header = new ActivityHeaderViewModel();
+            header.Initialize(assignment);
+            var menu = new ActivityMenuViewModel();
+            menu.Initialize(assignment);
             Title = Text("Activity");
             BindingContext = viewModel;
-            Content = new StackLayout { Children = { Value("Assignment.ActivityDescription") } };
+
+            var notes = Rows<NoteViewModel>(".", note => { }, "Note.Subject", "Note.Text", "Note.CreatedByName");
+            notes.BindingContext = ActivityNoteModel.GetNotes(CommonAppCore.DataConnection, assignment.ServiceOrderCode, assignment.ActivityLineNumber)
+                .Select(note => new NoteViewModel { Note = note }).ToList();
+
+            Content = new ScrollView
+            {
+                Content = new StackLayout
+                {
+                    Children =
+                    {
+                        new StackLayout
+                        {
+                            BindingContext = header,
+                            Children =
+                            {
+                                Value("ActivityMaterialCostModel.ActivityDescription"),
+                                Value("ActivityMaterialCostModel.ActivityText"),
+                                Value("ActivityMaterialCostModel.AssignmentText")
+                            }
+                        },
+                        new StackLayout
+                        {
+                            BindingContext = menu,
+                            Children =
+                            {
+                                Value(nameof(ActivityMenuViewModel.ActivityDisplayText)),
+                                Value(nameof(ActivityMenuViewModel.ServiceTypeDisplayText)),
+                                Value(nameof(ActivityMenuViewModel.CoverageTypeDisplayText)),
+                                Value(nameof(ActivityMenuViewModel.AssignmentPlannedStartFormattedLongDisplayDate)),
+                                Value(nameof(ActivityMenuViewModel.AssignmentDurationDisplayValue)),
+                                Value(nameof(ActivityMenuViewModel.ItemDisplayText)),
+                                Value("ModelInstance.SerialNumber"),
+                                Button("ItemDetails", () => Navigation.PushAsync(new ItemDetailPage(menu.ModelInstance.Item, assignment.ServiceOrderCode)))
+                                    .VisibleWhen(nameof(ActivityMenuViewModel.IsItemHyperlinkActive)),
+                                Button("SerialNumberDetails", () => Navigation.PushAsync(new SerializedItemDetailPage(menu.ModelInstance.Item, menu.ModelInstance.SerialNumber, assignment.ServiceOrderCode)))
+                                    .VisibleWhen(nameof(ActivityMenuViewModel.IsSerialNumberHyperlinkActive)),
+                                Value("ModelInstance.SoldToContactTitleAndFullName"),
+                                Value("ModelInstance.ShipToContactTitleAndFullName"),
+                                Value("ModelInstance.TechnicalContactTitleAndFullName"),
+                                Value(nameof(ActivityMenuViewModel.ContractDisplayText)),
+                                Value(nameof(ActivityMenuViewModel.WarrantyDisplayText)),
+                                Value(nameof(ActivityMenuViewModel.VisitEngineerNames))
+                            }
+                        },
+                        notes,
+                        Button("Diagnosis", () => Navigation.PushAsync(new ActivityDiagnosisPage(assignment))),
+                        Button("Hours", () => Navigation.PushAsync(new ActivityTasksPage(assignment))),
+                        Button("Inspections", () => Navigation.PushAsync(new ActivityInspectionsPage(viewModel))),
+                        Button("MaterialCosts", () => Navigation.PushAsync(new ActivityMaterialCostsPage(assignment))),
+                        Button("OtherCosts", () => Navigation.PushAsync(new ActivityOtherCostsPage(assignment))),
+                        Button("TravelTime", () => Navigation.PushAsync(new ActivityTravelTimesPage(assignment))),
+                        Value(nameof(ActivityPageViewModel.DocumentCountDisplayText), Text("Documents") + " {0}"),
+                        Button("Documents", () => Navigation.PushAsync(new DocumentsPage(viewModel.DocumentViewModel)))
+                    }
+                }
+            };
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Linq;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Controls;
@@ -64,5 +66,99 @@ namespace Dorveren.MobileX.MobileService.Views
         }
 
         public static void OnMainThread(Action action) => Device.BeginInvokeOnMainThread(action);
+
+        /// <summary>
+        /// A picker of the list at itemsPath (of a paged list, its first page), each choice shown
+        /// by display; choosing hands the chosen item on.
+        /// </summary>
+        public static Picker Choice<T>(string titleKey, string itemsPath, Action<T> chosen, string display = nameof(CodeDescriptionEntity.DisplayText))
+        {
+            var picker = new Picker { Title = Text(titleKey), ItemDisplayBinding = new Binding(display) };
+            picker.SetBinding(Picker.ItemsSourceProperty, itemsPath, converter: new PagedItems());
+            picker.SelectedIndexChanged += (sender, e) =>
+            {
+                if (picker.SelectedItem is T item)
+                {
+                    chosen(item);
+                }
+            };
+            return picker;
+        }
+
+        /// <summary>The rows of the list at itemsPath, each showing the values at paths; a tap hands its item on.</summary>
+        public static ListView Rows<T>(string itemsPath, Action<T> tapped, params string[] paths)
+        {
+            var list = new ListView
+            {
+                ItemTemplate = new DataTemplate(() =>
+                {
+                    var row = new StackLayout();
+                    foreach (var path in paths)
+                    {
+                        row.Children.Add(Value(path));
+                    }
+
+                    return new ViewCell { View = row };
+                })
+            };
+            list.SetBinding(ListView.ItemsSourceProperty, itemsPath);
+            list.ItemTapped += (sender, e) => tapped((T)e.Item);
+            return list;
+        }
+
+        /// <summary>Offers the choices that hold in an action sheet and runs the one chosen.</summary>
+        public static async void Menu(Page page, string title, params (string Key, bool Offered, Action Run)[] choices)
+        {
+            var offered = choices.Where(c => c.Offered).ToList();
+            var answer = await page.DisplayActionSheet(title, Text("Cancel"), null, offered.Select(c => Text(c.Key)).ToArray());
+            offered.FirstOrDefault(c => Text(c.Key) == answer).Run?.Invoke();
+        }
+
+        /// <summary>
+        /// A button that asks for a scanned barcode (typed here) and tries it as the view model
+        /// does; a barcode it does not find is told.
+        /// </summary>
+        public static Button Scan(string key, Action<string, Action<string, bool>> trySet) => Button(key, async () =>
+        {
+            var page = Application.Current.MainPage;
+            var barcode = await page.DisplayPromptAsync(Text(key), Text("Barcode"), Text("OK"), Text("Cancel"));
+            trySet(barcode, (code, found) =>
+            {
+                if (!found)
+                {
+                    OnMainThread(() => page.DisplayAlert(Text(key), code + ": " + Text("NotFound"), Text("OK")));
+                }
+            });
+        });
+
+        /// <summary>After a save: the model's errors where it was refused, else back to the page before.</summary>
+        public static void Saved(Page page, WriteResult result, INotifyValidationErrorInfo model) => OnMainThread(() =>
+        {
+            if (result.IsSuccessful)
+            {
+                page.Navigation.PopAsync();
+            }
+            else
+            {
+                ShowErrors(page, model);
+            }
+        });
+
+        /// <summary>Shows a paged list as its loaded items, loading its first page.</summary>
+        private sealed class PagedItems : IValueConverter
+        {
+            public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                if (!(value is IPagedList paged))
+                {
+                    return value;
+                }
+
+                paged.Reload();
+                return paged.Collection;
+            }
+
+            public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
+        }
     }
 }

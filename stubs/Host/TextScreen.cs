@@ -43,6 +43,7 @@ namespace Dorveren.MobileX.Host
         private List<Page> _shown = new List<Page>();
         private Application _app;
         private string _printed;
+        private string _promptAnswer;
         private string _waitFor;
         private DateTime _waitUntil;
         private bool _quit;
@@ -70,6 +71,7 @@ namespace Dorveren.MobileX.Host
             HeadlessForms.Init(_loop, () => _quit = true, Note);
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, alert) => _dialogs.Add(alert));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, sheet) => _dialogs.Add(sheet));
+            MessagingCenter.Subscribe<Page, PromptArguments>(this, Page.PromptSignalName, (page, prompt) => _dialogs.Add(prompt));
             DependencyService.RegisterSingleton<INotification>(new Notifications(this));
             try
             {
@@ -101,6 +103,7 @@ namespace Dorveren.MobileX.Host
             {
                 MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
                 MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
+                MessagingCenter.Unsubscribe<Page, PromptArguments>(this, Page.PromptSignalName);
                 SynchronizationContext.SetSynchronizationContext(previousContext);
             }
         }
@@ -277,6 +280,15 @@ namespace Dorveren.MobileX.Host
 
                 Add(text, "(" + alert.Cancel + ")", null, () => CloseDialog(() => alert.SetResult(false)));
             }
+            else if (dialog is PromptArguments prompt)
+            {
+                // A prompt asks for a typed answer: also a scanned barcode or a chosen file's path.
+                text.Append("-- ").Append(prompt.Title).AppendLine(" --").AppendLine(prompt.Message);
+                _promptAnswer = _promptAnswer ?? prompt.InitialValue;
+                Add(text, "[" + Prefix(prompt.Placeholder) + _promptAnswer + "]", null).Type = value => _promptAnswer = value;
+                Add(text, "(" + prompt.Accept + ")", null, () => CloseDialog(() => prompt.SetResult(_promptAnswer)));
+                Add(text, "(" + prompt.Cancel + ")", null, () => CloseDialog(() => prompt.SetResult(null)));
+            }
             else if (dialog is ActionSheetArguments sheet)
             {
                 text.Append("-- ").Append(sheet.Title).AppendLine(" --");
@@ -292,6 +304,7 @@ namespace Dorveren.MobileX.Host
         {
             _dialogs.RemoveAt(0);
             answer();
+            _promptAnswer = null;
         }
 
         private Item Add(StringBuilder text, string line, VisualElement element, Action tap = null)
@@ -644,6 +657,7 @@ namespace Dorveren.MobileX.Host
                 {
                     (dialog as AlertArguments)?.SetResult(false);
                     (dialog as ActionSheetArguments)?.SetResult((dialog as ActionSheetArguments).Cancel);
+                    (dialog as PromptArguments)?.SetResult(null);
                 });
             }
             else if (flyout?.IsPresented == true)

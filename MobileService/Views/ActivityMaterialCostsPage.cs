@@ -1,0 +1,208 @@
+using System;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Localization;
+using Dorveren.MobileX.MobileService.Core;
+using Dorveren.MobileX.MobileService.Core.Entities;
+using Dorveren.MobileX.MobileService.Core.Models;
+using Dorveren.MobileX.MobileService.Core.ViewModels;
+using Xamarin.Forms;
+using static Dorveren.MobileX.MobileService.Views.ViewParts;
+
+namespace Dorveren.MobileX.MobileService.Views
+{
+    /// <summary>
+    /// The material costs of an activity (ActivityMaterialCostHeaderViewModel,
+    /// ActivityMaterialCostViewModel, rows ActivityMaterialCostItemViewModel) by source group: a
+    /// row is edited, gets its quantity, is confirmed (picked, returned, scrapped or ordered),
+    /// undone or deleted; New adds one, Submit sends the confirmed ones.
+    /// </summary>
+    public class ActivityMaterialCostsPage : ContentPage
+    {
+        private readonly ActivityMaterialCostViewModel _viewModel = new ActivityMaterialCostViewModel();
+
+        public ActivityMaterialCostsPage(AssignmentModel assignment)
+        {
+            var header = new ActivityMaterialCostHeaderViewModel();
+            header.Initialize(assignment, _viewModel);
+            _viewModel.Initialize(assignment);
+            Title = Text("MaterialCosts");
+            BindingContext = _viewModel;
+
+            var list = Rows<ActivityMaterialCostItemViewModel>(nameof(ActivityMaterialCostViewModel.ActivityMaterialCostGroups), row => Menu(this, row.ItemDisplayText,
+                    ("Edit", row.IsEnabled, () => Navigation.PushAsync(new ActivityNewMaterialCostPage(assignment, row))),
+                    ("Quantity", row.IsQuantityEnabled && row.IsUsedQuantityValueVisible, async () =>
+                    {
+                        var quantity = await DisplayPromptAsync(Text("Quantity"), row.ItemDisplayText, Text("OK"), Text("Cancel"), initialValue: row.UsedQuantityValue?.ToString());
+                        if (double.TryParse(quantity, out var changed))
+                        {
+                            row.QuantityChanged(changed, (result, item) => Changed(result, row.ModelInstance));
+                        }
+                    }),
+                    (row.ConfirmButtonText, row.IsConfirmAndUndoVisible && row.IsConfirmButtonEnabled,
+                        () => row.ConfirmPick((result, item) => Changed(result, row.ModelInstance), row.ModelInstance.SourceGroup == MaterialCostSourceGroup.Returned)),
+                    (row.ConfirmButtonText, row.IsOrderVisible && !row.IsChecked, () => row.ConfirmOrder((result, item) => Changed(result, row.ModelInstance))),
+                    ("Undo", row.IsOrderVisible && row.IsOrderUndoButtonEnabled, () => row.ConfirmOrder((result, item) => Changed(result, row.ModelInstance))),
+                    ("Undo", row.IsUndoApplicable, () => _viewModel.Undo(row.ModelInstance, result => _viewModel.Refresh())),
+                    ("Delete", true, () => _viewModel.Delete(row.ModelInstance, result => _viewModel.Refresh()))),
+                nameof(ActivityMaterialCostItemViewModel.ItemDisplayText), nameof(ActivityMaterialCostItemViewModel.SourceText),
+                nameof(ActivityMaterialCostItemViewModel.WarehouseOrDeliveryTypeDisplayText), nameof(ActivityMaterialCostItemViewModel.TotalQuantityValueDisplayText),
+                "ModelInstance.SerialNumberCode");
+            list.IsGroupingEnabled = true;
+            list.GroupDisplayBinding = new Binding(nameof(ActivityMaterialCostItemViewModel.SourceGroupText));
+            Content = new StackLayout
+            {
+                Children =
+                {
+                    new StackLayout { BindingContext = header, Children = { Value("ActivityMaterialCostModel.ActivityDescription") } },
+                    list
+                }
+            };
+            ToolbarItems.Add(new ToolbarItem(Text("New"), null, () =>
+            {
+                if (_viewModel.IsNewMaterialCostAllowed)
+                {
+                    Navigation.PushAsync(new ActivityNewMaterialCostPage(assignment, null));
+                }
+            }));
+            ToolbarItems.Add(new ToolbarItem(Text("Submit"), null, header.SubmitMaterialCosts));
+        }
+
+        /// <summary>A refused change shows why; the list then shows what is stored.</summary>
+        private void Changed(WriteResult result, INotifyValidationErrorInfo line)
+        {
+            if (!result.IsSuccessful)
+            {
+                ShowErrors(this, line);
+            }
+
+            _viewModel.Refresh();
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            _viewModel.Refresh();
+        }
+    }
+
+    /// <summary>
+    /// A new or an existing material cost line (ActivityNewMaterialCostHeaderViewModel with
+    /// ActivityNewMaterialCostViewModel): the source group and source, the item and serial number,
+    /// the warehouse or delivery, the quantity and, where it applies, the parent item
+    /// (ItemEntryViewModel).
+    /// </summary>
+    public class ActivityNewMaterialCostPage : ContentPage
+    {
+        public ActivityNewMaterialCostPage(AssignmentModel assignment, ActivityMaterialCostItemViewModel line)
+        {
+            var header = new ActivityNewMaterialCostHeaderViewModel();
+            header.Initialize(assignment, line != null);
+            var viewModel = new ActivityNewMaterialCostViewModel();
+            viewModel.Initialize(assignment);
+            if (line == null)
+            {
+                header.New();
+                viewModel.New(header.SelectedMaterialCostSourceGroup);
+            }
+            else
+            {
+                header.Edit(line);
+                viewModel.Edit(line.ModelInstance);
+            }
+
+            Title = Text("MaterialCost");
+            BindingContext = viewModel;
+            var order = assignment.ServiceOrderCode;
+            var parentItem = viewModel.ParentItemEntry;
+            var parent = ItemSerialEntry.Create(nameof(ItemEntryViewModel.ItemCode), nameof(ItemEntryViewModel.SerialNumberCode),
+                nameof(ItemEntryViewModel.IsItemEditable), nameof(ItemEntryViewModel.IsSerialNumberEditable),
+                item =>
+                {
+                    parentItem.ItemCode = item;
+                    parentItem.ItemSelected();
+                },
+                serial =>
+                {
+                    parentItem.SerialNumberCode = serial;
+                    parentItem.SerialSelected();
+                },
+                parentItem.SerialWithoutItemSelected, parentItem.TrySetItemBarcode, parentItem.TrySetSerializedItemBarcode,
+                () => NewSerial(parentItem.ItemCode, parentItem.AddSerialFields, parentItem.UseNewSerial),
+                () => Navigation.PushAsync(new ItemDetailPage(parentItem.ItemCode, order)),
+                () => Navigation.PushAsync(new SerializedItemDetailPage(parentItem.ItemCode, parentItem.SerialNumberCode, order)));
+            parent.BindingContext = parentItem;
+            var group = Choice<EnumListItem<MaterialCostSourceGroup>>("SourceGroup", nameof(ActivityNewMaterialCostHeaderViewModel.MaterialCostSourceGroups), chosen =>
+            {
+                header.SelectedMaterialCostSourceGroup = chosen.EnumKey;
+                viewModel.Refresh(chosen.EnumKey);
+            }, "Label.LabelText");
+            group.BindingContext = header;
+            group.IsVisible = line == null;
+            parent.SetBinding(IsVisibleProperty, new Binding(nameof(ActivityNewMaterialCostViewModel.AreParentDetailsVisible), source: viewModel));
+
+            Content = new ScrollView
+            {
+                Content = new StackLayout
+                {
+                    Children =
+                    {
+                        group,
+                        Value(nameof(ActivityNewMaterialCostViewModel.MaterialCostQuantitySourceGroupText)),
+                        Value("ModelInstance.SourceString"),
+                        Choice<EnumListItem<MaterialCostSource>>("Source", nameof(ActivityNewMaterialCostViewModel.MaterialCostSources), source =>
+                        {
+                            viewModel.ModelInstance.Source = source.EnumKey;
+                            viewModel.SourceChanged();
+                        }, "Label.LabelText").EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsSourceEnabled)),
+                        ItemSerialEntry.Create("ModelInstance.ItemCode", "ModelInstance.SerialNumberCode",
+                            nameof(ActivityNewMaterialCostViewModel.IsItemEnabled), nameof(ActivityNewMaterialCostViewModel.IsSerialNumberEnabled),
+                            item =>
+                            {
+                                viewModel.ModelInstance.ItemCode = item;
+                                viewModel.ItemChanged();
+                            },
+                            serial =>
+                            {
+                                viewModel.ModelInstance.SerialNumberCode = serial;
+                                viewModel.SerialChanged();
+                            },
+                            viewModel.OnSerialWithoutItemSelected, viewModel.TrySetItemBarcode, viewModel.TrySetSerializedItemBarcode,
+                            () => NewSerial(viewModel.ModelInstance.ItemCode, viewModel.GetAddSerialFields, viewModel.UseNewSerial),
+                            () => Navigation.PushAsync(new ItemDetailPage(viewModel.ModelInstance.ItemCode, order)),
+                            () => Navigation.PushAsync(new SerializedItemDetailPage(viewModel.ModelInstance.ItemCode, viewModel.ModelInstance.SerialNumberCode, order))),
+                        Value("ModelInstance.WarehouseCode").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsWarehouseListBoxVisible)),
+                        Choice<CodeDescriptionEntity>("Warehouse", nameof(ActivityNewMaterialCostViewModel.Warehouses), warehouse => viewModel.ModelInstance.WarehouseCode = warehouse.Code)
+                            .VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsWarehouseListBoxVisible)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsWarehouseEnabled)),
+                        Value(nameof(ActivityNewMaterialCostViewModel.WarehouseTextBoxText)).VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsWarehouseTextBoxVisible)),
+                        Choice<EnumListItem<DeliverTo>>("DeliverTo", nameof(ActivityNewMaterialCostViewModel.DeliverTos), deliverTo =>
+                        {
+                            viewModel.ModelInstance.DeliverOrderedMaterialTo = deliverTo.EnumKey;
+                            viewModel.DeliverToChanged();
+                        }, "Label.LabelText").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsDeliverToVisible)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsDeliverToEnabled)),
+                        Entry(Text("Quantity"), "ModelInstance.UsedQuantityValue").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsUsedQuantityVisible)),
+                        Entry(Text("Quantity"), "ModelInstance.ToBeDeliveredQuantityValue").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsToBeDeliveredQuantityVisible)),
+                        parent,
+                        Button("Save", () =>
+                        {
+                            if (viewModel.IsInEditMode)
+                            {
+                                viewModel.Update(result => Saved(this, result, viewModel.ModelInstance));
+                            }
+                            else
+                            {
+                                viewModel.Insert(result => Saved(this, result, viewModel.ModelInstance));
+                            }
+                        }).VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsSaveButtonVisible))
+                    }
+                }
+            };
+        }
+
+        /// <summary>A new serial number of the item, for the owner and address the line hands on.</summary>
+        private void NewSerial(string item, ItemEntryViewModel.GetAddSerialFieldsDelegate fields, Action<string> use)
+        {
+            fields(out var createTime, out var owner, out var address, out var allowOwner, out var allowAddress);
+            Navigation.PushAsync(new AddSerialNumberPage(item, createTime, owner, address, allowOwner, allowAddress, use));
+        }
+    }
+}

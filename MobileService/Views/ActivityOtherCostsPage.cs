@@ -1,0 +1,135 @@
+using System;
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.MobileService.Core.Entities;
+using Dorveren.MobileX.MobileService.Core.Models;
+using Dorveren.MobileX.MobileService.Core.ViewModels;
+using Xamarin.Forms;
+using static Dorveren.MobileX.MobileService.Views.ViewParts;
+
+namespace Dorveren.MobileX.MobileService.Views
+{
+    /// <summary>
+    /// The other costs of an activity (ActivityOtherCostViewModel, rows
+    /// ActivityOtherCostItemViewModel): a row gets its quantity or frequency, is confirmed (or
+    /// opened again) or deleted; New asks for the type of the new line (other, rental, tooling,
+    /// travel distance, call-out charge, as allowed), Submit sends the confirmed ones.
+    /// </summary>
+    public class ActivityOtherCostsPage : ContentPage
+    {
+        private readonly ActivityOtherCostViewModel _viewModel = new ActivityOtherCostViewModel();
+
+        public ActivityOtherCostsPage(AssignmentModel assignment)
+        {
+            _viewModel.Initialize(assignment);
+            Title = Text("OtherCosts");
+            BindingContext = _viewModel;
+            Content = Rows<ActivityOtherCostItemViewModel>(nameof(ActivityOtherCostViewModel.ActivityOtherCostItems), row => Menu(this, row.Description,
+                    ("Quantity", row.IsEnabled && row.IsActualQuantityVisible, () => Ask("Quantity", row.ActualQuantityValue, value => row.QuantityChanged(value, (result, item) => Changed(result, row.ModelInstance)))),
+                    ("Frequency", row.IsEnabled && row.IsActualFrequencyVisible, () => Ask("Frequency", row.ActualFrequency, value => row.FrequencyChanged(value, (result, item) => Changed(result, row.ModelInstance)))),
+                    ("Confirm", row.IsCompleteEnabled, () => row.Confirm((result, item) => Changed(result, row.ModelInstance))),
+                    ("Continue", row.IsContinueEnabled, () => row.Confirm((result, item) => Changed(result, row.ModelInstance))),
+                    ("Delete", true, () => _viewModel.Delete(row.ModelInstance, result => _viewModel.Refresh()))),
+                nameof(ActivityOtherCostItemViewModel.OtherCostTypeTranslated), nameof(ActivityOtherCostItemViewModel.Description),
+                nameof(ActivityOtherCostItemViewModel.ActualQuantityValue), nameof(ActivityOtherCostItemViewModel.ActualFrequency),
+                nameof(ActivityOtherCostItemViewModel.TranslatedStatus));
+            ToolbarItems.Add(new ToolbarItem(Text("New"), null, () => Menu(this, Text("CostType"),
+                ("Other", _viewModel.IsNewOtherCostOtherAllowed, () => New(assignment, new ActivityNewOtherCostOtherViewModel())),
+                ("Rental", _viewModel.IsNewOtherCostOtherAllowed, () => New(assignment, new ActivityNewOtherCostRentalViewModel())),
+                ("Tooling", _viewModel.IsNewOtherCostOtherAllowed, () => New(assignment, new ActivityNewOtherCostToolingViewModel())),
+                ("TravelDistance", _viewModel.IsNewTravelDistanceAllowed, () => New(assignment, new ActivityNewOtherCostTravelViewModel(), OtherCost.TravelType.Mileage)),
+                ("TravelCalloutCharge", _viewModel.IsNewCalloutChargeAllowed, () => New(assignment, new ActivityNewOtherCostTravelViewModel(), OtherCost.TravelType.CoutCharge)))));
+            ToolbarItems.Add(new ToolbarItem(Text("Submit"), null, _viewModel.SubmitOtherCosts));
+        }
+
+        private void New(AssignmentModel assignment, ActivityNewOtherCostViewModel viewModel, OtherCost.TravelType travelType = OtherCost.TravelType.NotApp)
+        {
+            if (_viewModel.IsNewOtherCostAllowed)
+            {
+                Navigation.PushAsync(new ActivityNewOtherCostPage(assignment, viewModel, travelType));
+            }
+        }
+
+        private async void Ask(string key, double? current, Action<double?> changed)
+        {
+            var value = await DisplayPromptAsync(Text(key), null, Text("OK"), Text("Cancel"), initialValue: current?.ToString());
+            if (double.TryParse(value, out var number))
+            {
+                changed(number);
+            }
+        }
+
+        /// <summary>A refused change shows why; the list then shows what is stored.</summary>
+        private void Changed(WriteResult result, INotifyValidationErrorInfo line)
+        {
+            if (!result.IsSuccessful)
+            {
+                ShowErrors(this, line);
+            }
+
+            _viewModel.Refresh();
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            _viewModel.Refresh();
+        }
+    }
+
+    /// <summary>
+    /// A new other cost line of one type: other or rental (ActivityNewOtherCostOtherViewModel,
+    /// ActivityNewOtherCostRentalViewModel: item, quantity, unit, unit cost), tooling
+    /// (ActivityNewOtherCostToolingViewModel: tool, serial number, quantity, unit, frequency) or
+    /// travel (ActivityNewOtherCostTravelViewModel: distance and unit, or the call-out frequency).
+    /// </summary>
+    public class ActivityNewOtherCostPage : ContentPage
+    {
+        public ActivityNewOtherCostPage(AssignmentModel assignment, ActivityNewOtherCostViewModel viewModel, OtherCost.TravelType travelType)
+        {
+            var fields = new StackLayout { Children = { Entry(Text("Description"), "ModelInstance.Description").EnabledWhen(nameof(ActivityNewOtherCostViewModel.IsChangingAllowed)) } };
+            if (viewModel is ActivityNewOtherCostOtherViewModel other)
+            {
+                other.Initialize(assignment);
+                fields.Children.Add(Value("ModelInstance.ItemCode"));
+                fields.Children.Add(Choice<CodeDescriptionEntity>("Item", nameof(ActivityNewOtherCostOtherViewModel.PagedItems), item =>
+                {
+                    other.ModelInstance.ItemCode = item.Code;
+                    other.ItemChanged();
+                }));
+                fields.Children.Add(Entry(Text("Quantity"), "ModelInstance.ActualQuantityValue"));
+                fields.Children.Add(Value(nameof(ActivityNewOtherCostOtherViewModel.UnitCode)));
+                fields.Children.Add(Choice<CodeDescriptionEntity>("Unit", nameof(ActivityNewOtherCostViewModel.Units), unit => other.UnitCode = unit.Code));
+                fields.Children.Add(Entry(Text("UnitCost"), "ModelInstance.UnitCostPriceValue").VisibleWhen(nameof(ActivityNewOtherCostOtherViewModel.IsUnitCostEditable)));
+            }
+            else if (viewModel is ActivityNewOtherCostToolingViewModel tooling)
+            {
+                tooling.Initialize(assignment);
+                fields.Children.Add(Value("ModelInstance.ItemCode"));
+                fields.Children.Add(Choice<CodeDescriptionEntity>("Tool", nameof(ActivityNewOtherCostToolingViewModel.ToolItems), tool =>
+                {
+                    tooling.ModelInstance.ItemCode = tool.Code;
+                    tooling.ItemChanged();
+                }));
+                fields.Children.Add(Choice<CodeDescriptionEntity>("SerialNumber", nameof(ActivityNewOtherCostViewModel.SerializedItems), serial => tooling.ModelInstance.SerialNumberCode = serial.Code));
+                fields.Children.Add(Entry(Text("Quantity"), "ModelInstance.ActualQuantityValue"));
+                fields.Children.Add(Value("ModelInstance.ActualQuantityUnitCode"));
+                fields.Children.Add(Choice<CodeDescriptionEntity>("Unit", nameof(ActivityNewOtherCostViewModel.Units), unit => tooling.ModelInstance.ActualQuantityUnitCode = unit.Code));
+                fields.Children.Add(Entry(Text("Frequency"), nameof(ActivityNewOtherCostToolingViewModel.ActualFrequency)));
+            }
+            else if (viewModel is ActivityNewOtherCostTravelViewModel travel)
+            {
+                travel.Initialize(assignment, travelType);
+                fields.Children.Add(Entry(Text("Distance"), nameof(ActivityNewOtherCostTravelViewModel.ActualQuantityValue)).VisibleWhen(nameof(ActivityNewOtherCostTravelViewModel.IsQuantityApplicable)));
+                fields.Children.Add(Value(nameof(ActivityNewOtherCostTravelViewModel.ActualQuantityUnitCode)));
+                fields.Children.Add(Choice<CodeDescriptionEntity>("Unit", nameof(ActivityNewOtherCostViewModel.Units), unit => travel.ActualQuantityUnitCode = unit.Code)
+                    .VisibleWhen(nameof(ActivityNewOtherCostTravelViewModel.IsQuantityUnitCodeApplicable)));
+                fields.Children.Add(Entry(Text("Frequency"), nameof(ActivityNewOtherCostTravelViewModel.ActualFrequency)));
+            }
+
+            Title = Text("OtherCost");
+            BindingContext = viewModel;
+            fields.Children.Add(Button("Save", () => viewModel.Insert(result => Saved(this, result, viewModel.ModelInstance))).EnabledWhen(nameof(ActivityNewOtherCostViewModel.IsChangingAllowed)));
+            Content = new ScrollView { Content = fields };
+        }
+    }
+}
