@@ -210,7 +210,8 @@ namespace LnServer
                         ?? throw new BdeError("Document " + (string)model?.Element("Filename") + " does not exist");
                     var copy = Guid.NewGuid().ToString("N") + ".tmp";
                     File.Copy(Path.Combine(Files, (string)document.Element("File")), Path.Combine(Files, copy));
-                    return Show(method, new XElement(bde, DocumentObject(model), document.Element("uniqueIdent").Element("filename"), new XElement("Tempfile", copy)));
+                    return Show(method, new XElement(bde, DocumentObject(model), document.Element("uniqueIdent").Element("filename"), new XElement("Tempfile", copy),
+                        new XElement("LastModificationDate", (string)document.Element("uniqueIdent").Element("modificationdate"))));
                 case "Create":
                 case "Change":
                 case "Delete":

@@ -264,6 +264,10 @@ namespace DorverenMobileX.Tests
             }
             Idle();
             Assert.Equal("pressure 2.1 bar", System.IO.File.ReadAllText(local));
+            // The downloaded copy counts as the document's local copy again.
+            documents.Refresh();
+            Idle();
+            Assert.True(documents.Documents.Single(d => d.Document.FileId == document.Document.FileId).IsDocumentLocallyAvailable());
         }
     }
 }

@@ -683,10 +683,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public void QuantityChanged(double? quantity, Action<WriteResult, ActivityMaterialCostItemViewModel> callBack = null)
         {
-            // The callBack argument is not passed on to UpdateQuantity, so callers of this method
-            // are never called back.
             ModelInstance.UsedQuantityValue = quantity;
-            UpdateQuantity();
+            UpdateQuantity(callBack);
         }
 
         public void UpdateQuantity(Action<WriteResult, ActivityMaterialCostItemViewModel> callBack = null)
