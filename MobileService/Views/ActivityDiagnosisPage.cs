@@ -1,7 +1,4 @@
-using System.Linq;
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Lib;
-using Dorveren.MobileX.Common.ViewModels;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
@@ -22,10 +19,6 @@ namespace Dorveren.MobileX.MobileService.Views
             viewModel.Initialize(assignment);
             Title = Text("Diagnosis");
             BindingContext = viewModel;
-
-            var notes = Rows<NoteViewModel>(".", note => { }, "Note.Subject", "Note.Text", "Note.CreatedByName");
-            notes.BindingContext = ActivityNoteModel.GetNotes(CommonAppCore.DataConnection, assignment.ServiceOrderCode, assignment.ActivityLineNumber, true)
-                .Select(note => new NoteViewModel { Note = note }).ToList();
 
             Content = new ScrollView
             {
@@ -65,7 +58,7 @@ namespace Dorveren.MobileX.MobileService.Views
                             Navigation.PopAsync();
                         }).EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Value(nameof(ActivityDiagnosisViewModel.NumberOfNotes), Text("Notes") + " {0}"),
-                        notes
+                        ActivityPage.Notes(assignment, true)
                     }
                 }
             };

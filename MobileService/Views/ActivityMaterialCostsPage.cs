@@ -35,13 +35,13 @@ namespace Dorveren.MobileX.MobileService.Views
                         var quantity = await DisplayPromptAsync(Text("Quantity"), row.ItemDisplayText, Text("OK"), Text("Cancel"), initialValue: row.UsedQuantityValue?.ToString());
                         if (double.TryParse(quantity, out var changed))
                         {
-                            row.QuantityChanged(changed, (result, item) => Changed(result, row.ModelInstance));
+                            row.QuantityChanged(changed, (result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()));
                         }
                     }),
                     (row.ConfirmButtonText, row.IsConfirmAndUndoVisible && row.IsConfirmButtonEnabled,
-                        () => row.ConfirmPick((result, item) => Changed(result, row.ModelInstance), row.ModelInstance.SourceGroup == MaterialCostSourceGroup.Returned)),
-                    (row.ConfirmButtonText, row.IsOrderVisible && !row.IsChecked, () => row.ConfirmOrder((result, item) => Changed(result, row.ModelInstance))),
-                    ("Undo", row.IsOrderVisible && row.IsOrderUndoButtonEnabled, () => row.ConfirmOrder((result, item) => Changed(result, row.ModelInstance))),
+                        () => row.ConfirmPick((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()), row.ModelInstance.SourceGroup == MaterialCostSourceGroup.Returned)),
+                    (row.ConfirmButtonText, row.IsOrderVisible && !row.IsChecked, () => row.ConfirmOrder((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
+                    ("Undo", row.IsOrderVisible && row.IsOrderUndoButtonEnabled, () => row.ConfirmOrder((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
                     ("Undo", row.IsUndoApplicable, () => _viewModel.Undo(row.ModelInstance, result => _viewModel.Refresh())),
                     ("Delete", true, () => _viewModel.Delete(row.ModelInstance, result => _viewModel.Refresh()))),
                 nameof(ActivityMaterialCostItemViewModel.ItemDisplayText), nameof(ActivityMaterialCostItemViewModel.SourceText),
@@ -65,17 +65,6 @@ namespace Dorveren.MobileX.MobileService.Views
                 }
             }));
             ToolbarItems.Add(new ToolbarItem(Text("Submit"), null, header.SubmitMaterialCosts));
-        }
-
-        /// <summary>A refused change shows why; the list then shows what is stored.</summary>
-        private void Changed(WriteResult result, INotifyValidationErrorInfo line)
-        {
-            if (!result.IsSuccessful)
-            {
-                ShowErrors(this, line);
-            }
-
-            _viewModel.Refresh();
         }
 
         protected override void OnAppearing()

@@ -24,10 +24,10 @@ namespace Dorveren.MobileX.MobileService.Views
             Title = Text("OtherCosts");
             BindingContext = _viewModel;
             Content = Rows<ActivityOtherCostItemViewModel>(nameof(ActivityOtherCostViewModel.ActivityOtherCostItems), row => Menu(this, row.Description,
-                    ("Quantity", row.IsEnabled && row.IsActualQuantityVisible, () => Ask("Quantity", row.ActualQuantityValue, value => row.QuantityChanged(value, (result, item) => Changed(result, row.ModelInstance)))),
-                    ("Frequency", row.IsEnabled && row.IsActualFrequencyVisible, () => Ask("Frequency", row.ActualFrequency, value => row.FrequencyChanged(value, (result, item) => Changed(result, row.ModelInstance)))),
-                    ("Confirm", row.IsCompleteEnabled, () => row.Confirm((result, item) => Changed(result, row.ModelInstance))),
-                    ("Continue", row.IsContinueEnabled, () => row.Confirm((result, item) => Changed(result, row.ModelInstance))),
+                    ("Quantity", row.IsEnabled && row.IsActualQuantityVisible, () => Ask("Quantity", row.ActualQuantityValue, value => row.QuantityChanged(value, (result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh())))),
+                    ("Frequency", row.IsEnabled && row.IsActualFrequencyVisible, () => Ask("Frequency", row.ActualFrequency, value => row.FrequencyChanged(value, (result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh())))),
+                    ("Confirm", row.IsCompleteEnabled, () => row.Confirm((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
+                    ("Continue", row.IsContinueEnabled, () => row.Confirm((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
                     ("Delete", true, () => _viewModel.Delete(row.ModelInstance, result => _viewModel.Refresh()))),
                 nameof(ActivityOtherCostItemViewModel.OtherCostTypeTranslated), nameof(ActivityOtherCostItemViewModel.Description),
                 nameof(ActivityOtherCostItemViewModel.ActualQuantityValue), nameof(ActivityOtherCostItemViewModel.ActualFrequency),
@@ -58,17 +58,6 @@ namespace Dorveren.MobileX.MobileService.Views
             }
         }
 
-        /// <summary>A refused change shows why; the list then shows what is stored.</summary>
-        private void Changed(WriteResult result, INotifyValidationErrorInfo line)
-        {
-            if (!result.IsSuccessful)
-            {
-                ShowErrors(this, line);
-            }
-
-            _viewModel.Refresh();
-        }
-
         protected override void OnAppearing()
         {
             base.OnAppearing();
@@ -97,7 +86,7 @@ namespace Dorveren.MobileX.MobileService.Views
                     other.ItemChanged();
                 }));
                 fields.Children.Add(Entry(Text("Quantity"), "ModelInstance.ActualQuantityValue"));
-                fields.Children.Add(Value(nameof(ActivityNewOtherCostOtherViewModel.UnitCode)));
+                fields.Children.Add(Value("ModelInstance.ActualQuantityUnitCode"));
                 fields.Children.Add(Choice<CodeDescriptionEntity>("Unit", nameof(ActivityNewOtherCostViewModel.Units), unit => other.UnitCode = unit.Code));
                 fields.Children.Add(Entry(Text("UnitCost"), "ModelInstance.UnitCostPriceValue").VisibleWhen(nameof(ActivityNewOtherCostOtherViewModel.IsUnitCostEditable)));
             }
@@ -114,7 +103,7 @@ namespace Dorveren.MobileX.MobileService.Views
                 fields.Children.Add(Entry(Text("Quantity"), "ModelInstance.ActualQuantityValue"));
                 fields.Children.Add(Value("ModelInstance.ActualQuantityUnitCode"));
                 fields.Children.Add(Choice<CodeDescriptionEntity>("Unit", nameof(ActivityNewOtherCostViewModel.Units), unit => tooling.ModelInstance.ActualQuantityUnitCode = unit.Code));
-                fields.Children.Add(Entry(Text("Frequency"), nameof(ActivityNewOtherCostToolingViewModel.ActualFrequency)));
+                fields.Children.Add(Entry(Text("Frequency"), "ModelInstance.ActualFrequency"));
             }
             else if (viewModel is ActivityNewOtherCostTravelViewModel travel)
             {
@@ -123,7 +112,7 @@ namespace Dorveren.MobileX.MobileService.Views
                 fields.Children.Add(Value(nameof(ActivityNewOtherCostTravelViewModel.ActualQuantityUnitCode)));
                 fields.Children.Add(Choice<CodeDescriptionEntity>("Unit", nameof(ActivityNewOtherCostViewModel.Units), unit => travel.ActualQuantityUnitCode = unit.Code)
                     .VisibleWhen(nameof(ActivityNewOtherCostTravelViewModel.IsQuantityUnitCodeApplicable)));
-                fields.Children.Add(Entry(Text("Frequency"), nameof(ActivityNewOtherCostTravelViewModel.ActualFrequency)));
+                fields.Children.Add(Entry(Text("Frequency"), "ModelInstance.ActualFrequency"));
             }
 
             Title = Text("OtherCost");

@@ -28,10 +28,6 @@ namespace Dorveren.MobileX.MobileService.Views
             Title = Text("Activity");
             BindingContext = viewModel;
 
-            var notes = Rows<NoteViewModel>(".", note => { }, "Note.Subject", "Note.Text", "Note.CreatedByName");
-            notes.BindingContext = ActivityNoteModel.GetNotes(CommonAppCore.DataConnection, assignment.ServiceOrderCode, assignment.ActivityLineNumber)
-                .Select(note => new NoteViewModel { Note = note }).ToList();
-
             Content = new ScrollView
             {
                 Content = new StackLayout
@@ -72,7 +68,7 @@ namespace Dorveren.MobileX.MobileService.Views
                                 Value(nameof(ActivityMenuViewModel.VisitEngineerNames))
                             }
                         },
-                        notes,
+                        Notes(assignment),
                         Button("Diagnosis", () => Navigation.PushAsync(new ActivityDiagnosisPage(assignment))),
                         Button("Hours", () => Navigation.PushAsync(new ActivityTasksPage(assignment))),
                         Button("Inspections", () => Navigation.PushAsync(new ActivityInspectionsPage(viewModel))),
@@ -84,6 +80,15 @@ namespace Dorveren.MobileX.MobileService.Views
                     }
                 }
             };
+        }
+
+        /// <summary>The activity's notes, or its diagnosis notes, read only (NoteViewModel).</summary>
+        internal static ListView Notes(AssignmentModel assignment, bool isDiagnosisNote = false)
+        {
+            var notes = Rows<NoteViewModel>(".", note => { }, "Note.Subject", "Note.Text", "Note.CreatedByName");
+            notes.BindingContext = ActivityNoteModel.GetNotes(CommonAppCore.DataConnection, assignment.ServiceOrderCode, assignment.ActivityLineNumber, isDiagnosisNote)
+                .Select(note => new NoteViewModel { Note = note }).ToList();
+            return notes;
         }
     }
 }

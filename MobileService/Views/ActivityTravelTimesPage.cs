@@ -26,25 +26,14 @@ namespace Dorveren.MobileX.MobileService.Views
                         var duration = await DisplayPromptAsync(Text("Duration"), "h:mm", Text("OK"), Text("Cancel"), initialValue: row.TravelTimeDuration.ToString("h\\:mm"));
                         if (TimeSpan.TryParse(duration, out var changed))
                         {
-                            row.DurationChanged(changed, (result, item) => Changed(result, row.ModelInstance));
+                            row.DurationChanged(changed, (result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()));
                         }
                     }),
-                    ("Confirm", row.IsCompleteEnabled, () => row.Confirm((result, item) => Changed(result, row.ModelInstance))),
-                    ("Continue", row.IsContinueEnabled, () => row.Confirm((result, item) => Changed(result, row.ModelInstance))),
+                    ("Confirm", row.IsCompleteEnabled, () => row.Confirm((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
+                    ("Continue", row.IsContinueEnabled, () => row.Confirm((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
                     ("Delete", true, () => _viewModel.Delete(row.ModelInstance, result => _viewModel.Refresh()))),
                 nameof(ActivityTravelTimeItemViewModel.ServiceTaskDisplayText), nameof(ActivityTravelTimeItemViewModel.TravelStartTime),
                 nameof(ActivityTravelTimeItemViewModel.TravelTimeDuration), nameof(ActivityTravelTimeItemViewModel.TranslatedStatus));
-        }
-
-        /// <summary>A refused change shows why; the list then shows what is stored.</summary>
-        private void Changed(Dorveren.MobileX.Common.WriteResult result, Dorveren.MobileX.Common.INotifyValidationErrorInfo line)
-        {
-            if (!result.IsSuccessful)
-            {
-                ShowErrors(this, line);
-            }
-
-            _viewModel.Refresh();
         }
     }
 }

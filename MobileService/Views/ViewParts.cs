@@ -144,6 +144,17 @@ namespace Dorveren.MobileX.MobileService.Views
             }
         });
 
+        /// <summary>After a list row's change: why it was refused, if it was; then the list shows what is stored.</summary>
+        public static void Changed(Page page, WriteResult result, INotifyValidationErrorInfo line, Action refresh)
+        {
+            if (!result.IsSuccessful)
+            {
+                ShowErrors(page, line);
+            }
+
+            refresh();
+        }
+
         /// <summary>Shows a paged list as its loaded items, loading its first page.</summary>
         private sealed class PagedItems : IValueConverter
         {
