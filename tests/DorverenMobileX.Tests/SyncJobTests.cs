@@ -103,10 +103,9 @@ namespace DorverenMobileX.Tests
             Assert.Empty(CommonAppCore.DataConnection.Query<HoursAccounting>("SELECT * FROM HoursAccounting WHERE ServiceOrderCode = ? AND ServiceTaskCode = 'INSPECT'", "SO0000002"));
         }
 
-        [Fact]
-        public void MaterialUsedFromTheCarGetsItsLineNumberFromLn()
+        // A material line used from the car, its source and item chosen on the new material page.
+        private static ActivityNewMaterialCostViewModel NewMaterialFromCar(AssignmentModel assignment, string item)
         {
-            var assignment = OpenAssignment("SO0000002", 10);
             var header = new ActivityNewMaterialCostHeaderViewModel();
             header.Initialize(assignment, false);
             header.New();
@@ -115,8 +114,15 @@ namespace DorverenMobileX.Tests
             Done<object>(done => material.New(header.SelectedMaterialCostSourceGroup, () => done(null)));
             material.ModelInstance.Source = MaterialCostSource.FromCar;
             material.SourceChanged();
-            material.ModelInstance.ItemCode = "FILTER-20";
+            material.ModelInstance.ItemCode = item;
             material.ItemChanged();
+            return material;
+        }
+
+        [Fact]
+        public void MaterialUsedFromTheCarGetsItsLineNumberFromLn()
+        {
+            var material = NewMaterialFromCar(OpenAssignment("SO0000002", 10), "FILTER-20");
             material.ModelInstance.ToChangeQuantityValue = 2;
             var written = Done<WriteResult>(material.Insert);
             Assert.True(written.IsSuccessful, written.WriteState.ToString());
@@ -125,6 +131,29 @@ namespace DorverenMobileX.Tests
             var line = CommonAppCore.DataConnection.Query<MaterialCost>("SELECT * FROM MaterialCost WHERE ServiceOrderCode = ? AND ItemCode = 'FILTER-20'", "SO0000002").Single();
             Assert.InRange(line.MaterialCostLineNumber, 1, CommonAppCore.LOCAL_KEY_OFFSET - 1);
             Assert.Equal(2, line.ActualQuantityValue);
+        }
+
+        [Fact]
+        public void UsedQuantityConfirmedInTheMaterialListIsSubmittedToLn()
+        {
+            var assignment = OpenAssignment("SO0000002", 10);
+            var material = NewMaterialFromCar(assignment, "PUMP-100");
+            material.ModelInstance.UsedQuantityValue = 2;
+            Assert.True(Done<WriteResult>(material.Insert).IsSuccessful);
+
+            var costs = new ActivityMaterialCostViewModel();
+            var header = new ActivityMaterialCostHeaderViewModel();
+            header.Initialize(assignment, costs);
+            costs.Initialize(assignment);
+            Idle();
+            var row = costs.ActivityMaterialCostItems.Single(i => i.ModelInstance.ItemCode == "PUMP-100");
+            Assert.True(Done<WriteResult>(done => row.ConfirmPick((r, _) => done(r))).IsSuccessful);
+            header.SubmitMaterialCosts();
+            Idle();
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(AppCore.SyncService.StartManualUpSyncAsync).OverallSyncStatus);
+            var sent = LnOrder("SO0000002").Descendants("MaterialCost").Single(m => (string)m.Element("Item") == "PUMP-100");
+            Assert.Equal(2, (double)sent.Element("ActualQuantity").Element("Value"));
         }
 
         [Fact]

@@ -847,8 +847,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         JobResult<WriteResult> BeginConfirmPick(JobResult<WriteResult> jobResult)
         {
-            // Saved with the Pick action, unlike the plain quantity and order updates.
-            var result = MaterialCostModel.Update(CommonAppCore.DataConnection, ModelInstance, null, UpdateAction.Pick);
+            // Saved with the ForcedChange action, unlike the plain quantity and order updates: it
+            // moves the used quantity into the quantity to change that Submit sends.
+            var result = MaterialCostModel.Update(CommonAppCore.DataConnection, ModelInstance, null, UpdateAction.ForcedChange);
             if (result.WriteState == WriteState.ConflictHighLogical)
                 CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText,
                     type: ShowMessage.Type.Error));
