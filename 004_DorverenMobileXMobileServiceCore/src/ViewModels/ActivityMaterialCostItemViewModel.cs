@@ -683,10 +683,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public void QuantityChanged(double? quantity, Action<WriteResult, ActivityMaterialCostItemViewModel> callBack = null)
         {
-            // The callBack argument is not passed on to UpdateQuantity, so callers of this method
-            // are never called back.
             ModelInstance.UsedQuantityValue = quantity;
-            UpdateQuantity();
+            UpdateQuantity(callBack);
         }
 
         public void UpdateQuantity(Action<WriteResult, ActivityMaterialCostItemViewModel> callBack = null)
@@ -849,8 +847,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         JobResult<WriteResult> BeginConfirmPick(JobResult<WriteResult> jobResult)
         {
-            // Saved with the Pick action, unlike the plain quantity and order updates.
-            var result = MaterialCostModel.Update(CommonAppCore.DataConnection, ModelInstance, null, UpdateAction.Pick);
+            // Saved with the ForcedChange action, unlike the plain quantity and order updates: it
+            // moves the used quantity into the quantity to change that Submit sends.
+            var result = MaterialCostModel.Update(CommonAppCore.DataConnection, ModelInstance, null, UpdateAction.ForcedChange);
             if (result.WriteState == WriteState.ConflictHighLogical)
                 CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText,
                     type: ShowMessage.Type.Error));
