@@ -133,6 +133,18 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
+        public void TheDrawersInventoryEntryIsNamedAgainWhenItsVisibilityIs()
+        {
+            var drawer = new SideDrawerViewModel();
+            var raised = new List<string>();
+            drawer.PropertyChanged += (sender, e) => raised.Add(e.PropertyName);
+            drawer.Initialize();
+            Idle();
+            Assert.Contains(nameof(SideDrawerViewModel.IsInventoryVisible), raised);
+            Assert.Contains(nameof(SideDrawerViewModel.InventoryLabel), raised);
+        }
+
+        [Fact]
         public void BenchStockOrderedForTheCarIsOnOrderInLn()
         {
             var benchStock = new BenchStockListViewModel();

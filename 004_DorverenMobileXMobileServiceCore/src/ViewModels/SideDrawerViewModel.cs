@@ -347,6 +347,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             RaisePropertyChanged("IsPhysicalBreakdownVisible");
             RaisePropertyChanged("IsOrderedMaterialsVisible");
             RaisePropertyChanged("IsInventoryVisible");
+            RaisePropertyChanged("InventoryLabel");
 
         }
     }
