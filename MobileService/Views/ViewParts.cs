@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Linq;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Controls;
@@ -64,5 +66,163 @@ namespace Dorveren.MobileX.MobileService.Views
         }
 
         public static void OnMainThread(Action action) => Device.BeginInvokeOnMainThread(action);
+
+        // The parts of the module pages (the side drawer's modules).
+
+        /// <summary>
+        /// A picker of the choices at itemsPath (code/descriptions, option sets or week days; a
+        /// paged list is loaded when it comes) showing the one whose code is at codePath; the
+        /// user's choice sets that code, then chosen runs with the chosen item.
+        /// </summary>
+        public static Picker CodePicker(string captionKey, string itemsPath, string codePath, Action<object> chosen = null)
+        {
+            var picker = new Picker { Title = Text(captionKey), ItemDisplayBinding = new Binding(".", converter: new Choice(null, null)) };
+            picker.SetBinding(Picker.ItemsSourceProperty, itemsPath, converter: new Choice(null, null));
+            var choice = new Choice(picker, chosen);
+            picker.SetBinding(Picker.SelectedItemProperty, codePath, BindingMode.TwoWay, choice);
+            // Choices that come (or come again) after the code still show it.
+            picker.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == Picker.ItemsSourceProperty.PropertyName)
+                {
+                    if (picker.ItemsSource is System.Collections.Specialized.INotifyCollectionChanged choices)
+                    {
+                        choices.CollectionChanged += (x, y) => choice.Show();
+                    }
+
+                    choice.Show();
+                }
+            };
+            return picker;
+        }
+
+        /// <summary>
+        /// A list of the items at itemsPath (grouped when groupPath names the group's header), each
+        /// row showing the values at rowPaths; a tapped row's item goes to tapped.
+        /// </summary>
+        public static ListView List(string itemsPath, string groupPath, Action<object> tapped, params string[] rowPaths)
+        {
+            var list = new ListView
+            {
+                IsGroupingEnabled = groupPath != null,
+                GroupDisplayBinding = groupPath == null ? null : new Binding(groupPath),
+                ItemTemplate = new DataTemplate(() =>
+                {
+                    var row = new StackLayout();
+                    foreach (var path in rowPaths)
+                    {
+                        row.Children.Add(Value(path));
+                    }
+
+                    return new ViewCell { View = row };
+                })
+            };
+            list.SetBinding(ListView.ItemsSourceProperty, itemsPath);
+            list.ItemTapped += (sender, e) => tapped(e.Item);
+            return list;
+        }
+
+        /// <summary>A labelled value: the caption's text, then the value at path.</summary>
+        public static Label Field(string captionKey, string path) => Value(path, Text(captionKey) + ": {0}");
+
+        /// <summary>A search bar on the text at path; each search runs searched.</summary>
+        public static SearchBar Search(string path, Action searched)
+        {
+            var search = new SearchBar { Placeholder = Text("Search") };
+            search.SetBinding(SearchBar.TextProperty, path);
+            search.SearchButtonPressed += (sender, e) => searched();
+            return search;
+        }
+
+        /// <summary>An action sheet of the actions offered (by label key; a null key is not offered); the chosen one runs.</summary>
+        public static async void Menu(Page page, string title, params (string Key, Action Run)[] actions)
+        {
+            actions = actions.Where(x => x.Key != null).ToArray();
+            var answer = await page.DisplayActionSheet(title, Text("Cancel"), null, actions.Select(x => Text(x.Key)).ToArray());
+            actions.FirstOrDefault(x => Text(x.Key) == answer).Run?.Invoke();
+        }
+
+        /// <summary>After a write or delete: done runs when it succeeded, else what refused it is shown (the model's errors, else the result's message or state).</summary>
+        public static void Done(object sender, CommitResult result, INotifyValidationErrorInfo model, Action done)
+        {
+            if (result.IsSuccessful)
+            {
+                done?.Invoke();
+            }
+            else if (model?.HasErrors == true)
+            {
+                ShowErrors(sender, model);
+            }
+            else
+            {
+                CommonAppCore.EventBus.Publish(new ShowMessage(sender, result.ValidationResult?.Message
+                    ?? ((result as WriteResult)?.WriteState.ToString() ?? ((DeleteResult)result).DeleteState.ToString())));
+            }
+        }
+
+        /// <summary>Writes a new (insert) or existing (update) record; the page closes once it is written, else what refused it is shown.</summary>
+        public static void Save(Page page, bool existing, Action<Action<WriteResult>> insert, Action<Action<WriteResult>> update, Func<INotifyValidationErrorInfo> model)
+            => (existing ? update : insert)(result => Done(page, result, model(), () => page.Navigation.PopAsync()));
+
+        /// <summary>
+        /// A choice's code and text (a code/description, an option set item or a week day), for a
+        /// picker: its items (a paged list's collection, loaded), their texts and the chosen code.
+        /// </summary>
+        private sealed class Choice : IValueConverter
+        {
+            private readonly Picker _picker;
+            private readonly Action<object> _chosen;
+            private string _code;
+
+            public Choice(Picker picker, Action<object> chosen)
+            {
+                _picker = picker;
+                _chosen = chosen;
+            }
+
+            private static string Code(object item) => item is OptionSetItem option ? option.Key
+                : item is DateDescription day ? day.LocalDateDescription : (item as CodeDescriptionEntityBase)?.Code;
+
+            public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                if (value is IPagedList paged)
+                {
+                    if (((System.Collections.ICollection)paged.Collection).Count == 0)
+                    {
+                        paged.Reload();
+                    }
+
+                    return paged.Collection;
+                }
+
+                if (_picker == null)
+                {
+                    return value is OptionSetItem option ? option.ItemText : value is DateDescription day ? day.LocalDateDescription
+                        : value is CodeDescriptionEntityBase entity ? entity.DisplayText : value;
+                }
+
+                _code = value as string;
+                return _picker.ItemsSource?.Cast<object>().FirstOrDefault(x => Code(x) == _code);
+            }
+
+            public void Show() => _picker.SelectedItem = Convert(_code, null, null, null);
+
+            public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                var code = Code(value);
+                if (value == null || code == _code)
+                {
+                    return Binding.DoNothing;
+                }
+
+                _code = code;
+                if (_chosen != null)
+                {
+                    OnMainThread(() => _chosen(value));
+                }
+
+                return code;
+            }
+        }
     }
 }

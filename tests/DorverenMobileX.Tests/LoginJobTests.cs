@@ -46,18 +46,31 @@ namespace DorverenMobileX.Tests
             {
                 host.StandardInput.Write(commands);
                 host.StandardInput.Flush();
-                // The drawer's menu item follows the agenda's rows: its number is read off the screen.
+                // The drawer's menu item follows the agenda's rows, and its SignOut the modules:
+                // their numbers are read off the screen.
                 var shown = new System.Text.StringBuilder();
-                string line, menu = null;
-                bool agendaShown = false;
-                while (menu == null && (line = host.StandardOutput.ReadLine()) != null)
+                string NumberOf(Func<string, bool> isItem)
                 {
-                    shown.Append(line).Append('\n');
-                    agendaShown |= line.Contains("| SO0000003 |");
-                    menu = agendaShown && line.EndsWith("{menu}") ? line.Trim().Split(' ')[0] : null;
+                    string line;
+                    while ((line = host.StandardOutput.ReadLine()) != null)
+                    {
+                        shown.Append(line).Append('\n');
+                        if (isItem(line))
+                        {
+                            return line.Trim().Split(' ')[0];
+                        }
+                    }
+
+                    return null;
                 }
+
+                bool agendaShown = false;
+                var menu = NumberOf(line => (agendaShown |= line.Contains("| SO0000003 |")) && line.EndsWith("{menu}"));
+                host.StandardInput.Write(string.Join("\n", "tap " + menu, "wait (SignOut)", ""));
+                host.StandardInput.Flush();
+                var signOut = NumberOf(line => !line.StartsWith(">") && line.EndsWith("(SignOut)"));
                 host.StandardInput.Write(string.Join("\n",
-                    "tap " + menu, "wait (SignOut)", "tap 7", "wait (Login)", "type 2 1234", "tap 3", "wait SO0000003", "quit", ""));
+                    "tap " + signOut, "wait (Login)", "type 2 1234", "tap 3", "wait SO0000003", "quit", ""));
                 host.StandardInput.Close();
                 screens = (shown + host.StandardOutput.ReadToEnd()).Replace("\r", "");
                 Assert.True(host.WaitForExit(120000), "the host did not end");
