@@ -33,9 +33,9 @@ namespace Dorveren.MobileX.MobileService.Views
         {
             var call = ((CallListItemViewModel)item).ModelInstance;
             Menu(this, call.Description,
-                ("Edit", () => Navigation.PushAsync(new CallDetailPage(call))),
-                (((CallListItemViewModel)item).CanBeDeleted ? "Delete" : null, () => _viewModel.Delete(call, result => Done(this, result, null, _viewModel.Refresh))),
-                (_viewModel.IsDocumentButtonVisible ? "Documents" : null, () => Navigation.PushAsync(new DocumentsPage(_viewModel.GetCallDocumentViewModel(call)))));
+                ("Edit", true, () => Navigation.PushAsync(new CallDetailPage(call))),
+                ("Delete", ((CallListItemViewModel)item).CanBeDeleted, () => _viewModel.Delete(call, result => Done(this, result, null, _viewModel.Refresh))),
+                ("Documents", _viewModel.IsDocumentButtonVisible, () => Navigation.PushAsync(new DocumentsPage(_viewModel.GetCallDocumentViewModel(call)))));
         }
     }
 }

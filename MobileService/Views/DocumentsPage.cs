@@ -47,8 +47,8 @@ namespace Dorveren.MobileX.MobileService.Views
         {
             var document = (DocumentListItemViewModel)item;
             Menu(this, document.Document.Filename,
-                ("Open", document.OpenDocument),
-                ("Delete", () => _viewModel.DeleteList(new List<DocumentListItemModel> { document.Document })));
+                ("Open", true, document.OpenDocument),
+                ("Delete", true, () => _viewModel.DeleteList(new List<DocumentListItemModel> { document.Document })));
         }
     }
 }

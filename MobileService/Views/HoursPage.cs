@@ -54,8 +54,8 @@ namespace Dorveren.MobileX.MobileService.Views
             if (hours.CanEnterHours)
             {
                 Menu(this, hours.TaskDisplayText,
-                    ("Edit", () => Navigation.PushAsync(new HoursDetailPage(_week, hours.ModelInstance.Pk))),
-                    ("Delete", () => _list.Delete(hours.ModelInstance, result => Done(this, result, null, _list.Refresh))));
+                    ("Edit", true, () => Navigation.PushAsync(new HoursDetailPage(_week, hours.ModelInstance.Pk))),
+                    ("Delete", true, () => _list.Delete(hours.ModelInstance, result => Done(this, result, null, _list.Refresh))));
             }
         }
     }

@@ -45,11 +45,11 @@ namespace Dorveren.MobileX.MobileService.Views
         private void Tapped(object item)
         {
             var installation = (InstallationListItemViewModel)item;
-            Menu(this, installation.ItemDisplayText, new (string, Action)[]
+            Menu(this, installation.ItemDisplayText, new (string, bool, Action)[]
             {
-                (InstallationBusinessRules.CanInstallationBeRemoved(installation.Installation) ? "Remove" : null,
+                ("Remove", InstallationBusinessRules.CanInstallationBeRemoved(installation.Installation),
                     () => installation.RemoveInstallation((result, x) => Done(this, result, installation.Installation, installation.Refresh))),
-                (InstallationBusinessRules.CanInstallationBeDeleted(installation.Installation) ? "Delete" : null,
+                ("Delete", InstallationBusinessRules.CanInstallationBeDeleted(installation.Installation),
                     () => installation.DeleteInstallation(result => Done(this, result, null, () => Navigation.PopAsync())))
             }.Concat(InstallationsPage.SerialActions(this, installation)).ToArray());
         }

@@ -57,10 +57,10 @@ namespace Dorveren.MobileX.MobileService.Views
         }
 
         /// <summary>What a serialized item's row offers: its physical breakdown and its serial history.</summary>
-        public static (string, Action)[] SerialActions(Page page, InstallationListItemViewModel item) => new (string, Action)[]
+        public static (string, bool, Action)[] SerialActions(Page page, InstallationListItemViewModel item) => new (string, bool, Action)[]
         {
-            (item.IsPhysicalBreakdownOptionVisible ? "PhysicalBreakdown" : null, () => page.Navigation.PushAsync(new PhysicalBreakdownPage(ItemCode(item), item.SerialDisplayText))),
-            (item.HasSerial ? "SerialHistory" : null, () => page.Navigation.PushAsync(new SerialHistoryPage(ItemCode(item), item.SerialDisplayText)))
+            ("PhysicalBreakdown", item.IsPhysicalBreakdownOptionVisible, () => page.Navigation.PushAsync(new PhysicalBreakdownPage(ItemCode(item), item.SerialDisplayText))),
+            ("SerialHistory", item.HasSerial, () => page.Navigation.PushAsync(new SerialHistoryPage(ItemCode(item), item.SerialDisplayText)))
         };
 
         private static string ItemCode(InstallationListItemViewModel item) => item.Installation?.Item ?? item.SerializedItem.ItemCode;

@@ -61,8 +61,8 @@ namespace Dorveren.MobileX.MobileService.Views
         {
             var component = (PhysicalBreakdownListItemViewModel)item;
             Menu(this, component.ItemDisplayText,
-                (component.IsLevelDownApplicable ? "LevelDown" : null, () => Open(component, false)),
-                (component.IsDeleteEnabled ? "Delete" : null, () => _components.Delete(component.ModelInstance, result => Done(this, result, null, _components.Refresh))));
+                ("LevelDown", component.IsLevelDownApplicable, () => Open(component, false)),
+                ("Delete", component.IsDeleteEnabled, () => _components.Delete(component.ModelInstance, result => Done(this, result, null, _components.Refresh))));
         }
 
         /// <summary>Opens another level: a parent's (the navigation path cut back to it) or a component's (this level added to the path).</summary>

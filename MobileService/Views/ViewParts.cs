@@ -76,9 +76,9 @@ namespace Dorveren.MobileX.MobileService.Views
         /// </summary>
         public static Picker CodePicker(string captionKey, string itemsPath, string codePath, Action<object> chosen = null)
         {
-            var picker = new Picker { Title = Text(captionKey), ItemDisplayBinding = new Binding(".", converter: new Choice(null, null)) };
-            picker.SetBinding(Picker.ItemsSourceProperty, itemsPath, converter: new Choice(null, null));
-            var choice = new Choice(picker, chosen);
+            var picker = new Picker { Title = Text(captionKey), ItemDisplayBinding = new Binding(".", converter: new CodeChoice(null, null)) };
+            picker.SetBinding(Picker.ItemsSourceProperty, itemsPath, converter: new CodeChoice(null, null));
+            var choice = new CodeChoice(picker, chosen);
             picker.SetBinding(Picker.SelectedItemProperty, codePath, BindingMode.TwoWay, choice);
             // Choices that come (or come again) after the code still show it.
             picker.PropertyChanged += (sender, e) =>
@@ -134,12 +134,12 @@ namespace Dorveren.MobileX.MobileService.Views
             return search;
         }
 
-        /// <summary>An action sheet of the actions offered (by label key; a null key is not offered); the chosen one runs.</summary>
-        public static async void Menu(Page page, string title, params (string Key, Action Run)[] actions)
+        /// <summary>Offers the choices that hold in an action sheet and runs the one chosen.</summary>
+        public static async void Menu(Page page, string title, params (string Key, bool Offered, Action Run)[] choices)
         {
-            actions = actions.Where(x => x.Key != null).ToArray();
-            var answer = await page.DisplayActionSheet(title, Text("Cancel"), null, actions.Select(x => Text(x.Key)).ToArray());
-            actions.FirstOrDefault(x => Text(x.Key) == answer).Run?.Invoke();
+            var offered = choices.Where(c => c.Offered).ToList();
+            var answer = await page.DisplayActionSheet(title, Text("Cancel"), null, offered.Select(c => Text(c.Key)).ToArray());
+            offered.FirstOrDefault(c => Text(c.Key) == answer).Run?.Invoke();
         }
 
         /// <summary>After a write or delete: done runs when it succeeded, else what refused it is shown (the model's errors, else the result's message or state).</summary>
@@ -168,13 +168,13 @@ namespace Dorveren.MobileX.MobileService.Views
         /// A choice's code and text (a code/description, an option set item or a week day), for a
         /// picker: its items (a paged list's collection, loaded), their texts and the chosen code.
         /// </summary>
-        private sealed class Choice : IValueConverter
+        private sealed class CodeChoice : IValueConverter
         {
             private readonly Picker _picker;
             private readonly Action<object> _chosen;
             private string _code;
 
-            public Choice(Picker picker, Action<object> chosen)
+            public CodeChoice(Picker picker, Action<object> chosen)
             {
                 _picker = picker;
                 _chosen = chosen;
