@@ -95,15 +95,52 @@ namespace Dorveren.MobileX.MobileService.Views
             return picker;
         }
 
+        // The parts of the module pages (the side drawer's modules).
+
+        /// <summary>
+        /// A picker of the choices at itemsPath (code/descriptions, option sets or week days; a
+        /// paged list is loaded when it comes) showing the one whose code is at codePath; the
+        /// user's choice sets that code, then chosen runs with the chosen item.
+        /// </summary>
+        public static Picker CodePicker(string captionKey, string itemsPath, string codePath, Action<object> chosen = null)
+        {
+            var picker = new Picker { Title = Text(captionKey), ItemDisplayBinding = new Binding(".", converter: new CodeChoice(null, null)) };
+            picker.SetBinding(Picker.ItemsSourceProperty, itemsPath, converter: new CodeChoice(null, null));
+            var choice = new CodeChoice(picker, chosen);
+            picker.SetBinding(Picker.SelectedItemProperty, codePath, BindingMode.TwoWay, choice);
+            // Choices that come (or come again) after the code still show it.
+            picker.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == Picker.ItemsSourceProperty.PropertyName)
+                {
+                    if (picker.ItemsSource is System.Collections.Specialized.INotifyCollectionChanged choices)
+                    {
+                        choices.CollectionChanged += (x, y) => choice.Show();
+                    }
+
+                    choice.Show();
+                }
+            };
+            return picker;
+        }
+
         /// <summary>The rows of the list at itemsPath, each showing the values at paths; a tap hands its item on.</summary>
-        public static ListView Rows<T>(string itemsPath, Action<T> tapped, params string[] paths)
+        public static ListView Rows<T>(string itemsPath, Action<T> tapped, params string[] paths) => List(itemsPath, null, item => tapped((T)item), paths);
+
+        /// <summary>
+        /// A list of the items at itemsPath (grouped when groupPath names the group's header), each
+        /// row showing the values at rowPaths; a tapped row's item goes to tapped.
+        /// </summary>
+        public static ListView List(string itemsPath, string groupPath, Action<object> tapped, params string[] rowPaths)
         {
             var list = new ListView
             {
+                IsGroupingEnabled = groupPath != null,
+                GroupDisplayBinding = groupPath == null ? null : new Binding(groupPath),
                 ItemTemplate = new DataTemplate(() =>
                 {
                     var row = new StackLayout();
-                    foreach (var path in paths)
+                    foreach (var path in rowPaths)
                     {
                         row.Children.Add(Value(path));
                     }
@@ -112,8 +149,20 @@ namespace Dorveren.MobileX.MobileService.Views
                 })
             };
             list.SetBinding(ListView.ItemsSourceProperty, itemsPath);
-            list.ItemTapped += (sender, e) => tapped((T)e.Item);
+            list.ItemTapped += (sender, e) => tapped(e.Item);
             return list;
+        }
+
+        /// <summary>A labelled value: the caption's text, then the value at path.</summary>
+        public static Label Field(string captionKey, string path) => Value(path, Text(captionKey) + ": {0}");
+
+        /// <summary>A search bar on the text at path; each search runs searched.</summary>
+        public static SearchBar Search(string path, Action searched)
+        {
+            var search = new SearchBar { Placeholder = Text("Search") };
+            search.SetBinding(SearchBar.TextProperty, path);
+            search.SearchButtonPressed += (sender, e) => searched();
+            return search;
         }
 
         /// <summary>Offers the choices that hold in an action sheet and runs the one chosen.</summary>
@@ -142,26 +191,13 @@ namespace Dorveren.MobileX.MobileService.Views
         });
 
         /// <summary>After a save: the model's errors where it was refused, else back to the page before.</summary>
-        public static void Saved(Page page, WriteResult result, INotifyValidationErrorInfo model) => OnMainThread(() =>
-        {
-            if (result.IsSuccessful)
-            {
-                page.Navigation.PopAsync();
-            }
-            else
-            {
-                ShowErrors(page, model);
-            }
-        });
+        public static void Saved(Page page, WriteResult result, INotifyValidationErrorInfo model)
+            => OnMainThread(() => Done(page, result, model, () => page.Navigation.PopAsync()));
 
         /// <summary>After a list row's change: why it was refused, if it was; then the list shows what is stored.</summary>
         public static void Changed(Page page, WriteResult result, INotifyValidationErrorInfo line, Action refresh)
         {
-            if (!result.IsSuccessful)
-            {
-                ShowErrors(page, line);
-            }
-
+            Done(page, result, line, null);
             refresh();
         }
 
@@ -180,6 +216,89 @@ namespace Dorveren.MobileX.MobileService.Views
             }
 
             public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
+        }
+
+        /// <summary>After a write or delete: done runs when it succeeded, else what refused it is shown (the model's errors, else the result's message or state).</summary>
+        public static void Done(object sender, CommitResult result, INotifyValidationErrorInfo model, Action done)
+        {
+            if (result.IsSuccessful)
+            {
+                done?.Invoke();
+            }
+            else if (model?.HasErrors == true)
+            {
+                ShowErrors(sender, model);
+            }
+            else
+            {
+                CommonAppCore.EventBus.Publish(new ShowMessage(sender, result.ValidationResult?.Message
+                    ?? ((result as WriteResult)?.WriteState.ToString() ?? ((DeleteResult)result).DeleteState.ToString())));
+            }
+        }
+
+        /// <summary>Writes a new (insert) or existing (update) record; the page closes once it is written, else what refused it is shown.</summary>
+        public static void Save(Page page, bool existing, Action<Action<WriteResult>> insert, Action<Action<WriteResult>> update, Func<INotifyValidationErrorInfo> model)
+            => (existing ? update : insert)(result => Done(page, result, model(), () => page.Navigation.PopAsync()));
+
+        /// <summary>
+        /// A choice's code and text (a code/description, an option set item or a week day), for a
+        /// picker: its items (a paged list's collection, loaded), their texts and the chosen code.
+        /// </summary>
+        private sealed class CodeChoice : IValueConverter
+        {
+            private readonly Picker _picker;
+            private readonly Action<object> _chosen;
+            private string _code;
+
+            public CodeChoice(Picker picker, Action<object> chosen)
+            {
+                _picker = picker;
+                _chosen = chosen;
+            }
+
+            private static string Code(object item) => item is OptionSetItem option ? option.Key
+                : item is DateDescription day ? day.LocalDateDescription : (item as CodeDescriptionEntityBase)?.Code;
+
+            public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                if (value is IPagedList paged)
+                {
+                    if (((System.Collections.ICollection)paged.Collection).Count == 0)
+                    {
+                        paged.Reload();
+                    }
+
+                    return paged.Collection;
+                }
+
+                if (_picker == null)
+                {
+                    return value is OptionSetItem option ? option.ItemText : value is DateDescription day ? day.LocalDateDescription
+                        : value is CodeDescriptionEntityBase entity ? entity.DisplayText : value;
+                }
+
+                _code = value as string;
+                return _picker.ItemsSource?.Cast<object>().FirstOrDefault(x => Code(x) == _code);
+            }
+
+            public void Show() => _picker.SelectedItem = Convert(_code, null, null, null);
+
+            public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                var code = Code(value);
+                if (value == null || code == _code)
+                {
+                    return Binding.DoNothing;
+                }
+
+                _code = code;
+                if (_chosen != null)
+                {
+                    OnMainThread(() => _chosen(value));
+                }
+
+                return code;
+            }
         }
     }
 }
