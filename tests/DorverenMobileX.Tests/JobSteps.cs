@@ -17,10 +17,14 @@ namespace DorverenMobileX.Tests
     /// </summary>
     public static class JobSteps
     {
+        // The queue is idle once it stays empty a while: a finished job's callback may queue the next.
         public static void Idle()
         {
-            for (int i = 0; i < 600 && !CommonAppCore.JobQueue.JobsEmpty; i++)
+            for (int i = 0, quiet = 0; i < 600 && quiet < 3; i++)
+            {
+                quiet = CommonAppCore.JobQueue.JobsEmpty ? quiet + 1 : 0;
                 Thread.Sleep(20);
+            }
         }
 
         // Runs a view model step that reports its end through a callback, as its page waits for it.

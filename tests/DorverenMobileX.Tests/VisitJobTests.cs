@@ -66,6 +66,7 @@ namespace DorverenMobileX.Tests
         // The visit as the agenda hands it on when the engineer taps it.
         private static VisitModel SelectVisit(string order)
         {
+            Idle();
             var assignment = CommonAppCore.DataConnection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ?", order).First();
             return AppCore.SelectedVisit = VisitModel.GetVisitByAssignment(assignment);
         }
