@@ -196,10 +196,11 @@ namespace DorverenMobileX.Tests
             Assert.Equal("Compressor seals replaced.", (string)activity.Element("SolutionText"));
         }
     
-        [Fact]
-        public void InspectionMeasuredConfirmedAndSubmittedReachesLn()
+        // A pressure measured on the order's activity, as the new-inspection page saves it; the
+        // activity's inspections listed again.
+        private static ActivityInspectionViewModel AddInspection(string order, double value)
         {
-            var assignment = OpenAssignment("SO0000004");
+            var assignment = OpenAssignment(order);
             var page = new ActivityPageViewModel();
             page.Initialize(assignment);
             var inspections = new ActivityInspectionViewModel();
@@ -213,12 +214,19 @@ namespace DorverenMobileX.Tests
             Assert.True(Done<bool>(done => inspection.TrySetSerializedItemBarcode("SN7001", (code, found) => done(found))));
             inspection.ModelInstance.MeasurementCode = "PRESS";
             inspection.MeasurementTypeSelected();
-            inspection.ModelInstance.MeasuredValueNumeric = 2.5;
+            inspection.ModelInstance.MeasuredValueNumeric = value;
             Assert.True(inspection.IsNumeric);
             Assert.True(Done<WriteResult>(inspection.Insert).IsSuccessful);
 
             inspections.Refresh();
             Idle();
+            return inspections;
+        }
+
+        [Fact]
+        public void InspectionMeasuredConfirmedAndSubmittedReachesLn()
+        {
+            var inspections = AddInspection("SO0000004", 2.5);
             var row = inspections.ActivityInspectionItems.Single(i => i.ModelInstance.MeasurementCode == "PRESS");
             Assert.True(Done<WriteResult>(done => row.Confirm((r, _) => done(r))).IsSuccessful);
             inspections.SubmitInspections();
@@ -231,6 +239,15 @@ namespace DorverenMobileX.Tests
             Assert.Equal(2.5, (double)measured.Element("MeasuredValueNumeric"));
         }
     
+        [Fact]
+        public void InspectionDeletedBeforeItsSyncLeavesNothingToUpload()
+        {
+            var inspections = AddInspection("SO0000041", 1.5);
+            var row = inspections.ActivityInspectionItems.Single(i => i.ModelInstance.MeasurementCode == "PRESS");
+            Assert.True(Done<DeleteResult>(done => inspections.Delete(row.ModelInstance, done)).IsSuccessful);
+            Assert.Empty(CommonAppCore.DataConnection.Query<UpSyncQueue>("SELECT * FROM UpSyncQueue WHERE EntityPk = ?", row.ModelInstance.Pk));
+        }
+
         [Fact]
         public void EstimatedTravelTimeGivenItsDurationBecomesATravelLineInLn()
         {

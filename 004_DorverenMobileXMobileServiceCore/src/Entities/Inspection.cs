@@ -380,11 +380,11 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 var readableIdentifer = entityToDelete.GetReadableIdentifier(connection);
                 var parentIdentifier = Entities.Activity.GetReadableIdentifier(connection, entityToDelete.ServiceOrderCode, entityToDelete.ActivityLineNumber);
                 var objectIdentifier = Entities.ServiceOrder.GetReadableIdentifier(connection, entityToDelete.ServiceOrderCode);
-                // The last argument is true only for a record created locally that has never been
-                // picked up by sync. One already Processing or Synced is passed false, even if its
-                // state is still New.
+                // The delete is queued for LN (the last argument) unless the record was created
+                // locally and never picked up by sync. One already Processing or Synced is queued,
+                // even if its state is still New.
                 deleteResult = connection.Delete<Inspection, Inspection.History>("Inspection", entityToDelete.Pk, "ServiceOrder",
-                    entityToDelete.ServiceOrderCode, objectIdentifier, parentIdentifier, readableIdentifer, ((entityToDelete.State == UpdatableEntityState.New && !entityToDelete.HasBeenSynced) ? true : false));
+                    entityToDelete.ServiceOrderCode, objectIdentifier, parentIdentifier, readableIdentifer, !(entityToDelete.State == UpdatableEntityState.New && !entityToDelete.HasBeenSynced));
             }
 
             return deleteResult;
