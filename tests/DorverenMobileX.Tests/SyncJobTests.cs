@@ -88,6 +88,18 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
+        public void ConfirmedHoursLineContinuedIsOpenAgain()
+        {
+            AddConfirmedHours(OpenAssignment("SO0000002", 10), "TRAVEL");
+            var tasks = new ActivityTaskViewModel();
+            tasks.Initialize(OpenAssignment("SO0000002", 10));
+            Idle();
+            var row = tasks.ActivityTaskItems.Single(i => i.ModelInstance.ServiceTaskCode == "TRAVEL" && i.IsContinueEnabled);
+            Assert.True(Done<WriteResult>(done => row.Confirm((r, _) => done(r))).IsSuccessful);
+            Assert.False(CommonAppCore.DataConnection.Read<HoursAccounting>(row.ModelInstance.HoursAccountingPk).IsChecked);
+        }
+
+        [Fact]
         public void LineRefusedByLnIsListedWithItsMessageAndCanBeDiscarded()
         {
             AddConfirmedHours(OpenAssignment("SO0000002", 10), "INSPECT", "ZZ");

@@ -505,8 +505,10 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // Flips the checked state before the write so the confirm update stores it. Setting it
             // to true can also fill in a default measured value (0 for a numeric line, or the
             // default pick). The flip reads the getter, which reports true for a completed line
-            // that was not created locally, even when the model's flag is false.
+            // that was not created locally, even when the model's flag is false. The flag is marked
+            // dirty: one read as true counts as clean once cleared.
             IsInspectionChecked = !IsInspectionChecked;
+            ModelInstance.PropertyBag.SetDirty(new List<string> { nameof(ModelInstance.IsChecked) });
             WriteResult result = InspectionModel.Update(CommonAppCore.DataConnection, ModelInstance, null, UpdateAction.Confirm);
             if (result.IsSuccessful)
             {

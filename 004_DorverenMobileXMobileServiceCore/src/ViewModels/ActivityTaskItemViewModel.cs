@@ -595,9 +595,11 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         private JobResult<WriteResult> BeginConfirm(JobResult<WriteResult> jobResult)
         {
-            // The checked state is flipped before the write so it is saved with the new value. On
-            // failure it is flipped back to match the stored record.
+            // The checked state is flipped before the write so it is saved with the new value (marked
+            // dirty: a flag read as true counts as clean once cleared). On failure it is flipped back
+            // to match the stored record.
             this.IsTaskChecked = !this.IsTaskChecked;
+            ModelInstance.PropertyBag.SetDirty(new List<string> { nameof(ModelInstance.IsChecked) });
 
             // Falls back to the assignment's effective start when no default start was filled.
             if (!ModelInstance.DefaultStartTime.HasValue)
