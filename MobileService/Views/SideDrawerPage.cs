@@ -26,7 +26,11 @@ namespace Dorveren.MobileX.MobileService.Views
                     Value("Profile.ProfileCode"),
                     Value(nameof(SideDrawerViewModel.LatestUpSyncDisplayDate), Text("SyncUpSyncHeader") + " {0:g}"),
                     Value(nameof(SideDrawerViewModel.LatestDownSyncDisplayDate), Text("SyncDownSyncHeader") + " {0:g}"),
-                    Button("Agenda", CloseMenu).EnabledWhen(nameof(SideDrawerViewModel.IsNavigationEnabled)),
+                    Button("Agenda", () =>
+                    {
+                        CloseMenu();
+                        ((FlyoutPage)Parent).Detail.Navigation.PopToRootAsync();
+                    }).EnabledWhen(nameof(SideDrawerViewModel.IsNavigationEnabled)),
                     // The modules, each opening its page over the agenda.
                     Module("Hours", () => new HoursPage()),
                     Module("Calls", () => new CallsPage()),

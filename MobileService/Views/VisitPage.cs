@@ -84,6 +84,7 @@ namespace Dorveren.MobileX.MobileService.Views
             newActivity.BindingContext = _activities;
             _rowActions = new StackLayout
             {
+                BindingContext = row,
                 Children =
                 {
                     Button("StartTravel", () => new VisitStartTravelViewModel(Visit).StartTravel(r => OnMainThread(ShowVisit)))
