@@ -9,8 +9,8 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// An environment's connection settings (ProfileEnvironmentDetailViewModel), new
     /// (ProfileEnvironmentAddViewModel) or existing (ProfileEnvironmentEditViewModel): the
-    /// environment, a managed server where there is a choice, LN's address, environment and
-    /// company, and the LN user.
+    /// environment, a managed server where there is a choice, LN's address and environment, and
+    /// the company and LN user (a managed server gives the address and environment).
     /// </summary>
     public class EnvironmentPage : ContentPage
     {
@@ -45,10 +45,10 @@ namespace Dorveren.MobileX.MobileService.Views
                             {
                                 Entry(Text("WebUIServerURL"), "ModelInstance.BaseUrl"),
                                 Entry(Text("Environment"), "ModelInstance.Environment"),
-                                Entry(Text("Company"), "ModelInstance.Company"),
                                 Entry(Text("BshellCommand"), "ModelInstance.BshellCommand").VisibleWhen(nameof(ProfileEnvironmentDetailViewModel.IsBshellCommandVisible))
                             }
                         }.VisibleWhen(nameof(ProfileEnvironmentDetailViewModel.AreCustomConnectionSettingsAllowed)),
+                        Entry(Text("Company"), "ModelInstance.Company"),
                         Entry(Text("Username"), nameof(ProfileEnvironmentDetailViewModel.UsernameString)),
                         Entry(Text("Password"), nameof(ProfileEnvironmentDetailViewModel.EnteredPassword), true),
                         Button("Save", Save).EnabledWhen(nameof(ProfileEnvironmentDetailViewModel.IsSaveAllowed))
