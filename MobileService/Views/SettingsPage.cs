@@ -10,8 +10,9 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// The settings (OverlayView.SettingsView): the profile environment's settings that
     /// SettingsBusinessRules checks, each refused by its setter where the rules refuse it and
-    /// locked where LN pushed it locked; the sync settings on the sync-lock page, the profile's
-    /// environments a tap away. Leaving the page stores them and lets the GPS logging follow.
+    /// locked where LN pushed it locked; the sync settings on the sync-lock page, the up-sync
+    /// errors and the profile's environments a tap away. Leaving the page stores them and lets
+    /// the GPS logging and the agenda follow.
     /// </summary>
     public class SettingsPage : ContentPage
     {
@@ -79,6 +80,7 @@ namespace Dorveren.MobileX.MobileService.Views
                 Children =
                 {
                     Button("SyncSettings", () => Navigation.PushAsync(new SyncLockPage())),
+                    Button("SyncErrors", () => Navigation.PushAsync(new UpSyncErrorPage())),
                     Button("Environments", () => Navigation.PushAsync(new EnvironmentsPage(CommonAppCore.Profile.ProfileCode)))
                 }
             };
@@ -94,6 +96,8 @@ namespace Dorveren.MobileX.MobileService.Views
         {
             base.OnDisappearing();
             AppCore.ProfileEnvironmentSettings.Write();
+            // The agenda shows the visits the display settings now allow.
+            CommonAppCore.EventBus.Publish(new RefreshAgenda(this, null));
             AppCore.GpsLoggingService.UpdateService();
         }
 
