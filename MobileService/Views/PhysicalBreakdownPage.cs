@@ -31,15 +31,33 @@ namespace Dorveren.MobileX.MobileService.Views
             var parentList = List(nameof(PhysicalBreakdownParentListViewModel.ParentItems), null, x => Open((PhysicalBreakdownListItemViewModel)x, true),
                 nameof(PhysicalBreakdownListItemViewModel.ItemDisplayText), nameof(PhysicalBreakdownListItemViewModel.SerialDisplayText));
             parentList.BindingContext = parents;
+            // A component's status shows only where its row says (IsStatusVisible: in a service
+            // order, with a change action).
+            var componentList = new ListView
+            {
+                ItemTemplate = new DataTemplate(() => new ViewCell
+                {
+                    View = new StackLayout
+                    {
+                        Children =
+                        {
+                            Value(nameof(PhysicalBreakdownListItemViewModel.ItemDisplayText)),
+                            Value(nameof(PhysicalBreakdownListItemViewModel.SerialDisplayText)),
+                            Value(nameof(PhysicalBreakdownListItemViewModel.QuantityDisplayText)),
+                            Value(nameof(PhysicalBreakdownListItemViewModel.InstallationStatusDisplayText)).VisibleWhen(nameof(PhysicalBreakdownListItemViewModel.IsStatusVisible))
+                        }
+                    }
+                })
+            };
+            componentList.SetBinding(ListView.ItemsSourceProperty, nameof(PhysicalBreakdownListViewModel.FilteredChildItems));
+            componentList.ItemTapped += (sender, e) => Tapped(e.Item);
             var components = new StackLayout
             {
                 BindingContext = _components,
                 Children =
                 {
                     Search(nameof(PhysicalBreakdownListViewModel.SearchText), _components.SearchTextChanged),
-                    List(nameof(PhysicalBreakdownListViewModel.FilteredChildItems), null, Tapped,
-                        nameof(PhysicalBreakdownListItemViewModel.ItemDisplayText), nameof(PhysicalBreakdownListItemViewModel.SerialDisplayText),
-                        nameof(PhysicalBreakdownListItemViewModel.QuantityDisplayText), nameof(PhysicalBreakdownListItemViewModel.InstallationStatusDisplayText))
+                    componentList
                 }
             };
 
