@@ -1,5 +1,8 @@
 using System;
+using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core;
+using Dorveren.MobileX.MobileService.Core.App;
+using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
 using static Dorveren.MobileX.MobileService.Views.ViewParts;
@@ -42,8 +45,13 @@ namespace Dorveren.MobileX.MobileService.Views
             list.SetBinding(ListView.ItemsSourceProperty, nameof(VisitListViewModel.VisitsByDate));
             list.ItemTapped += (sender, e) =>
             {
-                _viewModel.SelectionChanged((VisitListItemViewModel)e.Item);
-                Navigation.PushAsync(new VisitPage(_viewModel, (VisitListItemViewModel)e.Item));
+                var row = (VisitListItemViewModel)e.Item;
+                _viewModel.SelectionChanged(row);
+                // The visit is read in the job queue's order, after a rebuild of the visit tables and
+                // the agenda's refresh queued before: a row shown from before them may name an
+                // assignment that is gone (the agenda then shows its rows anew).
+                CommonAppCore.JobQueue.AddJob("SelectVisit", s => { AppCore.SelectedVisit = VisitModel.GetVisitByAssignment(row.Visit); return s; },
+                    r => OnMainThread(() => { if (AppCore.SelectedVisit != null) Navigation.PushAsync(new VisitPage(_viewModel, row)); }), "Visit");
             };
             // The agenda's header (AgendaHeaderViewModel) names the day the agenda starts from.
             var header = new Label { BindingContext = new AgendaHeaderViewModel { CurrentPeriodChangeInfo = new PeriodChangeInfo { PeriodType = "Day", CurrentDate = DateTime.Today } } };

@@ -23,14 +23,8 @@ namespace Dorveren.MobileX.MobileService.Views
                     Caption("PlannedStartDateTime"),
                     date,
                     time,
-                    Button("Save", () =>
-                    {
-                        if (VisitDetailModel.MoveVisit(visit.ServiceOrderCode, visit.ActivityLineNumber, visit.AssignmentLineNumber, visit.ServiceEngineerId,
-                            date.Date.Add(time.Time) - start, visit.ServiceOrderCode).IsSuccessful)
-                        {
-                            Navigation.PopToRootAsync();
-                        }
-                    })
+                    Button("Save", () => Done(this, VisitDetailModel.MoveVisit(visit.ServiceOrderCode, visit.ActivityLineNumber, visit.AssignmentLineNumber,
+                        visit.ServiceEngineerId, date.Date.Add(time.Time) - start, visit.ServiceOrderCode), null, () => Navigation.PopToRootAsync()))
                 }
             };
         }

@@ -38,6 +38,14 @@ namespace Dorveren.MobileX.MobileService.Views
                             return;
                         }
 
+                        // The order's first activity takes the place of its placeholder (line -1): the
+                        // selected visit follows it, as it follows the next activity when its own is deleted.
+                        if (AppCore.SelectedVisit?.AssignmentLineNumber == -1)
+                        {
+                            AppCore.SelectedVisit.ActivityLineNumber = activity.ActivityLineNumber;
+                            AppCore.SelectedVisit.AssignmentLineNumber = activity.AssignmentLineNumber;
+                        }
+
                         AppCore.RebuildVirtualTables();
                         Navigation.PopAsync();
                     })

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Dorveren.MobileX.Common;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
@@ -24,6 +25,8 @@ namespace Dorveren.MobileX.MobileService.Views
     public class VisitPage : ContentPage
     {
         private readonly StackLayout _rowActions;
+        private readonly VisitListViewModel _agenda;
+        private readonly VisitHeaderViewModel _header = new VisitHeaderViewModel();
         private readonly VisitMenuViewModel _menu;
         private readonly VisitActivityListViewModel _activities;
         private readonly ListView _contacts = new ListView();
@@ -33,11 +36,12 @@ namespace Dorveren.MobileX.MobileService.Views
 
         public VisitPage(VisitListViewModel agenda, VisitListItemViewModel row)
         {
-            var visit = AppCore.SelectedVisit = VisitModel.GetVisitByAssignment(row.Visit);
+            // The agenda selected the visit in the job queue (AgendaPage).
+            var visit = AppCore.SelectedVisit;
+            _agenda = agenda;
             _menu = new VisitMenuViewModel(() => OnMainThread(ShowVisit));
             _menu.Initialize(visit);
-            var header = new VisitHeaderViewModel();
-            header.Initialize(visit);
+            _header.Initialize(visit);
             _activities = new VisitActivityListViewModel(() => OnMainThread(ShowVisit));
             _activities.Initialize(visit);
             Title = Text("Visit");
@@ -74,7 +78,8 @@ namespace Dorveren.MobileX.MobileService.Views
             AddActivityAction("Stop", r => r.IsPauseButtonEnabled, r => SetStatus(r, Assignment.Status.Stopped));
             AddActivityAction("Complete", r => r.IsCompleteButtonVisible && r.IsCompleteButtonEnabled,
                 r => r.CheckUncompletedRecords(p => SetStatus(r, Assignment.Status.Completed), null));
-            AddActivityAction("DeleteActivity", r => r.CanBeDeleted, r => _activities.DeleteList(new List<VisitActivityListItemModel> { r.Assignment }, refused => { }));
+            AddActivityAction("DeleteActivity", r => r.CanBeDeleted, r => _activities.DeleteList(new List<VisitActivityListItemModel> { r.Assignment },
+                refused => Done(this, new DeleteResult(refused.Count == 0 ? DeleteState.Deleted : DeleteState.NotDeleted), null, null)));
 
             // The visit moves as the rule that marks a stored visit movable says of its assignments.
             var move = Offered(Button("MoveVisit", () => Navigation.PushAsync(new MoveVisitPage(Visit))), () => VisitBusinessRules.DetermineMoveAllowed(
@@ -92,7 +97,7 @@ namespace Dorveren.MobileX.MobileService.Views
                     Button("StopTravel", () => Navigation.PushAsync(new StopTravelPage(Visit)))
                         .VisibleWhen(nameof(VisitListItemViewModel.IsStopTravelVisible)),
                     move,
-                    Button("Delete", () => agenda.Delete(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id, r => { }))
+                    Button("Delete", () => agenda.Delete(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id, r => Done(this, r, null, null)))
                         .VisibleWhen(nameof(VisitListItemViewModel.CanBeDeleted))
                 }
             };
@@ -104,7 +109,7 @@ namespace Dorveren.MobileX.MobileService.Views
                     {
                         new StackLayout
                         {
-                            BindingContext = header,
+                            BindingContext = _header,
                             Children = { Value("ActivityMaterialCostModel.ServiceOrderCode"), Value("ActivityMaterialCostModel.ActivityDescription") }
                         },
                         new StackLayout
@@ -147,19 +152,27 @@ namespace Dorveren.MobileX.MobileService.Views
         private static VisitModel Visit => VisitModel.GetVisitByAssignment(AppCore.SelectedVisit);
 
         /// <summary>
-        /// After the visit or its activities changed: what its agenda row offers now, its contacts
-        /// and the actions its activities allow.
+        /// After the visit or its activities changed: the activity now selected, what its agenda
+        /// row offers now (the agenda's row of the visit, made anew by the agenda once the visit
+        /// tables were rebuilt, reloaded in the job queue), its contacts and the actions its
+        /// activities allow.
         /// </summary>
         private void ShowVisit()
         {
-            var visit = Visit;
             var model = _menu.ModelInstance;
-            if (visit == null || model == null || _activities.VisitAssignments == null)
+            if (model == null || _activities.VisitAssignments == null)
             {
                 return;
             }
 
-            _rowActions.BindingContext = new VisitListItemViewModel(VisitListItemViewModel.GetVisitListItemModel(visit.Id, DateTime.Today));
+            _header.Initialize(model);
+            var row = _agenda.Visits?.FirstOrDefault(r => r.Visit.Id == model.Id);
+            if (row != null)
+            {
+                _rowActions.BindingContext = row;
+                row.Refresh();
+            }
+
             _contacts.ItemsSource = new[] { model.SoldToContact, model.ShipToContact, model.SerializedItemContact, model.TechnicalContact, model.InUseByContact, model.OperatorContact }
                 .Where(c => c != null).ToList();
             foreach (var action in _offered)
