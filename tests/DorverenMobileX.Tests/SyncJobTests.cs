@@ -168,14 +168,13 @@ namespace DorverenMobileX.Tests
             Assert.Equal(2, (double)sent.Element("ActualQuantity").Element("Value"));
         }
 
-        [Fact]
-        public void ConfirmedOtherCostGetsItsLineNumberFromLn()
+        // An other cost line entered on the activity's new other cost page and confirmed in its list.
+        private static void AddConfirmedOtherCost(AssignmentModel assignment, string description)
         {
-            var assignment = OpenAssignment("SO0000002", 10);
             var other = new ActivityNewOtherCostOtherViewModel();
             other.Initialize(assignment);
             Idle();
-            other.ModelInstance.Description = "Parking fee";
+            other.ModelInstance.Description = description;
             other.ModelInstance.ActualQuantityValue = 1;
             other.UnitCode = "pcs";
             other.ModelInstance.UnitCostPriceValue = 7.5;
@@ -184,12 +183,44 @@ namespace DorverenMobileX.Tests
 
             var costs = new ActivityOtherCostViewModel();
             Done<object>(done => costs.Initialize(assignment, () => done(null)));
-            var row = costs.ActivityOtherCostItems.Single(i => i.ModelInstance.Description == "Parking fee");
+            var row = costs.ActivityOtherCostItems.Single(i => i.ModelInstance.Description == description);
             Assert.True(Done<WriteResult>(done => row.Confirm((r, _) => done(r))).IsSuccessful);
+        }
+
+        [Fact]
+        public void ConfirmedOtherCostGetsItsLineNumberFromLn()
+        {
+            AddConfirmedOtherCost(OpenAssignment("SO0000002", 10), "Parking fee");
 
             Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
             var line = CommonAppCore.DataConnection.Query<OtherCost>("SELECT * FROM OtherCost WHERE ServiceOrderCode = ? AND Description = 'Parking fee'", "SO0000002").Single();
             Assert.InRange(line.OtherCostLineNumber, 1, CommonAppCore.LOCAL_KEY_OFFSET - 1);
+        }
+
+        [Fact]
+        public void ConfirmedOtherCostAndTravelLinesContinuedAreOpenAgain()
+        {
+            var assignment = OpenAssignment("SO0000002", 10);
+            AddConfirmedOtherCost(assignment, "Toll");
+            var costs = new ActivityOtherCostViewModel();
+            Done<object>(done => costs.Initialize(assignment, () => done(null)));
+            var cost = costs.ActivityOtherCostItems.Single(i => i.ModelInstance.Description == "Toll" && i.IsContinueEnabled);
+            Assert.True(Done<WriteResult>(done => cost.Confirm((r, _) => done(r))).IsSuccessful);
+            Assert.False(CommonAppCore.DataConnection.Read<OtherCost>(cost.ModelInstance.Pk).IsChecked);
+
+            // A travel started and stopped on the visit is booked as a confirmed travel line.
+            var visit = AppCore.SelectedVisit = VisitModel.GetVisitByAssignment(CommonAppCore.DataConnection.Read<Assignment>(AssignmentPk("SO0000002", 10)));
+            Assert.True(Done<WriteResult>(new VisitStartTravelViewModel(visit).StartTravel).IsSuccessful);
+            var stop = new VisitStopTravelViewModel();
+            stop.Initialize(visit);
+            stop.TravelStartTime = DateTime.UtcNow.AddMinutes(-30);
+            Assert.True(Done<WriteResult>(stop.StopTravel).IsSuccessful);
+            var travel = new ActivityTravelTimeViewModel();
+            travel.Initialize(assignment);
+            Idle();
+            var line = travel.TravelTimes.Single(i => i.IsContinueEnabled);
+            Assert.True(Done<WriteResult>(done => line.Confirm((r, _) => done(r))).IsSuccessful);
+            Assert.False(CommonAppCore.DataConnection.Read<HoursAccounting>(line.ModelInstance.HoursAccountingPk).IsChecked);
         }
     }
 }

@@ -542,8 +542,10 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         private JobResult<WriteResult> BeginConfirm(JobResult<WriteResult> jobResult)
         {
             // Inverts the derived IsChecked and stores it in the model flag before the write, so
-            // the same call both confirms and unconfirms.
+            // the same call both confirms and unconfirms (marked dirty: a flag read as true counts
+            // as clean once cleared).
             this.IsChecked = !this.IsChecked;
+            ModelInstance.PropertyBag.SetDirty(new List<string> { nameof(ModelInstance.IsChecked) });
 
             var result = OtherCostModel.Update(CommonAppCore.DataConnection, this.ModelInstance, updateAction: UpdateAction.Confirmation);
 

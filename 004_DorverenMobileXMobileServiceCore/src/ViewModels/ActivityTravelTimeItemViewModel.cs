@@ -337,9 +337,11 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         private JobResult<WriteResult> BeginConfirm(JobResult<WriteResult> jobResult)
         {
-            // The checked state flips before the write and flips back if the write fails, so the
-            // view never stays checked for a line that was not saved.
+            // The checked state flips before the write (marked dirty: a flag read as true counts as
+            // clean once cleared) and flips back if the write fails, so the view never stays checked
+            // for a line that was not saved.
             IsChecked = !IsChecked;
+            ModelInstance.PropertyBag.SetDirty(new List<string> { nameof(ModelInstance.IsChecked) });
             ModelInstance.CostType = HoursAccountingCostType.Trav;
             // Other cost line number 999999 is not copied to TravelLineNumber.
             if (ModelInstance.HoursAccountingLineNumber == 0 && ModelInstance.OtherCostLineNumber != 999999)
