@@ -34,7 +34,7 @@ namespace Dorveren.MobileX.MobileService.Views
                 nameof(ActivityOtherCostItemViewModel.TranslatedStatus));
             ToolbarItems.Add(new ToolbarItem(Text("New"), null, () => Menu(this, Text("CostType"),
                 ("Other", _viewModel.IsNewOtherCostOtherAllowed, () => New(assignment, new ActivityNewOtherCostOtherViewModel())),
-                ("Rental", _viewModel.IsNewOtherCostOtherAllowed, () => New(assignment, new ActivityNewOtherCostRentalViewModel())),
+                ("Rental", _viewModel.IsNewOtherCostOtherAllowed && FeatureActive.Instance.IsActive("RentalAgreements"), () => New(assignment, new ActivityNewOtherCostRentalViewModel())),
                 ("Tooling", _viewModel.IsNewOtherCostOtherAllowed, () => New(assignment, new ActivityNewOtherCostToolingViewModel())),
                 ("TravelDistance", _viewModel.IsNewTravelDistanceAllowed, () => New(assignment, new ActivityNewOtherCostTravelViewModel(), OtherCost.TravelType.Mileage)),
                 ("TravelCalloutCharge", _viewModel.IsNewCalloutChargeAllowed, () => New(assignment, new ActivityNewOtherCostTravelViewModel(), OtherCost.TravelType.CoutCharge)))));

@@ -56,10 +56,11 @@ namespace Dorveren.MobileX.MobileService.Views
                                 Value(nameof(ActivityMenuViewModel.AssignmentDurationDisplayValue)),
                                 Value(nameof(ActivityMenuViewModel.ItemDisplayText)),
                                 Value("ModelInstance.SerialNumber"),
-                                Button("ItemDetails", () => Navigation.PushAsync(new ItemDetailPage(menu.ModelInstance.Item, assignment.ServiceOrderCode)))
-                                    .VisibleWhen(nameof(ActivityMenuViewModel.IsItemHyperlinkActive)),
-                                Button("SerialNumberDetails", () => Navigation.PushAsync(new SerializedItemDetailPage(menu.ModelInstance.Item, menu.ModelInstance.SerialNumber, assignment.ServiceOrderCode)))
-                                    .VisibleWhen(nameof(ActivityMenuViewModel.IsSerialNumberHyperlinkActive)),
+                                // A link is the item's (the serial number's) own text: offered where the activity has one.
+                                new StackLayout { Children = { Button("ItemDetails", () => Navigation.PushAsync(new ItemDetailPage(menu.ModelInstance.Item, assignment.ServiceOrderCode)))
+                                    .VisibleWhen(nameof(ActivityMenuViewModel.IsItemHyperlinkActive)) } }.VisibleWhen(nameof(ActivityMenuViewModel.IsItemDisplayTextVisible)),
+                                new StackLayout { Children = { Button("SerialNumberDetails", () => Navigation.PushAsync(new SerializedItemDetailPage(menu.ModelInstance.Item, menu.ModelInstance.SerialNumber, assignment.ServiceOrderCode)))
+                                    .VisibleWhen(nameof(ActivityMenuViewModel.IsSerialNumberHyperlinkActive)) } }.VisibleWhen(nameof(ActivityMenuViewModel.HasSerial)),
                                 Value("ModelInstance.SoldToContactTitleAndFullName"),
                                 Value("ModelInstance.ShipToContactTitleAndFullName"),
                                 Value("ModelInstance.TechnicalContactTitleAndFullName"),
