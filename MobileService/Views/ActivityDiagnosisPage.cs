@@ -35,14 +35,14 @@ namespace Dorveren.MobileX.MobileService.Views
                         {
                             viewModel.ModelInstance.ActualProblemCode = problem.Code;
                             viewModel.OnActualProblemSelected();
-                        }).EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
+                        }, storedPath: "ModelInstance.ActualProblemCode", key: problem => problem.Code).EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Entry(Text("ProblemText"), "ModelInstance.ProblemText").EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Value(nameof(ActivityDiagnosisViewModel.SelectedActualSolutionDisplayText)),
                         Choice<CodeDescriptionEntity>("Solution", nameof(ActivityDiagnosisViewModel.ActualSolutions), solution =>
                         {
                             viewModel.ModelInstance.ActualSolutionCode = solution.Code;
                             viewModel.OnActualSolutionSelected();
-                        }).EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
+                        }, storedPath: "ModelInstance.ActualSolutionCode", key: solution => solution.Code).EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Entry(Text("SolutionText"), "ModelInstance.SolutionText").EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Button("Save", () => viewModel.Update(result =>
                         {

@@ -124,7 +124,7 @@ namespace Dorveren.MobileX.MobileService.Views
             {
                 header.SelectedMaterialCostSourceGroup = chosen.EnumKey;
                 viewModel.Refresh(chosen.EnumKey);
-            }, "Label.LabelText");
+            }, "Label.LabelText", nameof(ActivityNewMaterialCostHeaderViewModel.SelectedMaterialCostSourceGroup), sourceGroup => sourceGroup.EnumKey);
             group.BindingContext = header;
             group.IsVisible = line == null;
             parent.SetBinding(IsVisibleProperty, new Binding(nameof(ActivityNewMaterialCostViewModel.AreParentDetailsVisible), source: viewModel));
@@ -137,12 +137,11 @@ namespace Dorveren.MobileX.MobileService.Views
                     {
                         group,
                         Value(nameof(ActivityNewMaterialCostViewModel.MaterialCostQuantitySourceGroupText)),
-                        Value("ModelInstance.SourceString"),
                         Choice<EnumListItem<MaterialCostSource>>("Source", nameof(ActivityNewMaterialCostViewModel.MaterialCostSources), source =>
                         {
                             viewModel.ModelInstance.Source = source.EnumKey;
                             viewModel.SourceChanged();
-                        }, "Label.LabelText").EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsSourceEnabled)),
+                        }, "Label.LabelText", "ModelInstance.Source", source => source.EnumKey).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsSourceEnabled)),
                         ItemSerialEntry.Create("ModelInstance.ItemCode", "ModelInstance.SerialNumberCode",
                             nameof(ActivityNewMaterialCostViewModel.IsItemEnabled), nameof(ActivityNewMaterialCostViewModel.IsSerialNumberEnabled),
                             item =>

@@ -79,20 +79,63 @@ namespace Dorveren.MobileX.MobileService.Views
 
         /// <summary>
         /// A picker of the list at itemsPath (of a paged list, its first page), each choice shown
-        /// by display; choosing hands the chosen item on.
+        /// by display; where storedPath is given, it shows the choice whose key is the value
+        /// stored there. Choosing another hands the chosen item on.
         /// </summary>
-        public static Picker Choice<T>(string titleKey, string itemsPath, Action<T> chosen, string display = nameof(CodeDescriptionEntity.DisplayText))
+        public static Picker Choice<T>(string titleKey, string itemsPath, Action<T> chosen, string display = nameof(CodeDescriptionEntity.DisplayText),
+            string storedPath = null, Func<T, object> key = null)
         {
             var picker = new Picker { Title = Text(titleKey), ItemDisplayBinding = new Binding(display) };
             picker.SetBinding(Picker.ItemsSourceProperty, itemsPath, converter: new PagedItems());
+            var stored = new StoredChoice<T>(picker, key);
+            if (storedPath != null)
+            {
+                picker.SetBinding(Picker.SelectedItemProperty, storedPath, BindingMode.TwoWay, stored);
+                picker.PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == Picker.ItemsSourceProperty.PropertyName)
+                    {
+                        stored.Show();
+                    }
+                };
+            }
+
             picker.SelectedIndexChanged += (sender, e) =>
             {
-                if (picker.SelectedItem is T item)
+                if (picker.SelectedItem is T item && !stored.IsStored(item))
                 {
                     chosen(item);
                 }
             };
             return picker;
+        }
+
+        /// <summary>A picker's stored choice: the item whose key is the stored value, shown and not chosen again.</summary>
+        private sealed class StoredChoice<T> : IValueConverter
+        {
+            private readonly Picker _picker;
+            private readonly Func<T, object> _key;
+            private object _stored;
+            private bool _isKnown;
+
+            public StoredChoice(Picker picker, Func<T, object> key)
+            {
+                _picker = picker;
+                _key = key;
+            }
+
+            public bool IsStored(T item) => _isKnown && Equals(_key(item), _stored);
+
+            public void Show() => _picker.SelectedItem = Convert(_stored, null, null, null);
+
+            public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                _stored = value;
+                _isKnown = true;
+                return _picker.ItemsSource?.OfType<T>().Where(IsStored).Cast<object>().FirstOrDefault();
+            }
+
+            public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => Binding.DoNothing;
         }
 
         // The parts of the module pages (the side drawer's modules).

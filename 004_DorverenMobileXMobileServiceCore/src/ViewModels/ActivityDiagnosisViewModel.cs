@@ -337,6 +337,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 		{
 
 			RaisePropertyChanged(nameof(IsLinkedToCall));
+			RaisePropertyChanged(nameof(SelectedActualProblemDisplayText));
+			RaisePropertyChanged(nameof(SelectedActualSolutionDisplayText));
 			RaisePropertyChanged(nameof(ActualProblemLabelText));
 			RaisePropertyChanged(nameof(ActualSolutionLabelText));
 			RaisePropertyChanged(nameof(IsDirty));
