@@ -108,19 +108,9 @@ namespace Dorveren.MobileX.MobileService.Views
             picker.SetBinding(Picker.ItemsSourceProperty, itemsPath, converter: new CodeChoice(null, null));
             var choice = new CodeChoice(picker, chosen);
             picker.SetBinding(Picker.SelectedItemProperty, codePath, BindingMode.TwoWay, choice);
-            // Choices that come (or come again) after the code still show it.
-            picker.PropertyChanged += (sender, e) =>
-            {
-                if (e.PropertyName == Picker.ItemsSourceProperty.PropertyName)
-                {
-                    if (picker.ItemsSource is System.Collections.Specialized.INotifyCollectionChanged choices)
-                    {
-                        choices.CollectionChanged += (x, y) => choice.Show();
-                    }
-
-                    choice.Show();
-                }
-            };
+            // Choices that come (or come again) after the code still show it, once the picker's
+            // own items have followed them.
+            ((System.Collections.Specialized.INotifyCollectionChanged)picker.Items).CollectionChanged += (sender, e) => choice.Show();
             return picker;
         }
 
@@ -243,12 +233,16 @@ namespace Dorveren.MobileX.MobileService.Views
         /// <summary>
         /// A choice's code and text (a code/description, an option set item or a week day), for a
         /// picker: its items (a paged list's collection, loaded), their texts and the chosen code.
+        /// Only the user's choice sets the code: while the picker's items follow a change of its
+        /// choices (a page of a paged list coming, a new list), the picker itself moves its
+        /// selection to whatever then stands at its index.
         /// </summary>
         private sealed class CodeChoice : IValueConverter
         {
             private readonly Picker _picker;
             private readonly Action<object> _chosen;
             private string _code;
+            private int _shown;
 
             public CodeChoice(Picker picker, Action<object> chosen)
             {
@@ -281,12 +275,21 @@ namespace Dorveren.MobileX.MobileService.Views
                 return _picker.ItemsSource?.Cast<object>().FirstOrDefault(x => Code(x) == _code);
             }
 
-            public void Show() => _picker.SelectedItem = Convert(_code, null, null, null);
+            /// <summary>Shows the code once the picker's items have followed its choices.</summary>
+            public void Show()
+            {
+                _shown = _picker.Items.Count;
+                if (_shown == _picker.ItemsSource?.Count)
+                {
+                    _picker.SelectedItem = Convert(_code, null, null, null);
+                }
+            }
 
             public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
             {
                 var code = Code(value);
-                if (value == null || code == _code)
+                // A choice while the picker's items are not those shown last is the picker's own.
+                if (value == null || code == _code || _picker.Items.Count != _shown || _shown != _picker.ItemsSource?.Count)
                 {
                     return Binding.DoNothing;
                 }
