@@ -158,7 +158,8 @@ namespace Dorveren.MobileX.MobileService.Views
                             viewModel.OnSerialWithoutItemSelected, viewModel.TrySetItemBarcode, viewModel.TrySetSerializedItemBarcode,
                             () => NewSerial(viewModel.ModelInstance.ItemCode, viewModel.GetAddSerialFields, viewModel.UseNewSerial),
                             () => Navigation.PushAsync(new ItemDetailPage(viewModel.ModelInstance.ItemCode, order)),
-                            () => Navigation.PushAsync(new SerializedItemDetailPage(viewModel.ModelInstance.ItemCode, viewModel.ModelInstance.SerialNumberCode, order))),
+                            () => Navigation.PushAsync(new SerializedItemDetailPage(viewModel.ModelInstance.ItemCode, viewModel.ModelInstance.SerialNumberCode, order)))
+                            .WhenLoaded("ModelInstance.ServiceOrderCode"),
                         Value("ModelInstance.WarehouseCode").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsWarehouseListBoxVisible)),
                         Choice<CodeDescriptionEntity>("Warehouse", nameof(ActivityNewMaterialCostViewModel.Warehouses), warehouse => viewModel.ModelInstance.WarehouseCode = warehouse.Code)
                             .VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsWarehouseListBoxVisible)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsWarehouseEnabled)),

@@ -37,7 +37,7 @@ namespace Dorveren.MobileX.MobileService.Views
                 ("Rental", _viewModel.IsNewOtherCostOtherAllowed, () => New(assignment, new ActivityNewOtherCostRentalViewModel())),
                 ("Tooling", _viewModel.IsNewOtherCostOtherAllowed, () => New(assignment, new ActivityNewOtherCostToolingViewModel())),
                 ("TravelDistance", _viewModel.IsNewTravelDistanceAllowed, () => New(assignment, new ActivityNewOtherCostTravelViewModel(), OtherCost.TravelType.Mileage)),
-                ("TravelCalloutCharge", _viewModel.IsNewCalloutChargeAllowed, () => New(assignment, new ActivityNewOtherCostTravelViewModel(), OtherCost.TravelType.CoutCharge)))));
+                ("TravelCalloutCharge", _viewModel.IsNewCalloutChargeAllowed, () => New(assignment, new ActivityNewOtherCostTravelViewModel(), OtherCost.TravelType.CoutCharge)))).WhenLoaded(nameof(ActivityOtherCostViewModel.IsNewOtherCostAllowed)));
             ToolbarItems.Add(new ToolbarItem(Text("Submit"), null, _viewModel.SubmitOtherCosts));
         }
 
@@ -117,7 +117,7 @@ namespace Dorveren.MobileX.MobileService.Views
 
             Title = Text("OtherCost");
             BindingContext = viewModel;
-            fields.Children.Add(Button("Save", () => viewModel.Insert(result => Saved(this, result, viewModel.ModelInstance))).EnabledWhen(nameof(ActivityNewOtherCostViewModel.IsChangingAllowed)));
+            fields.Children.Add(Button("Save", () => viewModel.Insert(result => Saved(this, result, viewModel.ModelInstance))).WhenLoaded(nameof(ActivityNewOtherCostViewModel.IsChangingAllowed)));
             Content = new ScrollView { Content = fields };
         }
     }

@@ -57,9 +57,9 @@ namespace Dorveren.MobileX.MobileService.Views
                                 Value(nameof(ActivityMenuViewModel.ItemDisplayText)),
                                 Value("ModelInstance.SerialNumber"),
                                 Button("ItemDetails", () => Navigation.PushAsync(new ItemDetailPage(menu.ModelInstance.Item, assignment.ServiceOrderCode)))
-                                    .VisibleWhen(nameof(ActivityMenuViewModel.IsItemHyperlinkActive)),
+                                    .VisibleWhen(nameof(ActivityMenuViewModel.IsItemHyperlinkActive)).WhenLoaded(),
                                 Button("SerialNumberDetails", () => Navigation.PushAsync(new SerializedItemDetailPage(menu.ModelInstance.Item, menu.ModelInstance.SerialNumber, assignment.ServiceOrderCode)))
-                                    .VisibleWhen(nameof(ActivityMenuViewModel.IsSerialNumberHyperlinkActive)),
+                                    .VisibleWhen(nameof(ActivityMenuViewModel.IsSerialNumberHyperlinkActive)).WhenLoaded(),
                                 Value("ModelInstance.SoldToContactTitleAndFullName"),
                                 Value("ModelInstance.ShipToContactTitleAndFullName"),
                                 Value("ModelInstance.TechnicalContactTitleAndFullName"),

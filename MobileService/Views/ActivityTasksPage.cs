@@ -33,7 +33,7 @@ namespace Dorveren.MobileX.MobileService.Views
                 {
                     Navigation.PushAsync(new ActivityNewTaskPage(assignment, null));
                 }
-            }));
+            }).WhenLoaded(nameof(ActivityTaskViewModel.IsNewTaskAllowed)));
         }
 
         protected override void OnAppearing()

@@ -23,7 +23,7 @@ namespace Dorveren.MobileX.MobileService.Views
             BindingContext = viewModel;
 
             var managedServers = new Picker { Title = Text("ManagedServer"), ItemDisplayBinding = new Binding(nameof(CodeDescriptionEntity.DisplayText)) }
-                .VisibleWhen(nameof(ProfileEnvironmentDetailViewModel.IsManagedServerVisible));
+                .VisibleWhen(nameof(ProfileEnvironmentDetailViewModel.IsManagedServerVisible)).WhenLoaded();
             managedServers.SetBinding(Picker.ItemsSourceProperty, nameof(ProfileEnvironmentDetailViewModel.ManagedServers));
             managedServers.SelectedIndexChanged += (sender, e) =>
             {

@@ -26,12 +26,12 @@ namespace Dorveren.MobileX.MobileService.Views
             {
                 Children =
                 {
-                    CodePicker("GeneralTask", nameof(HoursDetailViewModel.GeneralTasks), nameof(HoursDetailViewModel.GeneralTaskCode)),
-                    CodePicker("LaborType", nameof(HoursDetailViewModel.LaborTypes), "ModelInstance.LaborTypeCode"),
-                    CodePicker("WeekDay", nameof(HoursDetailViewModel.WeekDays), nameof(HoursDetailViewModel.WeekDayDescription)),
+                    CodePicker("GeneralTask", nameof(HoursDetailViewModel.GeneralTasks), nameof(HoursDetailViewModel.GeneralTaskCode)).WhenLoaded(),
+                    CodePicker("LaborType", nameof(HoursDetailViewModel.LaborTypes), "ModelInstance.LaborTypeCode").WhenLoaded(),
+                    CodePicker("WeekDay", nameof(HoursDetailViewModel.WeekDays), nameof(HoursDetailViewModel.WeekDayDescription)).WhenLoaded(),
                     Caption("Duration"),
                     duration,
-                    Button("Save", () => Save(this, _viewModel.IsInEditMode, _viewModel.Insert, _viewModel.Update, () => _viewModel.ModelInstance)).VisibleWhen(nameof(HoursDetailViewModel.IsSaveButtonVisible))
+                    Button("Save", () => Save(this, _viewModel.IsInEditMode, _viewModel.Insert, _viewModel.Update, () => _viewModel.ModelInstance)).VisibleWhen(nameof(HoursDetailViewModel.IsSaveButtonVisible)).WhenLoaded()
                 }
             };
         }

@@ -21,10 +21,10 @@ namespace Dorveren.MobileX.MobileService.Views
             {
                 Children =
                 {
-                    CodePicker("Item", nameof(PhysicalBreakdownSearchViewModel.PagedItems), "ModelInstance.Item", x => _viewModel.OnItemSelected()),
+                    CodePicker("Item", nameof(PhysicalBreakdownSearchViewModel.PagedItems), "ModelInstance.Item", x => _viewModel.OnItemSelected()).WhenLoaded(),
                     CodePicker("SerialNumber", nameof(PhysicalBreakdownSearchViewModel.SerializedItems), "ModelInstance.SerialNumber", x => _viewModel.OnSerialSelected())
                         .EnabledWhen(nameof(PhysicalBreakdownSearchViewModel.IsSerialNumberEditable)),
-                    Button("PhysicalBreakdown", () => Navigation.PushAsync(new PhysicalBreakdownPage(_viewModel.ModelInstance.Item, _viewModel.ModelInstance.SerialNumber)))
+                    Button("PhysicalBreakdown", () => Navigation.PushAsync(new PhysicalBreakdownPage(_viewModel.ModelInstance.Item, _viewModel.ModelInstance.SerialNumber))).WhenLoaded()
                 }
             };
         }

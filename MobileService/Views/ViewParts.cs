@@ -60,6 +60,43 @@ namespace Dorveren.MobileX.MobileService.Views
             return view;
         }
 
+        /// <summary>
+        /// Offers view once the view model's model is there (its ModelInstance, which it loads in
+        /// the background after the page opens) and, with path, while the value at path holds: a
+        /// button, a picker or a toolbar item is enabled, a layout (whose IsEnabled reaches none
+        /// of its children) is shown.
+        /// </summary>
+        public static T WhenLoaded<T>(this T view, string path = null) where T : BindableObject
+        {
+            var offered = new MultiBinding { Bindings = { new Binding("ModelInstance") }, Converter = new AllThere() };
+            if (path != null)
+            {
+                offered.Bindings.Add(new Binding(path));
+            }
+
+            view.SetBinding(OfferedProperty, offered);
+            return view;
+        }
+
+        // The offer, bound as a value of its own and set on the view: a toolbar item's IsEnabled
+        // takes no value from a binding.
+        private static readonly BindableProperty OfferedProperty = BindableProperty.CreateAttached("Offered", typeof(bool), typeof(ViewParts), true,
+            propertyChanged: (view, was, offered) =>
+            {
+                if (view is MenuItem item)
+                {
+                    item.IsEnabled = (bool)offered;
+                }
+                else if (view is Layout layout)
+                {
+                    layout.IsVisible = (bool)offered;
+                }
+                else
+                {
+                    ((VisualElement)view).IsEnabled = (bool)offered;
+                }
+            });
+
         /// <summary>Shows the validation errors of a model the way the core shows messages.</summary>
         public static void ShowErrors(object sender, INotifyValidationErrorInfo model)
         {
@@ -206,6 +243,15 @@ namespace Dorveren.MobileX.MobileService.Views
             }
 
             public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
+        }
+
+        /// <summary>True when every value is there and none is false.</summary>
+        private sealed class AllThere : IMultiValueConverter
+        {
+            public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+                => values.All(value => value is bool holds ? holds : value != null);
+
+            public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) => throw new NotSupportedException();
         }
 
         /// <summary>After a write or delete: done runs when it succeeded, else what refused it is shown (the model's errors, else the result's message or state).</summary>
