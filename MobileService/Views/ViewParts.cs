@@ -60,6 +60,43 @@ namespace Dorveren.MobileX.MobileService.Views
             return view;
         }
 
+        /// <summary>
+        /// Offers view once the view model's model is there (its ModelInstance, which it loads in
+        /// the background after the page opens) and, with path, while the value at path holds: a
+        /// button, a picker or a toolbar item is enabled, a layout (whose IsEnabled reaches none
+        /// of its children) is shown.
+        /// </summary>
+        public static T WhenLoaded<T>(this T view, string path = null) where T : BindableObject
+        {
+            var offered = new MultiBinding { Bindings = { new Binding("ModelInstance") }, Converter = new AllThere() };
+            if (path != null)
+            {
+                offered.Bindings.Add(new Binding(path));
+            }
+
+            view.SetBinding(OfferedProperty, offered);
+            return view;
+        }
+
+        // The offer, bound as a value of its own and set on the view: a toolbar item's IsEnabled
+        // takes no value from a binding.
+        private static readonly BindableProperty OfferedProperty = BindableProperty.CreateAttached("Offered", typeof(bool), typeof(ViewParts), true,
+            propertyChanged: (view, was, offered) =>
+            {
+                if (view is MenuItem item)
+                {
+                    item.IsEnabled = (bool)offered;
+                }
+                else if (view is Layout layout)
+                {
+                    layout.IsVisible = (bool)offered;
+                }
+                else
+                {
+                    ((VisualElement)view).IsEnabled = (bool)offered;
+                }
+            });
+
         /// <summary>Shows the validation errors of a model the way the core shows messages.</summary>
         public static void ShowErrors(object sender, INotifyValidationErrorInfo model)
         {
@@ -151,19 +188,9 @@ namespace Dorveren.MobileX.MobileService.Views
             picker.SetBinding(Picker.ItemsSourceProperty, itemsPath, converter: new CodeChoice(null, null));
             var choice = new CodeChoice(picker, chosen);
             picker.SetBinding(Picker.SelectedItemProperty, codePath, BindingMode.TwoWay, choice);
-            // Choices that come (or come again) after the code still show it.
-            picker.PropertyChanged += (sender, e) =>
-            {
-                if (e.PropertyName == Picker.ItemsSourceProperty.PropertyName)
-                {
-                    if (picker.ItemsSource is System.Collections.Specialized.INotifyCollectionChanged choices)
-                    {
-                        choices.CollectionChanged += (x, y) => choice.Show();
-                    }
-
-                    choice.Show();
-                }
-            };
+            // Choices that come (or come again) after the code still show it, once the picker's
+            // own items have followed them.
+            ((System.Collections.Specialized.INotifyCollectionChanged)picker.Items).CollectionChanged += (sender, e) => choice.Show();
             return picker;
         }
 
@@ -261,6 +288,15 @@ namespace Dorveren.MobileX.MobileService.Views
             public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
         }
 
+        /// <summary>True when every value is there and none is false.</summary>
+        private sealed class AllThere : IMultiValueConverter
+        {
+            public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+                => values.All(value => value is bool holds ? holds : value != null);
+
+            public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) => throw new NotSupportedException();
+        }
+
         /// <summary>After a write or delete: done runs when it succeeded, else what refused it is shown (the model's errors, else the result's message or state).</summary>
         public static void Done(object sender, CommitResult result, INotifyValidationErrorInfo model, Action done)
         {
@@ -286,12 +322,16 @@ namespace Dorveren.MobileX.MobileService.Views
         /// <summary>
         /// A choice's code and text (a code/description, an option set item or a week day), for a
         /// picker: its items (a paged list's collection, loaded), their texts and the chosen code.
+        /// Only the user's choice sets the code: while the picker's items follow a change of its
+        /// choices (a page of a paged list coming, a new list), the picker itself moves its
+        /// selection to whatever then stands at its index.
         /// </summary>
         private sealed class CodeChoice : IValueConverter
         {
             private readonly Picker _picker;
             private readonly Action<object> _chosen;
             private string _code;
+            private int _shown;
 
             public CodeChoice(Picker picker, Action<object> chosen)
             {
@@ -324,12 +364,21 @@ namespace Dorveren.MobileX.MobileService.Views
                 return _picker.ItemsSource?.Cast<object>().FirstOrDefault(x => Code(x) == _code);
             }
 
-            public void Show() => _picker.SelectedItem = Convert(_code, null, null, null);
+            /// <summary>Shows the code once the picker's items have followed its choices.</summary>
+            public void Show()
+            {
+                _shown = _picker.Items.Count;
+                if (_shown == _picker.ItemsSource?.Count)
+                {
+                    _picker.SelectedItem = Convert(_code, null, null, null);
+                }
+            }
 
             public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
             {
                 var code = Code(value);
-                if (value == null || code == _code)
+                // A choice while the picker's items are not those shown last is the picker's own.
+                if (value == null || code == _code || _picker.Items.Count != _shown || _shown != _picker.ItemsSource?.Count)
                 {
                     return Binding.DoNothing;
                 }
