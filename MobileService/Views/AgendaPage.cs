@@ -62,8 +62,7 @@ namespace Dorveren.MobileX.MobileService.Views
             });
             Content = new StackLayout { Children = { header, list } };
             var newOrder = new ToolbarItem(Text("NewServiceOrder"), null, () => Navigation.PushAsync(new NewOrderPage())) { BindingContext = _viewModel };
-            newOrder.SetBinding(MenuItem.IsEnabledProperty, nameof(VisitListViewModel.IsNewServiceOrderAllowed));
-            ToolbarItems.Add(newOrder);
+            ToolbarItems.Add(newOrder.OfferedWhen(nameof(VisitListViewModel.IsNewServiceOrderAllowed)));
         }
 
         protected override void OnAppearing()

@@ -78,6 +78,13 @@ namespace Dorveren.MobileX.MobileService.Views
             return view;
         }
 
+        /// <summary>Offers view (as WhenLoaded does) while the value at path holds.</summary>
+        public static T OfferedWhen<T>(this T view, string path) where T : BindableObject
+        {
+            view.SetBinding(OfferedProperty, path);
+            return view;
+        }
+
         // The offer, bound as a value of its own and set on the view: a toolbar item's IsEnabled
         // takes no value from a binding.
         private static readonly BindableProperty OfferedProperty = BindableProperty.CreateAttached("Offered", typeof(bool), typeof(ViewParts), true,
