@@ -324,7 +324,7 @@ namespace Dorveren.MobileX.MobileService.Views
 
         /// <summary>Writes a new (insert) or existing (update) record; the page closes once it is written, else what refused it is shown.</summary>
         public static void Save(Page page, bool existing, Action<Action<WriteResult>> insert, Action<Action<WriteResult>> update, Func<INotifyValidationErrorInfo> model)
-            => (existing ? update : insert)(result => Done(page, result, model(), () => page.Navigation.PopAsync()));
+            => (existing ? update : insert)(result => Saved(page, result, model()));
 
         /// <summary>
         /// A choice's code and text (a code/description, an option set item or a week day), for a
