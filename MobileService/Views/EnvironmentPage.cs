@@ -22,14 +22,8 @@ namespace Dorveren.MobileX.MobileService.Views
             Title = Text("ConnectionSettings");
             BindingContext = viewModel;
 
-            var managedServers = new Picker { Title = Text("ManagedServer"), ItemDisplayBinding = new Binding(nameof(CodeDescriptionEntity.DisplayText)) }
+            var managedServers = CodePicker("ManagedServer", nameof(ProfileEnvironmentDetailViewModel.ManagedServers), "ModelInstance.ManagedServer", x => viewModel.ManagedServerChanged())
                 .VisibleWhen(nameof(ProfileEnvironmentDetailViewModel.IsManagedServerVisible)).WhenLoaded();
-            managedServers.SetBinding(Picker.ItemsSourceProperty, nameof(ProfileEnvironmentDetailViewModel.ManagedServers));
-            managedServers.SelectedIndexChanged += (sender, e) =>
-            {
-                viewModel.ModelInstance.ManagedServer = (managedServers.SelectedItem as CodeDescriptionEntity)?.Code;
-                viewModel.ManagedServerChanged();
-            };
 
             Content = new ScrollView
             {
