@@ -677,13 +677,13 @@ public class ActivityNewInspectionViewModel : DetailViewModel
             ClearSelectedItemAndSerial();
             return;
         }
-        RefreshSerializedItems(ModelInstance.ItemCode);
         // Callers that set item and serial together pass false so the serial they just chose
         // survives the refresh.
         if (clearSerial)
         {
             ModelInstance.SerialNumber = null;
         }
+        RefreshSerializedItems(ModelInstance.ItemCode);
     }
 
     public void RefreshSerializedItems(string itemCode = null)
