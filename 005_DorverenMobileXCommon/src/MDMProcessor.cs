@@ -142,9 +142,9 @@ namespace Dorveren.MobileX.Common
 
 						settingsUpdated = true;
 
-						// Without a managed server the active environment uses a custom server,
+						// Once initialized, an active environment without a managed server uses a custom server,
 						// which is no longer allowed.
-						if (string.IsNullOrEmpty(CommonAppCore.CommonProfileEnvironmentSettings.ManagedServer))
+						if (_commonAppCore.IsInitializationComplete && string.IsNullOrEmpty(CommonAppCore.CommonProfileEnvironmentSettings.ManagedServer))
 						{
 							signoutRequiredOnActiveEnvironmentChange = true;
 						}
@@ -166,7 +166,7 @@ namespace Dorveren.MobileX.Common
 
 						// A passcode requirement forces sign-out only once initialization is
 						// complete and the current profile has no password.
-						if (!CommonAppCore.Profile.IsPasswordProtected && _commonAppCore.IsInitializationComplete)
+						if (_commonAppCore.IsInitializationComplete && !CommonAppCore.Profile.IsPasswordProtected)
 						{
 							signoutRequiredForcePasscodeChange = true;
 						}
