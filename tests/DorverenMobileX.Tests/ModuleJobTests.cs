@@ -32,10 +32,13 @@ namespace DorverenMobileX.Tests
         public void GeneralHoursEnteredInTheWeekGetTheirLineNumberFromLn()
         {
             var week = new HoursHeaderViewModel();
+            var raised = new List<string>();
+            week.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
             week.Initialize();
             var list = new HoursListViewModel().Initialize(week);
             var detail = new HoursDetailViewModel().Initialize(week);
             Idle();
+            Assert.Contains(nameof(week.EmploymentHoursPerWeekDisplayText), raised);
             detail.GeneralTaskCode = "ADMIN";
             detail.ModelInstance.LaborTypeCode = "NORMAL";
             detail.ModelInstance.StartTime = week.PeriodLocalStartDate.Value.ToUniversalTime();

@@ -100,7 +100,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         /// </summary>
         public void Refresh()
         {
-            CommonAppCore.JobQueue.AddJob("RefreshHoursHeader", s => BeginRefresh(s),
+            CommonAppCore.JobQueue.AddJob("RefreshHoursHeader", s => BeginRefresh(s), r => RefreshDerivedProperties(),
                     new String[] { "Hours" });
         }
         
