@@ -96,8 +96,9 @@ namespace Dorveren.MobileX.MobileService.Views
         {
             base.OnDisappearing();
             AppCore.ProfileEnvironmentSettings.Write();
-            // The agenda shows the visits the display settings now allow.
-            CommonAppCore.EventBus.Publish(new RefreshAgenda(this, null));
+            // The visits are built again as the split settings now say; on their rebuild the agenda
+            // shows the visits the display settings now allow.
+            CommonAppCore.EventBus.Publish(new RebuildVirtualTables(this));
             AppCore.GpsLoggingService.UpdateService();
         }
 
