@@ -75,6 +75,7 @@ namespace Dorveren.MobileX.MobileService.Views
             _orders.OnItemSelected();
             _container.ItemCodeFilter = _inspections.SelectedItemCode = _orders.SelectedItemCode;
             _inspections.OnItemSelected();
+            _menu.Refresh(_orders.SelectedItemCode, _orders.SelectedSerialNumberCode);
         }
 
         private void SerialChosen()
