@@ -43,7 +43,7 @@ namespace Dorveren.MobileX.MobileService.Views
                         CodePicker("Item", "ItemEntry.PagedItems", "ItemEntry.ItemCode", x => _viewModel.ItemEntry.ItemSelected()),
                         CodePicker("SerialNumber", "ItemEntry.SerializedItems", "ItemEntry.SerialNumberCode", x => _viewModel.ItemEntry.SerialSelected()),
                         Entry(Text("Comment"), "ModelInstance.Comment"),
-                        Button("Save", () => Save(this, _viewModel.IsInEditMode, _viewModel.Insert, _viewModel.Update, () => _viewModel.ModelInstance)).VisibleWhen(nameof(CallDetailViewModel.IsSaveButtonVisible))
+                        Button("Save", () => Save(this, _viewModel.IsInEditMode, _viewModel.Insert, _viewModel.Update, () => _viewModel.ModelInstance)).VisibleWhen(nameof(CallDetailViewModel.IsSaveButtonVisible)).WhenLoaded()
                     }
                 }
             };
