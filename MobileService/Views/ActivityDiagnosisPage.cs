@@ -35,14 +35,14 @@ namespace Dorveren.MobileX.MobileService.Views
                         {
                             viewModel.ModelInstance.ActualProblemCode = problem.Code;
                             viewModel.OnActualProblemSelected();
-                        }, storedPath: "ModelInstance.ActualProblemCode", key: problem => problem.Code).EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
+                        }, storedPath: "ModelInstance.ActualProblemCode", key: problem => problem.Code).WhenLoaded(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Entry(Text("ProblemText"), "ModelInstance.ProblemText").EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Value(nameof(ActivityDiagnosisViewModel.SelectedActualSolutionDisplayText)),
                         Choice<CodeDescriptionEntity>("Solution", nameof(ActivityDiagnosisViewModel.ActualSolutions), solution =>
                         {
                             viewModel.ModelInstance.ActualSolutionCode = solution.Code;
                             viewModel.OnActualSolutionSelected();
-                        }, storedPath: "ModelInstance.ActualSolutionCode", key: solution => solution.Code).EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
+                        }, storedPath: "ModelInstance.ActualSolutionCode", key: solution => solution.Code).WhenLoaded(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Entry(Text("SolutionText"), "ModelInstance.SolutionText").EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Button("Save", () => viewModel.Update(result =>
                         {
@@ -50,13 +50,13 @@ namespace Dorveren.MobileX.MobileService.Views
                             {
                                 ShowErrors(this, viewModel.ModelInstance);
                             }
-                        })).EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
+                        })).WhenLoaded(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Button("Undo", viewModel.UndoChanges),
                         Button("Submit", () =>
                         {
                             viewModel.SubmitDiagnosis();
                             Navigation.PopAsync();
-                        }).EnabledWhen(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
+                        }).WhenLoaded(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Value(nameof(ActivityDiagnosisViewModel.NumberOfNotes), Text("Notes") + " {0}"),
                         ActivityPage.Notes(assignment, true)
                     }
