@@ -61,14 +61,14 @@ namespace Dorveren.MobileX.MobileService.Views
         }
 
         /// <summary>
-        /// Offers view once the view model's model is there (its ModelInstance, which it loads in
-        /// the background after the page opens) and, with path, while the value at path holds: a
-        /// button, a picker or a toolbar item is enabled, a layout (whose IsEnabled reaches none
-        /// of its children) is shown.
+        /// Offers view once the view model's model is there (its ModelInstance, or the one at
+        /// model, which it loads in the background after the page opens) and, with path, while the
+        /// value at path holds: a button, a picker or a toolbar item is enabled, a layout (whose
+        /// IsEnabled reaches none of its children) is shown.
         /// </summary>
-        public static T WhenLoaded<T>(this T view, string path = null) where T : BindableObject
+        public static T WhenLoaded<T>(this T view, string path = null, string model = "ModelInstance") where T : BindableObject
         {
-            var offered = new MultiBinding { Bindings = { new Binding("ModelInstance") }, Converter = new AllThere() };
+            var offered = new MultiBinding { Bindings = { new Binding(model) }, Converter = new AllThere() };
             if (path != null)
             {
                 offered.Bindings.Add(new Binding(path));

@@ -37,7 +37,8 @@ namespace Dorveren.MobileX.MobileService.Views
                         Value(nameof(VisitReportViewModel.AssignmentStatus)),
                         Value(nameof(VisitReportViewModel.VisitReportLanguageCode)),
                         Button("ChangeLanguage", () => Navigation.PushAsync(new VisitReportLanguagePage(_report))),
-                        Button("SelectActivities", () => Navigation.PushAsync(new VisitReportSelectionPage(_report, visit))),
+                        Button("SelectActivities", () => Navigation.PushAsync(new VisitReportSelectionPage(_report, visit)))
+                            .WhenLoaded(model: nameof(VisitReportViewModel.ActualVisit)),
                         _document,
                         Button("CustomerSignOff", SignOffByCustomer).VisibleWhen(nameof(VisitReportViewModel.IsSignOffButtonVisible)),
                         Button("EngineerSignOff", SignOffByEngineer).VisibleWhen(nameof(VisitReportViewModel.IsSignOffButtonVisible)),
