@@ -176,6 +176,9 @@ namespace Dorveren.MobileX.MobileService.Views
                             if (viewModel.IsInEditMode)
                             {
                                 viewModel.Update(result => Saved(this, result, viewModel.ModelInstance));
+                                // The list's row reads the saved line (queued after the save), so its
+                                // actions act on it before the list is read again.
+                                line.Refresh();
                             }
                             else
                             {
