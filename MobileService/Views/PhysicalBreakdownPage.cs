@@ -103,5 +103,11 @@ namespace Dorveren.MobileX.MobileService.Views
 
             Navigation.PushAsync(new PhysicalBreakdownPage(item.Item, item.SerialNumber, next));
         }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            _components.Refresh();
+        }
     }
 }

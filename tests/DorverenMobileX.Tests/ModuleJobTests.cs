@@ -94,9 +94,11 @@ namespace DorverenMobileX.Tests
             var seal = breakdown.ChildItems.Single(c => c.ModelInstance.Item == "SEAL-5").ModelInstance;
             var deleted = Done<DeleteResult>(done => breakdown.Delete(seal, done));
             Assert.True(deleted.IsSuccessful, deleted.DeleteState.ToString());
+            // A row still listed on a page from before the delete is already gone.
+            Assert.Equal(DeleteState.NothingToDelete, Done<DeleteResult>(done => breakdown.Delete(seal, done)).DeleteState);
 
             Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
-            Assert.Equal(new[] { "FILTER-20" }, Ln("MFS_PhysicalBreakdown").Where(p => (string)p.Element("ParentSerialNumber") == "SN7001").Select(p => (string)p.Element("Item")));
+            Assert.Equal(new[] { "FILTER-20", "CP-40" }, Ln("MFS_PhysicalBreakdown").Where(p => (string)p.Element("ParentSerialNumber") == "SN7001").Select(p => (string)p.Element("Item")));
         }
 
         [Fact]

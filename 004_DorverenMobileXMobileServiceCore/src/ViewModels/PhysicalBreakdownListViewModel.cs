@@ -209,11 +209,11 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels {
 
         private JobResult<DeleteResult> BeginDelete(JobResult<DeleteResult> jobResult, PhysicalBreakdownListItemModel physicalBreakdownItemModel) {
             // When the rules refuse the delete, a default DeleteResult is returned and nothing is
-            // removed.
+            // removed; a row that is already gone has nothing to delete.
             if (PhysicalBreakdownBusinessRules.CanPhysicalBreakdownBeDeleted(physicalBreakdownItemModel)) {
                 // Only the key is needed to delete, so a bare entity is built from the Pk.
                 var physicalBreakdown = PhysicalBreakdown.New<PhysicalBreakdown>(physicalBreakdownItemModel.Pk);
-                jobResult.Value = PhysicalBreakdown.Delete(CommonAppCore.DataConnection, physicalBreakdown);
+                jobResult.Value = PhysicalBreakdown.Delete(CommonAppCore.DataConnection, physicalBreakdown) ?? new DeleteResult(DeleteState.NothingToDelete);
             }
             else {
                 jobResult.Value = new DeleteResult();
