@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Controls;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
@@ -62,7 +63,9 @@ namespace Dorveren.MobileX.MobileService.Views
             base.OnDisappearing();
             if (!Navigation.NavigationStack.Contains(this))
             {
-                _report.Dispose();
+                // After the report's refresh, which may still be queued (it loads the visit that
+                // Dispose reads).
+                CommonAppCore.JobQueue.AddJob("DisposeVisitReport", s => { _report.Dispose(); return s; }, "Visit");
             }
         }
 
