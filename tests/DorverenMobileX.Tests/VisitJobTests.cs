@@ -212,7 +212,8 @@ namespace DorverenMobileX.Tests
             // The item and its serial number are scanned (J30's barcode lookup).
             Assert.True(Done<bool>(done => inspection.TrySetItemBarcode("COOLER-7", (code, found) => done(found))));
             Assert.True(Done<bool>(done => inspection.TrySetSerializedItemBarcode("SN7001", (code, found) => done(found))));
-            // The item scanned again clears the serial, and its details are offered no more.
+            // The item scanned again clears the serial, and its details are offered no more; the serial
+            // scanned again offers them again.
             Assert.True(inspection.IsSerialNumberHyperlinkActive);
             bool? serialDetailsOffered = null;
             inspection.PropertyChanged += (sender, e) =>
@@ -226,6 +227,7 @@ namespace DorverenMobileX.Tests
             Assert.Null(inspection.ModelInstance.SerialNumber);
             Assert.False(serialDetailsOffered);
             Assert.True(Done<bool>(done => inspection.TrySetSerializedItemBarcode("SN7001", (code, found) => done(found))));
+            Assert.True(serialDetailsOffered);
             inspection.ModelInstance.MeasurementCode = "PRESS";
             inspection.MeasurementTypeSelected();
             inspection.ModelInstance.MeasuredValueNumeric = value;

@@ -842,6 +842,7 @@ public class ActivityNewInspectionViewModel : DetailViewModel
                 if (source != null && source.Count() == 1)
                 {
                     ModelInstance.SerialNumber = source.First().Code;
+                    SerialNumberSelected();
                     obj = true;
                 }
             }
