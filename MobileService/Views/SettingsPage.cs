@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
@@ -96,9 +97,13 @@ namespace Dorveren.MobileX.MobileService.Views
         {
             base.OnDisappearing();
             AppCore.ProfileEnvironmentSettings.Write();
-            // The visits are built again as the split settings now say; on their rebuild the agenda
-            // shows the visits the display settings now allow.
-            CommonAppCore.EventBus.Publish(new RebuildVirtualTables(this));
+            // Once the page is left (not when one of its own pages opens), the visits are built again
+            // as the split settings now say; on their rebuild the agenda shows the visits the display
+            // settings now allow.
+            if (!Navigation.NavigationStack.Contains(this))
+            {
+                CommonAppCore.EventBus.Publish(new RebuildVirtualTables(this));
+            }
             AppCore.GpsLoggingService.UpdateService();
         }
 
