@@ -573,13 +573,13 @@ namespace LnServer
                 if (toChange != null)
                 {
                     // A material line's ToChangeQuantity is what was used since its last upload:
-                    // it is booked onto the actual quantity.
-                    toChange.Remove();
+                    // it is booked onto the actual quantity and is 0 again, in its unit.
                     var actual = record.Element("ActualQuantity");
                     actual?.Remove();
                     var used = decimal.Parse((string)actual?.Element("Value") ?? "0", CultureInfo.InvariantCulture)
                         + decimal.Parse((string)toChange.Element("Value") ?? "0", CultureInfo.InvariantCulture);
                     record.Add(new XElement("ActualQuantity", new XElement("Value", used), toChange.Element("UOM")));
+                    toChange.SetElementValue("Value", 0);
                 }
                 var toBeDelivered = record.Element("ToBeDeliveredQuantity");
                 if (name == "MaterialCost" && (string)record.Element("Source") == "on.order" && toBeDelivered != null && record.Element("RelatedMaterialOrderLine") == null)

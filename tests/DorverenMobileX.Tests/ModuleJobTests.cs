@@ -71,6 +71,9 @@ namespace DorverenMobileX.Tests
             Idle();
             var call = calls.Calls.Single(c => c.ModelInstance.Description == "Cooling unit makes noise").ModelInstance;
             Assert.True(call.CallCode.Length <= 9, call.CallCode);
+            // (Delete) tapped again before the list has reloaded finds the call already gone.
+            Done<DeleteResult>(done => calls.Delete(call, done));
+            Assert.Equal(DeleteState.NothingToDelete, Done<DeleteResult>(done => calls.Delete(call, done)).DeleteState);
         }
 
         [Fact]

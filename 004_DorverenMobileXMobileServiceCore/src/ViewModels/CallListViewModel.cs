@@ -89,9 +89,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         private JobResult<DeleteResult> BeginDelete(JobResult<DeleteResult> jobResult, CallListItemModel callListItemModel)
         {
             // A call the rules refuse is not touched, and the caller gets a default DeleteResult
-            // instead of an exception.
+            // instead of an exception; a call that is already gone has nothing to delete.
             if (CallBusinessRules.CanDelete(callListItemModel))
-                jobResult.Value = CallModel.Delete(CommonAppCore.DataConnection, callListItemModel);
+                jobResult.Value = CallModel.Delete(CommonAppCore.DataConnection, callListItemModel) ?? new DeleteResult(DeleteState.NothingToDelete);
             else jobResult.Value = new DeleteResult();
             return jobResult;
         }
