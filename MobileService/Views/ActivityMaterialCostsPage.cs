@@ -160,7 +160,8 @@ namespace Dorveren.MobileX.MobileService.Views
                             () => Navigation.PushAsync(new SerializedItemDetailPage(viewModel.ModelInstance.ItemCode, viewModel.ModelInstance.SerialNumberCode, order)))
                             .WhenLoaded("ModelInstance.ServiceOrderCode"),
                         Value("ModelInstance.WarehouseCode").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsWarehouseListBoxVisible)),
-                        Choice<CodeDescriptionEntity>("Warehouse", nameof(ActivityNewMaterialCostViewModel.Warehouses), warehouse => viewModel.ModelInstance.WarehouseCode = warehouse.Code)
+                        Choice<CodeDescriptionEntity>("Warehouse", nameof(ActivityNewMaterialCostViewModel.Warehouses), warehouse => viewModel.ModelInstance.WarehouseCode = warehouse.Code,
+                            storedPath: "ModelInstance.WarehouseCode", key: warehouse => warehouse.Code)
                             .VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsWarehouseListBoxVisible)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsWarehouseEnabled)),
                         Value(nameof(ActivityNewMaterialCostViewModel.WarehouseTextBoxText)).VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsWarehouseTextBoxVisible)),
                         Choice<EnumListItem<DeliverTo>>("DeliverTo", nameof(ActivityNewMaterialCostViewModel.DeliverTos), deliverTo =>

@@ -24,11 +24,11 @@ namespace Dorveren.MobileX.MobileService.Views
                 Children =
                 {
                     Value(itemPath),
-                    Choice<CodeDescriptionEntity>("Item", "PagedItems", item => itemChosen(item.Code)).EnabledWhen(itemEnabledPath),
+                    Choice<CodeDescriptionEntity>("Item", "PagedItems", item => itemChosen(item.Code), storedPath: itemPath, key: item => item.Code).EnabledWhen(itemEnabledPath),
                     Scan("ScanItem", scanItem).VisibleWhen("IsScanBarcodeItemVisible"),
                     Button("ItemDetails", itemDetails).VisibleWhen("IsItemHyperlinkActive"),
                     Value(serialPath),
-                    Choice<CodeDescriptionEntity>("SerialNumber", "SerializedItems", serial => serialChosen(serial.Code)).EnabledWhen(serialEnabledPath),
+                    Choice<CodeDescriptionEntity>("SerialNumber", "SerializedItems", serial => serialChosen(serial.Code), storedPath: serialPath, key: serial => serial.Code).EnabledWhen(serialEnabledPath),
                     Choice<CodeDescriptionEntity>("SerialNumber", "PagedSerializedItems", serialWithoutItemChosen).VisibleWhen("IsSerialNumberInputWithoutItemVisible"),
                     Scan("ScanSerialNumber", scanSerial).VisibleWhen("IsScanBarcodeSerialNumberVisible"),
                     Button("NewSerialNumber", newSerial).VisibleWhen("IsNewSerialButtonVisible").EnabledWhen("IsNewSerialNumberEnabled"),

@@ -135,13 +135,9 @@ namespace Dorveren.MobileX.MobileService.Views
             if (storedPath != null)
             {
                 picker.SetBinding(Picker.SelectedItemProperty, storedPath, BindingMode.TwoWay, stored);
-                picker.PropertyChanged += (sender, e) =>
-                {
-                    if (e.PropertyName == Picker.ItemsSourceProperty.PropertyName)
-                    {
-                        stored.Show();
-                    }
-                };
+                // Items that come after the stored value (a paged list's page, a new list) show it
+                // once the picker's own items have followed them.
+                ((System.Collections.Specialized.INotifyCollectionChanged)picker.Items).CollectionChanged += (sender, e) => stored.Show();
             }
 
             picker.SelectedIndexChanged += (sender, e) =>
@@ -170,7 +166,13 @@ namespace Dorveren.MobileX.MobileService.Views
 
             public bool IsStored(T item) => _isKnown && Equals(_key(item), _stored);
 
-            public void Show() => _picker.SelectedItem = Convert(_stored, null, null, null);
+            public void Show()
+            {
+                if (_picker.Items.Count == _picker.ItemsSource?.Count)
+                {
+                    _picker.SelectedItem = Convert(_stored, null, null, null);
+                }
+            }
 
             public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
             {
