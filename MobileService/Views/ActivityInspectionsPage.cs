@@ -114,13 +114,15 @@ namespace Dorveren.MobileX.MobileService.Views
                         {
                             viewModel.ModelInstance.MeasurementCode = type.Code;
                             viewModel.MeasurementTypeSelected();
-                        }).EnabledWhen(nameof(ActivityNewInspectionViewModel.IsMeasurementTypeEditable)),
+                        }, storedPath: "ModelInstance.MeasurementCode", key: type => type.Code).EnabledWhen(nameof(ActivityNewInspectionViewModel.IsMeasurementTypeEditable)),
                         Value(nameof(ActivityNewInspectionViewModel.InstructionText)).VisibleWhen(nameof(ActivityNewInspectionViewModel.IsInstructionTextVisible)),
                         Value("ModelInstance.PositionCode"),
-                        Choice<CodeDescriptionEntity>("MeasurementPosition", nameof(ActivityNewInspectionViewModel.MeasurementPositions), position => viewModel.ModelInstance.PositionCode = position.Code)
+                        Choice<CodeDescriptionEntity>("MeasurementPosition", nameof(ActivityNewInspectionViewModel.MeasurementPositions), position => viewModel.ModelInstance.PositionCode = position.Code,
+                            storedPath: "ModelInstance.PositionCode", key: position => position.Code)
                             .EnabledWhen(nameof(ActivityNewInspectionViewModel.IsPositionEditable)),
                         Entry(Text("MeasuredValue"), nameof(ActivityNewInspectionViewModel.MeasuredValueNumeric)).VisibleWhen(nameof(ActivityNewInspectionViewModel.IsNumeric)),
-                        Choice<CodeDescriptionEntity>("MeasuredValue", nameof(ActivityNewInspectionViewModel.MeasurementValues), value => viewModel.MeasuredValueAlphaNumeric = value.Code)
+                        Choice<CodeDescriptionEntity>("MeasuredValue", nameof(ActivityNewInspectionViewModel.MeasurementValues), value => viewModel.MeasuredValueAlphaNumeric = value.Code,
+                            storedPath: nameof(ActivityNewInspectionViewModel.MeasuredValueAlphaNumeric), key: value => value.Code)
                             .VisibleWhen(nameof(ActivityNewInspectionViewModel.IsAlphaNumeric)),
                         Button("Save", () =>
                         {

@@ -417,6 +417,7 @@ public class ActivityNewInspectionViewModel : DetailViewModel
             // its default.
             int.TryParse(value, out var parsedValue);
             ModelInstance.MeasuredValueAlphaNumeric = parsedValue;
+            RaisePropertyChanged(nameof(MeasuredValueAlphaNumeric));
         }
     }
 
@@ -738,6 +739,7 @@ public class ActivityNewInspectionViewModel : DetailViewModel
         RaisePropertyChanged(nameof(MeasuredValueLabel));
         RaisePropertyChanged(nameof(PreviousMeasuredValueLabel));
         RaisePropertyChanged(nameof(IsInstructionTextVisible));
+        RaisePropertyChanged(nameof(SelectedMeasurementTypeDisplayText));
     }
 
     public void SerialNumberSelected()
