@@ -21,16 +21,39 @@ namespace Dorveren.MobileX.MobileService.Views
             var assignment = page.Assignment;
             Title = Text("Inspections");
             BindingContext = _viewModel;
-            Content = Rows<ActivityInspectionItemViewModel>(nameof(ActivityInspectionViewModel.ActivityInspectionItems), row => Menu(this, row.InspectionDisplayText,
+            // An alphanumeric line's value (the picked value's code) shows only on such a line.
+            var rows = new ListView
+            {
+                ItemTemplate = new DataTemplate(() => new ViewCell
+                {
+                    View = new StackLayout
+                    {
+                        Children =
+                        {
+                            Value(nameof(ActivityInspectionItemViewModel.InspectionDisplayText)),
+                            Value(nameof(ActivityInspectionItemViewModel.PositionDisplayText)),
+                            Value(nameof(ActivityInspectionItemViewModel.ItemSerialDisplayText)),
+                            Value(nameof(ActivityInspectionItemViewModel.MeasuredValueNumeric)),
+                            Value(nameof(ActivityInspectionItemViewModel.MeasuredValueAlphaNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsAlphaNumeric)),
+                            Value(nameof(ActivityInspectionItemViewModel.UnitDisplayText)),
+                            Value(nameof(ActivityInspectionItemViewModel.TranslatedStatus))
+                        }
+                    }
+                })
+            };
+            rows.SetBinding(ListView.ItemsSourceProperty, nameof(ActivityInspectionViewModel.ActivityInspectionItems));
+            rows.ItemTapped += (sender, e) =>
+            {
+                var row = (ActivityInspectionItemViewModel)e.Item;
+                Menu(this, row.InspectionDisplayText,
                     ("Edit", row.IsEnabled, () => Navigation.PushAsync(new ActivityNewInspectionPage(assignment, row.ModelInstance))),
                     ("Confirm", row.IsCompleteEnabled, () => row.Confirm((result, item) => _viewModel.Refresh())),
                     ("Continue", row.IsContinueEnabled, () => row.Confirm((result, item) => _viewModel.Refresh())),
                     ("Delete", true, () => _viewModel.Delete(row.ModelInstance, result => _viewModel.Refresh())),
                     ("Undo", true, () => _viewModel.Undo(row.ModelInstance, result => _viewModel.Refresh())),
-                    ("Documents", _viewModel.IsDocumentButtonVisible, () => Navigation.PushAsync(new DocumentsPage(_viewModel.GetInspectionDocumentViewModel(row.ModelInstance), InspectionHeader(row))))),
-                nameof(ActivityInspectionItemViewModel.InspectionDisplayText), nameof(ActivityInspectionItemViewModel.PositionDisplayText),
-                nameof(ActivityInspectionItemViewModel.ItemSerialDisplayText), nameof(ActivityInspectionItemViewModel.MeasuredValueNumeric),
-                nameof(ActivityInspectionItemViewModel.UnitDisplayText), nameof(ActivityInspectionItemViewModel.TranslatedStatus));
+                    ("Documents", _viewModel.IsDocumentButtonVisible, () => Navigation.PushAsync(new DocumentsPage(_viewModel.GetInspectionDocumentViewModel(row.ModelInstance), InspectionHeader(row)))));
+            };
+            Content = rows;
             ToolbarItems.Add(new ToolbarItem(Text("New"), null, () =>
             {
                 if (_viewModel.IsNewInspectionAllowed)
