@@ -21,7 +21,7 @@ namespace Dorveren.MobileX.MobileService.Views
             var assignment = page.Assignment;
             Title = Text("Inspections");
             BindingContext = _viewModel;
-            // An alphanumeric line's value (the picked value's code) shows only on such a line.
+            // A numeric line's value and an alphanumeric line's (the picked value's code) each show only on such a line.
             var rows = new ListView
             {
                 ItemTemplate = new DataTemplate(() => new ViewCell
@@ -33,7 +33,7 @@ namespace Dorveren.MobileX.MobileService.Views
                             Value(nameof(ActivityInspectionItemViewModel.InspectionDisplayText)),
                             Value(nameof(ActivityInspectionItemViewModel.PositionDisplayText)),
                             Value(nameof(ActivityInspectionItemViewModel.ItemSerialDisplayText)),
-                            Value(nameof(ActivityInspectionItemViewModel.MeasuredValueNumeric)),
+                            Value(nameof(ActivityInspectionItemViewModel.MeasuredValueNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsNumeric)),
                             Value(nameof(ActivityInspectionItemViewModel.MeasuredValueAlphaNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsAlphaNumeric)),
                             Value(nameof(ActivityInspectionItemViewModel.UnitDisplayText)),
                             Value(nameof(ActivityInspectionItemViewModel.TranslatedStatus))
