@@ -22,29 +22,9 @@ namespace Dorveren.MobileX.MobileService.Views
             Title = Text("Inspections");
             BindingContext = _viewModel;
             // A numeric line's value and an alphanumeric line's (the picked value's code) each show only on such a line.
-            var rows = new ListView
+            Content = List(nameof(ActivityInspectionViewModel.ActivityInspectionItems), null, tappedRow =>
             {
-                ItemTemplate = new DataTemplate(() => new ViewCell
-                {
-                    View = new StackLayout
-                    {
-                        Children =
-                        {
-                            Value(nameof(ActivityInspectionItemViewModel.InspectionDisplayText)),
-                            Value(nameof(ActivityInspectionItemViewModel.PositionDisplayText)),
-                            Value(nameof(ActivityInspectionItemViewModel.ItemSerialDisplayText)),
-                            Value(nameof(ActivityInspectionItemViewModel.MeasuredValueNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsNumeric)),
-                            Value(nameof(ActivityInspectionItemViewModel.MeasuredValueAlphaNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsAlphaNumeric)),
-                            Value(nameof(ActivityInspectionItemViewModel.UnitDisplayText)),
-                            Value(nameof(ActivityInspectionItemViewModel.TranslatedStatus))
-                        }
-                    }
-                })
-            };
-            rows.SetBinding(ListView.ItemsSourceProperty, nameof(ActivityInspectionViewModel.ActivityInspectionItems));
-            rows.ItemTapped += (sender, e) =>
-            {
-                var row = (ActivityInspectionItemViewModel)e.Item;
+                var row = (ActivityInspectionItemViewModel)tappedRow;
                 Menu(this, row.InspectionDisplayText,
                     ("Edit", row.IsEnabled, () => Navigation.PushAsync(new ActivityNewInspectionPage(assignment, row.ModelInstance))),
                     ("Confirm", row.IsCompleteEnabled, () => row.Confirm((result, item) => _viewModel.Refresh())),
@@ -52,8 +32,16 @@ namespace Dorveren.MobileX.MobileService.Views
                     ("Delete", true, () => _viewModel.Delete(row.ModelInstance, result => _viewModel.Refresh())),
                     ("Undo", true, () => _viewModel.Undo(row.ModelInstance, result => _viewModel.Refresh())),
                     ("Documents", _viewModel.IsDocumentButtonVisible, () => Navigation.PushAsync(new DocumentsPage(_viewModel.GetInspectionDocumentViewModel(row.ModelInstance), InspectionHeader(row)))));
-            };
-            Content = rows;
+            }, () => new View[]
+            {
+                Value(nameof(ActivityInspectionItemViewModel.InspectionDisplayText)),
+                Value(nameof(ActivityInspectionItemViewModel.PositionDisplayText)),
+                Value(nameof(ActivityInspectionItemViewModel.ItemSerialDisplayText)),
+                Value(nameof(ActivityInspectionItemViewModel.MeasuredValueNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsNumeric)),
+                Value(nameof(ActivityInspectionItemViewModel.MeasuredValueAlphaNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsAlphaNumeric)),
+                Value(nameof(ActivityInspectionItemViewModel.UnitDisplayText)),
+                Value(nameof(ActivityInspectionItemViewModel.TranslatedStatus))
+            });
             ToolbarItems.Add(new ToolbarItem(Text("New"), null, () =>
             {
                 if (_viewModel.IsNewInspectionAllowed)

@@ -33,24 +33,13 @@ namespace Dorveren.MobileX.MobileService.Views
             parentList.BindingContext = parents;
             // A component's status shows only where its row says (IsStatusVisible: in a service
             // order, with a change action).
-            var componentList = new ListView
+            var componentList = List(nameof(PhysicalBreakdownListViewModel.FilteredChildItems), null, Tapped, () => new View[]
             {
-                ItemTemplate = new DataTemplate(() => new ViewCell
-                {
-                    View = new StackLayout
-                    {
-                        Children =
-                        {
-                            Value(nameof(PhysicalBreakdownListItemViewModel.ItemDisplayText)),
-                            Value(nameof(PhysicalBreakdownListItemViewModel.SerialDisplayText)),
-                            Value(nameof(PhysicalBreakdownListItemViewModel.QuantityDisplayText)),
-                            Value(nameof(PhysicalBreakdownListItemViewModel.InstallationStatusDisplayText)).VisibleWhen(nameof(PhysicalBreakdownListItemViewModel.IsStatusVisible))
-                        }
-                    }
-                })
-            };
-            componentList.SetBinding(ListView.ItemsSourceProperty, nameof(PhysicalBreakdownListViewModel.FilteredChildItems));
-            componentList.ItemTapped += (sender, e) => Tapped(e.Item);
+                Value(nameof(PhysicalBreakdownListItemViewModel.ItemDisplayText)),
+                Value(nameof(PhysicalBreakdownListItemViewModel.SerialDisplayText)),
+                Value(nameof(PhysicalBreakdownListItemViewModel.QuantityDisplayText)),
+                Value(nameof(PhysicalBreakdownListItemViewModel.InstallationStatusDisplayText)).VisibleWhen(nameof(PhysicalBreakdownListItemViewModel.IsStatusVisible))
+            });
             var components = new StackLayout
             {
                 BindingContext = _components,

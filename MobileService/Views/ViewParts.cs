@@ -210,7 +210,14 @@ namespace Dorveren.MobileX.MobileService.Views
         /// A list of the items at itemsPath (grouped when groupPath names the group's header), each
         /// row showing the values at rowPaths; a tapped row's item goes to tapped.
         /// </summary>
-        public static ListView List(string itemsPath, string groupPath, Action<object> tapped, params string[] rowPaths)
+        public static ListView List(string itemsPath, string groupPath, Action<object> tapped, params string[] rowPaths) =>
+            List(itemsPath, groupPath, tapped, () => rowPaths.Select(path => Value(path)));
+
+        /// <summary>
+        /// A list of the items at itemsPath (grouped when groupPath names the group's header), each
+        /// row showing the views that row makes; a tapped row's item goes to tapped.
+        /// </summary>
+        public static ListView List(string itemsPath, string groupPath, Action<object> tapped, Func<IEnumerable<View>> row)
         {
             var list = new ListView
             {
@@ -218,13 +225,13 @@ namespace Dorveren.MobileX.MobileService.Views
                 GroupDisplayBinding = groupPath == null ? null : new Binding(groupPath),
                 ItemTemplate = new DataTemplate(() =>
                 {
-                    var row = new StackLayout();
-                    foreach (var path in rowPaths)
+                    var views = new StackLayout();
+                    foreach (var view in row())
                     {
-                        row.Children.Add(Value(path));
+                        views.Children.Add(view);
                     }
 
-                    return new ViewCell { View = row };
+                    return new ViewCell { View = views };
                 })
             };
             list.SetBinding(ListView.ItemsSourceProperty, itemsPath);
