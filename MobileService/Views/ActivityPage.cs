@@ -12,8 +12,8 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// An activity (ActivityPageViewModel), opened from a row of the visit's activity list with
     /// that row's assignment: its header (ActivityHeaderViewModel), its details, contacts,
-    /// contract and warranty and engineers (ActivityMenuViewModel), its notes (read only), and
-    /// the entries to its work and its documents.
+    /// contract and warranty and engineers (ActivityMenuViewModel), its notes (ActivityNotesViewModel:
+    /// a new one, and the user's own edited), and the entries to its work and its documents.
     /// </summary>
     public class ActivityPage : ContentPage
     {
@@ -25,6 +25,8 @@ namespace Dorveren.MobileX.MobileService.Views
             header.Initialize(assignment);
             var menu = new ActivityMenuViewModel();
             menu.Initialize(assignment);
+            var notes = new ActivityNotesViewModel();
+            notes.Initialize(assignment);
             Title = Text("Activity");
             BindingContext = viewModel;
 
@@ -69,7 +71,19 @@ namespace Dorveren.MobileX.MobileService.Views
                                 Value(nameof(ActivityMenuViewModel.VisitEngineerNames))
                             }
                         },
-                        Notes(assignment),
+                        new StackLayout
+                        {
+                            BindingContext = notes,
+                            Children =
+                            {
+                                Rows<NoteViewModel>(nameof(NotesViewModel.Notes), note =>
+                                {
+                                    notes.SelectedNote = note;
+                                    Menu(this, Text("Note"), ("Edit", notes.IsNoteEditable, () => Navigation.PushAsync(new ActivityNotePage(notes, note))));
+                                }, "Note.Subject", "Note.Text", "Note.CreatedByName"),
+                                Button("NewNote", () => Navigation.PushAsync(new ActivityNotePage(notes, null)))
+                            }
+                        },
                         Button("Diagnosis", () => Navigation.PushAsync(new ActivityDiagnosisPage(assignment))),
                         Button("Hours", () => Navigation.PushAsync(new ActivityTasksPage(assignment))),
                         Button("Inspections", () => Navigation.PushAsync(new ActivityInspectionsPage(viewModel))),
@@ -83,13 +97,50 @@ namespace Dorveren.MobileX.MobileService.Views
             };
         }
 
-        /// <summary>The activity's notes, or its diagnosis notes, read only (NoteViewModel).</summary>
+        /// <summary>The activity's diagnosis notes (or its notes), read only (NoteViewModel).</summary>
         internal static ListView Notes(AssignmentModel assignment, bool isDiagnosisNote = false)
         {
             var notes = Rows<NoteViewModel>(".", note => { }, "Note.Subject", "Note.Text", "Note.CreatedByName");
             notes.BindingContext = ActivityNoteModel.GetNotes(CommonAppCore.DataConnection, assignment.ServiceOrderCode, assignment.ActivityLineNumber, isDiagnosisNote)
                 .Select(note => new NoteViewModel { Note = note }).ToList();
             return notes;
+        }
+    }
+
+    /// <summary>
+    /// A new note of an activity, or one of the user's own (ActivityNotesViewModel): its text
+    /// and, where LN has external notes, whether it is external.
+    /// </summary>
+    public class ActivityNotePage : ContentPage
+    {
+        public ActivityNotePage(ActivityNotesViewModel notes, NoteViewModel note)
+        {
+            var text = new Editor { Placeholder = Text("Note"), Text = note?.Note.Text };
+            var external = new Switch { IsToggled = note?.Note.IsExternalNote ?? false };
+            Title = Text("Note");
+            BindingContext = notes;
+            Content = new StackLayout
+            {
+                Children =
+                {
+                    text,
+                    new StackLayout { Orientation = StackOrientation.Horizontal, Children = { Caption("External"), external } }
+                        .VisibleWhen(nameof(NotesViewModel.IsExternalNoteApplicable)),
+                    Button("Save", () =>
+                    {
+                        if (note == null)
+                        {
+                            notes.Insert(text.Text, external.IsToggled);
+                        }
+                        else
+                        {
+                            notes.Update(note, text.Text, external.IsToggled);
+                        }
+
+                        Navigation.PopAsync();
+                    })
+                }
+            };
         }
     }
 }

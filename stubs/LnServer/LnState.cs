@@ -492,6 +492,15 @@ namespace LnServer
             {
                 record.Add(new XElement("callTaker", user), new XElement("callStatus", "regist"));
             }
+            // LN fills in a new note's creator and dates (read-only fields): the user who sends it, now.
+            foreach (var note in changed.SelectMany(c => c.Record.DescendantsAndSelf("Note")).Where(n => n.Element("CreatedByCode") == null))
+            {
+                var name = (string)_data.Elements("User").First(u => (string)u.Attribute("name") == user).Attribute("description");
+                var now = Utc(DateTime.Now);
+                note.Elements().Where(e => e.Name.LocalName.StartsWith("Creat") || e.Name.LocalName.StartsWith("LastModifi")).Remove();
+                note.Add(new XElement("CreatedByCode", user), new XElement("CreatedByName", name), new XElement("CreationDate", now),
+                    new XElement("LastModifiedByCode", user), new XElement("LastModifiedByName", name), new XElement("LastModificationDate", now));
+            }
             _bdes[bde] = records;
             foreach (var (record, action) in changed)
             {
