@@ -1,4 +1,7 @@
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.MobileService.Controls;
 using Dorveren.MobileX.MobileService.Core.App;
+using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Xamarin.Forms;
@@ -8,16 +11,40 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// A new service order made on the device (VisitDetailModel), planned from now for an hour:
-    /// service type, customer and currency. Saved, it is a visit on the agenda, where its
-    /// activities are added.
+    /// service type, customer, currency and its planned start and finish. Saved, it is a visit on
+    /// the agenda, where its activities are added. Given a visit (an agenda row's Edit), the
+    /// page edits that visit's order (UpdateOrder), saved where the visit may be edited.
     /// </summary>
     public class NewOrderPage : ContentPage
     {
-        public NewOrderPage()
+        public NewOrderPage(VisitModel visit = null, bool activitiesExist = false)
         {
-            var order = new VisitDetailModel();
-            order.Initialize();
-            Title = Text("NewServiceOrder");
+            var order = visit == null ? new VisitDetailModel()
+                : VisitDetailModel.Read(CommonAppCore.DataConnection, visit.ServiceOrderCode, visit.ActivityLineNumber, visit.AssignmentLineNumber);
+            if (visit == null)
+            {
+                order.Initialize();
+            }
+
+            var start = new MXDatePicker { Format = "g" };
+            start.SetBinding(MXDatePicker.DateProperty, nameof(VisitDetailModel.PlannedStartDisplayTime));
+            var finish = new MXDatePicker { Format = "g" };
+            finish.SetBinding(MXDatePicker.DateProperty, nameof(VisitDetailModel.PlannedFinishDisplayTime));
+            var currency = Entry(Text("Currency"), nameof(VisitDetailModel.SalesCurrencyCode));
+            currency.IsVisible = visit == null;
+            var save = Button("Save", () =>
+            {
+                if (!(visit == null ? order.InsertOrder() : order.UpdateOrder()).IsSuccessful)
+                {
+                    ShowErrors(this, order);
+                    return;
+                }
+
+                AppCore.RebuildVirtualTables();
+                Navigation.PopAsync();
+            });
+            save.IsEnabled = visit == null || VisitBusinessRules.CanVisitBeEdited(order, activitiesExist);
+            Title = Text(visit == null ? "NewServiceOrder" : "Edit");
             BindingContext = order;
             Content = new StackLayout
             {
@@ -25,19 +52,12 @@ namespace Dorveren.MobileX.MobileService.Views
                 {
                     CodePicker("ServiceType", AppCore.GetCodeDescriptions<ServiceType>(), order.ServiceTypeCode, code => order.ServiceTypeCode = code),
                     CodePicker("SoldToBusinessPartner", AppCore.GetCodeDescriptions<SoldToBusinessPartner>(), order.SoldToBusinessPartner, code => order.SoldToBusinessPartner = code),
-                    Entry(Text("Currency"), nameof(VisitDetailModel.SalesCurrencyCode)),
-                    Value(nameof(VisitDetailModel.PlannedStartDisplayTime), "{0:g}"),
-                    Button("Save", () =>
-                    {
-                        if (!order.InsertOrder().IsSuccessful)
-                        {
-                            ShowErrors(this, order);
-                            return;
-                        }
-
-                        AppCore.RebuildVirtualTables();
-                        Navigation.PopAsync();
-                    })
+                    currency,
+                    Caption("PlannedStartDateTime"),
+                    start,
+                    Caption("PlannedFinishDateTime"),
+                    finish,
+                    save
                 }
             };
         }

@@ -17,7 +17,7 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// A visit opened from its agenda row (VisitMenuViewModel with VisitHeaderViewModel): order,
     /// customer, address, service type, planned time, engineers and contacts, its texts; what the
-    /// agenda row offers for it (start or stop travel, move, delete a local visit); its activities
+    /// agenda row offers for it (start or stop travel, move, edit its order, delete a local visit); its activities
     /// (VisitActivityListViewModel), each row opening its activity page, with accept, decline,
     /// start, stop, complete and delete as the rules allow each row, and a new activity; the
     /// visit report.
@@ -97,6 +97,8 @@ namespace Dorveren.MobileX.MobileService.Views
                     Button("StopTravel", () => Navigation.PushAsync(new StopTravelPage(Visit)))
                         .VisibleWhen(nameof(VisitListItemViewModel.IsStopTravelVisible)),
                     move,
+                    Button("Edit", () => Navigation.PushAsync(new NewOrderPage(Visit, agenda.VisitHasAnyActivities(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id))))
+                        .VisibleWhen(nameof(VisitListItemViewModel.IsEditButtonVisible)),
                     Button("Delete", () => agenda.Delete(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id, r => Done(this, r, null, null)))
                         .VisibleWhen(nameof(VisitListItemViewModel.CanBeDeleted))
                 }

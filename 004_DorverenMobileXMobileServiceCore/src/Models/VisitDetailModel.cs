@@ -87,7 +87,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             EntityState = EntityState.New;
         }
 
-        internal static VisitDetailModel Read(IDataConnection connection, string serviceOrderCode, int activityLineNumber, int assignmentLineNumber)
+        public static VisitDetailModel Read(IDataConnection connection, string serviceOrderCode, int activityLineNumber, int assignmentLineNumber)
         {
             string readStatement = "SELECT " +
                 "   VST.Id AS VisitId, VST.VisitPlannedStartTime AS PlannedStartTime, VST.VisitPlannedFinishTime AS PlannedFinishTime, VST.MoveAllowed, VST.IsRental, VST.ActivityStates, " +
