@@ -78,8 +78,15 @@ namespace Dorveren.MobileX.MobileService.Views
             AddActivityAction("Stop", r => r.IsPauseButtonEnabled, r => SetStatus(r, Assignment.Status.Stopped));
             AddActivityAction("Complete", r => r.IsCompleteButtonVisible && r.IsCompleteButtonEnabled,
                 r => r.CheckUncompletedRecords(p => SetStatus(r, Assignment.Status.Completed), null));
-            AddActivityAction("DeleteActivity", r => r.CanBeDeleted, r => _activities.DeleteList(new List<VisitActivityListItemModel> { r.Assignment },
-                refused => Done(this, new DeleteResult(refused.Count == 0 ? DeleteState.Deleted : DeleteState.NotDeleted), null, null)));
+            AddActivityAction("DeleteActivity", r => r.CanBeDeleted, async r =>
+            {
+                var deletion = new List<VisitActivityListItemModel> { r.Assignment };
+                // An activity with work on it (hours, costs, inspections, notes) is deleted only when the user says so.
+                if (!_activities.HasAnyActivityChildren(deletion) || await DisplayAlert(Text("DeleteActivity"), Text("ActivityHasChildren"), Text("Delete"), Text("Cancel")))
+                {
+                    _activities.DeleteList(deletion, refused => Done(this, new DeleteResult(refused.Count == 0 ? DeleteState.Deleted : DeleteState.NotDeleted), null, null));
+                }
+            });
 
             // The visit moves as the rule that marks a stored visit movable says of its assignments.
             var move = Offered(Button("MoveVisit", () => Navigation.PushAsync(new MoveVisitPage(Visit))), () => VisitBusinessRules.DetermineMoveAllowed(
@@ -99,8 +106,15 @@ namespace Dorveren.MobileX.MobileService.Views
                     move,
                     Button("Edit", () => Navigation.PushAsync(new NewOrderPage(Visit, agenda.VisitHasAnyActivities(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id))))
                         .VisibleWhen(nameof(VisitListItemViewModel.IsEditButtonVisible)),
-                    Button("Delete", () => agenda.Delete(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id, r => Done(this, r, null, null)))
-                        .VisibleWhen(nameof(VisitListItemViewModel.CanBeDeleted))
+                    Button("Delete", async () =>
+                    {
+                        var visitId = ((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id;
+                        // A visit with activities is deleted only when the user says so.
+                        if (!agenda.VisitHasAnyActivities(visitId) || await DisplayAlert(Text("Delete"), Text("VisitHasActivities"), Text("Delete"), Text("Cancel")))
+                        {
+                            agenda.Delete(visitId, r => Done(this, r, null, null));
+                        }
+                    }).VisibleWhen(nameof(VisitListItemViewModel.CanBeDeleted))
                 }
             };
             Content = new ScrollView
