@@ -88,7 +88,11 @@ namespace Dorveren.MobileX.MobileService.Views
                 ["Activities"] = (activity, documentFields, detail) => content.GetActivities(activity, documentFields),
                 ["LaborCost"] = content.GetLaborCost,
                 ["MaterialCost"] = content.GetMaterialCost,
-                ["OtherCost"] = content.GetOtherCost
+                ["OtherCost"] = content.GetOtherCost,
+                ["Inspection"] = content.GetInspections,
+                ["ExternalActivityNote"] = content.GetExternalActivityNotes,
+                ["Diagnosis"] = (activity, documentFields, detail) => new List<Dictionary<string, object>> { content.GetDiagnosis(activity) },
+                ["TotalHoursPerLabourType"] = content.GetTotalHoursPerLabourType
             };
             var html = "<html><body>" + Table(fields);
             foreach (var activity in parts["Activities"](null, fields))
