@@ -309,6 +309,25 @@ namespace DorverenMobileX.Tests
         }
     
         [Fact]
+        public void ActivityNoteIsAddedAndEditedByItsCreatorOnlyAndGoesToLn()
+        {
+            var others = new ActivityNotesViewModel();
+            others.Initialize(OpenAssignment("SO0000040"));
+            others.SelectedNote = others.Notes.Single();
+            Assert.False(others.IsNoteEditable);
+
+            var notes = new ActivityNotesViewModel();
+            notes.Initialize(OpenAssignment("SO0000042"));
+            notes.Insert("Gate code 1234", false);
+            notes.SelectedNote = notes.Notes.Single();
+            Assert.True(notes.IsNoteEditable);
+            notes.Update(notes.SelectedNote, "Gate code 4321", true);
+
+            Assert.Equal(SyncServiceStatus.Success, UpSync());
+            Assert.Equal("Gate code 4321", (string)LnOrder("SO0000042").Descendants("Note").Single().Element("Text"));
+        }
+    
+        [Fact]
         public void NewSerialNumberIsRegisteredForItsOwnerAndCreatedInLn()
         {
             var serial = new AddSerialNumberViewModel();
