@@ -103,9 +103,9 @@ namespace Dorveren.MobileX.MobileService.Views
                         .VisibleWhen(nameof(VisitListItemViewModel.IsStartTravelVisible)),
                     Button("StopTravel", () => Navigation.PushAsync(new StopTravelPage(Visit)))
                         .VisibleWhen(nameof(VisitListItemViewModel.IsStopTravelVisible)),
-                    move,
                     Button("Edit", () => Navigation.PushAsync(new NewOrderPage(Visit, agenda.VisitHasAnyActivities(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id))))
                         .VisibleWhen(nameof(VisitListItemViewModel.IsEditButtonVisible)),
+                    move,
                     Button("Delete", async () =>
                     {
                         var visitId = ((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id;
