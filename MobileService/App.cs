@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Authentication;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core;
 using Dorveren.MobileX.MobileService.Core.App;
@@ -34,6 +35,9 @@ namespace Dorveren.MobileX.MobileService
             MainThreadHelper.Initialize(Device.BeginInvokeOnMainThread);
             SubscribeToCoreMessages();
             InitializeCoreBeforeLogin();
+            // The ION API sign-in: the code flow's page in the app's web view.
+            AuthorizationCodeLoginWebViewCallback.LoginWebViewCallback = (url, redirectUri, loginDone)
+                => OnMainThread(() => MainPage.Navigation.PushModalAsync(new LoginWebViewPage(url, redirectUri, loginDone)));
             ShowLogin();
         }
 

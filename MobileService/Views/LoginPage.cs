@@ -44,6 +44,13 @@ namespace Dorveren.MobileX.MobileService.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            // Shown again while its login runs (back from the ION API sign-in page): the profile
+            // being logged in stays loaded.
+            if (_viewModel.Profiles != null && AppCore.Instance.HasLoginInitialized)
+            {
+                return;
+            }
+
             _viewModel.Refresh();
             _profiles.SelectedItem = _viewModel.Profiles.FirstOrDefault(x => x.ProfileCode == _viewModel.SelectedProfileCode);
         }

@@ -38,6 +38,7 @@ namespace Dorveren.MobileX.Host
         private readonly BlockingCollection<Action> _commands = new BlockingCollection<Action>();
         private readonly List<object> _dialogs = new List<object>();
         private readonly List<SnackToastNotification> _snacks = new List<SnackToastNotification>();
+        private readonly WebBrowser _browser;
         private readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> _itemViews = new ConditionalWeakTable<ItemsView, Dictionary<object, View>>();
         private List<Item> _items = new List<Item>();
         private List<Page> _shown = new List<Page>();
@@ -52,6 +53,7 @@ namespace Dorveren.MobileX.Host
         {
             _out = output;
             _echo = echo;
+            _browser = new WebBrowser(_loop.BeginInvoke);
         }
 
         /// <summary>
@@ -377,6 +379,20 @@ namespace Dorveren.MobileX.Host
                     return;
                 case ProgressBar progress:
                     Add(text, "progress " + progress.Progress.ToString("P0"), progress);
+                    return;
+                case WebView web when web.Source is UrlWebViewSource source && source.Url.StartsWith("http"):
+                    // A web page: the host's browser loads it; where the server asks, user and password are typed.
+                    var page = _browser.Show(web);
+                    Add(text, "web: " + page.Text, web);
+                    if (page.SignIn is WebBrowser.SignIn signIn)
+                    {
+                        Add(text, "-- " + signIn.Title + " --", web);
+                        Add(text, "[" + Prefix(signIn.UserCaption) + signIn.User + "]", web).Type = value => signIn.User = value;
+                        Add(text, "[" + Prefix(signIn.PasswordCaption) + new string('*', signIn.Password?.Length ?? 0) + "]", web).Type = value => signIn.Password = value;
+                        Add(text, "(" + signIn.OkText + ")", web, signIn.Proceed);
+                        Add(text, "(" + signIn.CancelText + ")", web, signIn.Cancel);
+                    }
+
                     return;
                 case WebView web:
                     // A web view shows its page's text, without the markup, on one line.
