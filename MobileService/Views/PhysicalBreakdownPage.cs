@@ -1,3 +1,4 @@
+using Dorveren.MobileX.MobileService.Core.Interfaces;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
 using static Dorveren.MobileX.MobileService.Views.ViewParts;
@@ -9,22 +10,28 @@ namespace Dorveren.MobileX.MobileService.Views
     /// PhysicalBreakdownViewModel, PhysicalBreakdownParentListViewModel and
     /// PhysicalBreakdownListViewModel): the item, the items it is part of, and its components,
     /// searched by the search text. A parent's row opens that level; a component's row opens its
-    /// own breakdown (a level down) or deletes it.
+    /// own breakdown (a level down), is edited or deleted; Add adds a component. Opened from a service order's activity, it
+    /// shows that activity and keeps it for each level it opens.
     /// </summary>
     public class PhysicalBreakdownPage : ContentPage
     {
         private readonly PhysicalBreakdownPageViewModel _page;
         private readonly PhysicalBreakdownListViewModel _components = new PhysicalBreakdownListViewModel();
 
-        public PhysicalBreakdownPage(string itemCode, string serialNumber, PhysicalBreakdownPageViewModel page = null)
+        public PhysicalBreakdownPage(string itemCode, string serialNumber, IAssignmentKey serviceOrderActivity = null, PhysicalBreakdownPageViewModel page = null)
         {
             _page = page ?? new PhysicalBreakdownPageViewModel();
-            _page.Initialize(itemCode, serialNumber, null, null);
             var main = new PhysicalBreakdownViewModel();
-            main.Initialize(itemCode, serialNumber, null, _page.NavigationParentList);
+            // The activity's lists load again with the page's activity when it changes.
+            _page.Initialize(itemCode, serialNumber, serviceOrderActivity, () =>
+            {
+                main.Initialize(itemCode, serialNumber, _page.ServiceOrderActivity, _page.NavigationParentList);
+                _components.Initialize(itemCode, serialNumber, _page.ServiceOrderActivity);
+            });
+            main.Initialize(itemCode, serialNumber, _page.ServiceOrderActivity, _page.NavigationParentList);
             var parents = new PhysicalBreakdownParentListViewModel();
             parents.Initialize(itemCode, serialNumber, _page.NavigationParentList);
-            _components.Initialize(itemCode, serialNumber, null);
+            _components.Initialize(itemCode, serialNumber, _page.ServiceOrderActivity);
             Title = Text("PhysicalBreakdown");
             BindingContext = main;
 
@@ -50,10 +57,13 @@ namespace Dorveren.MobileX.MobileService.Views
                 }
             };
 
+            var activity = Value(nameof(PhysicalBreakdownPageViewModel.ActivityKey)).VisibleWhen(nameof(PhysicalBreakdownPageViewModel.IsServiceOrderActivityVisible));
+            activity.BindingContext = _page;
             Content = new StackLayout
             {
                 Children =
                 {
+                    activity,
                     Value("MainItem.ItemDisplayText"),
                     Value("MainItem.SerialDisplayText"),
                     Caption("PartOf"),
@@ -62,6 +72,8 @@ namespace Dorveren.MobileX.MobileService.Views
                     components
                 }
             };
+            var add = new ToolbarItem(Text("Add"), null, () => Navigation.PushAsync(new PhysicalBreakdownDetailPage(itemCode, serialNumber, null))) { BindingContext = main };
+            ToolbarItems.Add(add.OfferedWhen(nameof(PhysicalBreakdownViewModel.IsAddEnabled)));
         }
 
         private void Tapped(object item)
@@ -69,6 +81,7 @@ namespace Dorveren.MobileX.MobileService.Views
             var component = (PhysicalBreakdownListItemViewModel)item;
             Menu(this, component.ItemDisplayText,
                 ("LevelDown", component.IsLevelDownApplicable, () => Open(component, false)),
+                ("Edit", component.IsEditEnabled, () => Navigation.PushAsync(new PhysicalBreakdownDetailPage(component.ModelInstance.ParentItem, component.ModelInstance.ParentSerialNumber, component.ModelInstance.Position))),
                 ("Delete", component.IsDeleteEnabled, () => _components.Delete(component.ModelInstance, result => Done(this, result, null, _components.Refresh))));
         }
 
@@ -90,7 +103,7 @@ namespace Dorveren.MobileX.MobileService.Views
                 next.AddToNavigationParentList(_page.ItemCode, _page.SerialNumber);
             }
 
-            Navigation.PushAsync(new PhysicalBreakdownPage(item.Item, item.SerialNumber, next));
+            Navigation.PushAsync(new PhysicalBreakdownPage(item.Item, item.SerialNumber, _page.ServiceOrderActivity, next));
         }
 
         protected override void OnAppearing()
