@@ -10,7 +10,8 @@ namespace Dorveren.MobileX.MobileService.Views
     /// entry view models share by name (PagedItems, SerializedItems, PagedSerializedItems and
     /// their Is…Visible flags): the item picked or scanned, its serial picked, scanned or new,
     /// or a serial picked without an item; and the entries to their details. The view model's
-    /// own methods come as the actions.
+    /// own methods come as the actions; a page with no action for an entry leaves it out, with no
+    /// item enabled path the item is always enabled.
     /// </summary>
     internal static class ItemSerialEntry
     {
@@ -24,17 +25,22 @@ namespace Dorveren.MobileX.MobileService.Views
                 Children =
                 {
                     Value(itemPath),
-                    Choice<CodeDescriptionEntity>("Item", "PagedItems", item => itemChosen(item.Code), storedPath: itemPath, key: item => item.Code).EnabledWhen(itemEnabledPath),
+                    Enabled(Choice<CodeDescriptionEntity>("Item", "PagedItems", item => itemChosen(item.Code), storedPath: itemPath, key: item => item.Code), itemEnabledPath),
                     Scan("ScanItem", scanItem).VisibleWhen("IsScanBarcodeItemVisible"),
-                    Button("ItemDetails", itemDetails).VisibleWhen("IsItemHyperlinkActive"),
+                    Offered("ItemDetails", itemDetails, "IsItemHyperlinkActive"),
                     Value(serialPath),
                     Choice<CodeDescriptionEntity>("SerialNumber", "SerializedItems", serial => serialChosen(serial.Code), storedPath: serialPath, key: serial => serial.Code).EnabledWhen(serialEnabledPath),
                     Choice<CodeDescriptionEntity>("SerialNumber", "PagedSerializedItems", serialWithoutItemChosen).VisibleWhen("IsSerialNumberInputWithoutItemVisible"),
                     Scan("ScanSerialNumber", scanSerial).VisibleWhen("IsScanBarcodeSerialNumberVisible"),
-                    Button("NewSerialNumber", newSerial).VisibleWhen("IsNewSerialButtonVisible").EnabledWhen("IsNewSerialNumberEnabled"),
-                    Button("SerialNumberDetails", serialDetails).VisibleWhen("IsSerialNumberHyperlinkActive")
+                    Offered("NewSerialNumber", newSerial, "IsNewSerialButtonVisible").EnabledWhen("IsNewSerialNumberEnabled"),
+                    Offered("SerialNumberDetails", serialDetails, "IsSerialNumberHyperlinkActive")
                 }
             };
         }
+
+        private static View Enabled(View view, string path) => path == null ? view : view.EnabledWhen(path);
+
+        private static Button Offered(string key, Action clicked, string visiblePath)
+            => clicked == null ? new Button { IsVisible = false } : Button(key, clicked).VisibleWhen(visiblePath);
     }
 }

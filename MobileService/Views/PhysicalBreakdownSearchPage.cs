@@ -6,7 +6,8 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// The serialized item whose physical breakdown is shown (PhysicalBreakdownSearchViewModel):
-    /// its item, then its serial number; the last ones chosen come back.
+    /// its item (picked or scanned), then its serial number (picked or scanned), or a serial number
+    /// without an item; the last ones chosen come back.
     /// </summary>
     public class PhysicalBreakdownSearchPage : ContentPage
     {
@@ -21,9 +22,19 @@ namespace Dorveren.MobileX.MobileService.Views
             {
                 Children =
                 {
-                    CodePicker("Item", nameof(PhysicalBreakdownSearchViewModel.PagedItems), "ModelInstance.Item", x => _viewModel.OnItemSelected()).WhenLoaded(),
-                    CodePicker("SerialNumber", nameof(PhysicalBreakdownSearchViewModel.SerializedItems), "ModelInstance.SerialNumber", x => _viewModel.OnSerialSelected())
-                        .EnabledWhen(nameof(PhysicalBreakdownSearchViewModel.IsSerialNumberEditable)),
+                    ItemSerialEntry.Create("ModelInstance.Item", "ModelInstance.SerialNumber", null, nameof(PhysicalBreakdownSearchViewModel.IsSerialNumberEditable),
+                        item =>
+                        {
+                            _viewModel.ModelInstance.Item = item;
+                            _viewModel.OnItemSelected();
+                        },
+                        serial =>
+                        {
+                            _viewModel.ModelInstance.SerialNumber = serial;
+                            _viewModel.OnSerialSelected();
+                        },
+                        _viewModel.OnSerialWithoutItemSelected, _viewModel.TrySetItemBarcode, _viewModel.TrySetSerializedItemBarcode,
+                        null, null, null).WhenLoaded(),
                     Button("PhysicalBreakdown", () => Navigation.PushAsync(new PhysicalBreakdownPage(_viewModel.ModelInstance.Item, _viewModel.ModelInstance.SerialNumber))).WhenLoaded()
                 }
             };
