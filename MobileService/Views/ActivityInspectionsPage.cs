@@ -31,6 +31,7 @@ namespace Dorveren.MobileX.MobileService.Views
                     ("Continue", row.IsContinueEnabled, () => row.Confirm((result, item) => _viewModel.Refresh())),
                     ("Delete", true, () => _viewModel.Delete(row.ModelInstance, result => _viewModel.Refresh())),
                     ("Undo", true, () => _viewModel.Undo(row.ModelInstance, result => _viewModel.Refresh())),
+                    ("PhysicalBreakdown", row.IsPhysicalBreakdownApplicable, () => Navigation.PushAsync(new PhysicalBreakdownPage(row.ModelInstance.ItemCode, row.ModelInstance.SerialNumber, assignment))),
                     ("Documents", _viewModel.IsDocumentButtonVisible, () => Navigation.PushAsync(new DocumentsPage(_viewModel.GetInspectionDocumentViewModel(row.ModelInstance), InspectionHeader(row)))));
             }, () => new View[]
             {

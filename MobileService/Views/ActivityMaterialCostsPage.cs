@@ -43,7 +43,10 @@ namespace Dorveren.MobileX.MobileService.Views
                     (row.ConfirmButtonText, row.IsOrderVisible && !row.IsChecked, () => row.ConfirmOrder((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
                     ("Undo", row.IsOrderVisible && row.IsOrderUndoButtonEnabled, () => row.ConfirmOrder((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
                     ("Undo", row.IsUndoApplicable, () => _viewModel.Undo(row.ModelInstance, result => _viewModel.Refresh())),
-                    ("Delete", true, () => _viewModel.Delete(row.ModelInstance, result => _viewModel.Refresh()))),
+                    ("Delete", true, () => _viewModel.Delete(row.ModelInstance, result => _viewModel.Refresh())),
+                    ("PhysicalBreakdown", row.IsPhysicalBreakdownApplicable, () => Navigation.PushAsync(row.HasSerial
+                        ? new PhysicalBreakdownPage(row.ModelInstance.ItemCode, row.ModelInstance.SerialNumberCode, assignment)
+                        : new PhysicalBreakdownPage(row.ModelInstance.ParentItem, row.ModelInstance.ParentSerialNumber, assignment)))),
                 nameof(ActivityMaterialCostItemViewModel.ItemDisplayText), nameof(ActivityMaterialCostItemViewModel.SourceText),
                 nameof(ActivityMaterialCostItemViewModel.WarehouseOrDeliveryTypeDisplayText), nameof(ActivityMaterialCostItemViewModel.TotalQuantityValueDisplayText),
                 "ModelInstance.SerialNumberCode");

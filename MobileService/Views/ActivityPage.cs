@@ -61,6 +61,8 @@ namespace Dorveren.MobileX.MobileService.Views
                                     .VisibleWhen(nameof(ActivityMenuViewModel.IsItemHyperlinkActive)) } }.WhenLoaded(nameof(ActivityMenuViewModel.IsItemDisplayTextVisible)),
                                 new StackLayout { Children = { Button("SerialNumberDetails", () => Navigation.PushAsync(new SerializedItemDetailPage(menu.ModelInstance.Item, menu.ModelInstance.SerialNumber, assignment.ServiceOrderCode)))
                                     .VisibleWhen(nameof(ActivityMenuViewModel.IsSerialNumberHyperlinkActive)) } }.WhenLoaded(nameof(ActivityMenuViewModel.HasSerial)),
+                                Button("PhysicalBreakdown", () => Navigation.PushAsync(new PhysicalBreakdownPage(menu.ModelInstance.Item, menu.ModelInstance.SerialNumber, assignment)))
+                                    .VisibleWhen(nameof(ActivityMenuViewModel.IsPhysicalBreakdownApplicable)),
                                 Value("ModelInstance.SoldToContactTitleAndFullName"),
                                 Value("ModelInstance.ShipToContactTitleAndFullName"),
                                 Value("ModelInstance.TechnicalContactTitleAndFullName"),

@@ -35,7 +35,8 @@ namespace Dorveren.MobileX.MobileService.Views
             Menu(this, call.Description,
                 ("Edit", true, () => Navigation.PushAsync(new CallDetailPage(call))),
                 ("Delete", ((CallListItemViewModel)item).CanBeDeleted, () => _viewModel.Delete(call, result => Done(this, result, null, _viewModel.Refresh))),
-                ("Documents", _viewModel.IsDocumentButtonVisible, () => Navigation.PushAsync(new DocumentsPage(_viewModel.GetCallDocumentViewModel(call)))));
+                ("Documents", _viewModel.IsDocumentButtonVisible, () => Navigation.PushAsync(new DocumentsPage(_viewModel.GetCallDocumentViewModel(call)))),
+                ("PhysicalBreakdown", ((CallListItemViewModel)item).IsPhysicalBreakdownApplicable, () => Navigation.PushAsync(new PhysicalBreakdownPage(call.ItemCode, call.SerialNumber))));
         }
     }
 }

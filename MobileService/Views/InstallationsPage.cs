@@ -9,7 +9,7 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// An owner's (business partner's or department's) installation groups
     /// (InstallationListViewModel) and serialized items (TopSerializedItemListViewModel), searched
-    /// by the search text; a group's row opens the group, a serialized item's row its physical
+    /// by the search text (an agenda row opens those of its customer); a group's row opens the group, a serialized item's row its physical
     /// breakdown or serial history.
     /// </summary>
     public class InstallationsPage : ContentPage
@@ -17,10 +17,10 @@ namespace Dorveren.MobileX.MobileService.Views
         private readonly InstallationListViewModel _groups = new InstallationListViewModel();
         private readonly TopSerializedItemListViewModel _serials = new TopSerializedItemListViewModel();
 
-        public InstallationsPage()
+        public InstallationsPage(string owner = null)
         {
-            _groups.Initialize();
-            _serials.Initialize();
+            _groups.Initialize(owner);
+            _serials.Initialize(owner);
             Title = Text("Installations");
             BindingContext = _groups;
 

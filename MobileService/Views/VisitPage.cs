@@ -17,7 +17,8 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// A visit opened from its agenda row (VisitMenuViewModel with VisitHeaderViewModel): order,
     /// customer, address, service type, planned time, engineers and contacts, its texts; what the
-    /// agenda row offers for it (start or stop travel, move, delete a local visit); its activities
+    /// agenda row offers for it (start or stop travel, move, delete a local visit, its customer's
+    /// installations, its physical breakdown); its activities
     /// (VisitActivityListViewModel), each row opening its activity page, with accept, decline,
     /// start, stop, complete and delete as the rules allow each row, and a new activity; the
     /// visit report.
@@ -78,6 +79,8 @@ namespace Dorveren.MobileX.MobileService.Views
             AddActivityAction("Stop", r => r.IsPauseButtonEnabled, r => SetStatus(r, Assignment.Status.Stopped));
             AddActivityAction("Complete", r => r.IsCompleteButtonVisible && r.IsCompleteButtonEnabled,
                 r => r.CheckUncompletedRecords(p => SetStatus(r, Assignment.Status.Completed), null));
+            AddActivityAction("PhysicalBreakdown", r => r.IsPhysicalBreakdownApplicable,
+                r => Navigation.PushAsync(new PhysicalBreakdownPage(r.Assignment.Item, r.Assignment.SerialNumber, r.Assignment)));
             AddActivityAction("DeleteActivity", r => r.CanBeDeleted, r => _activities.DeleteList(new List<VisitActivityListItemModel> { r.Assignment },
                 refused => Done(this, new DeleteResult(refused.Count == 0 ? DeleteState.Deleted : DeleteState.NotDeleted), null, null)));
 
@@ -97,6 +100,14 @@ namespace Dorveren.MobileX.MobileService.Views
                     Button("StopTravel", () => Navigation.PushAsync(new StopTravelPage(Visit)))
                         .VisibleWhen(nameof(VisitListItemViewModel.IsStopTravelVisible)),
                     move,
+                    Button("Installations", () => Navigation.PushAsync(new InstallationsPage(((VisitListItemViewModel)_rowActions.BindingContext).Visit.SoldToBusinessPartner)))
+                        .VisibleWhen(nameof(VisitListItemViewModel.IsInstallationsApplicable)),
+                    Button("PhysicalBreakdown", () =>
+                    {
+                        var visit = ((VisitListItemViewModel)_rowActions.BindingContext).Visit;
+                        Navigation.PushAsync(new PhysicalBreakdownPage(visit.Item, visit.SerialNumber, visit));
+                    })
+                        .VisibleWhen(nameof(VisitListItemViewModel.IsPhysicalBreakdownApplicable)),
                     Button("Delete", () => agenda.Delete(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id, r => Done(this, r, null, null)))
                         .VisibleWhen(nameof(VisitListItemViewModel.CanBeDeleted))
                 }
