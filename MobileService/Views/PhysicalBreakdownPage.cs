@@ -81,7 +81,8 @@ namespace Dorveren.MobileX.MobileService.Views
             var component = (PhysicalBreakdownListItemViewModel)item;
             Menu(this, component.ItemDisplayText,
                 ("LevelDown", component.IsLevelDownApplicable, () => Open(component, false)),
-                ("Edit", component.IsEditEnabled, () => Navigation.PushAsync(new PhysicalBreakdownDetailPage(component.ModelInstance.ParentItem, component.ModelInstance.ParentSerialNumber, component.ModelInstance.Position))),
+                // A row an order's material line makes (IsMaterialCostBased) has no stored component to edit.
+                ("Edit", component.IsEditEnabled && !component.ModelInstance.IsMaterialCostBased, () => Navigation.PushAsync(new PhysicalBreakdownDetailPage(component.ModelInstance.ParentItem, component.ModelInstance.ParentSerialNumber, component.ModelInstance.Position))),
                 ("Delete", component.IsDeleteEnabled, () => _components.Delete(component.ModelInstance, result => Done(this, result, null, _components.Refresh))));
         }
 
