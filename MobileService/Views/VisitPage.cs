@@ -80,6 +80,11 @@ namespace Dorveren.MobileX.MobileService.Views
                 r => r.CheckUncompletedRecords(p => SetStatus(r, Assignment.Status.Completed), null));
             AddActivityAction("DeleteActivity", r => r.CanBeDeleted, r => _activities.DeleteList(new List<VisitActivityListItemModel> { r.Assignment },
                 refused => Done(this, new DeleteResult(refused.Count == 0 ? DeleteState.Deleted : DeleteState.NotDeleted), null, null)));
+            // All activities by one action, where the feature, the setting and the visit's state allow it.
+            AddAllActivitiesAction("StartAllActivities", () => _activities.GetActivitiesThatCanBeStarted(), () => _activities.StartAcceptedActivities());
+            AddAllActivitiesAction("StopAllActivities", () => _activities.GetActivitiesThatCanBeStopped(), () => _activities.StopStartedActivities(AppCore.SyncService.StartManualUpSyncAsync));
+            AddAllActivitiesAction("CompleteAllActivities", () => _activities.GetActivitiesThatCanBeCompleted(),
+                () => _activities.CompleteStoppedActivities(_activities.GetActivitiesThatCanBeCompleted(), AppCore.SyncService.StartManualUpSyncAsync));
 
             // The visit moves as the rule that marks a stored visit movable says of its assignments.
             var move = Offered(Button("MoveVisit", () => Navigation.PushAsync(new MoveVisitPage(Visit))), () => VisitBusinessRules.DetermineMoveAllowed(
@@ -197,6 +202,11 @@ namespace Dorveren.MobileX.MobileService.Views
             _activityActions.Children.Add(Offered(button, () => _activities.VisitAssignments.Any(allows)));
         }
 
+        private void AddAllActivitiesAction(string key, Func<List<VisitAssignmentItemViewModel>> activities, Action act)
+        {
+            _activityActions.Children.Add(Offered(Button(key, act), () => _activities.ChangeStatusActivitiesByOneActionIsApplicable && activities().Count > 0));
+        }
+
         private Button Offered(Button button, Func<bool> offered)
         {
             button.IsVisible = false;
@@ -204,17 +214,19 @@ namespace Dorveren.MobileX.MobileService.Views
             return button;
         }
 
-        private void SetStatus(VisitAssignmentItemViewModel row, Assignment.Status status, string rejectReasonCode = null)
+        private void SetStatus(VisitAssignmentItemViewModel row, Assignment.Status status, string rejectReasonCode = null, string rejectText = null)
         {
-            _activities.SetAssignmentStatus(new List<VisitAssignmentItemViewModel> { row }, status, rejectReasonCode, null, AppCore.SyncService.StartManualUpSyncAsync);
+            _activities.SetAssignmentStatus(new List<VisitAssignmentItemViewModel> { row }, status, rejectReasonCode, rejectText, AppCore.SyncService.StartManualUpSyncAsync);
         }
 
         private async void Decline(VisitAssignmentItemViewModel row)
         {
             var reason = await Choose("RejectReason", AppCore.GetCodeDescriptions<Reason>("rejection"), r => r.DisplayText);
-            if (reason != null)
+            // Then the decline's text (none when left empty); (Cancel) keeps the activity.
+            var text = reason == null ? null : await DisplayPromptAsync(Text("RejectText"), reason.DisplayText, Text("OK"), Text("Cancel"));
+            if (text != null)
             {
-                SetStatus(row, Assignment.Status.Rejected, reason.Code);
+                SetStatus(row, Assignment.Status.Rejected, reason.Code, text);
             }
         }
 
