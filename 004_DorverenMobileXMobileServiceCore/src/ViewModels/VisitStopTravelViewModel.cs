@@ -104,6 +104,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // minutes.
             ModelInstance.Duration = _travelFinish.Subtract(ModelInstance.StartTime ?? _travelFinish);
             RaisePropertyChanged(nameof(TravelTimeDuration));
+            RaisePropertyChanged(nameof(IsSaveButtonVisible));
         }
 
         private void SetFinishTime()
