@@ -10,8 +10,8 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// The other costs of an activity (ActivityOtherCostViewModel, rows
-    /// ActivityOtherCostItemViewModel): a row gets its quantity or frequency, is confirmed (or
-    /// opened again) or deleted; New asks for the type of the new line (other, rental, tooling,
+    /// ActivityOtherCostItemViewModel): a row gets its quantity or frequency, is edited on its
+    /// type's page, is confirmed (or opened again) or deleted; New asks for the type of the new line (other, rental, tooling,
     /// travel distance, call-out charge, as allowed), Submit sends the confirmed ones.
     /// </summary>
     public class ActivityOtherCostsPage : ContentPage
@@ -24,6 +24,7 @@ namespace Dorveren.MobileX.MobileService.Views
             Title = Text("OtherCosts");
             BindingContext = _viewModel;
             Content = Rows<ActivityOtherCostItemViewModel>(nameof(ActivityOtherCostViewModel.ActivityOtherCostItems), row => Menu(this, row.Description,
+                    ("Edit", row.IsEnabled, () => Edit(assignment, row)),
                     ("Quantity", row.IsEnabled && row.IsActualQuantityVisible, () => Ask("Quantity", row.ActualQuantityValue, value => row.QuantityChanged(value, (result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh())))),
                     ("Frequency", row.IsEnabled && row.IsActualFrequencyVisible, () => Ask("Frequency", row.ActualFrequency, value => row.FrequencyChanged(value, (result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh())))),
                     ("Confirm", row.IsCompleteEnabled, () => row.Confirm((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
@@ -49,6 +50,18 @@ namespace Dorveren.MobileX.MobileService.Views
             }
         }
 
+        /// <summary>The row's stored line (the selection the row makes for its edit) on its type's page.</summary>
+        private void Edit(AssignmentModel assignment, ActivityOtherCostItemViewModel row)
+        {
+            var line = row.StartEditOtherCosts(row).otherCostItemViewModel.ModelInstance;
+            var viewModel = line.OtherCostType == OtherCost.CostType.Tool ? new ActivityNewOtherCostToolingViewModel()
+                : line.OtherCostType == OtherCost.CostType.Travel ? new ActivityNewOtherCostTravelViewModel()
+                : line.OtherCostType == OtherCost.CostType.Rental ? new ActivityNewOtherCostRentalViewModel()
+                : (ActivityNewOtherCostViewModel)new ActivityNewOtherCostOtherViewModel();
+            viewModel.EditedOtherCostPk = line.Pk;
+            Navigation.PushAsync(new ActivityNewOtherCostPage(assignment, viewModel, line.OtherCostTravelType));
+        }
+
         private async void Ask(string key, double? current, Action<double?> changed)
         {
             var value = await DisplayPromptAsync(Text(key), null, Text("OK"), Text("Cancel"), initialValue: current?.ToString());
@@ -66,7 +79,7 @@ namespace Dorveren.MobileX.MobileService.Views
     }
 
     /// <summary>
-    /// A new other cost line of one type: other or rental (ActivityNewOtherCostOtherViewModel,
+    /// A new (or an edited, stored) other cost line of one type: other or rental (ActivityNewOtherCostOtherViewModel,
     /// ActivityNewOtherCostRentalViewModel: item, quantity, unit, unit cost), tooling
     /// (ActivityNewOtherCostToolingViewModel: tool, serial number, quantity, unit, frequency) or
     /// travel (ActivityNewOtherCostTravelViewModel: distance and unit, or the call-out frequency).

@@ -12,7 +12,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
     /// <summary>
     /// Base of the screens that add an other cost line to an activity (other, rental, tooling and
     /// travel). A subclass sets the cost type in its constructor; Refresh then creates the new line
-    /// of that type for the assignment, and Insert saves it.
+    /// of that type for the assignment (or reads the edited one), and Insert saves it.
     /// </summary>
     public abstract class ActivityNewOtherCostViewModel : DetailViewModel
     {
@@ -79,16 +79,22 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         }
 
         /// <summary>
-        /// Creates the new line of the selected cost and travel type on the job queue; afterRefresh
-        /// runs when the line is there.
+        /// The stored line (its Pk) the screen edits, set before Initialize; none for a new line.
+        /// </summary>
+        public string EditedOtherCostPk { get; set; }
+
+        /// <summary>
+        /// Creates the new line of the selected cost and travel type (or reads the edited one) on
+        /// the job queue; afterRefresh runs when the line is there.
         /// </summary>
         protected void Refresh(AssignmentModel assignment, Action afterRefresh)
         {
             CommonAppCore.JobQueue.AddJob("RefreshActivityNewOtherCost",
                 s =>
                 {
-                    ModelInstance = ActivityNewOtherCostModel.New(assignment, SelectedCostType, SelectedTravelType);
-                    OverwriteDefaults = true;
+                    ModelInstance = EditedOtherCostPk == null ? ActivityNewOtherCostModel.New(assignment, SelectedCostType, SelectedTravelType)
+                        : ActivityNewOtherCostModel.Read(EditedOtherCostPk);
+                    OverwriteDefaults = EditedOtherCostPk == null;
                     return s;
                 },
                 r =>
@@ -131,7 +137,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public JobResult<WriteResult> BeginInsert(JobResult<WriteResult> jobResult)
         {
             SetWarnings(CommonAppCore.DataConnection, ModelInstance);
-            jobResult.Value = ModelInstance.Insert();
+            jobResult.Value = EditedOtherCostPk == null ? ModelInstance.Insert() : ModelInstance.Update();
             return jobResult;
         }
 
