@@ -198,6 +198,29 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
+        public void OtherCostLineEditedOnItsTypePageIsUpdatedNotAddedAgain()
+        {
+            var assignment = OpenAssignment("SO0000002", 10);
+            var other = new ActivityNewOtherCostOtherViewModel();
+            other.Initialize(assignment);
+            Idle();
+            other.ModelInstance.Description = "Ferry";
+            other.ModelInstance.ActualQuantityValue = 1;
+            other.UnitCode = "pcs";
+            Assert.True(Done<WriteResult>(other.Insert).IsSuccessful);
+
+            // A row's Edit: its type's page on the stored line; (Save) updates it.
+            var edit = new ActivityNewOtherCostOtherViewModel { EditedOtherCostPk = other.ModelInstance.Pk };
+            edit.Initialize(assignment);
+            Idle();
+            edit.ModelInstance.Description = "Ferry and toll";
+            edit.ModelInstance.ActualQuantityValue = 3;
+            Assert.True(Done<WriteResult>(edit.Insert).IsSuccessful);
+            var line = CommonAppCore.DataConnection.Query<OtherCost>("SELECT * FROM OtherCost WHERE Description LIKE 'Ferry%'").Single();
+            Assert.Equal(("Ferry and toll", (double?)3), (line.Description, line.ActualQuantityValue));
+        }
+
+        [Fact]
         public void ConfirmedOtherCostAndTravelLinesContinuedAreOpenAgain()
         {
             var assignment = OpenAssignment("SO0000002", 10);
