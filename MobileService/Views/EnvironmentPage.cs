@@ -1,5 +1,7 @@
 using System.Linq;
 using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Entities;
+using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
 using static Dorveren.MobileX.MobileService.Views.ViewParts;
@@ -10,7 +12,9 @@ namespace Dorveren.MobileX.MobileService.Views
     /// An environment's connection settings (ProfileEnvironmentDetailViewModel), new
     /// (ProfileEnvironmentAddViewModel) or existing (ProfileEnvironmentEditViewModel): the
     /// environment, a managed server where there is a choice, LN's address and environment, and
-    /// the company and LN user (a managed server gives the address and environment).
+    /// the company and LN user (a managed server gives the address and environment); a pasted
+    /// connection JSON fills them where a custom server may be set. After an edit while signed in
+    /// the app restarts, asked or (for the environment in use) told.
     /// </summary>
     public class EnvironmentPage : ContentPage
     {
@@ -22,6 +26,21 @@ namespace Dorveren.MobileX.MobileService.Views
             Title = Text("ConnectionSettings");
             BindingContext = viewModel;
 
+            var json = new Entry { Placeholder = Text("ConnectionSettings") };
+            var import = new StackLayout
+            {
+                Children =
+                {
+                    json,
+                    Button("Import", () => viewModel.HandlePropertiesJsonString(json.Text, imported =>
+                    {
+                        if (!imported)
+                        {
+                            DisplayAlert(Text("ConnectionSettings"), Text("IncorrectConnectionSettings"), Text("OK"));
+                        }
+                    }))
+                }
+            }.VisibleWhen(nameof(ProfileEnvironmentDetailViewModel.IsCustomConnectionSettingsImportAllowed));
             var managedServers = CodePicker("ManagedServer", nameof(ProfileEnvironmentDetailViewModel.ManagedServers), "ModelInstance.ManagedServer", x => viewModel.ManagedServerChanged())
                 .VisibleWhen(nameof(ProfileEnvironmentDetailViewModel.IsManagedServerVisible)).WhenLoaded();
 
@@ -32,6 +51,7 @@ namespace Dorveren.MobileX.MobileService.Views
                     Children =
                     {
                         Entry(viewModel.EnvironmentLabel, "ModelInstance.EnvironmentCode").EnabledWhen(nameof(ProfileEnvironmentDetailViewModel.IsEnvironmentCodeEditable)),
+                        import,
                         managedServers,
                         new StackLayout
                         {
@@ -73,10 +93,30 @@ namespace Dorveren.MobileX.MobileService.Views
             {
                 ShowErrors(this, _viewModel.ModelInstance);
             }
+            else if (_viewModel is ProfileEnvironmentEditViewModel edit && edit.CanAskForAppRestart())
+            {
+                Restart(edit);
+            }
             else
             {
                 Navigation.PopAsync();
             }
+        }
+
+        /// <summary>The app restarts (signed out and in again to the profile's environment in use), once told or if the user wants.</summary>
+        private async void Restart(ProfileEnvironmentEditViewModel edit)
+        {
+            if (edit.MustAppRestartBeForced())
+            {
+                await DisplayAlert(Text("ConnectionSettings"), Text("AppRestartRequired"), Text("OK"));
+            }
+            else if (!await DisplayAlert(Text("ConnectionSettings"), Text("AppRestartQuestion"), Text("Yes"), Text("No")))
+            {
+                await Navigation.PopAsync();
+                return;
+            }
+
+            EnvironmentsPage.RestartWith(edit.ProfileCode, Profile.GetCurrentEnvironmentCode(CommonAppCore.PreferencesDataConnection, edit.ProfileCode));
         }
     }
 }

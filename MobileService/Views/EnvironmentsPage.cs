@@ -46,7 +46,7 @@ namespace Dorveren.MobileX.MobileService.Views
                     await Navigation.PushAsync(new EnvironmentPage(new ProfileEnvironmentEditViewModel(_profileCode, environmentCode)));
                     break;
                 case EnvironmentContextualMenuItemValue.RestartWithThisEnvironment:
-                    RestartWith(environmentCode);
+                    RestartWith(_profileCode, environmentCode);
                     break;
                 case EnvironmentContextualMenuItemValue.Delete:
                     _viewModel.DeleteEnvironment(_profileCode, environmentCode, result => _viewModel.Refresh());
@@ -58,16 +58,16 @@ namespace Dorveren.MobileX.MobileService.Views
         /// Makes the environment the profile's active one, signs out and, once the sign-out is
         /// done, logs in again to it.
         /// </summary>
-        private void RestartWith(string environmentCode)
+        internal static void RestartWith(string profileCode, string environmentCode)
         {
             var environments = new ChangeActiveEnvironmentViewModel();
-            environments.Initialize(_profileCode);
+            environments.Initialize(profileCode);
             environments.ChangeActiveEnvironment(environments.Environments.Single(x => x.ModelInstance.EnvironmentCode == environmentCode));
             TinyMessageSubscriptionToken signedOut = null;
             signedOut = CommonAppCore.EventBus.Subscribe<JobQueueFlushedAndConnectionsClosed>(m =>
             {
                 signedOut.Dispose();
-                OnMainThread(() => AppCore.Instance.LoginAsync(_profileCode, null, true));
+                OnMainThread(() => AppCore.Instance.LoginAsync(profileCode, null, true));
             }, m => CommonAppCore.IsSigningOut);
             AppCore.Instance.SignOut();
         }

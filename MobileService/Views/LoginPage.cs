@@ -10,14 +10,16 @@ using static Dorveren.MobileX.MobileService.Views.ViewParts;
 namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
-    /// Login (LoginViewModel): the profile, its passcode where it has one, and the login; the
-    /// profiles page is a toolbar item away.
+    /// Login (LoginViewModel): the profile, its passcode where it has one, the auto-login switch
+    /// where it applies, and the login; the profiles page is a toolbar item away. At the app's
+    /// start (not after a sign-out) a profile set to log in automatically logs in as (Login) does.
     /// </summary>
     public class LoginPage : ContentPage
     {
         private readonly LoginViewModel _viewModel = new LoginViewModel();
         private readonly Picker _profiles;
         private readonly MXEntry _password;
+        private bool _isAppStart = !CommonAppCore.IsSigningOut;
 
         public LoginPage()
         {
@@ -37,7 +39,8 @@ namespace Dorveren.MobileX.MobileService.Views
 
             _password = new MXEntry { Placeholder = Text("ProfilePassword"), IsPassword = true }.VisibleWhen(nameof(LoginViewModel.IsPasswordApplicable));
 
-            Content = new StackLayout { Children = { _profiles, _password, Button("Login", Login) } };
+            var autoLogin = Switch("AutoLogin", nameof(LoginViewModel.IsAutoLoginWithThisProfile)).VisibleWhen(nameof(LoginViewModel.IsAutoLoginWithThisProfileApplicable));
+            Content = new StackLayout { Children = { _profiles, _password, autoLogin, Button("Login", Login) } };
             ToolbarItems.Add(new ToolbarItem(Text("Profiles"), null, () => Navigation.PushAsync(new ProfilesPage())));
         }
 
@@ -46,6 +49,12 @@ namespace Dorveren.MobileX.MobileService.Views
             base.OnAppearing();
             _viewModel.Refresh();
             _profiles.SelectedItem = _viewModel.Profiles.FirstOrDefault(x => x.ProfileCode == _viewModel.SelectedProfileCode);
+            if (_isAppStart && _viewModel.IsAutoLoginWithThisProfile && _viewModel.IsAutoLoginWithThisProfileApplicable)
+            {
+                Login();
+            }
+
+            _isAppStart = false;
         }
 
         private void Login()

@@ -1,3 +1,5 @@
+using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Sync;
 using Dorveren.MobileX.MobileService.Core.App;
@@ -9,11 +11,14 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// The sync view that OpenSyncViewCommand opens (SyncProgressIndicatorViewModel): starts the
-    /// download, cancels it, shows its progress, and closes after a successful sync.
+    /// download, cancels it, shows its progress, and closes after a successful sync; where a full
+    /// download or a data update is pending (the prompts that open it ask for them) it offers that.
     /// </summary>
     public class SyncPage : ContentPage
     {
         private readonly WeakSubscription<SyncFinished> _syncFinishedSubscription;
+        private readonly Button _fullDownload = Button("FullDataDownload", () => AppCore.SyncService.StartManualSyncAsync(true));
+        private readonly Button _update = Button("Update", () => AppCore.SyncService.StartManualDownSyncBasedOnDownSyncQueueAsync());
 
         public SyncPage()
         {
@@ -34,6 +39,8 @@ namespace Dorveren.MobileX.MobileService.Views
                     Value(nameof(SyncProgressIndicatorViewModel.CurrentObjectSync)),
                     objectProgress,
                     Button("Download", () => AppCore.SyncService.StartManualSyncAsync(false)),
+                    _fullDownload,
+                    _update,
                     Button("Cancel", AppCore.SyncService.CancelSync)
                 }
             };
@@ -45,6 +52,16 @@ namespace Dorveren.MobileX.MobileService.Views
                     OnMainThread(() => Navigation.PopModalAsync());
                 }
             });
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            // As AfterLoginActions asks: not while the first (or an unfinished long) download is due.
+            var data = CommonAppCore.DataConnection;
+            var isLongDownSyncDue = !SyncStatus.GetHighestServerEndDate(data).HasValue || LongDownSync.IsInProgress(data);
+            _fullDownload.IsVisible = !isLongDownSyncDue && FullDataDownload.IsFullDataDownloadNeeded(data);
+            _update.IsVisible = !isLongDownSyncDue && !_fullDownload.IsVisible && DownSyncQueue.HasObjectsToProcess(data);
         }
     }
 }
