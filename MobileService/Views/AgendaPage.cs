@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core;
 using Dorveren.MobileX.MobileService.Core.App;
@@ -12,7 +16,9 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// The agenda as a list (VisitListViewModel in list mode) under its header: the visits by
     /// day, each with its time, customer, order, status and address; a visit's row opens it. A
-    /// new service order is made here where it is allowed.
+    /// new service order is made here where it is allowed. Below the list: its day, week or month
+    /// view (AgendaHeaderViewModel), paged back and forth (none picked: all its visits), and the
+    /// search and status filter (ScheduleHeaderViewModel) of its visits.
     /// </summary>
     public class AgendaPage : ContentPage
     {
@@ -42,7 +48,6 @@ namespace Dorveren.MobileX.MobileService.Views
                     }
                 })
             };
-            list.SetBinding(ListView.ItemsSourceProperty, nameof(VisitListViewModel.VisitsByDate));
             list.ItemTapped += (sender, e) =>
             {
                 var row = (VisitListItemViewModel)e.Item;
@@ -53,16 +58,78 @@ namespace Dorveren.MobileX.MobileService.Views
                 CommonAppCore.JobQueue.AddJob("SelectVisit", s => { AppCore.SelectedVisit = VisitModel.GetVisitByAssignment(row.Visit); return s; },
                     r => OnMainThread(() => { if (AppCore.SelectedVisit != null) Navigation.PushAsync(new VisitPage(_viewModel, row)); }), "Visit");
             };
-            // The agenda's header (AgendaHeaderViewModel) names the day the agenda starts from.
+            // The agenda's header (AgendaHeaderViewModel) names the day the agenda starts from, or its period.
             var header = new Label { BindingContext = new AgendaHeaderViewModel { CurrentPeriodChangeInfo = new PeriodChangeInfo { PeriodType = "Day", CurrentDate = DateTime.Today } } };
+            var agenda = (AgendaHeaderViewModel)header.BindingContext;
+            list.SetBinding(ListView.ItemsSourceProperty, new MultiBinding
+            {
+                Bindings = { new Binding(nameof(VisitListViewModel.VisitsByDate)), new Binding(nameof(AgendaHeaderViewModel.CurrentPeriodChangeInfo), source: agenda) },
+                Converter = new InPeriod()
+            });
             header.SetBinding(Label.TextProperty, new MultiBinding
             {
                 Bindings = { new Binding(nameof(AgendaHeaderViewModel.DayName)), new Binding(nameof(AgendaHeaderViewModel.DateText)) },
                 StringFormat = "{0}{1}"
             });
-            Content = new StackLayout { Children = { header, list } };
+            var views = new Picker { Title = Text("View"), ItemsSource = agenda.ViewTypes, ItemDisplayBinding = new Binding(nameof(OptionSetItem.ItemText)) };
+            views.SelectedIndexChanged += (sender, e) => agenda.CurrentPeriodChangeInfo = Period(((OptionSetItem)views.SelectedItem).Key, agenda.CurrentPeriodChangeInfo.CurrentDate);
+            var paging = new StackLayout
+            {
+                IsVisible = false,
+                Children =
+                {
+                    Button("Previous", () => agenda.CurrentPeriodChangeInfo = Period(agenda.CurrentPeriodChangeInfo, -1)),
+                    Button("Next", () => agenda.CurrentPeriodChangeInfo = Period(agenda.CurrentPeriodChangeInfo, 1))
+                }
+            };
+            views.SelectedIndexChanged += (sender, e) => paging.IsVisible = true;
+            var schedule = new ScheduleHeaderViewModel { SelectedStatusFilter = _viewModel.StatusFilter };
+            var filter = new StackLayout
+            {
+                BindingContext = schedule,
+                Children =
+                {
+                    Search(nameof(ScheduleHeaderViewModel.SearchText), () => Filter(schedule)),
+                    CodePicker("Status", nameof(ScheduleHeaderViewModel.StatusFilters), nameof(ScheduleHeaderViewModel.SelectedStatusFilter), x => Filter(schedule))
+                }
+            };
+            Content = new StackLayout { Children = { header, list, views, paging, filter } };
             var newOrder = new ToolbarItem(Text("NewServiceOrder"), null, () => Navigation.PushAsync(new NewOrderPage())) { BindingContext = _viewModel };
             ToolbarItems.Add(newOrder.OfferedWhen(nameof(VisitListViewModel.IsNewServiceOrderAllowed)));
+        }
+
+        /// <summary>The visits that match the search text and have the status picked.</summary>
+        private void Filter(ScheduleHeaderViewModel schedule)
+        {
+            _viewModel.SearchText = schedule.SearchText ?? "";
+            _viewModel.StatusFilter = schedule.SelectedStatusFilter;
+            _viewModel.FilterVisits(ListItemsRefreshed.ListRefreshType.Filter);
+        }
+
+        /// <summary>The day, week (from the culture's first day, as the header counts it) or month of date.</summary>
+        private static PeriodChangeInfo Period(string type, DateTime date)
+        {
+            var start = type == "Day" ? date : type == "Week" ? date.AddDays(-(int)date.DayOfWeek + (int)DateTimeFormatInfo.CurrentInfo.FirstDayOfWeek)
+                : new DateTime(date.Year, date.Month, 1);
+            return new PeriodChangeInfo { PeriodType = type, CurrentDate = date, StartOfPeriod = start, EndOfPeriod = type == "Day" ? start.AddDays(1) : type == "Week" ? start.AddDays(7) : start.AddMonths(1) };
+        }
+
+        /// <summary>The period steps periods before (negative) or after the one shown.</summary>
+        private static PeriodChangeInfo Period(PeriodChangeInfo shown, int steps) => Period(shown.PeriodType,
+            shown.PeriodType == "Day" ? shown.CurrentDate.AddDays(steps) : shown.PeriodType == "Week" ? shown.CurrentDate.AddDays(7 * steps) : shown.CurrentDate.AddMonths(steps));
+
+        /// <summary>The days of visits in the period shown; all of them while no view is picked.</summary>
+        private sealed class InPeriod : IMultiValueConverter
+        {
+            public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+            {
+                var period = values[1] as PeriodChangeInfo;
+                var days = values[0] as IEnumerable<VisitsByDate>;
+                return period?.EndOfPeriod == default(DateTime) ? days
+                    : days?.Where(day => day.LocalDate >= period.StartOfPeriod && day.LocalDate < period.EndOfPeriod).ToList();
+            }
+
+            public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) => throw new NotSupportedException();
         }
 
         protected override void OnAppearing()

@@ -13,7 +13,8 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// A business object's documents (DocumentListViewModel, rows DocumentListItemViewModel):
     /// a row opens, downloads (again) or deletes its document; Attach adds a file (its path typed,
-    /// as a file chooser hands it on), Refresh asks LN which documents there are.
+    /// as a file chooser hands it on), Refresh asks LN which documents there are; they are searched
+    /// and sorted.
     /// </summary>
     public class DocumentsPage : ContentPage
     {
@@ -26,6 +27,8 @@ namespace Dorveren.MobileX.MobileService.Views
                 Children =
                 {
                     header ?? new StackLayout(),
+                    Search(nameof(DocumentListViewModel.SearchText), documents.DeriveFilteredDocuments),
+                    CodePicker("SortOrder", nameof(DocumentListViewModel.SortOrderOptions), nameof(DocumentListViewModel.SelectedSortOrder), x => documents.DeriveFilteredDocuments()),
                     Rows<DocumentListItemViewModel>(nameof(DocumentListViewModel.FilteredDocuments), row => Menu(this, row.Document.Filename,
                             ("Open", row.IsDocumentLocallyAvailable(), row.OpenDocument),
                             ("Download", row.IsDocumentDownloadApplicable, () => CommonAppCore.EventBus.Publish(new DocumentsDownSync(this, new List<DocumentMetaData> { row.Document }))),

@@ -51,7 +51,6 @@ namespace Dorveren.MobileX.MobileService.Views
                     Children =
                     {
                         Entry(viewModel.EnvironmentLabel, "ModelInstance.EnvironmentCode").EnabledWhen(nameof(ProfileEnvironmentDetailViewModel.IsEnvironmentCodeEditable)),
-                        import,
                         managedServers,
                         new StackLayout
                         {
@@ -65,7 +64,8 @@ namespace Dorveren.MobileX.MobileService.Views
                         Entry(Text("Company"), "ModelInstance.Company"),
                         Entry(Text("Username"), nameof(ProfileEnvironmentDetailViewModel.UsernameString)),
                         Entry(Text("Password"), nameof(ProfileEnvironmentDetailViewModel.EnteredPassword), true),
-                        Button("Save", Save).EnabledWhen(nameof(ProfileEnvironmentDetailViewModel.IsSaveAllowed))
+                        Button("Save", Save).EnabledWhen(nameof(ProfileEnvironmentDetailViewModel.IsSaveAllowed)),
+                        import
                     }
                 }
             };

@@ -1,3 +1,4 @@
+using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
 using static Dorveren.MobileX.MobileService.Views.ViewParts;
@@ -6,7 +7,7 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// The timesheet (HoursHeaderViewModel with HoursListViewModel): a week's hours by day and its
-    /// totals, the weeks before and after; general hours are added, and a row of general hours is
+    /// totals, the weeks before and after or one picked by date; general hours are added, and a row of general hours is
     /// edited or deleted.
     /// </summary>
     public class HoursPage : ContentPage
@@ -27,11 +28,17 @@ namespace Dorveren.MobileX.MobileService.Views
             days.GroupDisplayBinding.StringFormat = "{0:D}";
             days.BindingContext = _list;
 
+            // A week picked by one of its dates, in the weeks the hours may be viewed.
+            var week = new DatePicker { MinimumDate = HoursBusinessRules.GetViewingPeriodStartDate(_week.SelectedLocalDate), MaximumDate = HoursBusinessRules.GetViewingPeriodEndDate(_week.SelectedLocalDate) };
+            week.SetBinding(DatePicker.DateProperty, nameof(HoursHeaderViewModel.SelectedLocalDate));
+            week.DateSelected += (sender, e) => _week.ChangePeriod(0);
+
             Content = new StackLayout
             {
                 Children =
                 {
                     Value(nameof(HoursHeaderViewModel.PeriodDisplayText)),
+                    week,
                     Button("Previous", () => _week.ChangePeriod(-1)).EnabledWhen(nameof(HoursHeaderViewModel.IsPreviousPeriodEnabled)),
                     Button("Next", () => _week.ChangePeriod(1)).EnabledWhen(nameof(HoursHeaderViewModel.IsNextPeriodEnabled)),
                     Field("Total", nameof(HoursHeaderViewModel.TotalHoursPerWeekDisplayText)),

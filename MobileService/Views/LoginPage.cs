@@ -40,7 +40,7 @@ namespace Dorveren.MobileX.MobileService.Views
             _password = new MXEntry { Placeholder = Text("ProfilePassword"), IsPassword = true }.VisibleWhen(nameof(LoginViewModel.IsPasswordApplicable));
 
             var autoLogin = Switch("AutoLogin", nameof(LoginViewModel.IsAutoLoginWithThisProfile)).VisibleWhen(nameof(LoginViewModel.IsAutoLoginWithThisProfileApplicable));
-            Content = new StackLayout { Children = { _profiles, _password, autoLogin, Button("Login", Login) } };
+            Content = new StackLayout { Children = { _profiles, _password, Button("Login", Login), autoLogin } };
             ToolbarItems.Add(new ToolbarItem(Text("Profiles"), null, () => Navigation.PushAsync(new ProfilesPage())));
         }
 

@@ -10,7 +10,8 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// The up-sync errors (OverlayView.UpSyncErrorView, UpSyncErrorViewModel): per object its
     /// queued changes (UpSyncErrorItemViewModel) with their status and LN's error; a row's menu
-    /// requeues, deactivates or deletes it, or syncs its object again, as the row allows.
+    /// requeues, deactivates or deletes it, or syncs its object again, as the row allows, or shows
+    /// LN's error details in place of its error (and back).
     /// </summary>
     public class UpSyncErrorPage : ContentPage
     {
@@ -34,7 +35,8 @@ namespace Dorveren.MobileX.MobileService.Views
                             Value("UpSyncRecord.EntityIdentificationText"),
                             Value(nameof(UpSyncErrorItemViewModel.TransportStatusDisplayText)),
                             Value(nameof(UpSyncErrorItemViewModel.RequeueStatusDisplayText)),
-                            Value("UpSyncRecord.ErrorText").VisibleWhen(nameof(UpSyncErrorItemViewModel.IsErrorTextVisible))
+                            Value("UpSyncRecord.ErrorText").VisibleWhen(nameof(UpSyncErrorItemViewModel.IsErrorTextVisible)),
+                            Value("UpSyncRecord.ErrorDetails").VisibleWhen(nameof(UpSyncErrorItemViewModel.IsErrorDetailVisible))
                         }
                     }
                 })
@@ -54,7 +56,8 @@ namespace Dorveren.MobileX.MobileService.Views
                 ("Requeue", item.IsRequeueButtonEnabled, () => item.SetResyncState(UpSyncRequeueStatus.Requeue)),
                 ("Deactivate", item.IsDeactivateButtonEnabled, () => item.SetResyncState(UpSyncRequeueStatus.Deactivated)),
                 ("Delete", item.IsDeleteButtonEnabled, () => item.SetResyncState(UpSyncRequeueStatus.MarkForDelete)),
-                ("SyncButtonText", item.IsSyncButtonEnabled, item.ReSync)
+                ("SyncButtonText", item.IsSyncButtonEnabled, item.ReSync),
+                ("Details", !string.IsNullOrEmpty(item.UpSyncRecord?.ErrorDetails), () => item.IsErrorTextExpanded = !item.IsErrorTextExpanded)
             }.Where(x => x.Enabled).ToList();
             var answer = await DisplayActionSheet(item.EntityLabelText, Text("Cancel"), null, actions.Select(x => Text(x.Key)).ToArray());
             actions.FirstOrDefault(x => Text(x.Key) == answer).Act?.Invoke();

@@ -69,7 +69,20 @@ namespace Dorveren.MobileX.MobileService.Views
                     }
                 })
             };
-            activityList.SetBinding(ListView.ItemsSourceProperty, nameof(VisitActivityListViewModel.VisitAssignments));
+            // The activities that the search and status filter keep (FilteredTopItems: all of them without one).
+            activityList.SetBinding(ListView.ItemsSourceProperty, nameof(VisitActivityListViewModel.FilteredTopItems),
+                converter: new Kept(() => _activities.VisitAssignments));
+            var schedule = new ScheduleHeaderViewModel { SelectedStatusFilter = _activities.StatusFilter };
+            var filter = new StackLayout
+            {
+                BindingContext = schedule,
+                Children =
+                {
+                    Search(nameof(ScheduleHeaderViewModel.SearchText), () => _activities.SearchTextChanged(schedule.SearchText ?? "")),
+                    CodePicker("Status", nameof(ScheduleHeaderViewModel.StatusFilters), nameof(ScheduleHeaderViewModel.SelectedStatusFilter),
+                        x => _activities.StatusFilterChanged(schedule.SelectedStatusFilter))
+                }
+            };
             activityList.ItemTapped += (sender, e) => Navigation.PushAsync(new ActivityPage(((VisitAssignmentItemViewModel)e.Item).Assignment));
 
             AddActivityAction("Accept", r => r.CanBeAccepted, r => SetStatus(r, Assignment.Status.Accepted));
@@ -133,7 +146,8 @@ namespace Dorveren.MobileX.MobileService.Views
                         activityList,
                         _activityActions,
                         newActivity,
-                        Button("VisitReport", () => Navigation.PushAsync(new VisitReportPage(Visit)))
+                        Button("VisitReport", () => Navigation.PushAsync(new VisitReportPage(Visit))),
+                        filter
                     }
                 }
             };
@@ -216,6 +230,23 @@ namespace Dorveren.MobileX.MobileService.Views
             {
                 SetStatus(row, Assignment.Status.Rejected, reason.Code);
             }
+        }
+
+        /// <summary>The visit's activities (in their order) that the groups kept.</summary>
+        private sealed class Kept : IValueConverter
+        {
+            private readonly Func<List<VisitAssignmentItemViewModel>> _all;
+
+            public Kept(Func<List<VisitAssignmentItemViewModel>> all)
+            {
+                _all = all;
+            }
+
+            public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+                => (value as List<VisitActivityListItemViewModel>) == null ? null
+                    : _all()?.Where(r => ((List<VisitActivityListItemViewModel>)value).Any(g => g.Assignments.Contains(r))).ToList();
+
+            public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => throw new NotSupportedException();
         }
 
         /// <summary>The item whose text is picked from a sheet of them; none when cancelled.</summary>
