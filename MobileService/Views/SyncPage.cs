@@ -51,12 +51,22 @@ namespace Dorveren.MobileX.MobileService.Views
                 {
                     OnMainThread(() => Navigation.PopModalAsync());
                 }
+                else
+                {
+                    // A sync that stays here may have found a full download or a data update due.
+                    OnMainThread(ShowOffers);
+                }
             });
         }
 
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            ShowOffers();
+        }
+
+        private void ShowOffers()
+        {
             // As AfterLoginActions asks: not while the first (or an unfinished long) download is due.
             var data = CommonAppCore.DataConnection;
             var isLongDownSyncDue = !SyncStatus.GetHighestServerEndDate(data).HasValue || LongDownSync.IsInProgress(data);
