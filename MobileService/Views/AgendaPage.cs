@@ -61,9 +61,11 @@ namespace Dorveren.MobileX.MobileService.Views
             // The agenda's header (AgendaHeaderViewModel) names the day the agenda starts from, or its period.
             var header = new Label { BindingContext = new AgendaHeaderViewModel { CurrentPeriodChangeInfo = new PeriodChangeInfo { PeriodType = "Day", CurrentDate = DateTime.Today } } };
             var agenda = (AgendaHeaderViewModel)header.BindingContext;
+            var views = new Picker { Title = Text("View"), ItemsSource = agenda.ViewTypes, ItemDisplayBinding = new Binding(nameof(OptionSetItem.ItemText)) };
             list.SetBinding(ListView.ItemsSourceProperty, new MultiBinding
             {
-                Bindings = { new Binding(nameof(VisitListViewModel.VisitsByDate)), new Binding(nameof(AgendaHeaderViewModel.CurrentPeriodChangeInfo), source: agenda) },
+                Bindings = { new Binding(nameof(VisitListViewModel.VisitsByDate)), new Binding(nameof(AgendaHeaderViewModel.CurrentPeriodChangeInfo), source: agenda),
+                    new Binding(nameof(Picker.SelectedIndex), source: views) },
                 Converter = new InPeriod()
             });
             header.SetBinding(Label.TextProperty, new MultiBinding
@@ -71,7 +73,6 @@ namespace Dorveren.MobileX.MobileService.Views
                 Bindings = { new Binding(nameof(AgendaHeaderViewModel.DayName)), new Binding(nameof(AgendaHeaderViewModel.DateText)) },
                 StringFormat = "{0}{1}"
             });
-            var views = new Picker { Title = Text("View"), ItemsSource = agenda.ViewTypes, ItemDisplayBinding = new Binding(nameof(OptionSetItem.ItemText)) };
             views.SelectedIndexChanged += (sender, e) => agenda.CurrentPeriodChangeInfo = Period(((OptionSetItem)views.SelectedItem).Key, agenda.CurrentPeriodChangeInfo.CurrentDate);
             var paging = new StackLayout
             {
@@ -118,15 +119,22 @@ namespace Dorveren.MobileX.MobileService.Views
         private static PeriodChangeInfo Period(PeriodChangeInfo shown, int steps) => Period(shown.PeriodType,
             shown.PeriodType == "Day" ? shown.CurrentDate.AddDays(steps) : shown.PeriodType == "Week" ? shown.CurrentDate.AddDays(7 * steps) : shown.CurrentDate.AddMonths(steps));
 
-        /// <summary>The days of visits in the period shown; all of them while no view is picked.</summary>
+        /// <summary>
+        /// The days of visits in the period shown; all of them while no view is picked (the
+        /// header's first period is today's: picking Day then leaves it as it is).
+        /// </summary>
         private sealed class InPeriod : IMultiValueConverter
         {
             public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
             {
-                var period = values[1] as PeriodChangeInfo;
                 var days = values[0] as IEnumerable<VisitsByDate>;
-                return period?.EndOfPeriod == default(DateTime) ? days
-                    : days?.Where(day => day.LocalDate >= period.StartOfPeriod && day.LocalDate < period.EndOfPeriod).ToList();
+                if (!(values[1] is PeriodChangeInfo shown) || !(values[2] is int picked) || picked < 0)
+                {
+                    return days;
+                }
+
+                var period = Period(shown.PeriodType, shown.CurrentDate);
+                return days?.Where(day => day.LocalDate >= period.StartOfPeriod && day.LocalDate < period.EndOfPeriod).ToList();
             }
 
             public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) => throw new NotSupportedException();
