@@ -595,6 +595,14 @@ namespace LnServer
                         new XElement("ShipToType", toCar ? "warehouse" : "partner"),
                         new XElement("ShipToCode", toCar ? (string)record.Element("Warehouse") : (string)parent.Parent?.Element("ShipToBusinessPartner"))));
                 }
+                if (name == "Inspection" && action == "create")
+                {
+                    // LN numbers a new inspection after the activity's others, in its own range
+                    // (below the device's, from 900000), and lets the engineer change it.
+                    var last = parent.Elements(name).Select(i => (int?)i.Element("SortLineNumber") ?? 0).Where(n => n < 900000).DefaultIfEmpty(0).Max();
+                    record.SetElementValue("SortLineNumber", last + 10);
+                    record.SetElementValue("IsAllowedToChange", "yes");
+                }
                 var ordered = record.Element("OrderedQuantity");
                 if (ordered != null)
                 {
