@@ -98,6 +98,10 @@ namespace Dorveren.MobileX.MobileService.Views
 
             Title = Text("Inspection");
             BindingContext = viewModel;
+            // An alphanumeric line's previous value, shown as its measured value is, and not to be picked.
+            var previousValue = Choice<CodeDescriptionEntity>("PreviousMeasuredValue", nameof(ActivityNewInspectionViewModel.MeasurementValues), value => { },
+                storedPath: "ModelInstance.PreviousMeasuredValueAlphaNumeric", key: value => int.Parse(value.Code));
+            previousValue.IsEnabled = false;
             Content = new ScrollView
             {
                 Content = new StackLayout
@@ -132,6 +136,9 @@ namespace Dorveren.MobileX.MobileService.Views
                             storedPath: "ModelInstance.PositionCode", key: position => position.Code)
                             .EnabledWhen(nameof(ActivityNewInspectionViewModel.IsPositionEditable)),
                         Entry(Text("MeasuredValue"), nameof(ActivityNewInspectionViewModel.MeasuredValueNumeric)).VisibleWhen(nameof(ActivityNewInspectionViewModel.IsNumeric)),
+                        Value(nameof(ActivityNewInspectionViewModel.PreviousMeasuredValueLabel)),
+                        Value("ModelInstance.PreviousMeasuredValueNumeric").VisibleWhen(nameof(ActivityNewInspectionViewModel.IsNumeric)),
+                        previousValue.VisibleWhen(nameof(ActivityNewInspectionViewModel.IsAlphaNumeric)),
                         Choice<CodeDescriptionEntity>("MeasuredValue", nameof(ActivityNewInspectionViewModel.MeasurementValues), value => viewModel.MeasuredValueAlphaNumeric = value.Code,
                             storedPath: nameof(ActivityNewInspectionViewModel.MeasuredValueAlphaNumeric), key: value => value.Code)
                             .VisibleWhen(nameof(ActivityNewInspectionViewModel.IsAlphaNumeric)),

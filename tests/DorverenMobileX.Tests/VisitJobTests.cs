@@ -243,18 +243,46 @@ namespace DorverenMobileX.Tests
         public void InspectionMeasuredConfirmedAndSubmittedReachesLn()
         {
             var inspections = AddInspection("SO0000004", 2.5);
-            var row = inspections.ActivityInspectionItems.Single(i => i.ModelInstance.MeasurementCode == "PRESS");
+            var row = inspections.ActivityInspectionItems.Single(i => Model.IsLocallyCreated(i.ModelInstance.SortLineNumber));
             Assert.True(Done<WriteResult>(done => row.Confirm((r, _) => done(r))).IsSuccessful);
             inspections.SubmitInspections();
             Idle();
             Assert.NotNull(CommonAppCore.DataConnection.Read<Inspection>(row.ModelInstance.Pk).UpSyncQueueId);
 
             Assert.Equal(SyncServiceStatus.Success, UpSync());
-            var measured = LnOrder("SO0000004").Element("Activity").Elements("Inspection").Single(i => (string)i.Element("MeasurementCode") == "PRESS");
+            var measured = LnOrder("SO0000004").Element("Activity").Elements("Inspection").Single(i => (string)i.Element("MeasuredValueNumeric") == "2.5");
             Assert.Equal("SN7001", (string)measured.Element("SerialNumber"));
             Assert.Equal(2.5, (double)measured.Element("MeasuredValueNumeric"));
         }
     
+        [Fact]
+        public void InspectionPlannedInLnMeasuredHereIsChangedInLn()
+        {
+            var assignment = OpenAssignment("SO0000004");
+            var page = new ActivityPageViewModel();
+            page.Initialize(assignment);
+            var inspections = new ActivityInspectionViewModel();
+            inspections.Initialize(page);
+            Idle();
+            var planned = "5b1e7c3a-2f4d-4e8b-9a61-0c7d2e3f4a10"; // LN's planned inspection on the activity
+            var inspection = new ActivityNewInspectionViewModel();
+            inspection.Initialize(assignment);
+            Done<object>(done => inspection.Edit(inspections.ActivityInspectionItems.Single(i => i.ModelInstance.InspectionGuid == planned).ModelInstance, () => done(null)));
+            inspection.MeasuredValueNumeric = 4.3;
+            Assert.True(Done<WriteResult>(inspection.Update).IsSuccessful);
+            inspections.Refresh();
+            Idle();
+            var row = inspections.ActivityInspectionItems.Single(i => i.ModelInstance.InspectionGuid == planned);
+            Assert.True(Done<WriteResult>(done => row.Confirm((r, _) => done(r))).IsSuccessful);
+            inspections.SubmitInspections();
+            Idle();
+
+            // LN's own line holds the value (it went up as a change, not as a new line).
+            Assert.Equal(SyncServiceStatus.Success, UpSync());
+            var measured = LnOrder("SO0000004").Element("Activity").Elements("Inspection").Single(i => (string)i.Element("InspectionGuid") == planned);
+            Assert.Equal(4.3, (double)measured.Element("MeasuredValueNumeric"));
+        }
+
         [Fact]
         public void InspectionDeletedBeforeItsSyncLeavesNothingToUpload()
         {

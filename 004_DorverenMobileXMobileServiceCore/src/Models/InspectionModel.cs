@@ -276,10 +276,10 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             var submitted = SubmitQuery(connection, entity);
             foreach (InspectionModel model in submitted)
             {
-                // A deleted row that was never queued is sent as a delete; every other row is
-                // queued as an insert.
+                // A deleted row that was never queued is sent as a delete, a new one never queued
+                // as an insert; every other row (LN's, or one queued before) as an update.
                 WriteAction writeAction = model.State == UpdatableEntityState.Deleted && !model.UpSyncQueueId.HasValue
-                    ? WriteAction.Delete : WriteAction.Insert;
+                    ? WriteAction.Delete : model.State == UpdatableEntityState.New && !model.UpSyncQueueId.HasValue ? WriteAction.Insert : WriteAction.Update;
                 model.InspectionStatus = Inspection.Status.Measured;
 
                 // Only one of the measured value fields may be uploaded; the one that does not
