@@ -21,7 +21,8 @@ namespace Dorveren.MobileX.MobileService.Views
             var assignment = page.Assignment;
             Title = Text("Inspections");
             BindingContext = _viewModel;
-            // A numeric line's value and an alphanumeric line's (the picked value's code) each show only on such a line.
+            // A numeric line's value and an alphanumeric line's (the picked value's code) each show only on such a line;
+            // an alphanumeric line with nothing picked shows its default value's text (which (Confirm) then stores) instead.
             Content = List(nameof(ActivityInspectionViewModel.ActivityInspectionItems), null, tappedRow =>
             {
                 var row = (ActivityInspectionItemViewModel)tappedRow;
@@ -38,7 +39,9 @@ namespace Dorveren.MobileX.MobileService.Views
                 Value(nameof(ActivityInspectionItemViewModel.PositionDisplayText)),
                 Value(nameof(ActivityInspectionItemViewModel.ItemSerialDisplayText)),
                 Value(nameof(ActivityInspectionItemViewModel.MeasuredValueNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsNumeric)),
-                Value(nameof(ActivityInspectionItemViewModel.MeasuredValueAlphaNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsAlphaNumeric)),
+                new StackLayout { Children = { Value(nameof(ActivityInspectionItemViewModel.MeasuredValueAlphaNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsAlphaNumericValueChecked)) } }
+                    .VisibleWhen(nameof(ActivityInspectionItemViewModel.IsAlphaNumeric)),
+                HiddenWhen(Value(nameof(ActivityInspectionItemViewModel.DefaultValueAlphaNumericDescription)), nameof(ActivityInspectionItemViewModel.IsAlphaNumericValueChecked)),
                 Value(nameof(ActivityInspectionItemViewModel.UnitDisplayText)),
                 Value(nameof(ActivityInspectionItemViewModel.TranslatedStatus))
             });
@@ -50,6 +53,13 @@ namespace Dorveren.MobileX.MobileService.Views
                 }
             }));
             ToolbarItems.Add(new ToolbarItem(Text("Submit"), null, _viewModel.SubmitInspections));
+        }
+
+        /// <summary>Shows view only while the value at path is false.</summary>
+        private static View HiddenWhen(View view, string path)
+        {
+            view.Triggers.Add(new DataTrigger(view.GetType()) { Binding = new Binding(path), Value = true, Setters = { new Setter { Property = VisualElement.IsVisibleProperty, Value = false } } });
+            return view;
         }
 
         /// <summary>What the documents of an inspection are about (ActivityDocumentOverlayMenuViewModel).</summary>
