@@ -21,7 +21,8 @@ namespace Dorveren.MobileX.MobileService.Views
             var assignment = page.Assignment;
             Title = Text("Inspections");
             BindingContext = _viewModel;
-            // A numeric line's value and an alphanumeric line's (the picked value's code) each show only on such a line.
+            // A numeric line's value and an alphanumeric line's (the picked value's code) each show only on such a line;
+            // an alphanumeric line with nothing picked shows its default value's text (which (Confirm) then stores) instead.
             Content = List(nameof(ActivityInspectionViewModel.ActivityInspectionItems), null, tappedRow =>
             {
                 var row = (ActivityInspectionItemViewModel)tappedRow;
@@ -39,7 +40,9 @@ namespace Dorveren.MobileX.MobileService.Views
                 Value(nameof(ActivityInspectionItemViewModel.PositionDisplayText)),
                 Value(nameof(ActivityInspectionItemViewModel.ItemSerialDisplayText)),
                 Value(nameof(ActivityInspectionItemViewModel.MeasuredValueNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsNumeric)),
-                Value(nameof(ActivityInspectionItemViewModel.MeasuredValueAlphaNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsAlphaNumeric)),
+                new StackLayout { Children = { Value(nameof(ActivityInspectionItemViewModel.MeasuredValueAlphaNumeric)).VisibleWhen(nameof(ActivityInspectionItemViewModel.IsAlphaNumericValueChecked)) } }
+                    .VisibleWhen(nameof(ActivityInspectionItemViewModel.IsAlphaNumeric)),
+                HiddenWhen(Value(nameof(ActivityInspectionItemViewModel.DefaultValueAlphaNumericDescription)), nameof(ActivityInspectionItemViewModel.IsAlphaNumericValueChecked)),
                 Value(nameof(ActivityInspectionItemViewModel.UnitDisplayText)),
                 Value(nameof(ActivityInspectionItemViewModel.TranslatedStatus))
             });
@@ -51,6 +54,13 @@ namespace Dorveren.MobileX.MobileService.Views
                 }
             }));
             ToolbarItems.Add(new ToolbarItem(Text("Submit"), null, _viewModel.SubmitInspections));
+        }
+
+        /// <summary>Shows view only while the value at path is false.</summary>
+        private static View HiddenWhen(View view, string path)
+        {
+            view.Triggers.Add(new DataTrigger(view.GetType()) { Binding = new Binding(path), Value = true, Setters = { new Setter { Property = VisualElement.IsVisibleProperty, Value = false } } });
+            return view;
         }
 
         /// <summary>What the documents of an inspection are about (ActivityDocumentOverlayMenuViewModel).</summary>
@@ -99,6 +109,10 @@ namespace Dorveren.MobileX.MobileService.Views
 
             Title = Text("Inspection");
             BindingContext = viewModel;
+            // An alphanumeric line's previous value, shown as its measured value is, and not to be picked.
+            var previousValue = Choice<CodeDescriptionEntity>("PreviousMeasuredValue", nameof(ActivityNewInspectionViewModel.MeasurementValues), value => { },
+                storedPath: "ModelInstance.PreviousMeasuredValueAlphaNumeric", key: value => int.Parse(value.Code));
+            previousValue.IsEnabled = false;
             Content = new ScrollView
             {
                 Content = new StackLayout
@@ -133,6 +147,9 @@ namespace Dorveren.MobileX.MobileService.Views
                             storedPath: "ModelInstance.PositionCode", key: position => position.Code)
                             .EnabledWhen(nameof(ActivityNewInspectionViewModel.IsPositionEditable)),
                         Entry(Text("MeasuredValue"), nameof(ActivityNewInspectionViewModel.MeasuredValueNumeric)).VisibleWhen(nameof(ActivityNewInspectionViewModel.IsNumeric)),
+                        Value(nameof(ActivityNewInspectionViewModel.PreviousMeasuredValueLabel)),
+                        Value("ModelInstance.PreviousMeasuredValueNumeric").VisibleWhen(nameof(ActivityNewInspectionViewModel.IsNumeric)),
+                        previousValue.VisibleWhen(nameof(ActivityNewInspectionViewModel.IsAlphaNumeric)),
                         Choice<CodeDescriptionEntity>("MeasuredValue", nameof(ActivityNewInspectionViewModel.MeasurementValues), value => viewModel.MeasuredValueAlphaNumeric = value.Code,
                             storedPath: nameof(ActivityNewInspectionViewModel.MeasuredValueAlphaNumeric), key: value => value.Code)
                             .VisibleWhen(nameof(ActivityNewInspectionViewModel.IsAlphaNumeric)),
