@@ -171,7 +171,27 @@ namespace Dorveren.MobileX.MobileService.Views
                         }, "Label.LabelText").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsDeliverToVisible)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsDeliverToEnabled)),
                         Entry(Text("Quantity"), "ModelInstance.UsedQuantityValue").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsUsedQuantityVisible)),
                         Entry(Text("Quantity"), "ModelInstance.ToBeDeliveredQuantityValue").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsToBeDeliveredQuantityVisible)),
+                        Choice<Lot>("Lot", nameof(ActivityNewMaterialCostViewModel.Lots), lot => viewModel.ModelInstance.LotCode = lot.LotCode, nameof(Lot.LotCode), "ModelInstance.LotCode", lot => lot.LotCode)
+                            .VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsLotApplicable)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsLotEnabled)),
+                        Choice<Reference>("Ownership", nameof(ActivityNewMaterialCostViewModel.Ownerships), ownership => viewModel.ModelInstance.OwnershipString = ownership.Key,
+                            nameof(Reference.LabelText), "ModelInstance.OwnershipString", ownership => ownership.Key)
+                            .VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsExternalOwnershipApplicable)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsOwnershipEnabled)),
+                        Value(nameof(ActivityNewMaterialCostViewModel.PurchaseAmountMessage)).VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsPurchaseAmountVisible)),
+                        Entry(Text("PurchaseAmount"), "ModelInstance.PurchaseAmountValue")
+                            .VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsPurchaseAmountVisible)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsPurchaseAmountEnabled)),
+                        Choice<CodeDescriptionEntity>("Carrier", nameof(ActivityNewMaterialCostViewModel.Carriers), carrier => viewModel.ModelInstance.Carrier = carrier.Code,
+                            storedPath: "ModelInstance.Carrier", key: carrier => carrier.Code)
+                            .VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsCarrierVisible)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsCarrierEnabled)),
+                        Choice<ActivityMaterialCostReplacementForItemModel>("ReplacementFor", nameof(ActivityNewMaterialCostViewModel.ReplacementForLines), replaced =>
+                        {
+                            viewModel.ReplacementFor = replaced.Value;
+                            viewModel.ReplacementForChanged();
+                        }, nameof(ActivityMaterialCostReplacementForItemModel.DisplayText), nameof(ActivityNewMaterialCostViewModel.ReplacementFor), replaced => replaced.Value)
+                            .VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsReplacementForVisible)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsReplacementForEnabled)),
                         parent,
+                        Choice<ActivityMaterialCostPositionItemModel>("Position", nameof(ActivityNewMaterialCostViewModel.PositionLines), position => viewModel.Position = position.Value,
+                            nameof(ActivityMaterialCostPositionItemModel.DisplayText), nameof(ActivityNewMaterialCostViewModel.Position), position => position.Value)
+                            .VisibleWhen(nameof(ActivityNewMaterialCostViewModel.AreParentDetailsVisible)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsPositionEnabled)),
                         Button("Save", () =>
                         {
                             if (viewModel.IsInEditMode)

@@ -27,6 +27,9 @@ namespace Dorveren.MobileX.MobileService.Views
                     Value("ModelInstance.OwnerCode").VisibleWhen(nameof(AddSerialNumberViewModel.IsOwnerVisible)),
                     Choice<CodeDescriptionEntity>("Owner", nameof(AddSerialNumberViewModel.BusinessPartners), partner => viewModel.ModelInstance.OwnerCode = partner.Code)
                         .VisibleWhen(nameof(AddSerialNumberViewModel.IsOwnerVisible)).EnabledWhen(nameof(AddSerialNumberViewModel.IsOwnerEnabled)),
+                    Choice<CodeDescriptionEntity>("InUseByBusinessPartner", nameof(AddSerialNumberViewModel.BusinessPartners), partner => viewModel.ModelInstance.InUseByBusinessPartner = partner.Code,
+                        storedPath: "ModelInstance.InUseByBusinessPartner", key: partner => partner.Code)
+                        .VisibleWhen(nameof(AddSerialNumberViewModel.IsInUseByBusinessPartnerVisible)).EnabledWhen(nameof(AddSerialNumberViewModel.IsInUseByBusinessPartnerEnabled)),
                     Choice<CodeDescriptionEntity>("LocationAddress", nameof(AddSerialNumberViewModel.Addresses), location =>
                     {
                         viewModel.ModelInstance.LocationAddressCode = location.Code;
