@@ -790,9 +790,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     enabled = false;
                 if (!IsChangingAllowed)
                     enabled = false;
-                // A list of one or fewer entries leaves nothing to choose from, so the position
-                // stays read-only.
-                if (PositionLines == null || PositionLines.Count <= 1)
+                // An empty list, or one whose only entry is the line's position, leaves nothing to
+                // choose from, so the position stays read-only.
+                if (PositionLines == null || PositionLines.Count == 0 || (PositionLines.Count == 1 && PositionLines[0].Value == Position))
                     enabled = false;
                 if (MaterialCostBusinessRules.CalculateActualQuantity(ModelInstance) != 0)
                     enabled = false;

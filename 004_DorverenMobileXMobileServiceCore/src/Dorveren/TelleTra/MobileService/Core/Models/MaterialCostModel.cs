@@ -207,6 +207,11 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         {
             validatableModel.UsedQuantityValue = validatableModel.UsedQuantityValue ?? 0;
 
+            // A line read without a warehouse (a local purchase) has none in its bag yet.
+            if (!validatableModel.PropertyBag.Contains("WarehouseCode"))
+            {
+                validatableModel.PropertyBag.Add<string>("WarehouseCode", null);
+            }
             Property warehouseCodeProperty = validatableModel.PropertyBag.Properties["WarehouseCode"];
 
             if (updateAction == UpdateAction.ForcedChange)
