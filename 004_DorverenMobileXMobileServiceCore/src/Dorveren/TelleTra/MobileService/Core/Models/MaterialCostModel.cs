@@ -590,7 +590,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
                     if (existingPhysicalBreakdown != null)
                     {
-                        if (validatableModel.ItemCode != existingPhysicalBreakdown.Item || validatableModel.SerialNumberCode != existingPhysicalBreakdown.SerialNumber)
+                        // A part without a serial has none, empty or null.
+                        if (validatableModel.ItemCode != existingPhysicalBreakdown.Item || (validatableModel.SerialNumberCode ?? "") != (existingPhysicalBreakdown.SerialNumber ?? ""))
                         {
                             validatableModel.AddError("Position", "ItemXNotPresentUnderParentSerializedItemX", validatableModel.ItemCode + " " + validatableModel.SerialNumberCode, validatableModel.ParentItem, validatableModel.ParentSerialNumber);
                         }
