@@ -168,6 +168,67 @@ namespace DorverenMobileX.Tests
             Assert.Equal(2, (double)sent.Element("ActualQuantity").Element("Value"));
         }
 
+        [Fact]
+        public void LocalPurchaseWithoutAWarehouseIsUsedAndReachesLnWithItsAmount()
+        {
+            var assignment = OpenAssignment("SO0000004", 10);
+            var material = NewMaterialFromCar(assignment, "PUMP-100");
+            material.ModelInstance.Source = MaterialCostSource.LocalPurchase;
+            material.SourceChanged();
+            material.ModelInstance.UsedQuantityValue = 1;
+            material.ModelInstance.PurchaseAmountValue = 35;
+            Assert.True(Done<WriteResult>(material.Insert).IsSuccessful);
+
+            var costs = new ActivityMaterialCostViewModel();
+            var header = new ActivityMaterialCostHeaderViewModel();
+            header.Initialize(assignment, costs);
+            costs.Initialize(assignment);
+            Idle();
+            var row = costs.ActivityMaterialCostItems.Single(i => i.ModelInstance.Source == MaterialCostSource.LocalPurchase);
+            Assert.True(Done<WriteResult>(done => row.ConfirmPick((r, _) => done(r))).IsSuccessful);
+            header.SubmitMaterialCosts();
+            Idle();
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(AppCore.SyncService.StartManualUpSyncAsync).OverallSyncStatus);
+            var sent = LnOrder("SO0000004").Descendants("MaterialCost").Single(m => (string)m.Element("Source") == "local.purchase");
+            Assert.Equal(35, (double)sent.Element("PurchaseAmount").Element("Value"));
+        }
+
+        [Fact]
+        public void ReturnedBreakdownPartAndItsReplacementReachLnWithParentPositionAndReplacedLine()
+        {
+            var assignment = OpenAssignment("SO0000004", 10);
+            var returned = new ActivityNewMaterialCostViewModel();
+            returned.Initialize(assignment);
+            Done<object>(done => returned.New(MaterialCostSourceGroup.Returned, () => done(null)));
+            returned.ModelInstance.ItemCode = "FILTER-20";
+            returned.ItemChanged();
+            returned.ModelInstance.ToChangeQuantityValue = 2;
+            returned.ModelInstance.ParentItem = "COOLER-7";
+            returned.ModelInstance.ParentSerialNumber = "SN7001";
+            returned.OnParentItemSelected();
+            Assert.False(Done<WriteResult>(returned.Insert).IsSuccessful);
+            Idle();
+            Assert.True(returned.IsPositionEnabled);
+            returned.Position = returned.PositionLines.Single().Value;
+            var written = Done<WriteResult>(returned.Insert);
+            Assert.True(written.IsSuccessful, written.WriteState.ToString());
+
+            var used = NewMaterialFromCar(assignment, "FILTER-20");
+            used.ReplacementFor = used.ReplacementForLines.Single().Value;
+            used.ReplacementForChanged();
+            used.ModelInstance.ToChangeQuantityValue = 2;
+            Assert.True(Done<WriteResult>(used.Insert).IsSuccessful);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(AppCore.SyncService.StartManualUpSyncAsync).OverallSyncStatus);
+            var lines = LnOrder("SO0000004").Descendants("MaterialCost").Where(m => (string)m.Element("Item") == "FILTER-20").ToList();
+            var removed = lines.Single(m => (string)m.Element("Source") == "return.by.car");
+            Assert.Equal(new[] { "COOLER-7", "SN7001", "10" }, new[] { (string)removed.Element("ParentItem"), (string)removed.Element("ParentSerialNumber"), (string)removed.Element("ParentPosition") });
+            var replacing = lines.Single(m => (string)m.Element("Source") == "from.car");
+            Assert.Equal((string)removed.Element("MaterialLineNumber"), (string)replacing.Element("ReplacementFor"));
+            Assert.Equal("10", (string)replacing.Element("ParentPosition"));
+        }
+
         // An other cost line entered on the activity's new other cost page and confirmed in its list.
         private static void AddConfirmedOtherCost(AssignmentModel assignment, string description)
         {
