@@ -207,6 +207,11 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         {
             validatableModel.UsedQuantityValue = validatableModel.UsedQuantityValue ?? 0;
 
+            // A line read without a warehouse (a local purchase) has none in its bag yet.
+            if (!validatableModel.PropertyBag.Contains("WarehouseCode"))
+            {
+                validatableModel.PropertyBag.Add<string>("WarehouseCode", null);
+            }
             Property warehouseCodeProperty = validatableModel.PropertyBag.Properties["WarehouseCode"];
 
             if (updateAction == UpdateAction.ForcedChange)
@@ -585,7 +590,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
                     if (existingPhysicalBreakdown != null)
                     {
-                        if (validatableModel.ItemCode != existingPhysicalBreakdown.Item || validatableModel.SerialNumberCode != existingPhysicalBreakdown.SerialNumber)
+                        // A part without a serial has none, empty or null.
+                        if (validatableModel.ItemCode != existingPhysicalBreakdown.Item || (validatableModel.SerialNumberCode ?? "") != (existingPhysicalBreakdown.SerialNumber ?? ""))
                         {
                             validatableModel.AddError("Position", "ItemXNotPresentUnderParentSerializedItemX", validatableModel.ItemCode + " " + validatableModel.SerialNumberCode, validatableModel.ParentItem, validatableModel.ParentSerialNumber);
                         }
