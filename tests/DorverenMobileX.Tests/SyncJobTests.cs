@@ -195,7 +195,7 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
-        public void ReturnedBreakdownPartAndItsReplacementReachLnWithParentPositionAndReplacedLine()
+        public void ReturnedBreakdownPartReachesLnWithParentAndPosition()
         {
             var assignment = OpenAssignment("SO0000004", 10);
             var returned = new ActivityNewMaterialCostViewModel();
@@ -214,19 +214,10 @@ namespace DorverenMobileX.Tests
             var written = Done<WriteResult>(returned.Insert);
             Assert.True(written.IsSuccessful, written.WriteState.ToString());
 
-            var used = NewMaterialFromCar(assignment, "FILTER-20");
-            used.ReplacementFor = used.ReplacementForLines.Single().Value;
-            used.ReplacementForChanged();
-            used.ModelInstance.ToChangeQuantityValue = 2;
-            Assert.True(Done<WriteResult>(used.Insert).IsSuccessful);
-
             Assert.Equal(SyncServiceStatus.Success, Sync(AppCore.SyncService.StartManualUpSyncAsync).OverallSyncStatus);
             var lines = LnOrder("SO0000004").Descendants("MaterialCost").Where(m => (string)m.Element("Item") == "FILTER-20").ToList();
             var removed = lines.Single(m => (string)m.Element("Source") == "return.by.car");
             Assert.Equal(new[] { "COOLER-7", "SN7001", "10" }, new[] { (string)removed.Element("ParentItem"), (string)removed.Element("ParentSerialNumber"), (string)removed.Element("ParentPosition") });
-            var replacing = lines.Single(m => (string)m.Element("Source") == "from.car");
-            Assert.Equal((string)removed.Element("MaterialLineNumber"), (string)replacing.Element("ReplacementFor"));
-            Assert.Equal("10", (string)replacing.Element("ParentPosition"));
         }
 
         // An other cost line entered on the activity's new other cost page and confirmed in its list.

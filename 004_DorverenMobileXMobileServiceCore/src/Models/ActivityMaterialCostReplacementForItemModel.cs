@@ -7,8 +7,8 @@ using System.Collections.Generic;
 namespace Dorveren.MobileX.MobileService.Core.Models
 {
     /// <summary>
-    /// Pick-list entry for a part being returned or scrapped on the service order, which a new part
-    /// can replace.
+    /// Pick-list entry for a serialized part being returned or scrapped on the service order, which
+    /// a new part can replace.
     /// </summary>
     public class ActivityMaterialCostReplacementForItemModel : SubComboBoxItemModel
     {
@@ -24,9 +24,11 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         /// </summary>
         public static List<ActivityMaterialCostReplacementForItemModel> GetReplacementForLines(IDataConnection dataConnection, string serviceOrderCode)
         {
+            // COALESCE treats both null and empty serial numbers as missing, so only serialized
+            // lines are offered.
             var sql = "SELECT MCT.MaterialCostLineNumber AS Value, MCT.ItemCode, MCT.SerialNumberCode, ITM.Description AS ItemDescription"
                 + " FROM MaterialCost AS MCT LEFT JOIN Item AS ITM ON ITM.ItemCode = MCT.ItemCode"
-                + " WHERE MCT.ServiceOrderCode = ?1 AND (MCT.Source = '" + Dorveren.MobileX.Common.Utils.EnumToLnString(MaterialCostSource.ReturnByCar) 
+                + " WHERE MCT.ServiceOrderCode = ?1 AND COALESCE(MCT.SerialNumberCode, '') <> '' AND (MCT.Source = '" + Dorveren.MobileX.Common.Utils.EnumToLnString(MaterialCostSource.ReturnByCar) 
                     + "' OR MCT.Source = '" + Dorveren.MobileX.Common.Utils.EnumToLnString(MaterialCostSource.ReturnFromLocation) 
                     + "' OR MCT.Source = '" + Dorveren.MobileX.Common.Utils.EnumToLnString(MaterialCostSource.ToScrap) + "')";
             var returnValue = dataConnection.Query<ActivityMaterialCostReplacementForItemModel>(sql, serviceOrderCode);
