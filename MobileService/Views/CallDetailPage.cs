@@ -1,4 +1,6 @@
+using Dorveren.MobileX.MobileService.Controls;
 using Dorveren.MobileX.MobileService.Core.Interfaces;
+using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
 using static Dorveren.MobileX.MobileService.Views.ViewParts;
@@ -8,7 +10,7 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// A new call (no call given) or an existing one (CallDetailViewModel): its description, the
     /// customer, the required activity, the expected problem and solution, the item and serial
-    /// number, and a comment.
+    /// number, the reported time, the window and duration, and a comment.
     /// </summary>
     public class CallDetailPage : ContentPage
     {
@@ -26,6 +28,22 @@ namespace Dorveren.MobileX.MobileService.Views
             }
 
             this.SetBinding(TitleProperty, nameof(CallDetailViewModel.HeaderText));
+            var reported = new MXDatePicker { Format = "g" };
+            reported.SetBinding(MXDatePicker.DateProperty, "ModelInstance.ReportedDisplayTime");
+            var earliestStart = new MXDatePicker { Format = "g" };
+            earliestStart.SetBinding(MXDatePicker.DateProperty, "ModelInstance.EarliestStartDisplayTime");
+            var latestFinish = new MXDatePicker { Format = "g" };
+            latestFinish.SetBinding(MXDatePicker.DateProperty, "ModelInstance.LatestFinishDisplayTime");
+            var duration = new MXTimePicker { Format = "hh\\:mm" };
+            duration.SetBinding(MXTimePicker.TimeProperty, nameof(CallDetailViewModel.ActivityDuration));
+            // A duration moves the latest finish: the view model tells it by the model's property name.
+            _viewModel.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(CallModel.LatestFinishDisplayTime))
+                {
+                    OnMainThread(() => latestFinish.Date = _viewModel.ModelInstance?.LatestFinishDisplayTime);
+                }
+            };
             BindingContext = _viewModel;
             Content = new ScrollView
             {
@@ -40,13 +58,47 @@ namespace Dorveren.MobileX.MobileService.Views
                         CodePicker("RequiredActivity", nameof(CallDetailViewModel.ReferenceActivities), "ModelInstance.RequiredActivityCode", x => _viewModel.RequiredActivitySelected()),
                         CodePicker("ExpectedProblem", nameof(CallDetailViewModel.ExpectedProblems), "ModelInstance.ExpectedProblemCode").VisibleWhen(nameof(CallDetailViewModel.IsExpectedProblemApplicable)),
                         CodePicker("ExpectedSolution", nameof(CallDetailViewModel.ExpectedSolutions), "ModelInstance.ExpectedSolutionCode").VisibleWhen(nameof(CallDetailViewModel.IsExpectedSolutionApplicable)),
-                        CodePicker("Item", "ItemEntry.PagedItems", "ItemEntry.ItemCode", x => _viewModel.ItemEntry.ItemSelected()),
-                        CodePicker("SerialNumber", "ItemEntry.SerializedItems", "ItemEntry.SerialNumberCode", x => _viewModel.ItemEntry.SerialSelected()),
+                        new StackLayout { Children = { ItemSerial(_viewModel.ItemEntry) } }.WhenLoaded(),
+                        Caption("ReportedTime"),
+                        reported.EnabledWhen(nameof(CallDetailViewModel.IsReportedTimeEditable)),
+                        Caption("EarliestStartTime"),
+                        earliestStart,
+                        Caption("LatestFinishTime"),
+                        latestFinish,
+                        Caption("Duration"),
+                        duration,
                         Entry(Text("Comment"), "ModelInstance.Comment"),
                         Button("Save", () => Save(this, _viewModel.IsInEditMode, _viewModel.Insert, _viewModel.Update, () => _viewModel.ModelInstance)).VisibleWhen(nameof(CallDetailViewModel.IsSaveButtonVisible)).WhenLoaded()
                     }
                 }
             };
+        }
+
+        /// <summary>The call's item and serial number (ItemEntryViewModel): picked, scanned or new, and their details.</summary>
+        private StackLayout ItemSerial(ItemEntryViewModel entry)
+        {
+            var itemSerial = ItemSerialEntry.Create(nameof(ItemEntryViewModel.ItemCode), nameof(ItemEntryViewModel.SerialNumberCode),
+                nameof(ItemEntryViewModel.IsItemEditable), nameof(ItemEntryViewModel.IsSerialNumberEditable),
+                item =>
+                {
+                    entry.ItemCode = item;
+                    entry.ItemSelected();
+                },
+                serial =>
+                {
+                    entry.SerialNumberCode = serial;
+                    entry.SerialSelected();
+                },
+                entry.SerialWithoutItemSelected, entry.TrySetItemBarcode, entry.TrySetSerializedItemBarcode,
+                () =>
+                {
+                    entry.AddSerialFields(out var createTime, out var owner, out var address, out var allowOwner, out var allowAddress);
+                    Navigation.PushAsync(new AddSerialNumberPage(entry.ItemCode, createTime, owner, address, allowOwner, allowAddress, entry.UseNewSerial));
+                },
+                () => Navigation.PushAsync(new ItemDetailPage(entry.ItemCode, null)),
+                () => Navigation.PushAsync(new SerializedItemDetailPage(entry.ItemCode, entry.SerialNumberCode, null)));
+            itemSerial.BindingContext = entry;
+            return itemSerial;
         }
     }
 }

@@ -77,6 +77,35 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
+        public void CallRefusedForItsWindowIsWrittenOnceCorrectedWithItsScannedItemAndTimes()
+        {
+            var detail = new CallDetailViewModel();
+            detail.New();
+            Idle();
+            detail.ModelInstance.Description = "Cooler stops at night";
+            detail.ModelInstance.SoldToBusinessPartnerCode = "BP0002";
+            var found = new List<bool>();
+            detail.ItemEntry.TrySetItemBarcode("COOLER-7", (code, ok) => found.Add(ok));
+            detail.ItemEntry.TrySetSerializedItemBarcode("SN7001", (code, ok) => found.Add(ok));
+            Assert.Equal(new[] { true, true }, found);
+            Assert.Equal("SN7001", detail.ModelInstance.SerialNumber);
+            // The page's pickers set the display times.
+            var start = DateTime.Today.AddDays(1).AddHours(10);
+            detail.ModelInstance.ReportedDisplayTime = DateTime.Today.AddHours(8);
+            detail.ModelInstance.EarliestStartDisplayTime = start;
+            detail.ModelInstance.LatestFinishDisplayTime = start.AddHours(-1);
+            // A finish before the start is refused; the duration then moves the finish.
+            Assert.Equal(WriteState.NotValid, Done<WriteResult>(detail.Insert).WriteState);
+            detail.ActivityDuration = TimeSpan.FromMinutes(150);
+            Assert.Equal(WriteState.Written, Done<WriteResult>(detail.Insert).WriteState);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            var call = Ln("ServiceCall_v2").Single(c => (string)c.Element("problemDescription") == "Cooler stops at night");
+            Assert.Equal("PT2H30M0S", (string)call.Element("callDuration"));
+            Assert.Equal(start.AddMinutes(150).ToUniversalTime(), (DateTime)call.Element("executionFinishTime"));
+        }
+
+        [Fact]
         public void InstallationMarkedRemovedIsRemovedInLn()
         {
             var installations = new InstallationListViewModel();

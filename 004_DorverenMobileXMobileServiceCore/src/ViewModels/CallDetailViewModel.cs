@@ -70,6 +70,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             ItemEntry.GetSerializedItemFilteredByItemList = item => AppCore.GetCodeDescriptions<SerializedItemCodeDescriptionEntity>($"OnItem{Entity.PKS}{item}").Where<CodeDescriptionEntity>(x => x.Filter1 == "1").ToList();
 
             ItemEntry.GetItemByCode = item => EntityItem.GetItemByCode(item);
+            ItemEntry.SearchItemCode = item => EntityItem.SearchItemCode(CommonAppCore.DataConnection, item, GetItemFilterSql);
 
             ItemEntry.ItemLabel = CommonAppCore.LabelDictionary["Item"].LabelText;
             ItemEntry.SerialNumberLabel = CommonAppCore.LabelDictionary["SerialNumber"].LabelText;
@@ -136,7 +137,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 return;
             }
 
-            if (ModelInstance.IsDirty())
+            // A new call is written even when none of its values counts as changed: a new model's
+            // values follow their originals, so a refused save, setting its status again, left it clean.
+            if (ModelInstance.IsDirty() || ModelInstance.EntityState == EntityState.New)
             {
                 // The flag is raised before queuing and cleared only after the callback has run.
                 // This blocks duplicate inserts for the whole time the job is pending.
@@ -157,7 +160,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         private JobResult<WriteResult> BeginInsert(JobResult<WriteResult> jobResult)
         {
-            var writeResult = CallModel.Insert(CommonAppCore.DataConnection, ModelInstance, UpdateAction.Insert);
+            var writeResult = CallModel.Insert(CommonAppCore.DataConnection, ModelInstance, UpdateAction.Insert, true);
 
             jobResult.Value = writeResult;
 
@@ -386,7 +389,12 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         private void SetLatestFinishDate()
         {
             // For example, a start of 09:00 with a 1:30 duration gives 10:30. A missing duration
-            // adds zero. EarliestStartTime must have a value.
+            // adds zero. Without an earliest start the latest finish stays as it is.
+            if (ModelInstance.EarliestStartTime == null)
+            {
+                return;
+            }
+
             ModelInstance.LatestFinishTime = ModelInstance.EarliestStartTime.Value.Add(ModelInstance.ActivityDuration.GetValueOrDefault());
             RaisePropertyChanged(nameof(ModelInstance.LatestFinishTime));
             RaisePropertyChanged(nameof(ModelInstance.LatestFinishDisplayTime));

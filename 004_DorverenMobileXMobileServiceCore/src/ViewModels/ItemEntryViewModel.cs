@@ -461,7 +461,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             if (items != null && items.Count() == 1)
             {
                 ItemCode = items[0].Code;
-                OnItemSelected();
+                ItemSelected();
                 itemFoundByBarcode = true;
             }
 
