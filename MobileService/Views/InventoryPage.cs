@@ -43,7 +43,8 @@ namespace Dorveren.MobileX.MobileService.Views
                                 var byItem = new InventoryByItemListViewModel();
                                 byItem.Initialize(container.SearchText);
                                 Navigation.PushAsync(Stock("InventoryByItem", byItem,
-                                    CodePicker("Item", nameof(InventoryByItemListViewModel.PagedItems), nameof(InventoryByItemListViewModel.SelectedItemCode), x => byItem.ItemSelected()),
+                                    new StackLayout { Children = { CodePicker("Item", nameof(InventoryByItemListViewModel.PagedItems), nameof(InventoryByItemListViewModel.SelectedItemCode), x => byItem.ItemSelected()),
+                                        Scan("ScanItem", byItem.TrySetItemBarcode).VisibleWhen(nameof(InventoryByItemListViewModel.IsScanBarcodeItemVisible)) } },
                                     byItem.SearchTextChanged, nameof(InventoryByItemListViewModel.FilteredInventoryByItem),
                                     nameof(InventoryByItemListItemViewModel.WarehouseDisplayText), nameof(InventoryByItemListItemViewModel.OnHandQuantityDisplayValue),
                                     nameof(InventoryByItemListItemViewModel.OnOrderQuantityDisplayValue)));
@@ -66,7 +67,7 @@ namespace Dorveren.MobileX.MobileService.Views
         }
 
         /// <summary>A stock list: the item or warehouse chosen, the search text, and the stock found (or that there is none).</summary>
-        private static ContentPage Stock(string titleKey, object viewModel, Picker choice, Action searched, string listPath, params string[] rowPaths) => new ContentPage
+        private static ContentPage Stock(string titleKey, object viewModel, View choice, Action searched, string listPath, params string[] rowPaths) => new ContentPage
         {
             Title = Text(titleKey),
             BindingContext = viewModel,

@@ -1,3 +1,4 @@
+using System;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Sync;
@@ -12,7 +13,7 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// A serial number's history (SerialHistoryContainerViewModel, SerialHistoryMenuViewModel,
     /// SerialHistoryListViewModel and SerialHistoryInspectionListViewModel): the item and serial
-    /// number chosen, their location, the history fetched from LN for the period, the past orders
+    /// number chosen or scanned (or a serial number without its item), their location, the history fetched from LN for the period, the past orders
     /// (a row opens the order's report) and the inspections.
     /// </summary>
     public class SerialHistoryPage : ContentPage
@@ -48,7 +49,16 @@ namespace Dorveren.MobileX.MobileService.Views
                     Children =
                     {
                         CodePicker("Item", nameof(SerialHistoryListViewModel.PagedItems), nameof(SerialHistoryListViewModel.SelectedItemCode), x => ItemChosen()),
+                        Scan("ScanItem", (barcode, told) => _orders.TrySetItemBarcode(barcode, (code, found) => Follow(ItemChosen, told, code, found)))
+                            .VisibleWhen(nameof(SerialHistoryListViewModel.IsScanBarcodeItemVisible)),
                         CodePicker("SerialNumber", nameof(SerialHistoryListViewModel.SerializedItems), nameof(SerialHistoryListViewModel.SelectedSerialNumberCode), x => SerialChosen()),
+                        Choice<CodeDescriptionEntity>("SerialNumber", nameof(SerialHistoryListViewModel.PagedSerializedItems), serial =>
+                        {
+                            _orders.OnSerialWithoutItemSelected(serial);
+                            SerialFound();
+                        }).VisibleWhen(nameof(SerialHistoryListViewModel.IsSerialNumberInputWithoutItemVisible)),
+                        Scan("ScanSerialNumber", (barcode, told) => _orders.TrySetSerializedItemBarcode(barcode, (code, found) => Follow(SerialFound, told, code, found)))
+                            .VisibleWhen(nameof(SerialHistoryListViewModel.IsScanBarcodeSerialNumberVisible)),
                         new StackLayout { BindingContext = _menu, Children = { Value(nameof(SerialHistoryMenuViewModel.ItemDisplayText)), Value(nameof(SerialHistoryMenuViewModel.LocationDisplayText)) } },
                         new Label { Text = _container.PeriodDisplayValue },
                         refresh,
@@ -84,6 +94,25 @@ namespace Dorveren.MobileX.MobileService.Views
             _container.SerialNumberCodeFilter = _inspections.SelectedSerialNumberCode = _orders.SelectedSerialNumberCode;
             _inspections.OnSerialNumberSelected();
             _menu.Refresh(_orders.SelectedItemCode, _orders.SelectedSerialNumberCode);
+        }
+
+        /// <summary>A serial number found (scanned or picked without an item), with its item: the page follows both.</summary>
+        private void SerialFound()
+        {
+            _container.ItemCodeFilter = _inspections.SelectedItemCode = _orders.SelectedItemCode;
+            _inspections.OnItemSelected(false);
+            SerialChosen();
+        }
+
+        /// <summary>A scanned barcode's outcome: the page follows what it found, then it is told.</summary>
+        private static void Follow(Action chosen, Action<string, bool> told, string code, bool found)
+        {
+            if (found)
+            {
+                chosen();
+            }
+
+            told(code, found);
         }
 
         /// <summary>Fetches the serial number's history from LN.</summary>
