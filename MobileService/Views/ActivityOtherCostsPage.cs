@@ -85,6 +85,8 @@ namespace Dorveren.MobileX.MobileService.Views
                     other.ModelInstance.ItemCode = item.Code;
                     other.ItemChanged();
                 }));
+                fields.Children.Add(Button("ItemDetails", () => Navigation.PushAsync(new ItemDetailPage(other.ModelInstance.ItemCode, assignment.ServiceOrderCode)))
+                    .VisibleWhen(nameof(ActivityNewOtherCostOtherViewModel.IsItemHyperlinkActive)));
                 fields.Children.Add(Entry(Text("Quantity"), "ModelInstance.ActualQuantityValue"));
                 fields.Children.Add(Value("ModelInstance.ActualQuantityUnitCode"));
                 fields.Children.Add(Choice<CodeDescriptionEntity>("Unit", nameof(ActivityNewOtherCostViewModel.Units), unit => other.UnitCode = unit.Code));

@@ -1,3 +1,4 @@
+using System;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
 using static Dorveren.MobileX.MobileService.Views.ViewParts;
@@ -30,7 +31,7 @@ namespace Dorveren.MobileX.MobileService.Views
         }
     }
 
-    /// <summary>A serialized item's details (SerializedItemDetailDisplayViewModel); its item opens the item's details.</summary>
+    /// <summary>A serialized item's details (SerializedItemDetailDisplayViewModel); its item opens the item's details, a contact the contact.</summary>
     public class SerializedItemDetailPage : ContentPage
     {
         public SerializedItemDetailPage(string item, string serialNumber, string serviceOrder)
@@ -54,8 +55,11 @@ namespace Dorveren.MobileX.MobileService.Views
                         Value(nameof(SerializedItemDetailDisplayViewModel.Owner)).VisibleWhen(nameof(SerializedItemDetailDisplayViewModel.IsOwnerVisible)),
                         Value(nameof(SerializedItemDetailDisplayViewModel.InUseByBusinessPartner)).VisibleWhen(nameof(SerializedItemDetailDisplayViewModel.IsInUseByBusinessPartnerVisible)),
                         Value(nameof(SerializedItemDetailDisplayViewModel.SoldToContact)).VisibleWhen(nameof(SerializedItemDetailDisplayViewModel.IsSoldToContactVisible)),
+                        Contact("SoldToContactViewModel.ModelInstance.Description", () => viewModel.ModelInstance.SoldToContactCode).VisibleWhen(nameof(SerializedItemDetailDisplayViewModel.IsSoldToContactVisible)),
                         Value(nameof(SerializedItemDetailDisplayViewModel.TechnicalContact)).VisibleWhen(nameof(SerializedItemDetailDisplayViewModel.IsTechnicalContactVisible)),
+                        Contact("TechnicalContactViewModel.ModelInstance.Description", () => viewModel.ModelInstance.TechnicalContactCode).VisibleWhen(nameof(SerializedItemDetailDisplayViewModel.IsTechnicalContactVisible)),
                         Value(nameof(SerializedItemDetailDisplayViewModel.OperatorContact)).VisibleWhen(nameof(SerializedItemDetailDisplayViewModel.IsOperatorContactVisible)),
+                        Contact("OperatorContactViewModel.ModelInstance.Description", () => viewModel.ModelInstance.OperatorContactCode).VisibleWhen(nameof(SerializedItemDetailDisplayViewModel.IsOperatorContactVisible)),
                         Value(nameof(SerializedItemDetailDisplayViewModel.ConditionalAddressName)).VisibleWhen(nameof(SerializedItemDetailDisplayViewModel.IsLocationAddressVisible)),
                         Value(nameof(SerializedItemDetailDisplayViewModel.CompleteFormattedAddressLine)).VisibleWhen(nameof(SerializedItemDetailDisplayViewModel.IsLocationAddressVisible)),
                         Value(nameof(SerializedItemDetailDisplayViewModel.InstallationGroup)).VisibleWhen(nameof(SerializedItemDetailDisplayViewModel.IsInstallationGroupVisible)),
@@ -65,6 +69,14 @@ namespace Dorveren.MobileX.MobileService.Views
                     }
                 }
             };
+        }
+
+        /// <summary>A contact's name (its view model's contact); a tap opens the contact, as the visit's contacts do.</summary>
+        private Label Contact(string path, Func<string> code)
+        {
+            var name = Value(path);
+            name.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => Navigation.PushAsync(new ContactPage(code()))) });
+            return name;
         }
     }
 }

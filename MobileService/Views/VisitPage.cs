@@ -16,7 +16,7 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// A visit opened from its agenda row (VisitMenuViewModel with VisitHeaderViewModel): order,
-    /// customer, address, service type, planned time, engineers and contacts, its texts; what the
+    /// customer, address, service type, item and serial number (with their details), planned time, engineers and contacts, its texts; what the
     /// agenda row offers for it (start or stop travel, move, delete a local visit); its activities
     /// (VisitActivityListViewModel), each row opening its activity page, with accept, decline,
     /// start, stop, complete and delete as the rules allow each row, and a new activity; the
@@ -122,6 +122,11 @@ namespace Dorveren.MobileX.MobileService.Views
                                 Value(nameof(VisitMenuViewModel.ConditionalFormattedAddressLine01)),
                                 Value(nameof(VisitMenuViewModel.ConditionalFormattedTelephone)),
                                 Value(nameof(VisitMenuViewModel.ServiceTypeDisplayText)),
+                                Value(nameof(VisitMenuViewModel.ItemSerialDisplayText)).VisibleWhen(nameof(VisitMenuViewModel.IsItemSerialDisplayTextVisible)),
+                                new StackLayout { Children = { Button("ItemDetails", () => Navigation.PushAsync(new ItemDetailPage(_menu.ModelInstance.Item, _menu.ModelInstance.ServiceOrderCode)))
+                                    .VisibleWhen(nameof(VisitMenuViewModel.IsItemHyperlinkActive)) } }.WhenLoaded(nameof(VisitMenuViewModel.IsItemDisplayTextVisible)),
+                                new StackLayout { Children = { Button("SerialNumberDetails", () => Navigation.PushAsync(new SerializedItemDetailPage(_menu.ModelInstance.Item, _menu.ModelInstance.SerialNumber, _menu.ModelInstance.ServiceOrderCode)))
+                                    .VisibleWhen(nameof(VisitMenuViewModel.IsSerialNumberHyperlinkActive)) } }.WhenLoaded(nameof(VisitMenuViewModel.HasSerial)),
                                 Value(nameof(VisitMenuViewModel.AssignmentPlannedStartFormattedLongDisplayDate)),
                                 Value(nameof(VisitMenuViewModel.AssignmentPlannedStartFormattedDisplayTime)),
                                 Value(nameof(VisitMenuViewModel.VisitEngineerNames))
