@@ -9,7 +9,8 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// The bench stock of a warehouse (BenchStockListViewModel): the items to keep in stock, all or
     /// those on order, searched by the search text; an item's row sets the quantity to order and
-    /// shows what is on order for the car, and the quantities set are ordered.
+    /// shows what is on order for the car (a car order's row opens its order line), and the
+    /// quantities set are ordered.
     /// </summary>
     public class BenchStockPage : ContentPage
     {
@@ -49,7 +50,7 @@ namespace Dorveren.MobileX.MobileService.Views
         private ContentPage Item(BenchStockListItemViewModel item)
         {
             var quantity = new Entry { Placeholder = Text("ToOrderQuantity"), Text = item.ModelInstance.ToOrderQuantityValue?.ToString() };
-            var carOrders = List(".", null, x => { }, nameof(OrderedMaterialServiceCarListItemViewModel.OrderProgressText),
+            var carOrders = List(".", null, x => Navigation.PushAsync(new OrderedMaterialServiceCarPage(((OrderedMaterialServiceCarListItemViewModel)x).ModelInstance)), nameof(OrderedMaterialServiceCarListItemViewModel.OrderProgressText),
                 nameof(OrderedMaterialServiceCarListItemViewModel.ComposedStatusTranslatedDisplayText), nameof(OrderedMaterialServiceCarListItemViewModel.CarrierDisplayText));
             carOrders.BindingContext = OrderedMaterialServiceCarListItemViewModel.GetOrderedMaterials(_viewModel.SelectedWarehouseCode, item.ModelInstance.WarehouseItemItemCode);
             carOrders.IsVisible = item.HasQuantityOnOrder;
