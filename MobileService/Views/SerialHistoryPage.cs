@@ -13,8 +13,9 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// A serial number's history (SerialHistoryContainerViewModel, SerialHistoryMenuViewModel,
     /// SerialHistoryListViewModel and SerialHistoryInspectionListViewModel): the item and serial
-    /// number chosen or scanned (or a serial number without its item), their location, the history fetched from LN for the period, the past orders
-    /// (a row opens the order's report) and the inspections.
+    /// number chosen or scanned (or a serial number without its item), their location, the
+    /// history fetched from LN for the period, the past orders (a row opens the order's report)
+    /// and the inspections.
     /// </summary>
     public class SerialHistoryPage : ContentPage
     {
