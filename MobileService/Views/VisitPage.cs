@@ -16,8 +16,9 @@ namespace Dorveren.MobileX.MobileService.Views
 {
     /// <summary>
     /// A visit opened from its agenda row (VisitMenuViewModel with VisitHeaderViewModel): order,
-    /// customer, address, service type, planned time, engineers and contacts, its texts; what the
-    /// agenda row offers for it (start or stop travel, move, edit its order, delete a local visit); its activities
+    /// customer, address, service type, item and serial number (with their details), planned time,
+    /// engineers and contacts, its texts; what the agenda row offers for it (start or stop travel,
+    /// move, edit its order, delete a local visit, its customer's installations, its physical breakdown); its activities
     /// (VisitActivityListViewModel), each row opening its activity page, with accept, decline,
     /// start, stop, complete and delete as the rules allow each row, and a new activity; the
     /// visit report.
@@ -69,7 +70,20 @@ namespace Dorveren.MobileX.MobileService.Views
                     }
                 })
             };
-            activityList.SetBinding(ListView.ItemsSourceProperty, nameof(VisitActivityListViewModel.VisitAssignments));
+            // The activities that the search and status filter keep (FilteredTopItems: all of them without one).
+            activityList.SetBinding(ListView.ItemsSourceProperty, nameof(VisitActivityListViewModel.FilteredTopItems),
+                converter: new Kept(() => _activities.VisitAssignments));
+            var schedule = new ScheduleHeaderViewModel { SelectedStatusFilter = _activities.StatusFilter };
+            var filter = new StackLayout
+            {
+                BindingContext = schedule,
+                Children =
+                {
+                    Search(nameof(ScheduleHeaderViewModel.SearchText), () => _activities.SearchTextChanged(schedule.SearchText ?? "")),
+                    CodePicker("Status", nameof(ScheduleHeaderViewModel.StatusFilters), nameof(ScheduleHeaderViewModel.SelectedStatusFilter),
+                        x => _activities.StatusFilterChanged(schedule.SelectedStatusFilter))
+                }
+            };
             activityList.ItemTapped += (sender, e) => Navigation.PushAsync(new ActivityPage(((VisitAssignmentItemViewModel)e.Item).Assignment));
 
             AddActivityAction("Accept", r => r.CanBeAccepted, r => SetStatus(r, Assignment.Status.Accepted));
@@ -78,6 +92,8 @@ namespace Dorveren.MobileX.MobileService.Views
             AddActivityAction("Stop", r => r.IsPauseButtonEnabled, r => SetStatus(r, Assignment.Status.Stopped));
             AddActivityAction("Complete", r => r.IsCompleteButtonVisible && r.IsCompleteButtonEnabled,
                 r => r.CheckUncompletedRecords(p => SetStatus(r, Assignment.Status.Completed), null));
+            AddActivityAction("PhysicalBreakdown", r => r.IsPhysicalBreakdownApplicable,
+                r => Navigation.PushAsync(new PhysicalBreakdownPage(r.Assignment.Item, r.Assignment.SerialNumber, r.Assignment)));
             AddActivityAction("DeleteActivity", r => r.CanBeDeleted, async r =>
             {
                 var deletion = new List<VisitActivityListItemModel> { r.Assignment };
@@ -87,6 +103,11 @@ namespace Dorveren.MobileX.MobileService.Views
                     _activities.DeleteList(deletion, refused => Done(this, new DeleteResult(refused.Count == 0 ? DeleteState.Deleted : DeleteState.NotDeleted), null, null));
                 }
             });
+            // All activities by one action, where the feature, the setting and the visit's state allow it.
+            AddAllActivitiesAction("StartAllActivities", () => _activities.GetActivitiesThatCanBeStarted(), () => _activities.StartAcceptedActivities());
+            AddAllActivitiesAction("StopAllActivities", () => _activities.GetActivitiesThatCanBeStopped(), () => _activities.StopStartedActivities(AppCore.SyncService.StartManualUpSyncAsync));
+            AddAllActivitiesAction("CompleteAllActivities", () => _activities.GetActivitiesThatCanBeCompleted(),
+                () => _activities.CompleteStoppedActivities(_activities.GetActivitiesThatCanBeCompleted(), AppCore.SyncService.StartManualUpSyncAsync));
 
             // The visit moves as the rule that marks a stored visit movable says of its assignments.
             var move = Offered(Button("MoveVisit", () => Navigation.PushAsync(new MoveVisitPage(Visit))), () => VisitBusinessRules.DetermineMoveAllowed(
@@ -106,6 +127,14 @@ namespace Dorveren.MobileX.MobileService.Views
                     Button("Edit", () => Navigation.PushAsync(new NewOrderPage(Visit, agenda.VisitHasAnyActivities(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id))))
                         .VisibleWhen(nameof(VisitListItemViewModel.IsEditButtonVisible)),
                     move,
+                    Button("Installations", () => Navigation.PushAsync(new InstallationsPage(((VisitListItemViewModel)_rowActions.BindingContext).Visit.SoldToBusinessPartner)))
+                        .VisibleWhen(nameof(VisitListItemViewModel.IsInstallationsApplicable)),
+                    Button("PhysicalBreakdown", () =>
+                    {
+                        var visit = ((VisitListItemViewModel)_rowActions.BindingContext).Visit;
+                        Navigation.PushAsync(new PhysicalBreakdownPage(visit.Item, visit.SerialNumber, visit));
+                    })
+                        .VisibleWhen(nameof(VisitListItemViewModel.IsPhysicalBreakdownApplicable)),
                     Button("Delete", async () =>
                     {
                         var visitId = ((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id;
@@ -138,6 +167,11 @@ namespace Dorveren.MobileX.MobileService.Views
                                 Value(nameof(VisitMenuViewModel.ConditionalFormattedAddressLine01)),
                                 Value(nameof(VisitMenuViewModel.ConditionalFormattedTelephone)),
                                 Value(nameof(VisitMenuViewModel.ServiceTypeDisplayText)),
+                                Value(nameof(VisitMenuViewModel.ItemSerialDisplayText)).VisibleWhen(nameof(VisitMenuViewModel.IsItemSerialDisplayTextVisible)),
+                                new StackLayout { Children = { Button("ItemDetails", () => Navigation.PushAsync(new ItemDetailPage(_menu.ModelInstance.Item, _menu.ModelInstance.ServiceOrderCode)))
+                                    .VisibleWhen(nameof(VisitMenuViewModel.IsItemHyperlinkActive)) } }.WhenLoaded(nameof(VisitMenuViewModel.IsItemDisplayTextVisible)),
+                                new StackLayout { Children = { Button("SerialNumberDetails", () => Navigation.PushAsync(new SerializedItemDetailPage(_menu.ModelInstance.Item, _menu.ModelInstance.SerialNumber, _menu.ModelInstance.ServiceOrderCode)))
+                                    .VisibleWhen(nameof(VisitMenuViewModel.IsSerialNumberHyperlinkActive)) } }.WhenLoaded(nameof(VisitMenuViewModel.HasSerial)),
                                 Value(nameof(VisitMenuViewModel.AssignmentPlannedStartFormattedLongDisplayDate)),
                                 Value(nameof(VisitMenuViewModel.AssignmentPlannedStartFormattedDisplayTime)),
                                 Value(nameof(VisitMenuViewModel.VisitEngineerNames))
@@ -149,7 +183,8 @@ namespace Dorveren.MobileX.MobileService.Views
                         activityList,
                         _activityActions,
                         newActivity,
-                        Button("VisitReport", () => Navigation.PushAsync(new VisitReportPage(Visit)))
+                        Button("VisitReport", () => Navigation.PushAsync(new VisitReportPage(Visit))),
+                        filter
                     }
                 }
             };
@@ -213,6 +248,11 @@ namespace Dorveren.MobileX.MobileService.Views
             _activityActions.Children.Add(Offered(button, () => _activities.VisitAssignments.Any(allows)));
         }
 
+        private void AddAllActivitiesAction(string key, Func<List<VisitAssignmentItemViewModel>> activities, Action act)
+        {
+            _activityActions.Children.Add(Offered(Button(key, act), () => _activities.ChangeStatusActivitiesByOneActionIsApplicable && activities().Count > 0));
+        }
+
         private Button Offered(Button button, Func<bool> offered)
         {
             button.IsVisible = false;
@@ -220,18 +260,37 @@ namespace Dorveren.MobileX.MobileService.Views
             return button;
         }
 
-        private void SetStatus(VisitAssignmentItemViewModel row, Assignment.Status status, string rejectReasonCode = null)
+        private void SetStatus(VisitAssignmentItemViewModel row, Assignment.Status status, string rejectReasonCode = null, string rejectText = null)
         {
-            _activities.SetAssignmentStatus(new List<VisitAssignmentItemViewModel> { row }, status, rejectReasonCode, null, AppCore.SyncService.StartManualUpSyncAsync);
+            _activities.SetAssignmentStatus(new List<VisitAssignmentItemViewModel> { row }, status, rejectReasonCode, rejectText, AppCore.SyncService.StartManualUpSyncAsync);
         }
 
         private async void Decline(VisitAssignmentItemViewModel row)
         {
             var reason = await Choose("RejectReason", AppCore.GetCodeDescriptions<Reason>("rejection"), r => r.DisplayText);
-            if (reason != null)
+            // Then the decline's text (none when left empty); (Cancel) keeps the activity.
+            var text = reason == null ? null : await DisplayPromptAsync(Text("RejectText"), reason.DisplayText, Text("OK"), Text("Cancel"));
+            if (text != null)
             {
-                SetStatus(row, Assignment.Status.Rejected, reason.Code);
+                SetStatus(row, Assignment.Status.Rejected, reason.Code, text);
             }
+        }
+
+        /// <summary>The visit's activities (in their order) that the groups kept.</summary>
+        private sealed class Kept : IValueConverter
+        {
+            private readonly Func<List<VisitAssignmentItemViewModel>> _all;
+
+            public Kept(Func<List<VisitAssignmentItemViewModel>> all)
+            {
+                _all = all;
+            }
+
+            public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+                => (value as List<VisitActivityListItemViewModel>) == null ? null
+                    : _all()?.Where(r => ((List<VisitActivityListItemViewModel>)value).Any(g => g.Assignments.Contains(r))).ToList();
+
+            public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => throw new NotSupportedException();
         }
 
         /// <summary>The item whose text is picked from a sheet of them; none when cancelled.</summary>

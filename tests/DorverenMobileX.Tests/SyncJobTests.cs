@@ -168,6 +168,58 @@ namespace DorverenMobileX.Tests
             Assert.Equal(2, (double)sent.Element("ActualQuantity").Element("Value"));
         }
 
+        [Fact]
+        public void LocalPurchaseWithoutAWarehouseIsUsedAndReachesLnWithItsAmount()
+        {
+            var assignment = OpenAssignment("SO0000004", 10);
+            var material = NewMaterialFromCar(assignment, "PUMP-100");
+            material.ModelInstance.Source = MaterialCostSource.LocalPurchase;
+            material.SourceChanged();
+            material.ModelInstance.UsedQuantityValue = 1;
+            material.ModelInstance.PurchaseAmountValue = 35;
+            Assert.True(Done<WriteResult>(material.Insert).IsSuccessful);
+
+            var costs = new ActivityMaterialCostViewModel();
+            var header = new ActivityMaterialCostHeaderViewModel();
+            header.Initialize(assignment, costs);
+            costs.Initialize(assignment);
+            Idle();
+            var row = costs.ActivityMaterialCostItems.Single(i => i.ModelInstance.Source == MaterialCostSource.LocalPurchase);
+            Assert.True(Done<WriteResult>(done => row.ConfirmPick((r, _) => done(r))).IsSuccessful);
+            header.SubmitMaterialCosts();
+            Idle();
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(AppCore.SyncService.StartManualUpSyncAsync).OverallSyncStatus);
+            var sent = LnOrder("SO0000004").Descendants("MaterialCost").Single(m => (string)m.Element("Source") == "local.purchase");
+            Assert.Equal(35, (double)sent.Element("PurchaseAmount").Element("Value"));
+        }
+
+        [Fact]
+        public void ReturnedBreakdownPartReachesLnWithParentAndPosition()
+        {
+            var assignment = OpenAssignment("SO0000004", 10);
+            var returned = new ActivityNewMaterialCostViewModel();
+            returned.Initialize(assignment);
+            Done<object>(done => returned.New(MaterialCostSourceGroup.Returned, () => done(null)));
+            returned.ModelInstance.ItemCode = "FILTER-20";
+            returned.ItemChanged();
+            returned.ModelInstance.ToChangeQuantityValue = 2;
+            returned.ModelInstance.ParentItem = "COOLER-7";
+            returned.ModelInstance.ParentSerialNumber = "SN7001";
+            returned.OnParentItemSelected();
+            Assert.False(Done<WriteResult>(returned.Insert).IsSuccessful);
+            Idle();
+            Assert.True(returned.IsPositionEnabled);
+            returned.Position = returned.PositionLines.Single().Value;
+            var written = Done<WriteResult>(returned.Insert);
+            Assert.True(written.IsSuccessful, written.WriteState.ToString());
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(AppCore.SyncService.StartManualUpSyncAsync).OverallSyncStatus);
+            var lines = LnOrder("SO0000004").Descendants("MaterialCost").Where(m => (string)m.Element("Item") == "FILTER-20").ToList();
+            var removed = lines.Single(m => (string)m.Element("Source") == "return.by.car");
+            Assert.Equal(new[] { "COOLER-7", "SN7001", "10" }, new[] { (string)removed.Element("ParentItem"), (string)removed.Element("ParentSerialNumber"), (string)removed.Element("ParentPosition") });
+        }
+
         // An other cost line entered on the activity's new other cost page and confirmed in its list.
         private static void AddConfirmedOtherCost(AssignmentModel assignment, string description)
         {
@@ -195,6 +247,29 @@ namespace DorverenMobileX.Tests
             Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
             var line = CommonAppCore.DataConnection.Query<OtherCost>("SELECT * FROM OtherCost WHERE ServiceOrderCode = ? AND Description = 'Parking fee'", "SO0000002").Single();
             Assert.InRange(line.OtherCostLineNumber, 1, CommonAppCore.LOCAL_KEY_OFFSET - 1);
+        }
+
+        [Fact]
+        public void OtherCostLineEditedOnItsTypePageIsUpdatedNotAddedAgain()
+        {
+            var assignment = OpenAssignment("SO0000002", 10);
+            var other = new ActivityNewOtherCostOtherViewModel();
+            other.Initialize(assignment);
+            Idle();
+            other.ModelInstance.Description = "Ferry";
+            other.ModelInstance.ActualQuantityValue = 1;
+            other.UnitCode = "pcs";
+            Assert.True(Done<WriteResult>(other.Insert).IsSuccessful);
+
+            // A row's Edit: its type's page on the stored line; (Save) updates it.
+            var edit = new ActivityNewOtherCostOtherViewModel { EditedOtherCostPk = other.ModelInstance.Pk };
+            edit.Initialize(assignment);
+            Idle();
+            edit.ModelInstance.Description = "Ferry and toll";
+            edit.ModelInstance.ActualQuantityValue = 3;
+            Assert.True(Done<WriteResult>(edit.Insert).IsSuccessful);
+            var line = CommonAppCore.DataConnection.Query<OtherCost>("SELECT * FROM OtherCost WHERE Description LIKE 'Ferry%'").Single();
+            Assert.Equal(("Ferry and toll", (double?)3), (line.Description, line.ActualQuantityValue));
         }
 
         [Fact]
