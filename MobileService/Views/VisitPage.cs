@@ -18,7 +18,7 @@ namespace Dorveren.MobileX.MobileService.Views
     /// A visit opened from its agenda row (VisitMenuViewModel with VisitHeaderViewModel): order,
     /// customer, address, service type, item and serial number (with their details), planned time,
     /// engineers and contacts, its texts; what the agenda row offers for it (start or stop travel,
-    /// move, delete a local visit, its customer's installations, its physical breakdown); its activities
+    /// move, edit its order, delete a local visit, its customer's installations, its physical breakdown); its activities
     /// (VisitActivityListViewModel), each row opening its activity page, with accept, decline,
     /// start, stop, complete and delete as the rules allow each row, and a new activity; the
     /// visit report.
@@ -94,8 +94,15 @@ namespace Dorveren.MobileX.MobileService.Views
                 r => r.CheckUncompletedRecords(p => SetStatus(r, Assignment.Status.Completed), null));
             AddActivityAction("PhysicalBreakdown", r => r.IsPhysicalBreakdownApplicable,
                 r => Navigation.PushAsync(new PhysicalBreakdownPage(r.Assignment.Item, r.Assignment.SerialNumber, r.Assignment)));
-            AddActivityAction("DeleteActivity", r => r.CanBeDeleted, r => _activities.DeleteList(new List<VisitActivityListItemModel> { r.Assignment },
-                refused => Done(this, new DeleteResult(refused.Count == 0 ? DeleteState.Deleted : DeleteState.NotDeleted), null, null)));
+            AddActivityAction("DeleteActivity", r => r.CanBeDeleted, async r =>
+            {
+                var deletion = new List<VisitActivityListItemModel> { r.Assignment };
+                // An activity with work on it (hours, costs, inspections, notes) is deleted only when the user says so.
+                if (!_activities.HasAnyActivityChildren(deletion) || await DisplayAlert(Text("DeleteActivity"), Text("ActivityHasChildren"), Text("Delete"), Text("Cancel")))
+                {
+                    _activities.DeleteList(deletion, refused => Done(this, new DeleteResult(refused.Count == 0 ? DeleteState.Deleted : DeleteState.NotDeleted), null, null));
+                }
+            });
             // All activities by one action, where the feature, the setting and the visit's state allow it.
             AddAllActivitiesAction("StartAllActivities", () => _activities.GetActivitiesThatCanBeStarted(), () => _activities.StartAcceptedActivities());
             AddAllActivitiesAction("StopAllActivities", () => _activities.GetActivitiesThatCanBeStopped(), () => _activities.StopStartedActivities(AppCore.SyncService.StartManualUpSyncAsync));
@@ -117,6 +124,8 @@ namespace Dorveren.MobileX.MobileService.Views
                         .VisibleWhen(nameof(VisitListItemViewModel.IsStartTravelVisible)),
                     Button("StopTravel", () => Navigation.PushAsync(new StopTravelPage(Visit)))
                         .VisibleWhen(nameof(VisitListItemViewModel.IsStopTravelVisible)),
+                    Button("Edit", () => Navigation.PushAsync(new NewOrderPage(Visit, agenda.VisitHasAnyActivities(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id))))
+                        .VisibleWhen(nameof(VisitListItemViewModel.IsEditButtonVisible)),
                     move,
                     Button("Installations", () => Navigation.PushAsync(new InstallationsPage(((VisitListItemViewModel)_rowActions.BindingContext).Visit.SoldToBusinessPartner)))
                         .VisibleWhen(nameof(VisitListItemViewModel.IsInstallationsApplicable)),
@@ -126,8 +135,15 @@ namespace Dorveren.MobileX.MobileService.Views
                         Navigation.PushAsync(new PhysicalBreakdownPage(visit.Item, visit.SerialNumber, visit));
                     })
                         .VisibleWhen(nameof(VisitListItemViewModel.IsPhysicalBreakdownApplicable)),
-                    Button("Delete", () => agenda.Delete(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id, r => Done(this, r, null, null)))
-                        .VisibleWhen(nameof(VisitListItemViewModel.CanBeDeleted))
+                    Button("Delete", async () =>
+                    {
+                        var visitId = ((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id;
+                        // A visit with activities is deleted only when the user says so.
+                        if (!agenda.VisitHasAnyActivities(visitId) || await DisplayAlert(Text("Delete"), Text("VisitHasActivities"), Text("Delete"), Text("Cancel")))
+                        {
+                            agenda.Delete(visitId, r => Done(this, r, null, null));
+                        }
+                    }).VisibleWhen(nameof(VisitListItemViewModel.CanBeDeleted))
                 }
             };
             Content = new ScrollView
