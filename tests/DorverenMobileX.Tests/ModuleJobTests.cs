@@ -97,12 +97,23 @@ namespace DorverenMobileX.Tests
             // A finish before the start is refused; the duration then moves the finish.
             Assert.Equal(WriteState.NotValid, Done<WriteResult>(detail.Insert).WriteState);
             detail.ActivityDuration = TimeSpan.FromMinutes(150);
+            Assert.Equal(start.AddMinutes(150), detail.ModelInstance.LatestFinishDisplayTime);
+            detail.ModelInstance.LatestFinishDisplayTime = start.AddHours(3);
             Assert.Equal(WriteState.Written, Done<WriteResult>(detail.Insert).WriteState);
 
             Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
             var call = Ln("ServiceCall_v2").Single(c => (string)c.Element("problemDescription") == "Cooler stops at night");
             Assert.Equal("PT2H30M0S", (string)call.Element("callDuration"));
-            Assert.Equal(start.AddMinutes(150).ToUniversalTime(), (DateTime)call.Element("executionFinishTime"));
+            Assert.Equal(start.AddHours(3).ToUniversalTime(), (DateTime)call.Element("executionFinishTime"));
+            // Opened again, the page gives the loaded duration back: the finish stays LN's.
+            var calls = new CallListViewModel();
+            calls.Initialize();
+            Idle();
+            var edit = new CallDetailViewModel();
+            edit.Edit(calls.Calls.Single(c => c.ModelInstance.Description == "Cooler stops at night").ModelInstance);
+            Idle();
+            edit.ActivityDuration = edit.ActivityDuration;
+            Assert.Equal(start.AddHours(3), edit.ModelInstance.LatestFinishDisplayTime);
         }
 
         [Fact]

@@ -196,6 +196,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 return jobResult;
             }
 
+            // The loaded duration is the one a change is told from: the page giving it back moves no finish.
+            _ActivityDuration = model.ActivityDuration.GetValueOrDefault();
             ModelInstance = model;
 
             jobResult.Value = ModelInstance;
