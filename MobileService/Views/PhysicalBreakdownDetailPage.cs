@@ -26,7 +26,8 @@ namespace Dorveren.MobileX.MobileService.Views
             }
             else
             {
-                ModelInstance = new PhysicalBreakdownDetailModel();
+                // New before Initialize: the insert resets Status to its original value, which is then the installed one.
+                ModelInstance = new PhysicalBreakdownDetailModel { EntityState = EntityState.New };
                 ModelInstance.Initialize(parentItem, parentSerialNumber);
             }
 

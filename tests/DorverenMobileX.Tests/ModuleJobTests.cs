@@ -108,6 +108,24 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
+        public void ComponentAddedToASerialCanBeEditedAndLnHoldsTheEdit()
+        {
+            // New before Initialize, as the detail page makes it: the insert keeps the installed status, so the row reads back whole.
+            var added = new PhysicalBreakdownDetailModel { EntityState = EntityState.New };
+            added.Initialize("CP-40", "SN4001");
+            added.Item = "SEAL-5";
+            added.QuantityValue = 2;
+            Assert.Equal(WriteState.Written, PhysicalBreakdownModel.Insert(CommonAppCore.DataConnection, added).WriteState);
+            var stored = PhysicalBreakdownDetailModel.ReadPhysicalBreakdown(CommonAppCore.DataConnection, "CP-40", "SN4001", added.Position);
+            stored.Description = "spare seals";
+            Assert.Equal(WriteState.Written, PhysicalBreakdownModel.Update(CommonAppCore.DataConnection, stored).WriteState);
+
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(false)).OverallSyncStatus);
+            Assert.Contains(Ln("MFS_PhysicalBreakdown"), p => (string)p.Element("ParentSerialNumber") == "SN4001" && (string)p.Element("Item") == "SEAL-5"
+                && (string)p.Element("Description") == "spare seals" && (string)p.Element("Status") == "installed" && (double)p.Element("Quantity").Element("Value") == 2);
+        }
+
+        [Fact]
         public void SerialHistoryFetchedForASerialListsItsPastOrderWithItsCosts()
         {
             var container = new SerialHistoryContainerViewModel("COOLER-7", "SN7001");
