@@ -26,8 +26,7 @@ namespace Dorveren.MobileX.MobileService.Views
             }
             else
             {
-                // New before Initialize: the insert resets Status to its original value, which is then the installed one.
-                ModelInstance = new PhysicalBreakdownDetailModel { EntityState = EntityState.New };
+                ModelInstance = Model.New<PhysicalBreakdownDetailModel>();
                 ModelInstance.Initialize(parentItem, parentSerialNumber);
             }
 

@@ -150,8 +150,8 @@ namespace DorverenMobileX.Tests
         [Fact]
         public void ComponentAddedToASerialCanBeEditedAndLnHoldsTheEdit()
         {
-            // New before Initialize, as the detail page makes it: the insert keeps the installed status, so the row reads back whole.
-            var added = new PhysicalBreakdownDetailModel { EntityState = EntityState.New };
+            // Made New, as the detail page makes it: the insert keeps the installed status, so the row reads back whole.
+            var added = Model.New<PhysicalBreakdownDetailModel>();
             added.Initialize("CP-40", "SN4001");
             added.Item = "SEAL-5";
             added.QuantityValue = 2;
