@@ -145,6 +145,20 @@ namespace DorverenMobileX.Tests
             Assert.Equal(2, line.ActualQuantityValue);
         }
 
+        // The line confirmed in the activity's material list, then {Submit}.
+        private static void ConfirmAndSubmitMaterial(AssignmentModel assignment, Func<ActivityMaterialCostItemViewModel, bool> line)
+        {
+            var costs = new ActivityMaterialCostViewModel();
+            var header = new ActivityMaterialCostHeaderViewModel();
+            header.Initialize(assignment, costs);
+            costs.Initialize(assignment);
+            Idle();
+            var row = costs.ActivityMaterialCostItems.Single(line);
+            Assert.True(Done<WriteResult>(done => row.ConfirmPick((r, _) => done(r))).IsSuccessful);
+            header.SubmitMaterialCosts();
+            Idle();
+        }
+
         [Fact]
         public void UsedQuantityConfirmedInTheMaterialListIsSubmittedToLn()
         {
@@ -153,15 +167,7 @@ namespace DorverenMobileX.Tests
             material.ModelInstance.UsedQuantityValue = 2;
             Assert.True(Done<WriteResult>(material.Insert).IsSuccessful);
 
-            var costs = new ActivityMaterialCostViewModel();
-            var header = new ActivityMaterialCostHeaderViewModel();
-            header.Initialize(assignment, costs);
-            costs.Initialize(assignment);
-            Idle();
-            var row = costs.ActivityMaterialCostItems.Single(i => i.ModelInstance.ItemCode == "PUMP-100");
-            Assert.True(Done<WriteResult>(done => row.ConfirmPick((r, _) => done(r))).IsSuccessful);
-            header.SubmitMaterialCosts();
-            Idle();
+            ConfirmAndSubmitMaterial(assignment, i => i.ModelInstance.ItemCode == "PUMP-100");
 
             Assert.Equal(SyncServiceStatus.Success, Sync(AppCore.SyncService.StartManualUpSyncAsync).OverallSyncStatus);
             var sent = LnOrder("SO0000002").Descendants("MaterialCost").Single(m => (string)m.Element("Item") == "PUMP-100");
@@ -179,15 +185,7 @@ namespace DorverenMobileX.Tests
             material.ModelInstance.PurchaseAmountValue = 35;
             Assert.True(Done<WriteResult>(material.Insert).IsSuccessful);
 
-            var costs = new ActivityMaterialCostViewModel();
-            var header = new ActivityMaterialCostHeaderViewModel();
-            header.Initialize(assignment, costs);
-            costs.Initialize(assignment);
-            Idle();
-            var row = costs.ActivityMaterialCostItems.Single(i => i.ModelInstance.Source == MaterialCostSource.LocalPurchase);
-            Assert.True(Done<WriteResult>(done => row.ConfirmPick((r, _) => done(r))).IsSuccessful);
-            header.SubmitMaterialCosts();
-            Idle();
+            ConfirmAndSubmitMaterial(assignment, i => i.ModelInstance.Source == MaterialCostSource.LocalPurchase);
 
             Assert.Equal(SyncServiceStatus.Success, Sync(AppCore.SyncService.StartManualUpSyncAsync).OverallSyncStatus);
             var sent = LnOrder("SO0000004").Descendants("MaterialCost").Single(m => (string)m.Element("Source") == "local.purchase");
