@@ -39,7 +39,7 @@ namespace Dorveren.MobileX.MobileService.Views
                         }
                     }),
                     (row.ConfirmButtonText, row.IsConfirmAndUndoVisible && row.IsConfirmButtonEnabled,
-                        () => row.ConfirmPick((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()), row.ModelInstance.SourceGroup == MaterialCostSourceGroup.Returned)),
+                        () => row.ConfirmPick((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
                     (row.ConfirmButtonText, row.IsOrderVisible && !row.IsChecked, () => row.ConfirmOrder((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
                     ("Undo", row.IsOrderVisible && row.IsOrderUndoButtonEnabled, () => row.ConfirmOrder((result, item) => Changed(this, result, row.ModelInstance, () => _viewModel.Refresh()))),
                     ("Undo", row.IsUndoApplicable, () => _viewModel.Undo(row.ModelInstance, result => _viewModel.Refresh())),
