@@ -70,9 +70,18 @@ namespace DorverenMobileX.Tests
                 host.StandardInput.Flush();
                 var signOut = NumberOf(line => !line.StartsWith(">") && line.EndsWith("(SignOut)"));
                 host.StandardInput.Write(string.Join("\n",
-                    "tap " + signOut, "wait (Login)", "type 2 1234", "tap 3", "wait SO0000003", "quit", ""));
+                    "tap " + signOut, "wait (Login)", "tap 5", "type 2 1234", "tap 3", "wait SO0000003", "quit", ""));
                 host.StandardInput.Close();
                 screens = (shown + host.StandardOutput.ReadToEnd()).Replace("\r", "");
+                Assert.True(host.WaitForExit(120000), "the host did not end");
+            }
+
+            // The auto-login switched on after the sign-out is kept for the next start.
+            using (var host = Process.Start(start))
+            {
+                host.StandardInput.Write("quit\n");
+                host.StandardInput.Close();
+                Assert.Contains("AutoLogin\n  5  switch on", host.StandardOutput.ReadToEnd().Replace("\r", ""));
                 Assert.True(host.WaitForExit(120000), "the host did not end");
             }
 
