@@ -12,7 +12,8 @@ namespace Dorveren.MobileX.MobileService.Views
     /// <summary>
     /// The sync view that OpenSyncViewCommand opens (SyncProgressIndicatorViewModel): starts the
     /// download, cancels it, shows its progress, and closes after a successful sync; where a full
-    /// download or a data update is pending (the prompts that open it ask for them) it offers that.
+    /// download or a data update is pending (the prompts that open it ask for them) it offers that
+    /// and stays.
     /// </summary>
     public class SyncPage : ContentPage
     {
@@ -45,18 +46,16 @@ namespace Dorveren.MobileX.MobileService.Views
                 }
             };
 
-            _syncFinishedSubscription = new WeakSubscription<SyncFinished>(m =>
+            _syncFinishedSubscription = new WeakSubscription<SyncFinished>(m => OnMainThread(() =>
             {
-                if (m.Content?.OverallSyncStatus == SyncServiceStatus.Success)
+                // A sync may have found a full download or a data update due (their prompts come
+                // while it runs): the page stays to offer it, else it closes after a successful sync.
+                ShowOffers();
+                if (m.Content?.OverallSyncStatus == SyncServiceStatus.Success && !_fullDownload.IsVisible && !_update.IsVisible)
                 {
-                    OnMainThread(() => Navigation.PopModalAsync());
+                    Navigation.PopModalAsync();
                 }
-                else
-                {
-                    // A sync that stays here may have found a full download or a data update due.
-                    OnMainThread(ShowOffers);
-                }
-            });
+            }));
         }
 
         protected override void OnAppearing()
