@@ -2,6 +2,7 @@ using System;
 using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Localization;
 using Dorveren.MobileX.MobileService.Core;
+using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
@@ -81,20 +82,43 @@ namespace Dorveren.MobileX.MobileService.Views
     /// A new or an existing material cost line (ActivityNewMaterialCostHeaderViewModel with
     /// ActivityNewMaterialCostViewModel): the source group and source, the item and serial number,
     /// the warehouse or delivery, the quantity and, where it applies, the parent item
-    /// (ItemEntryViewModel).
+    /// (ItemEntryViewModel). With a physical breakdown's change, the line is that change's
+    /// (PhysicalBreakdownMaterialCostDetailViewModel): its group, parent, position and item preset,
+    /// its quantity the total used change quantity.
     /// </summary>
     public class ActivityNewMaterialCostPage : ContentPage
     {
-        public ActivityNewMaterialCostPage(AssignmentModel assignment, ActivityMaterialCostItemViewModel line)
+        public ActivityNewMaterialCostPage(AssignmentModel assignment, ActivityMaterialCostItemViewModel line, MaterialCostPhysicalBreakdownChangeArgs change = null)
         {
             var header = new ActivityNewMaterialCostHeaderViewModel();
             header.Initialize(assignment, line != null);
-            var viewModel = new ActivityNewMaterialCostViewModel();
-            viewModel.Initialize(assignment);
+            var detail = new PhysicalBreakdownMaterialCostDetailViewModel();
+            var viewModel = change == null ? new ActivityNewMaterialCostViewModel() : detail;
+            if (change == null)
+            {
+                viewModel.Initialize(assignment);
+            }
+            else
+            {
+                detail.Initialize(assignment, change);
+            }
+
             if (line == null)
             {
                 header.New();
-                viewModel.New(header.SelectedMaterialCostSourceGroup);
+                if (change != null)
+                {
+                    header.SelectedMaterialCostSourceGroup = change.SourceGroup;
+                }
+
+                // A preset item gets its unit and the rest of what the item brings, keeping the preset serial and parent.
+                viewModel.New(header.SelectedMaterialCostSourceGroup, () =>
+                {
+                    if (change != null && !string.IsNullOrEmpty(viewModel.ModelInstance.ItemCode))
+                    {
+                        viewModel.ItemChanged(false);
+                    }
+                });
             }
             else
             {
@@ -129,7 +153,7 @@ namespace Dorveren.MobileX.MobileService.Views
                 viewModel.Refresh(chosen.EnumKey);
             }, "Label.LabelText", nameof(ActivityNewMaterialCostHeaderViewModel.SelectedMaterialCostSourceGroup), sourceGroup => sourceGroup.EnumKey);
             group.BindingContext = header;
-            group.IsVisible = line == null;
+            group.IsVisible = line == null && change == null;
             parent.SetBinding(IsVisibleProperty, new Binding(nameof(ActivityNewMaterialCostViewModel.AreParentDetailsVisible), source: viewModel));
 
             Content = new ScrollView
@@ -172,7 +196,10 @@ namespace Dorveren.MobileX.MobileService.Views
                             viewModel.ModelInstance.DeliverOrderedMaterialTo = deliverTo.EnumKey;
                             viewModel.DeliverToChanged();
                         }, "Label.LabelText").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsDeliverToVisible)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsDeliverToEnabled)),
-                        Entry(Text("Quantity"), "ModelInstance.UsedQuantityValue").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsUsedQuantityVisible)),
+                        change == null
+                            ? Entry(Text("Quantity"), "ModelInstance.UsedQuantityValue").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsUsedQuantityVisible))
+                            : Entry(Text("Quantity"), nameof(PhysicalBreakdownMaterialCostDetailViewModel.TotalUsedChangeQuantity))
+                                .EnabledWhen(nameof(PhysicalBreakdownMaterialCostDetailViewModel.IsTotalUsedChangeQuantityEnabled)),
                         Entry(Text("Quantity"), "ModelInstance.ToBeDeliveredQuantityValue").VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsToBeDeliveredQuantityVisible)),
                         Choice<Lot>("Lot", nameof(ActivityNewMaterialCostViewModel.Lots), lot => viewModel.ModelInstance.LotCode = lot.LotCode, nameof(Lot.LotCode), "ModelInstance.LotCode", lot => lot.LotCode)
                             .VisibleWhen(nameof(ActivityNewMaterialCostViewModel.IsLotApplicable)).EnabledWhen(nameof(ActivityNewMaterialCostViewModel.IsLotEnabled)),

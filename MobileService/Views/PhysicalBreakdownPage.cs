@@ -1,4 +1,6 @@
+using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Interfaces;
+using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
 using static Dorveren.MobileX.MobileService.Views.ViewParts;
@@ -79,11 +81,44 @@ namespace Dorveren.MobileX.MobileService.Views
         private void Tapped(object item)
         {
             var component = (PhysicalBreakdownListItemViewModel)item;
+            // In an order's activity that may be edited, a row is installed, removed (returned or
+            // scrapped) or, once removed, replaced as a material line; a change it has is edited.
+            var order = _page.ServiceOrderActivity != null && _page.IsEditAssignmentAllowed;
+            var removed = component.ChangeActionMaterialCostChange(ChangeAction.Remove);
+            var removedGroup = removed == null ? MaterialCostSourceGroup.Returned : MaterialCostBusinessRules.ConvertMaterialCostSource(removed.Source);
             Menu(this, component.ItemDisplayText,
+                (MaterialCostBusinessRules.GetPhysicalBreakdownChangeLabel(ChangeAction.Install, MaterialCostSourceGroup.Used, component.IsInstalled), order,
+                    () => Change(component, ChangeAction.Install, MaterialCostSourceGroup.Used)),
+                (MaterialCostBusinessRules.GetPhysicalBreakdownChangeLabel(ChangeAction.Remove, removedGroup, component.IsRemoved), order && (component.IsRemoved || !component.ModelInstance.IsMaterialCostBased),
+                    () => Change(component, ChangeAction.Remove, removedGroup)),
+                (MaterialCostBusinessRules.GetPhysicalBreakdownChangeLabel(ChangeAction.Remove, MaterialCostSourceGroup.Scrapped, false), order && !component.IsRemoved && !component.ModelInstance.IsMaterialCostBased,
+                    () => Change(component, ChangeAction.Remove, MaterialCostSourceGroup.Scrapped)),
+                (MaterialCostBusinessRules.GetPhysicalBreakdownChangeLabel(ChangeAction.Replace, MaterialCostSourceGroup.Used, component.IsReplaced), order && component.IsRemoved,
+                    () => Change(component, ChangeAction.Replace, MaterialCostSourceGroup.Used)),
                 ("LevelDown", component.IsLevelDownApplicable, () => Open(component, false)),
                 // A row an order's material line makes (IsMaterialCostBased) has no stored component to edit.
                 ("Edit", component.IsEditEnabled && !component.ModelInstance.IsMaterialCostBased, () => Navigation.PushAsync(new PhysicalBreakdownDetailPage(component.ModelInstance.ParentItem, component.ModelInstance.ParentSerialNumber, component.ModelInstance.Position))),
                 ("Delete", component.IsDeleteEnabled, () => _components.Delete(component.ModelInstance, result => Done(this, result, null, _components.Refresh))));
+        }
+
+        /// <summary>
+        /// A row's change as a material line of the activity: the line the row has for it is
+        /// edited, else a new one is preset from the row (PhysicalBreakdownMaterialCostDetailViewModel).
+        /// </summary>
+        private void Change(PhysicalBreakdownListItemViewModel component, ChangeAction action, MaterialCostSourceGroup group)
+        {
+            var change = new MaterialCostPhysicalBreakdownChangeArgs
+            {
+                ChangeAction = action,
+                SourceGroup = group,
+                ParentItem = component.ModelInstance.ParentItem,
+                ParentSerialNumber = component.ModelInstance.ParentSerialNumber,
+                Position = component.ModelInstance.Position,
+                Item = component.ModelInstance.Item,
+                SerialNumber = component.ModelInstance.SerialNumber
+            };
+            MaterialCostBusinessRules.RetrieveServiceOrderContextModels(_page.ServiceOrderActivity, component, change,
+                args => OnMainThread(() => Navigation.PushAsync(new ActivityNewMaterialCostPage(args.Assignment, args.GetItemViewModel(), args))));
         }
 
         /// <summary>Opens another level: a parent's (the navigation path cut back to it) or a component's (this level added to the path).</summary>
