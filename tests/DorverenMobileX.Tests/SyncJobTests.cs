@@ -11,6 +11,7 @@ using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Sync;
 using Dorveren.MobileX.MobileService.Core.App;
+using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
@@ -218,6 +219,25 @@ namespace DorverenMobileX.Tests
             var lines = LnOrder("SO0000004").Descendants("MaterialCost").Where(m => (string)m.Element("Item") == "FILTER-20").ToList();
             var removed = lines.Single(m => (string)m.Element("Source") == "return.by.car");
             Assert.Equal(new[] { "COOLER-7", "SN7001", "10" }, new[] { (string)removed.Element("ParentItem"), (string)removed.Element("ParentSerialNumber"), (string)removed.Element("ParentPosition") });
+        }
+
+        [Fact]
+        public void BreakdownRemovalPresetsItsPartAndKeepsAQuantityWhenEdited()
+        {
+            var assignment = OpenAssignment("SO0000002", 10);
+            var change = new MaterialCostPhysicalBreakdownChangeArgs { ChangeAction = ChangeAction.Remove, SourceGroup = MaterialCostSourceGroup.Returned, ParentItem = "COOLER-7", ParentSerialNumber = "SN7001", Position = 10 };
+            var removal = new PhysicalBreakdownMaterialCostDetailViewModel();
+            removal.Initialize(assignment, change);
+            Done<object>(done => removal.New(MaterialCostSourceGroup.Returned, () => done(null)));
+            Assert.Equal(("FILTER-20", 2.0), (removal.ModelInstance.ItemCode, removal.TotalUsedChangeQuantity));
+            Assert.True(Done<WriteResult>(removal.Insert).IsSuccessful);
+
+            var line = ActivityMaterialCostItemViewModel.GetMaterialCostItemViewModel("SO0000002", 10, removal.ModelInstance.MaterialCostLineNumber);
+            var edit = new PhysicalBreakdownMaterialCostDetailViewModel();
+            edit.Initialize(assignment, change);
+            Done<object>(done => edit.Edit(line.ModelInstance, () => done(null)));
+            edit.TotalUsedChangeQuantity = 0;
+            Assert.False(Done<WriteResult>(edit.Update).IsSuccessful);
         }
 
         // An other cost line entered on the activity's new other cost page and confirmed in its list.

@@ -252,7 +252,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels {
             var writeResult = new WriteResult();
             validatableModel.ClearErrors();
 
-            if (validatableModel.IsDirty(PropName.ToChangeQuantityValue) || validatableModel.EntityState == Common.EntityState.New) {
+            if (validatableModel.IsDirty("ToChangeQuantity") || validatableModel.EntityState == Common.EntityState.New) {
                 // A new line, or a changed quantity, must not be empty or 0; either error reverts
                 // the write.
                 if (validatableModel.ToChangeQuantityValue == null || validatableModel.ToChangeQuantityValue == 0) {
