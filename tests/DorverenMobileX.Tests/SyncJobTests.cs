@@ -225,17 +225,18 @@ namespace DorverenMobileX.Tests
         public void BreakdownRemovalPresetsItsPartAndKeepsAQuantityWhenEdited()
         {
             var assignment = OpenAssignment("SO0000002", 10);
-            var change = new MaterialCostPhysicalBreakdownChangeArgs { ChangeAction = ChangeAction.Remove, SourceGroup = MaterialCostSourceGroup.Returned, ParentItem = "COOLER-7", ParentSerialNumber = "SN7001", Position = 10 };
+            var change = new MaterialCostPhysicalBreakdownChangeArgs { ChangeAction = ChangeAction.Remove, SourceGroup = MaterialCostSourceGroup.Returned, ParentItem = "CP-40", ParentSerialNumber = "SN4001", Position = 20 };
             var removal = new PhysicalBreakdownMaterialCostDetailViewModel();
             removal.Initialize(assignment, change);
             Done<object>(done => removal.New(MaterialCostSourceGroup.Returned, () => done(null)));
-            Assert.Equal(("FILTER-20", 2.0), (removal.ModelInstance.ItemCode, removal.TotalUsedChangeQuantity));
+            Assert.Equal(("FUSE-16", 1.0), (removal.ModelInstance.ItemCode, removal.TotalUsedChangeQuantity));
             Assert.True(Done<WriteResult>(removal.Insert).IsSuccessful);
 
             var line = ActivityMaterialCostItemViewModel.GetMaterialCostItemViewModel("SO0000002", 10, removal.ModelInstance.MaterialCostLineNumber);
             var edit = new PhysicalBreakdownMaterialCostDetailViewModel();
             edit.Initialize(assignment, change);
             Done<object>(done => edit.Edit(line.ModelInstance, () => done(null)));
+            Idle();
             edit.TotalUsedChangeQuantity = 0;
             Assert.False(Done<WriteResult>(edit.Update).IsSuccessful);
         }
