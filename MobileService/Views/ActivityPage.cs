@@ -17,6 +17,8 @@ namespace Dorveren.MobileX.MobileService.Views
     /// </summary>
     public class ActivityPage : ContentPage
     {
+        private readonly ActivityNotesViewModel _notes = new ActivityNotesViewModel();
+
         public ActivityPage(AssignmentModel assignment)
         {
             var viewModel = new ActivityPageViewModel();
@@ -25,7 +27,7 @@ namespace Dorveren.MobileX.MobileService.Views
             header.Initialize(assignment);
             var menu = new ActivityMenuViewModel();
             menu.Initialize(assignment);
-            var notes = new ActivityNotesViewModel();
+            var notes = _notes;
             notes.Initialize(assignment);
             Title = Text("Activity");
             BindingContext = viewModel;
@@ -97,6 +99,16 @@ namespace Dorveren.MobileX.MobileService.Views
                     }
                 }
             };
+        }
+
+        /// <summary>
+        /// The notes as they are now stored: a sync gives a new note LN's line number, so the row
+        /// read before it would edit no note.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            _notes.Refresh();
         }
 
         /// <summary>The activity's diagnosis notes (or its notes), read only (NoteViewModel).</summary>
