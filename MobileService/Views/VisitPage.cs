@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.MobileService.Core.App;
 using Dorveren.MobileX.MobileService.Core.BusinessRules;
 using Dorveren.MobileX.MobileService.Core.Entities;
@@ -135,15 +136,17 @@ namespace Dorveren.MobileX.MobileService.Views
                         Navigation.PushAsync(new PhysicalBreakdownPage(visit.Item, visit.SerialNumber, visit));
                     })
                         .VisibleWhen(nameof(VisitListItemViewModel.IsPhysicalBreakdownApplicable)),
-                    Button("Delete", async () =>
+                    // The visit is read in the job queue's order, after a rebuild of the visit tables queued
+                    // before (a new activity's): the row shown from before it has an old id and activities.
+                    Button("Delete", () => CommonAppCore.JobQueue.AddJob<int>("VisitHasActivities", s => { s.Value = Visit.Id; return s; }, v => OnMainThread(async () =>
                     {
-                        var visitId = ((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id;
+                        var visitId = v.Value;
                         // A visit with activities is deleted only when the user says so.
                         if (!agenda.VisitHasAnyActivities(visitId) || await DisplayAlert(Text("Delete"), Text("VisitHasActivities"), Text("Delete"), Text("Cancel")))
                         {
                             agenda.Delete(visitId, r => Done(this, r, null, null));
                         }
-                    }).VisibleWhen(nameof(VisitListItemViewModel.CanBeDeleted))
+                    }), "Visit")).VisibleWhen(nameof(VisitListItemViewModel.CanBeDeleted))
                 }
             };
             Content = new ScrollView
