@@ -130,23 +130,7 @@ namespace Dorveren.MobileX.MobileService.Views
             BindingContext = viewModel;
             var order = assignment.ServiceOrderCode;
             var parentItem = viewModel.ParentItemEntry;
-            var parent = ItemSerialEntry.Create(nameof(ItemEntryViewModel.ItemCode), nameof(ItemEntryViewModel.SerialNumberCode),
-                nameof(ItemEntryViewModel.IsItemEditable), nameof(ItemEntryViewModel.IsSerialNumberEditable),
-                item =>
-                {
-                    parentItem.ItemCode = item;
-                    parentItem.ItemSelected();
-                },
-                serial =>
-                {
-                    parentItem.SerialNumberCode = serial;
-                    parentItem.SerialSelected();
-                },
-                parentItem.SerialWithoutItemSelected, parentItem.TrySetItemBarcode, parentItem.TrySetSerializedItemBarcode,
-                () => NewSerial(parentItem.ItemCode, parentItem.AddSerialFields, parentItem.UseNewSerial),
-                () => Navigation.PushAsync(new ItemDetailPage(parentItem.ItemCode, order)),
-                () => Navigation.PushAsync(new SerializedItemDetailPage(parentItem.ItemCode, parentItem.SerialNumberCode, order)));
-            parent.BindingContext = parentItem;
+            var parent = ItemSerialEntry.ForEntry(parentItem, Navigation, order);
             var group = Choice<EnumListItem<MaterialCostSourceGroup>>("SourceGroup", nameof(ActivityNewMaterialCostHeaderViewModel.MaterialCostSourceGroups), chosen =>
             {
                 header.SelectedMaterialCostSourceGroup = chosen.EnumKey;

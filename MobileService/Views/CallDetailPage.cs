@@ -58,7 +58,7 @@ namespace Dorveren.MobileX.MobileService.Views
                         CodePicker("RequiredActivity", nameof(CallDetailViewModel.ReferenceActivities), "ModelInstance.RequiredActivityCode", x => _viewModel.RequiredActivitySelected()),
                         CodePicker("ExpectedProblem", nameof(CallDetailViewModel.ExpectedProblems), "ModelInstance.ExpectedProblemCode").VisibleWhen(nameof(CallDetailViewModel.IsExpectedProblemApplicable)),
                         CodePicker("ExpectedSolution", nameof(CallDetailViewModel.ExpectedSolutions), "ModelInstance.ExpectedSolutionCode").VisibleWhen(nameof(CallDetailViewModel.IsExpectedSolutionApplicable)),
-                        new StackLayout { Children = { ItemSerial(_viewModel.ItemEntry) } }.WhenLoaded(),
+                        new StackLayout { Children = { ItemSerialEntry.ForEntry(_viewModel.ItemEntry, Navigation, null) } }.WhenLoaded(),
                         Caption("ReportedTime"),
                         reported.EnabledWhen(nameof(CallDetailViewModel.IsReportedTimeEditable)),
                         Caption("EarliestStartTime"),
@@ -72,33 +72,6 @@ namespace Dorveren.MobileX.MobileService.Views
                     }
                 }
             };
-        }
-
-        /// <summary>The call's item and serial number (ItemEntryViewModel): picked, scanned or new, and their details.</summary>
-        private StackLayout ItemSerial(ItemEntryViewModel entry)
-        {
-            var itemSerial = ItemSerialEntry.Create(nameof(ItemEntryViewModel.ItemCode), nameof(ItemEntryViewModel.SerialNumberCode),
-                nameof(ItemEntryViewModel.IsItemEditable), nameof(ItemEntryViewModel.IsSerialNumberEditable),
-                item =>
-                {
-                    entry.ItemCode = item;
-                    entry.ItemSelected();
-                },
-                serial =>
-                {
-                    entry.SerialNumberCode = serial;
-                    entry.SerialSelected();
-                },
-                entry.SerialWithoutItemSelected, entry.TrySetItemBarcode, entry.TrySetSerializedItemBarcode,
-                () =>
-                {
-                    entry.AddSerialFields(out var createTime, out var owner, out var address, out var allowOwner, out var allowAddress);
-                    Navigation.PushAsync(new AddSerialNumberPage(entry.ItemCode, createTime, owner, address, allowOwner, allowAddress, entry.UseNewSerial));
-                },
-                () => Navigation.PushAsync(new ItemDetailPage(entry.ItemCode, null)),
-                () => Navigation.PushAsync(new SerializedItemDetailPage(entry.ItemCode, entry.SerialNumberCode, null)));
-            itemSerial.BindingContext = entry;
-            return itemSerial;
         }
     }
 }

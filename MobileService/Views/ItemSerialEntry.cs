@@ -1,5 +1,6 @@
 using System;
 using Dorveren.MobileX.Common;
+using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
 using static Dorveren.MobileX.MobileService.Views.ViewParts;
 
@@ -15,6 +16,34 @@ namespace Dorveren.MobileX.MobileService.Views
     /// </summary>
     internal static class ItemSerialEntry
     {
+        /// <summary>An ItemEntryViewModel's item and serial number (a call's, a material line's
+        /// parent): picked, scanned, without an item or new, and their details on the order's pages.</summary>
+        public static StackLayout ForEntry(ItemEntryViewModel entry, INavigation navigation, string order)
+        {
+            var itemSerial = Create(nameof(ItemEntryViewModel.ItemCode), nameof(ItemEntryViewModel.SerialNumberCode),
+                nameof(ItemEntryViewModel.IsItemEditable), nameof(ItemEntryViewModel.IsSerialNumberEditable),
+                item =>
+                {
+                    entry.ItemCode = item;
+                    entry.ItemSelected();
+                },
+                serial =>
+                {
+                    entry.SerialNumberCode = serial;
+                    entry.SerialSelected();
+                },
+                entry.SerialWithoutItemSelected, entry.TrySetItemBarcode, entry.TrySetSerializedItemBarcode,
+                () =>
+                {
+                    entry.AddSerialFields(out var createTime, out var owner, out var address, out var allowOwner, out var allowAddress);
+                    navigation.PushAsync(new AddSerialNumberPage(entry.ItemCode, createTime, owner, address, allowOwner, allowAddress, entry.UseNewSerial));
+                },
+                () => navigation.PushAsync(new ItemDetailPage(entry.ItemCode, order)),
+                () => navigation.PushAsync(new SerializedItemDetailPage(entry.ItemCode, entry.SerialNumberCode, order)));
+            itemSerial.BindingContext = entry;
+            return itemSerial;
+        }
+
         public static StackLayout Create(string itemPath, string serialPath, string itemEnabledPath, string serialEnabledPath,
             Action<string> itemChosen, Action<string> serialChosen, Action<CodeDescriptionEntity> serialWithoutItemChosen,
             Action<string, Action<string, bool>> scanItem, Action<string, Action<string, bool>> scanSerial,
