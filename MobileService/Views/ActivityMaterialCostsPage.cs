@@ -111,14 +111,7 @@ namespace Dorveren.MobileX.MobileService.Views
                     header.SelectedMaterialCostSourceGroup = change.SourceGroup;
                 }
 
-                // A preset item gets its unit and the rest of what the item brings, keeping the preset serial and parent.
-                viewModel.New(header.SelectedMaterialCostSourceGroup, () =>
-                {
-                    if (change != null && !string.IsNullOrEmpty(viewModel.ModelInstance.ItemCode))
-                    {
-                        viewModel.ItemChanged(false);
-                    }
-                });
+                viewModel.New(header.SelectedMaterialCostSourceGroup);
             }
             else
             {
