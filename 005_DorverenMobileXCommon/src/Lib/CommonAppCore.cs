@@ -164,13 +164,13 @@ namespace Dorveren.MobileX.Common.Lib
             SaveProfile();
             _commonCompanyPreferences = CreateNewCompanyPreferences(true);
             _commonProfileEnvironmentSettings.IsAutoLoginNextTime = _holdIsAutoLoginNextTime;
+            _jobQueue.EndJobQueueFlush();
             SaveAllProfileSettings(true);
             _lastSelectedValues = new LastSelectedValues(DataConnection);
 
             ResetAutoSync();
             DisconnectFromLn();
             FeatureActive.Instance.Refresh();
-            _jobQueue.EndJobQueueFlush();
             Sync.FileUploadService.InitTempFileUploadDirectory();
 
 			_hasAfterLoginInitialized = true;
