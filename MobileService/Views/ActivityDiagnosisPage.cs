@@ -1,4 +1,7 @@
+using System.Linq;
 using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Lib;
+using Dorveren.MobileX.Common.ViewModels;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
 using Xamarin.Forms;
@@ -58,10 +61,19 @@ namespace Dorveren.MobileX.MobileService.Views
                             Navigation.PopAsync();
                         }).WhenLoaded(nameof(ActivityDiagnosisViewModel.IsChangingAllowed)),
                         Value(nameof(ActivityDiagnosisViewModel.NumberOfNotes), Text("Notes") + " {0}"),
-                        ActivityPage.Notes(assignment, true)
+                        DiagnosisNotes(assignment)
                     }
                 }
             };
+        }
+
+        /// <summary>The activity's diagnosis notes, read only (NoteViewModel).</summary>
+        private static ListView DiagnosisNotes(AssignmentModel assignment)
+        {
+            var notes = Rows<NoteViewModel>(".", note => { }, "Note.Subject", "Note.Text", "Note.CreatedByName");
+            notes.BindingContext = ActivityNoteModel.GetNotes(CommonAppCore.DataConnection, assignment.ServiceOrderCode, assignment.ActivityLineNumber, true)
+                .Select(note => new NoteViewModel { Note = note }).ToList();
+            return notes;
         }
     }
 }

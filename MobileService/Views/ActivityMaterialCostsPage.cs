@@ -92,15 +92,17 @@ namespace Dorveren.MobileX.MobileService.Views
         {
             var header = new ActivityNewMaterialCostHeaderViewModel();
             header.Initialize(assignment, line != null);
-            var detail = new PhysicalBreakdownMaterialCostDetailViewModel();
-            var viewModel = change == null ? new ActivityNewMaterialCostViewModel() : detail;
+            ActivityNewMaterialCostViewModel viewModel;
             if (change == null)
             {
+                viewModel = new ActivityNewMaterialCostViewModel();
                 viewModel.Initialize(assignment);
             }
             else
             {
+                var detail = new PhysicalBreakdownMaterialCostDetailViewModel();
                 detail.Initialize(assignment, change);
+                viewModel = detail;
             }
 
             if (line == null)

@@ -1,6 +1,4 @@
-using System.Linq;
 using Dorveren.MobileX.Common;
-using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.ViewModels;
 using Dorveren.MobileX.MobileService.Core.Models;
 using Dorveren.MobileX.MobileService.Core.ViewModels;
@@ -27,8 +25,7 @@ namespace Dorveren.MobileX.MobileService.Views
             header.Initialize(assignment);
             var menu = new ActivityMenuViewModel();
             menu.Initialize(assignment);
-            var notes = _notes;
-            notes.Initialize(assignment);
+            _notes.Initialize(assignment);
             Title = Text("Activity");
             BindingContext = viewModel;
 
@@ -77,15 +74,15 @@ namespace Dorveren.MobileX.MobileService.Views
                         },
                         new StackLayout
                         {
-                            BindingContext = notes,
+                            BindingContext = _notes,
                             Children =
                             {
                                 Rows<NoteViewModel>(nameof(NotesViewModel.Notes), note =>
                                 {
-                                    notes.SelectedNote = note;
-                                    Menu(this, Text("Note"), ("Edit", notes.IsNoteEditable, () => Navigation.PushAsync(new ActivityNotePage(notes, note))));
+                                    _notes.SelectedNote = note;
+                                    Menu(this, Text("Note"), ("Edit", _notes.IsNoteEditable, () => Navigation.PushAsync(new ActivityNotePage(_notes, note))));
                                 }, "Note.Subject", "Note.Text", "Note.CreatedByName"),
-                                Button("NewNote", () => Navigation.PushAsync(new ActivityNotePage(notes, null)))
+                                Button("NewNote", () => Navigation.PushAsync(new ActivityNotePage(_notes, null)))
                             }
                         },
                         Button("Diagnosis", () => Navigation.PushAsync(new ActivityDiagnosisPage(assignment))),
@@ -109,15 +106,6 @@ namespace Dorveren.MobileX.MobileService.Views
         {
             base.OnAppearing();
             _notes.Refresh();
-        }
-
-        /// <summary>The activity's diagnosis notes (or its notes), read only (NoteViewModel).</summary>
-        internal static ListView Notes(AssignmentModel assignment, bool isDiagnosisNote = false)
-        {
-            var notes = Rows<NoteViewModel>(".", note => { }, "Note.Subject", "Note.Text", "Note.CreatedByName");
-            notes.BindingContext = ActivityNoteModel.GetNotes(CommonAppCore.DataConnection, assignment.ServiceOrderCode, assignment.ActivityLineNumber, isDiagnosisNote)
-                .Select(note => new NoteViewModel { Note = note }).ToList();
-            return notes;
         }
     }
 

@@ -73,7 +73,6 @@ namespace Dorveren.MobileX.MobileService.Views
                 Bindings = { new Binding(nameof(AgendaHeaderViewModel.DayName)), new Binding(nameof(AgendaHeaderViewModel.DateText)) },
                 StringFormat = "{0}{1}"
             });
-            views.SelectedIndexChanged += (sender, e) => agenda.CurrentPeriodChangeInfo = Period(((OptionSetItem)views.SelectedItem).Key, agenda.CurrentPeriodChangeInfo.CurrentDate);
             var paging = new StackLayout
             {
                 IsVisible = false,
@@ -83,7 +82,11 @@ namespace Dorveren.MobileX.MobileService.Views
                     Button("Next", () => agenda.CurrentPeriodChangeInfo = Period(agenda.CurrentPeriodChangeInfo, 1))
                 }
             };
-            views.SelectedIndexChanged += (sender, e) => paging.IsVisible = true;
+            views.SelectedIndexChanged += (sender, e) =>
+            {
+                agenda.CurrentPeriodChangeInfo = Period(((OptionSetItem)views.SelectedItem).Key, agenda.CurrentPeriodChangeInfo.CurrentDate);
+                paging.IsVisible = true;
+            };
             var schedule = new ScheduleHeaderViewModel { SelectedStatusFilter = _viewModel.StatusFilter };
             var filter = new StackLayout
             {
