@@ -91,8 +91,13 @@ namespace Dorveren.MobileX.MobileService.Views
             AddActivityAction("Decline", r => r.CanBeDeclined, Decline);
             AddActivityAction("Start", r => r.IsStartButtonEnabled, r => SetStatus(r, Assignment.Status.Started));
             AddActivityAction("Stop", r => r.IsPauseButtonEnabled, r => SetStatus(r, Assignment.Status.Stopped));
-            AddActivityAction("Complete", r => r.IsCompleteButtonVisible && r.IsCompleteButtonEnabled,
-                r => r.CheckUncompletedRecords(p => SetStatus(r, Assignment.Status.Completed), null));
+            AddActivityAction("Complete", r => r.IsCompleteButtonVisible && r.IsCompleteButtonEnabled, async r =>
+            {
+                if (await CompletingConfirmed("Complete"))
+                {
+                    r.CheckUncompletedRecords(p => SetStatus(r, Assignment.Status.Completed), null);
+                }
+            });
             AddActivityAction("PhysicalBreakdown", r => r.IsPhysicalBreakdownApplicable,
                 r => Navigation.PushAsync(new PhysicalBreakdownPage(r.Assignment.Item, r.Assignment.SerialNumber, r.Assignment)));
             AddActivityAction("DeleteActivity", r => r.CanBeDeleted, async r =>
@@ -107,8 +112,13 @@ namespace Dorveren.MobileX.MobileService.Views
             // All activities by one action, where the feature, the setting and the visit's state allow it.
             AddAllActivitiesAction("StartAllActivities", () => _activities.GetActivitiesThatCanBeStarted(), () => _activities.StartAcceptedActivities());
             AddAllActivitiesAction("StopAllActivities", () => _activities.GetActivitiesThatCanBeStopped(), () => _activities.StopStartedActivities(AppCore.SyncService.StartManualUpSyncAsync));
-            AddAllActivitiesAction("CompleteAllActivities", () => _activities.GetActivitiesThatCanBeCompleted(),
-                () => _activities.CompleteStoppedActivities(_activities.GetActivitiesThatCanBeCompleted(), AppCore.SyncService.StartManualUpSyncAsync));
+            AddAllActivitiesAction("CompleteAllActivities", () => _activities.GetActivitiesThatCanBeCompleted(), async () =>
+            {
+                if (await CompletingConfirmed("CompleteAllActivities"))
+                {
+                    _activities.CompleteStoppedActivities(_activities.GetActivitiesThatCanBeCompleted(), AppCore.SyncService.StartManualUpSyncAsync);
+                }
+            });
 
             // The visit moves as the rule that marks a stored visit movable says of its assignments.
             var move = Offered(Button("MoveVisit", () => Navigation.PushAsync(new MoveVisitPage(Visit))), () => VisitBusinessRules.DetermineMoveAllowed(
@@ -123,7 +133,19 @@ namespace Dorveren.MobileX.MobileService.Views
                 {
                     Button("StartTravel", () => new VisitStartTravelViewModel(Visit).StartTravel(r => OnMainThread(ShowVisit)))
                         .VisibleWhen(nameof(VisitListItemViewModel.IsStartTravelVisible)),
-                    Button("StopTravel", () => Navigation.PushAsync(new StopTravelPage(Visit)))
+                    // The stop's start, duration and distance are confirmed on their page while the setting asks for it;
+                    // else the travel stops now, as the view model reckons it.
+                    Button("StopTravel", () =>
+                    {
+                        if (AppCore.ProfileEnvironmentSettings.ConfirmTravelStopData)
+                        {
+                            Navigation.PushAsync(new StopTravelPage(Visit));
+                            return;
+                        }
+                        var stop = new VisitStopTravelViewModel();
+                        stop.Initialize(Visit);
+                        stop.StopTravel(r => OnMainThread(ShowVisit));
+                    })
                         .VisibleWhen(nameof(VisitListItemViewModel.IsStopTravelVisible)),
                     Button("Edit", () => Navigation.PushAsync(new NewOrderPage(Visit, agenda.VisitHasAnyActivities(((VisitListItemViewModel)_rowActions.BindingContext).Visit.Id))))
                         .VisibleWhen(nameof(VisitListItemViewModel.IsEditButtonVisible)),
@@ -254,6 +276,13 @@ namespace Dorveren.MobileX.MobileService.Views
         private void AddAllActivitiesAction(string key, Func<List<VisitAssignmentItemViewModel>> activities, Action act)
         {
             _activityActions.Children.Add(Offered(Button(key, act), () => _activities.ChangeStatusActivitiesByOneActionIsApplicable && activities().Count > 0));
+        }
+
+        // While the setting is on, completing activities asks the user first.
+        private async Task<bool> CompletingConfirmed(string key)
+        {
+            return !AppCore.ProfileEnvironmentSettings.ConfirmCompletingActivities
+                || await DisplayAlert(Text(key), Text("ConfirmCompletingActivities"), Text("Yes"), Text("No"));
         }
 
         private Button Offered(Button button, Func<bool> offered)

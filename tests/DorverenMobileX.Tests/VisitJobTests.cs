@@ -97,6 +97,8 @@ namespace DorverenMobileX.Tests
             Assert.True(Done<WriteResult>(new VisitStartTravelViewModel(visit).StartTravel).IsSuccessful);
             Assert.NotNull(CommonAppCore.DataConnection.Read<Assignment>(visit.AssignmentPk).ActualTravelStartTime);
 
+            // LN's settings have the stop confirmed on its page (the visit page stops at once without it).
+            Assert.True(AppCore.ProfileEnvironmentSettings.ConfirmTravelStopData);
             var stop = new VisitStopTravelViewModel();
             stop.Initialize(visit);
             stop.TravelStartTime = DateTime.UtcNow.AddMinutes(-40);
