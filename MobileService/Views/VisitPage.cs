@@ -236,7 +236,9 @@ namespace Dorveren.MobileX.MobileService.Views
         private void ShowVisit()
         {
             var model = _menu.ModelInstance;
-            if (model == null || _activities.VisitAssignments == null)
+            // Not before the activities' load has given the list its rows (FilteredTopItems, set last):
+            // the activities' actions are offered with the rows they act on.
+            if (model == null || _activities.FilteredTopItems == null)
             {
                 return;
             }

@@ -152,6 +152,21 @@ namespace DorverenMobileX.Tests
             Assert.Empty(CommonAppCore.DataConnection.Query<Activity>("SELECT * FROM Activity WHERE ServiceOrderCode = ?", order));
             Assert.Empty(CommonAppCore.DataConnection.Query<UpSyncQueue>("SELECT * FROM UpSyncQueue WHERE PrimaryKeyValue = ?", order));
         }
+
+        [Fact]
+        public void AgendaFilterThatANewerOneCancelledAfterItsLastCheckLeavesTheShownRowsAsTheyAre()
+        {
+            var agenda = new VisitListViewModel(null, true);
+            Idle();
+            // The refresh's filter publishes the rows from a thread-pool thread.
+            Assert.True(SpinWait.SpinUntil(() => agenda.VisitsByDate != null, 10000));
+            var shown = agenda.VisitsByDate;
+
+            // A filter over other rows (none: it has no check left) that a newer filter cancelled.
+            agenda.Visits = new System.Collections.ObjectModel.ObservableCollection<VisitListItemViewModel>();
+            agenda.FilterTask("", "All", ListItemsRefreshed.ListRefreshType.Source, new CancellationToken(true));
+            Assert.Same(shown, agenda.VisitsByDate);
+        }
     
         [Fact]
         public void ActivityPageShowsTheActivityItsEngineerAndIsOpenForWork()

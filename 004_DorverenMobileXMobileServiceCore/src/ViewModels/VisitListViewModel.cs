@@ -325,15 +325,20 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         }
 
         CancellationTokenSource _cancelTokenSourceFilterTask = new CancellationTokenSource();
+        readonly object _filterPublishLock = new object();
         private void FilterVisitExecute(ListItemsRefreshed.ListRefreshType refreshType)
         {
             // Cancelling the previous source first makes any still-running FilterTask stop at its
-            // next cancellation check, so only the latest call publishes FilteredVisits and
-            // VisitsByDate. The old source is replaced rather than reused because a cancelled
-            // source cannot be reset.
-            _cancelTokenSourceFilterTask.Cancel();
-            _cancelTokenSourceFilterTask = new CancellationTokenSource();
-            var token = _cancelTokenSourceFilterTask.Token;
+            // next cancellation check, or before it publishes (under the same lock), so only the
+            // latest call publishes FilteredVisits and VisitsByDate. The old source is replaced
+            // rather than reused because a cancelled source cannot be reset.
+            CancellationToken token;
+            lock (_filterPublishLock)
+            {
+                _cancelTokenSourceFilterTask.Cancel();
+                _cancelTokenSourceFilterTask = new CancellationTokenSource();
+                token = _cancelTokenSourceFilterTask.Token;
+            }
             // Filtering runs on a thread-pool thread with the search text and status filter
             // captured now, so later edits to SearchText or StatusFilter do not change a filter
             // already in progress.
@@ -383,9 +388,16 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             }
 
             // FilteredVisits and the grouping below are set from the background thread that runs
-            // FilterTask.
-            FilteredVisits = visits;
-            SetVisitsByDate(visits);
+            // FilterTask. A newer call that cancelled this one after its last check above has
+            // started its own over the newer Visits: this one then publishes nothing, so the rows
+            // shown are always those of Visits.
+            lock (_filterPublishLock)
+            {
+                if (token.IsCancellationRequested)
+                    return;
+                FilteredVisits = visits;
+                SetVisitsByDate(visits);
+            }
         }
 
         private bool VisitMatchesSearchText(VisitListItemViewModel visit, string searchText)
