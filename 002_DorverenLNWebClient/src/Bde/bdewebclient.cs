@@ -75,6 +75,11 @@ namespace Dorveren.LN.WebClient.Bde
                                                        controlArea, inputDataArea,
                                                        bdeData.DataArea, 
                                                        dataAreaCb);
+            if (response == null)
+            {
+                responseMessage.ErrorResult = new ResultMessage { MessageDetails = new List<Message>() };
+                return responseMessage;
+            }
             // ErrorResult is set only on failure, while the information area is copied either way.
             if (!response.IsSuccess)
             {
@@ -101,6 +106,11 @@ namespace Dorveren.LN.WebClient.Bde
                 }
             };
             var response = await ExecuteRawListAsync<T>(bdeData, dataAreaCb);
+            if (response == null)
+            {
+                responseMessage.ErrorResult = new ResultMessage { MessageDetails = new List<Message>() };
+                return responseMessage;
+            }
             if( !response.IsSuccess )
             {
                 responseMessage.ErrorResult = response.ErrorResult;
@@ -130,7 +140,7 @@ namespace Dorveren.LN.WebClient.Bde
 
             // A nonzero IteratorId in the reply means more pages remain. Cancellation is checked
             // only between pages, so the page in flight still completes and reaches the callback.
-            while (response.IsSuccess
+            while (response != null && response.IsSuccess
                 && response.ControlArea != null && response.ControlArea.IteratorId != 0 && !m_cancelList)
             {
                 controlArea.IteratorId = response.ControlArea.IteratorId;
@@ -139,7 +149,7 @@ namespace Dorveren.LN.WebClient.Bde
             }
             // After a cancel, if the server still holds an iterator, a "clear" request releases
             // it. That request is not awaited, and the last page received is returned.
-            if( m_cancelList && response.ControlArea != null && response.ControlArea.IteratorId != 0 )
+            if( m_cancelList && response != null && response.ControlArea != null && response.ControlArea.IteratorId != 0 )
             {
                 doCancelListAsync(bdeData.BdeName, response.ControlArea.IteratorId);
             }
@@ -159,8 +169,15 @@ namespace Dorveren.LN.WebClient.Bde
             controlArea.IteratorId = iteratorId;
             controlArea.Paging = "clear";
 
-            await ExecuteMethodAsync<object>(bdeName, "List",
-                                             controlArea, null, null, null);
+            // Failures of this request are not reported to the caller.
+            try
+            {
+                await ExecuteMethodAsync<object>(bdeName, "List",
+                                                 controlArea, null, null, null);
+            }
+            catch (Exception)
+            {
+            }
         }
         private async Task<BDEResponse> ExecuteMethodAsync<T>(string bdename,
                                                               string bdemethod,
