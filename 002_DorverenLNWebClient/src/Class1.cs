@@ -746,6 +746,15 @@ namespace Dorveren.LN.WebClient.Dll
                         }
                         else
                         {
+                            if (reader.NodeType == XmlNodeType.Element && reader.Name != dllcall.Function && outputParameterIndex >= 0)
+                            {
+                                // A self-closing output element still takes its output slot.
+                                using (XmlReader child = reader.ReadSubtree())
+                                {
+                                    dllcall.Parameters[outputParameterIndex].ReadXml(child);
+                                }
+                                outputParameterIndex = NextOutputParameter(dllcall.Parameters, outputParameterIndex);
+                            }
                             reader.Read();
                         }
                     }
