@@ -440,6 +440,7 @@ namespace Dorveren.MobileX.MobileService.Core.App
       {
         _AuthorizedWarehousesCache = null;
         _CarWarehousesCache = null;
+        _WarehousesCache = null;
         _filteredWarehouses = null;
         EventBus.PublishAsync(new CacheCleared("Warehouse"));
       }
