@@ -51,10 +51,10 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
 				// this assumes StartDisplayTime is set whenever StartTime is.
 				finishTime = travelTime.StartDisplayTime.Value.Add(travelTime.Duration);
 			}
-			else
+			else if (travelTime != null)
 			{
-				// Reached also when travelTime is null; GetDefaultStartTime then reads
-				// HoursAccountingPk on a null model.
+				// Reached when a start time or duration is missing; GetDefaultStartTime reads
+				// HoursAccountingPk, so the model is non-null here.
 				if (GetDefaultStartTime(travelTime) != null)
 				{
 					if (GetDefaultTravelTimeDuration(travelTime).HasValue)
