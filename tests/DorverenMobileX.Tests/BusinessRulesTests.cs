@@ -98,6 +98,16 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
+        public void FirstAssignmentWithoutVisitLineLocationSoldToOrTravelStartsAVisit()
+        {
+            var assignment = new AssignmentModel { AssignmentPk = "SO0000099|10|1", ServiceOrderCode = "SO0000099", ServiceEngineerId = "E0001", AssignmentPlannedStartTime = new DateTime(2026, 3, 2, 8, 0, 0), AssignmentPlannedFinishTime = new DateTime(2026, 3, 2, 10, 0, 0) };
+
+            var visits = VisitBusinessRules.ComposeVisits<VisitModel<AssignmentModel>, AssignmentModel>(new List<AssignmentModel> { assignment }, "E0001", false);
+
+            Assert.Same(assignment, Assert.Single(Assert.Single(visits).Assignments));
+        }
+
+        [Fact]
         public void HoursLineIsEditableUntilTheActivityIsCompleted()
         {
             var task = new HoursAccountingModel();

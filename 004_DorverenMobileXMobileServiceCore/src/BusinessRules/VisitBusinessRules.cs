@@ -119,7 +119,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
                         debugLogReportBreak = "HasTravel";
                         debugLogReportBreakDescription = nextAssignment.PlannedTravelStartTime.ToString();                             
                     }
-                    else if (nextAssignment.LNVisitLineNumber == 0 && currentVisit.Assignments.Count > 0 && SplitVisitOnTime(currentVisit, nextAssignment))
+                    else if (nextAssignment.LNVisitLineNumber == 0 && currentVisit != null && currentVisit.Assignments.Count > 0 && SplitVisitOnTime(currentVisit, nextAssignment))
                     {
                         debugLogReportBreak = "TimeBetweenAssignments";
                         debugLogReportBreakDescription = nextAssignment.AssignmentPlannedStartTime.ToString();
