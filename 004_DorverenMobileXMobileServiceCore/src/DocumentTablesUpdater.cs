@@ -253,7 +253,7 @@ namespace Dorveren.MobileX.MobileService.Core
             foreach (DocumentState documentState in cmd.ExecuteQuery<DocumentState>())
             {
                 #region Rename/move/update filepath of any DocumentState.FileId
-                String localFilePath = FileSystem.Current.GetDocumentFilePath(documentState.BusinessObjectType, documentState.UniqueFilename, "LocalFile");
+                String localFilePath = FileSystem.Current.GetDocumentFilePath(documentState.BusinessObjectType, documentState.UniqueFilename, documentState.FileId);
                 String extension = FileSystem.Current.GetFileExtension(documentState.UniqueFilename); // extension
                 // Split on '_' puts BusinessObject at index 2 and BusinessObjectLineReference at
                 // index 3. A filename with fewer than four parts throws IndexOutOfRangeException
@@ -274,9 +274,9 @@ namespace Dorveren.MobileX.MobileService.Core
                     documentState.UniqueFilename += extension;
                     documentState.Write(dataConnection);
 
-                    // The stored path is built from the old name with the "LocalFile" id and the
-                    // new path from documentState.FileId. The file is moved only after the row has
-                    // been written.
+                    // The stored path is built from the old name and the new path from the new
+                    // name, both with documentState.FileId. The file is moved only after the row
+                    // has been written.
                     String newLocalFilePath = FileSystem.Current.GetDocumentFilePath(documentState.BusinessObjectType, documentState.UniqueFilename, documentState.FileId);
                     FileSystem.Current.MoveFile(localFilePath, newLocalFilePath, false);
                 }
