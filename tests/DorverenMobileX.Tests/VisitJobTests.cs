@@ -373,6 +373,22 @@ namespace DorverenMobileX.Tests
         }
     
         [Fact]
+        public void SubmittingTheNotesOfOneAssignmentLeavesAnotherOrdersNoteForLater()
+        {
+            var notes = new ActivityNotesViewModel();
+            notes.Initialize(OpenAssignment("SO0000004"));
+            notes.Insert("Ring at the side door", false);
+            const string unsent = "SELECT * FROM ActivityNote WHERE ServiceOrderCode = 'SO0000004' AND LocalChangeTime IS NOT NULL AND UpSyncQueueId IS NULL";
+            Assert.Single(CommonAppCore.DataConnection.Query<ActivityNote>(unsent));
+
+            ActivityNote.Submit(CommonAppCore.DataConnection, CommonAppCore.DataConnection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ?", "SO0000041").First());
+            Assert.Single(CommonAppCore.DataConnection.Query<ActivityNote>(unsent));
+
+            ActivityNote.Submit(CommonAppCore.DataConnection, CommonAppCore.DataConnection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ?", "SO0000004").First());
+            Assert.Empty(CommonAppCore.DataConnection.Query<ActivityNote>(unsent));
+        }
+    
+        [Fact]
         public void NewSerialNumberIsRegisteredForItsOwnerAndCreatedInLn()
         {
             var serial = new AddSerialNumberViewModel();

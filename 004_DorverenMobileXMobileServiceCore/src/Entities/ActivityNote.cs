@@ -259,13 +259,19 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 "WHERE NTE.LocalChangeTime IS NOT NULL" +
                 "  AND (NTE.UpSyncQueueId IS NULL OR (USQ.Id IS NOT NULL AND USQ.LocalChangeTime < NTE.LocalChangeTime))";
 
-            string readQuery = baseQuery;
+            string serviceOrderCode = null;
+            if (entity is Assignment.IPrimaryKeys key)
+            {
+                serviceOrderCode = key.ServiceOrderCode;
+            }
+
+            string readQuery = baseQuery + " AND (NTE.ServiceOrderCode = ?1 OR ?1 IS NULL)";
             if (oneRecord)
             {
                 readQuery += " LIMIT 1 ";
             }
 
-            return connection.Query<ActivityNote>(readQuery);
+            return connection.Query<ActivityNote>(readQuery, serviceOrderCode);
         }
 
         internal WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default,
