@@ -428,7 +428,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             cmd.Bind("@serviceOrderCode", objectPk);
             cmd.ExecuteNonQuery();
 
-            return RecordCount.GetRecordCount(connection, "Activity_History");
+            return RecordCount.GetRecordCount(connection, "Assignment_History");
         }
 
         public static void TableMaintenance(IDataConnection connection, bool recreateTables)
