@@ -32,7 +32,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             /// <summary>
             /// Where statement clause for SerializedItem table.
             /// </summary>
-            private const string IWD_WHERE_STATEMENT = " (SRI.ItemCode IS NOT NULL AND SRI.ItemCode <> '' AND ITMS.ItemCode IS NULL)";
+            private const string IWD_WHERE_STATEMENT = " (SRI.ItemCode IS NOT NULL AND SRI.ItemCode <> '' AND (ITMS.ItemCode IS NULL OR NOT ITMS.IsServiceItem))";
             /// <summary>
             /// The filter string for the paged list.
             /// </summary>
@@ -392,7 +392,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 List<CodeDescriptionEntity> queryList = new Item().FilteredCodeDescriptionQuery(connection, readableIdentifierType, "SerializedServiceItems");
 
                 //From SerializedItem
-                string itemCodeSql = "SELECT DISTINCT SRI.Id, SRI.ItemCode AS Code, '' AS Description, 1 AS Filter2" +
+                string itemCodeSql = "SELECT DISTINCT SRI.Id, SRI.ItemCode AS Code, '' AS Description, SRI.ItemCode AS Code2, '' AS Code3, 1 AS Filter2" +
                     " FROM SerializedItem AS SRI" +
                     " LEFT JOIN Item AS ITM ON ITM.ItemCode = SRI.ItemCode" +
                     " WHERE SRI.ItemCode IS NOT NULL AND SRI.ItemCode <> ''" +
@@ -406,8 +406,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
                 foreach (CodeDescriptionEntity codeDescription in queryList)
                 {
-                    // Code is overwritten with the composed display text from Code2 and Code3.
-                    // Code then no longer holds the raw item code.
+                    // Code is overwritten with the text composed from Code2 and Code3. Serial rows
+                    // select their item code as Code2 and an empty Code3, so they keep it.
                     codeDescription.Code = readableIndentifierComposer.Compose(codeDescription.Code2, codeDescription.Code3);
                 }
 
@@ -479,9 +479,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 " AND (ITM.ItemCode IS NULL OR NOT ITM.IsServiceItem)" +
                 " AND SRI.ItemCode LIKE ?1";
 
-            // Only a leading % is added, so serial codes are matched on how they end with
-            // itemCode.
-            List<SerializedItem> resultSerialItems = CommonAppCore.DataConnection.Query<SerializedItem>(serialItemCodeSql, "%" + itemCode);
+            // A % is added on both sides, so serial codes that contain itemCode anywhere,
+            // including at the start, are matched.
+            List<SerializedItem> resultSerialItems = CommonAppCore.DataConnection.Query<SerializedItem>(serialItemCodeSql, "%" + itemCode + "%");
 
             foreach (SerializedItem serialItem in resultSerialItems)
             {
