@@ -557,7 +557,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 		/// The name of the warehoues.
 		/// </summary>
         [MaxLength(30)]
-        public string Description { get; set; }
+        public override string Description { get; set; }
 
         /// <summary>
 		/// Code for address of the warehouse.
@@ -601,7 +601,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         {
             string query = "SELECT * FROM Warehouse WHERE Warehouse.WarehouseCode = ?1";
 
-            List<Warehouse> warehouses = CommonAppCore.DataConnection.Query<Warehouse>(query, warehouseCode);
+            List<Warehouse> warehouses = dataConnection.Query<Warehouse>(query, warehouseCode);
             if (warehouses == null)
             {
                 return null;

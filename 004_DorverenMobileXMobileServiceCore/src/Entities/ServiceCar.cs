@@ -32,7 +32,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public override string Code { get; set; }
 
         [MaxLength(30)]
-        public string Description { get; set; }
+        public override string Description { get; set; }
 
         // FK, no relation defined in SQLite DB
         [MaxLength(6)]

@@ -60,7 +60,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public string Code { get; set; }
 
         [MaxLength(30)]
-        public string Description { get; set; }
+        public override string Description { get; set; }
 
         [MaxLength(3)]
         public string CoverageTypeCode{ get; set; }
