@@ -100,7 +100,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 // The Item join only supplies ServiceItemGroup for matching the group. The date
                 // parameter ?4 is reused. A null searchDate skips the expiry check, but
                 // EffectiveDate <= NULL is never true, so no row matches.
-                string query = "SELECT * "
+                string query = "SELECT IBP.* "
                     + "FROM ItemByBusinessPartner AS IBP "
                     + "LEFT JOIN Item AS ITM ON ITM.ItemCode = ?1 "
                     + "WHERE IBP.SoldToBusinessPartnerCode = ?2 "
