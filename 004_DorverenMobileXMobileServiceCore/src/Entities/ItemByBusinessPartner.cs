@@ -98,14 +98,13 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             if (!string.IsNullOrWhiteSpace(soldToBusinessPartner))
             {
                 // The Item join only supplies ServiceItemGroup for matching the group. The date
-                // parameter ?4 is reused. A null searchDate skips the expiry check, but
-                // EffectiveDate <= NULL is never true, so no row matches.
+                // parameter ?4 is reused. A null searchDate skips the effective and expiry checks.
                 string query = "SELECT IBP.* "
                     + "FROM ItemByBusinessPartner AS IBP "
                     + "LEFT JOIN Item AS ITM ON ITM.ItemCode = ?1 "
                     + "WHERE IBP.SoldToBusinessPartnerCode = ?2 "
                     + "AND IBP.IsActive "
-                    + "AND IBP.EffectiveDate <= ?4 "
+                    + "AND (?4 IS NULL OR IBP.EffectiveDate <= ?4) "
                     + "AND (IBP.ExpiryDate IS NULL OR ?4 IS NULL OR IBP.ExpiryDate >= ?4)  "
                     + "AND (IBP.ItemGroup = ITM.ServiceItemGroup OR IBP.ItemGroup = '') "
                     + "AND (IBP.ItemCode = ?1 OR IBP.ItemCode = '') "

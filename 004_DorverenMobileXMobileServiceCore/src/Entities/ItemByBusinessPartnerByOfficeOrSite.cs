@@ -115,7 +115,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                     + $"FROM ItemByBusinessPartnerByOfficeOrSite AS BOS JOIN ItemByBusinessPartner AS IBP ON BOS.ItemByBusinessPartnerGuid = IBP.ItemByBusinessPartnerGuid LEFT JOIN Item AS ITM ON ITM.ItemCode = ?1{condition} "
                     + "AND BOS.IsActive "
                     + "AND IBP.SoldToBusinessPartnerCode = ?2 "
-                    + "AND IBP.EffectiveDate <= ?5 "
+                    + "AND (?5 IS NULL OR IBP.EffectiveDate <= ?5) "
                     + "AND (IBP.ExpiryDate IS NULL OR ?5 IS NULL OR IBP.ExpiryDate >= ?5)  "
                     + "AND (IBP.ItemGroup = ITM.ServiceItemGroup OR IBP.ItemGroup = '') "
                     + "AND (IBP.ItemCode = ?1 OR IBP.ItemCode = '') "
