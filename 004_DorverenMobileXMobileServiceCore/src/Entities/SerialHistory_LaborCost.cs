@@ -19,7 +19,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         #region OrderType
 
         [Column("OrderType"), MaxLength(15)]
-        public string OrderTypeString { get => GetValue<string>(); set => SetNewValue(value); }
+        public string OrderTypeString { get => GetValue<string>(nameof(OrderType)); set => SetValue(nameof(OrderType), value); }
 
         [Ignore]
         public SerialHistoryOrderType OrderType { get => GetEnum<SerialHistoryOrderType>(); set => SetEnum(nameof(OrderType), value, new[] { nameof(OrderTypeString) }); }

@@ -36,8 +36,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// </summary>
         [Column(nameof(OrderType)), MaxLength(15), Indexed(Name = "SerialHistory_Note_LogicalKey", Order = 1, Unique = true)]
         public string OrderTypeString {
-            get => GetValue<string>();
-            set => SetNewValue(value);
+            get => GetValue<string>(nameof(OrderType));
+            set => SetValue(nameof(OrderType), value);
         }
         [Ignore]
         public SerialHistoryOrderType OrderType {
