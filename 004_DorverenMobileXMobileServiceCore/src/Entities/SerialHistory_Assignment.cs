@@ -19,7 +19,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         #region OrderType
 
         [Column("OrderType"), MaxLength(15)]
-        public string OrderTypeString { get => GetValue<string>(); set => SetNewValue(value); }
+        public string OrderTypeString { get => GetValue<string>(nameof(OrderType)); set => SetValue(nameof(OrderType), value); }
 
         /// <summary>
         /// nameof(OrderTypeString) is passed to SetEnum.
