@@ -34,8 +34,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         /// </summary>
         [Column(nameof(OrderType)), MaxLength(15)]
         public string OrderTypeString {
-            get => GetValue<string>();
-            set => SetNewValue(value);
+            get => GetValue<string>(nameof(OrderType));
+            set => SetNewValue(value, nameof(OrderType));
         }
         [Ignore]
         public SerialHistoryOrderType OrderType {

@@ -126,8 +126,8 @@ ORDER BY HOR.PlannedStartTime DESC, HAC.ActivityPlannedStartTime ASC
         [Column("OrderType")][MaxLength(15)]
         public string OrderTypeString
         {
-            get { return GetValue<string>(); }
-            set { SetNewValue(value); }
+            get { return GetValue<string>("OrderType"); }
+            set { SetNewValue(value, "OrderType"); }
         }
 
         [Ignore]

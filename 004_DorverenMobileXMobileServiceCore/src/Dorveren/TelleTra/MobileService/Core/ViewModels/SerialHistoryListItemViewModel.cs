@@ -48,8 +48,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 		public string OrderTypeString
 		{
 			// This string is the persisted form; OrderType reads and writes through it.
-			get { return GetValue<string>(); }
-			set { SetNewValue<string>(value); }
+			get { return GetValue<string>(nameof(OrderType)); }
+			set { SetNewValue<string>(value, nameof(OrderType)); }
 		}
 
 		/// Gets/sets order type for the row
