@@ -378,7 +378,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
         public static void TableMaintenance(IDataConnection connection, bool recreateTables)
         {
-            connection.MaintainEditableTable<Call, Call.History>(recreateTables);
+            connection.MaintainEditableTable<SerializedItem, SerializedItem.History>(recreateTables);
         }
 
 
