@@ -771,10 +771,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			{
 				foreach (string[] soPk in objectKeys)
 				{
-					// Only the first row is read for each key. Addresses that appear only on later
-					// activity or material rows of that order are not collected.
-					ServiceOrderObjectReferencesQueryResult address = CommonAppCore.DataConnection.Query<ServiceOrderObjectReferencesQueryResult>(addressesSql, soPk[0]).FirstOrDefault();
-					if (address != null)
+					// Every joined row is read for each key, so addresses on all activity and
+					// material rows of that order are collected.
+					foreach (ServiceOrderObjectReferencesQueryResult address in CommonAppCore.DataConnection.Query<ServiceOrderObjectReferencesQueryResult>(addressesSql, soPk[0]))
 					{
 						if (!string.IsNullOrEmpty(address.SoldToAddress) && !uniqueAddresses.Contains(address.SoldToAddress))
 						{
@@ -856,10 +855,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				{
 					foreach (string[] soPk in objectKeys)
 					{
-						// In the per-order case only the first row of the UNION is used, so one
-						// pair is requested for each order.
-						SerializedItem item = CommonAppCore.DataConnection.Query<SerializedItem>(serialsItemsSqlSo, soPk[0]).FirstOrDefault();
-						if (item != null)
+						// Every row of the UNION is read for each key, so the pairs of the order and of
+						// all its activities are requested.
+						foreach (SerializedItem item in CommonAppCore.DataConnection.Query<SerializedItem>(serialsItemsSqlSo, soPk[0]))
 						{
 							string pk = item.ItemCode + Entity.PKS + item.SerialNumber;
 							Tuple<string, string> value = new Tuple<string, string>(item.ItemCode, item.SerialNumber);
