@@ -63,14 +63,17 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             switch (m.OtherCostType)
             {
               // Only the Other type copies currency, site and sold-to party from the order; Read
-              // returns null for a missing order, which would throw here.
+              // returns null for a missing order, and these fields then stay unset.
               case OtherCost.CostType.Other:
               {
                 m.OtherCostTravelType = OtherCost.TravelType.NotApp;
                 var serviceOrder = CommonAppCore.DataConnection.Read<ServiceOrder>(assignment.ServiceOrderCode);
-                m.LocalCurrencyCode = serviceOrder.LocalCurrencyCode;
-                m.Site = serviceOrder.Site;
-                m.SoldToBusinessPartner = serviceOrder.SoldToBusinessPartner;
+                if (serviceOrder != null)
+                {
+                  m.LocalCurrencyCode = serviceOrder.LocalCurrencyCode;
+                  m.Site = serviceOrder.Site;
+                  m.SoldToBusinessPartner = serviceOrder.SoldToBusinessPartner;
+                }
                 break;
               }
               case OtherCost.CostType.Tool:
