@@ -176,7 +176,7 @@ FROM HoursAccounting AS HRA
             string costType = HoursAccountingCostType.Labo.EnumToLnString();
             List<ActivityTaskItemModel> existingHARLines = CommonAppCore.DataConnection.Query<ActivityTaskItemModel>(getAllOtherHARHoursAccountingLinesQuery, new object[] { serviceOrderCode, activityLineNumber, serviceEngineerId, costType, "ServiceOrder" });
 
-            DateTime newDefaultStartTime = assignmentModel.AssignmentPlannedStartTime.Value;
+            DateTime newDefaultStartTime = assignmentModel.AssignmentPlannedStartTime.GetValueOrDefault();
             if (assignmentModel.AssignmentPlannedStartTime != null)
             {
                 foreach(ActivityTaskItemModel existingHARRecord in existingHARLines)
