@@ -154,6 +154,24 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
+        public void ActivityTextOnAVisitWithTwoActivitiesIsShownOnceOnItsActivity()
+        {
+            string order = NewLocalVisit("Check the valves");
+            var activity = Model.New<VisitNewActivityModel>(m => m.Initialize(SelectVisit(order)));
+            activity.ActivityDescription = "Flush the lines";
+            activity.ActivityText = "Close the main valve first.";
+            Assert.True(VisitNewActivityModel.Insert(CommonAppCore.DataConnection, activity).IsSuccessful);
+            AppCore.RebuildVirtualTables();
+            Idle();
+
+            // The activity's (Texts): its own text once, however many activities the visit holds.
+            var texts = new VisitTextsViewModel();
+            texts.Initialize(order, activity.ActivityLineNumber, activity.AssignmentLineNumber, false, false);
+            Idle();
+            Assert.Equal("Close the main valve first.", texts.ActivityTextsViewModels.Single().ModelInstance.ActivityText);
+        }
+
+        [Fact]
         public void AgendaFilterThatANewerOneCancelledAfterItsLastCheckLeavesTheShownRowsAsTheyAre()
         {
             var agenda = new VisitListViewModel(null, true);

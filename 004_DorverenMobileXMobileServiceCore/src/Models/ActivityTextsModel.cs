@@ -155,7 +155,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                             " ASS.ServiceEngineerId = ?1 AND (COALESCE(ASS.AssignmentText, '') <> '' OR " +
                             " COALESCE(ACT.ActivityText, '') <> '' OR COALESCE(ACT.ProblemText, '') <> '' OR" +
                             " COALESCE(ACT.SolutionText, '') <> '') AND " +
-                            (visit ? " VTAV.AssignmentPk = ?2" : " ASS.ServiceOrderCode = ?2 AND " +
+                            (visit ? " VTAV.AssignmentPk = ?2" : " VTAV.AssignmentPk = ASS.Pk AND ASS.ServiceOrderCode = ?2 AND " +
                                                                  " ASS.ActivityLineNumber = ?3 AND " +
                                                                  " ASS.AssignmentLineNumber = ?4");
             // Visit mode binds only ?1 and ?2, and the assignment key replaces the three key
