@@ -685,7 +685,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
         static bool ProblemAndSolutionRequired(Assignment assignment)
         {
-            return ReadServiceType(ReadActivity(assignment.ServiceOrderCode, assignment.ActivityLineNumber).ServiceTypeCode).ProblemAndSolutionRequired;
+            return ReadServiceType(ReadActivity(assignment.ServiceOrderCode, assignment.ActivityLineNumber).ServiceTypeCode)?.ProblemAndSolutionRequired == true;
         }
 
         static bool HasProblemCode(Assignment assignment)
