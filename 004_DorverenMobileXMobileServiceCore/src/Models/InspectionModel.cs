@@ -177,7 +177,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 else
                 {
                     originalModelRead.UpdateOnlyDirty(validatableModel);
-                    finalResult = originalModelRead.Save(connection, WriteAction.Login, false, true, false);
+                    finalResult = originalModelRead.Save(connection, WriteAction.Update, false, true, false);
 
                     if (finalResult.IsSuccessful)
                     {
