@@ -113,7 +113,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                     originalModelRead.UpdateOnlyDirty(validatableModel);
                     // The flags for queue update and dirty-field clearing are passed in by callers
                     // such as Remove.
-                    finalResult = originalModelRead.Save(connection, WriteAction.Login, updateUpSyncQueue, true, clearDirtyFields);
+                    finalResult = originalModelRead.Save(connection, WriteAction.Update, updateUpSyncQueue, true, clearDirtyFields);
 
                     if (finalResult.IsSuccessful)
                     {
@@ -149,8 +149,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.Status)))
             {
-                // A locally created line must keep the Installed status.
-                if (Model.IsLocallyCreated(validatableModel.Line) && validatableModel.Status != InstallationStatus.Installed)
+                // A locally created line must keep the Installed status unless it is removed.
+                if (Model.IsLocallyCreated(validatableModel.Line) && validatableModel.Status != InstallationStatus.Installed && validatableModel.Status != InstallationStatus.Removed)
                 {
                     validatableModel.AddError(nameof(validatableModel.Status),
                              MSG_CANNOT_BE_CHANGED,
