@@ -150,7 +150,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         /// </summary>
         public void AddendServiceOrderContextMaterialCostChanges(IServiceOrderKey serviceOrderActivity)
         {
-            string materialCostSql = "SELECT MCT.*, ITM.Description AS ItemDescription, SIM.Description AS SerializedItemDescription," +
+            string materialCostSql = "SELECT DISTINCT MCT.*, ITM.Description AS ItemDescription, SIM.Description AS SerializedItemDescription," +
                 " CASE WHEN LIR.Id IS NULL THEN 0 ELSE 1 END AS HasLock FROM MaterialCost AS MCT " +
                 " LEFT JOIN Item AS ITM ON ITM.ItemCode = MCT.ItemCode LEFT JOIN SerializedItem AS SIM ON SIM.ItemCode = MCT.ItemCode AND SIM.SerialNumber = MCT.SerialNumberCode " +
                 " LEFT JOIN PhysicalBreakdown AS PBR ON PBR.Item = MCT.ItemCode AND PBR.SerialNumber = MCT.SerialNumberCode " +
