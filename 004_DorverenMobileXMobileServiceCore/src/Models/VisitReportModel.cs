@@ -250,6 +250,11 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
             foreach (VisitReportActivity reportActivity in _visitReportActivities)
             {
+                if (!string.IsNullOrEmpty(filterKey) && reportActivity.ActivityPk != filterKey)
+                {
+                    continue;
+                }
+
                 // The LEFT JOINs keep the activity when lookup rows are missing, and those
                 // descriptions then come back null. The inner join on Assignment uses service
                 // order and activity line, so an activity without an assignment for the engineer
@@ -1906,10 +1911,14 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         #region Helpers
         /// <summary>
         /// A key is filled only when it is absent, so an existing total is never reset.
-        /// documentFields must not be null because its keys are read.
+        /// A null documentFields is left alone.
         /// </summary>
         public void InitializeDocumentField(Dictionary<string, object> documentFields, string fieldName)
         {
+            if (documentFields == null)
+            {
+                return;
+            }
             // Prefill the grand total fields in case there are no cost entries to ensure documents, that don't block if fields are missing, generating
             if (!documentFields.Keys.Contains(fieldName))
             {              
@@ -2029,6 +2038,10 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         /// <param name="amount"></param>
         public void AddToTotal(Dictionary<string, object> documentFields, string grandTotalCode, LnAmount amount)
         {
+            if (documentFields == null)
+            {
+                return;
+            }
             // Every call adds again, with no check for repeats. Calling a Get* method twice for
             // the same activity counts its costs twice, and a second Initialize starts all sums
             // from zero. Initialize must run first, because the dictionary is created there.
