@@ -91,7 +91,10 @@ namespace Dorveren.MobileX.MobileService.Core
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                return ((PeriodType != null ? PeriodType.GetHashCode() : 0) * 397) ^ CurrentDate.GetHashCode();
+            }
         }
     }
 
