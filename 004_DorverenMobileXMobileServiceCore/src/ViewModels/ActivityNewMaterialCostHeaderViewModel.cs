@@ -70,11 +70,16 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public void New()
         {
             IsInEditMode = false;
+            if (MaterialCostSourceGroups.Count == 0)
+            {
+                // No group is allowed, so nothing is preselected.
+                Refresh();
+                return;
+            }
             var userPreference = AppCore.ProfileEnvironmentSettings.NewMaterialCostSourceGroupDefault;
             if(string.IsNullOrWhiteSpace(userPreference))
             {
-                // Assumes the list holds at least one entry; if authorization filtering removes
-                // every group, indexing [0] throws.
+                // The list holds at least one entry here, so indexing [0] is safe.
                 SelectedMaterialCostSourceGroup = MaterialCostSourceGroups[0].EnumKey;
             }
             else
