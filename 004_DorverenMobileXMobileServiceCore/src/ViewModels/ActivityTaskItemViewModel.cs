@@ -456,9 +456,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 };
                 itemViewModels.Add(itemViewModel);
             }
-            // Value throws InvalidOperationException when the assignment has no planned start
-            // time.
-            FillDefaultStartTimes(itemViewModels, assignmentModel.AssignmentPlannedStartTime.Value);
+            // Default start times are filled only when the assignment has a planned start time.
+            if (assignmentModel.AssignmentPlannedStartTime.HasValue)
+                FillDefaultStartTimes(itemViewModels, assignmentModel.AssignmentPlannedStartTime.Value);
             return itemViewModels;
         }
 
@@ -616,7 +616,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             WriteResult writeResult = HoursAccountingModel.Confirm(CommonAppCore.DataConnection, ModelInstance, null, Dorveren.MobileX.Common.UpdateAction.UpdatedRecord, false);
             
-            if (ModelInstance.HoursAccountingPk == null)
+            if (writeResult.IsSuccessful && ModelInstance.HoursAccountingPk == null)
             {
                 ModelInstance.HoursAccountingPk = ModelInstance.Pk;
             }

@@ -119,9 +119,10 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         public JobResult BeginRefreshDefaultStartTimes(JobResult jobResult)
         {
-            // Value throws when the assignment has no planned start time. Initialize must have run
-            // first.
-            ActivityTaskItemViewModel.FillDefaultStartTimes(ActivityTaskItems, _assignment.AssignmentPlannedStartTime.Value);
+            // Default start times are filled only when the assignment has a planned start time.
+            // Initialize must have run first.
+            if (_assignment.AssignmentPlannedStartTime.HasValue)
+                ActivityTaskItemViewModel.FillDefaultStartTimes(ActivityTaskItems, _assignment.AssignmentPlannedStartTime.Value);
             return jobResult;
         }
 
