@@ -113,7 +113,7 @@ namespace Dorveren.MobileX.MobileService.Views
         /// <summary>The day, week (from the culture's first day, as the header counts it) or month of date.</summary>
         private static PeriodChangeInfo Period(string type, DateTime date)
         {
-            var start = type == "Day" ? date : type == "Week" ? date.AddDays(-(int)date.DayOfWeek + (int)DateTimeFormatInfo.CurrentInfo.FirstDayOfWeek)
+            var start = type == "Day" ? date : type == "Week" ? DateTimeUtils.GetFirstDateOfTheWeek(date)
                 : new DateTime(date.Year, date.Month, 1);
             return new PeriodChangeInfo { PeriodType = type, CurrentDate = date, StartOfPeriod = start, EndOfPeriod = type == "Day" ? start.AddDays(1) : type == "Week" ? start.AddDays(7) : start.AddMonths(1) };
         }

@@ -175,13 +175,12 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             if (_CurrentPeriodChangeInfo.PeriodType == "Week")
             {
 
-                int day = (int)_CurrentPeriodChangeInfo.CurrentDate.DayOfWeek;
+                int day = ((int)_CurrentPeriodChangeInfo.CurrentDate.DayOfWeek - (int)System.Globalization.DateTimeFormatInfo.CurrentInfo.FirstDayOfWeek + 7) % 7;
                 // Moves back to the culture's first day of the week; e.g. Wednesday (3) with
-                // Monday first (1) goes back 2 days. When the current day comes before the first
-                // day of the week, the range lands in the next week.
-                DateTime weekStart =  _CurrentPeriodChangeInfo.CurrentDate.AddDays(-day + (int)System.Globalization.DateTimeFormatInfo.CurrentInfo.FirstDayOfWeek);
+                // Monday first (1) goes back 2 days, and Sunday (0) goes back 6 days.
+                DateTime weekStart =  _CurrentPeriodChangeInfo.CurrentDate.AddDays(-day);
                 // The end is always six days after weekStart.
-                DateTime weekEnd = _CurrentPeriodChangeInfo.CurrentDate.AddDays(6 - day + (int)System.Globalization.DateTimeFormatInfo.CurrentInfo.FirstDayOfWeek);
+                DateTime weekEnd = _CurrentPeriodChangeInfo.CurrentDate.AddDays(6 - day);
                 string weekText = GenericDateFormatter.GetFormattedPeriod(weekStart, weekEnd, false);
                 DateText = weekText.Substring(0, 1).ToUpper() + weekText.Substring(1);
 
