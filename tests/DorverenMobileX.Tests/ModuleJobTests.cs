@@ -117,6 +117,24 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
+        public void CallDurationSetBackAfterTheRequiredActivityChangedItIsKept()
+        {
+            var detail = new CallDetailViewModel();
+            // The page's duration picker writes its value before the call is loaded.
+            detail.ActivityDuration = TimeSpan.Zero;
+            detail.New();
+            Idle();
+            detail.ActivityDuration = TimeSpan.FromHours(1);
+            // The required activity's template brings its own duration.
+            detail.ModelInstance.RequiredActivityCode = "ACT-MNT";
+            detail.RequiredActivitySelected();
+            Idle();
+            Assert.Equal(TimeSpan.FromHours(2), detail.ActivityDuration);
+            detail.ActivityDuration = TimeSpan.FromHours(1);
+            Assert.Equal(TimeSpan.FromHours(1), detail.ModelInstance.ActivityDuration);
+        }
+
+        [Fact]
         public void InstallationMarkedRemovedIsRemovedInLn()
         {
             var installations = new InstallationListViewModel();

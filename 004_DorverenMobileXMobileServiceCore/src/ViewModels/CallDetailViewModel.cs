@@ -346,7 +346,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // plus duration.
             set
             {
-                if (value != _ActivityDuration)
+                if (ModelInstance != null && value != ModelInstance.ActivityDuration.GetValueOrDefault())
                 {
                     ModelInstance.ActivityDuration = value;
                     _ActivityDuration = value;
