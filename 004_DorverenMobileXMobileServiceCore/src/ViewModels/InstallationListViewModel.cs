@@ -530,7 +530,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                  || Utils.MatchesSearchText(installationItem.Installation.SerialNumber, searchText)
                  || Utils.MatchesSearchText(installationItem.Installation.SerializedItemDescription, searchText)
                  || Utils.MatchesSearchText(installationItem.Installation.LocationInformation, searchText)
-                 || Utils.MatchesSearchText(installationItem.Installation.StatusTime.Value.ToLocalTime().ToString("g"), searchText))
+                 || (installationItem.Installation.StatusTime.HasValue && Utils.MatchesSearchText(installationItem.Installation.StatusTime.Value.ToLocalTime().ToString("g"), searchText)))
                 return true;
 
             return false;
