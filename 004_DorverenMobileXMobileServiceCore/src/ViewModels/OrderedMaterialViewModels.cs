@@ -107,7 +107,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                         filteredMaterials.Add(orderHeader);
                         continue;
                     }
-                    foreach (var material in orderHeader.OrderedMaterials)
+                    foreach (var material in orderHeader.OrderedMaterials.ToList())
                     {
                         if (StatusFilter != "All")
                         {
@@ -128,16 +128,15 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                         if (OrderedMaterialMatchesSearchText(material))
                         {
-                            // Materials are grouped under the first filtered entry whose
-                            // OrderHeader equals this header. When none exists yet, the matching
-                            // material itself becomes the group entry and is then added to its own
-                            // OrderedMaterials, so the group's first child is the parent entry
-                            // itself.
-                            var orderParent = filteredMaterials.Where(x => (x.OrderHeader == orderHeader)).FirstOrDefault();
+                            // Materials are grouped under this order header. When it is not in
+                            // the filtered list yet, it is added with its OrderedMaterials emptied,
+                            // so only the matching materials become its children.
+                            var orderParent = filteredMaterials.Where(x => (x == orderHeader)).FirstOrDefault();
                             if (orderParent == null)
                             {
-                                filteredMaterials.Add(material);
-                                orderParent = material;
+                                orderHeader.OrderedMaterials.Clear();
+                                filteredMaterials.Add(orderHeader);
+                                orderParent = orderHeader;
                             }
                             orderParent.OrderedMaterials.Add(material);
                         }
@@ -612,8 +611,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
 
         /// <summary>
-        /// IsShippedQuantityApplicable is not raised here, so a view bound to it does not get a
-        /// change notification when the model reloads.
+        /// Raises change notifications for the computed properties when the model reloads.
         /// </summary>
         private void RefreshModelRelatedFields()
         {
@@ -624,6 +622,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             RaisePropertyChanged("OrderedQuantityDisplayValue");
             RaisePropertyChanged("ShippedQuantityDisplayValue");
             RaisePropertyChanged("ReceivedQuantityDisplayValue");
+            RaisePropertyChanged("IsShippedQuantityApplicable");
             RaisePropertyChanged("IsReceivedQuantityApplicable");
             RaisePropertyChanged("CarrierDisplayText");
             RaisePropertyChanged("PlannedReceiptDateTimeDisplayText");
