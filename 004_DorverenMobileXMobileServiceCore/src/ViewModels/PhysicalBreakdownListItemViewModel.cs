@@ -71,6 +71,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             if (result != null)
             {
                 ModelInstance = result;
+                _primaryChangeAction = null;
+                _primaryMaterialCostChange = null;
                 // One property-changed notification with no name, which presumably signals that
                 // every bound property should be reread.
                 RaisePropertyChanged();
@@ -503,9 +505,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             {
                 if (this.Controller?.ServiceOrderActivity != null)
                 {
-                    // The result is cached after the first read. It is never cleared here, not
-                    // even when Refresh swaps ModelInstance, so a refreshed row keeps showing the
-                    // change chosen from the earlier model.
+                    // The result is cached after the first read. It is cleared when Refresh swaps
+                    // ModelInstance, so a refreshed row chooses its change again from the new
+                    // model.
                     if (_primaryChangeAction == null)
                     {
                         DeterminePrimaryMaterialCostChange();
