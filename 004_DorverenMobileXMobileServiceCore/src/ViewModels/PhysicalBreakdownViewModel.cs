@@ -208,6 +208,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         private void RefreshDerivedProperties()
         {
             RaisePropertyChanged(nameof(this.IsShowParentsApplicable));
+            RaisePropertyChanged(nameof(this.IsLevelUpApplicable));
         }
 
         #endregion
