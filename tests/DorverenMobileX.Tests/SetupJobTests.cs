@@ -97,6 +97,18 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
+        public void EnvironmentOfAnotherProfileWithTwoCanBeDeleted()
+        {
+            ProfileModel.Insert(Preferences, new ProfileModel { ProfileCode = "Second" });
+            foreach (var code in new[] { "TEST", "PROD" })
+                Assert.True(ProfileEnvironmentModel.Insert(Preferences, new ProfileEnvironmentModel("Second", code)).IsSuccessful);
+
+            var environments = new ProfileEnvironmentsListViewModel("Second");
+            Idle();
+            Assert.All(environments.Environments, e => Assert.Contains(e.EnvironmentContextualMenuItems, m => m.Value == EnvironmentContextualMenuItemValue.Delete));
+        }
+
+        [Fact]
         public void PolicyAgainstCustomServersIsStoredAndSignsOutTheEngineerWorkingOnOne()
         {
             var policy = new Policy();

@@ -87,7 +87,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // Delete is offered only for an environment that is not active and not the profile's
             // last one, so a profile always keeps an environment.
             if (!IsActive && 
-                !ProfileEnvironment.IsLastEnvironment(CommonAppCore.PreferencesDataConnection, CommonAppCore.Profile.ProfileCode))
+                !ProfileEnvironment.IsLastEnvironment(CommonAppCore.PreferencesDataConnection, ModelInstance.ProfileCode))
             {
                 var delete = new EnvironmentContextualMenuItem
                 {
