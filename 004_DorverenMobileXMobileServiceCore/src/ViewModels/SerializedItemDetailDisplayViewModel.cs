@@ -640,6 +640,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             RaisePropertyChanged("ActualLocationTypeText");
             RaisePropertyChanged("ActualLocationText");
             RaisePropertyChanged("InstallationTimeText");
+            RaisePropertyChanged("SoldToContact");
+            RaisePropertyChanged("TechnicalContact");
+            RaisePropertyChanged("OperatorContact");
         }
 
         #endregion
