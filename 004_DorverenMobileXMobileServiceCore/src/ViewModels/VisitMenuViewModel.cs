@@ -104,9 +104,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             }
             else
             {
-                // An already loaded model takes precedence over the visit argument. The argument
-                // is therefore used only until the first load succeeds.
-                visit = VisitModel.GetVisitByAssignment(ModelInstance ?? visit);
+                // The visit argument takes precedence over an already loaded model. The loaded
+                // model is used only when the argument is null.
+                visit = VisitModel.GetVisitByAssignment(visit ?? ModelInstance);
             }
 
             // If the lookup finds no visit, the job returns without touching ModelInstance or any
