@@ -24,7 +24,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             _assignment = assignment;
             _parentViewModel = parentViewModel;
-            _parentViewModel.VisitReportAssignmentSelectionViewModel = visitReportAssignmentSelectionViewModel;
+            if (visitReportAssignmentSelectionViewModel != null)
+                _parentViewModel.VisitReportAssignmentSelectionViewModel = visitReportAssignmentSelectionViewModel;
 
             Refresh(assignment, false);
         }
