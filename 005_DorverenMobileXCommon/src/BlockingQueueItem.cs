@@ -26,12 +26,18 @@ namespace Dorveren.MobileX.Common
                 return;
             }
 
-            // The action runs on a pool thread; if it throws, CompleteAction is skipped and the
-            // queue never removes the item.
+            // The action runs on a pool thread; CompleteAction runs even if it throws, so the
+            // queue still removes the item.
             Task.Run(() =>
             {
-                Action.Invoke();
-                CompleteAction();
+                try
+                {
+                    Action.Invoke();
+                }
+                finally
+                {
+                    CompleteAction();
+                }
             });
         }
 
