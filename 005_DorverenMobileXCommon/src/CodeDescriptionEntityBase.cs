@@ -43,7 +43,7 @@ namespace Dorveren.MobileX.Common
         
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Code?.GetHashCode() ?? 0;
         }
         
         /// <summary>
