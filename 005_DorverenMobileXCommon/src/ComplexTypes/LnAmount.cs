@@ -62,9 +62,9 @@ namespace Dorveren.MobileX.Common.ComplexTypes
         {
             get
             {
-                // The display format "N/A" is not a valid numeric mask: 0 is shown as "N/A"
-                // instead of "0".
-                return new LnAmount(value: 0d, currency: null, displayFormat: NA);
+                // The display format "0" shows the value with nothing after the decimal point,
+                // so 0 is shown as "0".
+                return new LnAmount(value: 0d, currency: null, displayFormat: "0");
             }
         }
 

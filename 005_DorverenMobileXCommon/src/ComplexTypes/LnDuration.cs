@@ -51,9 +51,9 @@ namespace Dorveren.MobileX.Common.ComplexTypes
         {
             get
             {
-                // The display format "N/A" is not a valid numeric mask: 0 is shown as "N/A" with a
-                // trailing space.
-                return new LnDuration(value: 0d, unit: null, displayFormat: NA);
+                // The display format "0" shows the value with nothing after the decimal point,
+                // so 0 is shown as "0".
+                return new LnDuration(value: 0d, unit: null, displayFormat: "0");
             }
         }
 

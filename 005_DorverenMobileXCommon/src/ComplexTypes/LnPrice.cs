@@ -46,7 +46,7 @@ namespace Dorveren.MobileX.Common.ComplexTypes
             {
                 // A new instance on every get, so callers can mutate it without touching a shared
                 // zero.
-                return new LnPrice(0D, null, null, NA);
+                return new LnPrice(0D, null, null, "0");
             }
         }
 

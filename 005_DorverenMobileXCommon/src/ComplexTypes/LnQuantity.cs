@@ -39,7 +39,7 @@ namespace Dorveren.MobileX.Common.ComplexTypes
         {
             get
             {
-                return new LnDuration(0D, null, NA);
+                return new LnDuration(0D, null, "0");
             }
         }
 
