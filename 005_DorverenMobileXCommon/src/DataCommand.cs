@@ -16,7 +16,7 @@ namespace Dorveren.MobileX.Common {
         /// <summary>
         /// Static and shared by every connection, keyed by caller-chosen name. An entry keeps the
         /// connection it was prepared on until DisposePreparedInsertQueries clears the cache. The
-        /// dictionary itself is never locked.
+        /// dictionary is locked while an entry is looked up or added.
         /// </summary>
         private static Dictionary<string, PreparedInsertCommandWrapper> _sqlitePreparedInsertCommands = new Dictionary<string, PreparedInsertCommandWrapper>();
 
@@ -89,6 +89,7 @@ namespace Dorveren.MobileX.Common {
 
                 // A cached statement is reused as is, so a different tableName or field list under
                 // the same name still runs the first SQL.
+                lock (_sqlitePreparedInsertCommands) {
                 if (insertCommandName != null && _sqlitePreparedInsertCommands.ContainsKey(insertCommandName)) {
                     insertCommand = _sqlitePreparedInsertCommands[insertCommandName];
                 }
@@ -99,6 +100,7 @@ namespace Dorveren.MobileX.Common {
                     insertCommand = new PreparedInsertCommandWrapper(connection.GetSQLiteConnection(), insertSQL);
                     if (insertCommandName != null)
                         _sqlitePreparedInsertCommands.Add(insertCommandName, insertCommand);
+                }
                 }
 
                 List<object> values = new List<object>();
@@ -166,13 +168,15 @@ namespace Dorveren.MobileX.Common {
         public static PreparedInsertCommandWrapper GetPreparedInsertCommand(IDataConnection connection, string commandText, string insertCommandName = null) {
             PreparedInsertCommandWrapper insertCommand;
 
-            if (insertCommandName != null && _sqlitePreparedInsertCommands.ContainsKey(insertCommandName)) {
-                insertCommand = _sqlitePreparedInsertCommands[insertCommandName];
-            }
-            else {
-                insertCommand = new PreparedInsertCommandWrapper(connection.GetSQLiteConnection(), commandText);
-                if (insertCommandName != null)
-                    _sqlitePreparedInsertCommands.Add(insertCommandName, insertCommand);
+            lock (_sqlitePreparedInsertCommands) {
+                if (insertCommandName != null && _sqlitePreparedInsertCommands.ContainsKey(insertCommandName)) {
+                    insertCommand = _sqlitePreparedInsertCommands[insertCommandName];
+                }
+                else {
+                    insertCommand = new PreparedInsertCommandWrapper(connection.GetSQLiteConnection(), commandText);
+                    if (insertCommandName != null)
+                        _sqlitePreparedInsertCommands.Add(insertCommandName, insertCommand);
+                }
             }
 
             return insertCommand;
