@@ -1132,6 +1132,10 @@ namespace Dorveren.MobileX.Common
       {
          if (!disposedValue)
          {
+            if (disposing && _open)
+            {
+               Close();
+            }
             disposedValue = true;
          }
       }
