@@ -125,7 +125,7 @@ namespace Dorveren.MobileX.Common
             //                                                    |
             // Notice the Z here is required by LN...             |!
             // This method assumes the date submitted is UTC, so that's not done here. Do that before this method.     
-            return String.Format("{0:" + "yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'" + "}", dateTime);
+            return String.Format(CultureInfo.InvariantCulture, "{0:" + "yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'" + "}", dateTime);
         }
 
         /// <summary>
