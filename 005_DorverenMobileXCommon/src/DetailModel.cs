@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 namespace Dorveren.MobileX.Common
@@ -21,8 +22,8 @@ namespace Dorveren.MobileX.Common
         {
             get
             {
-                // Counts properties with an entry, even one whose list ClearErrors has emptied.
-                return _errorMessages.Count > 0;
+                // Counts only properties whose error list is not empty.
+                return _errorMessages.Values.Any(list => list != null && list.Count > 0);
             }
         }
 
@@ -76,20 +77,26 @@ namespace Dorveren.MobileX.Common
 
         /// <summary>
         /// Without an argument, the caller's member name is used, so clearing everything needs an
-        /// explicit empty or blank name. A named property keeps its key with an empty list. Neither
-        /// path raises ErrorsChanged.
+        /// explicit empty or blank name. A named property keeps its key with an empty list. Both
+        /// paths raise ErrorsChanged.
         /// </summary>
         public void ClearErrors([CallerMemberName] string propertyName = "")
         {
             if (string.IsNullOrWhiteSpace(propertyName))
             {
+                var keys = new List<string>(_errorMessages.Keys);
                 _errorMessages.Clear();
+                foreach (var key in keys)
+                {
+                    NotifyErrorsChanged(key);
+                }
                 return;
             }
 
             if (_errorMessages.ContainsKey(propertyName))
             {
                 _errorMessages[propertyName].Clear();
+                NotifyErrorsChanged(propertyName);
             }
         }
 

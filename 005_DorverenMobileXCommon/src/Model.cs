@@ -528,11 +528,11 @@ namespace Dorveren.MobileX.Common
         }
 
         /// <summary>
-        /// This counts keys, not messages, so a key emptied by ClearErrors(name) still makes
-        /// HasErrors true.
+        /// Counts only properties whose error list is not empty, so a key emptied by
+        /// ClearErrors(name) does not count.
         /// </summary>
         [XmlIgnore]
-        public bool HasErrors => _errorMessages.Count > 0;
+        public bool HasErrors => _errorMessages.Values.Any(list => list != null && list.Count > 0);
 
         /// <summary>
         /// Replaces any earlier messages for the property with this single one. AddError appends
