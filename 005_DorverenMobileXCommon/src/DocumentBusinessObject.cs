@@ -38,9 +38,17 @@ namespace Dorveren.MobileX.Common
 
         public override int GetHashCode()
         {
-            // The hash comes from the base type and not from the four fields used by Equals, so
-            // equal objects can hash differently in hashed collections.
-            return base.GetHashCode();
+            // The hash comes from the four fields used by Equals, so equal objects hash alike in
+            // hashed collections.
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (this.BusinessObjectType != null ? this.BusinessObjectType.GetHashCode() : 0);
+                hash = hash * 31 + (this.BusinessObject != null ? this.BusinessObject.GetHashCode() : 0);
+                hash = hash * 31 + (this.BusinessObjectLineReference != null ? this.BusinessObjectLineReference.GetHashCode() : 0);
+                hash = hash * 31 + (this.BusinessObjectDetailReference != null ? this.BusinessObjectDetailReference.GetHashCode() : 0);
+                return hash;
+            }
         }
     }
 }
