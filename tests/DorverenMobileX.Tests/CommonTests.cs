@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Xml.Linq;
 using Dorveren.MobileX.Common;
+using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Sync;
 using TinyIoC;
@@ -145,6 +146,32 @@ namespace DorverenMobileX.Tests
                 Assert.Equal(new DateTime(2024, 3, 1, 10, 0, 0).Ticks, row.PlannedStart);
                 Assert.Equal(1, row.IsDone);
                 Assert.Null(row.Remark);
+            }
+            finally
+            {
+                connection.Close();
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void RemovedObjectOfAnUnknownTypeLeavesTheQueuedObjectsOfTheTypeBefore()
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            var connection = new DataConnection(path);
+            try
+            {
+                connection.CreateTable<DownSyncObjectQueue>();
+                DownSyncObjectQueue.AddDownSyncObject(connection, "ServiceOrder", "SO1");
+                DownSyncObjectQueue.AddDownSyncObject(connection, "ServiceOrder", "SO2");
+
+                DownSyncObjectQueue.RemoveSyncObjectsInTransaction(connection, new List<SyncObject>
+                {
+                    new SyncObject { ObjectType = "ServiceOrder", Key1 = "SO1" },
+                    new SyncObject { ObjectType = "Contract", Key1 = "SO2" },
+                }, new DownSyncJobTemplate("MobileFieldServiceOrder", "ServiceOrder"));
+
+                Assert.Equal(new[] { "SO2" }, DownSyncObjectQueue.GetObjects(connection, "ServiceOrder").ConvertAll(x => x.Key1));
             }
             finally
             {

@@ -125,12 +125,13 @@ namespace Dorveren.MobileX.Common.Entities
 				string syncObjectType = null;
 				string objectName = null;
 				// Consecutive objects of the same type reuse the looked-up name; if no job type
-				// matches, the previous name (or null) is kept.
+				// matches, the name is null.
 				foreach (var syncObject in syncObjects)
 				{
 					//Find queueName by syncObject.ObjectType
 					if (syncObjectType != syncObject.ObjectType)
 					{
+						objectName = null;
 						foreach (var jobType in downSyncJobTemplate.JobTypes)
 						{
 							if (jobType.XmlName == syncObject.ObjectType)
@@ -174,6 +175,7 @@ namespace Dorveren.MobileX.Common.Entities
 					//Find queueName by syncObject.ObjectType
 					if (syncObjectType != item.ObjectType)
 					{
+						objectName = null;
 						foreach (var jobType in downSyncJobTemplate.JobTypes)
 						{
 							if (jobType.XmlName == item.ObjectType)
