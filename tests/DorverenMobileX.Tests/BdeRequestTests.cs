@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Dorveren.LN.WebClient;
 using Dorveren.LN.WebClient.Bde;
+using Dorveren.MobileX.Common.Entities;
 using Xunit;
 
 namespace DorverenMobileX.Tests
@@ -73,6 +74,24 @@ namespace DorverenMobileX.Tests
             Assert.Null(control.Element("mobileId"));
             Assert.Null(control.Element("mobileLocn"));
             Assert.Null(control.Element("Filter"));
+        }
+
+        [Fact]
+        public async Task InitializeReplyKeepsTheFieldsAfterItsFeatures()
+        {
+            var provider = new RecordingProvider
+            {
+                Reply = "<InitializeResponse><DataArea><MFS_Initialize><ServiceEngineer>E0001</ServiceEngineer>" +
+                        "<Features><StartStopTravel>yes</StartStopTravel></Features>" +
+                        "<ServiceCar>CAR01</ServiceCar><CarWarehouse>WH02</CarWarehouse></MFS_Initialize></DataArea></InitializeResponse>"
+            };
+            var client = new BDEWebClient(provider);
+
+            var reply = await client.ExecuteMethodAsync(new BDERequestData<InitializeDataParameters>("MFS_Initialize"), "Initialize");
+
+            Assert.True(reply.BdeModel.BackendFeatures.GetDictionary()["StartStopTravel"]);
+            Assert.Equal("CAR01", reply.BdeModel.ServiceCarCode);
+            Assert.Equal("WH02", reply.BdeModel.CarWarehouseCode);
         }
     }
 }

@@ -159,6 +159,7 @@ namespace Dorveren.MobileX.Common.Entities
             // ReadSubtree confines loading to the Features element, so the outer reader can move
             // on past it.
             var element = System.Xml.Linq.XDocument.Load(reader.ReadSubtree()).Elements().FirstOrDefault();
+            reader.Read();
 
             // Clearing first means a second read replaces the earlier flags instead of piling them
             // up.
