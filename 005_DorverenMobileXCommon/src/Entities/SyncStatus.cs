@@ -331,14 +331,12 @@ namespace Dorveren.MobileX.Common.Entities
     public static int CleanUp(IDataConnection connection, DateTime retentionDate)
     {
       string query = @"DELETE FROM SyncStatus WHERE [RecordDate] < @retentionDate";
-      DateTime? lastEndDate = GetHighestServerEndDate(CommonAppCore.DataConnection);
+      DateTime? lastEndDate = GetHighestServerEndDate(connection);
       if (lastEndDate != null)
       {
         query += " AND (ServerEndtime IS NULL OR ServerEndtime < @lastServerEndTime)";
       }
-      // Runs on the shared app connection, not the connection parameter; the parameter is never
-      // used.
-      DataCommand cmd = new DataCommand(CommonAppCore.DataConnection, query);
+      DataCommand cmd = new DataCommand(connection, query);
       cmd.Bind("@retentionDate", retentionDate);
       if (lastEndDate != null)
       {

@@ -494,8 +494,14 @@ namespace Dorveren.MobileX.Common.Entities
         /// <returns></returns>
         public static bool HasQueuedItems(string objectName = null, string objectKey = null)
         {
-            string sqlStatement = "SELECT * FROM UpSyncQueue WHERE TransportStatus == ? AND ParentId IS NULL LIMIT 1";
-            List<UpSyncQueue> ups = CommonAppCore.DataConnection.Query<UpSyncQueue>(sqlStatement, Utils.EnumToLnString(UpSyncTransportStatus.Queued));
+            string sqlStatement = "SELECT * FROM UpSyncQueue WHERE TransportStatus == ? AND ParentId IS NULL";
+            if (objectName != null)
+            {
+                // Check for a matching object
+                sqlStatement += " AND [ObjectName] = ? AND [PrimaryKeyValue] = ?";
+            }
+            sqlStatement += " LIMIT 1";
+            List<UpSyncQueue> ups = CommonAppCore.DataConnection.Query<UpSyncQueue>(sqlStatement, Utils.EnumToLnString(UpSyncTransportStatus.Queued), objectName, objectKey);
 
             return ups.Count > 0 ? true : false;
         }
@@ -632,7 +638,7 @@ namespace Dorveren.MobileX.Common.Entities
         public static int CleanUp(IDataConnection connection, DateTime retentionDate)
         {
             var sql = "DELETE FROM UpSyncQueue WHERE ([TransportStatus] = @transportStatus OR COALESCE([RequeueStatus],'') = @requeueStatus) AND [RecordDate] < @retentionDate";
-            var dc = new DataCommand(CommonAppCore.DataConnection, sql);
+            var dc = new DataCommand(connection, sql);
             dc.Bind("@retentionDate", retentionDate);
             dc.Bind("@transportStatus", Utils.EnumToLnString(UpSyncTransportStatus.Success));
             dc.Bind("@requeueStatus", Utils.EnumToLnString(UpSyncRequeueStatus.Deleted));
