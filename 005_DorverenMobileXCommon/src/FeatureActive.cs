@@ -24,7 +24,7 @@ namespace Dorveren.MobileX.Common
         public static FeatureActive Instance { get { return lazy.Value; } }
         private List<FeatureConfigurator> _featureConfigurators = new List<FeatureConfigurator>();
 
-        private List<string> _backendFeatures = new List<string>();
+        private List<string> _backendFeatures = null;
 
         private FeatureActive()
         {
