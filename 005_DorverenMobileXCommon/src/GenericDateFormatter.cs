@@ -105,7 +105,7 @@ namespace Dorveren.MobileX.Common
 				// The shared month is dropped from the half where it would stand next to the other
 				// date: from the start date when the day comes first ("1 - 31 Jul"), otherwise
 				// from the end date ("Jul 1 - 31").
-				if (IsDayBeforeMonth && fromDate.Month == toDate.Month)
+				if (IsDayBeforeMonth && fromDate.Year == toDate.Year && fromDate.Month == toDate.Month)
 				{
 					fromDateFormatString = fromDateFormatString.Replace(MONTH_REPLACEMENT, "").Trim();
 					fromDateFormatString = fromDateFormatString.Replace(MONTH_NAME_REPLACEMENT, "").Trim();
@@ -115,7 +115,7 @@ namespace Dorveren.MobileX.Common
 
 
 				toDateFormatString = dateFormatString;
-				if (!IsDayBeforeMonth && fromDate.Month == toDate.Month)
+				if (!IsDayBeforeMonth && fromDate.Year == toDate.Year && fromDate.Month == toDate.Month)
 				{
 					toDateFormatString = toDateFormatString.Replace(MONTH_REPLACEMENT, "").Trim();
 					toDateFormatString = toDateFormatString.Replace(MONTH_NAME_REPLACEMENT, "").Trim();
