@@ -216,7 +216,7 @@ namespace Dorveren.MobileX.Common
         public void AddJobs<T>(params Job<T>[] jobs)
             where T : new()
         {
-            AddJobs(default(T), jobs);
+            AddJobs(new T(), jobs);
         }
 
         public void AddJobs<T>(T initialJobResult, params Job<T>[] jobs)
