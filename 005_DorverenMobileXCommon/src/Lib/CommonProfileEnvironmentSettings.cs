@@ -539,6 +539,10 @@ namespace Dorveren.MobileX.Common.Lib
                         //if exist - then update
                         if (setting != null)
                         {
+                            pair.Value.Id = setting.Id;
+                            pair.Value.ProfileCode = ProfileCode;
+                            pair.Value.EnvironmentCode = EnvironmentCode;
+
                             pair.Value.Write(_dataConnection);
                         }
                         else
