@@ -1598,7 +1598,7 @@ namespace Dorveren.MobileX.Common.LnConnection
                     // until the reconnect finishes. A successful reconnect replaces _lnWebClient,
                     // _bdeWebClient, _dllWebClient and _lnUtils, which the retry loops in the
                     // callers pick up on their next pass.
-                    LnWebConnectionResult syncConnectResult = ConnectToLnAsync(false, activity).Result;
+                    LnWebConnectionResult syncConnectResult = Task.Run(() => ConnectToLnAsync(false, activity)).Result;
                     if (syncConnectResult.IsSuccess)
                     {
                         connected = true;
@@ -1706,7 +1706,7 @@ namespace Dorveren.MobileX.Common.LnConnection
 
                 CommonAppCore.EventBus.Publish(new TriedToConnectToIncorrectBackend(this, connectResponse.Company));
 
-                result = true;
+                result = false;
             }
 
             return result;
