@@ -78,9 +78,9 @@ namespace Dorveren.MobileX.Common.Localization
                 {
                     element.LabelKey = listPrefix + "." + element.LnString;
                 }
-                // Without a label dictionary, as with the parameterless constructor, this indexer
-                // is called on a null field.
-                element.Label = _labelDictionary[element.LabelKey, enumName];
+                // Without a label dictionary, as with the parameterless constructor, the cached
+                // item's label is used.
+                element.Label = _labelDictionary != null ? _labelDictionary[element.LabelKey, enumName] : this[element.LnString].Label;
             }
             return enumItemList.ToList();
         }
