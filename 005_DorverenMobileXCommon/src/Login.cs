@@ -47,7 +47,7 @@ namespace Dorveren.MobileX.Common
 			LoginResult loginResult = new LoginResult(true, null);
 
 			// This check does not stop the method; a later password or settings failure overwrites
-			// its result, and if those pass the first-time connect can overwrite it too.
+			// its result, and while it stands the first-time connect is skipped.
 			if (!HasRequiredProtection())
 			{
 				// Profile is not password protected, and the force password parameter has been set
@@ -66,7 +66,7 @@ namespace Dorveren.MobileX.Common
 				// All the LNSettings (i.e. User, Password, Domain, etc) are not filled in
 				loginResult = new LoginResult(false, ComposeMissingFieldsMessage());
 			}
-			else if (!_profileEnvironment.ConnectedAtLeastOnce)
+			else if (loginResult.IsSuccess && !_profileEnvironment.ConnectedAtLeastOnce)
 			{
 				// Login first time. This will create the required data, connect to LN and sync up the todo list.
 				RemoveCookiesWhenNeeded();
