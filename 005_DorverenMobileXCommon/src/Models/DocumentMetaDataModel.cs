@@ -34,7 +34,10 @@ namespace Dorveren.MobileX.Common.Models
             if(documentUpSyncQueueResult == null || documentUpSyncQueueResult.IsSuccessful)
             {
                 result = DocumentMetaData.Delete(connection, documentMetaDataModel);
-                result = DocumentState.DeleteDocumentByFileId(connection, documentMetaDataModel.FileId);
+                if (result.IsSuccessful)
+                {
+                    result = DocumentState.DeleteDocumentByFileId(connection, documentMetaDataModel.FileId);
+                }
             }
             else
             {
