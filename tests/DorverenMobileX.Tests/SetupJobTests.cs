@@ -109,6 +109,21 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
+        public void ClientSecretOfAnEnvironmentIsKeptWhenItsSettingsAreSavedAgain()
+        {
+            var added = new ProfileEnvironmentConnectionSettingsModel { ProfileCode = "Cloud", EnvironmentCode = "ION", IsAuthenticationViaIonApi = true };
+            added.ClientSecret = "standin-secret";
+            added.InsertProfileEnvironmentConnectionSettings(Preferences);
+
+            // As the environment's edit page and the managed-server check read and save it.
+            ProfileEnvironmentConnectionSettingsModel.ReadProfileEnvironmentConnectionSettings(Preferences, "Cloud", "ION")
+                .UpdateProfileEnvironmentConnectionSettings(Preferences);
+
+            var stored = ProfileEnvironmentSetting.GetSetting(Preferences, "Cloud", "ION", "ClientSecret").StringValue;
+            Assert.Equal("standin-secret", Dorveren.MobileX.Common.Security.ProfileEnvironmentSettingsEncryptor.Decrypt("Cloud", stored));
+        }
+
+        [Fact]
         public void PolicyAgainstCustomServersIsStoredAndSignsOutTheEngineerWorkingOnOne()
         {
             var policy = new Policy();

@@ -3,6 +3,7 @@ using Dorveren.MobileX.Common;
 using Dorveren.MobileX.Common.Entities;
 using Dorveren.MobileX.Common.Lib;
 using Dorveren.MobileX.Common.Models;
+using Dorveren.MobileX.Common.Security;
 using Dorveren.MobileX.MobileService.Core.App;
 
 namespace Dorveren.MobileX.MobileService.Core.ViewModels
@@ -165,7 +166,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 AppCore.ProfileEnvironmentSettings.OAuth2BaseUrl = ModelInstance.OAuth2BaseUrl;
                 AppCore.ProfileEnvironmentSettings.Tenant = ModelInstance.Tenant;
                 AppCore.ProfileEnvironmentSettings.ClientId = ModelInstance.ClientId;
-                AppCore.ProfileEnvironmentSettings.ClientSecret = ModelInstance.ClientSecret;
+                AppCore.ProfileEnvironmentSettings.ClientSecret = ProfileEnvironmentSettingsEncryptor.Decrypt(ModelInstance.ProfileCode, ModelInstance.ClientSecret);
                 AppCore.ProfileEnvironmentSettings.RedirectUri = ModelInstance.RedirectUri;
 
             }

@@ -393,8 +393,8 @@ namespace Dorveren.MobileX.Common.Models
             }
 
             var retProfileEnvironmentConnectionSettingModel = new ProfileEnvironmentConnectionSettingsModel();
-            // ProfileCode is assigned first because the ClientSecret setter below encrypts with
-            // it.
+            // ProfileCode is assigned first. ClientSecret is read back in its stored encrypted
+            // form.
             retProfileEnvironmentConnectionSettingModel.ProfileCode = profileCode;
             retProfileEnvironmentConnectionSettingModel.EnvironmentCode = environmentCode;
 
@@ -453,10 +453,10 @@ namespace Dorveren.MobileX.Common.Models
                 retProfileEnvironmentConnectionSettingModel.ClientId = profileEnvironmentSettings["ClientId"].StringValue ?? "";
             }
 
-            retProfileEnvironmentConnectionSettingModel.ClientSecret = null;
+            retProfileEnvironmentConnectionSettingModel.SetNewValue((String)null, nameof(retProfileEnvironmentConnectionSettingModel.ClientSecret));
             if (profileEnvironmentSettings.ContainsKey("ClientSecret"))
             {
-                retProfileEnvironmentConnectionSettingModel.ClientSecret = profileEnvironmentSettings["ClientSecret"].StringValue ?? "";
+                retProfileEnvironmentConnectionSettingModel.SetNewValue(profileEnvironmentSettings["ClientSecret"].StringValue ?? "", nameof(retProfileEnvironmentConnectionSettingModel.ClientSecret));
             }
 
             retProfileEnvironmentConnectionSettingModel.RedirectUri = null;
