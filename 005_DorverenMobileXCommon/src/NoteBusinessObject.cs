@@ -180,7 +180,15 @@ namespace Dorveren.MobileX.Common
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			unchecked
+			{
+				int hash = 17;
+				hash = hash * 23 + BusinessObjectType.GetHashCode();
+				hash = hash * 23 + (BusinessObject?.GetHashCode() ?? 0);
+				hash = hash * 23 + (BusinessObjectLineReference?.GetHashCode() ?? 0);
+				hash = hash * 23 + (BusinessObjectDetailReference?.GetHashCode() ?? 0);
+				return hash;
+			}
 		}
 	}
 }
