@@ -159,7 +159,11 @@ namespace Dorveren.MobileX.Common
 			var pagePosition = CalculateItemPagePosition(page, position);
 			if (!PageExists(page))
 			{
-				AddPage(page, PagesChangeAction.Initial, null, pagePosition);
+				lock (_pageLock)
+				{
+					_pages.Clear();
+					AddPage(page, PagesChangeAction.Initial, null, pagePosition);
+				}
 			}
 		}
 
