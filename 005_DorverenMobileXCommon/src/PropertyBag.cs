@@ -261,9 +261,8 @@ namespace Dorveren.MobileX.Common
         /// <param name="value"></param>
         public void SetUtcDateTime(string key, DateTime? value)
         {
-            // A null input is stored as default(DateTime), not as null, so the property always
-            // ends up holding a value.
-            var dateTimeValue = default(DateTime);
+            // A null input is stored as null, so a cleared date stays empty.
+            DateTime? dateTimeValue = null;
 
             if (value != null)
             {
@@ -360,9 +359,8 @@ namespace Dorveren.MobileX.Common
             {
                 if (!_propertyBag.ContainsKey(lk))
                 {
-                    // A null placeholder is stored for a missing key, and the next line then
-                    // dereferences it, so every logical key must already exist in the bag.
-                    _propertyBag.Add(lk, null);
+                    // A key that is not in the bag has no property to mark, so it is skipped.
+                    continue;
                 }
 
                 _propertyBag[lk].IsLogicalKey = true;
