@@ -14,7 +14,7 @@ namespace Dorveren.MobileX.Common.Sync
     public class DocumentDmsSettingBdeV2 : DocumentDmsSettingBde
     {
         private const string DOCUMENT_DMS_SETTINGS_BDE_V2 = "MFS_Document_v2";
-        [XmlElement("BusinessObjectTypes")]
+        [XmlArray("BusinessObjectTypes"), XmlArrayItem("BusinessObjectType")]
         public List<DocumentDmsBusinessObjectType> BusinessObjectTypes { get => BusinessObjects; set => BusinessObjects = value; }
 
         /// <summary>
