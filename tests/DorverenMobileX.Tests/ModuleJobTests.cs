@@ -365,5 +365,50 @@ namespace DorverenMobileX.Tests
             Idle();
             Assert.True(documents.Documents.Single(d => d.Document.FileId == document.Document.FileId).IsDocumentLocallyAvailable());
         }
+
+        [Fact]
+        public void DocumentMetaDataDownloadRunsAgainAfterARunThatFailed()
+        {
+            var refresh = CommonAppCore.RefreshDocumentMetaDataDownSyncQueueItemsInRangeCallback;
+            CommonAppCore.RefreshDocumentMetaDataDownSyncQueueItemsInRangeCallback = () => throw new InvalidOperationException("visit range not readable");
+            try
+            {
+                CommonAppCore.EventBus.Publish(new DocumentsAutoDownSync(this, true));
+                Idle();
+            }
+            finally
+            {
+                CommonAppCore.RefreshDocumentMetaDataDownSyncQueueItemsInRangeCallback = refresh;
+            }
+
+            var described = new TaskCompletionSource<int>();
+            using (CommonAppCore.EventBus.Subscribe<DocumentMetaDataDownSyncFinished>(m => described.TrySetResult(m.Content)))
+            {
+                CommonAppCore.EventBus.Publish(new DocumentMetaDataDownSync(this, new List<DocumentMetaDataDownSyncQueue>()));
+                Assert.True(described.Task.Wait(30000), "no document metadata download after the failed one");
+            }
+            Idle();
+        }
+
+        [Fact]
+        public void DocumentThatLnDoesNotHoldEndsItsDownloadWithALogicalError()
+        {
+            var missing = new DocumentMetaData
+            {
+                BusinessObjectType = "service.order", BusinessObject = "SO0000002", BusinessObjectLineReference = "", BusinessObjectDetailReference = "",
+                FileId = "FILE-MISSING", Filename = "missing.txt",
+            };
+            var downloaded = new TaskCompletionSource<object>();
+            using (CommonAppCore.EventBus.Subscribe<DocumentDownSyncFinished>(m => downloaded.TrySetResult(null)))
+            {
+                CommonAppCore.EventBus.Publish(new DocumentsDownSync(this, new List<DocumentMetaData> { missing }));
+                Assert.True(downloaded.Task.Wait(30000), "no document download");
+            }
+            Idle();
+
+            var job = CommonAppCore.DataConnection.Query<SyncJobStatus>("SELECT * FROM SyncJobStatus WHERE SyncType = ? ORDER BY Id DESC",
+                Utils.EnumToLnString(SyncJobStatus.Type.DocumentDownSync)).First();
+            Assert.Equal(SyncServiceStatus.LogicalError, job.Status);
+        }
     }
 }

@@ -56,40 +56,49 @@ namespace Dorveren.MobileX.Common.Sync
             }
             // From here on every path must clear the flag again. The normal path clears it near
             // the end, and DownSyncMetaData clears it before rethrowing. An exception thrown
-            // anywhere else leaves the worker permanently busy.
+            // anywhere else is caught below, which clears the flag before rethrowing.
             _isDocumentDownSyncWorkerBusy = true;
 
-            if (refreshDocumentMetaDataQueue)
+            BackgroundSyncServiceResult backgroundSyncServiceResult;
+            try
             {
-                // The refresh runs before the caller's records are queued and before the queue is
-                // read, so entries it adds are picked up in this same pass.
-                CommonAppCore.RefreshDocumentMetaDataDownSyncQueueItemsInRangeCallback();
-            }
-
-            if (businessObjects != null)
-            {
-                WriteDocumentMetaDataDownSyncQueue(_dataConnection, businessObjects);
-            }
-            // DownSyncMetaData returns normally with the busy flag still set; it is cleared only
-            // further down, so an early exit added between here and the reset would leave the
-            // worker refusing every later call.
-            var backgroundSyncServiceResult = DownSyncMetaData(jobResult, startedManually);
-            jobResult.Value.Add(backgroundSyncServiceResult);
-
-            // ProcessedRecords starts at zero and only ever grows here, so this check does not
-            // stop file downloads after a failed or empty metadata pass; only cancellation or the
-            // caller's flags skip them.
-            if (!jobResult.IsCancelled && includeAutoDocumentDownload && backgroundSyncServiceResult.ProcessedRecords >= 0)
-            {
-                if (CommonAppCore.CommonProfileEnvironmentSettings.IsDocumentsAutoDownload == true)
+                if (refreshDocumentMetaDataQueue)
                 {
-                    var documentMetaDataList = GetDownSyncDocumentsInRange();
+                    // The refresh runs before the caller's records are queued and before the queue is
+                    // read, so entries it adds are picked up in this same pass.
+                    CommonAppCore.RefreshDocumentMetaDataDownSyncQueueItemsInRangeCallback();
+                }
 
-                    if (documentMetaDataList != null)
+                if (businessObjects != null)
+                {
+                    WriteDocumentMetaDataDownSyncQueue(_dataConnection, businessObjects);
+                }
+                // DownSyncMetaData returns normally with the busy flag still set; it is cleared only
+                // further down, so an early exit added between here and the reset would leave the
+                // worker refusing every later call.
+                backgroundSyncServiceResult = DownSyncMetaData(jobResult, startedManually);
+                jobResult.Value.Add(backgroundSyncServiceResult);
+
+                // ProcessedRecords starts at zero and only ever grows here, so this check does not
+                // stop file downloads after a failed or empty metadata pass; only cancellation or the
+                // caller's flags skip them.
+                if (!jobResult.IsCancelled && includeAutoDocumentDownload && backgroundSyncServiceResult.ProcessedRecords >= 0)
+                {
+                    if (CommonAppCore.CommonProfileEnvironmentSettings.IsDocumentsAutoDownload == true)
                     {
-                        StartDownSyncDocuments(jobResult, documentMetaDataList, startedManually);
+                        var documentMetaDataList = GetDownSyncDocumentsInRange();
+
+                        if (documentMetaDataList != null)
+                        {
+                            StartDownSyncDocuments(jobResult, documentMetaDataList, startedManually);
+                        }
                     }
                 }
+            }
+            catch
+            {
+                _isDocumentDownSyncWorkerBusy = false;
+                throw;
             }
             // The flag is cleared before the finish event is published, so a subscriber that
             // reacts by starting a new sync is not rejected as busy.
@@ -634,15 +643,19 @@ namespace Dorveren.MobileX.Common.Sync
                     }
                 }
 
-                // When the run neither succeeded nor was cancelled, the status is left at
-                // InProgress.
-                if (backgroundSyncServiceResult.IsSuccess)
+                // When the run neither succeeded nor was cancelled, the status of the run result
+                // is stored.
+                if (backgroundSyncServiceResult.SyncStatus == SyncServiceStatus.Success)
                 {
                     syncServiceStatus = SyncServiceStatus.Success;
                 }
                 else if (jobResult.IsCancelled)
                 {
                     syncServiceStatus = SyncServiceStatus.DocumentSyncCancelledByNewSync;
+                }
+                else
+                {
+                    syncServiceStatus = backgroundSyncServiceResult.SyncStatus;
                 }
 
                 syncJobStatus.JobSpecifications = startedManually ? "manual.start" : "auto.start";
