@@ -176,7 +176,7 @@ namespace Dorveren.MobileX.Common.Sync {
             // NoConnection.
             job.SyncStatus = SyncServiceStatus.LogicalError;
             if (uploadResult.ConnectionResult.IsSuccess) {
-              if (uploadResult.QueryResponse.BdeModel != null && uploadResult.QueryResponse.BdeModel.UniqueIdent == null) {
+              if (uploadResult.QueryResponse != null && uploadResult.QueryResponse.BdeModel != null && uploadResult.QueryResponse.BdeModel.UniqueIdent == null) {
                 var errorMessage = string.Format("Error inserting document {0} into document system.", document.Filename);
                 Logger.Error("DocumentTransfer", errorMessage);
                 documentStatus = DocumentUpSyncQueue.DocumentStatus.Error;
@@ -274,7 +274,7 @@ namespace Dorveren.MobileX.Common.Sync {
           } else {
             job.SyncStatus = SyncServiceStatus.LogicalError;
             if (uploadResult.ConnectionResult.IsSuccess) {
-              if (uploadResult.QueryResponse.BdeModel != null && uploadResult.QueryResponse.BdeModel.UniqueIdent == null) {
+              if (uploadResult.QueryResponse != null && uploadResult.QueryResponse.BdeModel != null && uploadResult.QueryResponse.BdeModel.UniqueIdent == null) {
                 var errorMessage = string.Format("Error inserting document {0} into document system.", document.Filename);
                 Logger.Error("DocumentTransfer", errorMessage);
                 documentStatus = DocumentUpSyncQueue.DocumentStatus.Error;
