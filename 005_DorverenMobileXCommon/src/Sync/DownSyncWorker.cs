@@ -78,7 +78,7 @@ namespace Dorveren.MobileX.Common.Sync
                     forceInitialLoad,
                     startedManually,
                     downSyncAction,
-                    null,
+                    xmlParseJobName,
                     objectName,
                     objectKey
                     );
@@ -160,7 +160,10 @@ namespace Dorveren.MobileX.Common.Sync
                     Logger.Info("LatestChangesLogResult requested an initial load.");
                 }
 
-                PrepairJobList(syncObjects, downSyncAction, forceInitialLoad);
+                if (syncObjects != null)
+                {
+                    PrepairJobList(syncObjects, downSyncAction, forceInitialLoad);
+                }
 
                 // && binds tighter than ||, so this reads "null objects, or (no objects and no
                 // jobs)". A null list is reported as no connection, and an empty list with no jobs
@@ -479,7 +482,7 @@ namespace Dorveren.MobileX.Common.Sync
                         IDownSyncWorkerResponse downSyncWorkerResponse = await RequestServerDataAsync(downSyncJob, isInitialLoad);
                         result.SetResultFromDownSyncWorkerResponse(downSyncWorkerResponse, true);
                     }
-                    else if (_updateDownSyncObjectQueue && downSyncJob.FilterKeys.Count > 0)
+                    else if (_updateDownSyncObjectQueue && downSyncJob.FilterKeys != null && downSyncJob.FilterKeys.Count > 0)
                     {
                         // Remove keys from down sync queue in transaction but only if the sync of objects are there's no xmlparsejob for the object
                         List<SyncObject> syncObjects = downSyncJob.FilterKeys.Select(x => x.SyncObject).ToList();
@@ -772,7 +775,7 @@ namespace Dorveren.MobileX.Common.Sync
                         Logger.Sync(CommonAppCore.LabelDictionary["SyncConnectionLost", nameof(SyncServiceStatus)].MessageText + " - " + response.GetMessageResult(true)?.ToString());
                     }
                 }
-                else if (_updateDownSyncObjectQueue && downSyncJob.FilterKeys.Count > 0)
+                else if (_updateDownSyncObjectQueue && downSyncJob.FilterKeys != null && downSyncJob.FilterKeys.Count > 0)
                 {
                     // A filterCount of -1 means this pass took every remaining filter key, so the
                     // range runs from the current position to the end of the list. Example: 120
