@@ -44,9 +44,18 @@ namespace Dorveren.MobileX.Common.Sync
         private bool _startedAsInitialLoad;
 
         /// <summary>
-        /// Dispose does nothing. The bus subscriptions are released only in the finalizer below.
+        /// Dispose releases the bus subscriptions. The finalizer below releases them only if
+        /// Dispose was never called.
         /// </summary>
-        public override void Dispose() { }
+        public override void Dispose()
+        {
+            if (_token1 == null)
+            {
+                return;
+            }
+            Unsubscribe();
+            GC.SuppressFinalize(this);
+        }
 
         public SyncProgressIndicatorViewModel()
         {
@@ -76,11 +85,16 @@ namespace Dorveren.MobileX.Common.Sync
             RaiseAllPropertiesChanged();
         }
 
+        ~SyncProgressIndicatorViewModel()
+        {
+            Unsubscribe();
+        }
+
         /// <summary>
         /// Each Unsubscribe must use the same message type as the matching Subscribe call in the
         /// constructor.
         /// </summary>
-        ~SyncProgressIndicatorViewModel()
+        private void Unsubscribe()
         {
             CommonAppCore.EventBus.Unsubscribe<DownSyncInitializationStarted>(_token1);
             CommonAppCore.EventBus.Unsubscribe<DownSyncStarted>(_token2);
