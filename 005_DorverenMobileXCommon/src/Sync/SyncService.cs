@@ -1384,8 +1384,11 @@ namespace Dorveren.MobileX.Common.Sync
 					{
 						SyncPeriod.DeleteSyncPeriod(CommonAppCore.DataConnection, downSyncJobTemplate.JobName);
 						var period = downSyncJobTemplate.GetPeriodCallback.Invoke();
-						var periodSyncObjects = downSyncJobTemplate.HandlePeriodChangeCallback.Invoke(downSyncJobTemplate, period);
-						DownSyncObjectQueue.AddSyncObjectsInTransaction(CommonAppCore.DataConnection, periodSyncObjects, downSyncJobTemplate);
+						if (downSyncJobTemplate.HandlePeriodChangeCallback != null)
+						{
+							var periodSyncObjects = downSyncJobTemplate.HandlePeriodChangeCallback.Invoke(downSyncJobTemplate, period);
+							DownSyncObjectQueue.AddSyncObjectsInTransaction(CommonAppCore.DataConnection, periodSyncObjects, downSyncJobTemplate);
+						}
 					}
 
 					// skip if there was a technical or logical error or a connection problem
@@ -2923,6 +2926,15 @@ namespace Dorveren.MobileX.Common.Sync
 				else if (syncJobResult.Status < SyncServiceStatus.ConnectionError)
 				{
 					syncServiceResult.OverallSyncStatus = SyncServiceStatus.Success;
+				}
+				else
+				{
+					syncServiceResult.OverallSyncStatus = syncJobResult.Status;
+
+					if (syncJobResult.Message != null && syncServiceResult.Message == null)
+					{
+						syncServiceResult.Message = syncJobResult.Message;
+					}
 				}
 			}
 			else if (syncServiceResult.OverallSyncStatus <= syncJobResult.Status)
