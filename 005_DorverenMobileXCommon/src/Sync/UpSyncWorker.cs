@@ -361,8 +361,8 @@ namespace Dorveren.MobileX.Common.Sync
             var dataArea = new XElement("DataArea");
             foreach (var upSyncItem in upSyncQueue)
             {
-                // Each item overwrites IsSuccess, so only the last item's key replacement decides
-                // whether the batch is sent. Earlier failures are recorded on their own items.
+                // The first item whose key replacement or preprocessing fails stops the loop, and
+                // the batch is not sent. Key replacement failures are recorded on their own items.
                 result.IsSuccess = TryReplaceAutoLogicKeys(upSyncItem);
                 hasAutoLogicKeysError = !result.IsSuccess;
 
@@ -379,6 +379,10 @@ namespace Dorveren.MobileX.Common.Sync
                     // this point, HandleBrokenConnectionItem resolves them on the next run by
                     // comparing against the server's last transport id.
                     UpdateUpSyncQueue(upSyncItem, _syncJobStatus.Id.GetValueOrDefault(), UpSyncTransportStatus.Sent, nextTransportId);
+                }
+                else
+                {
+                    break;
                 }
             }
             if (result.IsSuccess)
