@@ -132,14 +132,18 @@ namespace Dorveren.MobileX.Common
 		{
 			var downSyncObjects = new List<DownSyncObjectQueue>();
 
-			// Keyed by object type, so a null ObjectType on a sync object makes the dictionary
-			// lookup throw.
+			// Keyed by object type; a null ObjectType on a sync object is looked up without the
+			// dictionary.
 			Dictionary<string, string> objectTypeDict = new Dictionary<string, string>(); // type, sqlName
 			string action = DownSyncCache.Action.Change.EnumToLnString();
 			foreach (var syncObject in syncObjects)
 			{
 				string objectName;
-				if (!objectTypeDict.TryGetValue(syncObject.ObjectType, out objectName))
+				if (syncObject.ObjectType == null)
+				{
+					objectName = ConvertObjectTypeToName(syncObject.ObjectType, downSyncJobTemplates);
+				}
+				else if (!objectTypeDict.TryGetValue(syncObject.ObjectType, out objectName))
 				{
 					objectName = ConvertObjectTypeToName(syncObject.ObjectType, downSyncJobTemplates);
 					objectTypeDict.Add(syncObject.ObjectType, objectName);
@@ -214,12 +218,13 @@ namespace Dorveren.MobileX.Common
 			syncObject.ObjectName = objectName;
 			syncObject.ObjectType = ConvertObjectNameToType(objectName, downSyncJobTemplates);
 
-			// Null when no template has this object name, and the loop below then throws.
+			// Null when no template has this object name, and the keys are then left unset.
 			var downSyncJobTemplate = GetDownSyncJobTemplate(objectName, downSyncJobTemplates);
 
 			//iterate thought jobtype keys and apply filter values
 			int valueIndex = 0;
 			int keyIndex = 0;
+			if (downSyncJobTemplate != null)
 			foreach (Field filter in downSyncJobTemplate.KeyNames.List)
 			{
 				// A blank XML name moves the slot forward, so the next value lands in the
