@@ -266,9 +266,9 @@ namespace Dorveren.MobileX.Common
             if (s == "") return "";
 
             // Each dot and the first character after it are replaced by that character in
-            // uppercase, e.g. "draft.printed" gives "draftPrinted". A dot at the end, or one
-            // followed by a single character, is not matched and stays.
-            var capitalized = Regex.Replace(s, @"\..\w+", match => { var sm = match.ToString(); return Char.ToUpper(sm[1]) + sm.Substring(2); });
+            // uppercase, e.g. "draft.printed" gives "draftPrinted". A dot at the end is not
+            // matched and stays.
+            var capitalized = Regex.Replace(s, @"\..\w*", match => { var sm = match.ToString(); return Char.ToUpper(sm[1]) + sm.Substring(2); });
             // The first character is uppercased after the dot removal, so "draft.printed" ends as
             // "DraftPrinted".
             return Char.ToUpper(capitalized[0]) + capitalized.Substring(1);

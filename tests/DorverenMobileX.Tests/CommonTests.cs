@@ -115,6 +115,15 @@ namespace DorverenMobileX.Tests
             // SetNewValue notifies only a change.
             Assert.Equal(new[] { "Code", "Quantity", "Description", "Status" }, changed);
         }
+
+        [Fact]
+        public void LnStringOfAMemberWithOneLetterWordsParsesBackToThatMember()
+        {
+            // RFQNegotiation is stored and sent as "r.f.q.negotiation".
+            var lnValue = Utils.EnumToLnString(NoteBusinessObjectType.RFQNegotiation);
+            Assert.Equal("r.f.q.negotiation", lnValue);
+            Assert.Equal(NoteBusinessObjectType.RFQNegotiation, Utils.ParseLnEnum(lnValue, NoteBusinessObjectType.Unknown));
+        }
     }
 
     public class ParseRuleTests
