@@ -170,9 +170,9 @@ namespace Dorveren.MobileX.Common.Droid
             Logger.Info("Share Content Uri:" + contentUri.ToString());
             var sendIntent = new Intent();
             sendIntent.SetAction(Intent.ActionSend);
-            // The type is set to "plain/text" whatever file is shared, so receivers filter on that
-            // type and not on the file's real MIME type.
-            sendIntent.SetType("plain/text");
+            // The type is taken from the file's extension, with "*/*" when it is not known.
+            var shareType = MimeTypeMap.Singleton.GetMimeTypeFromExtension(Path.GetExtension(filename).TrimStart('.').ToLower()) ?? "*/*";
+            sendIntent.SetType(shareType);
             sendIntent.PutExtra(Intent.ExtraStream, contentUri);
             if (title != null)
             {
@@ -407,8 +407,8 @@ namespace Dorveren.MobileX.Common.Droid
 
         public void StartWakeLock(string tag)
         {
-            // The locks are created only on the first start. Calling Acquire again on an existing
-            // lock without releasing it stacks another hold on reference-counted locks.
+            // The locks are created only on the first start. A lock that is already held is not
+            // acquired again, so a single stop releases it.
             if (_wakeLock == null)
             {
                 var powerManager = (PowerManager)Android.App.Application.Context.GetSystemService(Context.PowerService);
@@ -418,7 +418,8 @@ namespace Dorveren.MobileX.Common.Droid
                 _wakeLock = powerManager.NewWakeLock(WakeLockFlags.Partial, tag);
                 _wifiLock = wifiManager.CreateWifiLock(WifiMode.Full, tag);
             }
-            _wakeLock.Acquire();
+            if (!_wakeLock.IsHeld)
+                _wakeLock.Acquire();
             // Stop can clear the Wi-Fi lock independently of the wake lock, so it is recreated
             // here if missing.
             if (_wifiLock == null)
@@ -426,7 +427,8 @@ namespace Dorveren.MobileX.Common.Droid
                 var wifiManager = (WifiManager)Android.App.Application.Context.GetSystemService(Context.WifiService);
                 _wifiLock = wifiManager.CreateWifiLock(WifiMode.Full, tag);
             }
-            _wifiLock.Acquire();
+            if (!_wifiLock.IsHeld)
+                _wifiLock.Acquire();
         }
 
         public void StopWakeLock()
