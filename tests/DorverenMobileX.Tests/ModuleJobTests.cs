@@ -410,5 +410,23 @@ namespace DorverenMobileX.Tests
                 Utils.EnumToLnString(SyncJobStatus.Type.DocumentDownSync)).First();
             Assert.Equal(SyncServiceStatus.LogicalError, job.Status);
         }
+
+        [Fact]
+        public void FailedCopyOverAnOpenedDocumentsTempCopyKeepsThatCopy()
+        {
+            // Opening a document copies it over its temp copy; the earlier copy is opened if that copy fails.
+            var fileSystem = Dorveren.MobileX.Common.FileSystem.Current;
+            var tempCopy = fileSystem.CombinePath(fileSystem.GetTempPath(), Guid.NewGuid() + "-manual.txt");
+            System.IO.File.WriteAllText(tempCopy, "earlier copy");
+            try
+            {
+                Assert.False(fileSystem.CopyFile(fileSystem.CombinePath(fileSystem.GetTempPath(), Guid.NewGuid() + "-gone.txt"), tempCopy, true));
+                Assert.Equal("earlier copy", System.IO.File.ReadAllText(tempCopy));
+            }
+            finally
+            {
+                System.IO.File.Delete(tempCopy);
+            }
+        }
     }
 }

@@ -70,8 +70,8 @@ namespace Dorveren.MobileX.Shared
 		}
 
 		/// <summary>
-		/// With overwrite set, the target is deleted first because File.Copy is called without its
-		/// overwrite flag. If the copy then fails, the old target is already gone.
+		/// With overwrite set, File.Copy replaces an existing target through its overwrite flag.
+		/// A missing or locked source leaves the old target in place.
 		/// </summary>
 		public bool CopyFile(string fromFilePath, string toFilePath, bool overwrite = false)
 		{
@@ -79,12 +79,7 @@ namespace Dorveren.MobileX.Shared
 
 			try
 			{
-				if (overwrite && File.Exists(toFilePath))
-				{
-					File.Delete(toFilePath);
-				}
-
-				File.Copy(fromFilePath, toFilePath);
+				File.Copy(fromFilePath, toFilePath, overwrite);
 			}
 			catch (Exception e)
 			{
