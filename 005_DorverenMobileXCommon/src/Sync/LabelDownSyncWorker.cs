@@ -42,11 +42,9 @@ namespace Dorveren.MobileX.Common.Sync
             // true without adding a sync status.
             var labelUpdateNeeded = LabelUpdate.IsLabelUpdateNeeded(_dataConnection);
 
-            // The name is inverted: this is true when a reload is forced or some language is
-            // missing labels.
-            var labelsPresentInAllLanguages = forceReading || !Label.LabelsPresentInAllLanguages();
+            var labelReloadNeeded = forceReading || !Label.LabelsPresentInAllLanguages();
 
-            if (!labelUpdateNeeded && !labelsPresentInAllLanguages)
+            if (!labelUpdateNeeded && !labelReloadNeeded)
             {
                 return true;
             }
