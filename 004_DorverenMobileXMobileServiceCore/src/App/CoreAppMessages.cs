@@ -169,11 +169,11 @@ namespace Dorveren.MobileX.MobileService.Core.App
 	}
 
 	/// <summary>
-	/// Despite its name, it carries the other cost type view model that was selected.
+	/// Carries the other cost type view model that was selected.
 	/// </summary>
-	public class SelectedTravelTypeChanged : GenericTinyMessage<ViewModels.ActivityNewOtherCostTypeViewModel>
+	public class SelectedOtherCostTypeChanged : GenericTinyMessage<ViewModels.ActivityNewOtherCostTypeViewModel>
 	{
-		public SelectedTravelTypeChanged(object sender, ViewModels.ActivityNewOtherCostTypeViewModel activityNewOtherCostTypeViewModel) : base(sender, activityNewOtherCostTypeViewModel) { }
+		public SelectedOtherCostTypeChanged(object sender, ViewModels.ActivityNewOtherCostTypeViewModel activityNewOtherCostTypeViewModel) : base(sender, activityNewOtherCostTypeViewModel) { }
 	}
 
 	public class SubmitMaterialCostsCommand : GenericTinyMessage<string>
