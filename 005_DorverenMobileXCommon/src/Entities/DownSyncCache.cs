@@ -393,9 +393,8 @@ namespace Dorveren.MobileX.Common.Entities
 			return SynchronizationObjectsHelper.ConvertDownSyncCachesToSynchronizationDict(records);
 		}
 
-		public static List<DownSyncCache> GetUndoObjectTypes(IDataConnection connection)
+		public static List<DownSyncCache> GetReparseObjectTypes(IDataConnection connection)
 		{
-			// Despite the name, this lists object names that have Reparse rows.
 			string sql = $@"SELECT [ObjectName] FROM DownSyncCache WHERE [SyncStatus] = ? GROUP BY [ObjectName]";
 			return connection.Query<DownSyncCache>(sql, Utils.EnumToLnString(Status.Reparse));
 		}
