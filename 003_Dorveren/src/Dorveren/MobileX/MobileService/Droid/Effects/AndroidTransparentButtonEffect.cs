@@ -2,7 +2,7 @@ using Android.App;
 using Android.Util;
 using Android.Widget;
 using System;
-using GameControlButton = Android.Widget.Button;
+using AButton = Android.Widget.Button;
 using Xamarin.Forms.Platform.Android;
 
 [assembly: Xamarin.Forms.ExportEffect(typeof(Dorveren.MobileX.MobileService.Droid.effects.AndroidTransparentButtonEffect), "TransparentButtonEffect")]
@@ -21,7 +21,7 @@ namespace Dorveren.MobileX.MobileService.Droid.effects
                     outValue, true);
                 // Applies to any control, while the sizing below applies only to native buttons.
                 Control.SetBackgroundResource(outValue.ResourceId);
-                GameControlButton btnNative = Control as GameControlButton;
+                AButton btnNative = Control as AButton;
                 if (btnNative != null)
                 {
                     // Both minimum-size setters are cleared for height and width, so the button
