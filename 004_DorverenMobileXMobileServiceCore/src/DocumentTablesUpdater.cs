@@ -59,7 +59,7 @@ namespace Dorveren.MobileX.MobileService.Core
             // RemoteKey. The old key used in the lookups is LocalKey.
             if (serviceOrderautoKeyTranslation?.EntityType == typeof(ServiceOrder).Name && serviceOrderautoKeyTranslation.ObjectPk != null && serviceOrderautoKeyTranslation.RemoteKey != null)
             {
-                IDocumentBusinessObject oldDocBusinessObject = new DocumentBusinessObject()
+                IDocumentBusinessObject serviceOrderDocBusinessObject = new DocumentBusinessObject()
                 {
                     BusinessObjectType = DocumentBusinessObjectType.ServiceOrder.EnumToLnString(),
                     BusinessObject = serviceOrderautoKeyTranslation.LocalKey,
@@ -67,21 +67,21 @@ namespace Dorveren.MobileX.MobileService.Core
                     BusinessObjectDetailReference = ""
                 };
 
-                UpdateBusinessObject(typeof(DocumentMetaData).Name, oldDocBusinessObject, serviceOrderautoKeyTranslation.RemoteKey);
-                UpdateBusinessObject(typeof(DocumentUpSyncQueue).Name, oldDocBusinessObject, serviceOrderautoKeyTranslation.RemoteKey);
-                UpdateBusinessObject(typeof(DocumentState).Name, oldDocBusinessObject, serviceOrderautoKeyTranslation.RemoteKey);
-                oldDocBusinessObject.BusinessObject = serviceOrderautoKeyTranslation.RemoteKey;
+                UpdateBusinessObject(typeof(DocumentMetaData).Name, serviceOrderDocBusinessObject, serviceOrderautoKeyTranslation.RemoteKey);
+                UpdateBusinessObject(typeof(DocumentUpSyncQueue).Name, serviceOrderDocBusinessObject, serviceOrderautoKeyTranslation.RemoteKey);
+                UpdateBusinessObject(typeof(DocumentState).Name, serviceOrderDocBusinessObject, serviceOrderautoKeyTranslation.RemoteKey);
+                serviceOrderDocBusinessObject.BusinessObject = serviceOrderautoKeyTranslation.RemoteKey;
                 // By now every row carries the remote service order key, so the filename and
                 // status passes must look rows up by the new key, not the old one.
-                UpdateDocumentStateUniqueFilename(oldDocBusinessObject);
-                UpdateDocumentUpSyncQueueLocalUniqueFilename(oldDocBusinessObject);
-                UpdateDocumentUpSyncQueueStatus(oldDocBusinessObject);
+                UpdateDocumentStateUniqueFilename(serviceOrderDocBusinessObject);
+                UpdateDocumentUpSyncQueueLocalUniqueFilename(serviceOrderDocBusinessObject);
+                UpdateDocumentUpSyncQueueStatus(serviceOrderDocBusinessObject);
 
                 foreach (AutoLogicalKeyTranslation autoKeyTranslation in activityAutoKeyTranslations)
                 {
                     if (autoKeyTranslation?.EntityType == typeof(Activity).Name && autoKeyTranslation.ObjectPk != null && autoKeyTranslation.RemoteKey != null)
                     {
-                        IDocumentBusinessObject oldDocBusinessObject2 = new DocumentBusinessObject()
+                        IDocumentBusinessObject activityDocBusinessObject = new DocumentBusinessObject()
                         {
                             BusinessObjectType = DocumentBusinessObjectType.ServiceOrderActivity.EnumToLnString(),
                             BusinessObject = serviceOrderautoKeyTranslation.LocalKey,
@@ -89,16 +89,16 @@ namespace Dorveren.MobileX.MobileService.Core
                             BusinessObjectDetailReference = ""
                         };
 
-                        UpdateBusinessObjectAndBusinessObjectLineReference(typeof(DocumentMetaData).Name, oldDocBusinessObject2, serviceOrderautoKeyTranslation.RemoteKey, autoKeyTranslation.RemoteKey);
-                        UpdateBusinessObjectAndBusinessObjectLineReference(typeof(DocumentUpSyncQueue).Name, oldDocBusinessObject2, serviceOrderautoKeyTranslation.RemoteKey, autoKeyTranslation.RemoteKey);
-                        UpdateBusinessObjectAndBusinessObjectLineReference(typeof(DocumentState).Name, oldDocBusinessObject2, serviceOrderautoKeyTranslation.RemoteKey, autoKeyTranslation.RemoteKey);
+                        UpdateBusinessObjectAndBusinessObjectLineReference(typeof(DocumentMetaData).Name, activityDocBusinessObject, serviceOrderautoKeyTranslation.RemoteKey, autoKeyTranslation.RemoteKey);
+                        UpdateBusinessObjectAndBusinessObjectLineReference(typeof(DocumentUpSyncQueue).Name, activityDocBusinessObject, serviceOrderautoKeyTranslation.RemoteKey, autoKeyTranslation.RemoteKey);
+                        UpdateBusinessObjectAndBusinessObjectLineReference(typeof(DocumentState).Name, activityDocBusinessObject, serviceOrderautoKeyTranslation.RemoteKey, autoKeyTranslation.RemoteKey);
                         // Both key parts are switched to the new values before the filename and
                         // status passes, which look up rows by the new keys.
-                        oldDocBusinessObject2.BusinessObject = serviceOrderautoKeyTranslation.RemoteKey;
-                        oldDocBusinessObject2.BusinessObjectLineReference = autoKeyTranslation.RemoteKey;
-                        UpdateDocumentStateUniqueFilename(oldDocBusinessObject2);
-                        UpdateDocumentUpSyncQueueLocalUniqueFilename(oldDocBusinessObject2);
-                        UpdateDocumentUpSyncQueueStatus(oldDocBusinessObject2);
+                        activityDocBusinessObject.BusinessObject = serviceOrderautoKeyTranslation.RemoteKey;
+                        activityDocBusinessObject.BusinessObjectLineReference = autoKeyTranslation.RemoteKey;
+                        UpdateDocumentStateUniqueFilename(activityDocBusinessObject);
+                        UpdateDocumentUpSyncQueueLocalUniqueFilename(activityDocBusinessObject);
+                        UpdateDocumentUpSyncQueueStatus(activityDocBusinessObject);
                     }
                 }
             }
@@ -111,7 +111,7 @@ namespace Dorveren.MobileX.MobileService.Core
             // line number.
             if (autoKeyTranslation?.EntityType == typeof(Activity).Name && autoKeyTranslation.ObjectPk != null && autoKeyTranslation.RemoteKey != null)
             {
-                IDocumentBusinessObject oldDocBusinessObject = new DocumentBusinessObject()
+                IDocumentBusinessObject activityDocBusinessObject = new DocumentBusinessObject()
                 {
                     BusinessObjectType = DocumentBusinessObjectType.ServiceOrderActivity.EnumToLnString(),
                     BusinessObject = autoKeyTranslation.ObjectPk,
@@ -119,13 +119,13 @@ namespace Dorveren.MobileX.MobileService.Core
                     BusinessObjectDetailReference = ""
                 };
 
-                UpdateBusinessObjectLineReference(typeof(DocumentMetaData).Name, oldDocBusinessObject, autoKeyTranslation.RemoteKey);
-                UpdateBusinessObjectLineReference(typeof(DocumentUpSyncQueue).Name, oldDocBusinessObject, autoKeyTranslation.RemoteKey);
-                UpdateBusinessObjectLineReference(typeof(DocumentState).Name, oldDocBusinessObject, autoKeyTranslation.RemoteKey);
-                oldDocBusinessObject.BusinessObjectLineReference = autoKeyTranslation.RemoteKey;
-                UpdateDocumentStateUniqueFilename(oldDocBusinessObject);
-                UpdateDocumentUpSyncQueueLocalUniqueFilename(oldDocBusinessObject);
-                UpdateDocumentUpSyncQueueStatus(oldDocBusinessObject);
+                UpdateBusinessObjectLineReference(typeof(DocumentMetaData).Name, activityDocBusinessObject, autoKeyTranslation.RemoteKey);
+                UpdateBusinessObjectLineReference(typeof(DocumentUpSyncQueue).Name, activityDocBusinessObject, autoKeyTranslation.RemoteKey);
+                UpdateBusinessObjectLineReference(typeof(DocumentState).Name, activityDocBusinessObject, autoKeyTranslation.RemoteKey);
+                activityDocBusinessObject.BusinessObjectLineReference = autoKeyTranslation.RemoteKey;
+                UpdateDocumentStateUniqueFilename(activityDocBusinessObject);
+                UpdateDocumentUpSyncQueueLocalUniqueFilename(activityDocBusinessObject);
+                UpdateDocumentUpSyncQueueStatus(activityDocBusinessObject);
             }
         }
 
@@ -135,7 +135,7 @@ namespace Dorveren.MobileX.MobileService.Core
             // BusinessObject changes.
             if (autoKeyTranslation?.EntityType == typeof(Inspection).Name && autoKeyTranslation.LocalKey != null && autoKeyTranslation.RemoteKey != null)
             {
-                IDocumentBusinessObject oldDocBusinessObject = new DocumentBusinessObject()
+                IDocumentBusinessObject inspectionDocBusinessObject = new DocumentBusinessObject()
                 {
                     BusinessObjectType = DocumentBusinessObjectType.Inspection.EnumToLnString(),
                     BusinessObject = autoKeyTranslation.LocalKey,
@@ -143,11 +143,11 @@ namespace Dorveren.MobileX.MobileService.Core
                     BusinessObjectDetailReference = ""
                 };
 
-                UpdateBusinessObject(typeof(DocumentMetaData).Name, oldDocBusinessObject, autoKeyTranslation.RemoteKey);
-                UpdateBusinessObject(typeof(DocumentUpSyncQueue).Name, oldDocBusinessObject, autoKeyTranslation.RemoteKey);
-                UpdateBusinessObject(typeof(DocumentState).Name, oldDocBusinessObject, autoKeyTranslation.RemoteKey);
-                oldDocBusinessObject.BusinessObject = autoKeyTranslation.RemoteKey;
-                UpdateDocumentUpSyncQueueStatus(oldDocBusinessObject);
+                UpdateBusinessObject(typeof(DocumentMetaData).Name, inspectionDocBusinessObject, autoKeyTranslation.RemoteKey);
+                UpdateBusinessObject(typeof(DocumentUpSyncQueue).Name, inspectionDocBusinessObject, autoKeyTranslation.RemoteKey);
+                UpdateBusinessObject(typeof(DocumentState).Name, inspectionDocBusinessObject, autoKeyTranslation.RemoteKey);
+                inspectionDocBusinessObject.BusinessObject = autoKeyTranslation.RemoteKey;
+                UpdateDocumentUpSyncQueueStatus(inspectionDocBusinessObject);
             }
         }
 
@@ -161,7 +161,7 @@ namespace Dorveren.MobileX.MobileService.Core
             {
                 if (autoKeyTranslation?.EntityType == typeof(Call).Name && autoKeyTranslation.LocalKey != null && autoKeyTranslation.RemoteKey != null)
                 {
-                    IDocumentBusinessObject oldDocBusinessObject = new DocumentBusinessObject()
+                    IDocumentBusinessObject callDocBusinessObject = new DocumentBusinessObject()
                     {
                         BusinessObjectType = DocumentBusinessObjectType.Call.EnumToLnString(),
                         BusinessObject = autoKeyTranslation.LocalKey,
@@ -169,11 +169,11 @@ namespace Dorveren.MobileX.MobileService.Core
                         BusinessObjectDetailReference = ""
                     };
 
-                    UpdateBusinessObject(typeof(DocumentMetaData).Name, oldDocBusinessObject, autoKeyTranslation.RemoteKey);
-                    UpdateBusinessObject(typeof(DocumentUpSyncQueue).Name, oldDocBusinessObject, autoKeyTranslation.RemoteKey);
-                    UpdateBusinessObject(typeof(DocumentState).Name, oldDocBusinessObject, autoKeyTranslation.RemoteKey);
-                    oldDocBusinessObject.BusinessObject = autoKeyTranslation.RemoteKey;
-                    UpdateDocumentUpSyncQueueStatus(oldDocBusinessObject);
+                    UpdateBusinessObject(typeof(DocumentMetaData).Name, callDocBusinessObject, autoKeyTranslation.RemoteKey);
+                    UpdateBusinessObject(typeof(DocumentUpSyncQueue).Name, callDocBusinessObject, autoKeyTranslation.RemoteKey);
+                    UpdateBusinessObject(typeof(DocumentState).Name, callDocBusinessObject, autoKeyTranslation.RemoteKey);
+                    callDocBusinessObject.BusinessObject = autoKeyTranslation.RemoteKey;
+                    UpdateDocumentUpSyncQueueStatus(callDocBusinessObject);
                 }
             }
         }
