@@ -38,7 +38,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public Func<bool> GetIsItemEditable;
         public Func<bool> GetIsSerializedItemEditable;
         public Func<bool> GetIsChangingAllowed;
-        public delegate void GetAddSerialFieldsDelegate(out DateTime? arg1, out string arg2, out string arg3, out bool arg4, out bool arg5);
+        public delegate void GetAddSerialFieldsDelegate(out DateTime? createTime, out string owner, out string locationAddress, out bool allowBusinessPartner, out bool allowAddress);
         public GetAddSerialFieldsDelegate GetAddSerialFields;
 
         // Options to work with Item
