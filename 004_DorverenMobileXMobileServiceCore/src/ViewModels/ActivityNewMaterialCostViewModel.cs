@@ -2090,7 +2090,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             return writeResult;
         }
-        public void GetAddSerialFields(out DateTime? createTime, out string owner, out string locationAddress, out bool allowBusinessPartner, out bool allowAddres)
+        public void GetAddSerialFields(out DateTime? createTime, out string owner, out string locationAddress, out bool allowBusinessPartner, out bool allowAddress)
         {
             // Used and ordered lines get no owner or address for a new serial; other groups take
             // the sold-to partner and the activity address, falling back to the order address.
@@ -2100,7 +2100,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 owner = null;
                 locationAddress = null;
                 allowBusinessPartner = false;
-                allowAddres = false;
+                allowAddress = false;
             }
             else
             {
@@ -2108,7 +2108,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 owner = ModelInstance.SoldToBusinessPartner;
                 locationAddress = !string.IsNullOrEmpty(ModelInstance.ActivityLocationAddressCode) ? ModelInstance.ActivityLocationAddressCode : ModelInstance.ServiceOrderLocationAddressCode;
                 allowBusinessPartner = true;
-                allowAddres = true;
+                allowAddress = true;
             }
         }
         #endregion

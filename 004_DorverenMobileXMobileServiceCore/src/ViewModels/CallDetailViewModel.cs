@@ -459,13 +459,13 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         /// </summary>
         public void GetAddSerialFields(out DateTime? createTime, out string owner, out string locationAddress,
             out bool allowBusinessPartner,
-            out bool allowAddres)
+            out bool allowAddress)
         {
             createTime = null;
             owner = ModelInstance.SoldToBusinessPartnerCode;
             locationAddress = null;
             allowBusinessPartner = false;
-            allowAddres = false;
+            allowAddress = false;
         }
 
         private string GetItemFilterSql(string alias)

@@ -597,15 +597,15 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         /// Outputs are set to null/false first so callers get defined values when
         /// GetAddSerialFields is unset.
         /// </summary>
-        public void AddSerialFields(out DateTime? createTime, out string owner, out string locationAddress, out bool allowBusinessPartner, out bool allowAddres)
+        public void AddSerialFields(out DateTime? createTime, out string owner, out string locationAddress, out bool allowBusinessPartner, out bool allowAddress)
         {
             createTime = null;
             owner = null;
             locationAddress = null;
             allowBusinessPartner = false;
-            allowAddres = false;
+            allowAddress = false;
 
-            GetAddSerialFields?.Invoke(out createTime, out owner, out locationAddress, out allowBusinessPartner, out allowAddres);
+            GetAddSerialFields?.Invoke(out createTime, out owner, out locationAddress, out allowBusinessPartner, out allowAddress);
         }
 
         /// <summary>
