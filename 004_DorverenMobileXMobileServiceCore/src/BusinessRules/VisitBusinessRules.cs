@@ -569,7 +569,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
             var defaultPriorityValue = 100;
             // 100 is a sentinel meaning "no priority". Values of 0 or null are mapped to it, and a
             // result still at 100 at the end is returned as 0.
-            var icc = defaultPriorityValue;
+            var visitPriority = defaultPriorityValue;
 
             foreach (var assignment in assignments.Where(x => x.ServiceEngineerId == serviceEngineerId))
             {
@@ -581,17 +581,17 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
                 };
 
                 // Assign the smallest (most urgent) priority value to the visit
-                if (priorityValuesList.Min() < defaultPriorityValue && priorityValuesList.Min() < icc)
+                if (priorityValuesList.Min() < defaultPriorityValue && priorityValuesList.Min() < visitPriority)
                 {
-                    icc = priorityValuesList.Min();
+                    visitPriority = priorityValuesList.Min();
                 }
             }
 
             // If there is no problem, customer or serialized item priority found then clear visit priority bar
-            if (icc == defaultPriorityValue)
-                icc = 0;
+            if (visitPriority == defaultPriorityValue)
+                visitPriority = 0;
 
-            return icc;
+            return visitPriority;
         }
 
         /// <summary>
