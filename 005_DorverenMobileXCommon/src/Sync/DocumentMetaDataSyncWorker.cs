@@ -677,29 +677,29 @@ namespace Dorveren.MobileX.Common.Sync
         /// </summary>
         private static string GetFieldValue(TableFields fieldValues, TableFields primaryParentKeys, string key)
         {
-            string busObj1 = null;
-            var ff1 = fieldValues.GetField(key);
-            if (ff1 != null)
+            string value = null;
+            var field = fieldValues.GetField(key);
+            if (field != null)
             {
                 // Check if parentkey
-                if (ff1.KeyFieldType == Field.KeyType.ParentKey)
+                if (field.KeyFieldType == Field.KeyType.ParentKey)
                 {
-                    var pf1 = primaryParentKeys.GetField(key);
-                    if (pf1 != null && pf1.Value != null)
+                    var parentKeyField = primaryParentKeys.GetField(key);
+                    if (parentKeyField != null && parentKeyField.Value != null)
                     {
-                        busObj1 = pf1.Value.ToString();
+                        value = parentKeyField.Value.ToString();
                     }
                 }
                 else
                 {
-                    if (ff1.Value != null)
+                    if (field.Value != null)
                     {
-                        busObj1 = ff1.Value.ToString();
+                        value = field.Value.ToString();
                     }
                 }
             }
 
-            return busObj1;
+            return value;
         }
 
         private List<DocumentMetaData> GetDownSyncDocumentsInRange()
