@@ -797,7 +797,7 @@ public class ActivityNewInspectionViewModel : DetailViewModel
         {
             return;
         }
-        bool obj = false;
+        bool applied = false;
         List<Item> list = Item.SearchItemCode(CommonAppCore.DataConnection, barcode, GetItemFilterSql);
         // A barcode is applied only when exactly one service item matches; zero or several matches
         // report failure through the callback.
@@ -805,9 +805,9 @@ public class ActivityNewInspectionViewModel : DetailViewModel
         {
             ModelInstance.ItemCode = list[0].Code;
             ItemChanged();
-            obj = true;
+            applied = true;
         }
-        callBack?.Invoke(barcode, obj);
+        callBack?.Invoke(barcode, applied);
     }
 
     public void TrySetSerializedItemBarcode(string barcode, Action<string, bool> callBack)
@@ -816,7 +816,7 @@ public class ActivityNewInspectionViewModel : DetailViewModel
         {
             return;
         }
-        bool obj = false;
+        bool applied = false;
         // Without an item the barcode is searched across all service-item serials; with an item it
         // is matched only within that item's list.
         if (IsSerialNumberInputWithoutItemVisible)
@@ -831,7 +831,7 @@ public class ActivityNewInspectionViewModel : DetailViewModel
                     Code2 = serializedItem.SerialNumber,
                     Code3 = serializedItem.ItemCode
                 });
-                obj = true;
+                applied = true;
             }
         }
         else
@@ -845,11 +845,11 @@ public class ActivityNewInspectionViewModel : DetailViewModel
                 {
                     ModelInstance.SerialNumber = source.First().Code;
                     SerialNumberSelected();
-                    obj = true;
+                    applied = true;
                 }
             }
         }
-        callBack?.Invoke(barcode, obj);
+        callBack?.Invoke(barcode, applied);
     }
 
     private void SetInstructionText(string measurementCode = null)
