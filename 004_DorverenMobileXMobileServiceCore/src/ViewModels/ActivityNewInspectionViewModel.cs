@@ -840,10 +840,10 @@ public class ActivityNewInspectionViewModel : DetailViewModel
             if (serializedItems != null)
             {
                 // Matching ignores case, and it must be unique to be accepted.
-                IEnumerable<CodeDescriptionEntity> source = serializedItems.Where((CodeDescriptionEntity x) => x.Code.Equals(barcode, StringComparison.OrdinalIgnoreCase));
-                if (source != null && source.Count() == 1)
+                IEnumerable<CodeDescriptionEntity> matchingSerials = serializedItems.Where((CodeDescriptionEntity x) => x.Code.Equals(barcode, StringComparison.OrdinalIgnoreCase));
+                if (matchingSerials != null && matchingSerials.Count() == 1)
                 {
-                    ModelInstance.SerialNumber = source.First().Code;
+                    ModelInstance.SerialNumber = matchingSerials.First().Code;
                     SerialNumberSelected();
                     applied = true;
                 }
