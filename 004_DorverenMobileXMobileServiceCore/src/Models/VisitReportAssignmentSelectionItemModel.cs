@@ -41,8 +41,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             {
                 // The duration is rounded first, then shown as whole hours and minutes, with hours
                 // not wrapped at 24: 26 h 5 min gives "26:05" and 45 min gives "0:45".
-                TimeSpan TMP_TimeSpan = DateTimeUtils.RoundTimeSpan(AssignmentDuration, DateTimeUtils.TimeSpanRoundingType.TwoDecimals);
-                return $"{(int)TMP_TimeSpan.TotalHours:###0}:{TMP_TimeSpan.Minutes:00}";
+                TimeSpan roundedDuration = DateTimeUtils.RoundTimeSpan(AssignmentDuration, DateTimeUtils.TimeSpanRoundingType.TwoDecimals);
+                return $"{(int)roundedDuration.TotalHours:###0}:{roundedDuration.Minutes:00}";
             }
         }
 
