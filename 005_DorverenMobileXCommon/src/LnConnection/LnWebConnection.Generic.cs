@@ -35,7 +35,7 @@ namespace Dorveren.MobileX.Common.LnConnection
         private OAuth2Handler _oauth2Handler;
         private LnWebConnectionSettings _lnWebConnectionSettings;
         private bool _isConnecting;
-        private readonly I _initializeDataParameters1 = new I();
+        private readonly I _initializeDataParameters = new I();
 
         /// <summary>
         /// A value for callers to report a general system failure. It is not used in the code
