@@ -15,10 +15,10 @@ namespace Dorveren.MobileX.Common.Sync
         /// Subscriptions are held so Dispose can release them; without that, the bus keeps raising
         /// property changes on a dead view model.
         /// </summary>
-        private TinyMessenger.TinyMessageSubscriptionToken _token1;
-        private TinyMessenger.TinyMessageSubscriptionToken _token2;
-        private TinyMessenger.TinyMessageSubscriptionToken _token3;
-        private TinyMessenger.TinyMessageSubscriptionToken _token4;
+        private TinyMessenger.TinyMessageSubscriptionToken _initializationStartedToken;
+        private TinyMessenger.TinyMessageSubscriptionToken _uploadStartedToken;
+        private TinyMessenger.TinyMessageSubscriptionToken _uploadProgressToken;
+        private TinyMessenger.TinyMessageSubscriptionToken _uploadFinishedToken;
 
         #region Fields
         private string _filePath;
@@ -42,19 +42,19 @@ namespace Dorveren.MobileX.Common.Sync
 
             // Each upload stage only re-raises the bound properties, because their values are read
             // from the retainer when the view asks.
-            _token1 = CommonAppCore.EventBus.Subscribe<FileUploadInitializationStarted>(m => 
+            _initializationStartedToken = CommonAppCore.EventBus.Subscribe<FileUploadInitializationStarted>(m => 
             { 
                 RaiseAllUploadProperties(); 
             });
-            _token2 = CommonAppCore.EventBus.Subscribe<FileUploadStarted>(m => 
+            _uploadStartedToken = CommonAppCore.EventBus.Subscribe<FileUploadStarted>(m => 
             { 
                 RaiseAllUploadProperties(); 
             });
-            _token3 = CommonAppCore.EventBus.Subscribe<FileUploadProgress>(m => 
+            _uploadProgressToken = CommonAppCore.EventBus.Subscribe<FileUploadProgress>(m => 
             { 
                 RaiseAllUploadProperties(); 
             });
-            _token4 = CommonAppCore.EventBus.Subscribe<FileUploadFinished>(m => 
+            _uploadFinishedToken = CommonAppCore.EventBus.Subscribe<FileUploadFinished>(m => 
             { 
                 RaiseAllUploadProperties(); 
             });
@@ -188,10 +188,10 @@ namespace Dorveren.MobileX.Common.Sync
 
         public override void Dispose()
         {
-            _token1?.Dispose();
-            _token2?.Dispose();
-            _token3?.Dispose();
-            _token4?.Dispose();
+            _initializationStartedToken?.Dispose();
+            _uploadStartedToken?.Dispose();
+            _uploadProgressToken?.Dispose();
+            _uploadFinishedToken?.Dispose();
             _commonPlatform.StopScreenOn();
         }
         #endregion
