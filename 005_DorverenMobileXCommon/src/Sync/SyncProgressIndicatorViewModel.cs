@@ -20,21 +20,21 @@ namespace Dorveren.MobileX.Common.Sync
         string _syncNoSyncData = CommonAppCore.LabelDictionary["SyncNoSyncData", "SyncServiceStatus"].LabelText;
         string _syncStarted = CommonAppCore.LabelDictionary["SyncStarted", "SyncServiceStatus"].LabelText;
 
-        private TinyMessageSubscriptionToken _token1;
-        private TinyMessageSubscriptionToken _token2;
-        private TinyMessageSubscriptionToken _token3;
-        private TinyMessageSubscriptionToken _token4;
-        private TinyMessageSubscriptionToken _token5;
-        private TinyMessageSubscriptionToken _token6;
-        private TinyMessageSubscriptionToken _token7;
-        private TinyMessageSubscriptionToken _token8;
-        private TinyMessageSubscriptionToken _token9;
-        private TinyMessageSubscriptionToken _token10;
-        private TinyMessageSubscriptionToken _token11;
-        private TinyMessageSubscriptionToken _token12;
-        private TinyMessageSubscriptionToken _token13;
-        private TinyMessageSubscriptionToken _token14;
-        private TinyMessageSubscriptionToken _token15;
+        private TinyMessageSubscriptionToken _downSyncInitializationStartedToken;
+        private TinyMessageSubscriptionToken _downSyncStartedToken;
+        private TinyMessageSubscriptionToken _downSyncDataRequestStartedToken;
+        private TinyMessageSubscriptionToken _downSyncDataRequestProgressToken;
+        private TinyMessageSubscriptionToken _downSyncDataRequestFinishedToken;
+        private TinyMessageSubscriptionToken _xmlParsingReportToken;
+        private TinyMessageSubscriptionToken _xmlParsingReadyToken;
+        private TinyMessageSubscriptionToken _downSyncFinishedToken;
+        private TinyMessageSubscriptionToken _upSyncInitializationStartedToken;
+        private TinyMessageSubscriptionToken _upSyncStartedToken;
+        private TinyMessageSubscriptionToken _upSyncProgressToken;
+        private TinyMessageSubscriptionToken _upSyncFinishedToken;
+        private TinyMessageSubscriptionToken _syncStartedToken;
+        private TinyMessageSubscriptionToken _syncFinishedToken;
+        private TinyMessageSubscriptionToken _syncMessageToken;
 
         /// <summary>
         /// This flag is set in SyncStatus and never cleared, so it lasts for the life of this
@@ -49,7 +49,7 @@ namespace Dorveren.MobileX.Common.Sync
         /// </summary>
         public override void Dispose()
         {
-            if (_token1 == null)
+            if (_downSyncInitializationStartedToken == null)
             {
                 return;
             }
@@ -65,21 +65,21 @@ namespace Dorveren.MobileX.Common.Sync
             {
                 return;
             }
-            _token1 = CommonAppCore.EventBus.Subscribe<DownSyncInitializationStarted>((m) => { RaiseAllPropertiesChanged(); });
-            _token2 = CommonAppCore.EventBus.Subscribe<DownSyncStarted>((m) => { RaiseAllPropertiesChanged(); });
-            _token3 = CommonAppCore.EventBus.Subscribe<DownSyncDataRequestStarted>((m) => { RaiseAllPropertiesChanged(); });
-            _token4 = CommonAppCore.EventBus.Subscribe<DownSyncDataRequestProgress>((m) => { RaiseAllPropertiesChanged(); });
-            _token5 = CommonAppCore.EventBus.Subscribe<DownSyncDataRequestFinished>((m) => { RaiseAllPropertiesChanged(); });
-            _token6 = CommonAppCore.EventBus.Subscribe<XmlParsingReport>((m) => { RaiseAllPropertiesChanged(); });
-            _token7 = CommonAppCore.EventBus.Subscribe<XmlParsingReady>((m) => { RaiseAllPropertiesChanged(); });
-            _token8 = CommonAppCore.EventBus.Subscribe<DownSyncFinished>((m) => { RaiseAllPropertiesChanged(); });
-            _token9 = CommonAppCore.EventBus.Subscribe<UpSyncInitializationStarted>((m) => { RaiseAllPropertiesChanged(); });
-            _token10 = CommonAppCore.EventBus.Subscribe<UpSyncStarted>((m) => { RaiseAllPropertiesChanged(); });
-            _token11 = CommonAppCore.EventBus.Subscribe<UpSyncProgress>((m) => { RaiseAllPropertiesChanged(); });
-            _token12 = CommonAppCore.EventBus.Subscribe<UpSyncFinished>((m) => { RaiseAllPropertiesChanged(); });
-            _token13 = CommonAppCore.EventBus.Subscribe<SyncStarted>((m) => { RaiseAllPropertiesChanged(); });
-            _token14 = CommonAppCore.EventBus.Subscribe<SyncFinished>((m) => { RaiseAllPropertiesChanged(); });
-            _token15 = CommonAppCore.EventBus.Subscribe<SyncMessage>((m) => { RaiseAllPropertiesChanged(); });
+            _downSyncInitializationStartedToken = CommonAppCore.EventBus.Subscribe<DownSyncInitializationStarted>((m) => { RaiseAllPropertiesChanged(); });
+            _downSyncStartedToken = CommonAppCore.EventBus.Subscribe<DownSyncStarted>((m) => { RaiseAllPropertiesChanged(); });
+            _downSyncDataRequestStartedToken = CommonAppCore.EventBus.Subscribe<DownSyncDataRequestStarted>((m) => { RaiseAllPropertiesChanged(); });
+            _downSyncDataRequestProgressToken = CommonAppCore.EventBus.Subscribe<DownSyncDataRequestProgress>((m) => { RaiseAllPropertiesChanged(); });
+            _downSyncDataRequestFinishedToken = CommonAppCore.EventBus.Subscribe<DownSyncDataRequestFinished>((m) => { RaiseAllPropertiesChanged(); });
+            _xmlParsingReportToken = CommonAppCore.EventBus.Subscribe<XmlParsingReport>((m) => { RaiseAllPropertiesChanged(); });
+            _xmlParsingReadyToken = CommonAppCore.EventBus.Subscribe<XmlParsingReady>((m) => { RaiseAllPropertiesChanged(); });
+            _downSyncFinishedToken = CommonAppCore.EventBus.Subscribe<DownSyncFinished>((m) => { RaiseAllPropertiesChanged(); });
+            _upSyncInitializationStartedToken = CommonAppCore.EventBus.Subscribe<UpSyncInitializationStarted>((m) => { RaiseAllPropertiesChanged(); });
+            _upSyncStartedToken = CommonAppCore.EventBus.Subscribe<UpSyncStarted>((m) => { RaiseAllPropertiesChanged(); });
+            _upSyncProgressToken = CommonAppCore.EventBus.Subscribe<UpSyncProgress>((m) => { RaiseAllPropertiesChanged(); });
+            _upSyncFinishedToken = CommonAppCore.EventBus.Subscribe<UpSyncFinished>((m) => { RaiseAllPropertiesChanged(); });
+            _syncStartedToken = CommonAppCore.EventBus.Subscribe<SyncStarted>((m) => { RaiseAllPropertiesChanged(); });
+            _syncFinishedToken = CommonAppCore.EventBus.Subscribe<SyncFinished>((m) => { RaiseAllPropertiesChanged(); });
+            _syncMessageToken = CommonAppCore.EventBus.Subscribe<SyncMessage>((m) => { RaiseAllPropertiesChanged(); });
             // Refreshes at once so the view shows the current retainer state without waiting for
             // the next event.
             RaiseAllPropertiesChanged();
@@ -96,21 +96,21 @@ namespace Dorveren.MobileX.Common.Sync
         /// </summary>
         private void Unsubscribe()
         {
-            CommonAppCore.EventBus.Unsubscribe<DownSyncInitializationStarted>(_token1);
-            CommonAppCore.EventBus.Unsubscribe<DownSyncStarted>(_token2);
-            CommonAppCore.EventBus.Unsubscribe<DownSyncDataRequestStarted>(_token3);
-            CommonAppCore.EventBus.Unsubscribe<DownSyncDataRequestProgress>(_token4);
-            CommonAppCore.EventBus.Unsubscribe<DownSyncDataRequestFinished>(_token5);
-            CommonAppCore.EventBus.Unsubscribe<XmlParsingReport>(_token6);
-            CommonAppCore.EventBus.Unsubscribe<XmlParsingReady>(_token7);
-            CommonAppCore.EventBus.Unsubscribe<DownSyncFinished>(_token8);
-            CommonAppCore.EventBus.Unsubscribe<UpSyncInitializationStarted>(_token9);
-            CommonAppCore.EventBus.Unsubscribe<UpSyncStarted>(_token10);
-            CommonAppCore.EventBus.Unsubscribe<UpSyncProgress>(_token11);
-            CommonAppCore.EventBus.Unsubscribe<UpSyncFinished>(_token12);
-            CommonAppCore.EventBus.Unsubscribe<SyncStarted>(_token13);
-            CommonAppCore.EventBus.Unsubscribe<SyncFinished>(_token14);
-            CommonAppCore.EventBus.Unsubscribe<SyncMessage>(_token15);
+            CommonAppCore.EventBus.Unsubscribe<DownSyncInitializationStarted>(_downSyncInitializationStartedToken);
+            CommonAppCore.EventBus.Unsubscribe<DownSyncStarted>(_downSyncStartedToken);
+            CommonAppCore.EventBus.Unsubscribe<DownSyncDataRequestStarted>(_downSyncDataRequestStartedToken);
+            CommonAppCore.EventBus.Unsubscribe<DownSyncDataRequestProgress>(_downSyncDataRequestProgressToken);
+            CommonAppCore.EventBus.Unsubscribe<DownSyncDataRequestFinished>(_downSyncDataRequestFinishedToken);
+            CommonAppCore.EventBus.Unsubscribe<XmlParsingReport>(_xmlParsingReportToken);
+            CommonAppCore.EventBus.Unsubscribe<XmlParsingReady>(_xmlParsingReadyToken);
+            CommonAppCore.EventBus.Unsubscribe<DownSyncFinished>(_downSyncFinishedToken);
+            CommonAppCore.EventBus.Unsubscribe<UpSyncInitializationStarted>(_upSyncInitializationStartedToken);
+            CommonAppCore.EventBus.Unsubscribe<UpSyncStarted>(_upSyncStartedToken);
+            CommonAppCore.EventBus.Unsubscribe<UpSyncProgress>(_upSyncProgressToken);
+            CommonAppCore.EventBus.Unsubscribe<UpSyncFinished>(_upSyncFinishedToken);
+            CommonAppCore.EventBus.Unsubscribe<SyncStarted>(_syncStartedToken);
+            CommonAppCore.EventBus.Unsubscribe<SyncFinished>(_syncFinishedToken);
+            CommonAppCore.EventBus.Unsubscribe<SyncMessage>(_syncMessageToken);
         }
 
         /// <summary>
