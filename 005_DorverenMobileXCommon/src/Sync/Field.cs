@@ -98,9 +98,9 @@ namespace Dorveren.MobileX.Common.Sync
 						if (specialFieldType.Contains('|')) {
 							// Only the text before and after the first pipe is kept;
 							// "<LiteralString|x|y>" gives value "x".
-							string [] toText =  specialFieldType.Split('|'); 
-							specialFieldType = toText[0];
-							specialFieldTypeValue = toText[1];
+							string [] specialTypeParts =  specialFieldType.Split('|'); 
+							specialFieldType = specialTypeParts[0];
+							specialFieldTypeValue = specialTypeParts[1];
 						}
 
 						continue;
@@ -108,9 +108,9 @@ namespace Dorveren.MobileX.Common.Sync
 						keyFieldTypeName = fieldParts[i].Substring(1, fieldParts[i].Length - 2);
 
 						if (keyFieldTypeName.Contains('|')) {
-							string[] toText1 = keyFieldTypeName.Split('|');
-							keyFieldTypeName = toText1[0];
-							keyFieldTypeReference = toText1[1];
+							string[] keyTypeParts = keyFieldTypeName.Split('|');
+							keyFieldTypeName = keyTypeParts[0];
+							keyFieldTypeReference = keyTypeParts[1];
 						}
 
 						continue;
@@ -169,9 +169,9 @@ namespace Dorveren.MobileX.Common.Sync
 			// Defaults to ReadWrite; an unknown {..} value also leaves ReadWrite.
 			this.SyncAction = SyncType.ReadWrite;
 
-			if (syncType != null && Enum.TryParse<SyncType>(syncType, out SyncType sType1))
+			if (syncType != null && Enum.TryParse<SyncType>(syncType, out SyncType parsedSyncType))
 			{
-				this.SyncAction = sType1;
+				this.SyncAction = parsedSyncType;
 			}
 		}
 
@@ -237,24 +237,24 @@ namespace Dorveren.MobileX.Common.Sync
 		/// </summary>
 		private object ConvertValue(object value)
 		{
-			object onv = null;
+			object convertedValue = null;
 			switch (SqlFieldType)
 			{
 				case SqlValueType.Int32:
 					if (int.TryParse(value.ToString(), out int i))
-						onv = i;
+						convertedValue = i;
 					break;
 				case SqlValueType.Double:
 					if (double.TryParse(value.ToString(), out double d))
-						onv = d;
+						convertedValue = d;
 					break;
 				case SqlValueType.DateTime:
 					break;
 				default:
-					onv = value;
+					convertedValue = value;
 					break;
 			}
-			return onv;
+			return convertedValue;
 		}
 
 	
@@ -302,7 +302,7 @@ namespace Dorveren.MobileX.Common.Sync
 		{
             // Value is inserted via String.Format, so braces in start or end characters would
             // break the format string.
-            string vc = startChars + "{0}" + endChars;
+            string format = startChars + "{0}" + endChars;
             switch (conversionType)
             {
                 case ConversionType.LowerCase:
@@ -313,7 +313,7 @@ namespace Dorveren.MobileX.Common.Sync
                     }
                     break;
             }
-			return String.Format(vc, value);
+			return String.Format(format, value);
 		}
 
 		#endregion
