@@ -52,17 +52,17 @@ namespace Dorveren.MobileX.Common.Entities
     public static int GetHighestTransactionId()
     {
       // An empty table yields 0, so the first transaction id is 1 when UpSyncQueue is also empty.
-      int gsn = 0;
+      int highestTransactionId = 0;
       string query = @"SELECT Id FROM SyncTransaction ORDER BY Id DESC LIMIT 1";
       var queryResult = CommonAppCore.DataConnection.Query<SyncTransaction>(query);
       if (queryResult.Count > 0)
       {
         if (queryResult[0].Id.HasValue)
         {
-          gsn = queryResult[0].Id.Value;
+          highestTransactionId = queryResult[0].Id.Value;
         }
       }
-      return gsn;
+      return highestTransactionId;
     }
 
     public void Write(IDataConnection connection)
