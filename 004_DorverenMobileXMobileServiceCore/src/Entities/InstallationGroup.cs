@@ -76,9 +76,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             };
             FilteredCodeDescriptionQuery = (connection, readableIdentifierType, filterCode) =>
             {
-                // With an empty filterCode, param1 stays empty and the partner condition only
+                // With an empty filterCode, ownerOrDepartmentCode stays empty and the partner condition only
                 // matches rows whose Owner or InUseByBusinessPartner is an empty string.
-                string param1 = "";
+                string ownerOrDepartmentCode = "";
                 bool isDepartment = false;
                 if (!String.IsNullOrEmpty(filterCode))
                 {
@@ -86,14 +86,14 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                     // Entity.PKS; for example "D1" + Entity.PKS + "Department" filters by
                     // department D1.
                     string[] filterParams = filterCode.Split(Entity.PKS);
-                    if (filterParams.Count() >= 1) param1 = filterParams[0];
+                    if (filterParams.Count() >= 1) ownerOrDepartmentCode = filterParams[0];
                     if (filterParams.Count() >= 2) isDepartment = filterParams[1] == nameof(Department);
                 }
 
                 string query = "SELECT Id, InstallationGroupCode AS Code, Description, Owner AS Filter1, InUseByBusinessPartner AS Filter2 FROM InstallationGroup" + " WHERE 1=1 AND " +
                     (isDepartment ? "Department = ?1" : "(Owner = ?1 OR InUseByBusinessPartner = ?1)") +
-                    QueryOrderByPart(readableIdentifierType, "InstallationGroupCode", "Description"); // ?1: param1
-                return connection.Query<CodeDescriptionEntity>(query, param1);
+                    QueryOrderByPart(readableIdentifierType, "InstallationGroupCode", "Description"); // ?1: ownerOrDepartmentCode
+                return connection.Query<CodeDescriptionEntity>(query, ownerOrDepartmentCode);
             };
         }
 
