@@ -23,10 +23,10 @@ namespace Dorveren.LN.WebClient.Bde {
         static readonly string IDENTIFIERS = "Identifiers:";
         
         [XmlIgnore]
-        private static readonly char[] s_separator1 = new[] { ',' };
+        private static readonly char[] s_identifierSeparators = new[] { ',' };
         
         [XmlIgnore]
-        private static readonly char[] s_separator2 = new[] { '=' };
+        private static readonly char[] s_keyValueSeparators = new[] { '=' };
         
         [XmlIgnore]
         private List<KeyValuePair<string, string>> m_identifiers;
@@ -52,11 +52,11 @@ namespace Dorveren.LN.WebClient.Bde {
         /// </summary>
         private void ParseIdentifiers() {
             string identifiersStr = MessageText.Substring(IDENTIFIERS.Length).Trim();
-            string[] identifiers = identifiersStr.Split(s_separator1, StringSplitOptions.RemoveEmptyEntries);
+            string[] identifiers = identifiersStr.Split(s_identifierSeparators, StringSplitOptions.RemoveEmptyEntries);
             if (identifiers != null && identifiers.Length > 0) {
                 m_identifiers = new List<KeyValuePair<string, string>>();
                 foreach (string identifier in identifiers) {
-                    string[] splittedIdentity = identifier.Split(s_separator2, StringSplitOptions.RemoveEmptyEntries);
+                    string[] splittedIdentity = identifier.Split(s_keyValueSeparators, StringSplitOptions.RemoveEmptyEntries);
                     // An entry of only '=' splits to nothing and is skipped. An entry "=v" gives
                     // key v with an empty value.
                     if (splittedIdentity != null && splittedIdentity.Length > 0) {
