@@ -21,23 +21,23 @@ namespace Dorveren.LN.WebClient
             dll.DllName = "ottstpmobile";
             dll.Function = "register.new.mobile.service";
 
-            StringParameter ret = new StringParameter();
-            dll.ReturnValue = ret;
+            StringParameter returnValue = new StringParameter();
+            dll.ReturnValue = returnValue;
             
-            StringParameter p1 = new StringParameter();
-            p1.Value = applicationName;
-            StringParameter p2 = new StringParameter();
-            p2.Value = deviceName;
+            StringParameter applicationNameParameter = new StringParameter();
+            applicationNameParameter.Value = applicationName;
+            StringParameter deviceNameParameter = new StringParameter();
+            deviceNameParameter.Value = deviceName;
 
             // Order matters: the server function takes the application name first, then the device
             // name.
-            DLLType[] parms = { p1, p2 };
-            dll.Parameters = parms;
+            DLLType[] parameters = { applicationNameParameter, deviceNameParameter };
+            dll.Parameters = parameters;
 
             await m_dllClient.ExecuteDLLAsync(dll);
             // The result is read from the same object assigned as ReturnValue, so this relies on
             // ExecuteDLLAsync filling that instance in place after the await.
-            return ret.Value;
+            return returnValue.Value;
         }
 
         public async Task<int> retrieveLastLocn(string mobileId)
@@ -47,17 +47,17 @@ namespace Dorveren.LN.WebClient
             dll.Function = "get.last.locn";
 
             // The location comes back as an int; the id is passed as a string.
-            IntParameter ret = new IntParameter();
-            dll.ReturnValue = ret;
+            IntParameter returnValue = new IntParameter();
+            dll.ReturnValue = returnValue;
 
-            StringParameter p1 = new StringParameter();
-            p1.Value = mobileId;
+            StringParameter mobileIdParameter = new StringParameter();
+            mobileIdParameter.Value = mobileId;
             
-            DLLType[] parms = { p1};
-            dll.Parameters = parms;
+            DLLType[] parameters = { mobileIdParameter};
+            dll.Parameters = parameters;
 
             await m_dllClient.ExecuteDLLAsync(dll);
-            return ret.Value;
+            return returnValue.Value;
         }
     }
 }
