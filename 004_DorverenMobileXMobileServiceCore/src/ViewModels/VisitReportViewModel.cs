@@ -381,7 +381,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 // If the move fails, nothing is saved and the visit's status is left as it was.
                 r.Value = new WriteResult();
                 r.Value.WriteState = WriteState.NotWritten;
-                var rr = new StringBuilder("Could not move PDF file from:")
+                var moveFailureMessage = new StringBuilder("Could not move PDF file from:")
                                 .AppendLine()
                                 .Append("'").Append(filePath).Append("'")
                                 .AppendLine()
@@ -398,7 +398,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 {
                     errorMessage.Append("Could not create visit report.");
                 }
-                errorMessage.AppendLine().Append(rr);
+                errorMessage.AppendLine().Append(moveFailureMessage);
 
                 AddError(new ErrorMessage(errorMessage.ToString()), "");
                 Logger.Error(errorMessage.ToString());
