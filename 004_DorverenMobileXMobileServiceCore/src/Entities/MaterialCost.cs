@@ -842,18 +842,18 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				{
 					// The replaced line is matched by service order and line number only, across
 					// all activities of the order, and the first match is used.
-					MaterialCost r = GetMaterialCostServiceOrderByLineNumber(CommonAppCore.DataConnection, item.ServiceOrderCode, item.ReplacementFor);
-					if (r != null) // Not null
+					MaterialCost replacedLine = GetMaterialCostServiceOrderByLineNumber(CommonAppCore.DataConnection, item.ServiceOrderCode, item.ReplacementFor);
+					if (replacedLine != null) // Not null
 					{
 						// While the replaced line has no queue entry, this line is held back.
 						// Nothing is saved for it, so it stays a candidate for the next submit.
-						if (r.UpSyncQueueId == null)
+						if (replacedLine.UpSyncQueueId == null)
 						{
 							allow = false; // Skip this entity now (Leave it in submit queue)
 						}
-						else if (r.LocalChangeTime.Value >= item.LocalChangeTime.Value)
+						else if (replacedLine.LocalChangeTime.Value >= item.LocalChangeTime.Value)
 						{
-							item.LocalChangeTime = r.LocalChangeTime.Value.AddSeconds(1);
+							item.LocalChangeTime = replacedLine.LocalChangeTime.Value.AddSeconds(1);
 						}
 					}
 				}
