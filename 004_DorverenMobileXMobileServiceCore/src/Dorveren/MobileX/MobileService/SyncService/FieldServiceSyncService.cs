@@ -1562,7 +1562,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                     // caller continues from there.
                     x.FilterCriteriaCount = -1;
 
-                    int ind = 0;
+                    int keyGroupCount = 0;
                     if (x.FilterKeys != null)
                     {
                         // Keys before startPosition were handled by earlier requests.
@@ -1585,7 +1585,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                             }
                             sb.Append(")");
                             conditionSeparator = " OR ";
-                            ind++;
+                            keyGroupCount++;
 
                             // The limit is checked after a group is appended, so a clause can be
                             // longer than maxStringSize by one key group.
@@ -1598,7 +1598,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                     break;
                                 }
 
-                                x.FilterCriteriaCount = ind;
+                                x.FilterCriteriaCount = keyGroupCount;
                                 break;
                             }
                         }
