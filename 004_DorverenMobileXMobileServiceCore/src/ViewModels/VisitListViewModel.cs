@@ -460,22 +460,22 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         /// </summary>
         private void SetVisitsByDate(ObservableCollection<VisitListItemViewModel> visits)
         {
-            var v = new ObservableCollection<VisitsByDate>();
+            var dateGroups = new ObservableCollection<VisitsByDate>();
             foreach (var visit in visits)
             {
                 var visitDateLocal = visit.Visit.ListItemLocalDate;
                 // Linear search of the groups, so the cost grows with visits times distinct dates.
-                var byDate = v.Where(x => x.LocalDate == visitDateLocal).FirstOrDefault();
+                var byDate = dateGroups.Where(x => x.LocalDate == visitDateLocal).FirstOrDefault();
                 if (byDate != null)
                     byDate.Add(visit);
                 else
                 {
-                    var newGrid = new VisitsByDate { LocalDate = visitDateLocal };
-                    newGrid.Add(visit);
-                    v.Add(newGrid);
+                    var newGroup = new VisitsByDate { LocalDate = visitDateLocal };
+                    newGroup.Add(visit);
+                    dateGroups.Add(newGroup);
                 }
             }
-            VisitsByDate = v;
+            VisitsByDate = dateGroups;
 
             // Called after every regrouping, both after a refresh and after each filter run.
             _visitsRefreshedCallback?.Invoke();
