@@ -22,10 +22,10 @@ namespace Dorveren.MobileX.Common.Models
         /// </summary>
         public static void WriteConnectedAtLeastOnce(IDataConnection dataConnection, String profileCode, String environment, Boolean connectedAtLeastOnce)
         {
-            var PE = ProfileEnvironment.GetProfileEnvironment(dataConnection, profileCode, environment);
-            PE.EntityState = EntityState.Read;
-            PE.ConnectedAtLeastOnce = connectedAtLeastOnce;
-            PE.Write(dataConnection);
+            var profileEnvironment = ProfileEnvironment.GetProfileEnvironment(dataConnection, profileCode, environment);
+            profileEnvironment.EntityState = EntityState.Read;
+            profileEnvironment.ConnectedAtLeastOnce = connectedAtLeastOnce;
+            profileEnvironment.Write(dataConnection);
         }
 
         public static WriteResult Insert(IDataConnection connection, ProfileEnvironmentModel profileEnvironmentModel)
