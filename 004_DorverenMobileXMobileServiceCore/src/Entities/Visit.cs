@@ -161,10 +161,10 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                     // Two visits hold the same assignments when the counts are equal and every
                     // stored AssignmentPk appears in the new list. Order does not matter here;
                     // line numbers are compared later.
-                    bool compareVisitsCommon(VisitAndAssignmentRecord stv)
+                    bool compareVisitsCommon(VisitAndAssignmentRecord storedRecord)
                     {
-                        return visitRecord.VisitAssignments.Count == stv.VisitAssignments.Count &&
-                            !stv.VisitAssignments.Any(sta => !visitRecord.VisitAssignments.Any(a => a.AssignmentPk == sta.AssignmentPk));
+                        return visitRecord.VisitAssignments.Count == storedRecord.VisitAssignments.Count &&
+                            !storedRecord.VisitAssignments.Any(storedAssignment => !visitRecord.VisitAssignments.Any(a => a.AssignmentPk == storedAssignment.AssignmentPk));
                     }
 
                     bool delete;
