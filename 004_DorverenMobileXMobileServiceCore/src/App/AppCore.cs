@@ -202,14 +202,14 @@ namespace Dorveren.MobileX.MobileService.Core.App
       base.SignOut();
     }
 
-    private void StartManualSyncAsync(StartManualSyncAsyncCommand obj)
+    private void StartManualSyncAsync(StartManualSyncAsyncCommand command)
     {
-      SyncService.StartManualSyncAsync(obj.Content);
+      SyncService.StartManualSyncAsync(command.Content);
     }
 
-    private void StartSpecificManualSyncAsync(StartSpecificManualSyncAsyncCommand obj)
+    private void StartSpecificManualSyncAsync(StartSpecificManualSyncAsyncCommand command)
     {
-      SyncService.StartManualSyncAsync(obj.SyncAction, obj.ObjectName, obj.ObjectKey);
+      SyncService.StartManualSyncAsync(command.SyncAction, command.ObjectName, command.ObjectKey);
     }
 
     /// <summary>

@@ -34,19 +34,19 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         /// Always hides the menu. The command's IsMenuLocked decides whether a later application
         /// start may show it again.
         /// </summary>
-        private void OnHideMenuCommand(HideMenuCommand obj)
+        private void OnHideMenuCommand(HideMenuCommand command)
         {
             IsMenuAvailable = false;
-            _isMenuLocked = obj.IsMenuLocked;
+            _isMenuLocked = command.IsMenuLocked;
         }
 
-        private void OnApplicationStarted(ApplicationStartFinished obj)
+        private void OnApplicationStarted(ApplicationStartFinished message)
         {
             if (!_isMenuLocked)
                 IsMenuAvailable = true;
         }
 
-        private void OnManualLoginInitiated(ManualLoginInitiated obj)
+        private void OnManualLoginInitiated(ManualLoginInitiated message)
         {
             IsMenuAvailable = false;
         }
