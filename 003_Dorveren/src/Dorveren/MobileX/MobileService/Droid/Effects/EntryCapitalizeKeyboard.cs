@@ -18,7 +18,7 @@ namespace Dorveren.MobileX.MobileService.Droid.Effects
 		/// <summary>
 		/// The original input type and filters are saved so that OnDetached can restore them.
 		/// </summary>
-		private InputTypes _old;
+		private InputTypes _oldInputType;
 		private IInputFilter[] _oldFilters;
 
 		protected override void OnAttached()
@@ -26,16 +26,16 @@ namespace Dorveren.MobileX.MobileService.Droid.Effects
 			var editText = Control as EditText;
 			if (editText == null) return;
 
-			_old = editText.InputType;
+			_oldInputType = editText.InputType;
 			_oldFilters = editText.GetFilters().ToArray();
 			// Puts the keyboard in caps mode; the filter added below also uppercases pasted or
 			// typed lowercase text.
 			editText.SetRawInputType(InputTypes.ClassText | InputTypes.TextFlagCapCharacters);
-			var ifl = _oldFilters.ToList();
+			var filters = _oldFilters.ToList();
 			// The all-caps filter is added to the existing filters instead of replacing them, so
 			// limits such as max length still apply.
-			ifl.Add(new InputFilterAllCaps());
-			editText.SetFilters(ifl.ToArray());
+			filters.Add(new InputFilterAllCaps());
+			editText.SetFilters(filters.ToArray());
 		}
 
 		protected override void OnDetached()
@@ -43,7 +43,7 @@ namespace Dorveren.MobileX.MobileService.Droid.Effects
 			var editText = Control as EditText;
 			if (editText == null) return;
 
-			editText.SetRawInputType(_old);
+			editText.SetRawInputType(_oldInputType);
 			editText.SetFilters(_oldFilters);
 		}
 	}
