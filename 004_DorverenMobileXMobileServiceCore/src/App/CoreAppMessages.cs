@@ -8,13 +8,9 @@ namespace Dorveren.MobileX.MobileService.Core.App
 	/// </summary>
 	public class OrderedMaterialServiceCarArgs
 	{
-		/// <summary>
-		/// The warehouse parameter name is misspelt; callers passing it by name must use that
-		/// spelling.
-		/// </summary>
-		public OrderedMaterialServiceCarArgs(string serviceCarWarhouseCode, string itemCode)
+		public OrderedMaterialServiceCarArgs(string serviceCarWarehouseCode, string itemCode)
 		{
-			ServiceCarWarehouseCode = serviceCarWarhouseCode;
+			ServiceCarWarehouseCode = serviceCarWarehouseCode;
 			ItemCode = itemCode;
 			// Looked up once at construction, so the text does not follow later changes to the
 			// item list. It is null when the code is not among the "NoBenchStock" items, or when
