@@ -52,12 +52,12 @@ namespace DorverenMobileX.Tests
         [Fact]
         public void PasscodeChangesOnlyWithTheOldOneAndThenOpensTheProfile()
         {
-            var added = new AddProfileViewModel("J02");
+            var added = new AddProfileViewModel("Passcode");
             added.ModelInstance.IsPasswordProtected = true;
             added.ModelInstance.EnteredPassword = added.ModelInstance.ReenteredPassword = "1234";
             added.Insert(r => Assert.True(r.IsSuccessful));
 
-            var change = new ChangeProfilePasswordViewModel("J02");
+            var change = new ChangeProfilePasswordViewModel("Passcode");
             Assert.True(change.IsOldProfilePasswordApplicable);
             change.ModelInstance.EnteredOldPassword = "9999";
             change.ModelInstance.EnteredPassword = change.ModelInstance.ReenteredPassword = "5678";
@@ -71,7 +71,7 @@ namespace DorverenMobileX.Tests
             change.Update(r => changed = r);
             Assert.True(changed.IsSuccessful, changed.WriteState.ToString());
 
-            var login = ProfileModel.GetProfile(Preferences, "J02");
+            var login = ProfileModel.GetProfile(Preferences, "Passcode");
             login.EnteredPassword = "1234";
             Assert.False(ProfileModel.IsProfilePasswordCorrect(Preferences, login));
             login.EnteredPassword = "5678";
@@ -81,18 +81,18 @@ namespace DorverenMobileX.Tests
         [Fact]
         public void ChosenEnvironmentBecomesTheProfilesActiveOne()
         {
-            ProfileModel.Insert(Preferences, new ProfileModel { ProfileCode = "J04" });
+            ProfileModel.Insert(Preferences, new ProfileModel { ProfileCode = "TwoEnvironments" });
             foreach (var code in new[] { "TEST", "PROD" })
-                Assert.True(ProfileEnvironmentModel.Insert(Preferences, new ProfileEnvironmentModel("J04", code)).IsSuccessful);
-            ProfileModel.UpdateCurrentEnvironmentCode(Preferences, new ProfileModel { ProfileCode = "J04", CurrentEnvironmentCode = "TEST" });
+                Assert.True(ProfileEnvironmentModel.Insert(Preferences, new ProfileEnvironmentModel("TwoEnvironments", code)).IsSuccessful);
+            ProfileModel.UpdateCurrentEnvironmentCode(Preferences, new ProfileModel { ProfileCode = "TwoEnvironments", CurrentEnvironmentCode = "TEST" });
 
             var environments = new ChangeActiveEnvironmentViewModel();
-            environments.Initialize("J04");
+            environments.Initialize("TwoEnvironments");
             Assert.Equal("TEST", environments.Environments.Single(e => e.IsActive).ModelInstance.EnvironmentCode);
 
             environments.ChangeActiveEnvironment(environments.Environments.Single(e => e.ModelInstance.EnvironmentCode == "PROD"));
 
-            Assert.Equal("PROD", Profile.GetCurrentEnvironmentCode(Preferences, "J04"));
+            Assert.Equal("PROD", Profile.GetCurrentEnvironmentCode(Preferences, "TwoEnvironments"));
             Assert.Equal("PROD", environments.Environments.Single(e => e.IsActive).ModelInstance.EnvironmentCode);
         }
 
@@ -142,7 +142,7 @@ namespace DorverenMobileX.Tests
                 Assert.False(stored.AllowCustomServerList);
                 Assert.True(stored.ForcePasscode);
                 Assert.Equal("{}", ManagedServer.GetManagedServer(Preferences, "Main").Server);
-                Assert.True(new AddProfileViewModel("J05").ModelInstance.IsPasswordProtected);
+                Assert.True(new AddProfileViewModel("Managed").ModelInstance.IsPasswordProtected);
             }
             finally
             {
