@@ -244,7 +244,7 @@ namespace DorverenMobileX.Tests
             inspection.Initialize(assignment);
             Done<object>(done => inspection.New(assignment, () => done(null)));
             Assert.True(inspections.IsNewInspectionAllowed);
-            // The item and its serial number are scanned (J30's barcode lookup).
+            // The item and its serial number are scanned (the barcode lookup).
             Assert.True(Done<bool>(done => inspection.TrySetItemBarcode("COOLER-7", (code, found) => done(found))));
             Assert.True(Done<bool>(done => inspection.TrySetSerializedItemBarcode("SN7001", (code, found) => done(found))));
             // The item scanned again clears the serial, and its details are offered no more; the serial
