@@ -6,7 +6,7 @@ using Xunit;
 namespace DorverenMobileX.Tests
 {
     /// <summary>
-    /// The first job chain through App as the host program starts it (its own process: the core
+    /// The login from a fresh install through App as the host program starts it (its own process: the core
     /// allows one start per process), typed on the host's text screen: profile, environment,
     /// login, download, agenda, sign out from the side drawer and log in again.
     /// </summary>
