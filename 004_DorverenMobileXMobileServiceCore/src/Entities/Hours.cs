@@ -592,7 +592,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 // with no queue entry get 0.
                 var sql = "SELECT DISTINCT HRS.* , MAX(USQ.TransportStatus IS NOT NULL AND (USQ.TransportStatus = ?2 OR USQ.TransportStatus = ?3)) AS HasBeenSynced FROM Hours AS HRS LEFT JOIN UpSyncQueue AS USQ ON HRS.Pk = USQ.EntityPk WHERE HRS.Pk = ?1 GROUP BY HRS.Pk";
                 // The bound values match ?2 and ?3 in the query above, in that order.
-                return connection.Query<HoursDeleteModel>(sql, hoursAccountingPk, ((UpSyncTransportStatus)3).EnumToLnString(), ((UpSyncTransportStatus)2).EnumToLnString()).ToList();
+                return connection.Query<HoursDeleteModel>(sql, hoursAccountingPk, UpSyncTransportStatus.Success.EnumToLnString(), UpSyncTransportStatus.Sent.EnumToLnString()).ToList();
             }
         }
 

@@ -587,7 +587,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             }
         }
 
-        public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int activityLineNumber, string inspectionGuid, ReadableIdentifierType layout = 0, string customIdentifierSeparator = null)
+        public static string GetReadableIdentifier(IDataConnection dataConnection, string serviceOrderCode, int activityLineNumber, string inspectionGuid, ReadableIdentifierType layout = ReadableIdentifierType.Undefined, string customIdentifierSeparator = null)
         {
             var readableIdentifier = "";
             var inspection = InspectionReadableIdentifier.GetInspection(dataConnection, serviceOrderCode, activityLineNumber, inspectionGuid);

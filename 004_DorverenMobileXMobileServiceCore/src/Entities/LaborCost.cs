@@ -181,7 +181,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         }
 
         public static string GetReadableIdentifier(IDataConnection dataConnection,
-                string serviceOrderCode, int activityLineNumber, int laborLineNumber, ReadableIdentifierType layout = 0, string customIdentifierSeparator = null)
+                string serviceOrderCode, int activityLineNumber, int laborLineNumber, ReadableIdentifierType layout = ReadableIdentifierType.Undefined, string customIdentifierSeparator = null)
         {
             var laborCost = LaborCostReadableIdentifier.GetLaborCost(dataConnection, serviceOrderCode, activityLineNumber, laborLineNumber);
             // The identifier code is composed before the null test; this works because

@@ -166,7 +166,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                     Utils.ParseLnEnum(((string)(object)((IPropertyBagContainer)validatableModel).PropertyBag[nameof(validatableModel.Status)].GetOriginalValue()), InstallationStatus.ToBeInstalled);
 
                 // Prevent deletion of installations which are on stock or already planned to be removed
-                if (originalStatus == 0 || originalStatus == InstallationStatus.ToBeRemoved)
+                if (originalStatus == InstallationStatus.ToBeInstalled || originalStatus == InstallationStatus.ToBeRemoved)
                 {
                     validatableModel.AddError(nameof(validatableModel.Line),
                              MSG_CANNOT_BE_CHANGED,
