@@ -312,7 +312,7 @@ namespace Dorveren.LN.WebClient
             
           }
         }
-        else if (response.StatusCode == (System.Net.HttpStatusCode)401)
+        else if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
           string message = "Authentication failed";
           ErrorResponse errorResponse = await getErrorResponseAsync(content);
@@ -324,7 +324,7 @@ namespace Dorveren.LN.WebClient
           throw new SecurityException(message);
 
         }
-        else if ((int)response.StatusCode == 400 || (int)response.StatusCode == 500)
+        else if (response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == HttpStatusCode.InternalServerError)
         {
           throw await handleErrorResponseAsync(content);
         }
@@ -539,7 +539,7 @@ namespace Dorveren.LN.WebClient
         bdeResponse = new Bde.BDEResponse(istream, returnValue);
             
       }
-      else if ((int)response.StatusCode == 500)
+      else if (response.StatusCode == HttpStatusCode.InternalServerError)
       {
         throw await handleErrorResponseAsync(responseContent);
       }
@@ -596,7 +596,7 @@ namespace Dorveren.LN.WebClient
 
         _responseStream = istream;
       }
-      else if ((int)response.StatusCode == 500)
+      else if (response.StatusCode == HttpStatusCode.InternalServerError)
       {
         throw await handleErrorResponseAsync(responseContent);
       }
@@ -651,7 +651,7 @@ namespace Dorveren.LN.WebClient
         Logger.Info("Upload completed; file: " + name);
         return name;
       }
-      else if ((int)response.StatusCode == 500)
+      else if (response.StatusCode == HttpStatusCode.InternalServerError)
       {
         throw await handleErrorResponseAsync(responseContent);
       }
@@ -691,7 +691,7 @@ namespace Dorveren.LN.WebClient
           Logger.Info("Upload completed; file: " + name + " (" + monitor.Uploaded + " bytes)");
           return name;
         }
-        else if ((int)response.StatusCode == 500)
+        else if (response.StatusCode == HttpStatusCode.InternalServerError)
         {
           throw await handleErrorResponseAsync(responseContent);
         }
@@ -732,7 +732,7 @@ namespace Dorveren.LN.WebClient
         Logger.Info("OpenForReadAsync succeeds");
         return istream;
       }
-      else if ((int)response.StatusCode == 500)
+      else if (response.StatusCode == HttpStatusCode.InternalServerError)
       {
         throw await handleErrorResponseAsync(content);
       }
