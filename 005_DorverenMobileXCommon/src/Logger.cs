@@ -126,9 +126,9 @@ namespace Dorveren.MobileX.Common
 
         public static Boolean IsInfoEnabled()
         {
-            // Compares the underlying enum value with 1, so it depends on the numeric order of
+            // Compares the enum value with Info, so it depends on the numeric order of
             // LoggingLevel members.
-            return (int)_manager.Level >= 1;
+            return _manager.Level >= LoggingLevel.Info;
         }
         
         ///////////////////////////////// debug ///////////////////////////////////////

@@ -370,10 +370,10 @@ namespace Dorveren.MobileX.Common.LnConnection
                             {
                                 await initializeDataParameters.InitializePostProcessor(initializeDataQueryResponse, null, activity);
 
-                                // Any result of 1 or more is treated as a functional refusal. The
+                                // Any result from Cancel on is treated as a functional refusal. The
                                 // connection is torn down and all clients are nulled, so the next
                                 // request has to connect again from scratch.
-                                if ((int)initializeDataQueryResponse.InitializeDataParametersResult >= 1)
+                                if (initializeDataQueryResponse.InitializeDataParametersResult >= InitializeDataParameters.InitializeDataParametersResultType.Cancel)
                                 {
                                     result.ErrorLevel = LnWebConnectionErrorLevel.FunctionalError;
                                     result.Message = initializeDataQueryResponse.Message;

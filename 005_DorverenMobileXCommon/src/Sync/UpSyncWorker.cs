@@ -343,9 +343,9 @@ namespace Dorveren.MobileX.Common.Sync
                     _syncJobStatus.UpdateSyncStatus(CommonAppCore.DataConnection, result);
                 }
 
-                // This relies on the ordering of SyncServiceStatus values: statuses of 0 or below
+                // This relies on the ordering of SyncServiceStatus values: statuses of Undetermined or below
                 // are treated as "nothing happened" when no item succeeded.
-                if (successfullyProcessed == 0 && result.Status <= 0)
+                if (successfullyProcessed == 0 && result.Status <= SyncServiceStatus.Undetermined)
                 {
                     result.Status = SyncServiceStatus.NoSyncData;
                 }
