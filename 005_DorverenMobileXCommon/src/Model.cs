@@ -493,7 +493,7 @@ namespace Dorveren.MobileX.Common
         /// </summary>
         public static bool IsLocallyCreated(int significantLineNumber)
         {
-            return significantLineNumber >= 900000;
+            return significantLineNumber >= CommonAppCore.LOCAL_KEY_OFFSET;
         }
         #endregion
 

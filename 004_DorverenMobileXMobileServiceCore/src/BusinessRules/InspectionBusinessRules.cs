@@ -74,7 +74,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
         static bool CanbeUndone(IDataConnection dataconnection, InspectionModel inspectionModel)
         {
             if (inspectionModel.InspectionStatus == Entities.Inspection.Status.MeasuredLocal &&
-                inspectionModel.SortLineNumber < 900000 &&
+                inspectionModel.SortLineNumber < CommonAppCore.LOCAL_KEY_OFFSET &&
                 BaseClassInstances.GetEntityHistoryIdentifyingInfo(dataconnection, "Inspection", inspectionModel.Pk) != null)
             {
                 return true;

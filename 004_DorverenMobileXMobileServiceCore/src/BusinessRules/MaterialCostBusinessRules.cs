@@ -574,7 +574,7 @@ namespace Dorveren.MobileX.MobileService.Core.BusinessRules
         {
             // Line numbers of 900000 and above are excluded from undo even when history exists for
             // the row.
-            if (materialCostModel.MaterialCostLineNumber < 900000
+            if (materialCostModel.MaterialCostLineNumber < CommonAppCore.LOCAL_KEY_OFFSET
              && BaseClassInstances.GetEntityHistoryIdentifyingInfo(dataconnection, "MaterialCost", materialCostModel.Pk) != null)
             {
                 return true;

@@ -764,7 +764,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			// Locally created activities are numbered from 900010 upward, e.g. a max of 30 gives
 			// 900010 and a max of 900020 gives 900030. This keeps them in a range of their own,
 			// away from lower line numbers.
-			return (((topActivityNumber < 900000) ? 900000 : topActivityNumber) + increment);
+			return (((topActivityNumber < CommonAppCore.LOCAL_KEY_OFFSET) ? CommonAppCore.LOCAL_KEY_OFFSET : topActivityNumber) + increment);
 		}
 
 		/// <summary>

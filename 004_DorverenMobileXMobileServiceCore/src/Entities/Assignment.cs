@@ -452,8 +452,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
             //assignmentLinenumbers over 900000 are assignments not synced yet
             //we store those up to max 900000 - all assignments known on the client 
-            currentMaxKey = (currentMaxKey < 900000)
-                            ? 900000
+            currentMaxKey = (currentMaxKey < CommonAppCore.LOCAL_KEY_OFFSET)
+                            ? CommonAppCore.LOCAL_KEY_OFFSET
                             : currentMaxKey;
 
             // Numbers below the 900000 floor are raised to it before incrementing. Example: a max

@@ -463,7 +463,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             // is read as 0.
             var lastSlNumber = connection.Query<Inspection>(query, parameters.ToArray())[0].SortLineNumber;
 
-            return (lastSlNumber < 900000 ? 900000 : lastSlNumber) + defaultSreplyUnit;
+            return (lastSlNumber < CommonAppCore.LOCAL_KEY_OFFSET ? CommonAppCore.LOCAL_KEY_OFFSET : lastSlNumber) + defaultSreplyUnit;
         }
 
         /// <summary>

@@ -703,7 +703,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // Hours count only as labour lines ('labo') of the current engineer on this activity
             // that are either checked or numbered below 900000.
             var sql = "SELECT ServiceOrderCode, ActivityLineNumber, ServiceEngineerId FROM HoursAccounting WHERE ServiceOrderCode = ?1 AND ActivityLineNumber = ?2 AND ServiceEngineerId = ?3 AND CostType = 'labo' AND (IsChecked = 1 OR HoursAccountingLineNumber < ?4 )";
-            var hours = CommonAppCore.DataConnection.Query<HoursAccounting>(sql, assignment.ServiceOrderCode, assignment.ActivityLineNumber, AppCore.CompanyPreferences.ServiceEngineerId, 900000).FirstOrDefault();
+            var hours = CommonAppCore.DataConnection.Query<HoursAccounting>(sql, assignment.ServiceOrderCode, assignment.ActivityLineNumber, AppCore.CompanyPreferences.ServiceEngineerId, CommonAppCore.LOCAL_KEY_OFFSET).FirstOrDefault();
             return hours != null;
         }
 

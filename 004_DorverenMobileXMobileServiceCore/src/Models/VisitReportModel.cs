@@ -1168,7 +1168,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 , HoursAccountingCostType.Trav.EnumToLnString()
                 , 999999
                 , "ServiceOrder"
-                , 900000);
+                , CommonAppCore.LOCAL_KEY_OFFSET);
 
             // These rows sum separately from the other-cost rows above. They then go into the same
             // Total*OtherCost, Total*Invoice, Total*Tax and Grand*Total fields, so the document
@@ -1410,7 +1410,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             var laborCostRecords = CommonAppCore.DataConnection.Query<VisitReportHoursAccountingModel>(laborCostSQL
                 , activityPk + PKS.ToString() + "%" 
                 , HoursAccountingCostType.Labo.EnumToLnString()
-                , 900000);
+                , CommonAppCore.LOCAL_KEY_OFFSET);
 
             InitializeDocumentField(documentFields, "Total" + detailString + "LaborCost");
             InitializeDocumentField(documentFields, "Total" + detailString + "LaborCostTax");
@@ -1553,7 +1553,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // Checked inspections are kept, and unchecked ones only below the sort line number in
             // ?2. They are ordered by SortLineNumber. No totals are added to documentFields.
             var measurementRecords = CommonAppCore.DataConnection.Query<VisitReportInspectionModel>(measurementsSql, activityPk + PKS.ToString() + "%"
-                                                                                                , 900000);
+                                                                                                , CommonAppCore.LOCAL_KEY_OFFSET);
 
             if (measurementRecords.Count > 0)
             {
@@ -1893,7 +1893,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             return CommonAppCore.DataConnection.Query<VisitReportHoursAccountingModel>(laborCostSQL, activityPk + PKS.ToString() + "%",
                                                                             HoursAccountingCostType.Labo.EnumToLnString(),
                                                                             HoursAccountingCostType.Trav.EnumToLnString(),
-                                                                            900000
+                                                                            CommonAppCore.LOCAL_KEY_OFFSET
                                                                         );
         }
 
