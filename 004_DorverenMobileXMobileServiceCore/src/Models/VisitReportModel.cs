@@ -1166,7 +1166,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 , visitReportActivity.ServiceOrderCode
                 , visitReportActivity.ActivityLineNumber
                 , HoursAccountingCostType.Trav.EnumToLnString()
-                , 999999
+                , HoursAccounting.DUMMY_COST_LINE_OR_TRAVEL_LINE
                 , "ServiceOrder"
                 , CommonAppCore.LOCAL_KEY_OFFSET);
 

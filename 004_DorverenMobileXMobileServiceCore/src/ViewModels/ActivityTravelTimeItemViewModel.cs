@@ -344,7 +344,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             ModelInstance.PropertyBag.SetDirty(new List<string> { nameof(ModelInstance.IsChecked) });
             ModelInstance.CostType = HoursAccountingCostType.Trav;
             // Other cost line number 999999 is not copied to TravelLineNumber.
-            if (ModelInstance.HoursAccountingLineNumber == 0 && ModelInstance.OtherCostLineNumber != 999999)
+            if (ModelInstance.HoursAccountingLineNumber == 0 && ModelInstance.OtherCostLineNumber != HoursAccounting.DUMMY_COST_LINE_OR_TRAVEL_LINE)
             {
                 ModelInstance.TravelLineNumber = ModelInstance.OtherCostLineNumber;
             }
