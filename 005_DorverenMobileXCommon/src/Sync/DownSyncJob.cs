@@ -138,7 +138,7 @@ namespace Dorveren.MobileX.Common.Sync {
           if (Template.BdeModel != null) {
             _filterExpressionString = "Defined by BdeModel object";
           } else if (Template.FilterParametersCallback != null) {
-            var filterString = Template.FilterParametersCallback(this, 0, 6144); 
+            var filterString = Template.FilterParametersCallback(this, 0, SyncService.MAX_SYNC_FILTER_SIZE); 
             _filterExpressionString = filterString;
           }
         }
@@ -158,7 +158,7 @@ namespace Dorveren.MobileX.Common.Sync {
       _filterExpression = null;
       StringBuilder filterExpressionString = new StringBuilder();
       StringBuilder filterExpressionKeyFieldString = new StringBuilder();
-      var maxFilterLength = 6144;
+      var maxFilterLength = SyncService.MAX_SYNC_FILTER_SIZE;
       // The length counts are estimates of the server-side expression size, not the real string
       // length.
       var filterLengthLimit = 151; // complete expression overhead

@@ -684,7 +684,7 @@ namespace Dorveren.MobileX.Common.Sync
                 // through FilterCriteriaCount and may change it. The window is then taken back
                 // from the job after the callback returns.
                 downSyncJob.FilterCriteriaCount = filterCount;
-                string listData = downSyncJob.Template.FilterParametersCallback(downSyncJob, filterPosition, 6144);
+                string listData = downSyncJob.Template.FilterParametersCallback(downSyncJob, filterPosition, SyncService.MAX_SYNC_FILTER_SIZE);
                 filterCount = downSyncJob.FilterCriteriaCount;
 
                 string dataArea = string.Format("<DataArea><{0}>{1}</{0}></DataArea>", downSyncJob.Template.BdeName, listData);
