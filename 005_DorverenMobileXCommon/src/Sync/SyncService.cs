@@ -2339,7 +2339,7 @@ namespace Dorveren.MobileX.Common.Sync
 						// Only show connection error if sync was started manually
 						if (startedManually)
 						{
-							CommonAppCore.EventBus.Publish(new ShowMessage((object)this, null, CommonAppCore.LabelDictionary["NotPossibleToConnectToLN"].LabelText));
+							CommonAppCore.EventBus.Publish(new ShowMessage(this, null, CommonAppCore.LabelDictionary["NotPossibleToConnectToLN"].LabelText));
 						}
 					}
 				}
@@ -2352,14 +2352,14 @@ namespace Dorveren.MobileX.Common.Sync
 					if (startedManually)
 					{
 						MessageResult messageResult = jobResult.Value.GetMessageResult();
-						uiMessage = new ShowMessage((object)this, messageResult.Message, null, messageResult.InnerMessage);
+						uiMessage = new ShowMessage(this, messageResult.Message, null, messageResult.InnerMessage);
 					}
 					else
 					{
 						MessageReplyOptions replyOptions = new MessageReplyOptions();
 						replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["Yes"].LabelText, OptionType.Cancel, StopServiceAndChangeSettings ) );
 						replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Ok, ContinueServiceAfterError, isDefaultOption: true ) );
-						uiMessage = new ShowMessage((object)this, CommonAppCore.LabelDictionary["SyncErrorWithStopOption", "SyncServiceStatus"].LabelText + Environment.NewLine + CommonAppCore.LabelDictionary["SyncErrorWithStopOptionExtra", "SyncServiceStatus"].LabelText, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText, replyOptions: replyOptions );
+						uiMessage = new ShowMessage(this, CommonAppCore.LabelDictionary["SyncErrorWithStopOption", "SyncServiceStatus"].LabelText + Environment.NewLine + CommonAppCore.LabelDictionary["SyncErrorWithStopOptionExtra", "SyncServiceStatus"].LabelText, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText, replyOptions: replyOptions );
 					}
 
 					MessageResult messageResultInnerMessage = GetSyncMessageResult(syncServiceResult);
@@ -2529,11 +2529,11 @@ namespace Dorveren.MobileX.Common.Sync
 					MessageReplyOptions replyOptions = new MessageReplyOptions();
 					replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["Yes"].LabelText, OptionType.Cancel, StopServiceAndChangeSettings ) );
 					replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Ok, ContinueServiceAfterError, isDefaultOption: true ) );
-					uiMessage = new ShowMessage((object)this, CommonAppCore.LabelDictionary["SyncErrorWithStopOption", "SyncServiceStatus"].LabelText + Environment.NewLine + CommonAppCore.LabelDictionary["SyncErrorWithStopOptionExtra", "SyncServiceStatus"].LabelText, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText, replyOptions: replyOptions );
+					uiMessage = new ShowMessage(this, CommonAppCore.LabelDictionary["SyncErrorWithStopOption", "SyncServiceStatus"].LabelText + Environment.NewLine + CommonAppCore.LabelDictionary["SyncErrorWithStopOptionExtra", "SyncServiceStatus"].LabelText, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText, replyOptions: replyOptions );
 				}
 				else
 				{
-					uiMessage = new ShowMessage((object)this, null, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText);
+					uiMessage = new ShowMessage(this, null, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText);
 				}
 
 				StringBuilder extendedText = new StringBuilder();
@@ -2624,11 +2624,11 @@ namespace Dorveren.MobileX.Common.Sync
 					MessageReplyOptions replyOptions = new MessageReplyOptions();
 					replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["Yes"].LabelText, OptionType.Cancel, StopServiceAndChangeSettings ) );
 					replyOptions.Options.Add( new MessageReplyOption( CommonAppCore.LabelDictionary["No"].LabelText, OptionType.Ok, ContinueServiceAfterError, isDefaultOption: true ) );
-					uiMessage = new ShowMessage((object)this, CommonAppCore.LabelDictionary["SyncErrorWithStopOption", "SyncServiceStatus"].LabelText + Environment.NewLine + CommonAppCore.LabelDictionary["SyncErrorWithStopOptionExtra", "SyncServiceStatus"].LabelText, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText, replyOptions: replyOptions );
+					uiMessage = new ShowMessage(this, CommonAppCore.LabelDictionary["SyncErrorWithStopOption", "SyncServiceStatus"].LabelText + Environment.NewLine + CommonAppCore.LabelDictionary["SyncErrorWithStopOptionExtra", "SyncServiceStatus"].LabelText, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText, replyOptions: replyOptions );
 				}
 				else
 				{
-					uiMessage = new ShowMessage((object)this, null, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText);
+					uiMessage = new ShowMessage(this, null, CommonAppCore.LabelDictionary["SyncError", "SyncServiceStatus"].LabelText);
 				}
 
 				StringBuilder extendedText = new StringBuilder();
