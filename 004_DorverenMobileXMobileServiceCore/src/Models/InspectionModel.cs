@@ -100,7 +100,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         {
             // A clean model with forceWrite false returns a default result without touching the
             // database.
-            if (!((IPropertyBagContainer)validatableModel).IsDirty() && !forceWrite)
+            if (!validatableModel.IsDirty() && !forceWrite)
             {
                 return new WriteResult();
             }
@@ -144,7 +144,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         public static WriteResult Update(IDataConnection connection, IValidatableInspectionModel validatableModel, Inspection originalEntityInstance = null, UpdateAction updateAction = UpdateAction.FullOnLine, bool forceWrite = false)
         {
             // FullOnLineWithDeleteAndMove always proceeds, even when nothing is dirty.
-            if (!((IPropertyBagContainer)validatableModel).IsDirty() && !forceWrite && updateAction != UpdateAction.FullOnLineWithDeleteAndMove)
+            if (!validatableModel.IsDirty() && !forceWrite && updateAction != UpdateAction.FullOnLineWithDeleteAndMove)
             {
                 return new WriteResult();
             }
@@ -197,7 +197,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         {
             if (!string.IsNullOrEmpty(validatableModel.Text))
             {
-                if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.Text)))
+                if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(nameof(validatableModel.Text)))
                 {
                     validatableModel.Text = XmlCleaning.RemoveInvalidXmlChars(validatableModel.Text);
                 }
@@ -214,7 +214,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // Clears all earlier errors so HasErrors reflects only this run.
             validatableModel.ClearErrors(string.Empty);
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.ItemCode)))
+            if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(nameof(validatableModel.ItemCode)))
             {
                 if (string.IsNullOrWhiteSpace(validatableModel.ItemCode))
                 {
@@ -224,7 +224,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.SerialNumber)))
+            if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(nameof(validatableModel.SerialNumber)))
             {
                 if (string.IsNullOrWhiteSpace(validatableModel.SerialNumber))
                 {
@@ -234,7 +234,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.MeasurementCode)))
+            if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(nameof(validatableModel.MeasurementCode)))
             {
                 if (string.IsNullOrWhiteSpace(validatableModel.MeasurementCode))
                 {
@@ -244,7 +244,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.MeasuredTime)))
+            if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(nameof(validatableModel.MeasuredTime)))
             {
                 // A null MeasuredTime passes here; Update fills it in before validation runs.
                 if (validatableModel.MeasuredTime != null

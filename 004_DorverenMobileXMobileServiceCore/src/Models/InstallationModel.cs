@@ -56,7 +56,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         {
             // With the default FullOnLineWithDeleteAndMove action, an insert always proceeds even
             // when nothing is dirty.
-            if (!((IPropertyBagContainer)validatableModel).IsDirty() && !forceWrite && updateAction != UpdateAction.FullOnLineWithDeleteAndMove)
+            if (!validatableModel.IsDirty() && !forceWrite && updateAction != UpdateAction.FullOnLineWithDeleteAndMove)
             {
                 return new WriteResult();
             }
@@ -91,7 +91,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         /// <returns></returns>
         public static WriteResult Update(IDataConnection connection, IValidatableInstallationModel validatableModel, UpdateAction updateAction = UpdateAction.FullOnLine, bool forceWrite = false, bool updateUpSyncQueue = false, bool clearDirtyFields = false)
         {
-            if (!((IPropertyBagContainer)validatableModel).IsDirty() && !forceWrite && updateAction != UpdateAction.FullOnLineWithDeleteAndMove)
+            if (!validatableModel.IsDirty() && !forceWrite && updateAction != UpdateAction.FullOnLineWithDeleteAndMove)
             {
                 return new WriteResult();
             }
@@ -147,7 +147,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             WriteResult finalResult = new WriteResult();
             validatableModel.ClearErrors(string.Empty);
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.Status)))
+            if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(nameof(validatableModel.Status)))
             {
                 // A locally created line must keep the Installed status unless it is removed.
                 if (Model.IsLocallyCreated(validatableModel.Line) && validatableModel.Status != InstallationStatus.Installed && validatableModel.Status != InstallationStatus.Removed)
@@ -158,12 +158,12 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.Deleted)
+            if (validatableModel.EntityState == EntityState.Deleted)
             {
                 // The check uses the status as stored, not the edited one; an unparsable value
                 // falls back to ToBeInstalled.
                 InstallationStatus originalStatus =
-                    Utils.ParseLnEnum(((string)(object)((IPropertyBagContainer)validatableModel).PropertyBag[nameof(validatableModel.Status)].GetOriginalValue()), InstallationStatus.ToBeInstalled);
+                    Utils.ParseLnEnum(((string)(object)validatableModel.PropertyBag[nameof(validatableModel.Status)].GetOriginalValue()), InstallationStatus.ToBeInstalled);
 
                 // Prevent deletion of installations which are on stock or already planned to be removed
                 if (originalStatus == InstallationStatus.ToBeInstalled || originalStatus == InstallationStatus.ToBeRemoved)
@@ -174,7 +174,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.InstallationGroupCode)))
+            if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(nameof(validatableModel.InstallationGroupCode)))
             {
                 if (string.IsNullOrEmpty(validatableModel.InstallationGroupCode))
                 {
@@ -185,7 +185,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             }
 
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.Item)))
+            if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(nameof(validatableModel.Item)))
             {
                 // Itemless serial records may leave Item empty.
                 if (string.IsNullOrEmpty(validatableModel.Item) && !validatableModel.IsItemlessSerial)
@@ -196,10 +196,10 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New
-             || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.IsSerialized))
-             || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.Item))
-             || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.SerialNumber)))
+            if (validatableModel.EntityState == EntityState.New
+             || validatableModel.IsDirty(nameof(validatableModel.IsSerialized))
+             || validatableModel.IsDirty(nameof(validatableModel.Item))
+             || validatableModel.IsDirty(nameof(validatableModel.SerialNumber)))
             {
                 if (validatableModel.IsSerialized && !string.IsNullOrEmpty(validatableModel.Item) && string.IsNullOrEmpty(validatableModel.SerialNumber))
                 {
@@ -209,10 +209,10 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New
-             || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.Item))
-             || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.SerialNumber))
-             || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.Status)))
+            if (validatableModel.EntityState == EntityState.New
+             || validatableModel.IsDirty(nameof(validatableModel.Item))
+             || validatableModel.IsDirty(nameof(validatableModel.SerialNumber))
+             || validatableModel.IsDirty(nameof(validatableModel.Status)))
             {
                 // Removed installations are left out of the duplicate serial check; Pk leaves out
                 // the record itself.
@@ -231,7 +231,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.NumberOfItems)))
+            if (validatableModel.EntityState == EntityState.New || validatableModel.IsDirty(nameof(validatableModel.NumberOfItems)))
             {
                 if (validatableModel.NumberOfItems < 1)
                 {
@@ -241,11 +241,11 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 }
             }
 
-            if (((IPropertyBagContainer)validatableModel).EntityState == EntityState.New
-             || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.NumberOfItems))
-             || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.IsSerialized))
-             || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.Item))
-             || ((IPropertyBagContainer)validatableModel).IsDirty(nameof(validatableModel.SerialNumber)))
+            if (validatableModel.EntityState == EntityState.New
+             || validatableModel.IsDirty(nameof(validatableModel.NumberOfItems))
+             || validatableModel.IsDirty(nameof(validatableModel.IsSerialized))
+             || validatableModel.IsDirty(nameof(validatableModel.Item))
+             || validatableModel.IsDirty(nameof(validatableModel.SerialNumber)))
             {
                 // A serialized item must have exactly one unit.
                 if (validatableModel.IsSerialized && validatableModel.NumberOfItems > 1)
