@@ -269,7 +269,7 @@ namespace Dorveren.MobileX.Common
                 dateTimeValue = DateTimeUtils.GetUtcDateTime((DateTime)value);
             }
 
-            SetValue(key, (DateTime?)dateTimeValue);
+            SetValue(key, dateTimeValue);
         }
 
         /// <summary>

@@ -878,7 +878,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 			// once checked. Ordering by ReplacementFor puts lines that replace nothing (0) ahead
 			// of replacement lines within one pass.
 			var ordereMaterQueryString = "SELECT MCT.* FROM MaterialCost AS MCT LEFT JOIN UpSyncQueue AS USQ ON MCT.UpSyncQueueId = USQ.Id WHERE MCT.LocalChangeTime IS NOT NULL AND (MCT.UpSyncQueueId IS NULL OR (USQ.Id IS NOT NULL AND USQ.LocalChangeTime < MCT.LocalChangeTime)) AND (MCT.Source <> '" + Utils.EnumToLnString(MaterialCostSource.OnOrder) + "' OR MCT.IsChecked) ORDER BY MCT.ReplacementFor";
-			return connection.Query<MaterialCost>(ordereMaterQueryString) as List<MaterialCost>;
+			return connection.Query<MaterialCost>(ordereMaterQueryString);
 		}
 
 		#region Overriden CRUD methods, with history handling

@@ -106,7 +106,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
         public double? EstimatedQuantityValue
         {
-            get { return (double?)EstimatedQuantity?.Value; }
+            get { return EstimatedQuantity?.Value; }
             set
             {
                 if (value == null && EstimatedQuantity == null) return;
@@ -147,7 +147,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
         public double? ActualQuantityValue
         {
-            get { return (double?)ActualQuantity?.Value; }
+            get { return ActualQuantity?.Value; }
             set
             {
                 if (value== null && ActualQuantity == null) return;

@@ -71,7 +71,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities {
 
 			Logger.JobQueue("START WRITE SERVICEINVENTORYORDER UPDATE");
 			var readableId = GetReadableIdentifier(connection);
-			var writeResult = (WriteResult)connection.Write<ServiceInventoryOrder, ServiceInventoryOrder.History>(this, objectIdentificationText: readableId, entityPathIdentificationText: null, entityIdentificationText: null, writeAction: writeAction, updateUpSyncQueue: updateUpSyncQueue, transactionId: transactionId,
+			var writeResult = connection.Write<ServiceInventoryOrder, ServiceInventoryOrder.History>(this, objectIdentificationText: readableId, entityPathIdentificationText: null, entityIdentificationText: null, writeAction: writeAction, updateUpSyncQueue: updateUpSyncQueue, transactionId: transactionId,
 				autoUpdateLocalChangeTime: autoUpdateLocalChangeTime, clearDirtyFields: clearDirtyFields, clearLocalChangeTime: clearLocalChangeTime);
 			Logger.JobQueue("READY WRITE SERVICEINVENTORYORDER UPDATE");
 			return writeResult;

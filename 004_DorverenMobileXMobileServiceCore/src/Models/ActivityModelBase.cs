@@ -70,7 +70,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                     // Original values are reset only after a successful save, so a failed save
                     // leaves the model dirty for a retry.
                     if (result.IsSuccessful)
-                        ((IValidatableModel) validatableModel).UpdateOriginalValues();
+                        validatableModel.UpdateOriginalValues();
                 }
             }
 

@@ -232,7 +232,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       {
         var duration = validatableModel.Duration; //Hack to get it lazy loaded
         // Non-estimated hours must have a non-zero duration; estimated hours may be zero.
-        if (validatableModel.Duration == (TimeSpan)(TimeSpan.Zero))
+        if (validatableModel.Duration == TimeSpan.Zero)
         {
           validatableModel.AddError("Duration", "ValidationFieldCannotBeZero", CommonAppCore.LabelDictionary["Duration"].LabelText);
         }

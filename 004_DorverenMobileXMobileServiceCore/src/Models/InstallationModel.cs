@@ -163,7 +163,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 // The check uses the status as stored, not the edited one; an unparsable value
                 // falls back to ToBeInstalled.
                 InstallationStatus originalStatus =
-                    Utils.ParseLnEnum(((string)(object)validatableModel.PropertyBag[nameof(validatableModel.Status)].GetOriginalValue()), InstallationStatus.ToBeInstalled);
+                    Utils.ParseLnEnum(((string)validatableModel.PropertyBag[nameof(validatableModel.Status)].GetOriginalValue()), InstallationStatus.ToBeInstalled);
 
                 // Prevent deletion of installations which are on stock or already planned to be removed
                 if (originalStatus == InstallationStatus.ToBeInstalled || originalStatus == InstallationStatus.ToBeRemoved)

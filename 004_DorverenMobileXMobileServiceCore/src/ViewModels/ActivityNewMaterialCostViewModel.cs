@@ -1701,7 +1701,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 var serializedItemCodeDescription = SerializedItems.Where(x => x.Code.Equals(barcode, StringComparison.OrdinalIgnoreCase));
                 if (serializedItemCodeDescription != null && serializedItemCodeDescription.Count() == 1)
                 {
-                    ModelInstance.SerialNumberCode = (serializedItemCodeDescription.First() as CodeDescriptionEntity).Code;
+                    ModelInstance.SerialNumberCode = serializedItemCodeDescription.First().Code;
                     SerialChanged();
                     AssigmentSerialSucces = true;
                 }

@@ -42,7 +42,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public IEnumerator GetEnumerator()
         {
             // If Initialize has not run, Hours is null and an empty enumerator is returned.
-            IEnumerable castedObject = Hours as IEnumerable;
+            IEnumerable castedObject = Hours;
             if (castedObject != null)
                 return castedObject.GetEnumerator();
             else

@@ -162,9 +162,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // run UpdateHoursPerDay. With no days, all three totals are zero.
             foreach (HoursListItemViewModel viewModel in this.DaysItems)
             {                
-                tsTotal = tsTotal.Add((TimeSpan)viewModel.TotalHoursPerDay);
-                tsTotalNormal = tsTotalNormal.Add((TimeSpan)viewModel.TotalNormalHoursPerDay);
-                tsTotalOvertime = tsTotalOvertime.Add((TimeSpan)viewModel.TotalOvertimeHoursPerDay);
+                tsTotal = tsTotal.Add(viewModel.TotalHoursPerDay);
+                tsTotalNormal = tsTotalNormal.Add(viewModel.TotalNormalHoursPerDay);
+                tsTotalOvertime = tsTotalOvertime.Add(viewModel.TotalOvertimeHoursPerDay);
             }
             ContainerViewModel.TotalHoursPerWeek = tsTotal;
             ContainerViewModel.TotalNormalHoursPerWeek = tsTotalNormal;

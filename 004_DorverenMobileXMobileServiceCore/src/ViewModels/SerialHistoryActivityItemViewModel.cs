@@ -117,7 +117,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         }
         public SerialHistorySubItemType SerialHistorySubItemType
         {
-            get { return (SerialHistorySubItemType)GetEnum<SerialHistorySubItemType>(); }
+            get { return GetEnum<SerialHistorySubItemType>(); }
             set { SetEnum<SerialHistorySubItemType>(nameof(SerialHistorySubItemType), value, nameof(SerialHistorySubItemTypeString)); }
         }
         public string SubItemGroupDisplayValue

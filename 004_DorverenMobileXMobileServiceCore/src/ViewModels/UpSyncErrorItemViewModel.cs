@@ -667,7 +667,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 if (modelItem.ParentId.HasValue)
                 {
                     var parentRecord = currentTopRecord.UpSyncRelatedRecords
-                        .FirstOrDefault(x => ((Entity)x.UpSyncRecord).Id == modelItem.ParentId);
+                        .FirstOrDefault(x => x.UpSyncRecord.Id == modelItem.ParentId);
                     if (parentRecord != null)
                     {
                         parentRecord.UpSyncRelatedTransactionRecords.Add(itemViewModel);

@@ -45,7 +45,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             // Reload the visit but keep this item's ListItemLocalDate. An extra-day copy made by
             // AddExtraDays then stays on the agenda day it was placed on instead of moving to the
             // visit's start day.
-            VisitListItemModel visit = GetVisitListItemModel((int)Visit.Id, Visit.ListItemLocalDate);
+            VisitListItemModel visit = GetVisitListItemModel(Visit.Id, Visit.ListItemLocalDate);
 
             if (visit != null)
             {
@@ -372,7 +372,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             get
             {
-                return VisitBusinessRules.CanDelete((int)this.Visit.Id);
+                return VisitBusinessRules.CanDelete(this.Visit.Id);
             }
         }
 

@@ -239,7 +239,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 {
                     // The "Activities" handler is called with null, null and an empty string. Any
                     // returned row means at least one activity is closed.
-                    var activitiesDataCollection = (List<Dictionary<string, object>>)dataRetrievalContainer["Activities"](null, null, "");
+                    var activitiesDataCollection = dataRetrievalContainer["Activities"](null, null, "");
                     hasActivitesClosed = activitiesDataCollection.Count > 0;
                 }
 
