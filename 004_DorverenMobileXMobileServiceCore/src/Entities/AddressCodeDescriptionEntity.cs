@@ -56,8 +56,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             // The filtered query always returns an empty list and ignores filterCode.
             FilteredCodeDescriptionQuery = (connection, readableIdentifierType, filterCode) =>
             {
-                var codeDescriptionResults = new List<CodeDescriptionEntity>();
-                return codeDescriptionResults;
+                return new List<CodeDescriptionEntity>();
             };
         }
 

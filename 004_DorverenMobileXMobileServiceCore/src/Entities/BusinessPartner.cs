@@ -65,8 +65,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				  + " FROM BusinessPartner AS BSP"
 				  + QueryOrderByPart(readableIdentifierType, "BSP.BusinessPartnerCode", "BSP.Name");
 
-				var results = connection.Query<CodeDescriptionEntity>(query);
-				return results;
+				return connection.Query<CodeDescriptionEntity>(query);
 			};
 		}
 

@@ -27,8 +27,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				var query = "SELECT Id, CarrierCode AS Code, Description"
 				  + " FROM Carrier"
 				  + QueryOrderByPart(readableIdentifierType, "CarrierCode", "Description");
-				var results = connection.Query<CodeDescriptionEntity>(query);
-				return results;
+				return connection.Query<CodeDescriptionEntity>(query);
 			};
 		}	
 	}

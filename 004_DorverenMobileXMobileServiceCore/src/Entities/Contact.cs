@@ -89,8 +89,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                   + " FROM Contact AS COT"
                   + QueryOrderByPart(readableIdentifierType, "COT.ContactCode", "COT.FullName");
 
-                var results = connection.Query<CodeDescriptionEntity>(query);
-                return results;
+                return connection.Query<CodeDescriptionEntity>(query);
             };
         }
 

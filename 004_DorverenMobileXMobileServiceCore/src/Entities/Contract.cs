@@ -37,8 +37,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                   + " FROM Contract AS COT"
                   + QueryOrderByPart(readableIdentifierType, "COT.ContractCode", "COT.Description");
 
-                var results = connection.Query<CodeDescriptionEntity>(query);
-                return results;
+                return connection.Query<CodeDescriptionEntity>(query);
             };
         }
         /// <summary>

@@ -28,8 +28,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                   + " FROM CoverageType"
                   + QueryOrderByPart(readableIdentifierType, "CoverageTypeCode", "Description");
 
-                var results = connection.Query<CodeDescriptionEntity>(query);
-                return results;
+                return connection.Query<CodeDescriptionEntity>(query);
             };
         }
 

@@ -47,8 +47,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                   + " FROM Department"
                   + QueryOrderByPart(readableIdentifierType, "DepartmentCode", "Description");
 
-                var results = connection.Query<CodeDescriptionEntity>(query);
-                return results;
+                return connection.Query<CodeDescriptionEntity>(query);
             };
         }
 

@@ -29,8 +29,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				var query = "SELECT GeneralTaskCode AS Code, Description AS Description, LaborTypeCode AS Code2"
 				  + " FROM GeneralTask"
 				  + QueryOrderByPart(readableIdentifierType, "GeneralTaskCode", "Description");
-				var results = connection.Query<CodeDescriptionEntity>(query);
-				return results;
+				return connection.Query<CodeDescriptionEntity>(query);
 			};
 		}
 	}

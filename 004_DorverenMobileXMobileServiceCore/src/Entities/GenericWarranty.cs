@@ -28,8 +28,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				  + " FROM GenericWarranty AS GWY"
 				  + QueryOrderByPart(readableIdentifierType, "GWY.WarrantyCode", "GWY.Description");
 
-				var results = connection.Query<CodeDescriptionEntity>(query);
-				return results;
+				return connection.Query<CodeDescriptionEntity>(query);
 			};
 		}
 
