@@ -267,8 +267,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
       {
         sql += $" LIMIT 1 ";
       }
-      List<Call> submittables = connection.Query<Call>(sql);
-      return submittables;
+      return connection.Query<Call>(sql);
     }
 
     public static void TranslateAutologicalKeysForCall(string remotePrimaryKeyValue,

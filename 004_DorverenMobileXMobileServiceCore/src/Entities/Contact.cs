@@ -129,8 +129,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 											WHERE AssignmentPk = ?1)";
 
             // The result may be empty when the assignment is on no visit.
-            var retVal = connection.Query<Contact>(query, assignment.Pk);
-            return retVal;
+            return connection.Query<Contact>(query, assignment.Pk);
         }
 
         public static List<Contact> GetVisitSerializedItemSoldToContact(IDataConnection connection, IPrimaryKey assignment)
@@ -238,8 +237,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 				                          AND ASS.ActivityLineNumber = ACT.ActivityLineNumber
                                     WHERE ASS.Pk = ?1";
 
-            var retVal = connection.Query<Contact>(query, assignment.Pk);
-            return retVal;
+            return connection.Query<Contact>(query, assignment.Pk);
         }
      
         // v13.2 Serial Item contacts

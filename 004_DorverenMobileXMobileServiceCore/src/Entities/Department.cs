@@ -58,9 +58,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 	    {
 		    const string selectQuery = "SELECT * FROM Department WHERE DepartmentCode = ?1";
 
-		    var dept = CommonAppCore.DataConnection.Query<Department>(selectQuery, departmentCode).FirstOrDefault();
-			
-		    return dept;
+		    return CommonAppCore.DataConnection.Query<Department>(selectQuery, departmentCode).FirstOrDefault();
 		}
 
 		/// <summary>

@@ -110,8 +110,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             {
                 // Reads the stored row, so for a position not yet saved nothing is found.
                 string sql = $@"SELECT EGD.* FROM EmployeeGpsData AS EGD WHERE EGD.Pk = ?1";
-                EmployeeGpsDataReadableIdentifier employeeGpsData = dataConnection.Query<EmployeeGpsDataReadableIdentifier>(sql, new object[] { pk }).FirstOrDefault();
-                return employeeGpsData;
+                return dataConnection.Query<EmployeeGpsDataReadableIdentifier>(sql, new object[] { pk }).FirstOrDefault();
             }
         }
 

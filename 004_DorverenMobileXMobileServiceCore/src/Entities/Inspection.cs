@@ -314,9 +314,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             // Rows are materialised as InspectionDeleteModel, so HasBeenSynced stays at its
             // default because this query selects no such column. Returns null when the guid is not
             // found.
-            var inspection = connection.Query<InspectionDeleteModel>(query, parameters.ToArray()).FirstOrDefault();
-
-            return inspection;
+            return connection.Query<InspectionDeleteModel>(query, parameters.ToArray()).FirstOrDefault();
         }
 
         /// <summary>
@@ -359,9 +357,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                     UpSyncTransportStatus.Success.EnumToLnString()
                 };
 
-                var list = connection.Query<InspectionDeleteModel>(query, parameters.ToArray()).ToList();
-
-                return list;
+                return connection.Query<InspectionDeleteModel>(query, parameters.ToArray()).ToList();
             }
         }
 
@@ -426,9 +422,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             command.Bind("@serviceOrderCode", objectPk);
             command.ExecuteNonQuery();
 
-            var count = RecordCount.GetRecordCount(connection, "Inspection_History");
-
-            return count;
+            return RecordCount.GetRecordCount(connection, "Inspection_History");
         }
 
         public override string GetObjectType()

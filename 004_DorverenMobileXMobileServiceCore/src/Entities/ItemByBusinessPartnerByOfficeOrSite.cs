@@ -111,7 +111,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             // The date and wildcard rules and the ordering match
             // ItemByBusinessPartner.GetItemByBusinessPartner. Only the active flag checked here is
             // the one on BOS.
-            string query = "SELECT BOS.* "
+            return "SELECT BOS.* "
                     + $"FROM ItemByBusinessPartnerByOfficeOrSite AS BOS JOIN ItemByBusinessPartner AS IBP ON BOS.ItemByBusinessPartnerGuid = IBP.ItemByBusinessPartnerGuid LEFT JOIN Item AS ITM ON ITM.ItemCode = ?1{condition} "
                     + "AND BOS.IsActive "
                     + "AND IBP.SoldToBusinessPartnerCode = ?2 "
@@ -121,7 +121,6 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                     + "AND (IBP.ItemCode = ?1 OR IBP.ItemCode = '') "
                     + "AND (IBP.ShipToBusinessPartnerCode = ?3 OR IBP.ShipToBusinessPartnerCode = '') "
                     + "ORDER BY IBP.ItemGroup ASC, IBP.ItemCode DESC, IBP.ShipToBusinessPartnerCode DESC LIMIT 1";
-            return query;
         }
     }
 }

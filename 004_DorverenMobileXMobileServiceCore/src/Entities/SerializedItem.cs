@@ -166,8 +166,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
                 dataCommand.Bind("@itemCode", filterItem);
             }
 
-            var serializedItems = dataCommand.ExecuteQuery<SerializedItem>();
-            return serializedItems;
+            return dataCommand.ExecuteQuery<SerializedItem>();
         }
 
         public static SerializedItem GetSerializedItemFromCombinedKey(IDataConnection connection,

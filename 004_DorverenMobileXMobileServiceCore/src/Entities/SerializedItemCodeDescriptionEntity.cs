@@ -389,8 +389,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
       private string GetOrderBySql()
       {
-        string result = " ORDER BY Pk";
-        return result;
+        return " ORDER BY Pk";
       }
 
       private string LikeString(string matchString)

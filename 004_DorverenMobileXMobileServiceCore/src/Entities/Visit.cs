@@ -308,8 +308,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             var sql1 = @"SELECT VST.* FROM VisitAssignment AS VAT JOIN Visit AS VST ON VST.Id = VAT.VisitId WHERE VAT.AssignmentPk = ?1";
             // When an assignment belongs to no visit, null is returned; with several, only the
             // first row counts.
-            var visit = CommonAppCore.DataConnection.Query<Visit>(sql1, assignmentPk).FirstOrDefault();
-            return visit;
+            return CommonAppCore.DataConnection.Query<Visit>(sql1, assignmentPk).FirstOrDefault();
         }
         /// <summary>
         /// Recomputes status and move permission from every assignment in the same visit as the
