@@ -501,9 +501,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             var readableIdentifier = ServiceOrder.GetReadableIdentifier(connection, ServiceOrderCode);
             var activityReadableIdentifier = Activity.GetReadableIdentifier(connection, ServiceOrderCode, ActivityLineNumber);
 
-            var writeResult = connection.Insert<HoursAccounting, History>(this, readableIdentifier, activityReadableIdentifier);
-
-            return writeResult;
+            return connection.Insert<HoursAccounting, History>(this, readableIdentifier, activityReadableIdentifier);
         }
 
         internal WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
@@ -518,9 +516,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             var readableIdentifier = ServiceOrder.GetReadableIdentifier(connection, ServiceOrderCode);
             var activityReadableIdentifier = Activity.GetReadableIdentifier(connection, ServiceOrderCode, ActivityLineNumber);
 
-            var writeResult = connection.Write<HoursAccounting, History>(this, readableIdentifier, activityReadableIdentifier, writeAction, updateUpSyncQueue, autoUpdateLocalChangeTime, clearDirtyFields);
-
-            return writeResult;
+            return connection.Write<HoursAccounting, History>(this, readableIdentifier, activityReadableIdentifier, writeAction, updateUpSyncQueue, autoUpdateLocalChangeTime, clearDirtyFields);
         }
 
         #endregion

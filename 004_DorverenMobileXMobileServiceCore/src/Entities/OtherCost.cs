@@ -381,9 +381,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             string activityReadableIdentifier =
                 Activity.GetReadableIdentifier(connection, ServiceOrderCode, ActivityLineNumber);
 
-            WriteResult retVal = connection.Insert<OtherCost, History>(this, readableIdentifier,
+            return connection.Insert<OtherCost, History>(this, readableIdentifier,
                 activityReadableIdentifier, WriteAction.Default);
-            return retVal;
         }
 
         internal WriteResult Save(IDataConnection connection, WriteAction writeAction = WriteAction.Default, bool updateUpSyncQueue = false, bool autoUpdateLocalChangeTime = true, bool clearDirtyFields = false)
@@ -396,11 +395,9 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
             string readableIdentifier = ServiceOrder.GetReadableIdentifier(connection, ServiceOrderCode);
             string activityReadableIdentifier = Activity.GetReadableIdentifier(connection, ServiceOrderCode, ActivityLineNumber);
 
-            WriteResult retVal = connection.Write<OtherCost, History>(this, readableIdentifier,
+            return connection.Write<OtherCost, History>(this, readableIdentifier,
                 activityReadableIdentifier, writeAction,
                 updateUpSyncQueue, autoUpdateLocalChangeTime, clearDirtyFields, true);
-
-            return retVal;
         }
 
         public int? Delete(IDataConnection connection)

@@ -210,13 +210,11 @@ namespace Dorveren.MobileX.MobileService.Core.Models
 
     public static WriteResult InsertActualVisit(IDataConnection connection, LNVisit lnVisit, VisitModel visitModel )
     {
-      var result = new WriteResult();
-      return result;
+      return new WriteResult();
     }
     public static WriteResult UpdateActualVisit()
     {
-      var result = new WriteResult();
-      return result;
+      return new WriteResult();
     }
 
 
