@@ -129,8 +129,7 @@ WHERE NTE.ServiceOrderCode = ?1 AND NTE.ActivityLineNumber = ?2 " + (isDiagnosis
         public static int GetNumberOfNotes(IDataConnection connection, string serviceOrderCode, int activityLineNumber, bool isDiagnosisNote = false)
         {
             List<ActivityNoteModel> notes = ActivityNoteModel.GetNotes(connection, serviceOrderCode, activityLineNumber, isDiagnosisNote);
-            int notesCount = notes.Count;
-            return notesCount;
+            return notes.Count;
         }
 
         internal void Update(string pk, string text, bool? isExternalNote)

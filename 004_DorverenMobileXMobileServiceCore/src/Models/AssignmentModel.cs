@@ -280,8 +280,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         {
             string sql = GetSelectAndFromSql() 
                 + " WHERE ASS.ServiceEngineerId = ? AND SOR.ServiceOrderCode = ?";
-            var results = CommonAppCore.DataConnection.Query<AssignmentModel>(sql, visit.ServiceEngineerId, visit.ServiceOrderCode);
-            return results;
+            return CommonAppCore.DataConnection.Query<AssignmentModel>(sql, visit.ServiceEngineerId, visit.ServiceOrderCode);
         }
 
         /// <summary>
@@ -357,8 +356,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         public static AssignmentModel GetAssignmentModel(IDataConnection dataConnection, IAssignmentKey assignment)
         {
             var assignmentModelSql = "SELECT * , VST.ActivityStates AS VisitActivityStates, ACT.ActivityStatus, ASS.Pk AS AssignmentPk" + " FROM Assignment AS ASS" + " JOIN VisitAssignment as VTA ON ASS.Pk = VTA.AssignmentPk" + " JOIN Visit AS VST ON VTA.VisitId = VST.Id" + " JOIN Activity AS ACT ON ACT.ServiceOrderCode = ASS.ServiceOrderCode" + " AND ACT.ActivityLineNumber = ASS.ActivityLineNumber" + " WHERE ASS.ServiceOrderCode = ?1" + " AND ASS.ActivityLineNumber = ?2" + " AND ASS.AssignmentLineNumber = ?3";
-            var assignmentModel = dataConnection.Query<AssignmentModel>(assignmentModelSql, assignment.ServiceOrderCode, assignment.ActivityLineNumber, assignment.AssignmentLineNumber).FirstOrDefault();
-            return assignmentModel;
+            return dataConnection.Query<AssignmentModel>(assignmentModelSql, assignment.ServiceOrderCode, assignment.ActivityLineNumber, assignment.AssignmentLineNumber).FirstOrDefault();
         }
 
         /// <summary>
@@ -714,8 +712,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         static Activity ReadActivity(string serviceOrderCode, int activityLineNumber)
         {
             var sql = "SELECT ServiceOrderCode, ActivityLineNumber, ActualProblemCode, ActualSolutionCode, ServiceTypeCode FROM Activity WHERE ServiceOrderCode = ? AND ActivityLineNumber = ?";
-            var activity = CommonAppCore.DataConnection.Query<Activity>(sql, serviceOrderCode, activityLineNumber).FirstOrDefault();
-            return activity;
+            return CommonAppCore.DataConnection.Query<Activity>(sql, serviceOrderCode, activityLineNumber).FirstOrDefault();
         }
 
         /// <summary>
@@ -724,8 +721,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         static ServiceType ReadServiceType(string serviceTypeCode)
         {
             var sql = "SELECT ServiceTypeCode, ProblemAndSolutionRequired FROM ServiceType WHERE ServiceTypeCode = ?";
-            var serviceType = CommonAppCore.DataConnection.Query<ServiceType>(sql, serviceTypeCode).FirstOrDefault();
-            return serviceType;
+            return CommonAppCore.DataConnection.Query<ServiceType>(sql, serviceTypeCode).FirstOrDefault();
         }
 
         class SaveAssignmentStateResult

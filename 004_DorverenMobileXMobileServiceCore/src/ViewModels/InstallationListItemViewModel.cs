@@ -716,8 +716,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         /// </summary>
         public InstallationListInstallationGroupItemModel GetInstallationGrouptItemModel(string installationGroup)
         {
-            var modelInstance = InstallationListInstallationGroupItemModel.GetInstallationGroupItem(installationGroup);
-            return modelInstance;
+            return InstallationListInstallationGroupItemModel.GetInstallationGroupItem(installationGroup);
         }
 
         /// <summary>
@@ -725,8 +724,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         /// </summary>
         public InstallationListInstallationItemModel GetInstallationItemModel(string installationGroup, int line)
         {
-            var modelInstance = InstallationListInstallationItemModel.GetInstallationItem(installationGroup, line);
-            return modelInstance;
+            return InstallationListInstallationItemModel.GetInstallationItem(installationGroup, line);
         }
         
         /// <summary>

@@ -692,8 +692,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 factModel.AddendServiceOrderContextMaterialCostChanges(controller.ServiceOrderActivity);
             }
 
-            PhysicalBreakdownListItemViewModel listItemViewModel = new PhysicalBreakdownListItemViewModel(factModel, controller);
-            return listItemViewModel;
+            return new PhysicalBreakdownListItemViewModel(factModel, controller);
         }
 
         #endregion

@@ -235,9 +235,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 // TotalHours is used instead of Hours, so durations of a day or more are not
                 // wrapped: 1 day 2 h 5 min gives "26:05". The cast truncates the fractional hours,
                 // which are already shown as minutes.
-                String result = string.Format("{0:###0}:{1:00}", (Int32)roundedTimeSpan.TotalHours, roundedTimeSpan.Minutes);
-
-                return result;
+                return string.Format("{0:###0}:{1:00}", (Int32)roundedTimeSpan.TotalHours, roundedTimeSpan.Minutes);
             }
         }
 

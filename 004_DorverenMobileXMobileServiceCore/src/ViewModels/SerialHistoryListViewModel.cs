@@ -307,8 +307,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
         private List<SerialHistoryActivityItemViewModel> FindActivities(JobResult jobResult, string orderCode, List<SerialHistoryActivityItemModel> activities)
         {
-            var serialActivityViewModels = new List<SerialHistoryActivityItemViewModel>();
-            return serialActivityViewModels;
+            return new List<SerialHistoryActivityItemViewModel>();
         }
 
         public List<SerialHistoryListItemViewModel> SerialHistoryList { get { return GetValue<List<SerialHistoryListItemViewModel>>("SerialHistoryList"); } set { SetNewValue(value, "SerialHistoryList"); } }

@@ -550,11 +550,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
                 // The country code is prefixed with a space only when present. For example, "+31"
                 // and "123" give "+31 123", and an empty country code gives "123".
-                string formattedTelephone =
-                    (string.IsNullOrEmpty(ModelInstance.CountryTelephone) ? "" : ModelInstance.CountryTelephone + " ") +
+                return (string.IsNullOrEmpty(ModelInstance.CountryTelephone) ? "" : ModelInstance.CountryTelephone + " ") +
                     ModelInstance.Telephone;
-
-                return formattedTelephone;
             }
             private set { }
 
