@@ -164,9 +164,7 @@ namespace Dorveren.MobileX.Common
                 // appended ORDER BY does not change the COUNT().
                 string positionSql = " SELECT COUNT() FROM " + _entityType + " AS " + TABLE_ALIAS + " " + AssembleWhereClause(DeterminePositionCountSql(_readableIdentifierType, _codeField, _descriptionField), viewFilterString, "?3") + " " + _oderBySql;
 
-                var cnt = _dataConnection.ExecuteScalar<int>(positionSql, new object[] {item.Code, item.Description, LikeString(viewFilterString)});
-                
-                return cnt;
+                return _dataConnection.ExecuteScalar<int>(positionSql, new object[] {item.Code, item.Description, LikeString(viewFilterString)});
             }
             
             /// <summary>

@@ -59,8 +59,7 @@ namespace Dorveren.MobileX.Common.Entities
         {
             // Returns every row without filtering.
             String statement = "SELECT AST.* FROM AppSetting AS AST";
-            List<AppSetting> appSettingResults = connection.Query<AppSetting>(statement);
-            return appSettingResults;
+            return connection.Query<AppSetting>(statement);
         }
         /// <summary>
         /// There can only be one value stored for any key, so return a record if found or null

@@ -67,8 +67,7 @@ namespace Dorveren.MobileX.Common.Entities
         public static List<CompanyPreference> ReadPreferences(IDataConnection connection)
         {
             String statement = "SELECT CPR.* FROM CompanyPreference AS CPR";
-            List<CompanyPreference> preferenceResults = connection.Query<CompanyPreference>(statement);
-            return preferenceResults;
+            return connection.Query<CompanyPreference>(statement);
         }
 
         /// <summary>

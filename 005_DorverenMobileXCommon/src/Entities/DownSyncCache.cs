@@ -376,8 +376,7 @@ namespace Dorveren.MobileX.Common.Entities
 			// Only the two key columns are loaded; other fields of the returned objects stay
 			// empty.
 			var selectCommand = "SELECT [PrimaryKeyValue] , [FilterKeyValue] FROM DownSyncCache WHERE [ObjectName] = ? AND [SyncStatus] = ?";
-			var downSyncCache = connection.Query<DownSyncCache>(selectCommand, objectName, Utils.EnumToLnString(Status.ToProcess));
-			return downSyncCache;
+			return connection.Query<DownSyncCache>(selectCommand, objectName, Utils.EnumToLnString(Status.ToProcess));
 		}
 
 		public static SynchronizationDict GetParsedItemsDict(IDataConnection connection, string objectName = null)

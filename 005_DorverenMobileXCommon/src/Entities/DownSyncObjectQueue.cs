@@ -208,23 +208,20 @@ namespace Dorveren.MobileX.Common.Entities
 		{
 			string sql = "SELECT DISTINCT ObjectName " +
 				" FROM DownSyncObjectQueue";
-			var queryResult = dataConnection.Query<DownSyncObjectQueue>(sql).Select(x => x.ObjectName).ToList();
-			return queryResult;
+			return dataConnection.Query<DownSyncObjectQueue>(sql).Select(x => x.ObjectName).ToList();
 		}
 
 		public static List<DownSyncObjectQueue> GetObjects(IDataConnection dataConnection)
 		{
 			string sql = "SELECT * " +
 				" FROM DownSyncObjectQueue";
-			var queryResult = dataConnection.Query<DownSyncObjectQueue>(sql);
-			return queryResult;
+			return dataConnection.Query<DownSyncObjectQueue>(sql);
 		}
 		public static List<DownSyncObjectQueue> GetObjects(IDataConnection dataConnection, string objectName)
 		{
 			string sql = "SELECT * " +
 				" FROM DownSyncObjectQueue WHERE ObjectName = ?1";
-			var queryResult = dataConnection.Query<DownSyncObjectQueue>(sql, objectName);
-			return queryResult;
+			return dataConnection.Query<DownSyncObjectQueue>(sql, objectName);
 		}
 		public void Write(IDataConnection dataConnection)
 		{

@@ -73,16 +73,14 @@ namespace Dorveren.MobileX.Common.Entities
 			string sql = "SELECT * " +
 				" FROM DownSyncQueue" +
 				" WHERE Status = ? ";
-			var result = dataConnection.Query<DownSyncQueue>(sql, Utils.EnumToLnString(DownSyncStatus.ToDownSync));
-			return result;
+			return dataConnection.Query<DownSyncQueue>(sql, Utils.EnumToLnString(DownSyncStatus.ToDownSync));
 		}
 		public static List<DownSyncQueue> GetObjectsToParse(IDataConnection dataConnection)
 		{
 			string sql = "SELECT * " +
 				" FROM DownSyncQueue" +
 				" WHERE Status = ? ";
-			var result = dataConnection.Query<DownSyncQueue>(sql, Utils.EnumToLnString(DownSyncStatus.DownSynced));
-			return result;
+			return dataConnection.Query<DownSyncQueue>(sql, Utils.EnumToLnString(DownSyncStatus.DownSynced));
 		}
 		public static bool HasObjectsToProcess(IDataConnection dataConnection)
 		{

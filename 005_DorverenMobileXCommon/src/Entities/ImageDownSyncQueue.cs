@@ -143,11 +143,9 @@ namespace Dorveren.MobileX.Common.Entities
 
             // Rows in Error are picked up again together with ToProcess ones, so failed images are
             // retried on every pass until their status changes or CleanUpQueue removes them.
-            var toProcessResults = connection.Query<ImageDownSyncQueue>(sqlStatement,
+            return connection.Query<ImageDownSyncQueue>(sqlStatement,
                 Utils.EnumToLnString(ImageStatus.ToProcess),
                 Utils.EnumToLnString(ImageStatus.Error));
-
-            return toProcessResults;
         }
 
         /// <summary>

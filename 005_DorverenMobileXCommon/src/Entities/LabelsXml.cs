@@ -109,9 +109,7 @@ namespace Dorveren.MobileX.Common.Entities
             }
             // Blocks the calling thread until the request finishes; calling it from a thread whose
             // synchronization context the awaited call needs can deadlock.
-            LnBdeResponseData<LabelsBde> response = CommonAppCore.LnWebConnection.ExecuteShowAsync<LabelsBde>(labelsRequest, "labels").GetAwaiter().GetResult();
-
-            return response;
+            return CommonAppCore.LnWebConnection.ExecuteShowAsync<LabelsBde>(labelsRequest, "labels").GetAwaiter().GetResult();
         }
     }
 

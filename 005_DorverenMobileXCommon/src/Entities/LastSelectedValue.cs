@@ -51,8 +51,7 @@ namespace Dorveren.MobileX.Common.Entities
         {
             // Returns every stored value, with no filter by key.
             String statement = "SELECT LSV.* FROM LastSelectedValue AS LSV";
-            List<LastSelectedValue> results = connection.Query<LastSelectedValue>(statement);
-            return results;
+            return connection.Query<LastSelectedValue>(statement);
         }
 
         /// <summary>

@@ -137,8 +137,7 @@ namespace Dorveren.MobileX.Common.Entities
                 EntityType = entityType,
                 EntityPk = entityPk
             };
-            WriteResult result = lock_.Insert(connection);
-            return result;
+            return lock_.Insert(connection);
         }
 
         /// <summary>
@@ -204,9 +203,7 @@ namespace Dorveren.MobileX.Common.Entities
             cmd.Bind("@status", Utils.EnumToLnString(UpSyncTransportStatus.Success));
             cmd.Bind("@requeuestatus", Utils.EnumToLnString(UpSyncRequeueStatus.Deleted));
 
-            int deletedCount = cmd.ExecuteNonQuery();
-
-            return deletedCount;
+            return cmd.ExecuteNonQuery();
         }
 
         /// <summary>

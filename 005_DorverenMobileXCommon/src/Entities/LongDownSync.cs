@@ -151,9 +151,7 @@ namespace Dorveren.MobileX.Common.Entities
 
             // If several rows were InProgress, LIMIT 1 with no ORDER BY returns whichever one
             // SQLite reads first. Null means no run is active.
-            var inProgress = connection.Query<LongDownSync>(sqlStatement, Utils.EnumToLnString(Status.InProgress)).FirstOrDefault();
-            
-            return inProgress;
+            return connection.Query<LongDownSync>(sqlStatement, Utils.EnumToLnString(Status.InProgress)).FirstOrDefault();
         }
 
         /// <summary>

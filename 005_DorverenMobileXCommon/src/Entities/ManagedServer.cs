@@ -74,8 +74,7 @@ namespace Dorveren.MobileX.Common.Entities
         {
             // With duplicate names, the first row returned wins.
             String selectStatement = "SELECT MAS.* FROM ManagedServer AS MAS WHERE MAS.Name = ?1";
-            ManagedServer results = connection.Query<ManagedServer>(selectStatement, name).FirstOrDefault();
-            return results;
+            return connection.Query<ManagedServer>(selectStatement, name).FirstOrDefault();
         }
 
         public static List<ManagedServer> GetManagedServers(IDataConnection connection)

@@ -127,9 +127,7 @@ namespace Dorveren.MobileX.Common.Entities
         public static List<Note> GetNotes()
         {
             string query = @"SELECT * FROM Note";
-            List<Note> notes = CommonAppCore.DataConnection.Query<Note>(query);
-
-            return notes;
+            return CommonAppCore.DataConnection.Query<Note>(query);
         }
 
         #endregion reading methods

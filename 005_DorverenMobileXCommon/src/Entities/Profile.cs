@@ -67,10 +67,8 @@ namespace Dorveren.MobileX.Common.Entities
 
         public static List<Profile> GetProfiles(IDataConnection dataConnection)
         {
-            List<Profile> list = dataConnection.Query<Profile>("SELECT PFL.* " +
-                                                               "FROM Profile AS PFL");
-
-            return list;
+            return dataConnection.Query<Profile>("SELECT PFL.* " +
+                                                 "FROM Profile AS PFL");
         }
 
         /// <summary>

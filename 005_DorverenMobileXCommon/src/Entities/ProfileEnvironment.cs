@@ -86,12 +86,10 @@ namespace Dorveren.MobileX.Common.Entities
 
         public static List<ProfileEnvironment> GetProfileEnvironments(IDataConnection dataConnection, string profileCode)
         {
-            List<ProfileEnvironment> list = dataConnection.Query<ProfileEnvironment>("SELECT PRE.* " +
-                                                                                     "FROM ProfileEnvironment AS PRE " +
-                                                                                     "WHERE PRE.ProfileCode = ?1",
-                                                                                      profileCode);
-            
-            return list;
+            return dataConnection.Query<ProfileEnvironment>("SELECT PRE.* " +
+                                                            "FROM ProfileEnvironment AS PRE " +
+                                                            "WHERE PRE.ProfileCode = ?1",
+                                                             profileCode);
         }
 
         /// <summary>

@@ -91,11 +91,10 @@ namespace Dorveren.MobileX.Common.Entities
 
         public static List<ProfileEnvironmentCredential> GetAllCredentials(IDataConnection dataConnection, string profileCode)
         {
-            var list = dataConnection.Query<ProfileEnvironmentCredential>("SELECT PEC.* " +
-                                                                          "FROM ProfileEnvironmentCredential AS PEC " +
-                                                                          "WHERE PEC.ProfileCode = ?1",
-                                                                           profileCode);
-            return list;
+            return dataConnection.Query<ProfileEnvironmentCredential>("SELECT PEC.* " +
+                                                                      "FROM ProfileEnvironmentCredential AS PEC " +
+                                                                      "WHERE PEC.ProfileCode = ?1",
+                                                                       profileCode);
         }
 
         public static ProfileEnvironmentCredential Read(IDataConnection connection, int id)

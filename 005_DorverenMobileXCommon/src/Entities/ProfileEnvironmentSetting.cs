@@ -139,13 +139,11 @@ namespace Dorveren.MobileX.Common.Entities
 
         public static List<ProfileEnvironmentSetting> GetSettings(IDataConnection dataConnection, string profileCode, string environmentCode)
         {
-            List<ProfileEnvironmentSetting> list = dataConnection.Query<ProfileEnvironmentSetting>("SELECT PES.* " +
-                                                                                                  "FROM ProfileEnvironmentSetting AS PES " +
-                                                                                                  "WHERE PES.ProfileCode = ?1 AND " +
-                                                                                                  "PES.EnvironmentCode = ?2",
-                                                                                                   profileCode, environmentCode);
-
-            return list;
+            return dataConnection.Query<ProfileEnvironmentSetting>("SELECT PES.* " +
+                                                                  "FROM ProfileEnvironmentSetting AS PES " +
+                                                                  "WHERE PES.ProfileCode = ?1 AND " +
+                                                                  "PES.EnvironmentCode = ?2",
+                                                                   profileCode, environmentCode);
         }
 
         public void Write(IDataConnection dataConnection)

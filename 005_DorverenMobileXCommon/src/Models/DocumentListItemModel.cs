@@ -56,8 +56,7 @@ namespace Dorveren.MobileX.Common.Models
 
         public static List<DocumentListItemModel> GetDocumentMetaData()
         {
-            var innerJoinResults = new List<DocumentListItemModel>();
-            return innerJoinResults;
+            return new List<DocumentListItemModel>();
         }
     }
 }

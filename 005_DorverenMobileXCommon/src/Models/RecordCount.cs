@@ -18,9 +18,7 @@ namespace Dorveren.MobileX.Common.Models
         {
             String q = String.Format("SELECT * FROM \"{0}\"", (historyTable ?? "").Replace("\"", "\"\""));
             // Counts by loading every row, so the cost grows with the size of the table.
-            int recordCount = connection.Query<RecordCount>(q).Count;
-
-            return recordCount;
+            return connection.Query<RecordCount>(q).Count;
         }
     }
 }
