@@ -280,14 +280,12 @@ namespace Dorveren.MobileX.Common
 
         public JobResult RunJob(string name, Action action, params string[] concurrencyKeys)
         {
-            JobResult result = DoRunJob(name, null, action, concurrencyKeys);
-            return result;
+            return DoRunJob(name, null, action, concurrencyKeys);
         }
 
         public JobResult RunJob(string name, string parent, Action action, params string[] concurrencyKeys)
         {
-            JobResult result = DoRunJob(name, parent, action, concurrencyKeys);
-            return result;
+            return DoRunJob(name, parent, action, concurrencyKeys);
         }
 
         private JobResult DoRunJob(string name, string parent, Action action, params string[] concurrencyKeys)
@@ -323,8 +321,7 @@ namespace Dorveren.MobileX.Common
 
         public JobResult<T> RunJob<T>(string name, Func<T> action, params string[] concurrencyKeys)
         {
-            JobResult<T> result = DoRunJob<T>(name, action, concurrencyKeys);
-            return result;
+            return DoRunJob<T>(name, action, concurrencyKeys);
         }
 
         public JobResult<T> DoRunJob<T>(string name, Func<T> action, params string[] concurrencyKeys)

@@ -143,9 +143,7 @@ namespace Dorveren.MobileX.Common.ViewModels
             // uses.
             CommonAppCore.JobQueue.AddJob("DocumentsRefresh", s =>
             {
-                JobResult result = BeginRefresh(s);
-
-                return result;
+                return BeginRefresh(s);
             },
             new string[] { "DocumentMetaData" });
         }
@@ -168,9 +166,7 @@ namespace Dorveren.MobileX.Common.ViewModels
         {
             CommonAppCore.JobQueue.AddJob("DeriveFilteredDocuments", s =>
             {
-                JobResult result = BeginDeriveFilteredDocuments(s);
-
-                return result;
+                return BeginDeriveFilteredDocuments(s);
             },
             new string[] { "DocumentMetaData" });
         }
@@ -193,8 +189,7 @@ namespace Dorveren.MobileX.Common.ViewModels
             // effect on the next derive.
             Utils.SortList(filteredDocumentList, (itemViewModelA, itemViewModelB) =>
             {
-                int returnValue = DocumentComparer(itemViewModelA.Document, itemViewModelB.Document, this.SelectedSortOrder);
-                return returnValue;
+                return DocumentComparer(itemViewModelA.Document, itemViewModelB.Document, this.SelectedSortOrder);
             });
 
             this.FilteredDocuments = new ObservableCollection<DocumentListItemViewModel>(filteredDocumentList);
@@ -495,9 +490,7 @@ namespace Dorveren.MobileX.Common.ViewModels
         {
             CommonAppCore.JobQueue.AddJob<DeleteResult>("DeleteDocumentList", (jobResult) =>
             {
-                JobResult<DeleteResult> result = BeginDeleteList(jobResult, deletionList);
-
-                return result;
+                return BeginDeleteList(jobResult, deletionList);
             },
             result =>
             {
@@ -532,9 +525,7 @@ namespace Dorveren.MobileX.Common.ViewModels
         {
             CommonAppCore.JobQueue.AddJob("DownSyncDocumentMetaData", s =>
             {
-                JobResult result = BeginDownSyncDocumentMetaData(s);
-
-                return result;
+                return BeginDownSyncDocumentMetaData(s);
             },
             new string[] { "Document" });
         }
