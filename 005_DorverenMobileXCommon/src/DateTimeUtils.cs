@@ -65,8 +65,7 @@ namespace Dorveren.MobileX.Common
         public static DateTime GetDisplayDateTime(this DateTime value)
         {
             // The input is read as UTC whatever its Kind.
-            DateTime result = ConvertDateTimeToLocalTime(value);
-            return result;
+            return ConvertDateTimeToLocalTime(value);
         }
 
         public static string GetDisplayDateTime(this DateTime value, DateTimeFormat dateTimeFormat)
@@ -93,14 +92,13 @@ namespace Dorveren.MobileX.Common
             var utcNow = DateTime.UtcNow;
             // Midnight of today's UTC date, not of the display zone's date; near midnight the two
             // can differ by a day.
-            DateTime utcTodayDate = new DateTime(utcNow.Year,
-                                                utcNow.Month,
-                                                utcNow.Day,
-                                                00,
-                                                00,
-                                                00,
-                                                DateTimeKind.Unspecified);
-            return utcTodayDate;
+            return new DateTime(utcNow.Year,
+                               utcNow.Month,
+                               utcNow.Day,
+                               00,
+                               00,
+                               00,
+                               DateTimeKind.Unspecified);
         }
 
         /// <summary>

@@ -1900,9 +1900,7 @@ namespace Dorveren.MobileX.Common.Lib
             get
             {
                 // A missing or unparseable level reads as Error.
-                LoggingLevel type = Utils.ParseLnEnum<LoggingLevel>(GetStringPreference(LOGGING_LEVEL_KEY), LoggingLevel.Error);
-
-                return type;
+                return Utils.ParseLnEnum<LoggingLevel>(GetStringPreference(LOGGING_LEVEL_KEY), LoggingLevel.Error);
             }
             set
             {

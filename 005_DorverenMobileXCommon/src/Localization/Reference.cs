@@ -356,9 +356,7 @@ namespace Dorveren.MobileX.Common.Localization
                 // list.
                 query = query.OrderBy(x => x.Value);
             }
-            var referenceListPerfGroup = query.ToList();
-
-            return referenceListPerfGroup;
+            return query.ToList();
         }
 
         public override string ToString()

@@ -9,9 +9,7 @@ namespace Dorveren.MobileX.Common.Migration
         /// </summary>
         public static MigrationStepResult DummyStep(IDataConnection dataConnection, MigrationStep migrationStep)
         {
-            MigrationStepResult result = new MigrationStepResult();
-
-            return result;
+            return new MigrationStepResult();
         }
 
         /// <summary>
