@@ -52,9 +52,7 @@ namespace Dorveren.MobileX.Common.Security
                 return null;
             }
 
-            var bytes = EncryptionClass.DecryptAes(Convert.FromBase64String(encryptedValue), ComposeValue(profileCode), salt);
-
-            return bytes;
+            return EncryptionClass.DecryptAes(Convert.FromBase64String(encryptedValue), ComposeValue(profileCode), salt);
         }
 
         private static string ComposeValue(string profileCode)
