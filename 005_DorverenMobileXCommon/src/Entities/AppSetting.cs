@@ -76,13 +76,11 @@ namespace Dorveren.MobileX.Common.Entities
         }
 
         /// <summary>
-        /// Reads from the CompanyPreference table, not AppSetting, and casts the result to that
-        /// type.
+        /// Reads from the CompanyPreference table, not AppSetting.
         /// </summary>
         public static CompanyPreference Read(IDataConnection connection, int id)
         {
-            CompanyPreference result = ((CompanyPreference)connection.Read<CompanyPreference>(id));
-            return result;
+            return connection.Read<CompanyPreference>(id);
         }
 
         public void Write(IDataConnection connection)

@@ -116,8 +116,7 @@ namespace Dorveren.MobileX.Common.Entities
 
         public static CompanyPreference Read(IDataConnection connection, int id)
         {
-            CompanyPreference result = ((CompanyPreference)connection.Read<CompanyPreference>(id));
-            return result;
+            return connection.Read<CompanyPreference>(id);
         }
 
         public void Write(IDataConnection connection)
