@@ -1,4 +1,4 @@
-// Stand-in for the Android platform layer (006 Droid: Module, PlatformDroid, MDMRetrieverDroid) on
+// Stand-in for the Android platform layer (DorverenMobileX Droid: Module, PlatformDroid, MDMRetrieverDroid) on
 // this machine: folders under the folder given on the command line, a protection key and a
 // machine id kept there, the device policy read from a file there, the position given on the
 // command line, and plain answers where this machine has no phone, mail or PDF printer.
@@ -150,7 +150,7 @@ namespace Dorveren.MobileX.Host
     /// <summary>
     /// The device policy as MDMRetrieverDroid reads Android's app restrictions, here from the
     /// file restrictions.txt in the data folder: one "key=value" a line, keys as
-    /// 003_Dorveren/Resources/xml/app_restrictions.xml names them ("Managed Server 1" to
+    /// MobileService.Droid/Resources/xml/app_restrictions.xml names them ("Managed Server 1" to
     /// "Managed Server 9": a server's connection JSON; "Allow Custom Server List", "Force
     /// Passcode": true or false). No file: no restrictions. A changed file is reported on the
     /// main thread, as Android's restrictions-changed broadcast is.

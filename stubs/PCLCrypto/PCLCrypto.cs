@@ -1,5 +1,5 @@
 // Stand-in for the PCLCrypto library, which no package registry serves here.
-// Only the members 001's EncryptionClass calls: AES-CBC with PKCS7 padding, PBKDF2 key derivation
+// Only the members DorverenMobileXCommonSecurity's EncryptionClass calls: AES-CBC with PKCS7 padding, PBKDF2 key derivation
 // and random bytes. The work is handed on to System.Security.Cryptography.
 using System.Security.Cryptography;
 

@@ -1,5 +1,5 @@
 // Stand-in for Thinktecture.IdentityModel.Client, which no package registry serves here.
-// Only the members 002's OAuth2Handler calls. The token requests are real HTTP requests to the
+// Only the members DorverenLNWebClient's OAuth2Handler calls. The token requests are real HTTP requests to the
 // token endpoint, handed on to the served IdentityModel package.
 using System;
 using System.Net.Http;

@@ -1,7 +1,7 @@
 // Stand-in for the TinyIoC container, which no package registry serves here. Written from its
 // callers: the platform registers its services once at start (Register<TInterface, TImplementation>),
 // and the code resolves them wherever it needs them (Resolve<T>). Each registration is a singleton,
-// created on the first Resolve. Compiled into 005, beside the TinyIoC enums in 005/src/TinyIoC.
+// created on the first Resolve. Compiled into DorverenMobileXCommon, beside the TinyIoC enums in DorverenMobileXCommon/src/TinyIoC.
 using System;
 using System.Collections.Generic;
 

@@ -1,9 +1,9 @@
 // Stand-in for the TinyMessenger message hub, which no package registry serves here. Written from
-// its callers and from the interfaces in 005/src/TinyMessenger (ITinyMessage, ITinyMessageProxy,
+// its callers and from the interfaces in DorverenMobileXCommon/src/TinyMessenger (ITinyMessage, ITinyMessageProxy,
 // ITinyMessageSubscription, ITinyMessengerHub): a message goes to every subscriber of its type whose
 // filter lets it through, through the subscription's proxy; a subscription holds its delivery action
 // strongly or weakly; PublishAsync delivers on the thread pool; disposing the token unsubscribes.
-// Compiled into 005.
+// Compiled into DorverenMobileXCommon.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

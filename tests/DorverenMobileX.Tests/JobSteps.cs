@@ -13,7 +13,7 @@ namespace DorverenMobileX.Tests
 {
     /// <summary>
     /// The steps the job tests share on the one started core: waiting for the job queue, a view
-    /// model step's callback and a sync, and reading what LN now holds with 002's client.
+    /// model step's callback and a sync, and reading what LN now holds with DorverenLNWebClient's client.
     /// </summary>
     public static class JobSteps
     {
@@ -48,7 +48,7 @@ namespace DorverenMobileX.Tests
             return synced.Task.Result;
         }
 
-        // Reads from LN with 002's client, as the down sync does.
+        // Reads from LN with DorverenLNWebClient's client, as the down sync does.
         public static T FromLn<T>(Func<LNWebClient, T> read)
         {
             var client = new LNWebClient(Core.Ln.BaseUrl, "MobileServiceX") { User = "engineer", Password = "service1", Environment = "standin", Company = 100 };

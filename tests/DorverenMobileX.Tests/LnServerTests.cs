@@ -42,7 +42,7 @@ namespace DorverenMobileX.Tests
         }
     }
 
-    // 002's own client (LNWebClient, BDEWebClient, DLLWebClient, LNUtils) against the LN stand-in.
+    // DorverenLNWebClient's own client (LNWebClient, BDEWebClient, DLLWebClient, LNUtils) against the LN stand-in.
     public class LnServerTests : IClassFixture<LnServerFixture>
     {
         private readonly LnServerFixture _server;

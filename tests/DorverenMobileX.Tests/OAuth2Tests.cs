@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DorverenMobileX.Tests
 {
-    // 002's OAuth2Handler (ION API login) against the LN stand-in's OAuth2 endpoints.
+    // DorverenLNWebClient's OAuth2Handler (ION API login) against the LN stand-in's OAuth2 endpoints.
     public class OAuth2Tests : IClassFixture<LnServerFixture>
     {
         private readonly LnServerFixture _server;
