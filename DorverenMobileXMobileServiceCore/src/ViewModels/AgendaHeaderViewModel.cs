@@ -175,12 +175,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
             if (_CurrentPeriodChangeInfo.PeriodType == "Week")
             {
 
-                int day = ((int)_CurrentPeriodChangeInfo.CurrentDate.DayOfWeek - (int)System.Globalization.DateTimeFormatInfo.CurrentInfo.FirstDayOfWeek + 7) % 7;
-                // Moves back to the culture's first day of the week; e.g. Wednesday (3) with
-                // Monday first (1) goes back 2 days, and Sunday (0) goes back 6 days.
-                DateTime weekStart =  _CurrentPeriodChangeInfo.CurrentDate.AddDays(-day);
-                // The end is always six days after weekStart.
-                DateTime weekEnd = _CurrentPeriodChangeInfo.CurrentDate.AddDays(6 - day);
+                // From the culture's first day of the week to six days after it.
+                DateTime weekStart = DateTimeUtils.GetFirstDateOfTheWeek(_CurrentPeriodChangeInfo.CurrentDate);
+                DateTime weekEnd = DateTimeUtils.GetLastDateOfTheWeek(_CurrentPeriodChangeInfo.CurrentDate);
                 string weekText = GenericDateFormatter.GetFormattedPeriod(weekStart, weekEnd, false);
                 DateText = weekText.Substring(0, 1).ToUpper() + weekText.Substring(1);
 

@@ -133,13 +133,9 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
 
             if (_CurrentPeriodChangeInfo.PeriodType == "Week")
             {
-                int dayOfWeek = (int)_CurrentPeriodChangeInfo.CurrentDate.DayOfWeek;
-                // Goes back to the start of the week for the current culture. For example, on a
-                // Wednesday (3) with Monday (1) as the first day: (3-1+7)%7 = 2 back gives Monday, and
-                // 6-2 = 4 ahead gives Sunday.
-                int daysIntoWeek = (dayOfWeek - (int)DateTimeFormatInfo.CurrentInfo.FirstDayOfWeek + 7) % 7;
-                DateTime first = _CurrentPeriodChangeInfo.CurrentDate.AddDays(-daysIntoWeek);
-                DateTime last = _CurrentPeriodChangeInfo.CurrentDate.AddDays(6 - daysIntoWeek);
+                // From the start of the week for the current culture to six days after it.
+                DateTime first = DateTimeUtils.GetFirstDateOfTheWeek(_CurrentPeriodChangeInfo.CurrentDate);
+                DateTime last = DateTimeUtils.GetLastDateOfTheWeek(_CurrentPeriodChangeInfo.CurrentDate);
 
                 string periodString = GenericDateFormatter.GetFormattedPeriod(first, last, false);
                 DateText = periodString.Substring(0, 1).ToUpper() + periodString.Substring(1);
