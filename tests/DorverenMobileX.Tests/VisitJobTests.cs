@@ -495,5 +495,16 @@ namespace DorverenMobileX.Tests
             Assert.Equal("1", (string)lnVisit.Element("LNVisitAssignment").Element("AssignmentLineNumber"));
             Assert.Contains("SO0000041 Baker Dairy", System.Text.Encoding.UTF8.GetString(LnFile("VisitReport_SO0000041.html")));
         }
+
+        [Fact]
+        public void ActivityServiceTypeReadAsACodeDescriptionEntityKeepsItsCode()
+        {
+            var menu = new ActivityMenuViewModel();
+            menu.Initialize(OpenAssignment("SO0000004"));
+            Idle();
+
+            CodeDescriptionEntityBase serviceType = menu.ModelInstance.ServiceType;
+            Assert.Equal(("REP", "Repair"), (serviceType.Code, serviceType.Description));
+        }
     }
 }

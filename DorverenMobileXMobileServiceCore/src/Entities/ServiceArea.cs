@@ -12,17 +12,16 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
         [PrimaryKey]
         [AutoIncrement]
-        public int? Id { get; set; }
+        public override int? Id { get; set; }
 
         /// <summary>
-        /// Id and Description are not overrides here, and no picker query is set in the
-        /// constructor.
+        /// No picker query is set in the constructor.
         /// </summary>
         [Column("ServiceAreaCode"), MaxLength(3), Indexed]
         public override string Code { get; set; }
 
         [MaxLength(30)]
-        public string Description { get; set; }
+        public override string Description { get; set; }
 
         [MaxLength(6)]
         public string ServiceDepartmentCode { get; set; }

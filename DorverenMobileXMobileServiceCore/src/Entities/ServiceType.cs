@@ -57,7 +57,7 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
         public override int? Id { get; set; }
 
         [Column("ServiceTypeCode"), MaxLength(3), Indexed]
-        public string Code { get; set; }
+        public override string Code { get; set; }
 
         [MaxLength(30)]
         public override string Description { get; set; }
@@ -96,8 +96,8 @@ namespace Dorveren.MobileX.MobileService.Core.Entities
 
         internal static ServiceType GetServiceType(IDataConnection dataConnection, string serviceTypeCode)
         {
-            // Code is aliased explicitly because Code here hides the base member, so the query
-            // sets it by name as well.
+            // Code is filled from the ServiceTypeCode column; the Code alias matches no mapped
+            // column and changes nothing.
             var sql = "SELECT *, ServiceTypeCode AS Code FROM ServiceType WHERE ServiceTypeCode = ?1";
 
             return dataConnection.Query<ServiceType>(sql, serviceTypeCode).FirstOrDefault();
