@@ -253,5 +253,13 @@ namespace DorverenMobileX.Tests
                 AppCore.SyncService.StopSyncService();
             }
         }
+
+        [Fact]
+        public void DocumentParameterWrittenToThePreferencesIsFoundByItsBusinessObjectType()
+        {
+            new DocumentParameter { BusinessObjectTypeString = "ServiceOrder", CanDownload = true }.Write(Preferences);
+
+            Assert.True(Preferences.Query<DocumentParameter>("SELECT * FROM DocumentParameter WHERE BusinessObjectType = ?", "ServiceOrder").Single().CanDownload);
+        }
     }
 }

@@ -17,7 +17,7 @@ namespace Dorveren.MobileX.Common.Entities
             set { SetValue(value); }
         }
 
-        [MaxLength(40)]
+        [Column("BusinessObjectType"), MaxLength(40)]
         public String BusinessObjectTypeString
         {
             get { return GetValue<String>("BusinessObjectType"); }
