@@ -506,5 +506,12 @@ namespace DorverenMobileX.Tests
             CodeDescriptionEntityBase serviceType = menu.ModelInstance.ServiceType;
             Assert.Equal(("REP", "Repair"), (serviceType.Code, serviceType.Description));
         }
+
+        [Fact]
+        public void TwoOrderCodesTakenBeforeEitherIsUsedDiffer()
+        {
+            var first = AutoLogicalKeyTranslation.GetNewLocalCodeKey(CommonAppCore.DataConnection);
+            Assert.NotEqual(first, AutoLogicalKeyTranslation.GetNewLocalCodeKey(CommonAppCore.DataConnection));
+        }
     }
 }

@@ -165,8 +165,8 @@ namespace Dorveren.MobileX.Common.Entities
 
         /// <summary>
         /// The counter continues from the last code key that was used, which is kept in the profile
-        /// settings rather than in this table. Keys issued but not yet used are not counted, so two
-        /// calls before any Use give the same key.
+        /// settings rather than in this table, or from the last one issued in this process when that
+        /// is further on, so two calls before any Use give different keys.
         /// </summary>
         public static string GetNewLocalCodeKey(IDataConnection connection)
         {
@@ -176,12 +176,13 @@ namespace Dorveren.MobileX.Common.Entities
             }
 
             var keyInfo = New<AutoLogicalKeyTranslation>();
-            var lastUsedLocalKey = Lib.CommonAppCore.CommonProfileEnvironmentSettings.AutoLogicalKeyTranslationLastUsedKeyTypeCode;
+            var lastUsedLocalKey = _keys.Where(x => x.KeyType == LocalRemoteKeyType.Code).Select(x => x.LocalKey)
+                .Concat(new[] { Lib.CommonAppCore.CommonProfileEnvironmentSettings.AutoLogicalKeyTranslationLastUsedKeyTypeCode }).Max();
             var lastLocalKeyNumericPart = 0;
 
             if (!string.IsNullOrEmpty(lastUsedLocalKey))
             {
-                // If the stored key does not parse after the prefix, the counter falls back to 0
+                // If the key does not parse after the prefix, the counter falls back to 0
                 // and the next key is "9999000001".
                 int.TryParse(lastUsedLocalKey.Substring(LOCAL_CODE_KEY_PREFIX.Length), out lastLocalKeyNumericPart);
             }
