@@ -513,5 +513,33 @@ namespace DorverenMobileX.Tests
             var first = AutoLogicalKeyTranslation.GetNewLocalCodeKey(CommonAppCore.DataConnection);
             Assert.NotEqual(first, AutoLogicalKeyTranslation.GetNewLocalCodeKey(CommonAppCore.DataConnection));
         }
+
+        [Fact]
+        public void InspectionsOfAnActivityWithTwoAssignmentsShowTheTextOfTheAssignmentOpened()
+        {
+            Assert.Equal("Bring the filter set.", ShownForASecondAssignment("Bring the filter set.", assignment =>
+            {
+                var page = new ActivityPageViewModel();
+                page.Initialize(assignment);
+                var inspections = new ActivityInspectionViewModel();
+                inspections.Initialize(page);
+                return () => inspections.ModelInstance.AssignmentText;
+            }));
+        }
+
+        // What a page opened on a second assignment of a new activity, with its own text, shows.
+        private static string ShownForASecondAssignment(string text, Func<AssignmentModel, Func<string>> open)
+        {
+            var assignment = OpenAssignment(NewLocalVisit("Check the filters"));
+            var second = CommonAppCore.DataConnection.Read<Assignment>(assignment.AssignmentPk);
+            second.AssignmentLineNumber = assignment.AssignmentLineNumber = second.AssignmentLineNumber + 1;
+            second.Pk = Assignment.GetAssignmentPk(second.ServiceOrderCode, second.ActivityLineNumber, second.AssignmentLineNumber);
+            second.AssignmentText = text;
+            CommonAppCore.DataConnection.Insert(second);
+            var shown = open(assignment);
+            Idle();
+            CommonAppCore.DataConnection.DeleteObject(second);
+            return shown();
+        }
     }
 }

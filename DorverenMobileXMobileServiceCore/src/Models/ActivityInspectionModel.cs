@@ -45,8 +45,7 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             // A null assignment skips the query and yields null.
             if (assignment != null)
             {
-                // The assignment line is not filtered, so each assignment of the activity yields a
-                // row with the same activity texts.
+                // The assignment line is filtered too, so the row holds this assignment's text.
                 string query = @"SELECT  ACT.Description    AS    ActivityDescription,
                                          ACT.ActivityText   AS    ActivityText,
                                          ASS.AssignmentText AS    AssignmentText
@@ -54,13 +53,13 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                                  JOIN        Assignment AS  ASS     ON    ASS.ServiceOrderCode     =  ACT.ServiceOrderCode
                                                                     AND   ASS.ActivityLineNumber   =  ACT.ActivityLineNumber                            
                                  WHERE       ACT.ServiceOrderCode   =     ?
-                                   AND       ACT.ActivityLineNumber =     ?";
+                                   AND       ACT.ActivityLineNumber =     ?
+                                   AND       ASS.AssignmentLineNumber =   ?";
 
-                resultList = CommonAppCore.DataConnection.Query<ActivityInspectionModel>(query, assignment.ServiceOrderCode, assignment.ActivityLineNumber);
+                resultList = CommonAppCore.DataConnection.Query<ActivityInspectionModel>(query, assignment.ServiceOrderCode, assignment.ActivityLineNumber, assignment.AssignmentLineNumber);
             }
 
-            // Only the first row is used. With several assignments, AssignmentText comes from
-            // whichever row SQLite returns first.
+            // At most one row matches the assignment's key.
             if (resultList.Count > 0)
                 return resultList[0];
             else
