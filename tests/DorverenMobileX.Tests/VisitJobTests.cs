@@ -527,6 +527,17 @@ namespace DorverenMobileX.Tests
             }));
         }
 
+        [Fact]
+        public void ActivityHeaderOfAnActivityWithTwoAssignmentsShowsTheTextOfTheAssignmentOpened()
+        {
+            Assert.Equal("Ask for the key at the desk.", ShownForASecondAssignment("Ask for the key at the desk.", assignment =>
+            {
+                var header = new ActivityHeaderViewModel();
+                header.Initialize(assignment);
+                return () => header.ActivityMaterialCostModel.AssignmentText;
+            }));
+        }
+
         // What a page opened on a second assignment of a new activity, with its own text, shows.
         private static string ShownForASecondAssignment(string text, Func<AssignmentModel, Func<string>> open)
         {

@@ -52,8 +52,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         /// <returns></returns>
         internal static ActivityMaterialCostHeaderModel GetActivityDescriptions(AssignmentModel assignment)
         {
-            // The inner join returns nothing for an activity without an assignment. Every
-            // assignment of the activity adds its own row.
+            // The inner join returns nothing for an activity without an assignment. The
+            // assignment line is filtered too, so the row holds this assignment's text.
             string query = @"SELECT ACT.ServiceOrderCode     AS   ServiceOrderCode,
                                     ACT.ActivityLineNumber   AS   ActivityLineNumber,
                                     ACT.Description          AS   ActivityDescription,
@@ -63,15 +63,15 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                              JOIN        Assignment  AS  ASS    ON   ASS.ServiceOrderCode     =  ACT.ServiceOrderCode
                                                                  AND  ASS.ActivityLineNumber   =  ACT.ActivityLineNumber                                                                                   
                              WHERE       ACT.ServiceOrderCode  =  ?
-                             AND         ACT.ActivityLineNumber =  ?";
+                             AND         ACT.ActivityLineNumber =  ?
+                             AND         ASS.AssignmentLineNumber = ?";
 
           
 
             // assignment is used without a null check, so a null argument throws
             // NullReferenceException.
-            List<ActivityMaterialCostHeaderModel> resultList = CommonAppCore.DataConnection.Query<ActivityMaterialCostHeaderModel>(query, assignment.ServiceOrderCode, assignment.ActivityLineNumber);
-            // No match gives null. Otherwise the first row is used, and its AssignmentText is that
-            // row's.
+            List<ActivityMaterialCostHeaderModel> resultList = CommonAppCore.DataConnection.Query<ActivityMaterialCostHeaderModel>(query, assignment.ServiceOrderCode, assignment.ActivityLineNumber, assignment.AssignmentLineNumber);
+            // No match gives null. Otherwise the one row of the assignment's key is used.
             if (resultList.Count > 0)
                 return resultList[0];
             else

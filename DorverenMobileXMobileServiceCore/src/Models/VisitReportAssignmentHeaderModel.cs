@@ -36,9 +36,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         }
 
         /// <summary>
-        /// Returns the first row that joins the activity to an assignment on the same order and
-        /// activity line, or null when nothing matches. Several assignments on one activity line
-        /// give several rows, and with no ORDER BY it is not fixed which one comes first.
+        /// Returns the row that joins the activity to the assignment of the same order, activity
+        /// line and assignment line, or null when nothing matches.
         /// </summary>
         internal static VisitReportAssignmentHeaderModel GetActivityDescriptions(AssignmentModel assignment)
         {
@@ -47,10 +46,10 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 "ACT.ServiceOrderCode AS ServiceOrderCode, ACT.ActivityLineNumber AS ActivityLineNumber, ACT.Description AS ActivityDescription, ACT.ActivityText AS ActivityText, ASS.AssignmentText AS AssignmentText "+
                 "FROM Activity AS ACT JOIN Assignment AS ASS ON ASS.ServiceOrderCode = ACT.ServiceOrderCode" +
                 "      AND ASS.ActivityLineNumber = ACT.ActivityLineNumber " +
-                "WHERE ACT.ServiceOrderCode = ? AND ACT.ActivityLineNumber = ?";
+                "WHERE ACT.ServiceOrderCode = ? AND ACT.ActivityLineNumber = ? AND ASS.AssignmentLineNumber = ?";
 
             // Column aliases must equal the property names so the query result fills them.
-            header = Common.Lib.CommonAppCore.DataConnection.Query<VisitReportAssignmentHeaderModel>(sqlStatement, assignment.ServiceOrderCode, assignment.ActivityLineNumber);
+            header = Common.Lib.CommonAppCore.DataConnection.Query<VisitReportAssignmentHeaderModel>(sqlStatement, assignment.ServiceOrderCode, assignment.ActivityLineNumber, assignment.AssignmentLineNumber);
 
             return header.Count > 0 ? header[0] : null;
         }
