@@ -599,9 +599,9 @@ public class ActivityNewInspectionViewModel : DetailViewModel
     public JobResult<WriteResult> BeginInsert(JobResult<WriteResult> jobResult)
     {
         WriteResult writeResult = ModelInstance.Insert();
-        // Only a database error on insert shows the inconsistency message; other failures are left
-        // to the caller through the returned result.
-        if (!writeResult.IsSuccessful && writeResult.WriteState == WriteState.NotWritten)
+        // Only a database inconsistency on insert shows the message, as on update; other failures
+        // are left to the caller through the returned result.
+        if (!writeResult.IsSuccessful && writeResult.WriteState == WriteState.DatabaseInconsistency)
         {
             CommonAppCore.EventBus.Publish(new ShowMessage(this, CommonAppCore.LabelDictionary["RecordNotSavedDueToDatabaseInconsistency"].LabelText, CommonAppCore.LabelDictionary["RecordNotSaved"].LabelText));
         }
