@@ -552,5 +552,22 @@ namespace DorverenMobileX.Tests
             CommonAppCore.DataConnection.DeleteObject(second);
             return shown();
         }
+
+        [Fact]
+        public void VisitReportNotYetFinalizedKeepsItsVisitWhenAChangedFieldIsUpdated()
+        {
+            string order = NewLocalVisit("Tighten the flanges");
+            string pk = CommonAppCore.DataConnection.Query<Assignment>("SELECT * FROM Assignment WHERE ServiceOrderCode = ?", order).Single().Pk;
+            foreach (var status in new[] { Assignment.Status.Started, Assignment.Status.Stopped, Assignment.Status.Completed })
+                AssignmentModel.SaveAssignmentStatus(new List<string> { pk }, status);
+            var visit = SelectVisit(order);
+            var assignments = VisitReportAssignmentSelectionItemModel.GetReportAssignmentSelectionItems(visit);
+            Assert.True(LNVisitModel.Insert(CommonAppCore.DataConnection, LNVisitModel.GetLNVisitHoldingAssignment(CommonAppCore.DataConnection, visit), assignments).IsSuccessful);
+
+            var stored = LNVisitModel.GetLNVisitHoldingAssignment(CommonAppCore.DataConnection, visit);
+            stored.LocationAddressCode = "ADR0002";
+            Assert.True(LNVisitModel.Update(CommonAppCore.DataConnection, stored, assignments).IsSuccessful);
+            Assert.Equal("ADR0002", CommonAppCore.DataConnection.Read<LNVisit>(stored.Pk)?.LocationAddressCode);
+        }
     }
 }

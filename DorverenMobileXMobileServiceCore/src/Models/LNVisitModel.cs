@@ -77,14 +77,16 @@ namespace Dorveren.MobileX.MobileService.Core.Models
           var entity = connection.Read<LNVisit>(validatableModel.Pk);
           if (entity == null)
           {
-            // The visit row no longer exists, for example after DeleteTempData, so nothing is
-            // saved.
-            result.WriteState = WriteState.NothingToWrite;
-            return result;
+            // A visit that is not finalized was removed by DeleteTempData in
+            // UpdateLNVisitAssignments, so it is inserted again under its own line number.
+            result = UpdatableEntity.New<LNVisit>(validatableModel).Insert(connection);
           }
-          entity.UpdateOnlyDirty(validatableModel);
+          else
+          {
+            entity.UpdateOnlyDirty(validatableModel);
 
-          result = entity.Save(connection);
+            result = entity.Save(connection);
+          }
 
           if (result.IsSuccessful)
           {
