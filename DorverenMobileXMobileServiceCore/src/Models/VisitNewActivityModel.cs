@@ -481,11 +481,10 @@ namespace Dorveren.MobileX.MobileService.Core.Models
             AddCustomChanges(validatableModel, updateAction);
             var result = Validate(connection, validatableModel);
             if (result.WriteState == WriteState.NotValid) return result;
-            // The assignment is written before the activity. Only EntityNotFound stops the
-            // sequence, so other assignment failures still go on to the activity update, whose
-            // result then replaces this one.
+            // The assignment is written before the activity. Any assignment failure stops the
+            // sequence, so the activity update cannot replace it and the model stays dirty.
             result = UpdateAssignment(connection, validatableModel, result);
-            if (!result.IsSuccessful && result.WriteState == WriteState.NoUpdatableRecordFound)
+            if (!result.IsSuccessful)
                 return result;
 
             result = UpdateActivity(connection, validatableModel, result);
