@@ -428,5 +428,14 @@ namespace DorverenMobileX.Tests
                 System.IO.File.Delete(tempCopy);
             }
         }
+
+        [Fact]
+        public void ParentListOfAComponentMayBeChangedAgainOnceItIsBuilt()
+        {
+            var parents = new PhysicalBreakdownParentListViewModel();
+            parents.Initialize("CP-40", "SN4001", null);
+            Idle();
+            Assert.True(parents.IsChangingAllowed);
+        }
     }
 }

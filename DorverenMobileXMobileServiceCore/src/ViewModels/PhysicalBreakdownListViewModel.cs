@@ -106,7 +106,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels {
             RaisePropertyChanged(PropName.IsNewPhysicalBreakdownEnabled);
             CommonAppCore.JobQueue.AddJob("RefreshPhysicalBreakdownList",
                 s => BeginRefresh(s),
-                r => RefreshDerivedProperties(),
+                r => { SetIsChangingAllowed(true); RefreshDerivedProperties(); },
                 "PhysicalBreakdown");
         }
 

@@ -102,6 +102,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                 (jobResult) => BeginRefresh(jobResult),
                 (r) =>
                 {
+                    SetIsChangingAllowed(true);
                     RefreshDerivedProperties();
                 }, new string[] { "PhysicalBreakdown" });
         }
