@@ -437,5 +437,20 @@ namespace DorverenMobileX.Tests
             Idle();
             Assert.True(parents.IsChangingAllowed);
         }
+
+        [Fact]
+        public void ParentListRebuiltAfterADownSyncOfItsItemTellsItsRootAgain()
+        {
+            var parents = new PhysicalBreakdownParentListViewModel();
+            parents.Initialize("CP-40", "SN4001", null);
+            Idle();
+            var raised = new List<string>();
+            parents.PropertyChanged += (sender, e) => raised.Add(e.PropertyName);
+            var synced = new SyncServiceResult();
+            synced.DownSyncEntities.Add(new SyncJobResult.ProcessedEntity { Name = "PhysicalBreakdown", ObjectKeys = { PhysicalBreakdown.GetPhysicalBreakdownPk("CP-40", "SN4001", 10) } });
+            parents.ConsiderRefreshOnSync(synced);
+            Idle();
+            Assert.Contains(nameof(PhysicalBreakdownParentListViewModel.RootItem), raised);
+        }
     }
 }

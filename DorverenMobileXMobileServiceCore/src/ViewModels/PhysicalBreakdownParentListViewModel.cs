@@ -59,6 +59,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         {
             CommonAppCore.JobQueue.AddJob("RefreshPhysicalBreakdownParentListOnSync",
                 (jobResult) => BeginConsiderRefreshOnSync(jobResult, syncServiceResult),
+                (r) => RefreshDerivedProperties(),
                 new string[] { "PhysicalBreakdown" });
         }
 
@@ -78,9 +79,8 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
                     // match is enough, so the loop returns at the first hit.
                     if (ParentItems.Where(x => x.ModelInstance.Pk == key).FirstOrDefault() != null)
                     {
-                        // The rebuild runs inside this sync job and raises no derived-property
-                        // updates, so RootItem and the visibility flags are refreshed only by
-                        // Refresh.
+                        // The rebuild runs inside this sync job; its completion raises RootItem
+                        // and the visibility flags again.
                         return BeginRefresh(jobResult);
                     }
                     else if (key.Length >= compareTrxPhysicalBreakdownKey.Length &&
