@@ -569,5 +569,18 @@ namespace DorverenMobileX.Tests
             Assert.True(LNVisitModel.Update(CommonAppCore.DataConnection, stored, assignments).IsSuccessful);
             Assert.Equal("ADR0002", CommonAppCore.DataConnection.Read<LNVisit>(stored.Pk)?.LocationAddressCode);
         }
+
+        [Fact]
+        public void ClosingTheVisitReportOfAnOrderKeepsAnotherOrdersVisitWithTheSameLine()
+        {
+            foreach (var order in new[] { "SO0000003", "SO0000004" })
+                CommonAppCore.DataConnection.Insert(new LNVisit { ServiceOrderCode = order, VisitLineNumber = 7, Status = LNVisitStatus.Planned });
+
+            LNVisitModel.DeleteTempData(CommonAppCore.DataConnection, "SO0000003");
+
+            var kept = CommonAppCore.DataConnection.Query<LNVisit>("SELECT * FROM LNVisit WHERE VisitLineNumber = 7");
+            Assert.Equal(new[] { "SO0000004" }, kept.Select(v => v.ServiceOrderCode));
+            LNVisitModel.DeleteTempData(CommonAppCore.DataConnection, "SO0000004");
+        }
     }
 }

@@ -234,18 +234,19 @@ namespace Dorveren.MobileX.MobileService.Core.Models
       foreach (LNVisit lnVisitRecord in connection.Query<LNVisit>(lnRecordQuery,
         serviceOrderCode, Utils.EnumToLnString(LNVisitStatus.Finalized)))
       {
-        lnRecordQuery = "DELETE FROM LNVisit WHERE VisitLineNumber = @visitLineNumber";
+        lnRecordQuery = "DELETE FROM LNVisit WHERE ServiceOrderCode = @serviceOrderCode AND VisitLineNumber = @visitLineNumber";
         var dataCommand = new DataCommand(connection, lnRecordQuery)
+          .Bind("@serviceOrderCode", serviceOrderCode)
           .Bind("@visitLineNumber", lnVisitRecord.VisitLineNumber);
         dataCommand.ExecuteNonQuery();
 
-        dataCommand.CommandText = "DELETE FROM LNVisit_History WHERE VisitLineNumber = @visitLineNumber";
+        dataCommand.CommandText = "DELETE FROM LNVisit_History WHERE ServiceOrderCode = @serviceOrderCode AND VisitLineNumber = @visitLineNumber";
         dataCommand.ExecuteNonQuery();
 
-        dataCommand.CommandText = "DELETE FROM LNVisitAssignment WHERE VisitLineNumber = @visitLineNumber";
+        dataCommand.CommandText = "DELETE FROM LNVisitAssignment WHERE ServiceOrderCode = @serviceOrderCode AND VisitLineNumber = @visitLineNumber";
         dataCommand.ExecuteNonQuery();
 
-        dataCommand.CommandText = "DELETE FROM LNVisitAssignment_History WHERE VisitLineNumber = @visitLineNumber";
+        dataCommand.CommandText = "DELETE FROM LNVisitAssignment_History WHERE ServiceOrderCode = @serviceOrderCode AND VisitLineNumber = @visitLineNumber";
         dataCommand.ExecuteNonQuery();
 
         dataCommand.CommandText = "DELETE FROM LockIndicator WHERE EntityType = 'LNVisit' AND EntityPk = @entityPk";
