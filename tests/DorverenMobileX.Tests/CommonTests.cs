@@ -189,6 +189,26 @@ namespace DorverenMobileX.Tests
             }
         }
 
+        [Fact]
+        public void ChangedRecordWithoutKeyCodesIsLeftOutOfTheKeyFilter()
+        {
+            var template = new DownSyncJobTemplate("MobileFieldServiceOrder", "ServiceOrder")
+            {
+                KeyNames = new TableFields("ServiceOrderId:ServiceOrderCode"),
+                XmlParseJobTemplate = new XmlParseJobTemplate("MobileFieldServiceOrder") { PrimaryKeys = new TableFields("ServiceOrderId:ServiceOrderCode") },
+            };
+            var change = Utils.EnumToLnString(DownSyncCache.Action.Change);
+            var job = new DownSyncJob(template, new List<FilterKeysList>
+            {
+                new FilterKeysList(change, new List<FilterKey> { new FilterKey(null) }),
+                new FilterKeysList(change, new List<FilterKey> { new FilterKey("SO1") }),
+            });
+
+            Assert.Equal(-1, job.PrepairFilterExpression());
+            var key = Assert.IsType<Dorveren.LN.WebClient.Bde.ComparisonExpression>(Assert.Single(((Dorveren.LN.WebClient.Bde.LogicalExpression)job.GetFilterExpression()).Expression));
+            Assert.Equal("SO1", key.InstanceValue);
+        }
+
         private class SampleRow
         {
             public string Pk { get; set; }

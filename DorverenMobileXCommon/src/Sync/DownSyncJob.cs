@@ -208,7 +208,7 @@ namespace Dorveren.MobileX.Common.Sync {
             }
             if (filterFieldExpressions.Count() > 1) {
               expressions.Add(BDEExpression.Create(LogicalOperator.AND, filterFieldExpressions.ToArray()));
-            } else {
+            } else if (filterFieldExpressions.Count() == 1) {
               expressions.Add(filterFieldExpressions[0]);
             }
             filterLengthLimit += expressionOverheadLength;
