@@ -316,5 +316,19 @@ namespace DorverenMobileX.Tests
             Assert.True(Done<WriteResult>(done => line.Confirm((r, _) => done(r))).IsSuccessful);
             Assert.False(CommonAppCore.DataConnection.Read<HoursAccounting>(line.ModelInstance.HoursAccountingPk).IsChecked);
         }
+
+        [Fact]
+        public void SerialHistoryFetchedDuringAnUnfinishedLongDownloadStillParsesTheQueuedOrders()
+        {
+            var connection = CommonAppCore.DataConnection;
+            string pk = AssignmentPk("SO0000001", 10);
+            AssignmentModel.SaveAssignmentStatus(new List<string> { pk }, Assignment.Status.Accepted);
+            DownSyncQueue.AddDownSyncObject(connection, nameof(ServiceOrder));
+            LongDownSync.StartNew(connection, DateTime.UtcNow, false);
+
+            var key = "COOLER-7" + Dorveren.MobileX.Common.Entity.PKS + "SN7001";
+            Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(SyncAction.DownSync, "SerialHistory", key)).OverallSyncStatus);
+            Assert.NotNull(connection.Query<Assignment>("SELECT * FROM Assignment WHERE Pk = ?", pk).SingleOrDefault());
+        }
     }
 }

@@ -1375,7 +1375,7 @@ namespace Dorveren.MobileX.Common.Sync
 					// skip if there was a technical or logical error or a connection problem
 					if (jobResult.Status == SyncServiceStatus.Success)
 					{
-						jobResult = _parseWorker.ParseAsync( jobName, null, 0, GetDownSyncQueueParseJobTemplateList().Where(x => x.InitialDownSync).ToList(), _cancellationTokenSource, SyncAction.DownSyncBasedOnDownSyncQueue, true, startedManually:startedManually, objectName:objectName, objectKey:objectKey ).Result;
+						jobResult = _parseWorker.ParseAsync( jobName, null, 0, GetDownSyncQueueParseJobTemplateList().Where(x => x.InitialDownSync).ToList(), _cancellationTokenSource, SyncAction.DownSyncBasedOnDownSyncQueue, true, startedManually:startedManually ).Result;
 					}
 
 					// Period-based templates drop their stored period and queue the objects of the
