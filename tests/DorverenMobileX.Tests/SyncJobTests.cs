@@ -330,5 +330,34 @@ namespace DorverenMobileX.Tests
             Assert.Equal(SyncServiceStatus.Success, Sync(() => AppCore.SyncService.StartManualSyncAsync(SyncAction.DownSync, "SerialHistory", key)).OverallSyncStatus);
             Assert.NotNull(connection.Query<Assignment>("SELECT * FROM Assignment WHERE Pk = ?", pk).SingleOrDefault());
         }
+
+        [Fact]
+        public void RecordOfATableOutsideTheParsedObjectGetsItsRemoteKeyFromTheTranslateCallback()
+        {
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".db");
+            var connection = new DataConnection(path);
+            try
+            {
+                connection.CreateTable<LNVisitAssignment>();
+                connection.CreateTable<LockIndicator>();
+                connection.CreateTable<UpSyncQueue>();
+                connection.CreateTable<AutoLogicalKeyTranslation>();
+                var pks = Dorveren.MobileX.Common.Entity.PKS;
+                connection.GetSQLiteConnection().Execute("INSERT INTO LNVisitAssignment (Pk, ServiceOrderCode, VisitLineNumber, AssignmentLineNumber) VALUES (?, 'SO9', 1, 900001)", "SO9" + pks + "1" + pks + "900001");
+                var record = connection.Query<BaseClassInstances.TransactionalEntityInstance>("SELECT * FROM LNVisitAssignment").Single();
+
+                // A call's parse job holds no visit assignments.
+                var worker = new TranslateAutologicalKeyWorker(connection, CommonAppCore.TableTemplateDictionary[nameof(Call)]);
+                worker.TranslateEntityRecordFromAutologicalKey(record, nameof(ServiceOrder), nameof(LNVisitAssignment), nameof(LNVisitAssignment.AssignmentLineNumber),
+                    new AutoLogicalKeyTranslation { LocalKey = "900001", RemoteKey = "2" });
+
+                Assert.Equal("SO9" + pks + "1" + pks + "2", connection.Query<BaseClassInstances.TransactionalEntityInstance>("SELECT * FROM LNVisitAssignment").Single().Pk);
+            }
+            finally
+            {
+                connection.Close();
+                System.IO.File.Delete(path);
+            }
+        }
     }
 }

@@ -531,7 +531,7 @@ namespace Dorveren.MobileX.Common.Sync
         public void TranslateEntityRecordFromAutologicalKey(BaseClassInstances.TransactionalEntityInstance entityRecord, string objectType, string entityType,
             string autoLogicalKeyColumn, AutoLogicalKeyTranslation autoLogicalKey)
         {
-            TranslateEntityRecordFromAutologicalKey(entityRecord, objectType, GetEntityParseJob(entityType), autoLogicalKeyColumn,
+            TranslateEntityRecordFromAutologicalKey(entityRecord, objectType, GetEntityParseJob(entityType) ?? XmlParseJobTemplate.GetTemplateForTable(entityType), autoLogicalKeyColumn,
                 autoLogicalKey.LocalKey, autoLogicalKey.RemoteKey, false);
         }
 
