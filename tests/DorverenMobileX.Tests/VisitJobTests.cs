@@ -538,6 +538,17 @@ namespace DorverenMobileX.Tests
             }));
         }
 
+        [Fact]
+        public void OtherCostsOfAnActivityWithTwoAssignmentsShowTheTextOfTheAssignmentOpened()
+        {
+            Assert.Equal("Bring the long ladder.", ShownForASecondAssignment("Bring the long ladder.", assignment =>
+            {
+                var costs = new ActivityOtherCostViewModel();
+                costs.Initialize(assignment);
+                return () => ((ActivityOtherCostModel)costs.ModelInstance).AssignmentText;
+            }));
+        }
+
         // What a page opened on a second assignment of a new activity, with its own text, shows.
         private static string ShownForASecondAssignment(string text, Func<AssignmentModel, Func<string>> open)
         {

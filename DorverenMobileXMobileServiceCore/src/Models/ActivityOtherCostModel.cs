@@ -24,9 +24,10 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                         ON      ASS.ServiceOrderCode = ACT.ServiceOrderCode 
                         AND     ASS.ActivityLineNumber = ACT.ActivityLineNumber
                         WHERE   ACT.ServiceOrderCode = ? 
-                        AND     ACT.ActivityLineNumber = ?";
+                        AND     ACT.ActivityLineNumber = ?
+                        AND     ASS.AssignmentLineNumber = ?";
 
-                List<ActivityOtherCostModel> resultList = CommonAppCore.DataConnection.Query<ActivityOtherCostModel>(query, new object[] { assignment.ServiceOrderCode, assignment.ActivityLineNumber });
+                List<ActivityOtherCostModel> resultList = CommonAppCore.DataConnection.Query<ActivityOtherCostModel>(query, new object[] { assignment.ServiceOrderCode, assignment.ActivityLineNumber, assignment.AssignmentLineNumber });
 
                 if (resultList.Count > 0)
                 {
