@@ -452,5 +452,20 @@ namespace DorverenMobileX.Tests
             Idle();
             Assert.Contains(nameof(PhysicalBreakdownParentListViewModel.RootItem), raised);
         }
+
+        [Fact]
+        public void ExpandedParentListTellsItsRootEntryIsHidden()
+        {
+            var parents = new PhysicalBreakdownParentListViewModel();
+            parents.Initialize("CP-40", "SN4001", null);
+            Idle();
+            Assert.True(parents.IsRootItemVisible);
+            var raised = new List<string>();
+            parents.PropertyChanged += (sender, e) => raised.Add(e.PropertyName);
+            parents.ShowList = true;
+            Idle();
+            Assert.False(parents.IsRootItemVisible);
+            Assert.Contains(nameof(PhysicalBreakdownParentListViewModel.IsRootItemVisible), raised);
+        }
     }
 }

@@ -229,7 +229,7 @@ namespace Dorveren.MobileX.MobileService.Core.ViewModels
         public bool ShowList
         {
             get { return GetValue<bool>("ShowList"); }
-            set { SetNewValue<bool>(value, "ShowList"); }
+            set { SetNewValue<bool>(value, "ShowList"); RaisePropertyChanged("IsRootItemVisible"); }
         }
 
         private void RefreshDerivedProperties()
