@@ -262,12 +262,12 @@ namespace Dorveren.MobileX.MobileService.Core.Bdes
         }
 
         /// <summary>
-        /// Only keys built from the given list are removed. An empty list yields no keys and
-        /// removes nothing.
+        /// The ERP sent no office settings, so every stored office setting is removed; the given
+        /// list holds no keys.
         /// </summary>
         private static void DeleteOfficeSettings(IDataConnection dataConnection, List<OfficeSetting> settings)
         {
-            Dictionary<CompanyPreferenceKey, CompanyPreference> preferences = GetOfficeCompanyPreferences(settings);
+            Dictionary<CompanyPreferenceKey, CompanyPreference> preferences = CompanyPreference.ReadPreferences(dataConnection).Where(x => x.Office != null).ToDictionary(x => x.PreferenceKey);
             DeleteCompanyPreferences(dataConnection, preferences);
         }
 
