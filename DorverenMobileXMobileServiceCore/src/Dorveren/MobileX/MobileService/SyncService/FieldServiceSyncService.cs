@@ -594,7 +594,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                                         // activity and material line.
                                         TableName = typeof(OrderedMaterialServiceOrder).Name,
                                         XmlElementName = "RelatedMaterialOrderLine",
-                                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "MaterialLineSequenceNumber"),
+                                        PrimaryKeys = new TableFields(Field.KeyType.LogicalKey, "MaterialLineSequenceNumber:MaterialCostLineSequenceNumber"),
                                         TableFields = new TableFields(
                                             "Pk:(PrimaryKey)",
                                             "ServiceOrderId:ServiceOrderCode:(ParentKey)",
