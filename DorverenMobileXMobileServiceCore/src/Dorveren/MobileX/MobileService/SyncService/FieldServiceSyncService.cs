@@ -1288,6 +1288,7 @@ namespace Dorveren.MobileX.MobileService.SyncService
                     "BusinessPartner_v3.contact",
                     "BusinessPartner_v3.SoldToBusinessPartner.soldToBusinessPartnerStatus",
                     "BusinessPartner_v3.SoldToBusinessPartner.soldToBusinessPartnerSystemLanguage",
+                    "BusinessPartner_v3.InvoiceToBusinessPartner.invoiceToBusinessPartnerDepartment",
                     "BusinessPartner_v3.InvoiceToBusinessPartner.invoiceToBusinessPartnerCurrency"
                 }
             };
