@@ -539,13 +539,19 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
-        public void OtherCostsOfAnActivityWithTwoAssignmentsShowTheTextOfTheAssignmentOpened()
+        public void OtherCostsAndDiagnosisOfAnActivityWithTwoAssignmentsShowTheTextOfTheAssignmentOpened()
         {
             Assert.Equal("Bring the long ladder.", ShownForASecondAssignment("Bring the long ladder.", assignment =>
             {
                 var costs = new ActivityOtherCostViewModel();
                 costs.Initialize(assignment);
                 return () => ((ActivityOtherCostModel)costs.ModelInstance).AssignmentText;
+            }));
+            Assert.Equal("Bring the long ladder.", ShownForASecondAssignment("Bring the long ladder.", assignment =>
+            {
+                var diagnosis = new ActivityDiagnosisViewModel();
+                diagnosis.Initialize(assignment);
+                return () => diagnosis.ModelInstance.AssignmentText;
             }));
         }
 

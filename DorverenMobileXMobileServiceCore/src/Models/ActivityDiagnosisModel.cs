@@ -132,8 +132,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         internal static ActivityDiagnosisModel GetDiagnosis(AssignmentModel assignment)
         {
             // The inner joins mean no row comes back when the service order or any assignment is
-            // missing for the activity. The assignment line is not filtered, so each assignment of
-            // the activity yields its own row.
+            // missing for the activity. The assignment line is filtered too, so the row holds this
+            // assignment's text.
             string query = @"
                             SELECT  ACT.Id        AS Id, 
                                     ACT.Pk        AS Pk,
@@ -157,11 +157,10 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                                                     AND ASS.ActivityLineNumber = ACT.ActivityLineNumber
                             WHERE ACT.ServiceOrderCode = ?
                             AND ACT.ActivityLineNumber = ?
+                            AND ASS.AssignmentLineNumber = ?
                             ";
 
-            // Only the first row is kept. With several assignments on the activity, AssignmentText
-            // comes from whichever row SQLite returns first.
-            List<ActivityDiagnosisModel> resultList = CommonAppCore.DataConnection.Query<ActivityDiagnosisModel>(query, assignment.ServiceOrderCode, assignment.ActivityLineNumber);
+            List<ActivityDiagnosisModel> resultList = CommonAppCore.DataConnection.Query<ActivityDiagnosisModel>(query, assignment.ServiceOrderCode, assignment.ActivityLineNumber, assignment.AssignmentLineNumber);
             if (resultList.Count > 0)
                 return resultList[0];
             else
