@@ -539,7 +539,7 @@ namespace DorverenMobileX.Tests
         }
 
         [Fact]
-        public void OtherCostsAndDiagnosisOfAnActivityWithTwoAssignmentsShowTheTextOfTheAssignmentOpened()
+        public void CostsAndDiagnosisOfAnActivityWithTwoAssignmentsShowTheTextOfTheAssignmentOpened()
         {
             Assert.Equal("Bring the long ladder.", ShownForASecondAssignment("Bring the long ladder.", assignment =>
             {
@@ -552,6 +552,12 @@ namespace DorverenMobileX.Tests
                 var diagnosis = new ActivityDiagnosisViewModel();
                 diagnosis.Initialize(assignment);
                 return () => diagnosis.ModelInstance.AssignmentText;
+            }));
+            Assert.Equal("Bring the long ladder.", ShownForASecondAssignment("Bring the long ladder.", assignment =>
+            {
+                var materials = new ActivityMaterialCostViewModel();
+                materials.Initialize(assignment);
+                return () => ((ActivityMaterialCostModel)materials.ModelInstance).AssignmentText;
             }));
         }
 

@@ -34,8 +34,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         #region Methods
 
         /// <summary>
-        /// Returns null when the activity has no matching assignment. With several assignment rows
-        /// only the first is used.
+        /// Returns null when the activity has no matching assignment. The assignment line is
+        /// filtered too, so the row holds this assignment's text.
         /// </summary>
         internal static ActivityMaterialCostModel GetActivityDescription(AssignmentModel assignment)
         {
@@ -45,8 +45,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 + "FROM Activity AS ACT "
                 + "JOIN Assignment AS ASS ON ASS.ServiceOrderCode = ACT.ServiceOrderCode "
                 + "     AND ASS.ActivityLineNumber = ACT.ActivityLineNumber "
-                + "WHERE ACT.ServiceOrderCode = ? AND ACT.ActivityLineNumber = ?";
-            returnValue = CommonAppCore.DataConnection.Query<ActivityMaterialCostModel>(sql, assignment.ServiceOrderCode, assignment.ActivityLineNumber);
+                + "WHERE ACT.ServiceOrderCode = ? AND ACT.ActivityLineNumber = ? AND ASS.AssignmentLineNumber = ?";
+            returnValue = CommonAppCore.DataConnection.Query<ActivityMaterialCostModel>(sql, assignment.ServiceOrderCode, assignment.ActivityLineNumber, assignment.AssignmentLineNumber);
             return returnValue.Count > 0 ? returnValue[0] : null;
         }
 

@@ -28,8 +28,8 @@ namespace Dorveren.MobileX.MobileService.Core.Models
         }
 
         /// <summary>
-        /// Returns the first matching row, or null if the activity line has no assignment. With
-        /// several assignments the row chosen is not fixed, as there is no ORDER BY.
+        /// Returns the row of the assignment's own line, or null if the activity line has no such
+        /// assignment.
         /// </summary>
         internal static VisitReportAssignmentSelectionModel GetAssignmentSelectionModel(AssignmentModel assignment)
         {
@@ -38,9 +38,9 @@ namespace Dorveren.MobileX.MobileService.Core.Models
                 "ACT.Description AS ActivityDescription, ACT.ActivityText AS ActivityText, ASS.AssignmentText AS AssignmentText " +
                 "FROM Activity AS ACT JOIN Assignment AS ASS ON ASS.ServiceOrderCode = ACT.ServiceOrderCode" +
                 "      AND ASS.ActivityLineNumber = ACT.ActivityLineNumber " +
-                "WHERE ACT.ServiceOrderCode = ? AND ACT.ActivityLineNumber = ?";
+                "WHERE ACT.ServiceOrderCode = ? AND ACT.ActivityLineNumber = ? AND ASS.AssignmentLineNumber = ?";
 
-            header = Common.Lib.CommonAppCore.DataConnection.Query<VisitReportAssignmentSelectionModel>(sqlStatement, assignment.ServiceOrderCode, assignment.ActivityLineNumber);
+            header = Common.Lib.CommonAppCore.DataConnection.Query<VisitReportAssignmentSelectionModel>(sqlStatement, assignment.ServiceOrderCode, assignment.ActivityLineNumber, assignment.AssignmentLineNumber);
 
             return header.Count > 0 ? header[0] : null;
         }
