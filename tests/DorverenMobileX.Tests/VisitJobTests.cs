@@ -545,7 +545,7 @@ namespace DorverenMobileX.Tests
             {
                 var costs = new ActivityOtherCostViewModel();
                 costs.Initialize(assignment);
-                return () => ((ActivityOtherCostModel)costs.ModelInstance).AssignmentText;
+                return () => costs.ModelInstance.AssignmentText;
             }));
             Assert.Equal("Bring the long ladder.", ShownForASecondAssignment("Bring the long ladder.", assignment =>
             {
@@ -557,7 +557,7 @@ namespace DorverenMobileX.Tests
             {
                 var materials = new ActivityMaterialCostViewModel();
                 materials.Initialize(assignment);
-                return () => ((ActivityMaterialCostModel)materials.ModelInstance).AssignmentText;
+                return () => materials.ModelInstance.AssignmentText;
             }));
         }
 
